@@ -1,0 +1,16 @@
+namespace GARRINIX.Devices
+{
+    /// <summary>
+    /// Each value equals its bit rate, so casting to int gives the port speed. Unspecified is 0.
+    /// </summary>
+    public enum BaudRate
+    {
+        Unspecified = 0,
+        B4800 = 4800,
+        B9600 = 9600,
+        B19200 = 19200,
+        B38400 = 38400,
+        B57600 = 57600,
+        B115200 = 115200
+    }
+}

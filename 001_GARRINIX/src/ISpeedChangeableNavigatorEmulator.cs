@@ -1,0 +1,7 @@
+namespace GARRINIX
+{
+    public interface ISpeedChangeableNavigatorEmulator : IEmulatorNavigator
+    {
+        double Speed { get; set; }
+    }
+}

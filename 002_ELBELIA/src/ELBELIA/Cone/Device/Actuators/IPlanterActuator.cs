@@ -1,0 +1,11 @@
+using ELBELIA.Devices.Actuators;
+
+namespace ELBELIA.Cone.Device.Actuators
+{
+    /// <summary>
+    /// Marker interface so planter gate actuators can be resolved apart from other gate actuators.
+    /// </summary>
+    public interface IPlanterActuator : IGateActuator
+    {
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ELBELIA.Devices;
+using ELBELIA.Devices.DeviceProperties;
+using DorneBex.Core;
+using DorneBex.Gis.Devices;
+using DorneBex.Gis.Positioning;
+using DevicePropertyGrouping = ELBELIA.Devices.DeviceProperties.DevicePropertyGrouping;
+
+namespace ELBELIA.Gnss.Plugin
+{
+    /// <summary>
+    /// Combines a device module with an IGnssDevice, while also exposing GnssDevice and
+    /// GnssDeviceChanged.
+    /// </summary>
+    public interface IGnssModule : IDeviceModule, IGnssDevice
+    {
+        double Altitude { get; set; }
+
+        int BaudRate { get; set; }
+
+        DevicePropertyGrouping ConfigurationGroup { get; }
+
+        bool ConnectionAvailable { get; }
+
+        DevicePropertyGrouping DiagnosticsPositionGroup { get; }
+
+        bool DisableDataTimeout { get; set; }
+
+        /// <summary>
+        /// global:: makes the return type resolve from the global namespace, so a nearer type named
+        /// NmeaEmulator cannot take its place.
+        /// </summary>
+        Task<global::NmeaEmulator> GetEmulator();
+
+        Task<FloatingGnssEmulatorControl> GetEmulatorControl();
+
+        bool EmulatorEnabled { get; }
+        
+        /// <summary>
+        /// Async event args, so handlers receive an AsyncEventArgs.
+        /// </summary>
+        event EventHandler<AsyncEventArgs> Disconnected;
+
+        Task EnableEmulator();
+
+        /// <summary>
+        /// Settable property, separate from the receiver type passed to Reconnect.
+        /// </summary>
+        ReceiverType ReceiverType { get; set; }
+
+        int SatellitesInFix { get; set; }
+
+        double ErrorSigma { get; set; }
+
+        /// <summary>
+        /// A mutable list that callers may edit in place as well as replace.
+        /// </summary>
+        List<ErrorSourceSettings> ErrorSourceSettings { get; set; }
+
+        double EstimatedHorizontalError { get; set; }
+
+        IGnssDevice GnssDevice { get; }
+
+        event EventHandler<ValueChangedEventArgs<IGnssDevice>> GnssDeviceChanged;
+
+        double Heading { get; set; }
+
+        double HorizontalDilution { get; set; }
+
+        GnssPosition LastReceived { get; }
+
+        double Latitude { get; }
+
+        double Longitude { get; }
+
+        GnssNtripManager NtripManager { get; }
+
+        string PortName { get; set; }
+
+        double PositionalDilution { get; set; }
+
+        DeviceProperty PositionDatasource { get; }
+
+        double ReceiverUpdateRate { get; }
+
+        DevicePropertyGrouping SettingsGroup { get; }
+
+        double Speed { get; set; }
+
+        double ThresholdHeading { get; set; }
+
+        double VerticalDilution { get; set; }
+        Task ResetEmulator();
+        
+        /// <summary>
+        /// Defaults to Auto explicitly, because the enum's default value is Generic, not Auto.
+        /// </summary>
+        Task Reconnect(string portName, int baudRate, ReceiverType type = ReceiverType.Auto);
+    }
+}

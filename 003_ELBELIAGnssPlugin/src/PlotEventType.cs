@@ -1,0 +1,28 @@
+namespace ELBELIA.Gnss.Plugin
+{
+    /// <summary>
+    /// A list of plot events.
+    /// </summary>
+    public enum PlotEventType
+    {
+        /// <summary>
+        /// Indicates that the tracked field is entered.
+        /// </summary>
+        FieldEntry,
+
+        /// <summary>
+        /// Indicates that the tracked field is exited.
+        /// </summary>
+        FieldExit,
+
+        /// <summary>
+        /// Indicates that a tracked unit is entered a plot.
+        /// </summary>
+        PlotEntry,
+
+        /// <summary>
+        /// Indicates that a tracked unit is existed a plot.
+        /// </summary>
+        PlotExit,
+    }
+}

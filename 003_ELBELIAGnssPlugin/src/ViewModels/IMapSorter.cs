@@ -1,0 +1,14 @@
+using System.Collections;
+using System.Collections.Generic;
+
+namespace ELBELIA.Gnss.Plugin.ViewModels
+{
+    /// <summary>
+    /// A named ordering of map entries that can be shown to the user.
+    /// </summary>
+    public interface IMapSorter : IComparer<MapInfoViewModel>
+    {
+        string DisplayName { get; }
+        string Name { get; }
+    }
+}

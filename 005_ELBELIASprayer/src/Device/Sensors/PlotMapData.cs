@@ -1,0 +1,11 @@
+using ELBELIA.Alta.Logging;
+using ELBELIA.Alta.Map;
+using DorneBex.Common;
+using System.Collections.Generic;
+
+namespace ELBELIA.Sprayer.Device.Sensors;
+
+public record PlotMapData(
+    PlotPosition PlotPosition,
+    PlotData PlotData,
+    IReadOnlyList<CycleData> CycleData) : MapData;
