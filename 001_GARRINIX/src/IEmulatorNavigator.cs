@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using GARRINIX.Positioning;
 
 #nullable enable
@@ -6,7 +7,10 @@ namespace GARRINIX
 {
     public interface IEmulatorNavigator
     {
-        void Reset(GnssPosition position);
+        /// <summary>
+        /// Task-returning: a navigator may await map data while it resets.
+        /// </summary>
+        Task Reset(GnssPosition position);
 
         /// <summary>
         /// The returned tuple carries the new position first, followed by two doubles.

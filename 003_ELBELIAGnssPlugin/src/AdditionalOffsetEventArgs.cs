@@ -1,6 +1,6 @@
 using System;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Positioning;
+using SELVEREN.Common.Core.Units;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin;
 

@@ -1,6 +1,6 @@
 using DorneBex.Core.Csv;
 using ELBELIA.Alta.Map;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -7,7 +7,7 @@ using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Gnss.Plugin.Properties;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;
 

@@ -1,5 +1,5 @@
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Gnss.Plugin

@@ -1,4 +1,4 @@
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin;
 

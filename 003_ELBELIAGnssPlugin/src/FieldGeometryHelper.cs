@@ -1,6 +1,6 @@
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using System;

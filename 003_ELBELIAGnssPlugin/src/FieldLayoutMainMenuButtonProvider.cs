@@ -13,6 +13,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Alta.Map;
 using DorneBex.Mvvm;
+using DorneBex.Core;
 
 namespace ELBELIA.Gnss.Plugin;
 

@@ -1,5 +1,6 @@
 using ELBELIA.Alta.Gnss;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
+using DorneBex.Core;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -8,8 +8,8 @@ using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Core;
 using DorneBex.Core.Timers;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using Microsoft.Extensions.Logging;
     
 namespace ELBELIA.Gnss.Plugin
@@ -256,8 +256,8 @@ namespace ELBELIA.Gnss.Plugin
                                       _timerProvider,
                                       _gnssPlugin,
                                       _loggerFactory.CreateLogger<FieldObserver>(),
-                                      applyProperties: true,
-                                      overrideManualOffset: null));
+                                      enableTripTracking: true,
+                                      observerName: null));
             }
 
             // Non-null here because UpdateFieldObserver has just assigned the new observer.
@@ -374,8 +374,8 @@ namespace ELBELIA.Gnss.Plugin
                                                           _timerProvider,
                                                           _gnssPlugin,
                                                           _loggerFactory.CreateLogger<FieldObserver>(),
-                                                          applyProperties: true,
-                                                          overrideManualOffset: null);
+                                                          enableTripTracking: true,
+                                                          observerName: null);
                     var found = await storage.TryGetABLines();
                     if (found.Any())
                     {

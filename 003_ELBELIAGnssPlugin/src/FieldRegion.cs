@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using GARRINIX;
 using GARRINIX.Geometry;
@@ -279,32 +280,32 @@ namespace ELBELIA.Gnss.Plugin
             var width = PlotDimensions.Width * Size.RowsWide;
             switch (ABLine.Orientation)
             {
-                case ABLineOrientation.LeftUpLine:
-                case ABLineOrientation.LeftDownLine:
+                case ABLineOrientation.BottomLeftToTopLeft:
+                case ABLineOrientation.BottomLeftToBottomRight:
                     BottomLeft = ABLine.PointA;
                     BottomRight = GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.LeftToRightBearing, width);
                     TopRight = GreatCircle.GetDestinationCoordinate(BottomRight, ABLine.BottomToTopBearing, height);
                     TopLeft = GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing, height);
                     break;
 
-                case ABLineOrientation.RightUpLine:
-                case ABLineOrientation.RightDownLine:
+                case ABLineOrientation.BottomRightToTopRight:
+                case ABLineOrientation.BottomRightToBottomLeft:
                     BottomRight = ABLine.PointA;
                     BottomLeft = GreatCircle.GetDestinationCoordinate(BottomRight, ABLine.RightToLeftBearing, width);
                     TopRight = GreatCircle.GetDestinationCoordinate(BottomRight, ABLine.BottomToTopBearing, height);
                     TopLeft = GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing, height);
                     break;
 
-                case ABLineOrientation.LeftDownRightmost:
-                case ABLineOrientation.LeftUpRightmost:
+                case ABLineOrientation.TopLeftToBottomLeft:
+                case ABLineOrientation.TopLeftToTopRight:
                     TopLeft = ABLine.PointA;
                     TopRight = GreatCircle.GetDestinationCoordinate(TopLeft, ABLine.LeftToRightBearing, width);
                     BottomRight = GreatCircle.GetDestinationCoordinate(TopRight, ABLine.TopToBottomBearing, height);
                     BottomLeft = GreatCircle.GetDestinationCoordinate(TopLeft, ABLine.TopToBottomBearing, height);
                     break;
 
-                case ABLineOrientation.RightDownRightmost:
-                case ABLineOrientation.RightUpRightmost:
+                case ABLineOrientation.TopRightToTopLeft:
+                case ABLineOrientation.TopRightToBottomRight:
                     TopRight = ABLine.PointA;
                     BottomRight = GreatCircle.GetDestinationCoordinate(TopRight, ABLine.TopToBottomBearing, height);
                     BottomLeft = GreatCircle.GetDestinationCoordinate(BottomRight, ABLine.RightToLeftBearing, width);

@@ -1,5 +1,5 @@
 using System;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin
 {
@@ -15,15 +15,15 @@ namespace ELBELIA.Gnss.Plugin
                 // Fix Quality
                 FixQuality.Invalid => Properties.Resources.Invalid,
 
-                FixQuality.Gps => Properties.Resources.GPS,
+                FixQuality.GPS => Properties.Resources.GPS,
 
-                FixQuality.Dgps => Properties.Resources.DGPS,
+                FixQuality.DGPS => Properties.Resources.DGPS,
 
-                FixQuality.Pps => Properties.Resources.PPS,
+                FixQuality.PPS => Properties.Resources.PPS,
 
-                FixQuality.Rtk => Properties.Resources.RTK,
+                FixQuality.RTK => Properties.Resources.RTK,
 
-                FixQuality.RtkFloat => Properties.Resources.RTK_Float,
+                FixQuality.RTKFloat => Properties.Resources.RTK_Float,
 
                 FixQuality.DeadReckoning => Properties.Resources.Dead_Reckoning,
 
@@ -31,7 +31,7 @@ namespace ELBELIA.Gnss.Plugin
 
                 FixQuality.Simulation => Properties.Resources.Simulation,
 
-                FixQuality.Wass => Properties.Resources.WAAS,
+                FixQuality.WAAS => Properties.Resources.WAAS,
                 _ => throw new ArgumentOutOfRangeException(nameof(enumValue), enumValue, null)
             };
         }

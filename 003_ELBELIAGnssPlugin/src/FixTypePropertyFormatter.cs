@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin
 {
@@ -14,10 +14,10 @@ namespace ELBELIA.Gnss.Plugin
         /// </summary>
         private readonly Dictionary<string, FixType> _fixTypeValuesMap = new()
         {
-            { "3D", FixType.Fix3D },
-            { "2D", FixType.Fix2D },
+            { "3D", FixType.ThreeDimensional },
+            { "2D", FixType.TwoDimensional },
             { Properties.Resources.Unknown, FixType.Unknown },
-            { Properties.Resources.NotAvailableAbbreviation, FixType.Invalid }
+            { Properties.Resources.NotAvailableAbbreviation, FixType.NotAvailable }
         };
 
         public override IList<string> PickListValues => _fixTypeValuesMap

@@ -5,6 +5,7 @@ using ELBELIA.Alta.ViewModels;
 using ELBELIA.Gnss.Plugin.Views;
 using DorneBex.Mvvm;
 using DorneBex.Wpf;
+using GARRINIX.Devices;
 
 namespace ELBELIA.Gnss.Plugin;
 

@@ -1,6 +1,6 @@
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using GARRINIX.Units;
 using System;
 
 namespace ELBELIA.Gnss.Plugin;

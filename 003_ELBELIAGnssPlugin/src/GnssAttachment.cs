@@ -14,15 +14,16 @@ using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Scripting;
 using DorneBex.Core;
-using DorneBex.Core.IO;
+using SELVEREN.Common.Core.IO;
 using DorneBex.Core.Timers;
-using DorneBex.Core.Units;
-using DorneBex.Gis;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
+using GARRINIX;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 
-using DorneBex.Gis.Units;
+using GARRINIX.Units;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 
@@ -32,6 +33,7 @@ using ELBELIA.Alta.Storage.Map;
 
 using ELBELIA.Gnss.Plugin.ViewModels;
 using ELBELIA.Gnss.Plugin.ViewModels.SpatialField;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin;
 
@@ -204,7 +206,7 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
 
     public override string DisplayName => Properties.Resources.GnssAttachment;
 
-    public Task<global::NmeaEmulator> GetEmulator()
+    public Task<NmeaEmulator> GetEmulator()
     {
         return GnssModule.GetEmulator();
     }
@@ -311,7 +313,7 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
     public double UpdateRate => Manager.UpdateRate;
     public double AverageUpdateRate => Manager.AverageUpdateRate;
     public double AverageClockOffset => Manager.AverageClockOffset;
-    public Speed? AverageSpeed => Manager.AverageSpeed;
+    public Speed AverageSpeed => Manager.AverageSpeed;
 
     public override string Name => Properties.Resources.GnssAttachment;
     public override string Version => _version;

@@ -7,7 +7,7 @@ using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Alta.ViewModels.Maps;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using DorneBex.Wpf.ViewModels;
 using Microsoft.Extensions.Logging;
 using System;

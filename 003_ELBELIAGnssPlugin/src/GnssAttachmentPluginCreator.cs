@@ -179,8 +179,8 @@ namespace ELBELIA.Gnss.Plugin
             // Runs while the container is being configured, before CreatePlugin resolves the
             // attachment and the quad provider from it.
             DorlaRiaPluginCompositionRoot.Compose(serviceCollection);
-            DorneBex.Gis.GarriNixCompositionRoot.Compose(serviceCollection);
-            serviceCollection.AddSingleton<DorneBex.Core.IO.ISocketProvider, DorneBex.Gis.Windows.Services.NtripSocketProvider>();
+            GARRINIX.GarriNixCompositionRoot.Compose(serviceCollection);
+            serviceCollection.AddSingleton<SELVEREN.Common.Core.IO.ISocketProvider, GARRINIX.Ntrip.SocketProvider>();
 
             serviceCollection.AddViewRegisterer<DorneBex.CodeGen.DorlaRiaPluginViewRegisterer>();
         }

@@ -16,19 +16,19 @@ using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Plugins;
 using DorneBex.Core;
-using DorneBex.Core.Extensions;
-using DorneBex.Core.IO;
-using DorneBex.Core.IO.Ports;
+using SELVEREN.Common.Core.IO;
+using JS.Common.IO.Ports;
 using DorneBex.Core.Timers;
-using DorneBex.Core.Units;
-using DorneBex.Gis;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Devices.Ublox.Legacy;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using GARRINIX;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Devices.Ublox;
+using GARRINIX.Geometry;
+using GARRINIX.Ntrip;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
+using SELVEREN.Common;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
@@ -120,8 +120,8 @@ public partial class GnssModule : DeviceModule, IGnssModule
         // The emulator and its window are built only on first use. Their starting position depends
         // on the map loaded at that moment.
         _lazyEmulation = new AsyncLazy<(NmeaEmulator, FloatingGnssEmulatorControl)>(async ct => {
-            IEmulatorNavigator navigator = new ManualEmulatorNavigator(speed: 1);
-            NmeaEmulator emulator = new(10, navigator, await GetEmulatorStartingPosition(), _timerProvider);
+            IEmulatorNavigator navigator = new ManualEmulatorNavigator(initialSpeed: 1);
+            NmeaEmulator emulator = new(10, navigator, await GetEmulatorStartingPosition());
             navigator = null;
 
             FloatingGnssEmulatorControl emulatorControl = new(
@@ -268,7 +268,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
             _gnssDevice = value;
             if (!ReferenceEquals(original, _gnssDevice))
             {
-                RaiseGnssDeviceChanged(new ValueChangedEventArgs<IGnssDevice?>(original, value));
+                RaiseGnssDeviceChanged(new ValueChangedEventArgs<IGnssDevice?>(value, original));
             }
         }
     }
@@ -422,8 +422,8 @@ public partial class GnssModule : DeviceModule, IGnssModule
         // While the device reports no fix, its own value is returned, and the stored property
         // applies only once it has a fix. The setter compares with this getter, so a stored value
         // can differ from what is read.
-        get => GnssDevice == null ? FixQuality.NoFix :
-            GnssDevice.FixQuality != FixQuality.NoFix ? GetPropertyValue<FixQuality>() : GnssDevice.FixQuality;
+        get => GnssDevice == null ? FixQuality.Invalid :
+            GnssDevice.FixQuality != FixQuality.Invalid ? GetPropertyValue<FixQuality>() : GnssDevice.FixQuality;
         set
         {
             if (FixQuality == value)
@@ -514,7 +514,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
 
             if (GnssDevice != null)
             {
-                await GnssDevice.Disable();
+                await GnssDevice.DisableAsync();
             }
 
             if (wasEmulatorEnabled)
@@ -631,7 +631,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
                 case ReceiverType.Auto:
                     _receiverHost.RegisterReceiver<SynchronizedNmeaReceiver>();
                     _receiverHost.RegisterReceiver<HemisphereReceiver>();
-                    _receiverHost.RegisterReceiver<LegacyUbloxReceiver>();
+                    _receiverHost.RegisterReceiver<UbloxReceiver>();
                     await _receiverHost.DetectReceiverType(dataProvider, true);
                     break;
 
@@ -640,7 +640,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
                     break;
 
                 case ReceiverType.Ublox:
-                    await _receiverHost.Connect<LegacyUbloxReceiver>(dataProvider);
+                    await _receiverHost.Connect<UbloxReceiver>(dataProvider);
                     break;
 
                 case ReceiverType.NovatelOem6:
@@ -691,6 +691,15 @@ public partial class GnssModule : DeviceModule, IGnssModule
     {
         return Enable(reconnect: true, cancellationToken);
     }
+
+    // The library's device interface has a blocking and a Task form of each; both run the module's own.
+    void IGnssDevice.Enable() => Enable().GetAwaiter().GetResult();
+
+    Task IGnssDevice.EnableAsync() => Enable();
+
+    void IGnssDevice.Disable() => Disable().GetAwaiter().GetResult();
+
+    Task IGnssDevice.DisableAsync() => Disable();
 
     /// <summary>
     /// Pulls a heading that jumped more than HeadingDiffLimit back toward the recent average. The
@@ -755,7 +764,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
 
         if (GnssDevice is { IsEnabled: false })
         {
-            await GnssDevice.Enable(cancellationToken);
+            await GnssDevice.EnableAsync();
         }
 
         IsEnabled = GnssDevice?.IsEnabled == true;
@@ -1030,9 +1039,9 @@ public partial class GnssModule : DeviceModule, IGnssModule
 
                         // Simulated is always treated as the "newer" branch even when it does not
                         // compare greater.
-                        var shouldSendError = (FixQuality) e.NewValue > (FixQuality) e.OldValue || (FixQuality) e.NewValue == FixQuality.Simulated;
+                        var shouldSendError = (FixQuality) e.NewValue > (FixQuality) e.OldValue || (FixQuality) e.NewValue == FixQuality.Simulation;
 
-                        if ((FixQuality) e.NewValue >= FixQuality.Autonomous && shouldSendError)
+                        if ((FixQuality) e.NewValue >= FixQuality.GPS && shouldSendError)
                         {
                             if (_fixQualityWorsenedMessage != null)
                             {
@@ -1784,7 +1793,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
             // Zeroing the rate makes later ticks use the 5 s default until a new interval is
             // measured.
             ReceiverUpdateRate = 0;
-            FixQuality = FixQuality.NoFix;
+            FixQuality = FixQuality.Invalid;
             FixType = FixType.Unknown;
 
             Logger.LogWarning(

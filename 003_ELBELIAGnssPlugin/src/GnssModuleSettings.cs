@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin
 {
@@ -26,7 +26,7 @@ namespace ELBELIA.Gnss.Plugin
 					ErrorSigma = 2f,
 					ErrorSettings = new()
 					{
-						new( FixQuality.Dgps, new()
+						new( FixQuality.DGPS, new()
 						{
 							IonosphericEffect = 1,
 							EphemerisErrors = 0,
@@ -35,7 +35,7 @@ namespace ELBELIA.Gnss.Plugin
 							TroposphericEffects = 0.5,
 							ReceiverNoise = 1
 						} ),
-						new( FixQuality.Float, new()
+						new( FixQuality.RTKFloat, new()
 						{
 							IonosphericEffect = 0.4,
 							EphemerisErrors = 0,
@@ -44,7 +44,7 @@ namespace ELBELIA.Gnss.Plugin
 							TroposphericEffects = 0.2,
 							ReceiverNoise = 1
 						} ),
-						new( FixQuality.Rtk, new()
+						new( FixQuality.RTK, new()
 						{
 							IonosphericEffect = 0.2,
 							EphemerisErrors = 0,

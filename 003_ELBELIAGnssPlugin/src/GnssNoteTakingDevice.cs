@@ -18,12 +18,13 @@ using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.ViewModels.SpatialField;
 
 using DorneBex.Core;
-using DorneBex.Core.IO;
+using SELVEREN.Common.Core.IO;
 using DorneBex.Core.Timers;
-using DorneBex.Gis;
-using DorneBex.Gis.Devices;
+using GARRINIX;
+using GARRINIX.Devices;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin
 {
@@ -31,7 +32,7 @@ namespace ELBELIA.Gnss.Plugin
 	/// Allows for notetaking over GNSS data. This is the plugin that direct connects to the GNSS data
 	/// in the Alta and does not require an external plugin.
 	/// </summary>
-	public class GnssNoteTakingDevice : Device, IGnssPlugin
+	public class GnssNoteTakingDevice : Device, IGnssPlugin, IKeyHandler
 	{
 		public const string PluginName = "GNSSNoteTakingDevice";
 		internal const string SettingsFileName = "GNSSNoteTakingDevice.json";

@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ELBELIA.Alta;
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Ntrip;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Settings;
 using Microsoft.Extensions.Logging;

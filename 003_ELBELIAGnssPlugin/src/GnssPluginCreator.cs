@@ -9,7 +9,7 @@ using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Ntrip;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -18,12 +18,11 @@ using ELBELIA.Plugins;
 using ELBELIA.Plugins.Hosting;
 using DorneBex.CodeGen;
 using DorneBex.Core;
-using DorneBex.Core.IO;
+using SELVEREN.Common.Core.IO;
 using DorneBex.Core.Timers;
-using DorneBex.Gis;
-using DorneBex.Gis.NmeaParser;
-using DorneBex.Gis.Windows.Services;
+using GARRINIX;
 using DorneBex.Settings;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin;
 
@@ -121,7 +120,7 @@ public class GnssPluginCreator : IPluginCreator, IPluginServiceConfigurer
             new GnssNoteTakingMapServices(mapProjectManager, fieldObserver, loggerFactory);
 
         _fieldLayoutMainMenuProvider = new FieldLayoutMainMenuButtonProvider(mapManager, serviceProvider.GetRequiredService<IDevicePluginProviderFacade<IDevice>>(),
-            loggerFactory, isNoteTakingPlugin: true);
+            loggerFactory, showFieldLayoutButton: true);
 
         return Task.FromResult<IEnableable>(_plugin);
     }
@@ -190,7 +189,7 @@ public class GnssPluginCreator : IPluginCreator, IPluginServiceConfigurer
         DorlaRiaPluginCompositionRoot.Compose(serviceCollection);
 
         GarriNixCompositionRoot.Compose(serviceCollection);
-        serviceCollection.AddSingleton<ISocketProvider, NtripSocketProvider>();
+        serviceCollection.AddSingleton<ISocketProvider, SocketProvider>();
         serviceCollection.AddViewRegisterer<DorlaRiaPluginViewRegisterer>();
     }
     

@@ -17,11 +17,13 @@ using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.Properties;
 using DorneBex.Core.IO;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
+using GARRINIX;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;
@@ -367,7 +369,7 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
             ToastNotificationPost.Send(Resources.Enabling_emulator,
                 Resources.F1_Key,
                 NotificationSeverity.Success);
-            Run(emulator => emulator.Enable(CancellationToken.None));
+            Run(emulator => { emulator.Enable(); return Task.CompletedTask; });
             RunControl(control => control.Show());
         }
         else if (key == System.Windows.Input.Key.F2)
@@ -376,7 +378,7 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
                 Resources.F2_Key,
                 NotificationSeverity.Success);
             RunControl(control => control.Hide());
-            Run(emulator => emulator.Disable());
+            Run(emulator => { emulator.Disable(); return Task.CompletedTask; });
         }
         else if (key == System.Windows.Input.Key.F3)
         {
@@ -387,15 +389,16 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
             // Toggle Fix Quality
             Task action(NmeaEmulator emulator)
             {
-                // Cycles Unknown → Autonomous → Ppk → RtkFloat → RtkFix → Unknown; any other
-                // quality throws, and Run lets that fault go unobserved.
+                // Cycles Invalid → GPS → DGPS → PPS → RTKFloat → RTK → Invalid; the emulator starts
+                // at DGPS. Any other quality throws, and Run lets that fault go unobserved.
                 emulator.EmulatedFixQuality = emulator.EmulatedFixQuality switch
                 {
-                    FixQuality.Unknown => FixQuality.Autonomous,
-                    FixQuality.Autonomous => FixQuality.Ppk,
-                    FixQuality.Ppk => FixQuality.RtkFloat,
-                    FixQuality.RtkFix => FixQuality.Unknown,
-                    FixQuality.RtkFloat => FixQuality.RtkFix,
+                    FixQuality.Invalid => FixQuality.GPS,
+                    FixQuality.GPS => FixQuality.DGPS,
+                    FixQuality.DGPS => FixQuality.PPS,
+                    FixQuality.PPS => FixQuality.RTKFloat,
+                    FixQuality.RTK => FixQuality.Invalid,
+                    FixQuality.RTKFloat => FixQuality.RTK,
                     _ => throw new ArgumentOutOfRangeException()
                 };
                 return Task.CompletedTask;
@@ -954,6 +957,17 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
                     new DecimalValueFormatter(4, 1),
                     new DevicePropertyUnits(Unit.Milliseconds)))
             .AsDiagnostic(diagnostics);
+
+        // The note-taking device, the old XML settings and the field observer read the delay here;
+        // registered like the attachment's own CommunicationDelay.
+        RegisterProperty(() => CommunicationDelay,
+                new DevicePropertyMetadata(Resources.Communication_Delay,
+                    Resources
+                        .The_estimated_overhead_involved_in_the_communication_from_the_GNSS_receiver_to_this_computer___Used_to_attempt_to_adjust_positions_to_real_time_),
+                new DevicePropertyValueMetadata(
+                    new NumericPropertyValueValidator(int.MinValue, int.MaxValue) { IncrementSize = 10 },
+                    new NumericValueFormatter(), new DevicePropertyUnits(Unit.Milliseconds)))
+            .AsSetting(GnssModule.SettingsGroup);
 
         RegisterProperty(() => OffsetMigrationPerformed,
             new DevicePropertyMetadata(nameof(OffsetMigrationPerformed)),

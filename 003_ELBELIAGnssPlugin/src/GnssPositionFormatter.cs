@@ -1,7 +1,7 @@
 using System.Globalization;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.Properties;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin;
 

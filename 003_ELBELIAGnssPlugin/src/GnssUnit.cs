@@ -1,5 +1,5 @@
 using ELBELIA.Gnss.Plugin.Properties;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 
 namespace ELBELIA.Gnss.Plugin;
 

@@ -10,15 +10,12 @@ using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Interfaces;
 using ELBELIA.Devices.Scripting;
-using DorneBex.Common;
-using DorneBex.Common.Extensions;
 using DorneBex.Core;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using DorneBex.Mvvm.Notification;
-using DorneBex.Wpf.Extensions.Plugins;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
@@ -1139,9 +1136,9 @@ namespace ELBELIA.Gnss.Plugin
             _cycleTimer.Restart();
             _flushStarted = e.FlushCycle;
             // Cycles are numbered per plot by the start count. A cycle is labelled Distance if
-            // that number was recorded in DetermineTrip, and Time otherwise.
+            // that number was recorded in DetermineTrip, and GrainGage (a time cycle) otherwise.
             _heldLastTripType = _distanceTripCycles.Contains(_cycleStartedCount) ?
-                TypeOfTrip.Distance : TypeOfTrip.Time;
+                TypeOfTrip.Distance : TypeOfTrip.GrainGage;
             // A distance cycle is exactly one trip distance from the previous trip. A time cycle
             // is recorded as 0.
             DistanceFromLastTrip = _heldLastTripType == TypeOfTrip.Distance ? TripDistance : 0;
@@ -1590,11 +1587,11 @@ namespace ELBELIA.Gnss.Plugin
         {
             if (dataSource.Name == nameof(TripType))
             {
-                // Only Time cycles produce a value here. For the other types this returns null,
+                // Only GrainGage (time) cycles produce a value here. For the other types this returns null,
                 // and TripType is still updated as a side effect.
                 TripType = _heldLastTripType.ToString();
 
-                if (_heldLastTripType == TypeOfTrip.Time)
+                if (_heldLastTripType == TypeOfTrip.GrainGage)
                 {
                     return CycleValue.WithoutDependencies(TripType, dataSource.DevicePropertyUnits);
                 }

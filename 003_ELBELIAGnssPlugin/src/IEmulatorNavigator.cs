@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -4,8 +4,8 @@ using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.ViewModels;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -2,9 +2,9 @@ using System;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.ViewModels;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Core.Units;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 
 namespace ELBELIA.Gnss.Plugin
 {

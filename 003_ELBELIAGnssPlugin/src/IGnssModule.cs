@@ -4,8 +4,9 @@ using System.Threading.Tasks;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
+using SELVEREN.Common;
 using DevicePropertyGrouping = ELBELIA.Devices.DeviceProperties.DevicePropertyGrouping;
 
 namespace ELBELIA.Gnss.Plugin
@@ -28,11 +29,7 @@ namespace ELBELIA.Gnss.Plugin
 
         bool DisableDataTimeout { get; set; }
 
-        /// <summary>
-        /// global:: makes the return type resolve from the global namespace, so a nearer type named
-        /// NmeaEmulator cannot take its place.
-        /// </summary>
-        Task<global::NmeaEmulator> GetEmulator();
+        Task<NmeaEmulator> GetEmulator();
 
         Task<FloatingGnssEmulatorControl> GetEmulatorControl();
 
@@ -44,6 +41,14 @@ namespace ELBELIA.Gnss.Plugin
         event EventHandler<AsyncEventArgs> Disconnected;
 
         Task EnableEmulator();
+
+        /// <summary>
+        /// The module's Task forms, which hide the blocking Enable and Disable of the library's
+        /// IGnssDevice.
+        /// </summary>
+        new Task Enable(CancellationToken cancellationToken = default);
+
+        new Task Disable();
 
         /// <summary>
         /// Settable property, separate from the receiver type passed to Reconnect.

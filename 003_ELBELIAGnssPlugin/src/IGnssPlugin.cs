@@ -6,7 +6,7 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.ViewModels.SpatialField;
-using DorneBex.Gis.Devices;
+using GARRINIX.Devices;
 
 namespace ELBELIA.Gnss.Plugin
 {
@@ -19,11 +19,7 @@ namespace ELBELIA.Gnss.Plugin
 
         PluginConfiguration Configuration { get; }
 
-        /// <summary>
-        /// global:: makes the return type resolve from the global namespace, so a nearer type named
-        /// NmeaEmulator cannot take its place.
-        /// </summary>
-        Task<global::NmeaEmulator> GetEmulator();
+        Task<NmeaEmulator> GetEmulator();
 
         IFieldObserver FieldObserver { get; }
 

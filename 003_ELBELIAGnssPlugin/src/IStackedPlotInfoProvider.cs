@@ -8,7 +8,25 @@ namespace ELBELIA.Gnss.Plugin
         Left,
         Right,
         Top,
-        Bottom
+        Bottom,
+
+        /// <summary>
+        /// No single edge: an event placed at the middle of a plot.
+        /// </summary>
+        Center,
+
+        /// <summary>
+        /// Every edge at once.
+        /// </summary>
+        All,
+
+        /// <summary>
+        /// The long sides of a plot, across which a vehicle drifts rather than drives: the same
+        /// edges as Left and Right.
+        /// </summary>
+        SideA = Left,
+
+        SideB = Right
     }
 
     /// <summary>

@@ -1,7 +1,10 @@
 using ELBELIA.Alta.Core.Devices.Emulator;
 using DorneBex.Core;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using ELBELIA.Gnss.Plugin.Views;
+using GARRINIX;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin;
 
@@ -11,7 +14,8 @@ namespace ELBELIA.Gnss.Plugin;
 /// Emulator whose speed and heading are set by hand. Each update moves the position along the
 /// current heading.
 /// </summary>
-public class ManualEmulatorNavigator : ISpeedHeadingEmulatorNavigator
+public class ManualEmulatorNavigator : ISpeedHeadingEmulatorNavigator, ISpeedChangeableNavigatorEmulator,
+    IHeadingChangeableNavigatorEmulator
 {
     #region Fields
 

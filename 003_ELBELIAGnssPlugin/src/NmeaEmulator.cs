@@ -7,12 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using DorneBex.Core;
 using DorneBex.Core.Timers;
-using DorneBex.Gis;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Nmea;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using GARRINIX;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using GARRINIX.Nmea;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -1,5 +1,5 @@
 using ELBELIA.Alta.Gnss;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin;
 

@@ -1,6 +1,6 @@
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Gnss.Plugin;

@@ -24,5 +24,15 @@ namespace ELBELIA.Gnss.Plugin
         /// Indicates that a tracked unit is existed a plot.
         /// </summary>
         PlotExit,
+
+        /// <summary>
+        /// Indicates that a tracked unit entered the trip area of a region.
+        /// </summary>
+        TripEntry,
+
+        /// <summary>
+        /// Indicates that a tracked unit left the trip area of a region.
+        /// </summary>
+        TripExit,
     }
 }

@@ -1,8 +1,7 @@
 using Microsoft.Extensions.Logging;
 
-using DorneBex.Core.Units;
-using DorneBex.Gis;
-using DorneBex.Gis.Positioning;
+using GARRINIX;
+using GARRINIX.Positioning;
 
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;

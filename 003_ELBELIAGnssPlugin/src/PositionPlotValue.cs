@@ -1,4 +1,4 @@
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
-using DorneBex.Core.Units;
-using DorneBex.Gis;
-using DorneBex.Gis.Positioning;
+using GARRINIX;
+using GARRINIX.Positioning;
 using System;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;

@@ -9,11 +9,14 @@ using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
 using DorneBex.Core;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
+using GARRINIX;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using Microsoft.Extensions.DependencyInjection;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin
 {

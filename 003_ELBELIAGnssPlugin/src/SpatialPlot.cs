@@ -1,4 +1,5 @@
 using System;
+using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using GARRINIX;
 using GARRINIX.Geometry;
@@ -31,11 +32,11 @@ namespace ELBELIA.Gnss.Plugin
             Geometry = geometry;
         }
 
-        internal SpatialPlot(PlotKey plotKey, Polygon2D geometry) : base(plotKey.PlotRange, plotKey.PlotRow)
+        internal SpatialPlot(PlotKey plotKey, Polygon2D geometry) : base(plotKey.Range, plotKey.Row)
         {
             Geometry = geometry;
-            Range = plotKey.PlotRange;
-            Row = plotKey.PlotRow;
+            Range = plotKey.Range;
+            Row = plotKey.Row;
         }
 
         public Point2D BottomLeft
@@ -68,13 +69,13 @@ namespace ELBELIA.Gnss.Plugin
 
         public Polygon2D Geometry { get; }
 
-        private PlotKey _plotKey;
+        private PlotKey? _plotKey;
 
         /// <summary>
         /// Built once from Range and Row on first access, so later changes to Range or Row do not
         /// update it.
         /// </summary>
-        public PlotKey PlotKey => _plotKey ?? (_plotKey = new PlotKey(Range, Row, 0, 0));
+        public PlotKey PlotKey => _plotKey ??= new PlotKey(Range, Row, 0, 0);
 
         public Int32 Range { get; set; }
 
@@ -171,20 +172,20 @@ namespace ELBELIA.Gnss.Plugin
             return _includingAlley;
         }
 
-        public Line GetEdgeLine(Edge edge)
+        public FieldLine GetEdgeLine(Edge edge)
         {
             // Edges run clockwise, each ending where the next starts, so swapping endpoints breaks
             // that chain.
             switch (edge)
             {
                 case Edge.Left:
-                    return new Line(this.BottomLeft, this.TopLeft);
+                    return new FieldLine(this.BottomLeft, this.TopLeft);
                 case Edge.Right:
-                    return new Line(this.TopRight, this.BottomRight);
+                    return new FieldLine(this.TopRight, this.BottomRight);
                 case Edge.Top:
-                    return new Line(this.TopLeft, this.TopRight);
+                    return new FieldLine(this.TopLeft, this.TopRight);
                 case Edge.Bottom:
-                    return new Line(this.BottomRight, this.BottomLeft);
+                    return new FieldLine(this.BottomRight, this.BottomLeft);
                 default:
                     throw new ArgumentOutOfRangeException(nameof(edge), edge, null);
             }

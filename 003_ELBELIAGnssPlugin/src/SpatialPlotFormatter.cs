@@ -2,7 +2,7 @@ using System;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Gnss.Plugin
 {

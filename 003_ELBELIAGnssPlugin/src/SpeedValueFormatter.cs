@@ -1,7 +1,7 @@
 using System;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using GARRINIX.Units;
 
 namespace ELBELIA.Gnss.Plugin
 {

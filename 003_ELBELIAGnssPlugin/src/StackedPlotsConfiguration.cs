@@ -1,6 +1,6 @@
 using ELBELIA.Alta.Map;
 using ELBELIA.Devices.DeviceProperties;
-using JS.Common.Units;
+using SELVEREN.Common.Units;
 using Newtonsoft.Json;
 using System;
 

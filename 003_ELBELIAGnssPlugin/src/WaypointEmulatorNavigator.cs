@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using DorneBex.Core;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using GARRINIX;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -218,8 +218,8 @@ namespace GARRINIX.Devices
                     if (result == null || ErrorCount >= MaxDetectionErrorCount)
                     {
                         result = ErrorCount >= MaxDetectionErrorCount
-                            ? DetectionResult.TooManyErrors
-                            : DetectionResult.Failure;
+                            ? DetectionResult.ErrorOut
+                            : DetectionResult.ReceiverReplyFailed;
 
                         // No errors and no data is reported as NoData rather than Failure.
                         if (ErrorCount == 0 && DetectionDataReceived == 0)

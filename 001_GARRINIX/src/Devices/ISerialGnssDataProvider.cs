@@ -1,5 +1,5 @@
 using System.IO.Ports;
-using SELVEREN.Common.IO.Ports;
+using JS.Common.IO.Ports;
 
 #nullable enable
 namespace GARRINIX.Devices

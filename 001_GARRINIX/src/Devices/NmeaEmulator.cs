@@ -233,7 +233,7 @@ namespace GARRINIX.Devices
             // the jittered point. Near the equator or the meridian, the two can disagree in sign.
             var result = string.Format(
                 "$GPGGA,{0:HHmmss.ff},{1},{2},{3},{4},{5},05,1.5,0,M,0,M,,",
-                _lastDataStamp,
+                _lastDataStamp.ToUniversalTime(),
                 latDeg,
                 Position.Latitude < 0 ? "S" : "N",
                 lonDeg,
@@ -541,14 +541,14 @@ namespace GARRINIX.Devices
         /// <summary>
         /// Pauses the device and resets it and its navigator to the given position.
         /// </summary>
-        public void Reset(GnssPosition position)
+        public async Task Reset(GnssPosition position)
         {
             // Pause it for now
             Pause();
             Position = position;
             // If there is no navigator, Navigator is null here and this call throws
             // NullReferenceException.
-            Navigator.Reset(position);
+            await Navigator.Reset(position);
         }
 
         public void SetNavigator(IEmulatorNavigator navigator)

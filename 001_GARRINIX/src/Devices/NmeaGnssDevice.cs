@@ -587,7 +587,7 @@ namespace GARRINIX.Devices
                         if (!NmeaString.HasValidChecksum(trim))
                         {
                             _startData = null;
-                            RaiseNmeaChecksumFailed(new NmeaEventArgs(trim, null, null, null));
+                            RaiseNmeaChecksumFailed(new NmeaEventArgs(trim));
                         }
                         else
                         {
@@ -725,7 +725,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "GSA":
                     if (NmeaString.TryParseString(rawString, out NmeaStringGsa gsa))
@@ -734,7 +734,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "GSV":
                     if (NmeaString.TryParseString(rawString, out NmeaStringGsv gsv))
@@ -743,7 +743,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "GLL":
                     if (NmeaString.TryParseString(rawString, out NmeaStringGll gll))
@@ -752,7 +752,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "RMC":
                     if (NmeaString.TryParseString(rawString, out NmeaStringRmc rmc))
@@ -761,7 +761,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "VTG":
                     if (NmeaString.TryParseString(rawString, out NmeaStringVtg vtg))
@@ -770,7 +770,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "GBS":
                     if (NmeaString.TryParseString(rawString, out NmeaStringGbs gbs))
@@ -779,7 +779,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "GST":
                     if (NmeaString.TryParseString(rawString, out NmeaStringGst gst))
@@ -788,7 +788,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 case "RRE":
                     if (NmeaString.TryParseString(rawString, out NmeaStringRre rre))
@@ -797,7 +797,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
                 default:
                     if (NmeaString.TryParseString(rawString, out NmeaString generic))
@@ -806,7 +806,7 @@ namespace GARRINIX.Devices
                         break;
                     }
 
-                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null, null));
+                    RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     break;
             }
         }
@@ -1083,7 +1083,7 @@ namespace GARRINIX.Devices
             // The receive-time gap between sets is a fallback. It is used only while sentence
             // times have given no rate or no time has been seen. For example, sets received 1000
             // ms apart give FromMilliseconds(1000).
-            if (rate == ReceiverUpdateRates.Unknown || !_lastTimeStamp.HasValue)
+            if (rate == ReceiverUpdateRates.Zero || !_lastTimeStamp.HasValue)
             {
                 if (stringSet.ReceiveTime != _lastStringSet.ReceiveTime)
                 {

@@ -6,10 +6,8 @@ namespace GARRINIX.Devices
     using System.Text;
 
     using SELVEREN.Common.Logging;
-    using GARRINIX.Configuration;
     using GARRINIX.Nmea;
     using GARRINIX.Properties;
-    using GARRINIX.Tools;
 
     /// <summary>
     /// A base implementation of a GPS device that talks NMEA 0183.

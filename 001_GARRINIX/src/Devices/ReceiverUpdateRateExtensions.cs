@@ -72,7 +72,7 @@ namespace GARRINIX.Devices
 
             // The cutoffs sit between the nominal periods, for example 225 to 349 ms is read as
             // Four (250 ms).
-            if (totalMilliseconds < 50)
+            if (totalMilliseconds < 75)
             {
                 return ReceiverUpdateRates.Twenty;
             }
@@ -184,9 +184,7 @@ namespace GARRINIX.Devices
                     return 100;
 
                 case ReceiverUpdateRates.Twenty:
-                    // Twenty returns 10 ms while ToHz gives 20 Hz (50 ms), so the value does not
-                    // round-trip through FromMilliseconds exactly.
-                    return 10;
+                    return 50;
 
                 case ReceiverUpdateRates.FiveSeconds:
                     return 5000;
@@ -205,11 +203,10 @@ namespace GARRINIX.Devices
         /// <returns>
         /// The Receiver Update Rate
         /// </returns>
-        public static ReceiverUpdateRates ToUpdateRate(double updateRate)
+        public static ReceiverUpdateRates ToUpdateRate(this double updateRate)
         {
-            // Rates between steps round down, for example 4 Hz gives Five? No, it gives Two; Four
-            // and FiveSeconds are never returned, and anything from 0.1 Hz up to below 2 Hz gives
-            // One.
+            // Rates between steps round down, for example 7 Hz gives Five; FiveSeconds is never
+            // returned, and anything from 0.1 Hz up to below 2 Hz gives One.
             if (updateRate >= 20)
             {
                 return ReceiverUpdateRates.Twenty;
@@ -223,6 +220,11 @@ namespace GARRINIX.Devices
             if (updateRate >= 5)
             {
                 return ReceiverUpdateRates.Five;
+            }
+
+            if (updateRate >= 4)
+            {
+                return ReceiverUpdateRates.Four;
             }
 
             if (updateRate >= 2)

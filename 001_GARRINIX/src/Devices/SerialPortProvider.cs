@@ -125,9 +125,16 @@ namespace GARRINIX.Devices
                 set => PortName = value;
             }
 
-            void JS.Common.IO.Ports.ISerialPort.Write(string text)
+            ValueTask JS.Common.IO.Ports.ISerialPort.Write(string text)
             {
                 Write(text);
+                return ValueTask.CompletedTask;
+            }
+
+            ValueTask JS.Common.IO.Ports.ISerialPort.Disable()
+            {
+                Disable();
+                return ValueTask.CompletedTask;
             }
 
             void JS.Common.IO.Ports.ISerialPort.WriteLine(string data)

@@ -3,7 +3,6 @@ using GARRINIX.Nmea;
 namespace GARRINIX.Devices
 {
     using SELVEREN.Common.Logging;
-    using GARRINIX.Tools;
 
     using Nmea;
 

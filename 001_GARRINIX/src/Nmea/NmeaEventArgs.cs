@@ -11,6 +11,10 @@ namespace GARRINIX.Nmea
     {
         #region Constructors
 
+        public NmeaEventArgs() : this((DateTime?)null, null)
+        {
+        }
+
         public NmeaEventArgs(DateTime? timeStamp, IEnumerable<string> nmeaString, byte[] rawData = null, DateTime? localReceiveTime = null)
         {
             TimeStamp = timeStamp;

@@ -701,7 +701,7 @@ namespace GARRINIX.Nmea
         /// </returns>
         public override string ToString()
         {
-            return $"${this.Talker}{this.Message},{this.Data}{this.Checksum:X2}";
+            return $"${this.Talker}{this.Message},{this.Data}*{this.Checksum:X2}";
         }
 
         #region Protected Methods

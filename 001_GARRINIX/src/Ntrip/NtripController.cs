@@ -344,13 +344,13 @@ namespace GARRINIX.Ntrip
                 // Other fix qualities leave the state unchanged.
                 switch (e.GgaString.FixQuality)
                 {
-                    case FixQuality.Rtk:
-                    case FixQuality.FloatRtk:
+                    case FixQuality.RTK:
+                    case FixQuality.RTKFloat:
                         State = NtripState.CorrectionsApplied;
                         break;
 
                     case FixQuality.Invalid:
-                    case FixQuality.Standard:
+                    case FixQuality.GPS:
                         State = NtripState.Connecting;
                         break;
                 }
@@ -364,7 +364,7 @@ namespace GARRINIX.Ntrip
 
         private void OnGnssStatusChanged(object sender, GnssPositionStatusChangedEventArgs e)
         {
-            if (e.Status == DeviceStatus.Disconnected)
+            if (e.Status == GnssPositionStatus.Disabled)
             {
                 if (Connected)
                 {

@@ -1,6 +1,5 @@
 using GARRINIX.Devices;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Ntrip.Configurations;
 using GARRINIX.Properties;
 using System;
 using System.Net;

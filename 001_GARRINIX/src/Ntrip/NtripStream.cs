@@ -2,6 +2,7 @@ using SELVEREN.Common.Core.IO;
 using SELVEREN.Common.Logging;
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
+using GARRINIX.Positioning;
 using GARRINIX.Properties;
 using System;
 using System.Collections.Generic;
@@ -280,7 +281,7 @@ namespace GARRINIX.Ntrip
         {
             // Fixes marked not valid are dropped, so the caster only receives a position that had
             // a fix.
-            if (e.GgaString.FixQuality != GGAQualityIndicators.FixNotValid)
+            if (e.GgaString.FixQuality != FixQuality.Invalid)
             {
                 _lastGga = e.GgaString;
             }
@@ -329,6 +330,12 @@ namespace GARRINIX.Ntrip
                 while (_socket.Connected)
                 {
                     var read = _socket.Receive(_recieveBuffer);
+                    // Zero bytes means the caster closed the connection.
+                    if (read == 0)
+                    {
+                        break;
+                    }
+
                     receivedCount += read;
 
                     // Each event gets its own copy sized to the bytes read, because the receive

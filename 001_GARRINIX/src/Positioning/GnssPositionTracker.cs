@@ -287,7 +287,7 @@ namespace GARRINIX.Positioning {
 
                     // ...keep point if distance from line is not too small
                     if (trackpointscount >= 2) {
-                        GnssPosition third = this._lastTrackPositions.ElementAt(1);
+                        GnssPosition third = this._lastTrackPositions.ElementAt(0);
                         var a2 = this.SquareDistance(pointToAdd.Latitude - third.Latitude, pointToAdd.Longitude - third.Longitude);
                         var b2 = this.SquareDistance(this.LastTrackPosition.Latitude - pointToAdd.Latitude, this.LastTrackPosition.Longitude - pointToAdd.Longitude);
 

@@ -1,4 +1,4 @@
-using JS.Common.Units;
+using SELVEREN.Common.Units;
 using System;
 using System.Xml.Serialization;
 using Newtonsoft.Json;

@@ -1,4 +1,4 @@
-using DorneBex.Core.IO.Ports;
+using JS.Common.IO.Ports;
 
 namespace ELBELIA.Gnss.Plugin.NovatelOEM6
 {

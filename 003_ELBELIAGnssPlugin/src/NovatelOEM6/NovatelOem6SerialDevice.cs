@@ -13,9 +13,11 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Core;
-using DorneBex.Core.IO.Ports;
-using DorneBex.Gis.Devices;
+using JS.Common.IO.Ports;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Commands;
 using Microsoft.Extensions.Logging;
+using DorneBex.Mvvm.Notification;
 
 namespace ELBELIA.Gnss.Plugin.NovatelOEM6;
 
@@ -179,7 +181,16 @@ public class NovatelOem6SerialDevice : DeviceModule, IGnssDataProvider, ISerialD
         IsEnabled = false;
     }
 
-    public event EventHandler? IsEnabledChanged;
+    public event EventHandler<bool>? IsEnabledChanged;
+
+    // The library's data provider interface is blocking; these run the Task forms to completion.
+    void IGnssDataProvider.Enable() => Enable(null).GetAwaiter().GetResult();
+
+    void IGnssDataProvider.Disable() => Disable().GetAwaiter().GetResult();
+
+    void IGnssDataProvider.SendCommand(string text) => SendCommand(text).AsTask().GetAwaiter().GetResult();
+
+    void IGnssDataProvider.SendCommand(byte[] data) => SendCommand(data).AsTask().GetAwaiter().GetResult();
 
     public async Task Enable(CancellationToken? cancellationToken)
     {
@@ -792,7 +803,7 @@ public class NovatelOem6SerialDevice : DeviceModule, IGnssDataProvider, ISerialD
 
     protected virtual void RaiseIsEnabledChanged(bool e)
     {
-        IsEnabledChanged?.Invoke(this, EventArgs.Empty);
+        IsEnabledChanged?.Invoke(this, e);
     }
 
     protected override Task RefreshSettingsCore()

@@ -2242,5 +2242,89 @@ namespace ELBELIA.Gnss.Plugin.Properties {
                         "s_pass_to_capture_an_AB_line_", resourceCulture);
             }
         }
+        
+        public static string Averaging_position {
+            get {
+                return ResourceManager.GetString("Averaging_position", resourceCulture);
+            }
+        }
+        
+        public static string Collecting_Points {
+            get {
+                return ResourceManager.GetString("Collecting_Points", resourceCulture);
+            }
+        }
+        
+        public static string Created__ {
+            get {
+                return ResourceManager.GetString("Created__", resourceCulture);
+            }
+        }
+        
+        public static string Creation {
+            get {
+                return ResourceManager.GetString("Creation", resourceCulture);
+            }
+        }
+        
+        public static string Failed_to_load_map_buttons {
+            get {
+                return ResourceManager.GetString("Failed_to_load_map_buttons", resourceCulture);
+            }
+        }
+        
+        public static string TheLengthMustBeGreaterThan0 {
+            get {
+                return ResourceManager.GetString("TheLengthMustBeGreaterThan0", resourceCulture);
+            }
+        }
+        
+        public static string TheWidthMustBeGreaterThan0 {
+            get {
+                return ResourceManager.GetString("TheWidthMustBeGreaterThan0", resourceCulture);
+            }
+        }
+        
+        public static string Updated {
+            get {
+                return ResourceManager.GetString("Updated", resourceCulture);
+            }
+        }
+        
+        public static string _0__days_ago {
+            get {
+                return ResourceManager.GetString("_0__days_ago", resourceCulture);
+            }
+        }
+        
+        public static string _0__hours_ago {
+            get {
+                return ResourceManager.GetString("_0__hours_ago", resourceCulture);
+            }
+        }
+        
+        public static string _1_hour_ago {
+            get {
+                return ResourceManager.GetString("_1_hour_ago", resourceCulture);
+            }
+        }
+        
+        public static string __0__minutes_ago {
+            get {
+                return ResourceManager.GetString("__0__minutes_ago", resourceCulture);
+            }
+        }
+        
+        public static string __0__seconds_ago {
+            get {
+                return ResourceManager.GetString("__0__seconds_ago", resourceCulture);
+            }
+        }
+        
+        public static string __1_minute_ago {
+            get {
+                return ResourceManager.GetString("__1_minute_ago", resourceCulture);
+            }
+        }
     }
 }

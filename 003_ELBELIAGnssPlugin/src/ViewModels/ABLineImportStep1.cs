@@ -9,7 +9,7 @@ using ELBELIA.Alta.Storage.System;
 using ELBELIA.Alta.ViewModels.Maps;
 using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Gnss.Plugin.Views;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;

@@ -10,7 +10,7 @@ using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.Models;
 using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Gnss.Plugin.Views;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 using System;

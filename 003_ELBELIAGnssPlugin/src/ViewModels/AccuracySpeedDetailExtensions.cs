@@ -1,10 +1,10 @@
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Gnss.Plugin.Views;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using System;
 using System.Windows;
 using System.Windows.Media;

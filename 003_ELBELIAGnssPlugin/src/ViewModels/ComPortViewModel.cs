@@ -7,10 +7,11 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Gnss.Plugin.Properties;
-using DorneBex.Core.IO.Ports;
+using JS.Common.IO.Ports;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using AsyncAwaitBestPractices;
+using DorneBex.Mvvm;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels
 {

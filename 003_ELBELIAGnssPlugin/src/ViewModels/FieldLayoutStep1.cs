@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using DorneBex.Mvvm.Notification;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Gnss;

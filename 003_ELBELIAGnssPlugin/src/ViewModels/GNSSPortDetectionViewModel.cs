@@ -8,12 +8,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ELBELIA.Gnss.Plugin.Messages;
-using ELBELIA.Gnss.Plugin.ViewModels.Interfaces;
 using DorneBex.Core;
-using DorneBex.Core.IO.Ports;
+using JS.Common.IO.Ports;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
+using DorneBex.Mvvm;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels;
 

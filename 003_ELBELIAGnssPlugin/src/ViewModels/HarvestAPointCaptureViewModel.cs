@@ -10,17 +10,18 @@ using ELBELIA.Alta.Navigation;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.Properties;
 using DorneBex.Core;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using Timer = System.Threading.Timer;
+using DorneBex.Mvvm;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels;
 
 [Injectable(InjectAs.Transient)]
-public class HarvestAPointCaptureViewModel
+public partial class HarvestAPointCaptureViewModel
   : ViewModelBase, IAccuracySpeedDetail
 {
   private readonly GeoDistanceValueFormatter _formatter;

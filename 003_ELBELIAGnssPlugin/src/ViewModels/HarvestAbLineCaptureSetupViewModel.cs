@@ -6,7 +6,7 @@ using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Gnss.Plugin.Views;
 using DorneBex.Core;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 

@@ -21,7 +21,7 @@ using GARRINIX.Devices;
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using GARRINIX.Units;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using Point = GARRINIX.Geometry.Point2D;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels {

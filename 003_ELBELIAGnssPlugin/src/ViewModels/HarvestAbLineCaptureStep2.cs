@@ -20,7 +20,7 @@ using GARRINIX.Geometry;
 using GARRINIX.Navigation;
 using GARRINIX.Units;
 using GARRINIX.Validators;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using Mvvm.Overlay;
 using Mvvm.Overlay.Notification;
 using Ninject;

@@ -1,4 +1,5 @@
-using JS.Common.Units;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
 using GARRINIX;
 using GARRINIX.Devices;
 using GARRINIX.Geometry;
@@ -14,10 +15,10 @@ using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Views;
 using static ELBELIA.Gnss.Plugin.Properties.Resources;
 using System;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using System.Collections.Generic;
 using System.Linq;
-using JS.Common;
+using SELVEREN.Common;
 using System.Threading;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELBELIA.Devices;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using System;

@@ -6,9 +6,9 @@ using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Gnss.Plugin.Views;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 

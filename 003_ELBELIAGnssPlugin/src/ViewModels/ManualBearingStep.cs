@@ -5,8 +5,8 @@ using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Gnss.Plugin.Views;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using DorneBex.Gis.Devices;
+using GARRINIX.Devices;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using System;
@@ -11,9 +11,9 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 	{
 		private const double SpeedIncrement = 1;
 		private readonly ManualEmulatorNavigator _navigator;
-		private readonly global::NmeaEmulator _emulator;
+		private readonly NmeaEmulator _emulator;
 
-		public ManualEmulatorNavigatorControlViewModel(global::NmeaEmulator emulator, ILoggerFactory loggerFactory) : base(loggerFactory)
+		public ManualEmulatorNavigatorControlViewModel(NmeaEmulator emulator, ILoggerFactory loggerFactory) : base(loggerFactory)
 		{
 			_emulator = emulator;
 			// Only a manual navigator can be steered; any other kind throws here.
@@ -105,7 +105,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 		/// The emulator moves on its own, so the bound position fields are refreshed when it
 		/// reports a change.
 		/// </summary>
-		private void OnNavigatorPositionChanged(object sender, global::NmeaEmulator.EmulatorPositionChangedEventArgs e)
+		private void OnNavigatorPositionChanged(object sender, NmeaEmulator.EmulatorPositionChangedEventArgs e)
 		{
 			OnPropertyChanged(nameof(Latitude));
 			OnPropertyChanged(nameof(Longitude));

@@ -17,7 +17,7 @@ using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Alta.Views;
 using ELBELIA.Plugins.Hosting;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using Mvvm.Overlay.Notification;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels

@@ -16,7 +16,7 @@ using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Alta.Views;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using Mvvm.Overlay.Notification;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels

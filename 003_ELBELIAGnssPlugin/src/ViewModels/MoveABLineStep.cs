@@ -1,10 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using Microsoft.Extensions.Logging;
-using DorneBex.Integration.Data;
-using DorneBex.Integration.Location;
 using DorneBex.Mvvm;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Storage.Map;

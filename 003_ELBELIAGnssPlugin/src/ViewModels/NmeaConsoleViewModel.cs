@@ -3,10 +3,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta;
 using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Nmea;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Nmea;
+using GARRINIX.Positioning;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
@@ -598,9 +598,9 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 					// The current receiver is preferred so that it frames the command. The
 					// emulated device's provider is used only when there is no receiver.
 					if (_receiver != null)
-					{ await _receiver.SendCommand(text + Environment.NewLine); }
+					{ _receiver.SendCommand(text + Environment.NewLine); }
 					else
-					{ await dataProvider.SendCommand(text + Environment.NewLine); }
+					{ dataProvider.SendCommand(text + Environment.NewLine); }
 				}
 				catch (Exception ex)
 				{

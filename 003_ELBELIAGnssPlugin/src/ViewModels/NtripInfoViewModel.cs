@@ -9,14 +9,15 @@ using ELBELIA.Alta;
 using ELBELIA.Devices;
 using ELBELIA.Gnss.Plugin.Properties;
 using DorneBex.Core;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Nmea;
-using DorneBex.Gis.Ntrip;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Nmea;
+using GARRINIX.Ntrip;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
-using LogLevel = DorneBex.Gis.Ntrip.LogLevel;
+using LogLevel = GARRINIX.Ntrip.LogLevel;
+using DorneBex.Mvvm.Notification;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels
 {
@@ -76,8 +77,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         public string NtripButtonText => this.NtripManager?.ConnectionState switch
         {
             null => this.NtripController?.StartNtripConfiguration?.StartButtonParameter.Label ?? "Disabled",
-            NtripConnectionState.Disconnected => DorneBex.Gis.Properties.Resources.StartNtripRtk,
-            NtripConnectionState.Connected => DorneBex.Gis.Properties.Resources.StopNtripRtk,
+            NtripConnectionState.Disconnected => GARRINIX.Properties.Resources.StartNtripRtk,
+            NtripConnectionState.Connected => GARRINIX.Properties.Resources.StopNtripRtk,
             _ => throw new ArgumentOutOfRangeException()
         };
 

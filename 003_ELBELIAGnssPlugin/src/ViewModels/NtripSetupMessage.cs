@@ -6,7 +6,6 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
     using System.ComponentModel;
     using System.Net;
     using System.Threading.Tasks;
-    using DorneBex.Common.Navigation.Handling;
     using DorneBex.Core;
     using DorneBex.Mvvm;
     using DorneBex.Mvvm.ViewModel;

@@ -7,12 +7,13 @@ using ELBELIA.Alta;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Gnss.Plugin.Properties;
 using DorneBex.Core;
-using DorneBex.Core.IO;
-using DorneBex.Gis.Ntrip;
+using SELVEREN.Common.Core.IO;
+using GARRINIX.Ntrip;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Mvvm.ViewModel.Validation;
 using Microsoft.Extensions.Logging;
+using DorneBex.Mvvm.Notification;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels;
 

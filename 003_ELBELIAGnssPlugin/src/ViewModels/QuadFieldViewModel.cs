@@ -15,11 +15,11 @@ using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Gnss.Plugin.ViewModels.SpatialField;
 using ELBELIA.Gnss.Plugin.Views;
 using DorneBex.Core;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Devices;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using SELVEREN.Common.Units;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 

@@ -5,8 +5,8 @@ using CommunityToolkit.Mvvm.Input;
 
 using ELBELIA.Alta;
 
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Mvvm.Notification;
 

@@ -2,7 +2,7 @@ using System.Windows.Media;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using DorneBex.Mvvm.ViewModel;
 
 using ELBELIA.Gnss.Plugin.Views;

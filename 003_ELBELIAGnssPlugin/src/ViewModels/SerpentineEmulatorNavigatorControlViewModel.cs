@@ -1,4 +1,5 @@
 using ELBELIA.Gnss.Plugin.Views;
+using GARRINIX.Devices;
 
 using DorneBex.Mvvm.ViewModel;
 

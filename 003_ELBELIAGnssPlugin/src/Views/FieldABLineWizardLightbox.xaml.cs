@@ -7,7 +7,6 @@ using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.MvvmFramework;
 
 namespace ELBELIA.Gnss.Plugin.Views
 {

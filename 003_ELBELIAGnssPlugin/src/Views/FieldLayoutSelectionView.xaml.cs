@@ -10,7 +10,6 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.MvvmFramework;
 
 namespace ELBELIA.Gnss.Plugin.Views;
 

@@ -7,7 +7,6 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.MvvmFramework;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.ComponentModel;
 

@@ -1,6 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 
 namespace ELBELIA.Gnss.Plugin.Views;
 

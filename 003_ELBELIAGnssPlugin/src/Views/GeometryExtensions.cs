@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Media;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using Path = System.Windows.Shapes.Path;
 
 namespace ELBELIA.Gnss.Plugin.Views;

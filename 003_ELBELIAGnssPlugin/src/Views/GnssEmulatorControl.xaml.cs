@@ -4,7 +4,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using DorneBex.Wpf;
 
 using Timer = System.Timers.Timer;

@@ -7,11 +7,15 @@ using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Gnss.Plugin.ViewModels;
 using ELBELIA.Gnss.Plugin.Views;
 using DorneBex.Core;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Positioning;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
+using GARRINIX;
+using GARRINIX.Devices;
+using GARRINIX.Positioning;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
+using SELVEREN.Common;
 
 namespace ELBELIA.Gnss.Plugin.Views;
 

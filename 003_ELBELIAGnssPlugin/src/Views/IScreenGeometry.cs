@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Media;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 
 namespace ELBELIA.Gnss.Plugin.Views
 {

@@ -8,6 +8,7 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
+using DorneBex.Settings;
 
 namespace ELBELIA.Gnss.Plugin.Views;
 

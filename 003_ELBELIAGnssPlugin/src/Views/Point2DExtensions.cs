@@ -1,5 +1,5 @@
 using System.Windows;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 
 namespace ELBELIA.Gnss.Plugin.Views;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using DorneBex.Gis.Geometry;
+using GARRINIX.Geometry;
 using System.Windows;
 using ELBELIA.Alta.Gnss;
 using DorneBex.Core;

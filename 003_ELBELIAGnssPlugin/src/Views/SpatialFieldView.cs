@@ -20,9 +20,10 @@ using ELBELIA.Alta.Spatial;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin.ViewModels;
 using DorneBex.Core;
-using DorneBex.Core.Units;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 using DorneBex.Wpf;
 
 namespace ELBELIA.Gnss.Plugin.Views

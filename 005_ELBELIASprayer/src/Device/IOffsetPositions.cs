@@ -1,6 +1,6 @@
 using ELBELIA.Alta.Navigation;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 
 namespace ELBELIA.Sprayer.Device;
 

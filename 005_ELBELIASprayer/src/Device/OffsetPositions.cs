@@ -3,9 +3,9 @@ using ELBELIA.Alta.Navigation;
 using ELBELIA.Sprayer.Maps;
 using DorneBex.Core.Data.Statistics;
 using DorneBex.Core.Units;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
-using DorneBex.Gis.Units;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
 using static ELBELIA.Gnss.Plugin.GnssAttachment;
 
 namespace ELBELIA.Sprayer.Device;

@@ -1,8 +1,8 @@
 using System.Runtime.CompilerServices;
 using ELBELIA.Alta.Gnss;
-using DorneBex.Gis;
-using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Positioning;
+using GARRINIX;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
 
 namespace ELBELIA.Sprayer.Maps;
 

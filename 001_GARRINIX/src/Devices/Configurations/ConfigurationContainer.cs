@@ -70,7 +70,7 @@ namespace GARRINIX.Devices.Configurations
                 var existingConfig = _configurations.Keys.FirstOrDefault(config => config.Key == configuration.Key);
 
                 _logger.WarnFormatted("Configuration {0} already existed in the container previously.  Removing previous {1} and re-adding {0}.", configuration, existingConfig);
-                RemoveConfiguration(configuration, groupKey);
+                RemoveConfiguration(configuration, _configurations[configuration].GroupKey);
             }
             
             var group = _groups[groupKey];

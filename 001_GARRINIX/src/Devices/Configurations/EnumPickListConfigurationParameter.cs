@@ -1,4 +1,3 @@
-using SELVEREN.Common.Core.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using GARRINIX.Devices.Commands;
-using GARRINIX.Devices.NmeaCommands;
 
 namespace GARRINIX.Devices.Hemisphere
 {

@@ -4,7 +4,7 @@ namespace GARRINIX.Devices.Hemisphere
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Threading.Tasks;
-    using JS.Common.Logging;
+    using SELVEREN.Common.Logging;
     using Devices.Commands;
 
     /// <summary>
@@ -31,7 +31,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             // The Listener is never acknowledged by the receiver, so it gets no timeout and no
             // fixed "$>" reply.
-            if (message == HemisphereBinaryMessages.Listener)
+            if (message == HemisphereBinaryMessages.Handler)
             {
                 Timeout = TimeSpan.Zero;
             }
@@ -65,7 +65,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public override void Send(IGnssReceiver receiver)
         {
-            if (Message == HemisphereBinaryMessages.Listener)
+            if (Message == HemisphereBinaryMessages.Handler)
             {
                 receiver.Logger.Info("Configured hemisphere binary handler");
                 _receiver = (HemisphereReceiver) receiver;
@@ -79,7 +79,7 @@ namespace GARRINIX.Devices.Hemisphere
         {
             // Ordinary JBIN requests parse like any ASCII command; only the Listener remaps
             // results below.
-            if (Message != HemisphereBinaryMessages.Listener) return base.TryParse(args);
+            if (Message != HemisphereBinaryMessages.Handler) return base.TryParse(args);
 
             var result = base.TryParse(args);
             // A finished packet is reported as Handled rather than Complete so the Listener stays
@@ -157,7 +157,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// </summary>
         protected override ParseResult ProcessChar(char ch, ReceiverReplyArgs args)
         {
-            if (Message != HemisphereBinaryMessages.Listener) return base.ProcessChar(ch, args);
+            if (Message != HemisphereBinaryMessages.Handler) return base.ProcessChar(ch, args);
 
             var watch = Stopwatch.StartNew();
             try

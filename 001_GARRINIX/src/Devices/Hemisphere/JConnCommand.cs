@@ -1,4 +1,4 @@
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using GARRINIX.Devices.Hemisphere;
 
 namespace GARRINIX.Devices.Hemisphere

@@ -1,7 +1,7 @@
 namespace GARRINIX.Devices.Hemisphere
 {
     using System;
-    using JS.Common.Logging;
+    using SELVEREN.Common.Logging;
     using GARRINIX.Devices.Configurations;
     using GARRINIX.Properties;
 

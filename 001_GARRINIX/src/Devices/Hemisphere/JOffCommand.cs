@@ -1,4 +1,4 @@
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 
 namespace GARRINIX.Devices.Hemisphere
 {

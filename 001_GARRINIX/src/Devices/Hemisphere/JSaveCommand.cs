@@ -1,6 +1,6 @@
 using System;
 using GARRINIX.Devices.Commands;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 
 namespace GARRINIX.Devices.Hemisphere
 {

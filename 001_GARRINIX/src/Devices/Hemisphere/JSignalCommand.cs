@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using GARRINIX.Devices.Commands;
 
 namespace GARRINIX.Devices.Hemisphere

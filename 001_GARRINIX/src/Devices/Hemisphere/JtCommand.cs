@@ -1,4 +1,4 @@
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 

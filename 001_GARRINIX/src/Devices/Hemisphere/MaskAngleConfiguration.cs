@@ -1,5 +1,5 @@
 using System.Linq;
-using JS.Common.Units;
+using SELVEREN.Common.Units;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Properties;
 
@@ -8,7 +8,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class MaskAngleConfiguration : ReceiverConfiguration
     {
         public MaskAngleConfiguration()
-            : base(ReceiverConfigurationType.MaskAngle)
+            : base(HemisphereConfigurations.Mask)
         {
             DisplayName = Resources.MaskAngle;
             Description = Resources.MaskAngleDescription;

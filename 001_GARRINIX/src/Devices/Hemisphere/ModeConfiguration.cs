@@ -2,7 +2,7 @@ using System;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Hemisphere;
 using System.Linq;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 using GARRINIX.Properties;
 
 namespace GARRINIX.Devices.Hemisphere
@@ -14,7 +14,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class ModeConfiguration : ReceiverConfiguration
     {
         public ModeConfiguration()
-            : base(ReceiverConfigurationType.ReceiverMode)
+            : base(HemisphereConfigurations.Mode)
         {
             DisplayName = Resources.ReceiverMode;
             Description = Resources.ReceiverModeDescription;

@@ -1,5 +1,5 @@
 using System;
-using JS.Common.Logging;
+using SELVEREN.Common.Logging;
 
 namespace GARRINIX.Devices.Hemisphere
 {

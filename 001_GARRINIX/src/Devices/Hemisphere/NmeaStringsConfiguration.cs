@@ -68,7 +68,7 @@ namespace GARRINIX.Devices.Hemisphere
             // failed.
             if (hemisphere.ActiveConfiguration == null || hemisphere.ActiveConfiguration.Expired)
             {
-                receiver.SendCommand(HemisphereCommands.Jshow, true);
+                hemisphere.InvalidateConfiguration();
             }
 
             // Without a configuration the sentence states are unknown, so the whole group is

@@ -48,7 +48,7 @@ namespace GARRINIX.Devices.Hemisphere
         {
             get
             {
-                return Parameters.OfType<NmeaTalkerParameter>().First(p => p.Value == NmeaTalker.Gl || p.Value == NmeaTalker.Gln).IsChecked;
+                return Parameters.OfType<NmeaTalkerParameter>().First(p => p.Value == NmeaTalker.Gl).IsChecked;
             }
         }
 
@@ -109,7 +109,7 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 // Without a GLONASS subscription the option is cleared and locked; it may be
                 // unlocked again below if GLONASS output is found.
-                var glonassStrings = Parameters.OfType<NmeaTalkerParameter>().FirstOrDefault(p => p.Value == NmeaTalker.Gl || p.Value == NmeaTalker.Gln);
+                var glonassStrings = Parameters.OfType<NmeaTalkerParameter>().FirstOrDefault(p => p.Value == NmeaTalker.Gl);
                 if (glonassStrings != null)
                 {
                     glonassStrings.IsChecked = false;
@@ -204,7 +204,7 @@ namespace GARRINIX.Devices.Hemisphere
                 // there are glonass messages enabled, but subscription indicates its disabled
                 if (!enableGlonass)
                 {
-                    var glonassStrings = Parameters.OfType<NmeaTalkerParameter>().FirstOrDefault(p => p.Value == NmeaTalker.Gl || p.Value == NmeaTalker.Gln);
+                    var glonassStrings = Parameters.OfType<NmeaTalkerParameter>().FirstOrDefault(p => p.Value == NmeaTalker.Gl);
                     receiver.Logger.Warn("Subscription states there is no Glonass, but there are Glonass messages enabled");
                     // Unlocking lets the user turn off GLONASS output that the subscription does
                     // not cover.
@@ -230,7 +230,7 @@ namespace GARRINIX.Devices.Hemisphere
             // jasc will look more consistent when we store with SaveConfiguration.
             if (IsGlonassEnabled)
             {
-                var item = Parameters.OfType<NmeaTalkerParameter>().FirstOrDefault(p => p.Value == NmeaTalker.Gl || p.Value == NmeaTalker.Gln);
+                var item = Parameters.OfType<NmeaTalkerParameter>().FirstOrDefault(p => p.Value == NmeaTalker.Gl);
                 // First or default can return null here only if no GL or GLN parameter exists,
                 // which the constructor prevents for GL.
                 if (item.IsEditable)

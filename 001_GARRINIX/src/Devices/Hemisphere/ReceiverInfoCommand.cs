@@ -3,7 +3,7 @@ namespace GARRINIX.Devices.Hemisphere
     using System;
     using System.Globalization;
 
-    using JS.Common.Logging;
+    using SELVEREN.Common.Logging;
 
     /// <summary>
     ///     Command used to ask the receiver to output information about the serial number, fleet number and firmware version.

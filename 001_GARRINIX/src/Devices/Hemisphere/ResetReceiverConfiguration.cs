@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Hemisphere
     public class ResetReceiverConfiguration : ReceiverConfiguration
     {
         public ResetReceiverConfiguration()
-            : base(HemisphereConfiguration.Reset)
+            : base(HemisphereConfigurations.ResetReceiver)
         {
             DisplayName = Resources.FactoryReset;
             Description = Resources.FactoryResetDescription;

@@ -11,7 +11,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class SbasConfiguration : ReceiverConfiguration
     {
         public SbasConfiguration()
-            : base(HemisphereConfiguration.SBAS)
+            : base(HemisphereConfigurations.SBAS)
         {
             DisplayName = Resources.SBASSatelliteAckronym;
             Description = Resources.SBASDescription;

@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class UpdateRateConfiguration : ReceiverConfiguration
     {
         public UpdateRateConfiguration()
-            : base(HemisphereConfiguration.UpdateRate)
+            : base(HemisphereConfigurations.UpdateRate)
         {
             DisplayName = Resources.UpdateRate;
             Description = Resources.UpdateRateDescription;

@@ -17,6 +17,15 @@ namespace GARRINIX.Devices.Ublox
         StaticHoldMask = 64,
         DgpsMask = 128,
         CnoThreshold = 256,
-        Utc = 1024
+        Utc = 1024,
+
+        // Names NavigationEngineSettingsCommand uses for the same bits
+        Dynamic = DynModel,
+        MinElevation = MinEl,
+        FixMode = PosFixMode,
+        PositionMask = PosMask,
+        StaticHoldMaxDistance = StaticHoldMask,
+        DgpsValid = DgpsMask,
+        CnoThresholdsValid = CnoThreshold
     }
 }

@@ -421,8 +421,8 @@ namespace GARRINIX.Devices.Ublox
                 }
                 UpdatePayload(payload);
                 Mask = value.HasValue
-                    ? Mask | Nav5Bitfield.CnoThresholdsValid
-                    : Mask & ~Nav5Bitfield.CnoThresholdsValid;
+                    ? Mask | Nav5Bitfield.Utc
+                    : Mask & ~Nav5Bitfield.Utc;
             }
         }
             private UbloxUtcStandard? _utcStandard;

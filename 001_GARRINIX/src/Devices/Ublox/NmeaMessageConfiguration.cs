@@ -35,7 +35,7 @@ namespace GARRINIX.Devices.Ublox
             {
                 // We will pass on proprietary messages
                 if (nmeaMessageType == UbloxNmeaMessages.Vlw
-                    || (nmeaMessageType >= UbloxNmeaMessages.Uniks && nmeaMessageType <= UbloxNmeaMessages.Lmch)
+                    || (nmeaMessageType >= UbloxNmeaMessages.Gpq && nmeaMessageType <= UbloxNmeaMessages.Gbq)
                     )
                     continue;
 

@@ -110,7 +110,7 @@ namespace GARRINIX.Devices.Ublox
             
             // set UART1 baud rate to 115200
             // set NMEA protocol (0) as the only input protocol for UART1
-            receiver.SendCommand(new SetPortConfigCommand(portID: UbloxPortId.UART_1, txReady: (short)UbloxTxReadyConfig.Disabled, baud: 115200, inProtoMask: InProtoMask.NmeaProtocol), true);
+            receiver.SendCommand(new SetPortConfigCommand(UbloxPortId.UART_1, (short)UbloxTxReadyConfig.Disabled, null, 115200, InProtoMask.InNmea, OutPortProtoMask.OutUbx | OutPortProtoMask.OutNmea), true);
 
             // save config data to flash sections (CFG, IO, MSG)
             // this will ensure that our settings now take precendence when the receiver is power cycled

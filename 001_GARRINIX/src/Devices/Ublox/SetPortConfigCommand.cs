@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using JS.Common;
+using SELVEREN.Common;
 
 namespace GARRINIX.Devices.Ublox
 {

@@ -1,6 +1,6 @@
 using System;
-using JS.Common.Core.Units;
-using JS.Common.Units;
+using SELVEREN.Common.Core.Units;
+using SELVEREN.Common.Units;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Properties;

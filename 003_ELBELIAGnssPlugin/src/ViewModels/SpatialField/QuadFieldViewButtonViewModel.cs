@@ -2,7 +2,6 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using DorneBex.Wpf.ViewModels;
-using DorneBex.Mvvm.ViewModels;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels.SpatialField
 {

@@ -5,7 +5,7 @@ using ELBELIA.Alta.Navigation;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Sprayer.Maps;
 using DorneBex.Core;
-using DorneBex.Gis.Positioning;
+using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Sprayer.Device.Sensors;

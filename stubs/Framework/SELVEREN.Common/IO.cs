@@ -1,0 +1,24 @@
+// Stand-in for the maker's IO abstractions (SELVEREN.Common.Core.IO, also JS.Common.Core.IO and DorneBex.Core.IO):
+// the socket interfaces a TCP client is written against.
+namespace SELVEREN.Common.Core.IO
+{
+    public interface ISocketProvider
+    {
+        IStreamSocket CreateStream();
+    }
+
+    public interface IStreamSocket
+    {
+        bool Connected { get; }
+
+        int ReceiveTimeout { get; set; }
+
+        void Connect(byte[] ipAddress, int port);
+
+        int Receive(byte[] buffer);
+
+        int Send(byte[] buffer);
+
+        void Shutdown();
+    }
+}

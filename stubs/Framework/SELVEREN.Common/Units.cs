@@ -1,0 +1,110 @@
+// Stand-in for the maker's units library (SELVEREN.Common.Units and .Core.Units, also JS.Common.Units and
+// DorneBex.Core.Units): units with their factor to the base unit of their quantity, and values carried in a unit.
+namespace SELVEREN.Common.Core.Units
+{
+    using SELVEREN.Common.Units;
+
+    public enum UnitSystem
+    {
+        Metric,
+        Imperial,
+        Internal
+    }
+
+    public struct UnitValue
+    {
+        public UnitValue(double? value, Unit unit)
+        {
+            Value = value;
+            Unit = unit;
+        }
+
+        public double? Value { get; }
+
+        public Unit Unit { get; }
+
+        public UnitValue ConvertTo(Unit unit) =>
+            new UnitValue(Value.HasValue ? UnitConverter.ConvertValue(Value.Value, Unit, unit) : null, unit);
+
+        public double ToDouble() => Value ?? 0;
+    }
+}
+
+namespace SELVEREN.Common.Units
+{
+    public sealed class Unit : IEquatable<Unit>
+    {
+        private Unit(string name, string quantity, double factor)
+        {
+            Name = name;
+            Quantity = quantity;
+            Factor = factor;
+        }
+
+        public string Name { get; }
+
+        /// <summary>What the unit measures; only units of one quantity convert into each other.</summary>
+        public string Quantity { get; }
+
+        /// <summary>Size of one unit in the quantity's base unit (m, m/s, degree).</summary>
+        public double Factor { get; }
+
+        public static readonly Unit Meter = new Unit("m", "length", 1);
+        public static readonly Unit Yard = new Unit("yd", "length", 0.9144);
+        public static readonly Unit MetersPerSecond = new Unit("m/s", "speed", 1);
+        public static readonly Unit KilometersPerHour = new Unit("km/h", "speed", 1000.0 / 3600.0);
+        public static readonly Unit FeetPerSecond = new Unit("ft/s", "speed", 0.3048);
+        public static readonly Unit MilesPerHour = new Unit("mph", "speed", 1609.344 / 3600.0);
+        public static readonly Unit Knots = new Unit("kn", "speed", 1852.0 / 3600.0);
+        public static readonly Unit Degrees = new Unit("°", "angle", 1);
+        public static readonly Unit Millimeter = new Unit("mm", "length", 0.001);
+        public static readonly Unit Centimeters = new Unit("cm", "length", 0.01);
+        public static readonly Unit Centimeter = Centimeters;
+        public static readonly Unit Inches = new Unit("in", "length", 0.0254);
+        public static readonly Unit Feet = new Unit("ft", "length", 0.3048);
+        public static readonly Unit Kilometer = new Unit("km", "length", 1000);
+        public static readonly Unit Mile = new Unit("mi", "length", 1609.344);
+        public static readonly Unit Milliseconds = new Unit("ms", "time", 0.001);
+        public static readonly Unit Hertz = new Unit("Hz", "frequency", 1);
+        public static readonly Unit None = new Unit("", "none", 1);
+
+        private static readonly Dictionary<string, Unit> Registered = new();
+
+        /// <summary>The symbol shown after a value.</summary>
+        public string ShortDisplay => Name;
+
+        /// <summary>The unit's name in words; its symbol for the built-in units.</summary>
+        public string DisplayName { get; private init; } = "";
+
+        public string ToShortString() => ShortDisplay;
+
+        /// <summary>A unit of its own quantity (named <paramref name="name"/>), made once per name.</summary>
+        public static Unit Register(string shortDisplay, string displayName, string name)
+        {
+            lock (Registered)
+            {
+                if (!Registered.TryGetValue(name, out var unit))
+                    Registered[name] = unit = new Unit(shortDisplay, name, 1) { DisplayName = displayName };
+                return unit;
+            }
+        }
+
+        public bool Equals(Unit? other) => other is not null && Name == other.Name && Quantity == other.Quantity;
+
+        public override bool Equals(object? obj) => Equals(obj as Unit);
+
+        public override int GetHashCode() => HashCode.Combine(Name, Quantity);
+
+        public override string ToString() => Name;
+    }
+
+    public static class UnitConverter
+    {
+        public static double ConvertValue(double value, Unit from, Unit to)
+        {
+            if (from.Quantity != to.Quantity)
+                throw new InvalidOperationException($"Cannot convert {from} to {to}.");
+            return value * from.Factor / to.Factor;
+        }
+    }
+}
