@@ -178,7 +178,7 @@ public class AdditionalTripActionObserver
                         // OnCycleCompleted unsubscribes itself once the last observer completes,
                         // which resets _cycleStarted for the next trip.
                         AttachedParent!.CycleCompleted += OnCycleCompleted;
-                        await _cycleButton.ClickButtonCommand.ExecuteAsync();
+                        await _cycleButton.ClickButtonCommand.ExecuteAsync(null);
                     }
                     else
                     {

@@ -10,9 +10,7 @@ using DotNext.Threading;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Messaging;
-using ELBELIA.Alta.Gnss.Settings;
 using ELBELIA.Alta.Storage.Map;
-using ELBELIA.Alta.Storage.Map.Metadata;
 using ELBELIA.Devices;
 using ELBELIA.Gnss.Plugin.Views;
 using DorneBex.Core;
@@ -218,9 +216,7 @@ public sealed class DrivenTrack : IDisposable
 
     public void Dispose()
     {
-        // This unregisters NotificationMessage<string>, while the constructor registered
-        // NavigatingBackMessage.
-        WeakReferenceMessenger.Default.Unregister<NotificationMessage<string>>(this);
+        WeakReferenceMessenger.Default.Unregister<NavigatingBackMessage>(this);
 
         ((IGnssPlugin)_gnssAttachment).GnssModule.GnssPositionReceived -= OnGnssPositionReceived;
 

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Alta.Map;
 using DorneBex.Mvvm;
-using DorneBex.Core;
 
 namespace ELBELIA.Gnss.Plugin;
 

@@ -1,6 +1,5 @@
 using ELBELIA.Alta.Gnss;
 using GARRINIX.Positioning;
-using DorneBex.Core;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -1452,7 +1452,7 @@ namespace ELBELIA.Gnss.Plugin
                     lastPosition, bearing, newRegion);
 
                 var edgeBoundaryIntersection = interceptions
-                    .OrderBy(h => h.crossing.DistanceTo(lastPosition).Meters)
+                    .OrderBy(h => h.hit.DistanceTo(lastPosition).Meters)
                     .FirstOrDefault();
 
                 if (edgeBoundaryIntersection.Equals(default))
@@ -1460,7 +1460,7 @@ namespace ELBELIA.Gnss.Plugin
                     _logger.LogDebug("Failed to project region entry onto field boundary.");
                 }
 
-                var intersection = !edgeBoundaryIntersection.Equals(default) ? new GnssPosition(edgeBoundaryIntersection.crossing.Y, edgeBoundaryIntersection.crossing.X) : new GnssPosition(position);
+                var intersection = !edgeBoundaryIntersection.Equals(default) ? new GnssPosition(edgeBoundaryIntersection.hit.Y, edgeBoundaryIntersection.hit.X) : new GnssPosition(position);
                 intersection.ReceiveTime = _timerProvider.UtcNow;
 
                 // An entry within 1 m of the last field exit is dropped unless TripThresholdTime
@@ -1487,7 +1487,7 @@ namespace ELBELIA.Gnss.Plugin
                     position, bearing + 180, oldRegion);
 
                 var edgeBoundaryIntersection = interceptions
-                    .OrderBy(h => h.crossing.DistanceTo(lastPosition).Meters)
+                    .OrderBy(h => h.hit.DistanceTo(lastPosition).Meters)
                     .FirstOrDefault();
 
                 if (edgeBoundaryIntersection.Equals(default))
@@ -1495,7 +1495,7 @@ namespace ELBELIA.Gnss.Plugin
                     _logger.LogDebug("Failed to project region exit onto field boundary.");
                 }
 
-                var intersection = !edgeBoundaryIntersection.Equals(default) ? new GnssPosition(edgeBoundaryIntersection.crossing.Y, edgeBoundaryIntersection.crossing.X) : new GnssPosition(position);
+                var intersection = !edgeBoundaryIntersection.Equals(default) ? new GnssPosition(edgeBoundaryIntersection.hit.Y, edgeBoundaryIntersection.hit.X) : new GnssPosition(position);
                 intersection.ReceiveTime = _timerProvider.UtcNow;
 
                 // An exit is debounced against the last entry, or, when no entry was ever raised,

@@ -82,7 +82,7 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
         gnssModule.ExtraneousKeyPress += (args, modifiers) => HandleKeyPress(args.Key, modifiers);
 
         GnssModule = gnssModule;
-        AddModuleWithoutEvents(GnssModule);
+        AddModuleWithoutEvents(gnssModule);
 
         Manager = new GnssPluginManager(configuration, GnssModule, this, _loggerFactory);
         AddModuleWithoutEvents(Manager);
@@ -734,8 +734,8 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
         // The property values are paired with each property's default unit. Both properties must
         // have units and a default unit set, otherwise this dereferences null.
         return ApplyOffset(position, previousPosition,
-            new UnitValue(widthOffsetProperty.Value!, widthOffsetProperty.DevicePropertyUnits!.DefaultUnit!),
-            new UnitValue(lengthOffsetProperty.Value!, lengthOffsetProperty.DevicePropertyUnits!.DefaultUnit!),
+            new UnitValue((double)widthOffsetProperty.Value!, widthOffsetProperty.DevicePropertyUnits!.DefaultUnit!),
+            new UnitValue((double)lengthOffsetProperty.Value!, lengthOffsetProperty.DevicePropertyUnits!.DefaultUnit!),
             observerOffset,
             thresholdHeading);
     }

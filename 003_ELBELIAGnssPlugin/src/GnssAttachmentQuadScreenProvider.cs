@@ -1,5 +1,4 @@
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Storage.Map;

@@ -22,7 +22,6 @@ using AsyncAwaitBestPractices;
 using Microsoft.Extensions.DependencyInjection;
 using ISettingsProvider = ELBELIA.Devices.DeviceProperties.ISettingsProvider;
 using IInfoProvider = ELBELIA.Devices.DeviceProperties.IInfoProvider;
-using DorneBex.Core;
 
 namespace ELBELIA.Gnss.Plugin
 {

@@ -6,7 +6,6 @@ using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Map;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core;
 using DorneBex.Mvvm.Notification;
 
 namespace ELBELIA.Gnss.Plugin

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using GARRINIX.Devices;
 using GARRINIX.Positioning;
+using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Gnss.Plugin;
 

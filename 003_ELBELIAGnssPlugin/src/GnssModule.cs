@@ -618,36 +618,36 @@ public partial class GnssModule : DeviceModule, IGnssModule
             _receiverHost.Current?.Disable();
 
             SerialPortGnssDataProvider dataProvider =
-                new(new SerialPortProvider(_loggerFactory), false) { PortName = portName, BaudRate = baudRate, };
+                new(new SerialPortProvider(), false) { PortName = portName, BaudRate = baudRate, };
 
             Logger.LogInformation("Connecting to GNSS on port {0} @ {1} type: {2}", portName, baudRate, type);
 
             switch (type)
             {
                 case ReceiverType.PerformanceNmea:
-                    await _receiverHost.Connect<SynchronizedNmeaReceiver>(dataProvider);
+                    _receiverHost.Connect<SynchronizedNmeaReceiver>(dataProvider);
                     break;
 
                 case ReceiverType.Auto:
                     _receiverHost.RegisterReceiver<SynchronizedNmeaReceiver>();
                     _receiverHost.RegisterReceiver<HemisphereReceiver>();
                     _receiverHost.RegisterReceiver<UbloxReceiver>();
-                    await _receiverHost.DetectReceiverType(dataProvider, true);
+                    _receiverHost.DetectReceiverType(dataProvider, true);
                     break;
 
                 case ReceiverType.Hemisphere:
-                    await _receiverHost.Connect<HemisphereReceiver>(dataProvider);
+                    _receiverHost.Connect<HemisphereReceiver>(dataProvider);
                     break;
 
                 case ReceiverType.Ublox:
-                    await _receiverHost.Connect<UbloxReceiver>(dataProvider);
+                    _receiverHost.Connect<UbloxReceiver>(dataProvider);
                     break;
 
                 case ReceiverType.NovatelOem6:
                     throw new NotSupportedException();
 
                 case ReceiverType.Generic:
-                    await _receiverHost.Connect<NmeaGnssReceiver>(dataProvider);
+                    _receiverHost.Connect<NmeaGnssReceiver>(dataProvider);
                     break;
 
                 default:
@@ -691,6 +691,8 @@ public partial class GnssModule : DeviceModule, IGnssModule
     {
         return Enable(reconnect: true, cancellationToken);
     }
+
+    Task IGnssModule.Enable() => Enable();
 
     // The library's device interface has a blocking and a Task form of each; both run the module's own.
     void IGnssDevice.Enable() => Enable().GetAwaiter().GetResult();
@@ -1307,13 +1309,13 @@ public partial class GnssModule : DeviceModule, IGnssModule
             {
                 switch (abLine.Orientation)
                 {
-                    case ABLineOrientation.PointADown:
-                    case ABLineOrientation.PointAUp:
+                    case ABLineOrientation.TopLeftToBottomLeft:
+                    case ABLineOrientation.BottomLeftToTopLeft:
                     {
                         var emulatorPointA =
                             GeoMath.GetDestinationCoordinate(
                                 new GnssPosition(abLine.PointA.Y, abLine.PointA.X, 0),
-                                abLine.Orientation == ABLineOrientation.PointADown
+                                abLine.Orientation == ABLineOrientation.TopLeftToBottomLeft
                                     ? abLine.TopToBottomBearing
                                     : abLine.BottomToTopBearing,
                                 4f);
@@ -1326,20 +1328,20 @@ public partial class GnssModule : DeviceModule, IGnssModule
                             (await storageAccess.Storage.GetMapInfo()).PlotWidth * gnssAttachment.TotalObservers / 200);
                     }
 
-                    case ABLineOrientation.PointBRight:
-                    case ABLineOrientation.PointBDown:
-                    case ABLineOrientation.PointALeft:
-                    case ABLineOrientation.PointBUp:
+                    case ABLineOrientation.BottomLeftToBottomRight:
+                    case ABLineOrientation.TopLeftToTopRight:
+                    case ABLineOrientation.TopRightToTopLeft:
+                    case ABLineOrientation.BottomRightToBottomLeft:
                     {
                         return new GnssPosition(abLine.PointA.Y, abLine.PointA.X, 0);
                     }
 
-                    case ABLineOrientation.PointBUpOffsetToLeft:
-                    case ABLineOrientation.PointBUpOffsetToRight:
+                    case ABLineOrientation.BottomRightToTopRight:
+                    case ABLineOrientation.TopRightToBottomRight:
                         var emulatorPointB =
                             GeoMath.GetDestinationCoordinate(
                                 new GnssPosition(abLine.PointA.Y, abLine.PointA.X, 0),
-                                abLine.Orientation == ABLineOrientation.PointBUpOffsetToRight
+                                abLine.Orientation == ABLineOrientation.TopRightToBottomRight
                                     ? abLine.TopToBottomBearing
                                     : abLine.BottomToTopBearing,
                                 4f);
@@ -1741,7 +1743,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
 
             if (dataProvider != null)
             {
-                NtripController controller = new(nmeaDevice, dataProvider, _socketProvider, _loggerFactory);
+                NtripController controller = new(nmeaDevice, dataProvider, _socketProvider, _loggerFactory.CreateLogger<NtripController>());
 
                 await NtripManager.AttachController(controller);
             }
@@ -1756,7 +1758,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
     /// </summary>
     private void WhenDataTimerTicks(object? state)
     {
-        if (GnssDevice == null || (GnssDevice.Status == GnssPositionStatus.Open && !GnssDevice.IsEnabled))
+        if (GnssDevice == null || (GnssDevice.Status == GnssPositionStatus.Disabled && !GnssDevice.IsEnabled))
         {
             Logger.LogError("GNSS module was disabled when data timeout occurred");
 
@@ -1999,7 +2001,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
     {
         // The count is tracked only while debug logging is on, so it can be stale after the log
         // level changes.
-        if (Logger.IsEnabled(LogLevel.Debug))
+        if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug))
         {
             var cnt = e.GnssSatelliteInfo.Satellites.Count;
             if (_satellitesInView != cnt)

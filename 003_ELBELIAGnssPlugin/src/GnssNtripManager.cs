@@ -227,8 +227,8 @@ public class GnssNtripManager : IManagedSettingsProvider
 
         try
         {
-            await Controller.Connect(casterIp.ToString(), Port, MountPoint, authenticationType,
-                new NetworkCredential(Username, Password), SendGga, false, null, false, CancellationToken.None);
+            Controller.Connect(casterIp.GetAddressBytes(), Port, MountPoint, authenticationType,
+                new NetworkCredential(Username, Password), SendGga);
         }
         catch (UnauthorizedAccessException ex)
         {

@@ -13,7 +13,6 @@ using GARRINIX.Ntrip;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using ELBELIA.Alta.Observers;
 using ELBELIA.Plugins;
 using ELBELIA.Plugins.Hosting;
 using DorneBex.CodeGen;

@@ -1045,7 +1045,7 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
                 // the processor's estimate.
                 if (nmeaProcessor != null && nmeaProcessor.LastReceiveTime < TimeSpan.FromSeconds(2))
                 {
-                    if (nmeaProcessor.EstimatedUpdateRate != ReceiverUpdateRates.None)
+                    if (nmeaProcessor.EstimatedUpdateRate != ReceiverUpdateRates.Zero)
                     {
                         TrySetPropertyValue(nameof(UpdateRate),
                             nmeaProcessor.EstimatedUpdateRate.ToHz(),

@@ -8,7 +8,6 @@ using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.Interfaces;
 using ELBELIA.Devices.Scripting;
 using DorneBex.Core;
 using SELVEREN.Common.Units;
@@ -1296,7 +1295,7 @@ namespace ELBELIA.Gnss.Plugin
 
         private Task OpenCycleSetup()
         {
-            return CycleButton.ShowCountdownCycleSetupCommand.ExecuteAsync();
+            return CycleButton.ShowCountdownCycleSetupCommand.ExecuteAsync(null);
         }
 
         private void RegisterConditionalProperties()

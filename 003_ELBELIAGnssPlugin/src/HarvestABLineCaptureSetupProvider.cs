@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Plugins;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;

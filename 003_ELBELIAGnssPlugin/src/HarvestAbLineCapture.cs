@@ -108,15 +108,15 @@ public partial class HarvestAbLineCapture : IDisposable
     }
 
     /// <summary>
-    /// Up, Down and their reverses are the orientations produced by west or east travel, which this
+    /// The four horizontal orientations (along a bottom or top edge) are produced by west or east travel, which this
     /// capture rejects.
     /// </summary>
     private bool IsHorizontal
     {
         get
         {
-            return _abLineOrientation is ABLineOrientation.Up or ABLineOrientation.Down or
-                ABLineOrientation.ReverseUp or ABLineOrientation.ReverseDown;
+            return _abLineOrientation is ABLineOrientation.BottomRightToBottomLeft or ABLineOrientation.BottomLeftToBottomRight or
+                ABLineOrientation.TopRightToTopLeft or ABLineOrientation.TopLeftToTopRight;
         }
     }
 
@@ -165,9 +165,9 @@ public partial class HarvestAbLineCapture : IDisposable
         const double alleyDistance = 0.75;
         var fieldEndDistance = orientation switch
         {
-            ABLineOrientation.Right or ABLineOrientation.ReverseRight =>
+            ABLineOrientation.BottomLeftToTopLeft or ABLineOrientation.TopLeftToBottomLeft =>
                 (startPlot.Range * mapInfo.PlotLength) + ((startPlot.Range - 1) * (mapInfo.AlleyLength / 1000)),
-            ABLineOrientation.Left or ABLineOrientation.ReverseLeft =>
+            ABLineOrientation.BottomRightToTopRight or ABLineOrientation.TopRightToBottomRight =>
                 ((mapInfo.MapSize.RangesDeep - startPlot.Range + 1) * mapInfo.PlotLength) + ((mapInfo.MapSize.RangesDeep - startPlot.Range) * (mapInfo.AlleyLength / 1000)),
             _ => throw new ArgumentOutOfRangeException(nameof(orientation))
         };
@@ -379,26 +379,26 @@ public partial class HarvestAbLineCapture : IDisposable
                 {
                     NavigationDirection.South => current.Row == mapInfo.MapSize.RowsWide + 1 - navigator.NumberOfObservers &&
                                                  mapInfo.MapSize.RowsWide > navigator.NumberOfObservers
-                        ? ABLineOrientation.ReverseLeft
-                        : ABLineOrientation.ReverseRight,
+                        ? ABLineOrientation.TopRightToBottomRight
+                        : ABLineOrientation.TopLeftToBottomLeft,
                     NavigationDirection.North => current.Row == mapInfo.MapSize.RowsWide &&
                                                  mapInfo.MapSize.RowsWide > navigator.NumberOfObservers
-                        ? ABLineOrientation.Left
-                        : ABLineOrientation.Right,
-                    NavigationDirection.West => ABLineOrientation.Up,
-                    NavigationDirection.East => ABLineOrientation.Down,
+                        ? ABLineOrientation.BottomRightToTopRight
+                        : ABLineOrientation.BottomLeftToTopLeft,
+                    NavigationDirection.West => ABLineOrientation.BottomRightToBottomLeft,
+                    NavigationDirection.East => ABLineOrientation.BottomLeftToBottomRight,
                     _ => throw new InvalidOperationException("Cannot determine AB line orientation.")
                 };
             // Special case where the pass starts in row 1, exactly one pass remains, and the next
-            // piece leaves row 1: the line is forced to Left.
+            // piece leaves row 1: the line is forced to BottomRightToTopRight.
             if (current.Row == 1 && mapInfo.MapSize.RowsWide - navigator.CompletedPasses == 1 &&
                 mapInfo.MapSize.RowsWide > navigator.NumberOfObservers && next.Row != 1)
-                affinity = ABLineOrientation.Left;
+                affinity = ABLineOrientation.BottomRightToTopRight;
             return affinity;
         }
         catch (Exception e)
         {
-            _logger.LogDebug(e);
+            _logger.LogDebug(e, "Cannot determine AB line orientation.");
             return null;
         }
     }

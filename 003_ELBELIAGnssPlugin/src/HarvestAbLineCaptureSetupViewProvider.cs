@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Gnss.Plugin.ViewModels;

@@ -46,9 +46,14 @@ namespace ELBELIA.Gnss.Plugin
         /// The module's Task forms, which hide the blocking Enable and Disable of the library's
         /// IGnssDevice.
         /// </summary>
-        new Task Enable(CancellationToken cancellationToken = default);
+        new Task Enable();
 
         new Task Disable();
+
+        /// <summary>
+        /// The module's own enabled state (as a device module), not the receiver connection's.
+        /// </summary>
+        new bool IsEnabled { get; }
 
         /// <summary>
         /// Settable property, separate from the receiver type passed to Reconnect.

@@ -551,9 +551,8 @@ public class LogFileToKmlExporter
 
             plot = data[key];
 
-            plot.TryAdd(RangeHeader, currentPlot.PlotRange.ToString());
-            // Both Range and Row are filled from PlotRange.
-            plot.TryAdd(RowHeader, currentPlot.PlotRange.ToString());
+            plot.TryAdd(RangeHeader, currentPlot.Range.ToString());
+            plot.TryAdd(RowHeader, currentPlot.Row.ToString());
             plot.TryAdd(DescriptionHeader, currentGroup);
         }
 

@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Core.Devices.Emulator;
 using DorneBex.Core;
 using ELBELIA.Gnss.Plugin.Views;
 using GARRINIX;

@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Framework.Settings;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Gnss.Plugin.ViewModels;
 using ELBELIA.Gnss.Plugin.Views;
@@ -30,7 +29,7 @@ internal sealed class NmeaConsoleDiagnostics : DiagnosticViewProvider
 
     protected override IView CreateView()
     {
-        var view = ViewFactory.CreateView<NmeaConsoleView>();
+        var view = (NmeaConsoleView)ViewFactory.CreateView<NmeaConsoleView>();
 
         // FixedHeight is set through the view's dispatcher, so it runs on the UI thread.
         view.Dispatcher.Invoke(() => view.FixedHeight = true);

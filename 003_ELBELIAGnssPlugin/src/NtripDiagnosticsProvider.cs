@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Framework.Settings;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Gnss.Plugin.ViewModels;
 using ELBELIA.Gnss.Plugin.Views;

@@ -5,8 +5,10 @@ namespace GARRINIX.Devices
     using System.Text;
 
 
-    public class GnssDataReceivedEventArgs : EventArgs
+    public class GnssDataReceivedEventArgs : EventArgs, IDisposable
     {
+        private System.Buffers.IMemoryOwner<byte> _owner;
+
         private readonly TimeSpan? _receiveTimeOffset;
         /// <summary>
         /// The stopwatch starts when the instance is constructed, so receive time is measured from
@@ -44,6 +46,29 @@ namespace GARRINIX.Devices
         public GnssDataReceivedEventArgs(string decodedString)
             : this(decodedString, null)
         {
+        }
+
+        /// <summary>
+        /// Arguments over the first <paramref name="count" /> bytes of a rented buffer (a pool
+        /// may hand out a larger one). The arguments take ownership of <paramref name="owner" />
+        /// and return it when disposed; <see cref="Data" /> is a copy, valid after that.
+        /// </summary>
+        public static GnssDataReceivedEventArgs Create(System.Buffers.IMemoryOwner<byte> owner, int count,
+            TimeSpan? receiveTimeOffset = null)
+        {
+            return new GnssDataReceivedEventArgs(owner.Memory.Span.Slice(0, count).ToArray(), receiveTimeOffset)
+            {
+                _owner = owner
+            };
+        }
+
+        /// <summary>
+        /// Returns the buffer the arguments were created over, if any.
+        /// </summary>
+        public void Dispose()
+        {
+            _owner?.Dispose();
+            _owner = null;
         }
 
         public string AsciiData

@@ -10,6 +10,11 @@ namespace GARRINIX.Devices
     public interface INmeaGnssDevice : IGnssDevice
     {
         /// <summary>
+        ///     The provider the device reads its NMEA data from; null while it has none.
+        /// </summary>
+        IGnssDataProvider? DataProvider { get; }
+
+        /// <summary>
         ///     This event is triggered when the GPS or receiver provides a properly parsed GGA message.
         /// </summary>
         event EventHandler<NmeaGgaStringEventArgs> GgaReceived;

@@ -85,6 +85,8 @@ namespace GARRINIX.Devices
 
         IGnssDataProvider INmeaProcessor.DataProvider { get => DataProvider; set => DataProvider = value; }
 
+        IGnssDataProvider INmeaGnssDevice.DataProvider => DataProvider;
+
         private void RaiseDataProviderChanged()
         {
             DataProviderChanged?.Invoke(this, new EventArgs());

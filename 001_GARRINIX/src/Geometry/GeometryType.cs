@@ -10,6 +10,11 @@ namespace GARRINIX.Geometry
         Line2D = 2,
         Line3D = 3,
         Polygon2D = 4,
-        Polygon3D = 5
+        Polygon3D = 5,
+
+        /// <summary>
+        /// No geometry, or one of no known kind.
+        /// </summary>
+        Unknown = 6
     }
 }

@@ -24,6 +24,26 @@ namespace GARRINIX.Geometry
         public double Y { get; set; }
 
         /// <summary>
+        /// Adds the coordinates, as for summing vectors.
+        /// </summary>
+        public static Point2D operator +(Point2D left, Point2D right) => new(left.X + right.X, left.Y + right.Y);
+
+        /// <summary>
+        /// Divides both coordinates, as for the mean of summed vectors.
+        /// </summary>
+        public static Point2D operator /(Point2D point, double divisor) => new(point.X / divisor, point.Y / divisor);
+
+        /// <summary>
+        /// Subtracts the coordinates, giving the vector from <paramref name="right" /> to <paramref name="left" />.
+        /// </summary>
+        public static Point2D operator -(Point2D left, Point2D right) => new(left.X - right.X, left.Y - right.Y);
+
+        /// <summary>
+        /// The length of the point taken as a vector from the origin, in its own units.
+        /// </summary>
+        public double Magnitude => Math.Sqrt((X * X) + (Y * Y));
+
+        /// <summary>
         /// The great-circle distance to <paramref name="other" />.
         /// </summary>
         public GeoDistance DistanceTo(Point2D other)

@@ -190,6 +190,43 @@ namespace GARRINIX.Positioning {
         #endregion
 
         /// <summary>
+        /// The mean of <paramref name="positions" />, or null when there are none. With
+        /// <paramref name="useCartesian" /> the points are averaged as vectors on the unit sphere
+        /// (right across the antimeridian and near the poles); otherwise latitude and longitude are
+        /// averaged as plain numbers. The altitude is the mean sea-level altitude and the time stamp
+        /// the latest one.
+        /// </summary>
+        public static GnssPosition Average(System.Collections.Generic.IEnumerable<GnssPosition> positions, bool useCartesian) {
+            var list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(positions, p => p != null));
+            if (list.Count == 0) {
+                return null;
+            }
+
+            double latitude, longitude;
+            if (useCartesian) {
+                double x = 0, y = 0, z = 0;
+                foreach (var p in list) {
+                    var lat = p.Latitude.ToRadians();
+                    var lon = p.Longitude.ToRadians();
+                    x += Math.Cos(lat) * Math.Cos(lon);
+                    y += Math.Cos(lat) * Math.Sin(lon);
+                    z += Math.Sin(lat);
+                }
+
+                longitude = Math.Atan2(y, x).ToDegrees();
+                latitude = Math.Atan2(z, Math.Sqrt(x * x + y * y)).ToDegrees();
+            }
+            else {
+                latitude = System.Linq.Enumerable.Average(list, p => p.Latitude);
+                longitude = System.Linq.Enumerable.Average(list, p => p.Longitude);
+            }
+
+            return new GnssPosition(latitude, longitude, System.Linq.Enumerable.Average(list, p => p.SeaLevelAltitude)) {
+                TimeStamp = System.Linq.Enumerable.Max(list, p => p.TimeStamp)
+            };
+        }
+
+        /// <summary>
         /// Tells whether two positions carry the same fix: time stamp, coordinates, altitudes, fix
         /// type and quality, speed, headings, satellite count and dilutions. The receive time is not
         /// compared, so a fix that only had its receive time corrected is still equivalent.

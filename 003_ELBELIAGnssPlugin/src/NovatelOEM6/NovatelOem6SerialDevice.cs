@@ -13,6 +13,7 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Core;
+using SELVEREN.Common;
 using JS.Common.IO.Ports;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Commands;
@@ -310,7 +311,7 @@ public class NovatelOem6SerialDevice : DeviceModule, IGnssDataProvider, ISerialD
     /// <param name="command">The command to send</param>
     protected internal async Task<DeviceCommandResult> SendCommand(NovatelCommand command)
     {
-        var result = new DeviceCommandResult(command.Key);
+        var result = new DeviceCommandResult(command.Key.ToString());
         EventHandler<NovatelReplyArgs>? handler = null;
 
         // setup a handler
@@ -983,9 +984,9 @@ public class NovatelOem6SerialDevice : DeviceModule, IGnssDataProvider, ISerialD
     {
         //register properties
         var grouping = new DevicePropertyGrouping("settings", "Novatel");
-        RegisterProperty(() => AllowConfiguration, new DevicePropertyMetadata("Configure on Connect", "'Yes' if you want the recommended Melbevo configurations to be sent to the Novatel upon connection. This will overwrite existing logging configurations that may have been setup on the Novatel receiver."), new DevicePropertyValueMetadata(new YesNoBooleanFormatter()), grouping).AsSetting();
-        RegisterProperty(() => UpdateRate, new DevicePropertyMetadata("Update Rate", "The update rate at which data should be sent by the receiver"), new DevicePropertyValueMetadata(new UpdateRatePickList()), grouping).AsSetting();
-        RegisterProperty(() => RadarFrequency, new DevicePropertyMetadata("Radar Frequency", "The frequency step for the radar output (speed pulse)"), new DevicePropertyValueMetadata(new RadarFrequencyPickList()), grouping).AsSetting();
+        RegisterProperty(() => AllowConfiguration, new DevicePropertyMetadata("Configure on Connect", "'Yes' if you want the recommended Melbevo configurations to be sent to the Novatel upon connection. This will overwrite existing logging configurations that may have been setup on the Novatel receiver."), new DevicePropertyValueMetadata(new YesNoBooleanFormatter())).AsSetting(grouping);
+        RegisterProperty(() => UpdateRate, new DevicePropertyMetadata("Update Rate", "The update rate at which data should be sent by the receiver"), new DevicePropertyValueMetadata(new UpdateRatePickList())).AsSetting(grouping);
+        RegisterProperty(() => RadarFrequency, new DevicePropertyMetadata("Radar Frequency", "The frequency step for the radar output (speed pulse)"), new DevicePropertyValueMetadata(new RadarFrequencyPickList())).AsSetting(grouping);
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                     return null;
                 }
 
-                var distance = DorneBex.Gis.Geometry.GeoMath.GetDistance(GnssDevice.GnssModule.Position, AveragedPosition);
+                var distance = GARRINIX.Geometry.GeoMath.GetDistance(GnssDevice.GnssModule.Position, AveragedPosition);
                 var formattedValue = _formatter.GetValueAsString(distance, DevicePropertyFormatter.DisplayUnits);
                 return formattedValue;
             }

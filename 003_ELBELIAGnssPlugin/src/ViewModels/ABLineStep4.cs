@@ -12,7 +12,6 @@ using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.Gnss;
 using ELBELIA.Gnss.Plugin.Properties;
 using ELBELIA.Gnss.Plugin.Views;
 using SELVEREN.Common.Units;
@@ -28,6 +27,7 @@ using Microsoft.Extensions.Logging;
 using Notification = DorneBex.Mvvm.Notification;
 using Product = ELBELIA.Alta.Properties;
 using ViewModelBase = DorneBex.Mvvm.ViewModel.ViewModelBase;
+using DorneBex.Mvvm.Notification;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels;
 
@@ -126,14 +126,14 @@ public partial class ABLineStep4 : ABLineWizardStep
         // adjacent corners throws.
         _fieldOrientation = Parent.ACorner switch
         {
-            FieldCorner.TopLeft when Parent.BCorner == FieldCorner.TopRight => ABLineOrientation.NorthToEast,
-            FieldCorner.TopLeft when Parent.BCorner == FieldCorner.BottomLeft => ABLineOrientation.NorthToSouth,
-            FieldCorner.TopRight when Parent.BCorner == FieldCorner.BottomRight => ABLineOrientation.EastToSouth,
-            FieldCorner.TopRight when Parent.BCorner == FieldCorner.TopLeft => ABLineOrientation.EastToWest,
-            FieldCorner.BottomLeft when Parent.BCorner == FieldCorner.BottomRight => ABLineOrientation.WestToEast,
-            FieldCorner.BottomLeft when Parent.BCorner == FieldCorner.TopLeft => ABLineOrientation.WestToNorth,
-            FieldCorner.BottomRight when Parent.BCorner == FieldCorner.BottomLeft => ABLineOrientation.SouthToWest,
-            FieldCorner.BottomRight when Parent.BCorner == FieldCorner.TopRight => ABLineOrientation.SouthToNorth,
+            FieldCorner.TopLeft when Parent.BCorner == FieldCorner.TopRight => ABLineOrientation.TopLeftToTopRight,
+            FieldCorner.TopLeft when Parent.BCorner == FieldCorner.BottomLeft => ABLineOrientation.TopLeftToBottomLeft,
+            FieldCorner.TopRight when Parent.BCorner == FieldCorner.BottomRight => ABLineOrientation.TopRightToBottomRight,
+            FieldCorner.TopRight when Parent.BCorner == FieldCorner.TopLeft => ABLineOrientation.TopRightToTopLeft,
+            FieldCorner.BottomLeft when Parent.BCorner == FieldCorner.BottomRight => ABLineOrientation.BottomLeftToBottomRight,
+            FieldCorner.BottomLeft when Parent.BCorner == FieldCorner.TopLeft => ABLineOrientation.BottomLeftToTopLeft,
+            FieldCorner.BottomRight when Parent.BCorner == FieldCorner.BottomLeft => ABLineOrientation.BottomRightToBottomLeft,
+            FieldCorner.BottomRight when Parent.BCorner == FieldCorner.TopRight => ABLineOrientation.BottomRightToTopRight,
             _ => throw new ArgumentOutOfRangeException()
         };
 
@@ -142,14 +142,14 @@ public partial class ABLineStep4 : ABLineWizardStep
             // Apply offsets
             double offsetRotation = _fieldOrientation switch
             {
-                ABLineOrientation.WestToEast => (heading + 90) % 360,
-                ABLineOrientation.WestToNorth => heading,
-                ABLineOrientation.EastToWest => (heading + 270) % 360,
-                ABLineOrientation.EastToSouth => heading,
-                ABLineOrientation.NorthToSouth => heading,
-                ABLineOrientation.NorthToEast => (heading + 90) % 360,
-                ABLineOrientation.SouthToWest => (heading + 270) % 360,
-                ABLineOrientation.SouthToNorth => heading,
+                ABLineOrientation.BottomLeftToBottomRight => (heading + 90) % 360,
+                ABLineOrientation.BottomLeftToTopLeft => heading,
+                ABLineOrientation.TopRightToTopLeft => (heading + 270) % 360,
+                ABLineOrientation.TopRightToBottomRight => heading,
+                ABLineOrientation.TopLeftToBottomLeft => heading,
+                ABLineOrientation.TopLeftToTopRight => (heading + 90) % 360,
+                ABLineOrientation.BottomRightToBottomLeft => (heading + 270) % 360,
+                ABLineOrientation.BottomRightToTopRight => heading,
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -546,12 +546,13 @@ public partial class ABLineStep4 : ABLineWizardStep
             // plots of 5 m with 1 m alleys and a 2 m stack alley gives 26 m.
             double stackLength = ((plotDimensions.Length + plotDimensions.AlleyLength) * config.PlotsPerStack) + config.StackAlleyLength;
             // This relies on the enum order of ABLineOrientation. Orientations strictly between
-            // WestToEast and SouthToNorth stack top-to-bottom, and the rest stack bottom-to-top.
-            double bearing = root.Orientation is > ABLineOrientation.WestToEast and < ABLineOrientation.SouthToNorth ? root.TopToBottomBearing : root.BottomToTopBearing;
+            // BottomLeftToBottomRight and BottomRightToTopRight (those starting at a top corner)
+            // stack top-to-bottom, and the rest stack bottom-to-top.
+            double bearing = root.Orientation is > ABLineOrientation.BottomLeftToBottomRight and < ABLineOrientation.BottomRightToTopRight ? root.TopToBottomBearing : root.BottomToTopBearing;
 
             for (int stackNumber = 0; stackNumber < totalStacks; stackNumber++)
             {
-                bool reverseOrientation = root.Orientation is > ABLineOrientation.WestToEast and < ABLineOrientation.SouthToNorth;
+                bool reverseOrientation = root.Orientation is > ABLineOrientation.BottomLeftToBottomRight and < ABLineOrientation.BottomRightToTopRight;
                 // The last stack takes only the ranges that are left. For example, with 10 ranges
                 // and 4 per stack, stack 2 gets 2.
                 int ranges = Math.Min(config.PlotsPerStack, mapSize.RangesDeep - (config.PlotsPerStack * stackNumber));
@@ -817,14 +818,14 @@ public partial class ABLineStep4 : ABLineWizardStep
             horizontalOffset.ConvertTo(Unit.Meter).ToDouble());
         (Parent.ACorner, Parent.BCorner) = ABLines[0].Orientation switch
         {
-            ABLineOrientation.NorthToEast => (FieldCorner.TopLeft, FieldCorner.TopRight),
-            ABLineOrientation.EastToSouth => (FieldCorner.TopRight, FieldCorner.BottomRight),
-            ABLineOrientation.SouthToWest => (FieldCorner.BottomRight, FieldCorner.BottomLeft),
-            ABLineOrientation.WestToNorth => (FieldCorner.BottomLeft, FieldCorner.TopLeft),
-            ABLineOrientation.WestToEast => (FieldCorner.BottomLeft, FieldCorner.BottomRight),
-            ABLineOrientation.EastToWest => (FieldCorner.TopRight, FieldCorner.TopLeft),
-            ABLineOrientation.NorthToSouth => (FieldCorner.TopLeft, FieldCorner.BottomLeft),
-            ABLineOrientation.SouthToNorth => (FieldCorner.BottomRight, FieldCorner.TopRight),
+            ABLineOrientation.TopLeftToTopRight => (FieldCorner.TopLeft, FieldCorner.TopRight),
+            ABLineOrientation.TopRightToBottomRight => (FieldCorner.TopRight, FieldCorner.BottomRight),
+            ABLineOrientation.BottomRightToBottomLeft => (FieldCorner.BottomRight, FieldCorner.BottomLeft),
+            ABLineOrientation.BottomLeftToTopLeft => (FieldCorner.BottomLeft, FieldCorner.TopLeft),
+            ABLineOrientation.BottomLeftToBottomRight => (FieldCorner.BottomLeft, FieldCorner.BottomRight),
+            ABLineOrientation.TopRightToTopLeft => (FieldCorner.TopRight, FieldCorner.TopLeft),
+            ABLineOrientation.TopLeftToBottomLeft => (FieldCorner.TopLeft, FieldCorner.BottomLeft),
+            ABLineOrientation.BottomRightToTopRight => (FieldCorner.BottomRight, FieldCorner.TopRight),
             _ => throw new ArgumentOutOfRangeException()
         };
 
@@ -849,28 +850,28 @@ public partial class ABLineStep4 : ABLineWizardStep
         // same half alley. For example, a 1 m alley moves A 0.5 m back.
         switch (orientation)
         {
-            case ABLineOrientation.EastToSouth:
+            case ABLineOrientation.TopRightToBottomRight:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 180) % 360, plotOffset / 2), bPoint);
                 break;
-            case ABLineOrientation.EastToWest:
+            case ABLineOrientation.TopRightToTopLeft:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 90) % 360, plotOffset / 2), GeoMath.GetDestinationCoordinate(bPoint, (heading + 90) % 360, plotOffset / 2));
                 break;
-            case ABLineOrientation.SouthToWest:
+            case ABLineOrientation.BottomRightToBottomLeft:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 270) % 360, plotOffset / 2), GeoMath.GetDestinationCoordinate(bPoint, (heading + 270) % 360, plotOffset / 2));
                 break;
-            case ABLineOrientation.WestToEast:
+            case ABLineOrientation.BottomLeftToBottomRight:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 90) % 360, plotOffset / 2), GeoMath.GetDestinationCoordinate(bPoint, (heading + 90) % 360, plotOffset / 2));
                 break;
-            case ABLineOrientation.WestToNorth:
+            case ABLineOrientation.BottomLeftToTopLeft:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 180) % 360, plotOffset / 2), bPoint);
                 break;
-            case ABLineOrientation.NorthToEast:
+            case ABLineOrientation.TopLeftToTopRight:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 270) % 360, plotOffset / 2), GeoMath.GetDestinationCoordinate(bPoint, (heading + 270) % 360, plotOffset / 2));
                 break;
-            case ABLineOrientation.SouthToNorth:
+            case ABLineOrientation.BottomRightToTopRight:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 180) % 360, plotOffset / 2), bPoint);
                 break;
-            case ABLineOrientation.NorthToSouth:
+            case ABLineOrientation.TopLeftToBottomLeft:
                 (aPoint, bPoint) = (GeoMath.GetDestinationCoordinate(aPoint, (heading + 180) % 360, plotOffset / 2), bPoint);
                 break;
             default:
@@ -886,9 +887,9 @@ public partial class ABLineStep4 : ABLineWizardStep
             // Fixed offset of half a row, otherwise the lateral distance is wrong
             (aPoint, bPoint) = (orientation) switch
             {
-                ABLineOrientation.WestToNorth or ABLineOrientation.WestToEast or ABLineOrientation.NorthToSouth or ABLineOrientation.NorthToEast =>
+                ABLineOrientation.BottomLeftToTopLeft or ABLineOrientation.BottomLeftToBottomRight or ABLineOrientation.TopLeftToBottomLeft or ABLineOrientation.TopLeftToTopRight =>
                     (GeoMath.GetDestinationCoordinate(aPoint, field.RightToLeftBearing, dimensions.RowWidth / 2), GeoMath.GetDestinationCoordinate(bPoint, field.RightToLeftBearing, dimensions.RowWidth / 2)),
-                ABLineOrientation.EastToWest or ABLineOrientation.EastToSouth or ABLineOrientation.SouthToNorth or ABLineOrientation.SouthToWest =>
+                ABLineOrientation.TopRightToTopLeft or ABLineOrientation.TopRightToBottomRight or ABLineOrientation.BottomRightToTopRight or ABLineOrientation.BottomRightToBottomLeft =>
                     (GeoMath.GetDestinationCoordinate(aPoint, field.LeftToRightBearing, dimensions.RowWidth / 2), GeoMath.GetDestinationCoordinate(bPoint, field.LeftToRightBearing, dimensions.RowWidth / 2)),
                 _ => throw new ArgumentOutOfRangeException(nameof(orientation), orientation, null)
             };
@@ -899,15 +900,15 @@ public partial class ABLineStep4 : ABLineWizardStep
 
         (aPoint, bPoint) = orientation switch
         {
-            ABLineOrientation.NorthToEast => (GeoMath.GetDestinationCoordinate(aPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), GeoMath.GetDestinationCoordinate(bPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers)),
-            ABLineOrientation.EastToSouth => (aPoint, bPoint),
-            ABLineOrientation.SouthToWest => (GeoMath.GetDestinationCoordinate(aPoint, attached.TopToBottomBearing, dimensions.Length), GeoMath.GetDestinationCoordinate(bPoint, attached.TopToBottomBearing, dimensions.Length)),
-            ABLineOrientation.WestToNorth => (aPoint, bPoint),
-            ABLineOrientation.WestToEast => (GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(aPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), attached.TopToBottomBearing, dimensions.Length),
+            ABLineOrientation.TopLeftToTopRight => (GeoMath.GetDestinationCoordinate(aPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), GeoMath.GetDestinationCoordinate(bPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers)),
+            ABLineOrientation.TopRightToBottomRight => (aPoint, bPoint),
+            ABLineOrientation.BottomRightToBottomLeft => (GeoMath.GetDestinationCoordinate(aPoint, attached.TopToBottomBearing, dimensions.Length), GeoMath.GetDestinationCoordinate(bPoint, attached.TopToBottomBearing, dimensions.Length)),
+            ABLineOrientation.BottomLeftToTopLeft => (aPoint, bPoint),
+            ABLineOrientation.BottomLeftToBottomRight => (GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(aPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), attached.TopToBottomBearing, dimensions.Length),
                 GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(bPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), attached.TopToBottomBearing, dimensions.Length)),
-            ABLineOrientation.NorthToSouth => (GeoMath.GetDestinationCoordinate(aPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), GeoMath.GetDestinationCoordinate(bPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers)),
-            ABLineOrientation.SouthToNorth => (GeoMath.GetDestinationCoordinate(aPoint, attached.LeftToRightBearing, dimensions.Width * GnssDevice.TotalObservers), GeoMath.GetDestinationCoordinate(bPoint, attached.LeftToRightBearing, dimensions.Width * GnssDevice.TotalObservers)),
-            ABLineOrientation.EastToWest => (aPoint, bPoint),
+            ABLineOrientation.TopLeftToBottomLeft => (GeoMath.GetDestinationCoordinate(aPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers), GeoMath.GetDestinationCoordinate(bPoint, attached.RightToLeftBearing, dimensions.Width * GnssDevice.TotalObservers)),
+            ABLineOrientation.BottomRightToTopRight => (GeoMath.GetDestinationCoordinate(aPoint, attached.LeftToRightBearing, dimensions.Width * GnssDevice.TotalObservers), GeoMath.GetDestinationCoordinate(bPoint, attached.LeftToRightBearing, dimensions.Width * GnssDevice.TotalObservers)),
+            ABLineOrientation.TopRightToTopLeft => (aPoint, bPoint),
             _ => throw new ArgumentOutOfRangeException()
         };
 
@@ -1171,28 +1172,28 @@ public partial class ABLineStep4 : ABLineWizardStep
         {
             cornerPointA = FieldCreator!.Regions[0].TopLeft;
             cornerPointB = FieldCreator.Regions[0].BottomLeft;
-            orientation = ABLineOrientation.NorthToSouth;
+            orientation = ABLineOrientation.TopLeftToBottomLeft;
             heading = FieldCreator.Regions[0].ABLine.TopToBottomBearing;
         }
         else if (IsTopRight)
         {
             cornerPointA = FieldCreator!.Regions[0].TopRight;
             cornerPointB = FieldCreator.Regions[0].BottomRight;
-            orientation = ABLineOrientation.EastToSouth;
+            orientation = ABLineOrientation.TopRightToBottomRight;
             heading = FieldCreator.Regions[0].ABLine.TopToBottomBearing;
         }
         else if (IsBottomLeft)
         {
             cornerPointA = FieldCreator!.Regions[0].BottomLeft;
             cornerPointB = FieldCreator.Regions[0].TopLeft;
-            orientation = ABLineOrientation.WestToNorth;
+            orientation = ABLineOrientation.BottomLeftToTopLeft;
             heading = FieldCreator.Regions[0].ABLine.BottomToTopBearing;
         }
         else
         {
             cornerPointA = FieldCreator!.Regions[0].BottomRight;
             cornerPointB = FieldCreator.Regions[0].TopRight;
-            orientation = ABLineOrientation.SouthToNorth;
+            orientation = ABLineOrientation.BottomRightToTopRight;
             heading = FieldCreator.Regions[0].ABLine.BottomToTopBearing;
         }
 
@@ -1213,7 +1214,7 @@ public partial class ABLineStep4 : ABLineWizardStep
         GeoDistance crossTrackError = GeoMath.GetCrossTrackError(FieldCreator.Regions[0].BottomLeft, FieldCreator.Regions[0].TopLeft, bLine.Regions[0].BottomLeft);
 
         bool isSouth = IsBottomLeft || IsBottomRight;
-        bool wasSouth = _fieldOrientation is ABLineOrientation.WestToNorth or ABLineOrientation.WestToEast or ABLineOrientation.SouthToNorth or ABLineOrientation.SouthToWest;
+        bool wasSouth = _fieldOrientation is ABLineOrientation.BottomLeftToTopLeft or ABLineOrientation.BottomLeftToBottomRight or ABLineOrientation.BottomRightToTopRight or ABLineOrientation.BottomRightToBottomLeft;
 
         // When the new A corner is on the other end from the captured orientation, the last
         // region's edge is used, because the field length runs over all stacked regions.

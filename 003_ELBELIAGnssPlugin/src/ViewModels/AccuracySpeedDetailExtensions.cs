@@ -20,10 +20,10 @@ public static class AccuracySpeedDetailExtensions
     /// </summary>
     public static void UpdateBasedOnFix(IAccuracySpeedDetail vm, FixType fixType, FixQuality fixQuality)
     {
-        // A 3D fix or any Invalid quality is shown as an inaccurate fix in red, with the caption
-        // replaced and the formatted fix type and quality joined by a space, for example "3D
-        // Invalid".
-        if (fixType == FixType.Fix3D || fixQuality == FixQuality.Invalid)
+        // An unknown fix type or any Invalid quality is shown as an inaccurate fix in red, with the
+        // caption replaced and the formatted fix type and quality joined by a space, for example
+        // "Unknown Invalid".
+        if (fixType == FixType.Unknown || fixQuality == FixQuality.Invalid)
         {
             vm.AccuracyDetailCaption = Resources.Inaccurate_Fix_Detected;
             var fixTypeStringValueProvider = new FixTypePropertyFormatter();
@@ -42,7 +42,7 @@ public static class AccuracySpeedDetailExtensions
             vm.AccuracyDetailCaption = Resources.Fix;
             switch (fixType)
             {
-                case FixType.Fix2D:
+                case FixType.TwoDimensional:
                     switch (fixQuality)
                     {
                         case FixQuality.Invalid:
@@ -56,13 +56,13 @@ public static class AccuracySpeedDetailExtensions
                             vm.AccuracyDetailBorderBrush = Brushes.Black;
                             break;
                         case FixQuality.DGPS:
-                        case FixQuality.TerrestrialBaseStation:
+                        case FixQuality.WAAS:
                             vm.AccuracyDetail = "DGPS";
                             vm.AccuracyDetailBrush = Brushes.ForestGreen;
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             break;
                         case FixQuality.PPS:
-                        case FixQuality.Estimated:
+                        case FixQuality.DeadReckoning:
                         case FixQuality.Manual:
                         case FixQuality.Simulation:
                             vm.AccuracyDetailBrush = Brushes.Black;
@@ -71,12 +71,12 @@ public static class AccuracySpeedDetailExtensions
                             // member changes the text on screen.
                             vm.AccuracyDetail = fixQuality.ToString();
                             break;
-                        case FixQuality.RTK:
+                        case FixQuality.RTKFloat:
                             vm.AccuracyDetailBrush = Brushes.DeepSkyBlue;
                             vm.AccuracyDetailBorderBrush = Brushes.Black;
                             vm.AccuracyDetail = fixQuality.ToString();
                             break;
-                        case FixQuality.FixedRTK:
+                        case FixQuality.RTK:
                             vm.AccuracyDetailBrush = Brushes.DodgerBlue;
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             vm.AccuracyDetail = fixQuality.ToString();
@@ -86,12 +86,12 @@ public static class AccuracySpeedDetailExtensions
                             throw new ArgumentOutOfRangeException();
                     }
                     break;
-                case FixType.Fix3D:
+                case FixType.Unknown:
                     vm.AccuracyDetailBrush = Brushes.DarkOrange;
                     vm.AccuracyDetail = fixQuality.ToString();
                     vm.AccuracyDetailBorderBrush = Brushes.Black;
                     break;
-                case FixType.Fix3Ddiff:
+                case FixType.ThreeDimensional:
                     switch (fixQuality)
                     {
                         case FixQuality.Invalid:
@@ -105,25 +105,25 @@ public static class AccuracySpeedDetailExtensions
                             vm.AccuracyDetailBorderBrush = Brushes.Black;
                             break;
                         case FixQuality.DGPS:
-                        case FixQuality.TerrestrialBaseStation:
+                        case FixQuality.WAAS:
                             vm.AccuracyDetail = "DGPS";
                             vm.AccuracyDetailBrush = Brushes.ForestGreen;
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             break;
                         case FixQuality.PPS:
-                        case FixQuality.Estimated:
+                        case FixQuality.DeadReckoning:
                         case FixQuality.Manual:
                         case FixQuality.Simulation:
                             vm.AccuracyDetailBrush = Brushes.Black;
                             vm.AccuracyDetail = fixQuality.ToString();
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             break;
-                        case FixQuality.RTK:
+                        case FixQuality.RTKFloat:
                             vm.AccuracyDetailBrush = Brushes.DeepSkyBlue;
                             vm.AccuracyDetailBorderBrush = Brushes.Black;
                             vm.AccuracyDetail = fixQuality.ToString();
                             break;
-                        case FixQuality.FixedRTK:
+                        case FixQuality.RTK:
                             vm.AccuracyDetailBrush = Brushes.DodgerBlue;
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             vm.AccuracyDetail = fixQuality.ToString();
@@ -132,7 +132,7 @@ public static class AccuracySpeedDetailExtensions
                             throw new ArgumentOutOfRangeException();
                     }
                     break;
-                case FixType.NoFix:
+                case FixType.NotAvailable:
                     switch (fixQuality)
                     {
                         case FixQuality.Invalid:
@@ -146,25 +146,25 @@ public static class AccuracySpeedDetailExtensions
                             vm.AccuracyDetailBorderBrush = Brushes.Black;
                             break;
                         case FixQuality.DGPS:
-                        case FixQuality.TerrestrialBaseStation:
+                        case FixQuality.WAAS:
                             vm.AccuracyDetail = "DGPS";
                             vm.AccuracyDetailBrush = Brushes.ForestGreen;
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             break;
                         case FixQuality.PPS:
-                        case FixQuality.Estimated:
+                        case FixQuality.DeadReckoning:
                         case FixQuality.Manual:
                         case FixQuality.Simulation:
                             vm.AccuracyDetailBrush = Brushes.Black;
                             vm.AccuracyDetail = fixQuality.ToString();
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             break;
-                        case FixQuality.RTK:
+                        case FixQuality.RTKFloat:
                             vm.AccuracyDetailBrush = Brushes.DeepSkyBlue;
                             vm.AccuracyDetailBorderBrush = Brushes.Black;
                             vm.AccuracyDetail = fixQuality.ToString();
                             break;
-                        case FixQuality.FixedRTK:
+                        case FixQuality.RTK:
                             vm.AccuracyDetailBrush = Brushes.DodgerBlue;
                             vm.AccuracyDetailBorderBrush = Brushes.White;
                             vm.AccuracyDetail = fixQuality.ToString();
@@ -215,7 +215,7 @@ public static class AccuracySpeedDetailExtensions
         // checks are skipped.
         if (position == null ||
             module.FixQuality == FixQuality.Invalid ||
-            module.FixType == FixType.Fix2D)
+            module.FixType == FixType.TwoDimensional)
         {
             UpdateBasedOnFix(vm, module.FixType, module.FixQuality);
             return;

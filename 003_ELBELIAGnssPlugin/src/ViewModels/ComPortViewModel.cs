@@ -11,7 +11,6 @@ using JS.Common.IO.Ports;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using AsyncAwaitBestPractices;
-using DorneBex.Mvvm;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels
 {

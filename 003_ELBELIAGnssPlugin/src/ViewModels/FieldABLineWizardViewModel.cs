@@ -86,9 +86,9 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 
         public bool IsManualAPoint { get; set; }
 
-        public PlotDimension? PlotDimensions { get; set; }
+        public PlotDimension PlotDimensions { get; set; }
 
-        public StackedPlotsConfiguration? StackedPlotsConfiguration { get; set; }
+        public StackedPlotsConfiguration StackedPlotsConfiguration { get; set; }
 
         public Task Hide()
         {
@@ -200,14 +200,14 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             // outside these eight throws before ACorner or BCorner are changed.
             var (aCorner, bCorner) = abLine.Orientation switch
             {
-                ABLineOrientation.NorthEast => (FieldCorner.BottomLeft, FieldCorner.TopLeft),
-                ABLineOrientation.EastSouth => (FieldCorner.TopLeft, FieldCorner.TopRight),
-                ABLineOrientation.SouthWest => (FieldCorner.TopRight, FieldCorner.BottomRight),
-                ABLineOrientation.WestNorth => (FieldCorner.BottomRight, FieldCorner.BottomLeft),
-                ABLineOrientation.EastNorth => (FieldCorner.BottomLeft, FieldCorner.BottomRight),
-                ABLineOrientation.NorthWest => (FieldCorner.BottomRight, FieldCorner.TopRight),
-                ABLineOrientation.WestSouth => (FieldCorner.TopRight, FieldCorner.TopLeft),
-                ABLineOrientation.SouthEast => (FieldCorner.TopLeft, FieldCorner.BottomLeft),
+                ABLineOrientation.BottomLeftToTopLeft => (FieldCorner.BottomLeft, FieldCorner.TopLeft),
+                ABLineOrientation.TopLeftToTopRight => (FieldCorner.TopLeft, FieldCorner.TopRight),
+                ABLineOrientation.TopRightToBottomRight => (FieldCorner.TopRight, FieldCorner.BottomRight),
+                ABLineOrientation.BottomRightToBottomLeft => (FieldCorner.BottomRight, FieldCorner.BottomLeft),
+                ABLineOrientation.BottomLeftToBottomRight => (FieldCorner.BottomLeft, FieldCorner.BottomRight),
+                ABLineOrientation.BottomRightToTopRight => (FieldCorner.BottomRight, FieldCorner.TopRight),
+                ABLineOrientation.TopRightToTopLeft => (FieldCorner.TopRight, FieldCorner.TopLeft),
+                ABLineOrientation.TopLeftToBottomLeft => (FieldCorner.TopLeft, FieldCorner.BottomLeft),
                 _ => throw new ArgumentOutOfRangeException(nameof(abLine.Orientation)),
             };
 

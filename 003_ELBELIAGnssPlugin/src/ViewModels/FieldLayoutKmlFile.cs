@@ -2,8 +2,6 @@ using System.IO;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
-using ELBELIA.Plugins.ViewModels;
-using ELBELIA.Plugins.ViewModels.Status;
 using GARRINIX.Geometry;
 using Newtonsoft.Json;
 using SharpKml.Base;
@@ -11,7 +9,6 @@ using SharpKml.Dom;
 using SharpKml.Engine;
 using CoordinateCollection = SharpKml.Dom.CoordinateCollection;
 using Document = SharpKml.Dom.Document;
-using Point = DorneBex.Gis.Geometry.Point;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels;
 

@@ -72,7 +72,7 @@ public partial class FieldLayoutSelectionViewModel : ABLineWizardStep
     /// </summary>
     /// <param name="oldValue">Previous SelectedItem</param>
     /// <param name="newValue">New SelectedItem</param>
-    private void OnSelectedItemChanging(FieldLayoutViewModel oldValue, FieldLayoutViewModel newValue)
+    partial void OnSelectedItemChanging(FieldLayoutViewModel oldValue, FieldLayoutViewModel newValue)
     {
         // Clears the flag on the old item only when selection actually moves, so reselecting the
         // same item keeps it marked.
@@ -85,7 +85,7 @@ public partial class FieldLayoutSelectionViewModel : ABLineWizardStep
     /// Method triggered when <see cref="SelectedItem"/> changes.
     /// </summary>
     /// <param name="value">New SelectedItem</param>
-    private void OnSelectedItemChanged(FieldLayoutViewModel value)
+    partial void OnSelectedItemChanged(FieldLayoutViewModel value)
     {
         // Update newly selected item.
         if (value != null)
@@ -183,14 +183,14 @@ public partial class FieldLayoutSelectionViewModel : ABLineWizardStep
         Parent.BPoint = SelectedItem.FieldCreator!.FieldABLines.First().PointB;
         (FieldCorner ACorner, FieldCorner BCorner) = (SelectedItem.FieldCreator!.FieldABLines.First().Orientation) switch
         {
-            ABLineOrientation.North => (FieldCorner.BottomLeft, FieldCorner.TopLeft),
-            ABLineOrientation.NorthEast => (FieldCorner.TopLeft, FieldCorner.TopRight),
-            ABLineOrientation.East => (FieldCorner.TopRight, FieldCorner.BottomRight),
-            ABLineOrientation.SouthEast => (FieldCorner.BottomRight, FieldCorner.BottomLeft),
-            ABLineOrientation.West => (FieldCorner.BottomLeft, FieldCorner.BottomRight),
-            ABLineOrientation.SouthWest => (FieldCorner.BottomRight, FieldCorner.TopRight),
-            ABLineOrientation.NorthWest => (FieldCorner.TopRight, FieldCorner.TopLeft),
-            ABLineOrientation.South => (FieldCorner.TopLeft, FieldCorner.BottomLeft),
+            ABLineOrientation.BottomLeftToTopLeft => (FieldCorner.BottomLeft, FieldCorner.TopLeft),
+            ABLineOrientation.TopLeftToTopRight => (FieldCorner.TopLeft, FieldCorner.TopRight),
+            ABLineOrientation.TopRightToBottomRight => (FieldCorner.TopRight, FieldCorner.BottomRight),
+            ABLineOrientation.BottomRightToBottomLeft => (FieldCorner.BottomRight, FieldCorner.BottomLeft),
+            ABLineOrientation.BottomLeftToBottomRight => (FieldCorner.BottomLeft, FieldCorner.BottomRight),
+            ABLineOrientation.BottomRightToTopRight => (FieldCorner.BottomRight, FieldCorner.TopRight),
+            ABLineOrientation.TopRightToTopLeft => (FieldCorner.TopRight, FieldCorner.TopLeft),
+            ABLineOrientation.TopLeftToBottomLeft => (FieldCorner.TopLeft, FieldCorner.BottomLeft),
             _ => throw new ArgumentOutOfRangeException()
         };
         Parent.ACorner = ACorner;

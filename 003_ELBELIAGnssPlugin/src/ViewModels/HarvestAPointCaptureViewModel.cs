@@ -16,7 +16,6 @@ using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using Timer = System.Threading.Timer;
-using DorneBex.Mvvm;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels;
 
@@ -125,7 +124,7 @@ public partial class HarvestAPointCaptureViewModel
     || _plugin.GnssModule.Position is null
       ? null
       : _formatter.GetValueAsString(
-        _plugin.GnssModule.Position.GetDistance(
+        _plugin.GnssModule.Position.DistanceTo(
           AveragedPosition),
         DevicePropertyFormatter.DisplayUnits);
 

@@ -37,7 +37,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
     {
       // Capturing an AB line is rejected for both mark patterns; the message is set here so the
       // failure screen has text to show.
-      if (CaptureAbLineInHarvest && NavigationDirection is NavigationDirection.MarkPatternA or NavigationDirection.MarkPatternB)
+      if (CaptureAbLineInHarvest && NavigationDirection is ELBELIA.Alta.Navigation.NavigationDirection.MarkPatternA or ELBELIA.Alta.Navigation.NavigationDirection.MarkPatternB)
       {
         ErrorMessage = Resources.Warning__Cannot_capture_AB_line_with_horizontal_navigator_pattern_;
         return HarvestAbLineCaptureSetupStep.Failure;

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using ELBELIA.Alta.ViewModels.Maps;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels
 {

@@ -46,7 +46,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 				Latitude = parent.APoint.Y;
 				Longitude = parent.APoint.X;
 			}
-			else if (((IGnssPositionProcessor)GnssDevice.GnssModule).Position is { } gnssPosition)
+			else if (GnssDevice.GnssModule.Position is { } gnssPosition)
 			{
 				Latitude = gnssPosition.Latitude;
 				Longitude = gnssPosition.Longitude;

@@ -35,13 +35,13 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 			// The bearing is prefilled only when there is a fix more than half a metre from the A
 			// point; closer fixes give an unreliable direction, and otherwise the bearing stays
 			// zero.
-			if (((IGnssPositionProcessor)GnssDevice.GnssModule).Position != null)
+			if (GnssDevice.GnssModule.Position != null)
 			{
-				if (GeoMath.GetDistance((Point2D)((IGnssPositionProcessor)GnssDevice.GnssModule).Position, Parent.APoint).Meters > 0.5)
+				if (GeoMath.GetDistance((Point2D)GnssDevice.GnssModule.Position, Parent.APoint).Meters > 0.5)
 				{
 					// Bearing from A toward the current fix, reduced modulo 360 and rounded to one
 					// decimal through decimal, for example 372.46 becomes 12.5.
-					_bearing = Convert.ToDouble(Math.Round(Convert.ToDecimal(GeoMath.GetBearing(Parent.APoint, (Point2D)((IGnssPositionProcessor)GnssDevice.GnssModule).Position) % 360.0), 1));
+					_bearing = Convert.ToDouble(Math.Round(Convert.ToDecimal(GeoMath.GetBearing(Parent.APoint, (Point2D)GnssDevice.GnssModule.Position) % 360.0), 1));
 				}
 			}
 
@@ -86,8 +86,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 			double distance = isVertical ? (Parent.PlotDimensions.Length + Parent.PlotDimensions.AlleyLength) * mapInfo.MapSize.RangesDeep : Parent.PlotDimensions.RowWidth * mapInfo.MapSize.RowsWide * Parent.PlotDimensions.RowsPerPlot;
 			Parent.BPoint = GeoMath.GetDestinationCoordinate(Parent.APoint, Bearing, distance);
 
-			// Tells the next step that B was computed from a bearing and distance, not measured.
-			await Parent.LoadStep(new ABLineStep4(this, Parent, _applicationSettingsManager, _mapStorageAccess, _viewFactory, _viewModelLocator, _loggerFactory, isManualCalc: true));
+			// B comes from A by bearing and distance; the receiver offsets apply as after a captured B (step 4 turns them off for a manual A).
+			await Parent.LoadStep(new ABLineStep4(this, Parent, _applicationSettingsManager, _mapStorageAccess, _viewFactory, _viewModelLocator, _loggerFactory, applyGnssOffsets: true));
 		}
 	}
 }

@@ -241,7 +241,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 			{ brush = AlternatingBrush; }
 
 			var sb = new StringBuilder();
-			foreach (RawNmeaString nmea in e.NmeaStrings)
+			foreach (string nmea in e.NmeaStrings)
 			{
 				// Decide if we want to prepend a timestamp
 				var timeStamp = string.Empty;
@@ -261,7 +261,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 					List<byte> originalBytes = new List<byte>();
 					// The device's raw bytes are dumped when present, and the narrowed sentence
 					// chars are dumped otherwise.
-					if (!e.RawData.IsEmpty)
+					if (e.RawData is { Length: > 0 })
 					{ originalBytes = new List<byte>(e.RawData.ToArray()); }
 					else
 					{ originalBytes.AddRange(rawBytes); }
@@ -286,21 +286,21 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 		/// </summary>
 		private async Task<int> GetMaximumAllowedUIUpdateTime()
 		{
-			var rate = ReceiverUpdateRates.Unknown;
+			var rate = ReceiverUpdateRates.Zero;
 			if (_receiver is HemisphereReceiver hemisphereReceiver)
 			{
 				var targetRate = hemisphereReceiver.TargetUpdateRate;
-				// A Hemisphere target rate of OneHertz is ignored here, so the estimated rate
+				// A Hemisphere target rate of One (1 Hz) is ignored here, so the estimated rate
 				// decides instead.
-				if (targetRate != ReceiverUpdateRates.Unknown && targetRate != ReceiverUpdateRates.OneHertz)
+				if (targetRate != ReceiverUpdateRates.Zero && targetRate != ReceiverUpdateRates.One)
 				{ rate = hemisphereReceiver.TargetUpdateRate; }
 			}
 
-			if (rate == ReceiverUpdateRates.Unknown && _receiver != null)
+			if (rate == ReceiverUpdateRates.Zero && _receiver != null)
 			{
 				rate = _receiver.EstimatedUpdateRate;
-				if (rate == ReceiverUpdateRates.Unknown)
-				{ rate = ReceiverUpdateRates.OneHertz; }
+				if (rate == ReceiverUpdateRates.Zero)
+				{ rate = ReceiverUpdateRates.One; }
 			}
 			else if (_receiver == null && await GetNmeaDevice() is not null)
 			{
@@ -523,7 +523,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 		{
 			// Raw bytes are logged as hex when present, and otherwise the parsed sentences are
 			// logged one per line.
-			var data = !e.RawData.IsEmpty ? Convert.ToHexString(e.RawData.Span) : e.NmeaStrings?.Aggregate(string.Empty, (accumulator, rawNmea) => accumulator + (string)rawNmea + Environment.NewLine) ?? string.Empty;
+			var data = e.RawData is { Length: > 0 } ? Convert.ToHexString(e.RawData) : e.NmeaStrings?.Aggregate(string.Empty, (accumulator, rawNmea) => accumulator + (string)rawNmea + Environment.NewLine) ?? string.Empty;
 			if (e.Message != null)
 			{ Logger.LogDebug("PARSE FAIL MESSAGE: {Message}", e.Message); }
 
@@ -544,7 +544,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 				if (ShowTimestamps)
 				{ timeStamp = $"{DateTime.UtcNow:HH:mm:ss.fff} "; }
 
-				var dataText = " [" + (!IsBinary(e.Data.Span) ? Encoding.UTF8.GetString(e.Data.Span) : Convert.ToHexString(e.Data.Span)) + "]";
+				var dataText = " [" + (!IsBinary(e.Data) ? Encoding.UTF8.GetString(e.Data) : Convert.ToHexString(e.Data)) + "]";
 				AppendText($"{timeStamp}{e.Message}{dataText}", "#9932CC");
 			}
 		}
@@ -765,8 +765,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 			if (IsVisible)
 			{
 				// On a screen display binary data more isn't shown, so we don't need to bother encoding strings
-				if (IsBinary(e.RawData.Span))
-				{ AppendText(Convert.ToHexString(e.RawData.Span) + Environment.NewLine, "#0000FF"); }
+				if (IsBinary(e.RawData))
+				{ AppendText(Convert.ToHexString(e.RawData) + Environment.NewLine, "#0000FF"); }
 				else
 				{ DisplayNmeaData(e, overrideIsRunning: true, brush: "#0000FF"); }
 			}

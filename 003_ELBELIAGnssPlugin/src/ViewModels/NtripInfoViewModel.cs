@@ -48,7 +48,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 
         public NmeaConsoleViewModel ConsoleViewModel => this._consoleViewModel ??= new NmeaConsoleViewModel(this._dispatcher, this._loggerFactory.CreateLogger<NmeaConsoleViewModel>());
 
-        public bool IsNtripApplied => this.NtripState == NtripState.Applied;
+        public bool IsNtripApplied => this.NtripState == NtripState.CorrectionsApplied;
 
         public bool IsNtripConnecting => this.NtripState == NtripState.Connecting;
 
@@ -59,8 +59,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         /// </summary>
         public bool IsNtripEnabled => this.NtripController?.State switch
         {
-            null or NtripState.NotApplicable => false,
-            NtripState.Disconnected or NtripState.Connecting or NtripState.Applied => true,
+            null or NtripState.Inactive => false,
+            NtripState.Disconnected or NtripState.Connecting or NtripState.CorrectionsApplied => true,
             _ => throw new ArgumentOutOfRangeException()
         };
 
@@ -87,12 +87,12 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         public GnssNtripManager NtripManager => this._plugin?.GnssModule.NtripManager;
 
         /// <summary>
-        /// NotApplicable whenever NTRIP is disabled or there is no controller, so the three Is*
+        /// Inactive whenever NTRIP is disabled or there is no controller, so the three Is*
         /// flags are all false then.
         /// </summary>
         public NtripState NtripState => this.IsNtripEnabled && this.NtripController is not null
             ? this.NtripController.State
-            : NtripState.NotApplicable;
+            : NtripState.Inactive;
 
         /// <summary>
         /// A receiver exposes its NMEA processor; a device that is itself a processor is used
@@ -197,7 +197,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 return;
             }
 
-            this.ConsoleViewModel.AppendText($"{item.Item1:HH:mm:ss.fff} {item.Item3}{Environment.NewLine}", this.ToColor(item.Item2), autoScrollToEnd: true, lagAppend: lagAppend);
+            this.ConsoleViewModel.AppendText($"{item.Item1:HH:mm:ss.fff} {item.Item3}{Environment.NewLine}", this.ToColor(item.Item2), invalidateScroll: true, lagAppend: lagAppend);
         }
 
         private IGnssReceiver GetReceiver() => this._plugin?.GnssModule.GnssDevice as IGnssReceiver;
@@ -235,7 +235,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             {
                 // Sentences are matched on the GNS and GGA codes. GNS gives both age and mode, GGA
                 // only the age.
-                var span = nmeaString.GetComponents().Talker;
+                var span = NmeaString.GetMessage(nmeaString).AsSpan();
                 if (span.SequenceEqual("GNS".AsSpan()))
                 {
                     if (NmeaString.TryParseString(nmeaString, out NmeaStringGns result))
@@ -289,15 +289,15 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         {
             switch (level)
             {
-                case LogLevel.Connected:
+                case LogLevel.Info:
                     return "#004D40";
-                case LogLevel.ConnectedToVrs:
+                case LogLevel.Warn:
                     return "#483D8B";
-                case LogLevel.FetchingSourceTable:
+                case LogLevel.AdvancedDebug:
                     return "#FFAC00";
                 case LogLevel.Error:
                     return "#F44336";
-                case LogLevel.Exception:
+                case LogLevel.Fatal:
                     return "#FF0000";
                 case LogLevel.Debug:
                     return "#2F4F4F";
@@ -324,7 +324,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                     if (this.NtripController.StartNtripConfiguration is not null)
                     {
                         // sends the correct command to the device
-                        await this.NtripController.StartNtripConfiguration.StartButtonParameter.Actions.First().Action(this.GetReceiver());
+                        this.NtripController.StartNtripConfiguration.StartButtonParameter.Actions.First().Action(this.GetReceiver());
                     }
                     else
                     {

@@ -170,10 +170,10 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
                     return;
                 }
 
-                DorneBex.Gis.Ntrip.NtripSourceTable? sourceTable;
+                GARRINIX.Ntrip.NtripSourceTable? sourceTable;
                 try
                 {
-                    sourceTable = await NtripSourceTable.Fetch(address.ToString(), Port, _socketProvider,
+                    sourceTable = NtripSourceTable.Fetch(address.GetAddressBytes(), Port, _socketProvider,
                         _loggerFactory.CreateLogger<NtripSourceTable>());
                 }
                 catch (Exception ex)
@@ -242,9 +242,9 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
     private void NtripControllerOnConnectionStateChanged(object sender,
         NtripConnectionStateChangedEventArgs ntripConnectionStateChangedEventArgs)
     {
-        // Every state other than Streaming shows as disabled. The success toast appears only when
-        // the new state is Streaming.
-        NtripEnabled = ntripConnectionStateChangedEventArgs.NewState == NtripConnectionState.Streaming;
+        // Every state other than Connected shows as disabled. The success toast appears only when
+        // the new state is Connected.
+        NtripEnabled = ntripConnectionStateChangedEventArgs.NewState == NtripConnectionState.Connected;
         if (NtripEnabled)
         {
             var message = Properties.Resources.NtripSetupViewModel_NtripControllerOnConnectionStateChanged_NTRIP_connected_successfully_;
@@ -342,7 +342,7 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
             var gnssNtripManager = _plugin.GnssModule.NtripManager;
             // The branch follows the manager's live connection state rather than NtripEnabled. The
             // outcome therefore does not depend on the UI having received the last state event.
-            if (gnssNtripManager.ConnectionState == NtripConnectionState.Streaming)
+            if (gnssNtripManager.ConnectionState == NtripConnectionState.Connected)
             {
                 gnssNtripManager.Disconnect();
             }
@@ -461,7 +461,7 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
         PullSettings();
         // The initial state is read directly, because the event subscribed to below reports only
         // later changes.
-        NtripEnabled = _ntripManager.ConnectionState == NtripConnectionState.Streaming;
+        NtripEnabled = _ntripManager.ConnectionState == NtripConnectionState.Connected;
         _ntripManager.ConnectionStateChanged += NtripControllerOnConnectionStateChanged;
         // Runs after PullSettings so that errors show for the loaded values straight away, not
         // only after the user edits them.

@@ -97,7 +97,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 {
                     // The toggle is offered when an additional trip action is set, or when
                     // tracking is already on so the operator can turn it off.
-                    ShowTripTrackingToggleButton = polAttachment.AdditionalTripAction != PlotCollectionMode.None || FieldObserver.TripTrackingEnabled;
+                    ShowTripTrackingToggleButton = polAttachment.AdditionalTripAction != AdditionalTripAction.None || FieldObserver.TripTrackingEnabled;
                     polAttachment.AttachedParent.CollectionEnabledChanged += OnCollectionEnableChanged;
                 }
                 else
@@ -413,7 +413,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                     // Navigation is measured from the position after the manager applies its
                     // offset, not from the raw GNSS fix. A null result skips this update and
                     // leaves the previous values shown.
-                    var offsetPos = _gnssAttachment.Manager.ApplyOffset(position, quality: 1);
+                    var offsetPos = _gnssAttachment.Manager.ApplyOffset(position, observer: 1);
                     if (offsetPos == null)
                     {
                         return;

@@ -29,7 +29,7 @@ public partial class SatelliteData : ViewModelBase
     /// Shared by every instance, so each constructor call recentres it for all satellites; all
     /// plots must use the same canvas size.
     /// </summary>
-    private static readonly Point2D CenterPoint = new();
+    private static readonly Point2D CenterPoint = new(0, 0);
 
     [ObservableProperty] private double _azimuth;
     [ObservableProperty] private double _elevation;
@@ -70,8 +70,8 @@ public partial class SatelliteData : ViewModelBase
         {
             SatelliteStatus = idInt switch
             {
-                >= 65 and <= 96 => SatelliteStatus.GLONASSNumber,
-                _ => SatelliteStatus.GPSNumber,
+                >= 65 and <= 96 => SatelliteStatus.Glonass,
+                _ => SatelliteStatus.Gps,
             };
         }
 

@@ -1,4 +1,5 @@
 using System;
+using ELBELIA.Alta.ViewModels.Maps;
 
 namespace ELBELIA.Gnss.Plugin.ViewModels
 {

@@ -98,7 +98,7 @@ public partial class SkyPlotViewModel : LocationItemViewModel
         // Any GSV or GSA talker in the batch counts as satellite data and restarts the timer; a
         // null batch is ignored.
         if (e.NmeaStrings?.Any(msg =>
-                msg.GetComponents().Talker is var xx && (xx.SequenceEqual("GSV") || xx.SequenceEqual("GSA"))) is true)
+                NmeaString.GetMessage(msg) is var xx && (xx.SequenceEqual("GSV") || xx.SequenceEqual("GSA"))) is true)
             _msgTimer.Restart();
     }
 

@@ -58,7 +58,7 @@ public abstract partial class SpatialFieldViewModelBase<T> : ScreenViewModel<T>,
 
     private MapSize? _mapSize;
 
-    private PlotDimension? _plotDimension;
+    private PlotDimension _plotDimension;
 
     [ObservableProperty]
     private ISpatialProvider? _spatialProvider;
@@ -406,7 +406,7 @@ public abstract partial class SpatialFieldViewModelBase<T> : ScreenViewModel<T>,
         }
 
         var trackHeading = GnssDevice.GnssModule.ThresholdHeading;
-        var fixedAtSingleOffsetPosition = GnssDevice.Manager.ApplyOffset(position, LastPosition, heading: GnssDevice.GnssModule.ThresholdHeading, trueHeading: trackHeading);
+        var fixedAtSingleOffsetPosition = GnssDevice.Manager.ApplyOffset(position, LastPosition, observer: 1, thresholdHeading: GnssDevice.GnssModule.ThresholdHeading, overrideHeading: trackHeading);
         _lastOffsetPosition = fixedAtSingleOffsetPosition;
         // A single-plot map uses the offset point itself; otherwise the point is moved right of
         // the heading by half the implement width, e.g. 4 observers × 1.5 m plots / 2 = 3 m.

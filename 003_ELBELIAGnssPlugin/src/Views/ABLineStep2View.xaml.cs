@@ -13,7 +13,7 @@ namespace ELBELIA.Gnss.Plugin.Views;
 /// Interaction logic for ABLineStep2View.xaml
 /// </summary>
 [AutoView(typeof(ABLineStep2))]
-public partial class ABLineStep2View : IView<ABLineStep2>, IWinView<ABLineStep2>
+public partial class ABLineStep2View : UserControl, IView<ABLineStep2>, IWinView<ABLineStep2>
 {
     // Store the bound ViewModel
     private ABLineStep2 _boundViewModel;

@@ -13,7 +13,7 @@ namespace ELBELIA.Gnss.Plugin.Views;
 /// Interaction logic for ABLineStep3View.xaml
 /// </summary>
 [AutoView(typeof(ABLineStep3))]
-public partial class ABLineStep3View : IView<ABLineStep3>, IWinView<ABLineStep3>
+public partial class ABLineStep3View : UserControl, IView<ABLineStep3>, IWinView<ABLineStep3>
 {
     // Store the bound ViewModel
     private ABLineStep3 _boundViewModel;

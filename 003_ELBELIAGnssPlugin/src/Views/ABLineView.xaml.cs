@@ -3,11 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using ELBELIA.Gnss.Plugin.Helpers;
 using ELBELIA.Gnss.Plugin.ViewModels;
 using ELBELIA.Gnss.Plugin.Views;
 using DorneBex.Core;
-using DorneBex.Gis.Controls.Map;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
@@ -22,25 +20,25 @@ public class SignalStrengthBrushConverter : System.Windows.Data.IValueConverter
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
         // Null, or anything that is not a GnssPosition, shows the same grey as NoFix.
-        if (value is DorneBex.Gis.Positioning.GnssPosition data)
+        if (value is GARRINIX.Positioning.GnssPosition data)
         {
             switch (data.FixQuality)
             {
-                case DorneBex.Gis.Positioning.FixQuality.NoFix:
+                case GARRINIX.Positioning.FixQuality.Invalid:
                     return System.Windows.Media.Brushes.DimGray;
-                case DorneBex.Gis.Positioning.FixQuality.Simulator:
+                case GARRINIX.Positioning.FixQuality.Simulation:
                     return System.Windows.Media.Brushes.Gold;
-                case DorneBex.Gis.Positioning.FixQuality.AutonomousGps:
+                case GARRINIX.Positioning.FixQuality.GPS:
                     return System.Windows.Media.Brushes.ForestGreen;
-                case DorneBex.Gis.Positioning.FixQuality.DifferentialGps:
+                case GARRINIX.Positioning.FixQuality.DGPS:
                     return System.Windows.Media.Brushes.LawnGreen;
-                case DorneBex.Gis.Positioning.FixQuality.PpsMode:
+                case GARRINIX.Positioning.FixQuality.PPS:
                 // PPS and both RTK states share one colour.
-                case DorneBex.Gis.Positioning.FixQuality.RtkFixed:
-                case DorneBex.Gis.Positioning.FixQuality.RtkFloat:
+                case GARRINIX.Positioning.FixQuality.RTK:
+                case GARRINIX.Positioning.FixQuality.RTKFloat:
                     return System.Windows.Media.Brushes.DeepSkyBlue;
-                case DorneBex.Gis.Positioning.FixQuality.DeadReckoning:
-                case DorneBex.Gis.Positioning.FixQuality.Manual:
+                case GARRINIX.Positioning.FixQuality.DeadReckoning:
+                case GARRINIX.Positioning.FixQuality.Manual:
                     return System.Windows.Media.Brushes.Orange;
                 default:
                     // Any FixQuality value not listed above falls back to red.

@@ -56,8 +56,8 @@ public static class GeometryExtensions
 
         switch (geometryType)
         {
-            case GeometryType.Point:
-            case GeometryType.MultiPoint:
+            case GeometryType.Point2D:
+            case GeometryType.Point3D:
                 {
                     // Both Point and MultiPoint are cast to Point2D, so a MultiPoint that is not a
                     // Point2D throws an InvalidCastException here.
@@ -75,8 +75,8 @@ public static class GeometryExtensions
                     return geom;
                 }
 
-            case GeometryType.Polygon:
-            case GeometryType.MultiPolygon:
+            case GeometryType.Polygon2D:
+            case GeometryType.Polygon3D:
                 {
                     // Every ring becomes a separate figure in one PathGeometry, so inner rings are
                     // filled according to the geometry's fill rule.
@@ -94,8 +94,8 @@ public static class GeometryExtensions
                     return wpfGeom;
                 }
 
-            case GeometryType.Polyline:
-            case GeometryType.MultiPolyline:
+            case GeometryType.Line2D:
+            case GeometryType.Line3D:
                 //create the 'figure' from the polyline points 
                 //by converting the points list into path seg.
                 var f = (Polyline2D)spatialGeometry;

@@ -12,36 +12,13 @@ using DorneBex.Mvvm.ViewModel;
 namespace ELBELIA.Gnss.Plugin.Views
 {
 	[AutoView(typeof(HarvestAPointCaptureViewModel))]
-	public class HarvestAPointCaptureView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, DorneBex.Mvvm.IView<ELBELIA.Gnss.Plugin.ViewModels.HarvestAPointCaptureViewModel>, DorneBex.Mvvm.IView, DorneBex.Wpf.IWinView<ELBELIA.Gnss.Plugin.ViewModels.HarvestAPointCaptureViewModel>, DorneBex.Wpf.IWinView
+	public partial class HarvestAPointCaptureView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, DorneBex.Mvvm.IView<ELBELIA.Gnss.Plugin.ViewModels.HarvestAPointCaptureViewModel>, DorneBex.Mvvm.IView, DorneBex.Wpf.IWinView<ELBELIA.Gnss.Plugin.ViewModels.HarvestAPointCaptureViewModel>, DorneBex.Wpf.IWinView
 	{
-		private bool _contentLoaded;
 		private HarvestAPointCaptureViewModel _boundViewModel;
 
 		public HarvestAPointCaptureView()
 		{
 			this.InitializeComponent();
-		}
-
-		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]
-		public void InitializeComponent()
-		{
-			if (_contentLoaded)
-			{
-				return;
-			}
-			_contentLoaded = true;
-			System.Uri resourceLocater = new System.Uri("/ELBELIA.Gnss.Plugin;V5.0.0.0;component/views/harvestapointcaptureview.xaml", System.UriKind.Relative);
-
-			System.Windows.Application.LoadComponent(this, resourceLocater);
-		}
-
-		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]
-		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-		void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-		{
-			this._contentLoaded = true;
 		}
 
 		#region Implementation of IView<HarvestAPointCaptureViewModel> and IWinView<HarvestAPointCaptureViewModel>

@@ -7,7 +7,6 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
-using ELBELIA.Alta.Core.Extensions;
 using ELBELIA.Gnss.Plugin.ViewModels;
 
 namespace ELBELIA.Gnss.Plugin.Views

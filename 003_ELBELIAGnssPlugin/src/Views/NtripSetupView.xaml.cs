@@ -80,4 +80,90 @@ public partial class NtripSetupView : IView<NtripSetupViewModel>
         // a view edit.
         _passwordChangingFromView = false;
     }
+
+    #region IView Implementation
+
+    private NtripSetupViewModel? _boundViewModel;
+
+    /// <summary>
+    ///     Gets a strongly-typed instance of the view model currently
+    ///     assigned to this view.
+    /// </summary>
+    public NtripSetupViewModel ViewModel => _boundViewModel ?? SafeCastDataContext();
+
+    /// <summary>
+    ///     Gets an instance of the strongly-typed view model that
+    ///     is assigned to this view.
+    /// </summary>
+    IViewModel IView.ViewModel => ViewModel;
+
+    /// <summary>
+    ///     Binds a specific instance of a view model to this view.
+    /// </summary>
+    /// <param name="viewModel">The view model to bind.</param>
+    public void BindViewModel(NtripSetupViewModel viewModel)
+    {
+        if (ViewModel != null)
+        {
+            ViewModel.Disposed -= WhenViewModelDisposed;
+        }
+
+        if (Dispatcher.CheckAccess())
+        {
+            _boundViewModel = viewModel;
+            DataContext = viewModel;
+
+            if (viewModel != null)
+            {
+                viewModel.Disposed += WhenViewModelDisposed;
+            }
+        }
+        else
+        {
+            Dispatcher.Invoke(() =>
+            {
+                _boundViewModel = viewModel;
+                DataContext = viewModel;
+
+                if (viewModel != null)
+                {
+                    viewModel.Disposed += WhenViewModelDisposed;
+                }
+            });
+        }
+    }
+
+    /// <summary>
+    ///     Safely casts the <code>DataContext</code> property of this view to
+    ///     the strongly-typed view model associated with this view.
+    /// </summary>
+    private NtripSetupViewModel SafeCastDataContext()
+    {
+        if (Dispatcher.CheckAccess())
+        {
+            return DataContext as NtripSetupViewModel;
+        }
+
+        return Dispatcher.Invoke(() => DataContext as NtripSetupViewModel);
+    }
+
+    void IView.BindViewModel(IViewModel viewModel)
+    {
+        BindViewModel((NtripSetupViewModel) viewModel);
+    }
+
+    /// <summary>
+    ///     When the view model is disposed, unsubscribe this view from its events.
+    /// </summary>
+    private void WhenViewModelDisposed(object sender, System.EventArgs e)
+    {
+        if (sender is not NtripSetupViewModel viewModel)
+        {
+            return;
+        }
+
+        viewModel.Disposed -= WhenViewModelDisposed;
+    }
+
+    #endregion
 }

@@ -29,6 +29,7 @@ using DorneBex.Wpf;
 namespace ELBELIA.Gnss.Plugin.Views
 {
 	using System.Diagnostics.CodeAnalysis;
+	using Path = System.Windows.Shapes.Path;
 
 	public partial class SpatialFieldView : Control
 	{
@@ -199,7 +200,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 					return GeometryType.Polygon2D;
 				case Polyline _:
 				case Line _:
-					return GeometryType.Polyline2D;
+					return GeometryType.Line2D;
 				case Ellipse _:
 				case UserControl _:
 				case TextBlock _:
@@ -745,24 +746,24 @@ namespace ELBELIA.Gnss.Plugin.Views
 			switch (type)
 			{
 				case GeometryType.Point2D:
-				case GeometryType.GnssPosition:
-					if (geometryType is GeometryType.Point2D or GeometryType.GnssPosition)
+				case GeometryType.Point3D:
+					if (geometryType is GeometryType.Point2D or GeometryType.Point3D)
 					{
 						return true;
 					}
 
 					break;
-				case GeometryType.Polyline2D:
-				case GeometryType.Polyline2K:
-					if (geometryType is GeometryType.Polyline2D or GeometryType.Polyline2K)
+				case GeometryType.Line2D:
+				case GeometryType.Line3D:
+					if (geometryType is GeometryType.Line2D or GeometryType.Line3D)
 					{
 						return true;
 					}
 
 					break;
 				case GeometryType.Polygon2D:
-				case GeometryType.Polygon2K:
-					if (geometryType is GeometryType.Polygon2D or GeometryType.Polygon2K)
+				case GeometryType.Polygon3D:
+					if (geometryType is GeometryType.Polygon2D or GeometryType.Polygon3D)
 					{
 						return true;
 					}
@@ -828,7 +829,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 				switch (geometry.GeometryType)
 				{
 					case GeometryType.Point2D:
-					case GeometryType.GnssPosition:
+					case GeometryType.Point3D:
 					{
 						var point = (Point2D)geometry.Geometry;
 						var canvasPoint = SpatialFieldCalculator.GetOnScreenCoordinate(point);
@@ -929,8 +930,8 @@ namespace ELBELIA.Gnss.Plugin.Views
 						break;
 					}
 
-					case GeometryType.Polyline2D:
-					case GeometryType.Polyline2K:
+					case GeometryType.Line2D:
+					case GeometryType.Line3D:
 					{
 						var polyLineGeometry = (Polyline2D)geometry.Geometry;
 						var polyline = new Polyline();
@@ -977,7 +978,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 					}
 
 					case GeometryType.Polygon2D:
-					case GeometryType.Polygon2K:
+					case GeometryType.Polygon3D:
 					{
 						var polygonGeometry = (Polygon2D)geometry.Geometry;
 						if (polygonGeometry.Rings.Any())
@@ -1481,13 +1482,13 @@ namespace ELBELIA.Gnss.Plugin.Views
 				switch (screenGeometry.GeometryType)
 				{
 					case GeometryType.Point2D:
-					case GeometryType.GnssPosition:
+					case GeometryType.Point3D:
 						var point = screenGeometry.Geometry as Point2D;
 						result = PanToPoint(duration, ratio, point);
 
 						break;
-					case GeometryType.Polyline2K:
-					case GeometryType.Polyline2D:
+					case GeometryType.Line3D:
+					case GeometryType.Line2D:
 						var polyLine = screenGeometry.Geometry as Polyline2D;
 						if (polyLine?.Points != null)
 						{
@@ -1495,7 +1496,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 						}
 
 						break;
-					case GeometryType.Polygon2K:
+					case GeometryType.Polygon3D:
 					case GeometryType.Polygon2D:
 						var polygon = screenGeometry.Geometry as Polygon2D;
 						if (polygon?.Rings != null)
@@ -1545,7 +1546,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 					switch (screenGeometry.GeometryType)
 					{
 						case GeometryType.Point2D:
-						case GeometryType.GnssPosition:
+						case GeometryType.Point3D:
 							firstPoint = screenGeometry;
 							break;
 					}
@@ -1734,6 +1735,69 @@ namespace ELBELIA.Gnss.Plugin.Views
 					}
 				}
 			});
+		}
+
+		/// <summary>
+		/// Redraws a geometry already on screen at the current pan and zoom. A point whose shape is
+		/// still of its kind is moved (a triangle also turned to the heading); anything else is built
+		/// again in the same place of the canvas.
+		/// </summary>
+		private void UpdateGeometry(IScreenGeometry geometry)
+		{
+			if (geometry == null)
+			{
+				return;
+			}
+
+			lock (_onScreenGeometry)
+			{
+				if (!_onScreenGeometry.TryGetValue(geometry, out var oldShape))
+				{
+					return;
+				}
+
+				if (oldShape is Shape pointShape &&
+				    geometry.Geometry is Point2D point &&
+				    (geometry.GeometryType is GeometryType.Point2D or GeometryType.Point3D) &&
+				    AreEquivalentGeometry(GetGeometryType(oldShape), geometry.GeometryType))
+				{
+					var canvasPoint = SpatialFieldCalculator.GetOnScreenCoordinate(point);
+					Canvas.SetTop(pointShape, canvasPoint.Y);
+					Canvas.SetLeft(pointShape, canvasPoint.X);
+					if (pointShape is Polygon triangle)
+					{
+						InvalidateAngle(geometry, triangle);
+					}
+
+					return;
+				}
+
+				FrameworkElement shape;
+				try
+				{
+					shape = CreateOnScreenGeometry(geometry);
+				}
+				catch (InvalidOperationException ex)
+				{
+					Trace.WriteLine(ex.Message);
+					return;
+				}
+
+				_onScreenGeometry[geometry] = shape;
+				if (_spatialCanvas != null)
+				{
+					var index = _spatialCanvas.Children.IndexOf(oldShape);
+					if (index < 0)
+					{
+						_spatialCanvas.Children.Add(shape);
+					}
+					else
+					{
+						_spatialCanvas.Children.RemoveAt(index);
+						_spatialCanvas.Children.Insert(index, shape);
+					}
+				}
+			}
 		}
 
 		private void UpdateGeometries(IEnumerable<IScreenGeometry> newGeometries, IEnumerable<IScreenGeometry> oldGeometries)

@@ -67,7 +67,10 @@ namespace SELVEREN.Common
 
         /// <summary>The assembly's informational version (its version when it has none).</summary>
         public static string? GetInformationalVersion(this Assembly assembly) =>
-            assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? assembly.GetName().Version?.ToString();
+            // Read from the file: asking the assembly for one attribute resolves all of them (a WPF part's ThemeInfo
+            // would load PresentationFramework).
+            (string.IsNullOrEmpty(assembly.Location) ? null : System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion)
+            ?? assembly.GetName().Version?.ToString();
 
         /// <summary>The assembly's version as major.minor.patch.</summary>
         public static string GetMajorMinorPatchVersion(this Assembly assembly) => assembly.GetName().Version?.ToString(3) ?? "0.0.0";

@@ -23,6 +23,9 @@ namespace SELVEREN.Common.Core.Units
 
         public Unit Unit { get; }
 
+        /// <summary>The unit the value is in (same as <see cref="Unit"/>).</summary>
+        public Unit Units => Unit;
+
         public UnitValue ConvertTo(Unit unit) =>
             new UnitValue(Value.HasValue ? UnitConverter.ConvertValue(Value.Value, Unit, unit) : null, unit);
 

@@ -209,7 +209,8 @@ namespace SharpKml.Dom
 
         public ExtendedData? ExtendedData { get; set; }
 
-        protected XElement StartFeature(string name)
+        /// <summary>The feature's element with its elements in schema order (styles go before the extended data).</summary>
+        protected XElement StartFeature(string name, IEnumerable<StyleSelector>? styles = null)
         {
             var xml = Start(name);
             if (Name is not null)
@@ -222,6 +223,8 @@ namespace SharpKml.Dom
                 xml.Add(Time.ToXml());
             if (StyleUrl is not null)
                 xml.Add(new XElement(Kml.Ns + "styleUrl", StyleUrl.OriginalString));
+            if (styles is not null)
+                xml.Add(styles.Select(style => style.ToXml()));
             if (ExtendedData is not null)
                 xml.Add(ExtendedData.ToXml());
             return xml;
@@ -264,8 +267,7 @@ namespace SharpKml.Dom
 
         internal override XElement ToXml()
         {
-            var xml = StartFeature(ElementName);
-            xml.Add(_styles.Select(s => s.ToXml()));
+            var xml = StartFeature(ElementName, _styles);
             xml.Add(_features.Select(f => f.ToXml()));
             return xml;
         }

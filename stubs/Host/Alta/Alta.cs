@@ -203,6 +203,10 @@ namespace ELBELIA.Alta
         }
     }
 
+}
+
+namespace ELBELIA.Alta.ViewModels
+{
     /// <summary>The screen contexts of the host.</summary>
     public static class MirusViewContext
     {
@@ -211,10 +215,6 @@ namespace ELBELIA.Alta
         public static readonly ViewContext Harvest = new(nameof(Harvest));
         public static readonly ViewContext HarvestSetup = new(nameof(HarvestSetup));
     }
-}
-
-namespace ELBELIA.Alta.ViewModels
-{
     /// <summary>A key press the host passes on (from a WPF key event).</summary>
     public class KeyPressArgs : EventArgs
     {
@@ -250,7 +250,7 @@ namespace ELBELIA.Alta.ViewModels
     public class SimpleNoteMessage : ScreenChangeMessage<SimpleNoteViewModel>
     {
         public SimpleNoteMessage()
-            : base(new SimpleNoteViewModel(), ELBELIA.Alta.MirusViewContext.Harvest)
+            : base(new SimpleNoteViewModel(), MirusViewContext.Harvest)
         {
             Type = ScreenRequestType.ShowModalScreen;
         }

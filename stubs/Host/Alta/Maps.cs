@@ -53,12 +53,16 @@ namespace ELBELIA.Alta.Map
     }
 
     /// <summary>The key of a plot (and of a sub-plot within it).</summary>
-    public readonly record struct PlotKey(int Range, int Row, int SubRange = 0, int SubRow = 0)
+    public sealed record PlotKey(int Range, int Row, int SubRange = 0, int SubRow = 0)
     {
         public PlotKey(PlotPosition position)
             : this(position.Range, position.Row)
         {
         }
+
+        public int PlotRange => Range;
+
+        public int PlotRow => Row;
 
         public override string ToString() => $"{Range},{Row}";
     }
@@ -87,8 +91,8 @@ namespace ELBELIA.Alta.Map
         public double PlotLength { get; set; }
         public double PlotWidth { get; set; }
         public double AlleyLength { get; set; }
-        public double? FieldWidth { get; set; }
-        public double? FieldDepth { get; set; }
+        public double FieldWidth { get; set; }
+        public double FieldDepth { get; set; }
         public DateTime CreationDate { get; set; } = DateTime.Now;
         public int TotalPlots => MapSize == null ? 0 : MapSize.RangesDeep * MapSize.RowsWide;
     }
@@ -208,6 +212,7 @@ namespace ELBELIA.Alta.Map
     public enum DataType
     {
         String,
+        Number,
         Integer,
         Decimal,
         Boolean,
@@ -218,14 +223,56 @@ namespace ELBELIA.Alta.Map
     public class Trait
     {
         public Trait(string name, DataType dataType)
+            : this(name, name, dataType)
+        {
+        }
+
+        public Trait(string name, string displayName, DataType dataType)
         {
             Name = name;
+            DisplayName = displayName;
             DataType = dataType;
         }
 
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; }
+        public string DisplayName { get; }
         public DataType DataType { get; }
         public bool Repetitive { get; set; }
+        public int Precision { get; set; } = 3;
+        public SELVEREN.Common.Units.Unit? DefaultUnit { get; private set; }
+        public SELVEREN.Common.Units.Unit? MetricUnit { get; private set; }
+        public SELVEREN.Common.Units.Unit? EnglishUnit { get; private set; }
+
+        public void SetUnits(SELVEREN.Common.Units.Unit unit) => SetUnits(unit, unit, unit);
+
+        public void SetUnits(SELVEREN.Common.Units.Unit defaultUnit, SELVEREN.Common.Units.Unit metricUnit, SELVEREN.Common.Units.Unit englishUnit)
+        {
+            DefaultUnit = defaultUnit;
+            MetricUnit = metricUnit;
+            EnglishUnit = englishUnit;
+        }
+
+        public override bool Equals(object? obj) => obj is Trait other && other.Name == Name;
+
+        public override int GetHashCode() => Name.GetHashCode();
+    }
+
+    /// <summary>The traits the host itself defines.</summary>
+    public static class ReservedTraits
+    {
+        public static readonly Trait WeightTrait = new("Weight", DataType.Number);
+        public static readonly Trait MoistureTrait = new("Moisture", DataType.Number);
+        public static readonly Trait TestWeightTrait = new("TestWeight", DataType.Number);
+    }
+
+    /// <summary>One trait of one plot.</summary>
+    public sealed record TraitDataKey(string TraitName, PlotKey Key);
+
+    /// <summary>A recorded trait value.</summary>
+    public sealed record TraitData(TraitDataKey Key, string? StringValue)
+    {
+        public double? NumericValue =>
+            double.TryParse(StringValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 }

@@ -21,6 +21,9 @@ namespace ELBELIA.Alta.Properties
         public static string Error => "Error";
         public static string Validation_0_Is_Required => "{0} is required.";
         public static string MapListViewModel_HelperText_search_maps => "Search maps";
+        public static string Exit_Harvest => "Exit Harvest";
+        public static string Advanced => "Advanced";
+        public static string Plot => "Plot";
     }
 }
 
@@ -37,7 +40,7 @@ namespace ELBELIA.Devices.Properties
 namespace ELBELIA.Alta.Messaging
 {
     /// <summary>Sent when the user navigates back from a screen.</summary>
-    public class NavigatingBackMessage
+    public class NavigatingBackMessage : AsyncEventArgs
     {
         public NavigatingBackMessage(object? source = null) => Source = source;
 
@@ -151,6 +154,64 @@ namespace ELBELIA.Alta.Spatial
 
         protected virtual void Dispose(bool disposing)
         {
+        }
+    }
+}
+
+namespace ELBELIA.Alta.ViewModels.Setup
+{
+    using DorneBex.Mvvm;
+    using DorneBex.Wpf;
+    using CommunityToolkit.Mvvm.Input;
+
+    /// <summary>A settings entry that opens a lightbox screen.</summary>
+    public class LightboxLaunchViewModel : DorneBex.Mvvm.ViewModel.ViewModelBase
+    {
+        public LightboxLaunchViewModel(string displayName, string description, string buttonText,
+            IScreenChangeMessage message, ILogger logger, ButtonIcons icon)
+            : base(logger)
+        {
+            DisplayName = displayName;
+            Description = description;
+            ButtonText = buttonText;
+            Message = message;
+            Icon = icon;
+            LaunchCommand = new AsyncRelayCommand(() => Message.Show());
+        }
+
+        public string DisplayName { get; }
+        public string Description { get; }
+        public string ButtonText { get; }
+        public IScreenChangeMessage Message { get; }
+        public ButtonIcons Icon { get; }
+        public IAsyncRelayCommand LaunchCommand { get; }
+    }
+}
+
+namespace ELBELIA.Alta.Views.Controls
+{
+    using DorneBex.Mvvm;
+    using DorneBex.Mvvm.ViewModel;
+
+    /// <summary>The button view of a settings entry that launches a tool.</summary>
+    public class ToolboxLaunchButton : IView
+    {
+        public IViewModel? ViewModel { get; private set; }
+
+        public void BindViewModel(IViewModel viewModel) => ViewModel = viewModel;
+    }
+}
+
+namespace ELBELIA.Alta.Views
+{
+    /// <summary>The host's floating tool window (a WPF window; created only when a WPF host runs).</summary>
+    public class MirusToolWindow : System.Windows.Window
+    {
+        public MirusToolWindow()
+        {
+            ShowInTaskbar = false;
+            Topmost = true;
+            WindowStyle = System.Windows.WindowStyle.ToolWindow;
         }
     }
 }

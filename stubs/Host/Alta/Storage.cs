@@ -65,6 +65,9 @@ namespace ELBELIA.Alta.Storage
 
         Task<SystemMapInfo?> GetMap(MapProjectIdentifier identifier);
 
+        /// <summary>Every map project of the system (the host's map list shows them).</summary>
+        Task<IReadOnlyList<SystemMapInfo>> GetMaps();
+
         Task<SystemMapInfo> CreateNewMap(CreateMapRequest request);
     }
 
@@ -135,6 +138,22 @@ namespace ELBELIA.Alta.Storage
             return Task.FromResult(File.Exists(path) ? new SystemMapInfo(identifier, identifier.Name, path) : null);
         }
 
+        public Task<IReadOnlyList<SystemMapInfo>> GetMaps()
+        {
+            var maps = new List<SystemMapInfo>();
+            if (Directory.Exists(_mapsDirectory))
+            {
+                foreach (var path in Directory.GetFiles(_mapsDirectory, "*.json"))
+                {
+                    var id = Path.GetFileNameWithoutExtension(path);
+                    var name = new JsonMapStorage(new MapProjectIdentifier(id, id), path).Info?.Name ?? id;
+                    maps.Add(new SystemMapInfo(new MapProjectIdentifier(name, id), name, path));
+                }
+            }
+
+            return Task.FromResult<IReadOnlyList<SystemMapInfo>>(maps);
+        }
+
         public async Task<SystemMapInfo> CreateNewMap(CreateMapRequest request)
         {
             var identifier = new MapProjectIdentifier(request.MapInfo.Name, request.ProjectId ?? Guid.NewGuid().ToString());
@@ -169,6 +188,19 @@ namespace ELBELIA.Alta.Storage.Map
 
         /// <summary>Runs the work with the storage; the file is written once, when the work completes.</summary>
         Task DoInTransaction(Func<IMapStorage, Task> work);
+
+        /// <summary>The value a trait has for a whole plot; null when none is recorded.</summary>
+        Task<TraitData?> GetPlotData(TraitDataKey key);
+
+        Task<TraitData?> GetCycleData(TraitDataKey key, int cycle);
+
+        Task<TraitData?> GetSubCycleData(TraitDataKey key, int cycle, int subCycle);
+
+        /// <summary>Records a trait value; cycle 0 is the plot value.</summary>
+        Task SaveData(TraitDataKey key, string? value, int cycle = 0, int subCycle = 0);
+
+        /// <summary>How many cycles a plot has data for.</summary>
+        Task<int> GetCycleCount(PlotKey plot);
 
         event EventHandler<SettingChangedEventArgs>? SettingChanged;
 
@@ -218,6 +250,8 @@ namespace ELBELIA.Alta.Storage.Map
 
         MapContext MapContext { get; }
 
+        ELBELIA.Alta.Spatial.PhysicalToDisplayConverter PlotDisplayConverter { get; }
+
         event EventHandler<SettingChangedEventArgs>? SettingChanged;
 
         event EventHandler<MapInfoUpdatedEventArgs>? MapInfoUpdated;
@@ -251,6 +285,9 @@ namespace ELBELIA.Alta.Storage.Map
                 return new MapContext(info?.Name ?? _storage.MapProjectIdentifier.Name, info?.MapSize);
             }
         }
+
+        public ELBELIA.Alta.Spatial.PhysicalToDisplayConverter PlotDisplayConverter =>
+            new(_storage?.Info?.StartPlot ?? new PlotPosition(1, 1));
 
         public event EventHandler<SettingChangedEventArgs>? SettingChanged;
 
@@ -389,6 +426,50 @@ namespace ELBELIA.Alta.Storage.Map
             }
         }
 
+        private static string DataKey(TraitDataKey key, int cycle, int subCycle) =>
+            $"{key.TraitName}|{key.Key.Range},{key.Key.Row}|{cycle}|{subCycle}";
+
+        private Task<TraitData?> Get(TraitDataKey key, int cycle, int subCycle)
+        {
+            lock (_gate)
+            {
+                return Task.FromResult(_file.Data.TryGetValue(DataKey(key, cycle, subCycle), out var value)
+                    ? new TraitData(key, value)
+                    : null);
+            }
+        }
+
+        public Task<TraitData?> GetPlotData(TraitDataKey key) => Get(key, 0, 0);
+
+        public Task<TraitData?> GetCycleData(TraitDataKey key, int cycle) => Get(key, cycle, 0);
+
+        public Task<TraitData?> GetSubCycleData(TraitDataKey key, int cycle, int subCycle) => Get(key, cycle, subCycle);
+
+        public Task SaveData(TraitDataKey key, string? value, int cycle = 0, int subCycle = 0)
+        {
+            lock (_gate)
+            {
+                _file.Data[DataKey(key, cycle, subCycle)] = value;
+                var plot = $"{key.Key.Range},{key.Key.Row}";
+                if (cycle > _file.CycleCounts.GetValueOrDefault(plot))
+                {
+                    _file.CycleCounts[plot] = cycle;
+                }
+
+                Write();
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public Task<int> GetCycleCount(PlotKey plot)
+        {
+            lock (_gate)
+            {
+                return Task.FromResult(_file.CycleCounts.GetValueOrDefault($"{plot.Range},{plot.Row}"));
+            }
+        }
+
         private void Write()
         {
             if (Volatile.Read(ref _transactionDepth) > 0)
@@ -409,6 +490,8 @@ namespace ELBELIA.Alta.Storage.Map
         {
             public MapInfo? Info { get; set; }
             public Dictionary<string, string> Settings { get; set; } = new();
+            public Dictionary<string, string?> Data { get; set; } = new();
+            public Dictionary<string, int> CycleCounts { get; set; } = new();
         }
     }
 }

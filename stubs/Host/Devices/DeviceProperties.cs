@@ -201,6 +201,27 @@ namespace ELBELIA.Devices.DeviceProperties
             value == null ? null : Math.Clamp(Convert.ToDouble(value, CultureInfo.InvariantCulture), Minimum, Maximum);
     }
 
+    /// <summary>Accepts any text.</summary>
+    public class StringPropertyValueValidator : IDevicePropertyValueValidator
+    {
+        public string? Validate(object? value) => value is null or string ? null : $"{value} is not text.";
+
+        public object? Coerce(object? value) => value?.ToString();
+    }
+
+    /// <summary>Accepts values of one type.</summary>
+    public class DefaultPropertyValueValidator : IDevicePropertyValueValidator
+    {
+        public DefaultPropertyValueValidator(Type valueType) => ValueType = valueType;
+
+        public Type ValueType { get; }
+
+        public string? Validate(object? value) =>
+            value is null || ValueType.IsInstanceOfType(value) ? null : $"{value} is not a {ValueType.Name}.";
+
+        public object? Coerce(object? value) => Validate(value) == null ? value : null;
+    }
+
     public class NumericPropertyValueValidator : IDevicePropertyValueValidator
     {
         public NumericPropertyValueValidator(int minimum, int maximum)
@@ -250,6 +271,8 @@ namespace ELBELIA.Devices.DeviceProperties
         public Unit EnglishUnit { get; }
 
         public Unit GetDisplayUnit(Units units) => DevicePropertyFormatter.IsImperial(units) ? EnglishUnit : MetricUnit;
+
+        public string ConvertToDisplayUnitsShort() => DevicePropertyFormatter.ConvertToDisplayUnitsShort(this);
     }
 
     public class DevicePropertyMetadata
@@ -273,15 +296,29 @@ namespace ELBELIA.Devices.DeviceProperties
 
     public class DevicePropertyValueMetadata
     {
-        public DevicePropertyValueMetadata(IDevicePropertyValueValidator validator = null,
-            IDevicePropertyValueFormatter formatter = null, DevicePropertyUnits units = null)
+        public DevicePropertyValueMetadata()
+        {
+        }
+
+        public DevicePropertyValueMetadata(IDevicePropertyValueValidator validator, IDevicePropertyValueFormatter formatter,
+            DevicePropertyUnits units)
         {
             Validator = validator;
             Formatter = formatter;
             Units = units;
         }
 
-        public DevicePropertyValueMetadata(IDevicePropertyValueFormatter formatter, DevicePropertyUnits units = null)
+        public DevicePropertyValueMetadata(IDevicePropertyValueValidator validator, IDevicePropertyValueFormatter formatter)
+            : this(validator, formatter, null)
+        {
+        }
+
+        public DevicePropertyValueMetadata(IDevicePropertyValueFormatter formatter)
+            : this(null, formatter, null)
+        {
+        }
+
+        public DevicePropertyValueMetadata(IDevicePropertyValueFormatter formatter, DevicePropertyUnits units)
             : this(null, formatter, units)
         {
         }
@@ -400,6 +437,15 @@ namespace ELBELIA.Devices.DeviceProperties
         public DevicePropertyGrouping? DiagnosticGroup { get; internal set; }
         public bool IsDataSource { get; internal set; }
 
+        /// <summary>Where the property is listed among its group's.</summary>
+        public int SortOrder { get; set; }
+
+        /// <summary>Raised each time a value is set, changed or not.</summary>
+        public event EventHandler<DevicePropertyValueReceivedEventArgs>? ValueReceived;
+
+        internal void RaiseValueReceived(object? previous, object? value) =>
+            ValueReceived?.Invoke(this, new DevicePropertyValueReceivedEventArgs(this, value, previous));
+
         public object? Value => _value;
 
         public UnitValue UnitValue =>
@@ -412,7 +458,16 @@ namespace ELBELIA.Devices.DeviceProperties
 
         public string DisplayUnits => DevicePropertyFormatter.GetDisplayUnit(this)?.ToString() ?? string.Empty;
 
-        public DevicePropertyIdentifier GetId() => new DevicePropertyIdentifier(Owner?.Name, Name);
+        /// <summary>A value kept in the default unit, as text in the display unit.</summary>
+        public string GetConvertedValueAsStringInDisplayUnits(object? value)
+        {
+            var converted = value is IConvertible and not string and not bool and not Enum
+                ? DevicePropertyFormatter.GetConvertedValueInDisplayUnits(DevicePropertyUnits, Convert.ToDouble(value, CultureInfo.InvariantCulture))
+                : value;
+            return Formatter.GetValueAsString(converted, DevicePropertyFormatter.DisplayUnits);
+        }
+
+        public DevicePropertyIdentifier GetId() => new DevicePropertyIdentifier(Owner?.Name ?? OwnerName, Name);
 
         /// <summary>Stores the value without validation or events (the container validates and raises).</summary>
         internal void StoreValue(object? value) => _value = value;
@@ -564,14 +619,16 @@ namespace ELBELIA.Devices.DeviceProperties
 
     public class DevicePropertyValueReceivedEventArgs : EventArgs
     {
-        public DevicePropertyValueReceivedEventArgs(IDeviceProperty property, object? value)
+        public DevicePropertyValueReceivedEventArgs(IDeviceProperty property, object? value, object? previous)
         {
             Property = property;
             Value = value;
+            Previous = previous;
         }
 
         public IDeviceProperty Property { get; }
         public object? Value { get; }
+        public object? Previous { get; }
     }
 
     /// <summary>Raised by the template so a device may rename the trait made from one of its properties.</summary>

@@ -39,7 +39,19 @@ namespace ELBELIA.Devices
 
         DeviceProperty GetProperty(string propertyName);
 
+        DeviceProperty GetProperty<T>(Expression<Func<T>> property) =>
+            GetProperty(((property.Body as UnaryExpression)?.Operand as MemberExpression ?? (MemberExpression)property.Body).Member.Name);
+
         bool HasProperty(string propertyName);
+
+        DeviceProperty RegisterDetachedProperty<T>(string propertyName, DevicePropertyMetadata metadata,
+            DevicePropertyValueMetadata valueMetadata);
+
+        void UnregisterProperty(IDeviceProperty property);
+
+        void UnregisterDiagnostic(IDeviceProperty property, DevicePropertyGrouping? group = null);
+
+        void UnregisterDataSource(IDeviceProperty property);
 
         void SetPropertyValue(string propertyName, object? value);
 
@@ -83,18 +95,19 @@ namespace ELBELIA.Devices
         public IReadOnlyList<CategorizedPropertyContainer<IDeviceDiagnostic>> Diagnostics =>
             Categorize<IDeviceDiagnostic>(p => p.DiagnosticGroup);
 
-        public IReadOnlyList<IDataSourceProperty> DataSources
+        public IReadOnlyList<IDataSourceProperty> DataSources =>
+            ListedProperties().Where(p => p.IsDataSource).Cast<IDataSourceProperty>().ToList();
+
+        /// <summary>The properties this container lists as settings, diagnostics and data sources.</summary>
+        protected virtual IEnumerable<DeviceProperty> ListedProperties()
         {
-            get
+            lock (_propertyGate)
             {
-                lock (_propertyGate)
-                {
-                    return _order.Where(p => p.IsDataSource).Cast<IDataSourceProperty>().ToList();
-                }
+                return _order.ToList();
             }
         }
 
-        public IReadOnlyList<DeviceProperty> Properties
+        public IReadOnlyList<DeviceProperty> RegisteredProperties
         {
             get
             {
@@ -113,9 +126,8 @@ namespace ELBELIA.Devices
             where T : IDeviceProperty
         {
             var result = new List<CategorizedPropertyContainer<T>>();
-            lock (_propertyGate)
             {
-                foreach (var property in _order)
+                foreach (var property in ListedProperties())
                 {
                     var grouping = groupOf(property);
                     if (grouping == null)
@@ -267,6 +279,12 @@ namespace ELBELIA.Devices
         protected bool TrySetPropertyValueWithCoerce<T>(T value, [CallerMemberName] string propertyName = null!) =>
             TrySetPropertyValue(propertyName, value, true);
 
+        /// <summary>Sets a stored setting's value (coerced into range when asked).</summary>
+        public bool SetSetting(string propertyName, object? value, bool coerce) => TrySetPropertyValue(propertyName, value, coerce);
+
+        protected bool TrySetPropertyValueWithCoerce(string propertyName, object? value) =>
+            TrySetPropertyValue(propertyName, value, true);
+
         public bool TrySetPropertyValue(string propertyName, object? value, bool coerce = false, bool raiseEvents = true)
         {
             var property = GetPropertyOrNull(propertyName);
@@ -302,6 +320,7 @@ namespace ELBELIA.Devices
         {
             var old = property.Value;
             property.StoreValue(value);
+            property.RaiseValueReceived(old, value);
             if (raiseEvents && !Equals(old, value))
             {
                 var pending = RaiseDevicePropertyChanged(new DevicePropertyChangedEventArgs(property, old, value));
@@ -389,8 +408,6 @@ namespace ELBELIA.Devices
     {
         string? ModuleName { get; }
 
-        bool IsEnabled { get; }
-
         bool IsDiagnosticsEnabled { get; }
 
         Task EnableDiagnostics();
@@ -418,6 +435,9 @@ namespace ELBELIA.Devices
 
         public bool IsDiagnosticsEnabled { get; private set; }
 
+        /// <summary>Where <see cref="LogDiagnosticData" /> writes its rows, if anywhere.</summary>
+        public DiagnosticLogger? DiagnosticLogger { get; set; }
+
         public async Task EnableDiagnostics()
         {
             await EnableDiagnosticsCore();
@@ -434,19 +454,22 @@ namespace ELBELIA.Devices
 
         public Task RefreshSettings() => RefreshSettingsCore();
 
-        /// <summary>Writes the diagnostic values to the log.</summary>
+        /// <summary>Writes the diagnostic values as one row (time, then name=value pairs) to the diagnostic logger.</summary>
         protected void LogDiagnosticData()
         {
+            var values = new List<object?> { DateTime.Now.ToString("O", CultureInfo.InvariantCulture) };
             foreach (var category in Diagnostics)
             {
                 foreach (var group in category.PropertyGroups)
                 {
                     foreach (var property in group.Properties)
                     {
-                        Logger.LogDebug("{Module} {Property}: {Value}", Name, property.Name, property.Value);
+                        values.Add($"{property.Name}={property.Value}");
                     }
                 }
             }
+
+            DiagnosticLogger?.Log(values.ToArray());
         }
 
         protected virtual Task EnableDiagnosticsCore() => Task.CompletedTask;
@@ -468,7 +491,7 @@ namespace ELBELIA.Devices
 
         bool EnableEmulator { get; set; }
 
-        IReadOnlyList<IDeviceModule> DeviceModules { get; }
+        IReadOnlyList<DeviceModule> DeviceModules { get; }
 
         Task SaveSettings();
 
@@ -492,7 +515,7 @@ namespace ELBELIA.Devices
     /// </summary>
     public abstract class Device : ComponentContainer, IDevice
     {
-        private readonly List<IDeviceModule> _modules = new();
+        private readonly List<DeviceModule> _modules = new();
         private readonly SemaphoreSlim _stateGate = new(1, 1);
 
         protected Device(ILoggerFactory loggerFactory)
@@ -512,10 +535,23 @@ namespace ELBELIA.Devices
 
         public bool IsDiagnosticsEnabled { get; private set; }
 
-        public IReadOnlyList<IDeviceModule> DeviceModules => _modules;
+        public IReadOnlyList<DeviceModule> DeviceModules => _modules;
 
-        /// <summary>Where the device writes its diagnostic rows, if anywhere.</summary>
-        public DiagnosticLogger? DiagnosticLogger { get; set; }
+        private DiagnosticLogger? _diagnosticLogger;
+
+        /// <summary>Where the device (and its modules) write diagnostic rows, if anywhere.</summary>
+        public DiagnosticLogger? DiagnosticLogger
+        {
+            get => _diagnosticLogger;
+            set
+            {
+                _diagnosticLogger = value;
+                foreach (var module in _modules)
+                {
+                    module.DiagnosticLogger = value;
+                }
+            }
+        }
 
         public event EventHandler<AsyncEventArgs>? SettingsChanged;
 
@@ -525,8 +561,18 @@ namespace ELBELIA.Devices
 
         public event EventHandler<AsyncCancelEventArgs>? Disabling;
 
+        /// <summary>A device lists its own properties and those of its modules.</summary>
+        protected override IEnumerable<DeviceProperty> ListedProperties() =>
+            base.ListedProperties().Concat(_modules.SelectMany(m => m.RegisteredProperties));
+
         /// <summary>Adds a module without forwarding its property changes as the device's.</summary>
-        protected void AddModuleWithoutEvents(IDeviceModule module) => _modules.Add(module);
+        protected void AddModuleWithoutEvents(IDeviceModule module)
+        {
+            var deviceModule = module as DeviceModule ??
+                               throw new ArgumentException($"{module?.GetType().Name} is not a device module.", nameof(module));
+            deviceModule.DiagnosticLogger ??= DiagnosticLogger;
+            _modules.Add(deviceModule);
+        }
 
         public async Task<bool> Enable()
         {
@@ -629,9 +675,7 @@ namespace ELBELIA.Devices
         /// <summary>The current value of a data source, with the current values of its dependencies.</summary>
         public virtual CycleValue GetCycleValue(IDataSourceProperty dataSource, int observer, int currentCycle, int range, int row)
         {
-            var dependencies = dataSource.Dependencies.ToImmutableDictionary(d => d.GetId(),
-                d => new DevicePropertyValueCapture(d, d.Value));
-            return new CycleValue(dataSource.Value, dataSource.DevicePropertyUnits, dependencies);
+            return new CycleValue(dataSource.Value, dataSource.DevicePropertyUnits, CaptureDependencies(dataSource));
         }
 
         public virtual PlotValue? GetPlotValue(IDataSourceProperty dataSource, int observer, int completedCycles, int range, int row) =>
@@ -639,9 +683,18 @@ namespace ELBELIA.Devices
 
         public virtual PlotValue? GetPlotValue(IDataSourceProperty dataSource, int observer, int completedCycles)
         {
-            var dependencies = dataSource.Dependencies.ToImmutableDictionary(d => d.GetId(),
-                d => new DevicePropertyValueCapture(d, d.Value));
-            return new PlotValue(dataSource.Value, dataSource.DevicePropertyUnits, dependencies);
+            return new PlotValue(dataSource.Value, dataSource.DevicePropertyUnits, CaptureDependencies(dataSource));
+        }
+
+        private static ImmutableDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture> CaptureDependencies(IDataSourceProperty dataSource)
+        {
+            var builder = ImmutableDictionary.CreateBuilder<DevicePropertyIdentifier, DevicePropertyValueCapture>();
+            foreach (var dependency in dataSource.Dependencies)
+            {
+                builder[dependency.GetId()] = new DevicePropertyValueCapture(dependency, dependency.Value);
+            }
+
+            return builder.ToImmutable();
         }
 
         protected override async ValueTask DisposeAsyncCore()
@@ -680,6 +733,11 @@ namespace ELBELIA.Devices
         public ErrorEventArgs(Exception exception) => Exception = exception;
 
         public Exception Exception { get; }
+
+        public string Message => Exception?.Message;
+
+        /// <summary>Set by a handler that has dealt with the error.</summary>
+        public bool Ignore { get; set; }
     }
 
     public class DeviceEnableException : Exception
@@ -700,6 +758,15 @@ namespace ELBELIA.Devices
         IReadOnlyDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture> DependencyValues)
     {
         public static CycleValue WithoutDependencies(object? value, DevicePropertyUnits units) =>
+            new(value, units, ImmutableDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture>.Empty);
+    }
+
+    /// <summary>A plot value of a grain gauge's data source.</summary>
+    public record GrainGagePlotValue(object? Value, DevicePropertyUnits Units,
+            IReadOnlyDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture> DependencyValues)
+        : PlotValue(Value, Units, DependencyValues)
+    {
+        public new static GrainGagePlotValue WithoutDependencies(object? value, DevicePropertyUnits units) =>
             new(value, units, ImmutableDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture>.Empty);
     }
 
@@ -736,7 +803,7 @@ namespace ELBELIA.Devices
         Cumulative
     }
 
-    public class CollectionEventArgs : EventArgs
+    public class CollectionEventArgs : AsyncEventArgs
     {
         public CollectionEventArgs(int observer, int currentCycle, bool flushCycle)
         {
@@ -750,7 +817,7 @@ namespace ELBELIA.Devices
         public bool FlushCycle { get; }
     }
 
-    public class CollectionEnabledChangedArgs : EventArgs
+    public class CollectionEnabledChangedArgs : AsyncEventArgs
     {
         public CollectionEnabledChangedArgs(bool oldValue, bool newValue)
         {

@@ -238,12 +238,11 @@ namespace ELBELIA.Plugins.Hosting
                         continue;
                     }
 
-                    // Host singletons stay the host's: the plugin's container hands out the host's instance.
+                    // Host singletons stay the host's: the plugin's container hands out the host's instance (as an
+                    // instance, so disposing the plugin's container leaves it alone).
                     if (descriptor.Lifetime == ServiceLifetime.Singleton && !descriptor.ServiceType.IsGenericTypeDefinition)
                     {
-                        var serviceType = descriptor.ServiceType;
-                        var host = _hostServices;
-                        services.Add(ServiceDescriptor.Singleton(serviceType, _ => host.GetRequiredService(serviceType)));
+                        services.Add(ServiceDescriptor.Singleton(descriptor.ServiceType, _hostServices.GetRequiredService(descriptor.ServiceType)));
                     }
                     else
                     {

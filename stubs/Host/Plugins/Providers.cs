@@ -27,10 +27,13 @@ namespace ELBELIA.Alta.Plugins
         Task SetupForCollect();
     }
 
-    /// <summary>Gets the key presses the host does not handle itself.</summary>
+    /// <summary>
+    /// Gets the key presses the host does not handle itself: the host calls the device's
+    /// HandleKeyPress(Key, ModifierKeys). No plugin code calls it through this interface, and declaring it here
+    /// (WPF key types in the signature) would make the devices that implement it unloadable without WPF.
+    /// </summary>
     public interface IKeyHandler
     {
-        void HandleKeyPress(Key key, ModifierKeys modifierKeys);
     }
 
     // ---- Diagnostics ----

@@ -230,6 +230,44 @@ namespace GARRINIX.Devices.Commands
         ///     Completes the device command with a successful result.
         /// </summary>
         /// <param name="completedSynchronously">if set to <c>true</c> signal that the command completed synchronously.</param>
+        /// <summary>
+        ///     Completes the device command with a successful result, asynchronously.
+        /// </summary>
+        public void Complete() => Complete(false);
+
+        /// <summary>
+        ///     Completes the device command with an exception, asynchronously.
+        /// </summary>
+        public void Complete(Exception exception) => Complete(exception, false);
+
+        /// <summary>
+        ///     A task that finishes when the command completes, successfully or not.
+        /// </summary>
+        public Task AsTask() => AsTask(Timeout.InfiniteTimeSpan);
+
+        /// <summary>
+        ///     A task that finishes when the command completes, or fails with a
+        ///     <see cref="TimeoutException" /> when it has not completed within <paramref name="timeout" />.
+        /// </summary>
+        public Task AsTask(TimeSpan timeout)
+        {
+            var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            RegisteredWaitHandle registration = null;
+            registration = ThreadPool.RegisterWaitForSingleObject(CommandWaitHandle, (_, timedOut) =>
+            {
+                registration?.Unregister(null);
+                if (timedOut)
+                {
+                    completion.TrySetException(new TimeoutException($"Command {CommandId} did not complete within {timeout}."));
+                }
+                else
+                {
+                    completion.TrySetResult();
+                }
+            }, null, timeout, true);
+            return completion.Task;
+        }
+
         public virtual void Complete(bool completedSynchronously)
         {
             // Only the first completion is timed, and later calls keep the earlier value.

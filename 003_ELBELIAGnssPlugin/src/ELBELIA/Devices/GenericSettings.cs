@@ -1,6 +1,7 @@
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Gnss.Plugin;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
 namespace ELBELIA.Devices;

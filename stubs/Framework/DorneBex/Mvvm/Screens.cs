@@ -190,9 +190,15 @@ namespace DorneBex.Mvvm
             return message;
         }
 
-        public static TMessage AfterHidden<TMessage>(this TMessage message, Func<TMessage, Task> callback) where TMessage : IScreenChangeMessage
+        /// <summary>Runs the callback (awaited when it returns a task) once the screen has been hidden.</summary>
+        public static TMessage AfterHidden<TMessage, TResult>(this TMessage message, Func<TMessage, TResult> callback) where TMessage : IScreenChangeMessage
         {
-            message.OnHidden(() => callback(message));
+            message.OnHidden(() => callback(message) switch
+            {
+                Task task => task,
+                ValueTask valueTask => valueTask.AsTask(),
+                _ => Task.CompletedTask
+            });
             return message;
         }
     }

@@ -113,6 +113,9 @@ namespace DorneBex.Mvvm
         /// <summary>Runs the action on the dispatcher's thread and returns once it has run.</summary>
         Task Invoke(Action action);
 
+        /// <summary>Runs the function on the dispatcher's thread and returns its result.</summary>
+        T Invoke<T>(Func<T> func);
+
         /// <summary>Queues the action; the task completes once it has run.</summary>
         Task BeginInvoke(Action action);
 
@@ -147,6 +150,8 @@ namespace DorneBex.Mvvm
                 InvokeAsync(action).GetAwaiter().GetResult();
             return Task.CompletedTask;
         }
+
+        public T Invoke<T>(Func<T> func) => CheckAccess() ? func() : InvokeAsync(func).GetAwaiter().GetResult();
 
         public Task BeginInvoke(Action action)
         {

@@ -1,7 +1,6 @@
 // Stand-in for the maker's wizard view models (DorneBex.Mvvm): a wizard step with its next/back/ok commands and
 // the lightbox screen that holds the current step. The step's view is built only when a host asks (GetView).
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 
@@ -87,13 +86,21 @@ namespace DorneBex.Mvvm
             return Task.CompletedTask;
         }
     }
+}
 
+namespace CommunityToolkit.Mvvm.Input
+{
+    /// <summary>The maker's helper on the toolkit's commands (its users call it wherever they use the commands).</summary>
     public static class RelayCommandExtensions
     {
         /// <summary>Tells the command's users to re-read whether it can run.</summary>
         public static void InvalidateCanExecute(this IRelayCommand command) => command.NotifyCanExecuteChanged();
     }
+}
 
+namespace CommunityToolkit.Mvvm.Messaging
+{
+    /// <summary>The maker's helper on the toolkit's messenger.</summary>
     public static class MessengerExtensions
     {
         /// <summary>Registers the handler unless the recipient already is registered for the message.</summary>

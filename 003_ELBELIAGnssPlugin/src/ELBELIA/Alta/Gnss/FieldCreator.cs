@@ -21,6 +21,14 @@ namespace ELBELIA.Alta.Gnss
             UpdateAbLines(abLines);
         }
 
+        /// <summary>
+        /// A layout without stacked plots.
+        /// </summary>
+        public FieldCreator(MapSize mapSize, PlotDimension plotDimensions, FieldABLine[] abLines)
+            : this(mapSize, plotDimensions, default, abLines)
+        {
+        }
+
         public MapSize MapSize { get; }
 
         public PlotDimension PlotDimensions { get; }
