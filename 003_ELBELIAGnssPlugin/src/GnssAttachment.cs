@@ -67,7 +67,6 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
     {
         _version = typeof(GnssAttachment).Assembly.GetInformationalVersion()!;
 
-        QuadFieldViewButtons = new List<QuadFieldViewButtonViewModel>();
         Configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
         Services = serviceProvider ?? throw new ArgumentNullException(nameof(serviceProvider));
         _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
@@ -77,9 +76,6 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
             serviceProvider.GetRequiredService<IAsyncDispatcher>(),
             serviceProvider.GetRequiredService<IViewFactory>(),
             serviceProvider.GetRequiredService<IViewModelLocator>(), _loggerFactory);
-
-        // Key presses the module does not consume are routed to the manager.
-        gnssModule.ExtraneousKeyPress += (args, modifiers) => HandleKeyPress(args.Key, modifiers);
 
         GnssModule = gnssModule;
         AddModuleWithoutEvents(gnssModule);
@@ -700,7 +696,20 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
         set => SetPropertyValue(() => CommunicationDelay, value);
     }
 
-    public IList<QuadFieldViewButtonViewModel> QuadFieldViewButtons { get; }
+    // Built on first use: the button view model holds a WPF Color, so building the list loads WPF.
+    public IList<QuadFieldViewButtonViewModel> QuadFieldViewButtons => _quadFieldViewButtons ??= new List<QuadFieldViewButtonViewModel>();
+
+    private IList<QuadFieldViewButtonViewModel>? _quadFieldViewButtons;
+
+    // Key presses the module does not consume (from the emulator window) are routed to the manager. Subscribed when
+    // the emulator is enabled, not in the constructor: the handler's type takes WPF key types, which load WPF.
+    private void RouteEmulatorKeys()
+    {
+        ((GnssModule)GnssModule).ExtraneousKeyPress -= WhenExtraneousKeyPress;
+        ((GnssModule)GnssModule).ExtraneousKeyPress += WhenExtraneousKeyPress;
+    }
+
+    private void WhenExtraneousKeyPress(KeyPressArgs args, ModifierKeys modifiers) => HandleKeyPress(args.Key, modifiers);
 
     /// <summary>
     /// Applies the width and length offset to the provided position
@@ -982,6 +991,7 @@ public class GnssAttachment : Device, IGnssAttachment, IPlotCollectorAttachment,
         if (EnableEmulator)
         {
             Logger.LogInformation("Enabling GNSS emulator");
+            RouteEmulatorKeys();
             await GnssModule.EnableEmulator();
         }
         else

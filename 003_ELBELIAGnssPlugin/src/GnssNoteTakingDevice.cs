@@ -52,7 +52,6 @@ namespace ELBELIA.Gnss.Plugin
 		{
 			Version = Assembly.GetExecutingAssembly().GetInformationalVersion();
 
-			QuadFieldViewButtons = new List<QuadFieldViewButtonViewModel>();
 
 			SupportsEmulation = true;
 			Configuration = configuration;
@@ -66,10 +65,6 @@ namespace ELBELIA.Gnss.Plugin
 				serviceProvider.GetRequiredService<IViewFactory>(),
 				serviceProvider.GetRequiredService<IViewModelLocator>(),
 				LoggerFactory );
-
-			// Key presses the GNSS module does not consume are passed back through this device's
-			// handler, and from there to the manager.
-			_gnssModule.ExtraneousKeyPress += (args, modifiers) => HandleKeyPress( args.Key, modifiers );
 
 			Manager = new GnssPluginManager( configuration, _gnssModule, this, LoggerFactory );
 
@@ -152,10 +147,21 @@ namespace ELBELIA.Gnss.Plugin
 
 		public int TotalObservers => 1;
 
-		public IList<QuadFieldViewButtonViewModel> QuadFieldViewButtons
+		// Built on first use: the button view model holds a WPF Color, so building the list loads WPF.
+		public IList<QuadFieldViewButtonViewModel> QuadFieldViewButtons => _quadFieldViewButtons ??= new List<QuadFieldViewButtonViewModel>();
+
+		private IList<QuadFieldViewButtonViewModel> _quadFieldViewButtons;
+
+		// Key presses the module does not consume (from the emulator window) go through this device's handler to the
+		// manager. Subscribed when the emulator is enabled, not in the constructor: the handler's type takes WPF key
+		// types, which load WPF.
+		private void RouteEmulatorKeys()
 		{
-			get;
+			_gnssModule.ExtraneousKeyPress -= WhenExtraneousKeyPress;
+			_gnssModule.ExtraneousKeyPress += WhenExtraneousKeyPress;
 		}
+
+		private void WhenExtraneousKeyPress( KeyPressArgs args, ModifierKeys modifiers ) => HandleKeyPress( args.Key, modifiers );
 
 		/// <summary>
 		/// This device provides no field observer, so any caller that reads this property gets an
@@ -258,6 +264,7 @@ namespace ELBELIA.Gnss.Plugin
 				// This device is attached to cable emulator
 				Logger.LogInformation( "Enabling GNSS plugin emulator" );
 
+				RouteEmulatorKeys();
 				await GnssModule.EnableEmulator();
 				FloatingGnssEmulatorControl emulatorControl = await GnssModule.GetEmulatorControl();
 				await emulatorControl.Show();

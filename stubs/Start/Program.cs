@@ -39,7 +39,7 @@ attachment.OffsetPositionReceived += (_, e) =>
     if (Interlocked.Increment(ref printed) % 5 != 1)
         return;
     var p = module.Position;
-    Console.WriteLine($"{e.Position.TimeStamp:HH:mm:ss.f}  position {p?.Latitude:F7} {p?.Longitude:F7}  " +
+    Console.WriteLine($"{p?.TimeStamp:HH:mm:ss.f}  position {p?.Latitude:F7} {p?.Longitude:F7}  " +
                       $"offset {attachment.OffsetLatitude:F7} {attachment.OffsetLongitude:F7}  {p?.FixQuality}  " +
                       $"{p?.Speed?.KilometersPerHour:F1} km/h  heading {p?.TrueHeading:F0}");
 };

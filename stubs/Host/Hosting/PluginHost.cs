@@ -170,7 +170,6 @@ namespace ELBELIA.Alta.Hosting
                 _loadedByHost.Add(plugin);
             }
 
-            RegisterViews();
             return plugin;
         }
 
@@ -183,8 +182,11 @@ namespace ELBELIA.Alta.Hosting
             return plugin;
         }
 
-        /// <summary>Applies the view registerers the plugins added to their containers to the host's view factory.</summary>
-        private void RegisterViews()
+        /// <summary>
+        /// Applies the view registerers the plugins added to their containers to the host's view factory. A WPF host
+        /// calls it before it shows views: the registerers name the view types, which load WPF.
+        /// </summary>
+        public void RegisterViews()
         {
             foreach (var plugin in Plugins)
             {
