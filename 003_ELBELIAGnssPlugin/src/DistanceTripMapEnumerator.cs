@@ -334,16 +334,16 @@ namespace ELBELIA.Gnss.Plugin {
                                 }
 
                                 if (sumNeeded) {
-                                    // For example, weights 10.5 and 12.25 give 22.750, using group
-                                    // separators for the current culture.
-                                    exportRow.Add(sum.ToString("N3"));
+                                    // For example, weights 10.5 and 12.25 give 22.750, without group
+                                    // separators, which would split the number in a CSV cell.
+                                    exportRow.Add(sum.ToString("F3"));
                                     continue;
                                 }
                                 else if (averageNeeded) {
                                     // When no value in the interval parsed, addedCount is zero and
                                     // the average becomes NaN rather than throwing, so the column
                                     // shows the formatted NaN text.
-                                    exportRow.Add((sum / addedCount).ToString("N3"));
+                                    exportRow.Add((sum / addedCount).ToString("F3"));
                                     continue;
                                 }
                             }

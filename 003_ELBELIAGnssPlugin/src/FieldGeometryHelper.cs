@@ -386,7 +386,9 @@ public class FieldGeometryHelper
             var closest = GetClosestFieldEvent(hits, position);
             if (closest?.hit is not null)
             {
-                var type = inRegion ? PlotEventType.TripExit : PlotEventType.TripEntry;
+                // A crossing of the region's boundary is a field exit or entry: the observer schedules and handles
+                // only plot and field events (a trip type here made every fix inside a field throw).
+                var type = inRegion ? PlotEventType.FieldExit : PlotEventType.FieldEntry;
 
                 // With fewer than four plot events the trip event is appended. Otherwise it goes
                 // in front of the first plot event that is farther away, and the last entry is

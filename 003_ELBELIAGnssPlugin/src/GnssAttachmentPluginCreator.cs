@@ -162,6 +162,7 @@ namespace ELBELIA.Gnss.Plugin
             serviceRegistrar.RegisterService<ISettingPanelProvider>(_settingsProvider);
             serviceRegistrar.RegisterService<IHarvestService>(_harvestServices);
             serviceRegistrar.RegisterService<IMapButtonProvider>(_mapServices);
+            serviceRegistrar.RegisterService<IMapManagementService>(_mapServices);
             serviceRegistrar.RegisterService<IKeyHandler>(_attachment);
             serviceRegistrar.RegisterService<IQuadViewProvider>(_quadScreenProvider);
             serviceRegistrar.RegisterService<IMainMenuButtonProvider>(_fieldLayoutMainMenuProvider);

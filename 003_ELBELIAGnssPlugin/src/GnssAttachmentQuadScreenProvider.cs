@@ -53,7 +53,7 @@ namespace ELBELIA.Gnss.Plugin
             _abLines = await _mapStorageAccess.Storage.TryGetABLines();
             // The field view is shown when guidance lines are stored, or when a harvest capture
             // has been flagged even though no lines are saved yet.
-            bool harvestAbLineCaptured = _abLines != null  || await _mapStorageAccess.Storage.GetHarvestAbLineCaptureFlag();
+            bool harvestAbLineCaptured = _abLines?.Length > 0 || await _mapStorageAccess.Storage.GetHarvestAbLineCaptureFlag();
             if (harvestAbLineCaptured)
             {
                 // One field view sits at the first row and first column; the trailing array holds

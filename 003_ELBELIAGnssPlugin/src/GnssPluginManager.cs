@@ -958,16 +958,19 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
                     new DevicePropertyUnits(Unit.Milliseconds)))
             .AsDiagnostic(diagnostics);
 
-        // The note-taking device, the old XML settings and the field observer read the delay here;
-        // registered like the attachment's own CommunicationDelay.
-        RegisterProperty(() => CommunicationDelay,
-                new DevicePropertyMetadata(Resources.Communication_Delay,
-                    Resources
-                        .The_estimated_overhead_involved_in_the_communication_from_the_GNSS_receiver_to_this_computer___Used_to_attempt_to_adjust_positions_to_real_time_),
-                new DevicePropertyValueMetadata(
-                    new NumericPropertyValueValidator(int.MinValue, int.MaxValue) { IncrementSize = 10 },
-                    new NumericValueFormatter(), new DevicePropertyUnits(Unit.Milliseconds)))
-            .AsSetting(GnssModule.SettingsGroup);
+        // The note-taking device reads the delay here; registered like the attachment's own
+        // CommunicationDelay, which the attachment keeps (a second setting of that name would hide it).
+        if (_plugin is GnssNoteTakingDevice)
+        {
+            RegisterProperty(() => CommunicationDelay,
+                    new DevicePropertyMetadata(Resources.Communication_Delay,
+                        Resources
+                            .The_estimated_overhead_involved_in_the_communication_from_the_GNSS_receiver_to_this_computer___Used_to_attempt_to_adjust_positions_to_real_time_),
+                    new DevicePropertyValueMetadata(
+                        new NumericPropertyValueValidator(int.MinValue, int.MaxValue) { IncrementSize = 10 },
+                        new NumericValueFormatter(), new DevicePropertyUnits(Unit.Milliseconds)))
+                .AsSetting(GnssModule.SettingsGroup);
+        }
 
         RegisterProperty(() => OffsetMigrationPerformed,
             new DevicePropertyMetadata(nameof(OffsetMigrationPerformed)),

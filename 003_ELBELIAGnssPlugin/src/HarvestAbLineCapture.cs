@@ -265,8 +265,9 @@ public partial class HarvestAbLineCapture : IDisposable
         // Depth runs across all ranges with one alley after every range, each alley length divided
         // by 1000. Example: 10 ranges, 5 m plots and 1000 alley give 60 m.
         FieldDepth = new GeoDistance((MapInfo.PlotLength + (MapInfo.AlleyLength / 1000)) * MapInfo.MapSize.RangesDeep);
-        // Threshold compared with the projected error: half the plot width scaled by 100.
-        var maxError = (MapInfo.PlotWidth / 2) * 100;
+        // Threshold compared with the projected error (metres): half the plot width, which the map holds in
+        // centimetres.
+        var maxError = MapInfo.PlotWidth / 2 / 100;
 
         var token = _cancellationTokenSource.Token;
         while (true)

@@ -90,8 +90,9 @@ public class OffsetFieldEvents
                     return null;
                 }
 
-                // DueTime is in ticks, so a 500 ms offset moves the event 5,000,000 ticks earlier.
-                newEvent.DueTime -= EntryOffset.Ticks;
+                // DueTime is in timer-provider (Stopwatch) ticks, so the offset is converted with the Stopwatch
+                // frequency (a 500 ms offset is Frequency / 2 ticks), not taken as TimeSpan ticks.
+                newEvent.DueTime -= ToStopwatchTicks(EntryOffset);
                 break;
 
             case PlotEventType.PlotExit:
@@ -102,15 +103,15 @@ public class OffsetFieldEvents
                     return null;
                 }
 
-                newEvent.DueTime -= ExitOffset.Ticks;
+                newEvent.DueTime -= ToStopwatchTicks(ExitOffset);
                 break;
 
             case PlotEventType.FieldEntry:
-                newEvent.DueTime -= EntryOffset.Ticks;
+                newEvent.DueTime -= ToStopwatchTicks(EntryOffset);
                 break;
 
             case PlotEventType.FieldExit:
-                newEvent.DueTime -= EntryOffset.Ticks;
+                newEvent.DueTime -= ToStopwatchTicks(ExitOffset);
                 break;
             default:
                 // Any event type other than the four handled here is rejected rather than passed
@@ -120,6 +121,8 @@ public class OffsetFieldEvents
 
         return newEvent;
     }
+
+    private static long ToStopwatchTicks(TimeSpan offset) => (long)(offset.TotalSeconds * System.Diagnostics.Stopwatch.Frequency);
 
     public bool SignalEarlyFieldEntered(FieldLocationEventArgs args)
     {

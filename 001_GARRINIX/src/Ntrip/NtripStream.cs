@@ -398,8 +398,9 @@ namespace GARRINIX.Ntrip
 
         /// <summary>
         /// Reads only one chunk, so the whole status line must arrive within 2 s. A 401 is checked
-        /// first because it is reported as an authorisation failure; a source table in reply means
-        /// the mount point was not found.
+        /// first because it is reported as an authorisation failure (UnauthorizedAccessException); a
+        /// source table in reply means the mount point was not found (ArgumentException). Callers tell
+        /// the two apart by these types.
         /// </summary>
         private void WaitIcy200()
         {
@@ -410,13 +411,13 @@ namespace GARRINIX.Ntrip
             _logger.DebugFormatted("NTRIP Icy200 response: {0}", reply);
 
             if (reply.Contains("401 Unauthorized"))
-                throw new Exception(Resources.NtripUnauthorized);
+                throw new UnauthorizedAccessException(Resources.NtripUnauthorized);
 
             if (reply.StartsWith("ICY 200 OK"))
                 return;
 
             if (reply.StartsWith("SOURCETABLE 200 OK"))
-                throw new Exception(Resources.InvalidMountpointError,
+                throw new ArgumentException(Resources.InvalidMountpointError,
                     new InvalidDataException(Resources.InvalidMountPointException + reply));
 
             throw new IOException(Resources.FailedToInitiateNtripConnection,

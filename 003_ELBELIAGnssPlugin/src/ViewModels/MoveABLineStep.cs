@@ -57,6 +57,11 @@ public partial class MoveABLineStep : ABLineStep2
             }
         }
 
+        protected override Task<IView> CreateView()
+        {
+            return Task.FromResult<IView>(_viewFactory.CreateView<Views.MoveABLineStepView>());
+        }
+
         protected override async Task Back()
         {
             // Back reloads the step this one was opened from and then disposes this step, so it

@@ -470,7 +470,8 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
 
     protected override void Dispose(bool disposing)
     {
-        _ntripManager.Controller.ConnectionStateChanged -= NtripControllerOnConnectionStateChanged;
+        _ntripManager.ConnectionStateChanged -= NtripControllerOnConnectionStateChanged;
+        base.Dispose(disposing);
     }
 
     #region IScreenChangeMessageDefaultProvider

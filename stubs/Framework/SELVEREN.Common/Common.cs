@@ -37,6 +37,8 @@ namespace SELVEREN.Common
         public static byte[] GetBytes(ushort value, Endianness endianness = Endianness.LittleEndian) => Order(BitConverter.GetBytes(value), endianness);
         public static byte[] GetBytes(int value, Endianness endianness = Endianness.LittleEndian) => Order(BitConverter.GetBytes(value), endianness);
         public static byte[] GetBytes(uint value, Endianness endianness = Endianness.LittleEndian) => Order(BitConverter.GetBytes(value), endianness);
+        public static byte[] GetBytes(float value, Endianness endianness = Endianness.LittleEndian) => Order(BitConverter.GetBytes(value), endianness);
+        public static float ToSingle(byte[] data, int offset, Endianness endianness) => BitConverter.ToSingle(Read(data, offset, 4, endianness), 0);
 
         public static short ToInt16(byte[] data, int offset, Endianness endianness) => BitConverter.ToInt16(Read(data, offset, 2, endianness), 0);
         public static ushort ToUInt16(byte[] data, int offset, Endianness endianness) => BitConverter.ToUInt16(Read(data, offset, 2, endianness), 0);

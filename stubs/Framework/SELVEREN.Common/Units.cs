@@ -70,6 +70,24 @@ namespace SELVEREN.Common.Units
         public static readonly Unit Milliseconds = new Unit("ms", "time", 0.001);
         public static readonly Unit Hertz = new Unit("Hz", "frequency", 1);
         public static readonly Unit None = new Unit("", "none", 1);
+        public static readonly Unit Seconds = new Unit("s", "time", 1);
+        public static readonly Unit Minutes = new Unit("min", "time", 60);
+        public static readonly Unit SquareMeters = new Unit("m²", "area", 1);
+        public static readonly Unit Hectares = new Unit("ha", "area", 10000);
+        public static readonly Unit Acres = new Unit("ac", "area", 4046.8564224);
+        public static readonly Unit LitersPerMinute = new Unit("L/min", "flow", 1);
+        public static readonly Unit GallonsPerMinute = new Unit("gal/min", "flow", 3.785411784);
+        public static readonly Unit LitersPerHectare = new Unit("L/ha", "application rate", 1);
+        public static readonly Unit GallonsPerAcre = new Unit("gal/ac", "application rate", 3.785411784 / 0.40468564224);
+        public static readonly Unit PulsesPerLiter = new Unit("pulses/L", "pulse rate", 1);
+        public static readonly Unit PulsesPerGallon = new Unit("pulses/gal", "pulse rate", 1 / 3.785411784);
+        public static readonly Unit KiloPascals = new Unit("kPa", "pressure", 1);
+        public static readonly Unit Psi = new Unit("psi", "pressure", 6.894757293168);
+        public static readonly Unit HertzPerKiloPascal = new Unit("Hz/kPa", "pressure response", 1);
+        public static readonly Unit HertzPerPsi = new Unit("Hz/psi", "pressure response", 1 / 6.894757293168);
+
+        /// <summary>A value given in <paramref name="from"/> expressed in this unit.</summary>
+        public double Convert(double value, Unit from) => UnitConverter.ConvertValue(value, from, this);
 
         private static readonly Dictionary<string, Unit> Registered = new();
 

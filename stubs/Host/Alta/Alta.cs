@@ -467,6 +467,9 @@ namespace ELBELIA.Alta.Navigation
 
         public int NumberOfObservers { get; set; }
 
+        /// <summary>Passes named by compass (North up the ranges, South down) rather than Increasing/Decreasing.</summary>
+        public bool CompassDirections { get; set; }
+
         public int CompletedPasses
         {
             get
@@ -488,7 +491,9 @@ namespace ELBELIA.Alta.Navigation
             {
                 lock (_gate)
                 {
-                    return _pass % 2 == 0 ? NavigationDirection.Increasing : NavigationDirection.Decreasing;
+                    return _pass % 2 == 0
+                        ? CompassDirections ? NavigationDirection.North : NavigationDirection.Increasing
+                        : CompassDirections ? NavigationDirection.South : NavigationDirection.Decreasing;
                 }
             }
         }

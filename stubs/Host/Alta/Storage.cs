@@ -222,9 +222,9 @@ namespace ELBELIA.Alta.Storage.Map
     }
 
     /// <summary>What the map layout says about the loaded map.</summary>
-    public class MapContext
+    public class MapContext : ELBELIA.Alta.Plugins.MapProjectContext
     {
-        public MapContext(string name, MapSize mapSize)
+        public MapContext(string name, MapSize mapSize) : base(new MapProjectIdentifier(name, name))
         {
             Name = name;
             MapSize = mapSize;

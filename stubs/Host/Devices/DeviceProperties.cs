@@ -369,6 +369,7 @@ namespace ELBELIA.Devices.DeviceProperties
         string Description { get; }
         Type ValueType { get; }
         object? Value { get; }
+        event EventHandler<DevicePropertyValueReceivedEventArgs>? ValueReceived;
         UnitValue UnitValue { get; }
         string DisplayValue { get; }
         string DisplayUnits { get; }
@@ -419,7 +420,7 @@ namespace ELBELIA.Devices.DeviceProperties
             _value = defaultValue;
         }
 
-        public IComponentContainer Owner { get; }
+        public IComponentContainer Owner { get; internal set; }
         public string Name { get; private set; }
         public string DisplayName { get; private set; }
         public string Description => Metadata.Description;
@@ -429,7 +430,8 @@ namespace ELBELIA.Devices.DeviceProperties
         public IDevicePropertyValueFormatter Formatter => ValueMetadata.Formatter ?? DefaultFormatter.Instance;
         public IDevicePropertyValueValidator Validator => ValueMetadata.Validator;
         public DevicePropertyUnits DevicePropertyUnits => ValueMetadata.Units;
-        public IReadOnlyList<IDeviceProperty> Dependencies => _dependencies;
+        // A snapshot: the plugins register further dependencies while they walk this list.
+        public IReadOnlyList<IDeviceProperty> Dependencies => _dependencies.ToArray();
 
         public bool IsSetting => SettingGroup != null;
         public DevicePropertyGrouping? SettingGroup { get; internal set; }
@@ -467,6 +469,11 @@ namespace ELBELIA.Devices.DeviceProperties
             return Formatter.GetValueAsString(converted, DevicePropertyFormatter.DisplayUnits);
         }
 
+        /// <summary>The current value (or the one given) captured for plot and cycle values.</summary>
+        public DevicePropertyValueCapture CaptureValue() => new DevicePropertyValueCapture(this, _value);
+
+        public DevicePropertyValueCapture CaptureValue(object? value) => new DevicePropertyValueCapture(this, value);
+
         public DevicePropertyIdentifier GetId() => new DevicePropertyIdentifier(Owner?.Name ?? OwnerName, Name);
 
         /// <summary>Stores the value without validation or events (the container validates and raises).</summary>
@@ -480,7 +487,9 @@ namespace ELBELIA.Devices.DeviceProperties
             }
             else
             {
+                var previous = _value;
                 _value = value;
+                RaiseValueReceived(previous, value);
             }
         }
 
@@ -617,7 +626,7 @@ namespace ELBELIA.Devices.DeviceProperties
         public T NewValue { get; }
     }
 
-    public class DevicePropertyValueReceivedEventArgs : EventArgs
+    public class DevicePropertyValueReceivedEventArgs : AsyncEventArgs
     {
         public DevicePropertyValueReceivedEventArgs(IDeviceProperty property, object? value, object? previous)
         {

@@ -174,6 +174,24 @@ namespace ELBELIA.Devices
             return property;
         }
 
+        /// <summary>Registers a property built outside the container (the generic DeviceProperty/DeviceSetting): it joins this container.</summary>
+        public TProperty RegisterProperty<TProperty>(TProperty property) where TProperty : DeviceProperty
+        {
+            property.Owner = this;
+            lock (_propertyGate)
+            {
+                if (_properties.TryGetValue(property.Name, out var existing))
+                {
+                    _order.Remove(existing);
+                }
+
+                _properties[property.Name] = property;
+                _order.Add(property);
+            }
+
+            return property;
+        }
+
         public DeviceProperty RegisterProperty<T>(Expression<Func<T>> property, DevicePropertyMetadata metadata,
             DevicePropertyValueMetadata valueMetadata, T defaultValue = default!) =>
             RegisterProperty(GetPropertyName(property), metadata, valueMetadata, defaultValue);
@@ -599,11 +617,20 @@ namespace ELBELIA.Devices
             }
         }
 
+        private volatile bool _disablingDevice;
+
         public Task Disable() => Disable(false);
 
         /// <summary>Disables the device; with <paramref name="force" /> a cancel request from a handler is ignored.</summary>
         public async Task Disable(bool force)
         {
+            // A disable that the device's own handlers ask for while it is being disabled (a module reporting its
+            // disconnect) is this same disable: it returns at once instead of waiting on the gate held here.
+            if (_disablingDevice)
+            {
+                return;
+            }
+
             await _stateGate.WaitAsync().ConfigureAwait(false);
             try
             {
@@ -621,7 +648,16 @@ namespace ELBELIA.Devices
                 }
 
                 Logger.LogInformation("Disabling {Device}", Name);
-                await DisableDevice().ConfigureAwait(false);
+                _disablingDevice = true;
+                try
+                {
+                    await DisableDevice().ConfigureAwait(false);
+                }
+                finally
+                {
+                    _disablingDevice = false;
+                }
+
                 IsEnabled = false;
                 await RaiseDeviceDisabled(new DisabledEventArgs(this)).ConfigureAwait(false);
             }

@@ -82,6 +82,9 @@ namespace ELBELIA.Alta.Hosting
             services.AddSingleton<IMapProjectManager>(Maps);
             services.AddSingleton(Maps.MapAccess);
             services.AddSingleton<INavigator>(Navigator);
+            services.AddSingleton<INavigatorManager>(NavigatorManager);
+            services.AddSingleton<ITraitProvider, TraitProvider>();
+            services.AddSingleton<ELBELIA.Alta.Logging.IBackupLogManager>(_ => new ELBELIA.Alta.Logging.BackupLogManager(Path.Combine(MirusPaths.Current.ApplicationDataRoot.Path, "BackupLog.txt")));
             services.AddSingleton<ITemplateContext>(Templates);
             services.AddSingleton<IIdentifierContext>(Identifiers);
             services.AddSingleton<ICycleButtonStateMachine>(CycleButton);
@@ -90,6 +93,7 @@ namespace ELBELIA.Alta.Hosting
             services.AddSingleton<IApplicationSettingsProvider>(ApplicationSettings);
             services.AddSingleton<ISettings>(ApplicationSettings);
             services.AddSingleton<IPreciseTimerProvider, PreciseTimerProvider>();
+            services.AddSingleton<ITimerProvider, TimerProvider>();
             services.AddSingleton<IAsyncDispatcher>(_dispatcher);
             services.AddSingleton<IViewFactory>(ViewFactory);
             // Transient, so that in a plugin's container it builds view models from that container.
@@ -117,6 +121,9 @@ namespace ELBELIA.Alta.Hosting
         public MapProjectManager Maps { get; }
 
         public Navigator Navigator { get; }
+
+        /// <summary>Whether a navigator is driving the plots (set ActiveNavigator when a harvest starts and stops).</summary>
+        public NavigatorManager NavigatorManager { get; } = new();
 
         public TemplateContext Templates { get; }
 

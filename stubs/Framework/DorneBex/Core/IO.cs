@@ -30,6 +30,8 @@ namespace DorneBex.Core.IO
 
         public DirectoryPath Combine(string name) => new(System.IO.Path.Combine(Path, name));
 
+        public FilePath CombineWithFilePath(string fileName) => new(System.IO.Path.Combine(Path, fileName));
+
         /// <summary>Creates the folder when it does not exist yet.</summary>
         public DirectoryPath Touch()
         {

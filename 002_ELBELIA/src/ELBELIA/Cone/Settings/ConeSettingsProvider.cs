@@ -163,7 +163,7 @@ public sealed partial class ConeSettingsProvider : ISettingsContentProvider,IOrd
 			await _coneDevice.StoredSettings.LoadToDevice(_coneDevice, _loggerFactory).ConfigureAwait(false);
 			var gnssSetting = TryGetGnssSettingsProvider();
 			if (gnssSetting is not null)
-				await gnssSetting.SetPersistableState(exportedConeSettings.GnssSettings);
+				await gnssSetting.RestoreState(exportedConeSettings.GnssSettings);
 			ToastNotificationPost.SendSuccess(string.Format(Properties.Resources.Message_ImportedSettingsFileFormat, settingsFile), Properties.Resources.SettingsReceived);
 			// Persisted only after a successful load, so a failed push leaves the settings file
 			// unchanged.

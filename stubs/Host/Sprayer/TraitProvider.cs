@@ -1,0 +1,37 @@
+// Stands in for the host's trait provider (ELBELIA.Alta.Map.ITraitProvider): the map trait a device's data source is
+// saved under, named and flagged by the CustomizeTrait handlers, typed from the property's value type.
+using ELBELIA.Devices.DeviceProperties;
+
+namespace ELBELIA.Alta.Map
+{
+    public interface ITraitProvider
+    {
+        event EventHandler<DevicePropertyTraitCustomizationEventArgs>? CustomizeTrait;
+
+        Task<Trait> GetTraitForDataSource(IDeviceProperty property);
+    }
+
+    public class TraitProvider : ITraitProvider
+    {
+        public event EventHandler<DevicePropertyTraitCustomizationEventArgs>? CustomizeTrait;
+
+        public Task<Trait> GetTraitForDataSource(IDeviceProperty property)
+        {
+            var args = new DevicePropertyTraitCustomizationEventArgs(property);
+            CustomizeTrait?.Invoke(this, args);
+            var type = Nullable.GetUnderlyingType(property.ValueType) ?? property.ValueType;
+            var dataType = type == typeof(bool) ? DataType.Boolean
+                : type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte) ? DataType.Integer
+                : type == typeof(double) || type == typeof(float) || type == typeof(decimal) ? DataType.Decimal
+                : type == typeof(DateTime) ? DataType.Date
+                : DataType.String;
+            var trait = new Trait(args.Name, args.DisplayName, dataType) { Repetitive = args.IsRepetitive };
+            if (property.DevicePropertyUnits?.DefaultUnit is { } unit)
+            {
+                trait.SetUnits(unit);
+            }
+
+            return Task.FromResult(trait);
+        }
+    }
+}

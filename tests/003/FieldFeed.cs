@@ -1,0 +1,67 @@
+// A receiver that hands the GNSS module the positions a test gives it, at once (the emulator's 10 Hz pace would
+// make the tests slow). Given to the module with UpdateDevice, as GnssModule.EnableEmulator gives the emulator.
+using ELBELIA.Gnss.Plugin;
+using GARRINIX.Devices;
+using GARRINIX.Geometry;
+using GARRINIX.Positioning;
+using GARRINIX.Units;
+
+namespace Embedded.Tests.Gnss;
+
+internal sealed class FieldFeed : IGnssDevice
+{
+    private DateTime _time = DateTime.UtcNow;
+
+    public FixQuality FixQuality => FixQuality.GPS;
+    public FixType FixType => FixType.ThreeDimensional;
+    public bool IsEnabled { get; private set; }
+    public GnssPosition Position { get; private set; } = null!;
+    public GnssSatelliteInfo? SatelliteInfo => null;
+    public GnssPositionStatus Status => IsEnabled ? GnssPositionStatus.Ready : GnssPositionStatus.Disabled;
+
+    public void Disable() => IsEnabled = false;
+    public Task DisableAsync() { Disable(); return Task.CompletedTask; }
+    public void Enable() => IsEnabled = true;
+    public Task EnableAsync() { Enable(); return Task.CompletedTask; }
+
+    public event EventHandler<GnssDeviceErrorEventArgs>? Error;
+    public event EventHandler<GnssFixQualityChangedEventArgs>? GnssFixQualityChanged;
+    public event EventHandler<GnssPositionReceivedEventArgs>? GnssPositionReceived;
+    public event EventHandler<GnssPositionStatusChangedEventArgs>? GnssPositionStatusChanged;
+    public event EventHandler<GnssSatelliteInfoReceivedEventArgs>? GnssSatelliteInfoReceived;
+
+    /// <summary>The feed as the enabled attachment's receiver.</summary>
+    public static async Task<FieldFeed> Attach(GnssPluginHost host)
+    {
+        var feed = new FieldFeed();
+        var module = (GnssModule)host.Attachment.GnssModule;
+        module.UsingEmulator = true;
+        await module.UpdateDevice(feed);
+        if (!await host.Host.EnableDevice(host.Attachment))
+            throw new InvalidOperationException("the attachment did not enable");
+        return feed;
+    }
+
+    /// <summary>A fix at <paramref name="point" />, moving on <paramref name="heading" />, 0.1 s after the last one.</summary>
+    public GnssPosition Send(Point2D point, double heading, double metersPerSecond = 2)
+    {
+        _time = _time.AddMilliseconds(100);
+        var position = new GnssPosition(_time, point.Y, point.X)
+        {
+            TrueHeading = heading,
+            Speed = new Speed(metersPerSecond),
+            FixQuality = FixQuality.GPS,
+            SatellitesInFix = 12,
+        };
+        Position = position;
+        GnssPositionReceived?.Invoke(this, new GnssPositionReceivedEventArgs(position));
+        return position;
+    }
+
+    /// <summary>The point <paramref name="north" /> metres north and <paramref name="east" /> metres east of <paramref name="origin" />.</summary>
+    public static Point2D At(Point2D origin, double north, double east)
+    {
+        var p = GeoMath.GetDestinationCoordinate(origin, 0, north);
+        return GeoMath.GetDestinationCoordinate(p, 90, east);
+    }
+}
