@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Properties;

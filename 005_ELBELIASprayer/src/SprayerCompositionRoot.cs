@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.ViewModels;

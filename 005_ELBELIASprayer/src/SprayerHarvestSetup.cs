@@ -5,9 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;

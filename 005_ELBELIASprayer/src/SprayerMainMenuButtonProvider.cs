@@ -1,6 +1,5 @@
 using ELBELIA.Alta;
 using ELBELIA.Alta.Plugins;
-using ELBELIA.Sprayer.Navigation.State;
 using ELBELIA.Sprayer.ViewModels;
 using DorneBex.Core;
 using DorneBex.Wpf;

@@ -1,8 +1,6 @@
 using ELBELIA.Alta;
-using ELBELIA.Alta.Device;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Plugins;
-using ELBELIA.Alta.Devices;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
@@ -16,14 +14,12 @@ using ELBELIA.Sprayer.Device.Emulator;
 using ELBELIA.Sprayer.Maps;
 using ELBELIA.Sprayer.Properties;
 using ELBELIA.Sprayer.Settings;
-using DorneBex.Core.Extensions;
 using DorneBex.Mvvm;
 using DorneBex.Wpf;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
 using System.Windows.Media;
-using ELBELIA.Alta.Shared;
 
 namespace ELBELIA.Sprayer;
 

@@ -25,7 +25,7 @@ using Resource = ELBELIA.Sprayer.Properties.Resources;
 /// </summary>
 public sealed class SprayerSpatialSettings : SpatialSettingsViewModel<SprayerSpatialSettingsMessage>
 {
-    private const string SelectedRepetitiveIdSettingKey = nameof(SprayerSpatialSettings) + "." + nameof(SelectedRepetitiveId);
+    private const string SelectedRepetitiveIdSettingKey = nameof(SprayerSpatialSettings) + ".SelectedRepetitiveId";
 
     private readonly IMapStorageAccess _storageAccess;
     private readonly string _traitName;

@@ -1,9 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage.Map;
 
-using DorneBex.Common;
 using DorneBex.Mvvm;
 
 using Microsoft.Extensions.Logging;

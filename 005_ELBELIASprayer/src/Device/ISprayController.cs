@@ -1,3 +1,4 @@
+using ELBELIA.Gnss.Plugin;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG;
@@ -12,6 +13,8 @@ public interface ISprayController : IDeviceModule
     event EventHandler NextPlotAborted;
     event EventHandler<SpatialPlotChangedEventArgs> NextPlotChanged;
     event EventHandler SprayAborted;
+    event EventHandler<AsyncCancelEventArgs> Enabling;
+    event EventHandler<AsyncCancelEventArgs> Disabling;
 
     SpatialPlot GpsPlot { get; }
     bool IsEnabled { get; }

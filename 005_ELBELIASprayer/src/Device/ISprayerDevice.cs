@@ -8,6 +8,7 @@ using ELBELIA.Sprayer.Settings;
 using ELBELIA.Gnss.Plugin;
 using ELBELIA.Alta.Plugins;
 using DorneBex.Core;
+using SELVEREN.Common;
 using GARRINIX.Units;
 
 namespace ELBELIA.Sprayer.Device;

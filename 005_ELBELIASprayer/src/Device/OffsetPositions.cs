@@ -1,8 +1,8 @@
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Sprayer.Maps;
-using DorneBex.Core.Data.Statistics;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using GARRINIX.Units;

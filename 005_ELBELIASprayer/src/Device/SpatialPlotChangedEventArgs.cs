@@ -1,4 +1,5 @@
 using System;
+using ELBELIA.Gnss.Plugin;
 using ELBELIA.Alta.Gnss;
 
 namespace ELBELIA.Sprayer.Device;

@@ -8,13 +8,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Gnss.Extensions;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Properties;
-using ELBELIA.Alta.Sensors;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
@@ -26,7 +24,9 @@ using ELBELIA.Sprayer.Device.Sensors;
 using ELBELIA.Sprayer.Maps;
 using ELBELIA.Sprayer.Properties;
 using DorneBex.Core;
-using DorneBex.Core.Units;
+using SELVEREN.Common;
+using SELVEREN.Common.Units;
+using SELVEREN.Common.Core.Units;
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using GARRINIX.Units;
@@ -1129,9 +1129,9 @@ public partial class SprayController : DeviceModule, ISprayController
 
             // Auto mode relies on positions taken at the antenna, so the trip origin is forced to
             // the antenna.
-            if (_gnssAttachment.TripOrigin != TripOrigin.Antenna) {
+            if (_gnssAttachment.TripOrigin != TripOrigin.AntennaPosition) {
                 Logger.LogWarning("Auto adjusting the trip origin to be the antenna position. Required for current sprayer algorithm.");
-                _gnssAttachment.TripOrigin = TripOrigin.Antenna;
+                _gnssAttachment.TripOrigin = TripOrigin.AntennaPosition;
             } 
 
             if (FieldObserver != null) {
@@ -1159,9 +1159,9 @@ public partial class SprayController : DeviceModule, ISprayController
 
             FieldObserver.AdjustPositionChanged += WhenAdjustedPositionChanges;
 
-            _gnssAttachment.OffsetLongitudeDatasource.UnregisterDependency(nameof(EstimatedPlotPosition));
+            _gnssAttachment.OffsetLongitudeDatasource.UnregisterDependency(nameof(IFieldObserver.EstimatedPlotPosition));
 
-            await _sprayerMapProvider.DeleteTrait($"{SprayerDevice.CollectionVerbage} {nameof(EstimatedPlotPosition)}");
+            await _sprayerMapProvider.DeleteTrait($"{SprayerDevice.CollectionVerbage} {nameof(IFieldObserver.EstimatedPlotPosition)}");
 
             if (SprayerDevice.EnableAttachmentSensors) {
                 _sensorDataManager = _sensorDataManagerProvider.CreateSensorDataManager(SprayerDevice.PressureProperty, SprayerDevice.BoomSensorDataList,

@@ -1,7 +1,6 @@
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Core;
-using DorneBex.Core.Mvvm;
 
 namespace ELBELIA.Sprayer.Device;
 

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using ELBELIA.Gnss.Plugin;
 using ELBELIA.Alta.Gnss;
 using GARRINIX;
 using GARRINIX.Geometry;

@@ -1,3 +1,4 @@
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Map;
 using ELBELIA.Devices;
 using ELBELIA.Sprayer.Device;

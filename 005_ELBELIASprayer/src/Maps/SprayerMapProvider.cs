@@ -1,8 +1,9 @@
 using AsyncAwaitBestPractices;
 using DotNext.Diagnostics;
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices;
@@ -84,7 +85,7 @@ namespace ELBELIA.Sprayer.Maps
 
         private record MapSaveError(
             ExceptionDispatchInfo Exception,
-            DeviceProperties.IDeviceProperty Property);
+            ELBELIA.Devices.DeviceProperties.IDeviceProperty Property);
 
         /// <summary>
         /// Initializes a new instance of the <see cref="SprayerMapProvider"/> class.

@@ -2,26 +2,18 @@ using ELBELIA.Alta.Map;
 using static System.IO.Path;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.ComponentModel.DataAnnotations;
 using DynamicData.Binding;
-using ELBELIA.Alta.Main;
 using ELBELIA.Alta.Navigation;
-using ELBELIA.Alta.Serialization;
 using ELBELIA.Alta.Storage.Map;
-using ELBELIA.Plugins.Runtime.StaticShared;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Device.Actuators;
-using ELBELIA.Storage.Map;
-using DorneBex.Core.Messaging;
-using DorneBex.Core.SourceGen;
-using Microsoft;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Scripting.Utils;
-using Tractor.Messages;
 using ValidationSettings=ELBELIA.Sprayer.Maps.ValidationSettings;
 
 namespace ELBELIA.Sprayer.Maps
@@ -77,7 +69,7 @@ namespace ELBELIA.Sprayer.Maps
             _logger.LogInformation("Treatment identifier is {0}.", validationSettings.TreatmentId);
             // Alley length, speed and lead times only apply in continuous mode, so they are only
             // logged there.
-            if (validationSettings.SprayMode == SprayMode.Continuous)
+            if (validationSettings.SprayMode == SprayMode.Auto)
             {
                 _logger.LogInformation("Alley length is {0} cm.", validationSettings.AlleyLength);
                 _logger.LogInformation("Target drive speed is {0} km/hr.", validationSettings.DriveSpeed);
@@ -125,7 +117,7 @@ namespace ELBELIA.Sprayer.Maps
                 DistanceMargin = validationSettings.DistanceMargin ?? 50d * validationSettings.DriveSpeedCmPMs
             };
 
-            if(validationSettings.SprayMode == SprayMode.Continuous)
+            if(validationSettings.SprayMode == SprayMode.Auto)
                 return await GetConflictingTreatmentsAutoMode(validationSettings);
             return await GetConflictingTreatmentsManualMode(validationSettings);
         }

@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Sprayer.Device;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 
 namespace ELBELIA.Sprayer.Maps;
 

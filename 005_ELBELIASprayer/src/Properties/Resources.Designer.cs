@@ -1525,5 +1525,86 @@ namespace ELBELIA.Sprayer.Properties {
                 return ResourceManager.GetString("You_must_enter_a_valid_target_drive_speed", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to claim the device.
+        /// </summary>
+        public static string UnableToClaimDevice {
+            get {
+                return ResourceManager.GetString("UnableToClaimDevice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not connect to the device..
+        /// </summary>
+        public static string CouldNotConnect {
+            get {
+                return ResourceManager.GetString("CouldNotConnect", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to import settings.
+        /// </summary>
+        public static string UnableToImportSettings {
+            get {
+                return ResourceManager.GetString("UnableToImportSettings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The settings file could not be imported..
+        /// </summary>
+        public static string UnableToImport {
+            get {
+                return ResourceManager.GetString("UnableToImport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No temporary folder is available..
+        /// </summary>
+        public static string NoTemporaryFolder {
+            get {
+                return ResourceManager.GetString("NoTemporaryFolder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Loading settings....
+        /// </summary>
+        public static string LoadingSettings {
+            get {
+                return ResourceManager.GetString("LoadingSettings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Restarting the applicator service....
+        /// </summary>
+        public static string RestartingSprayerService {
+            get {
+                return ResourceManager.GetString("RestartingSprayerService", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to restore the previous settings..
+        /// </summary>
+        public static string UnableToRestorePrevious {
+            get {
+                return ResourceManager.GetString("UnableToRestorePrevious", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Module {0} Digital Input {1} Reading.
+        /// </summary>
+        public static string DigitalInputReadingDataSourceName {
+            get {
+                return ResourceManager.GetString("DigitalInputReadingDataSourceName", resourceCulture);
+            }
+        }
     }
 }

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Plugins;
-using ELBELIA.Alta.Services;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices;
@@ -11,7 +10,6 @@ using ELBELIA.Devices.Firmware;
 using ELBELIA.Plugins;
 using ELBELIA.Sprayer.Device;
 using DorneBex.Core;
-using DorneBex.Core.Diagnostics;
 using DorneBex.Core.IO;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
@@ -221,8 +219,7 @@ public sealed partial class SprayerSettingsProvider : IOrderedSettingPanelProvid
             await _sprayerDevice.SaveAllSettingsAsync(exportedSettings.SprayerSettings);
             _logger.LogInformation("Imported Sprayer Settings...");
 
-            // SettingsProvider returns the sprayer device itself, so the GNSS string is loaded
-            // through the device and not through the plugin used for export.
+            // The GNSS string goes back to the GNSS plugin's settings panel it was exported from.
             if (SettingsProvider != null)
             {
                 // Each phase disposes the previous progress message before posting the next one,
@@ -230,7 +227,7 @@ public sealed partial class SprayerSettingsProvider : IOrderedSettingPanelProvid
                 progress.Dispose();
                 progress = new ProgressMessage(UserMessagePriority.Info, Properties.Resources.LoadingSettings);
                 Post(progress);
-                await SettingsProvider.LoadSettingsAsync(exportedSettings.GnssSettings).ConfigureAwait(false);
+                await (TryGetGnssSettingsProvider()?.RestoreState(exportedSettings.GnssSettings) ?? Task.CompletedTask).ConfigureAwait(false);
                 _logger.LogInformation("Imported Gnss Settings...");
             }
 

@@ -16,7 +16,6 @@ using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Sprayer.Device.Actuators;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Navigation;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;

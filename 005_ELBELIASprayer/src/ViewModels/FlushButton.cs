@@ -1,6 +1,5 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
-using ELBELIA.Alta.Core;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Device.Actuators;

@@ -1,7 +1,7 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using DorneBex.Mvvm.ViewModel;
 using MathNet.Numerics.Statistics;
 

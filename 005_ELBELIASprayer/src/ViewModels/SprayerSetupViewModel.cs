@@ -11,6 +11,7 @@ using ELBELIA.Sprayer.Maps;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core;
+using SELVEREN.Common;
 using DorneBex.Mvvm.ViewModel;
 using AsyncAwaitBestPractices;
 using DorneBex.Mvvm;

@@ -7,8 +7,6 @@ using ELBELIA.Sprayer.Device;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Converters;
-using DorneBex.Wpf.Views;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Sprayer.ViewModels;

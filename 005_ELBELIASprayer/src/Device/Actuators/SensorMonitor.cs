@@ -1,5 +1,4 @@
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Core.Extensions;
 using MathNet.Numerics.Statistics;
 using System;
 

@@ -4,7 +4,7 @@ using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 
 namespace ELBELIA.Sprayer.Device.Actuators;
 
@@ -127,10 +127,10 @@ public sealed class SprayerActuator : VCGActuatorCommandsWrapper<SprayerActuator
         InvalidateSettings();
     }
 
-    public async Task<SettingsChangeResult> ApplyFunction(int sequenceNumber)
+    public async Task<SettingsChangeResult> ApplyFunction(int? sequenceNumber = null)
     {
         var result = SettingsChangeResult.Ok;
-        _sequenceNumber = sequenceNumber;
+        _sequenceNumber = sequenceNumber ?? _sequenceNumber;
         ConfigureActuatorFunction(ActuatorFunction);
         if (UpdateOpenStateTimePropertyIsAdvanced() == SettingsChangeResult.RequiresSettingsRefresh)
         {

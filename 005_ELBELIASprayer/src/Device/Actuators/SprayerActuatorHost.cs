@@ -16,9 +16,6 @@ using Polly;
 using Polly.Retry;
 
 using DorneBex.Core;
-using DorneBex.Extensions;
-using DorneBex.Numerics;
-using DorneBex.Text.Globalization;
 
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Actuators;

@@ -3,7 +3,7 @@ using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.DeviceProperties;
 using ELBELIA.Sprayer.Device.Sensors;
 using Microsoft.Extensions.Logging;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using static DorneBex.Core.Threading.TaskExtensions;
 using ELBELIA.Sprayer.Properties;
 using static ELBELIA.Devices.DeviceProperties.DevicePropertyExtensions;

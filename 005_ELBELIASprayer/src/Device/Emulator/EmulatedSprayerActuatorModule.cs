@@ -9,6 +9,7 @@ using ELBELIA.Devices.VCG.Emulator;
 using ELBELIA.Devices.VCG.Emulator.H2;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core;
+using SELVEREN.Common;
 using DorneBex.Core.Timers;
 using AsyncAwaitBestPractices;
 

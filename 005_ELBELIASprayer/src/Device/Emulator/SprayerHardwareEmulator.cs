@@ -98,7 +98,7 @@ namespace ELBELIA.Sprayer.Device.Emulator
             return Task.WhenAll(SprayerModules.Select(module => module.BroadcastDigitalSensorData()));
         }
 
-        void OnActuatorStateChanged(object sender, DorneBex.Core.ValueChangedEventArgs<VCGActuatorState> e)
+        void OnActuatorStateChanged(object sender, SELVEREN.Common.ValueChangedEventArgs<VCGActuatorState> e)
         {
             var actuator = ((ActuatorController)sender);
             // The upper nibble of the id is the module number and the lower nibble the actuator

@@ -1,5 +1,5 @@
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using System;
 using System.Threading.Tasks;
 

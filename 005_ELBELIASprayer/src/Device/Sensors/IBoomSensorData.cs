@@ -1,5 +1,4 @@
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.Gnss;
 using ELBELIA.Devices.VCG;
 
 namespace ELBELIA.Sprayer.Device.Sensors;

@@ -1,4 +1,6 @@
 using System.Collections.Immutable;
+using ELBELIA.Alta;
+using ELBELIA.Gnss.Plugin;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
@@ -17,7 +19,7 @@ public interface ISensorDataManager : IAsyncDisposable
     /// Plots in startedPlots are recorded even while pauseRecordingNewPlots stops new ones from
     /// starting; offsetPositions may be null before a fix.
     /// </summary>
-    Task InvalidateDataPlots(IOffsetPositions? offsetPositions, PlotPosition navigatorPlot, NavigationDirection navigateDirection, bool pauseRecordingNewPlots, IList<(PlotPosition, NavigationDirection)> startedPlots);
+    Task InvalidateDataPlots(IOffsetPositions? offsetPositions, PlotPosition navigatorPlot, NavigationDirection navigateDirection, bool pauseRecordingNewPlots, IList<(PlotPosition Position, NavigationDirection Direction)> startedPlots);
     void ResetDebounce();
     /// <summary>
     /// Waits until pending plot data has been saved; the token cancels only the wait.

@@ -1,4 +1,3 @@
-using DorneBex.Common;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,9 +1,9 @@
+using DorneBex.Common;
 using ELBELIA.Alta.Map;
 using ELBELIA.Devices.DeviceProperties;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using DorneBex.Common;
 
 namespace ELBELIA.Sprayer.Device.Sensors;
 

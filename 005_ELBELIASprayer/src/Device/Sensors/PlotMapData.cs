@@ -1,6 +1,4 @@
-using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
-using DorneBex.Common;
 using System.Collections.Generic;
 
 namespace ELBELIA.Sprayer.Device.Sensors;

@@ -1,9 +1,8 @@
 using System.Collections.Immutable;
 
+using ELBELIA.Gnss.Plugin;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Devices;
@@ -206,10 +205,7 @@ public sealed class SensorDataManager : ISensorDataManager, IAsyncDisposable
     private void ConfigureFlowRateToApplicationRateConversion(double driveSpeedMetersPerSecond)
     {
         _boomSensorDataList.ForEach(data =>
-        {
-            data.ApplicationRateConversion =
-                x => _plotDimensions.ConvertFlowRateToApplicationRate(x, driveSpeedMetersPerSecond);
-        });
+            data.ConfigureFlowRateToApplicationRateConversion(_plotDimensions.Width, driveSpeedMetersPerSecond));
     }
 
     private async Task InvalidateBoomSensorDataPlots(

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using ELBELIA.Alta;
+using ELBELIA.Gnss.Plugin;
 using ELBELIA.Sprayer.Maps;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
@@ -19,7 +21,7 @@ public class SensorDataManagerProvider : ISensorDataManagerProvider
         ELBELIA.Devices.DeviceProperties.IDeviceProperty pressureProperty, 
         IReadOnlyList<IBoomSensorData> boomSensorDataList, int activeBoomCount,
         ISprayerMapProvider mapProvider, 
-        ELBELIA.Alta.Gnss.PlotDimension plotDimensions,
+        PlotDimension plotDimensions,
         Alta.Map.ITemplateContext templateContext,
         ILoggerFactory loggerFactory)
     {

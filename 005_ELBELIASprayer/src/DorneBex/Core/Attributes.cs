@@ -1,7 +1,6 @@
 #nullable enable
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Localization;
 using System;
 using System.Diagnostics.CodeAnalysis;
 
