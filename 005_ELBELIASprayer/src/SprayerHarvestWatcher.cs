@@ -25,4 +25,8 @@ public class SprayerHarvestWatcher : IHarvestService
     }
 
     public IEnumerable<HarvestButton> HarvestButtons { get; } = Array.Empty<HarvestButton>();
+
+    public void Dispose()
+    {
+    }
 }

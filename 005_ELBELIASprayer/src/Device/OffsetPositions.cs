@@ -1,6 +1,7 @@
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Sprayer.Maps;
+using ELBELIA.Sprayer.Utilities;
 using SELVEREN.Common.Units;
 using SELVEREN.Common.Core.Units;
 using GARRINIX.Geometry;

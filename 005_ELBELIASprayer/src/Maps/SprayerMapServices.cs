@@ -70,5 +70,9 @@ public class SprayerMapServices(IMapProjectManager mapProjectManager, ILoggerFac
         return Task.CompletedTask;
     }
 
+    public void Dispose()
+    {
+    }
+
     #endregion
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Messaging;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Maps;
 using DorneBex.Core;

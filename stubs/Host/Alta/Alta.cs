@@ -377,7 +377,11 @@ namespace ELBELIA.Alta.Navigation
         East,
         West,
         MarkPatternA,
-        MarkPatternB
+        MarkPatternB,
+        LeftToRight,
+        RightToLeft,
+        BottomToTop,
+        TopToBottom
     }
 
     public enum NavigationOrder

@@ -24,6 +24,7 @@ namespace ELBELIA.Alta.Properties
         public static string Exit_Harvest => "Exit Harvest";
         public static string Advanced => "Advanced";
         public static string Plot => "Plot";
+        public static string PlotWidth => "Plot Width";
     }
 }
 

@@ -705,6 +705,10 @@ namespace ELBELIA.Devices.DeviceProperties
                 ? displayValue
                 : UnitConverter.ConvertValue(displayValue, display, units.DefaultUnit);
 
+        /// <summary>A value kept in the default unit, converted to the display unit and formatted.</summary>
+        public static string GetConvertedValueAsStringInDisplayUnits(IDevicePropertyValueFormatter formatter, DevicePropertyUnits units, double value) =>
+            formatter.GetValueAsString(GetConvertedValueInDisplayUnits(units, value), DisplayUnits);
+
         public static string ConvertToDisplayUnitsShort(DevicePropertyUnits units) =>
             GetDisplayUnit(units)?.ToString() ?? string.Empty;
     }

@@ -61,6 +61,10 @@ namespace ELBELIA.Alta.Plugins
         /// <summary>The plugin's own folder for configuration it writes.</summary>
         public string ConfigurationRoot { get; private set; }
 
+        /// <summary>The folders holding the plugin's shipped resources, its install folder first.</summary>
+        public IEnumerable<string> ResourceRoots =>
+            new[] { PluginRoot, ManifestRoot }.Where(root => !string.IsNullOrEmpty(root));
+
         public void SetPaths(string pluginsRoot, string manifestRoot, string configurationRoot)
         {
             var folder = string.IsNullOrEmpty(Manifest.PluginName) ? "Plugin" : Manifest.PluginName;

@@ -8,6 +8,20 @@ namespace DorneBex.Core
     {
         public static ValueDataChannel<T> CreateUnbounded<T>(Func<T, CancellationToken, ValueTask> handler) =>
             new(Channel.CreateUnbounded<T>(new UnboundedChannelOptions { SingleReader = true }), handler);
+
+        public static DataChannel<T> CreateUnbounded<T>(Func<T, CancellationToken, Task> handler, Action<Exception>? onError = null) =>
+            new(Channel.CreateUnbounded<T>(new UnboundedChannelOptions { SingleReader = true }), handler, onError);
+
+        /// <summary>A channel holding at most <paramref name="capacity"/> waiting items; writing to a full one drops the
+        /// oldest waiting item, handed to <paramref name="onDropped"/>.</summary>
+        public static DataChannel<T> CreateBoundedWithDropOldest<T>(int capacity, Func<T, CancellationToken, Task> handler,
+            Action<Exception>? onError, bool singleWriter, Action<T>? onDropped) =>
+            new(Channel.CreateBounded<T>(new BoundedChannelOptions(capacity)
+            {
+                SingleReader = true,
+                SingleWriter = singleWriter,
+                FullMode = BoundedChannelFullMode.DropOldest
+            }, onDropped), handler, onError);
     }
 
     public sealed class ValueDataChannel<T> : IAsyncDisposable

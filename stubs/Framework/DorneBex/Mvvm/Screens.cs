@@ -26,7 +26,8 @@ namespace DorneBex.Mvvm
     public enum ScreenRequestType
     {
         OpenScreen,
-        ShowModalScreen
+        ShowModalScreen,
+        Show
     }
 
     public interface IScreenChangeMessage

@@ -118,12 +118,19 @@ namespace DorneBex.Mvvm.ViewModel
     /// </summary>
     public class ProgressMessage : IAsyncDisposable, IDisposable
     {
-        private readonly CancellationTokenSource _cancellation = new();
+        private readonly CancellationTokenSource _cancellation;
         private readonly Action? _onCancel;
         private string? _status;
 
         public ProgressMessage(object? owner, string? text, bool isCancelable = false, Action? onCancel = null)
+            : this(owner, text, isCancelable, onCancel, null)
         {
+        }
+
+        /// <summary>A progress whose cancel button cancels the caller's <paramref name="cancellationTokenSource"/>.</summary>
+        private ProgressMessage(object? owner, string? text, bool isCancelable, Action? onCancel, CancellationTokenSource? cancellationTokenSource)
+        {
+            _cancellation = cancellationTokenSource ?? new CancellationTokenSource();
             Owner = owner;
             Text = text;
             IsCancelable = isCancelable;
@@ -157,6 +164,10 @@ namespace DorneBex.Mvvm.ViewModel
 
         public static Task<ProgressMessage> ShowAsync(string? text = null, bool isCanceable = false) =>
             Task.FromResult(new ProgressMessage(null, text, isCanceable));
+
+        public static Task<ProgressMessage> ShowAsync(string? text, string? header, bool isCancelable,
+            CancellationTokenSource? cancellationTokenSource) =>
+            Task.FromResult(new ProgressMessage(null, header is null ? text : $"{header}: {text}", isCancelable, null, cancellationTokenSource));
 
         public void Cancel()
         {

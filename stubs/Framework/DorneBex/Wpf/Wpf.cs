@@ -125,7 +125,9 @@ namespace DorneBex.Wpf
         Gnss,
         GpsGuidance,
         Info,
-        MoreActions
+        MoreActions,
+        Tablet,
+        Sensor
     }
 }
 
