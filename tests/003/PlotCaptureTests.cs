@@ -30,6 +30,8 @@ public sealed class PlotCaptureTests
         var before = delivered();
         var position = feed.Send(FieldFeed.At(Origin, north, 0), 0);
         await Wait.Until(() => delivered() > before, what: "the fix at the listeners");
+        // The plot trackers take the fix after the module's listeners (offset position): let them settle.
+        await Task.Delay(100);
         return position;
     }
 
