@@ -53,6 +53,26 @@ internal sealed class FieldFeed : IGnssDevice
             FixQuality = FixQuality.GPS,
             SatellitesInFix = 12,
         };
+        return Send(position);
+    }
+
+    /// <summary>A fix time-stamped <paramref name="stampStepMs" /> after the last one, received <paramref name="receivedAt" /> (now).</summary>
+    public GnssPosition Send(double latitude, double longitude, double metersPerSecond, double heading = 0,
+        int stampStepMs = 100, DateTime? receivedAt = null)
+    {
+        _time = _time.AddMilliseconds(stampStepMs);
+        return Send(new GnssPosition(_time, latitude, longitude)
+        {
+            TrueHeading = heading,
+            Speed = new Speed(metersPerSecond),
+            FixQuality = FixQuality.GPS,
+            SatellitesInFix = 12,
+            ReceiveTime = receivedAt ?? DateTime.UtcNow,
+        });
+    }
+
+    public GnssPosition Send(GnssPosition position)
+    {
         Position = position;
         GnssPositionReceived?.Invoke(this, new GnssPositionReceivedEventArgs(position));
         return position;

@@ -15,7 +15,7 @@ public sealed class GnssModuleTests
     public async Task Positions_from_the_receiver_reach_subscribers_in_order_and_a_repeat_is_not_republished()
     {
         await using var host = await GnssPluginHost.Load();
-        var feed = await StampedFeed.Attach(host);
+        var feed = await FieldFeed.Attach(host);
         var module = (GnssModule)host.Attachment.GnssModule;
         var received = new List<GnssPosition>();
         module.GnssPositionReceived += (_, e) => { lock (received) received.Add(e.Position); };
@@ -36,7 +36,7 @@ public sealed class GnssModuleTests
     public async Task Data_watchdog_marks_the_fix_lost_when_positions_stop()
     {
         await using var host = await GnssPluginHost.Load();
-        var feed = await StampedFeed.Attach(host);
+        var feed = await FieldFeed.Attach(host);
         var module = (GnssModule)host.Attachment.GnssModule;
 
         // Two fixes 400 ms apart (2.5 Hz): the watchdog is due after three intervals (1.2 s), the data is late after
@@ -50,62 +50,5 @@ public sealed class GnssModuleTests
         Assert.Equal(0, module.ReceiverUpdateRate);
         Assert.Equal(FixType.Unknown, module.FixType);
         Assert.Contains(host.Log, l => l.Contains("Failed to receive GNSS data in the expected time"));
-    }
-}
-
-/// <summary>A receiver that hands the module the given fixes at once, stamped as received now.</summary>
-internal sealed class StampedFeed : IGnssDevice
-{
-    private DateTime _stamp = DateTime.UtcNow;
-
-    public FixQuality FixQuality => FixQuality.GPS;
-    public FixType FixType => FixType.ThreeDimensional;
-    public bool IsEnabled { get; private set; }
-    public GnssPosition Position { get; private set; } = null!;
-    public GnssSatelliteInfo? SatelliteInfo => null;
-    public GnssPositionStatus Status => IsEnabled ? GnssPositionStatus.Ready : GnssPositionStatus.Disabled;
-
-    public void Disable() => IsEnabled = false;
-    public Task DisableAsync() { Disable(); return Task.CompletedTask; }
-    public void Enable() => IsEnabled = true;
-    public Task EnableAsync() { Enable(); return Task.CompletedTask; }
-
-    public event EventHandler<GnssDeviceErrorEventArgs>? Error;
-    public event EventHandler<GnssFixQualityChangedEventArgs>? GnssFixQualityChanged;
-    public event EventHandler<GnssPositionReceivedEventArgs>? GnssPositionReceived;
-    public event EventHandler<GnssPositionStatusChangedEventArgs>? GnssPositionStatusChanged;
-    public event EventHandler<GnssSatelliteInfoReceivedEventArgs>? GnssSatelliteInfoReceived;
-
-    /// <summary>The feed as the enabled attachment's receiver (as GnssModule.EnableEmulator gives the emulator).</summary>
-    public static async Task<StampedFeed> Attach(GnssPluginHost host)
-    {
-        var feed = new StampedFeed();
-        var module = (GnssModule)host.Attachment.GnssModule;
-        module.UsingEmulator = true;
-        await module.UpdateDevice(feed);
-        Assert.True(await host.Host.EnableDevice(host.Attachment));
-        return feed;
-    }
-
-    /// <summary>A fix time-stamped <paramref name="stampStepMs" /> after the last one, received <paramref name="receivedAt" /> (now).</summary>
-    public GnssPosition Send(double latitude, double longitude, double metersPerSecond, double heading = 0,
-        int stampStepMs = 100, DateTime? receivedAt = null)
-    {
-        _stamp = _stamp.AddMilliseconds(stampStepMs);
-        return Send(new GnssPosition(_stamp, latitude, longitude)
-        {
-            TrueHeading = heading,
-            Speed = new Speed(metersPerSecond),
-            FixQuality = FixQuality.GPS,
-            SatellitesInFix = 12,
-            ReceiveTime = receivedAt ?? DateTime.UtcNow,
-        });
-    }
-
-    public GnssPosition Send(GnssPosition position)
-    {
-        Position = position;
-        GnssPositionReceived?.Invoke(this, new GnssPositionReceivedEventArgs(position));
-        return position;
     }
 }

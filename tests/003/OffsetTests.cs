@@ -28,7 +28,7 @@ public sealed class OffsetTests
         manager.LengthOffset = -2; // m: behind the antenna
         var offsets = new List<GnssPosition>();
         manager.OffsetPositionReceived += (_, e) => { lock (offsets) offsets.Add(e.Position); };
-        var feed = await StampedFeed.Attach(host);
+        var feed = await FieldFeed.Attach(host);
 
         var fix = feed.Send(Lat, Lon, 2, heading);
         await Wait.Until(() => { lock (offsets) return offsets.Count == 1; }, what: "the offset position");
@@ -54,7 +54,7 @@ public sealed class OffsetTests
         var manager = host.Attachment.Manager;
         var count = 0;
         manager.OffsetPositionReceived += (_, _) => Interlocked.Increment(ref count);
-        var feed = await StampedFeed.Attach(host);
+        var feed = await FieldFeed.Attach(host);
 
         // 12 fixes received 200 ms apart (5 Hz) at 1..12 m/s, then one received 100 ms later (10 Hz).
         var received = DateTime.UtcNow.AddSeconds(-3);
