@@ -195,31 +195,31 @@ public class FieldGeometryHelper
         var hits = new List<(Edge edge, Point2D hit, FieldLine line)>();
 
         // Perform intersections
-        Point2D? hit = FindIntersection(region.BottomLeft, region.BottomRight, position, heading);
+        Point2D? hit = FindIntersection(region.TripBottomLeft, region.TripBottomRight, position, heading);
         if (hit is not null)
         {
-            var line = new FieldLine(region.BottomLeft, region.BottomRight);
+            var line = new FieldLine(region.TripBottomLeft, region.TripBottomRight);
             hits.Add((Edge.Bottom, hit, line));
         }
 
-        hit = FindIntersection(region.BottomLeft, region.TopLeft, position, heading);
+        hit = FindIntersection(region.TripBottomLeft, region.TripTopLeft, position, heading);
         if (hit is not null)
         {
-            var line = new FieldLine(region.BottomLeft, region.TopLeft);
+            var line = new FieldLine(region.TripBottomLeft, region.TripTopLeft);
             hits.Add((Edge.Left, hit, line));
         }
 
-        hit = FindIntersection(region.TopLeft, region.TopRight, position, heading);
+        hit = FindIntersection(region.TripTopLeft, region.TripTopRight, position, heading);
         if (hit is not null)
         {
-            var line = new FieldLine(region.TopLeft, region.TopRight);
+            var line = new FieldLine(region.TripTopLeft, region.TripTopRight);
             hits.Add((Edge.Top, hit, line));
         }
 
-        hit = FindIntersection(region.TopRight, region.BottomRight, position, heading);
+        hit = FindIntersection(region.TripTopRight, region.TripBottomRight, position, heading);
         if (hit is not null)
         {
-            var line = new FieldLine(region.TopRight, region.BottomRight);
+            var line = new FieldLine(region.TripTopRight, region.TripBottomRight);
             hits.Add((Edge.Right, hit, line));
         }
 

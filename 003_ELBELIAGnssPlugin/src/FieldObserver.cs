@@ -2037,6 +2037,12 @@ namespace ELBELIA.Gnss.Plugin
         [Obsolete]
         private void StopAdjustmentLoop()
         {
+            // Start and stop run on the thread pool in no set order: a handler added since keeps the loop running.
+            if (AdjustedPositionChanged is not null)
+            {
+                return;
+            }
+
             if (_adjustmentLoopTimer.IsRunning)
             {
                 _logger.LogInformation("Stopping adjusted position loop");

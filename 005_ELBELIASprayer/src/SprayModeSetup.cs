@@ -1,3 +1,4 @@
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Properties;
@@ -34,7 +35,7 @@ public class SprayModeSetup : HarvestSetupViewProvider
     #region Constructor
 
     public SprayModeSetup(
-        [FromKeyedServices(SprayerDeviceComposition.SPRAYERDEVICE_SERVICE_KEY)]ISprayerDevice sprayer,
+        ISprayerDevice sprayer,
         IViewFactory viewFactory, IViewModelLocator locator)
         : base(viewFactory, locator)
     {

@@ -10,6 +10,7 @@ using DorneBex.Mvvm;
 using System;
 using System.Collections.Generic;
 using DorneBex.Wpf;
+using ActuatorControlsViewModel = ELBELIA.Sprayer.ViewModels.ActuatorControlsViewModel;
 
 namespace ELBELIA.Sprayer;
 

@@ -62,9 +62,15 @@ public static class SprayerCompositionRoot
         serviceCollection.AddTransient<SprayerSetupViewModel>();
 
         serviceCollection.AddTransient<SprayModeSetupViewModel>();
-        serviceCollection.AddTransient<ToggleSprayButton>();
-        // The keyed sprayer device that SprayModeSetup asks for is registered by
-        // SprayerDeviceComposition.
+        // The pause button of the quad field view holds WPF colours, so naming its type loads WPF: it is registered
+        // only where WPF runs (a Windows host), from a method of its own so that composing the rest does not load it.
+        if (OperatingSystem.IsWindows())
+            AddToggleSprayButton(serviceCollection);
+        // The sprayer device itself is registered (from its factory) by SprayerDeviceComposition.
         SprayerDeviceComposition.Compose(serviceCollection);
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void AddToggleSprayButton(IServiceCollection serviceCollection) =>
+        serviceCollection.AddTransient<ToggleSprayButton>();
 }

@@ -2,6 +2,7 @@ using ELBELIA.Alta;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Setup;
+using ELBELIA.Alta.Spatial;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
@@ -15,6 +16,7 @@ using ELBELIA.Sprayer.Maps;
 using ELBELIA.Sprayer.Properties;
 using ELBELIA.Sprayer.Settings;
 using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
 using DorneBex.Wpf;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -165,7 +167,7 @@ public class SprayerPluginCreator : IPluginCreator, IPluginServiceConfigurer
     /// Places this plugin in the reserved grain gage device subgroup.
     /// </summary>
     public virtual ImmutableDictionary<string, object> ConfigurationData => ImmutableDictionary.CreateRange(
-        new[] { new KeyValuePair<string, object>("subgroup", ELBELIA.Plugins.ReservedPluginSubGroups.GrainGageDevice) }
+        new[] { new KeyValuePair<string, object>("subgroup", ReservedPluginSubGroups.GrainGageDevice) }
     );
 
     /// <summary>

@@ -1,17 +1,32 @@
 // The start: does the host program's part and no more. It builds the host services (stubs/Host), loads every plugin
 // creator in the build as the host does, enables each device on its emulator and prints what the devices report.
 // Stops on Enter or after --seconds N.
+// With --map NAME the host opens that map project from its map storage (run/Maps; created when missing: --size RxC
+// ranges x rows, default 2x2, the host's default plot dimensions, an AB line running north from the emulator's start),
+// the emulator drives serpentine passes over it and the field observer's field and plot entries and exits are printed.
+using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Hosting;
+using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Storage;
+using ELBELIA.Alta.Storage.System;
 using ELBELIA.Gnss.Plugin;
+using GARRINIX;
 using GARRINIX.Devices;
+using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using Microsoft.Extensions.Logging;
 
 var seconds = 0;
+string? mapName = null;
+var size = "2x2";
 for (var i = 0; i < args.Length - 1; i++)
 {
     if (args[i] == "--seconds")
         seconds = int.Parse(args[i + 1]);
+    else if (args[i] == "--map")
+        mapName = args[i + 1];
+    else if (args[i] == "--size")
+        size = args[i + 1];
 }
 
 var root = Path.Combine(AppContext.BaseDirectory, "run");
@@ -23,12 +38,55 @@ await host.LoadPlugin<GnssAttachmentPluginCreator>();
 Console.WriteLine("Plugins: " + string.Join(", ", host.Plugins.Select(p => p.Creator.GetType().Name)));
 
 // The GNSS emulator as position source, fed to the module as GnssModule.EnableEmulator does past its WPF window
-// check (the emulator's floating window is WPF): the emulator with the manual navigator, through the synchronized
-// NMEA device, then the device enabled by the host.
+// check (the emulator's floating window is WPF): the emulator with the manual navigator (or, with a map, the serpentine
+// one), through the synchronized NMEA device, then the device enabled by the host.
 var attachment = host.Devices.OfType<GnssAttachment>().Single();
 var module = (GnssModule)attachment.GnssModule;
 var start = new GnssPosition(41.751367, -111.811878, 2000);
-var emulator = new NmeaEmulator(10, new ManualEmulatorNavigator(initialSpeed: 2, initialHeading: 45), start);
+IEmulatorNavigator navigator = new ManualEmulatorNavigator(initialSpeed: 2, initialHeading: 45);
+if (mapName != null)
+{
+    // The map project as the host opens it from its map storage; when missing, created as the host creates one (its
+    // default plot dimensions) with an AB line running north from the emulator's start along the field's left edge.
+    var map = (await host.Maps.GetMaps()).FirstOrDefault(m => m.Name == mapName);
+    if (map != null)
+        await host.Maps.ActivateMap(map.ProjectIdentifier, SubMapIdentifier.None);
+    else
+    {
+        var (ranges, rows) = (int.Parse(size.Split('x')[0]), int.Parse(size.Split('x')[1]));
+        await host.CreateAndActivateMap(mapName, ranges, rows);
+        var created = await host.Maps.MapAccess.Storage.GetMapInfo();
+        var b = GeoMath.GetDestinationCoordinate(start, 0, ranges * (created.PlotLength + created.AlleyLength / 1000));
+        await host.Maps.MapAccess.Storage.SaveABLines(new[]
+        {
+            new FieldABLine(new Point2D(start.Longitude, start.Latitude), new Point2D(b.Longitude, b.Latitude),
+                ABLineOrientation.BottomLeftToTopLeft, ranges, rows)
+        });
+    }
+
+    // The attachment's field observer builds its field from the active map's AB lines and plot dimensions.
+    var observer = ((IGnssPlugin)attachment).FieldObserver;
+    for (var wait = 0; observer.FieldCreator == null && wait < 50; wait++)
+        await Task.Delay(100);
+    var info = await host.Maps.MapAccess.Storage.GetMapInfo();
+    Console.WriteLine(observer.FieldCreator == null
+        ? $"Map {info.Name} holds no AB line: no field events."
+        : $"Map {info.Name}: {info.MapSize} plots {info.PlotLength:F3} m x {info.PlotWidth / 100:F3} m, alleys {info.AlleyLength / 1000:F3} m");
+
+    string Where(FieldLocationEventArgs e) => $"{e.Location?.TimeStamp ?? DateTime.UtcNow:HH:mm:ss.f}  {e.Location?.Latitude:F7} {e.Location?.Longitude:F7}";
+    string Plot(PlotPosition? plot) => $"{plot?.Range},{plot?.Row}";
+    observer.FieldEntered += (_, e) => Console.WriteLine($"{Where(e)}  field entered");
+    observer.FieldExited += (_, e) => Console.WriteLine($"{Where(e)}  field exited");
+    observer.PlotEntered += (_, e) => Console.WriteLine($"{Where(e)}  plot {Plot(e.CurrentPlot)} entered ({e.Edge} edge)");
+    observer.PlotExited += (_, e) => Console.WriteLine($"{Where(e)}  plot {Plot(e.PreviousPlot ?? e.CurrentPlot)} exited ({e.Edge} edge)");
+
+    // The plugin's serpentine navigator: passes over the active map, up and down the ranges.
+    var serpentine = await SerpentineEmulatorNavigator.Create(host.FindPlugin<GnssAttachmentPluginCreator>()!.Services!, start);
+    serpentine.Speed = 2;
+    navigator = serpentine;
+}
+
+var emulator = new NmeaEmulator(10, navigator, start);
 module.UsingEmulator = true;
 await module.UpdateDevice(new SynchronizedNmeaGnssDevice(emulator, host.LoggerFactory.CreateLogger<SynchronizedNmeaGnssDevice>()));
 emulator.Unpause();

@@ -38,5 +38,33 @@ namespace GARRINIX.Geometry
 
         /// <inheritdoc cref="GreatCircle.GetDistance" />
         public static GeoDistance GetDistance(Point2D start, Point2D end) => GreatCircle.GetDistance(start, end);
+
+        /// <summary>
+        /// Where the line through <paramref name="p1" /> and <paramref name="p2" /> meets the line through
+        /// <paramref name="p3" /> and <paramref name="p4" /> (the coordinates taken as plane coordinates, as over
+        /// a field's few metres), or null when they are parallel. <paramref name="linesIntersect" /> tells whether
+        /// the lines meet, <paramref name="segmentsIntersect" /> whether the point lies on both segments.
+        /// </summary>
+        public static Point2D? FindIntersection(Point2D p1, Point2D p2, Point2D p3, Point2D p4, out bool linesIntersect,
+            out bool segmentsIntersect)
+        {
+            var dx12 = p2.X - p1.X;
+            var dy12 = p2.Y - p1.Y;
+            var dx34 = p4.X - p3.X;
+            var dy34 = p4.Y - p3.Y;
+            var denominator = dy12 * dx34 - dx12 * dy34;
+            var t1 = ((p1.X - p3.X) * dy34 + (p3.Y - p1.Y) * dx34) / denominator;
+            if (double.IsInfinity(t1) || double.IsNaN(t1))
+            {
+                linesIntersect = false;
+                segmentsIntersect = false;
+                return null;
+            }
+
+            linesIntersect = true;
+            var t2 = ((p3.X - p1.X) * dy12 + (p1.Y - p3.Y) * dx12) / -denominator;
+            segmentsIntersect = t1 >= 0d && t1 <= 1d && t2 >= 0d && t2 <= 1d;
+            return new Point2D(p1.X + dx12 * t1, p1.Y + dy12 * t1);
+        }
     }
 }

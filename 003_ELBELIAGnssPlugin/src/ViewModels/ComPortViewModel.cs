@@ -49,9 +49,10 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             Logger.LogDebug("Data received {0} - {1}: {2}", PortName, BaudRate, str);
 
             string result = _builder.ToString();
-            // The check runs over the whole buffer, not just this chunk, so a "$GP" split across
+            // Any GNSS talker counts ($GP, $GN, $GL, $GA, $GB), not only GPS: multi-constellation receivers
+            // send $GN. The check runs over the whole buffer, not just this chunk, so a "$G" split across
             // two reads still signals the waiting TryDiscover.
-            if (result.Contains("$GP"))
+            if (result.Contains("$G"))
                 _resetEvent.Set();
 
             // The buffer is cleared at each line ending, so it holds at most the unfinished tail
@@ -184,7 +185,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 
                 try
                 {
-                    // The first wait is 500 ms; it returns early once ReceiveData has seen "$GP"
+                    // The first wait is 500 ms; it returns early once ReceiveData has seen "$G"
                     // and set the event, and a cancelled token throws OperationCanceledException,
                     // which returns false below.
                     if (_resetEvent.Wait(500, cancellationToken))
@@ -207,11 +208,11 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                         }
                         else if (_builder.Length > 0)
                         {
-                            // Data arrived but no "$GP" yet, so this allows a further 600 ms, 1100
+                            // Data arrived but no "$G" yet, so this allows a further 600 ms, 1100
                             // ms in all, for a sentence split across chunks to finish. The line
                             // after it also checks the buffer text directly.
                             bool noSignalFound = _resetEvent.Wait(600, cancellationToken);
-                            if (!noSignalFound && !_builder.ToString().Contains("$GP"))
+                            if (!noSignalFound && !_builder.ToString().Contains("$G"))
                             {
                                 StatusMessage = string.Format(Resources.No_NMEA_detected_at__0__baud, baudRate);
                             }

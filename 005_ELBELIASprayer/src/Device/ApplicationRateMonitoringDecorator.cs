@@ -13,7 +13,7 @@ namespace ELBELIA.Sprayer.Device;
 /// forwards straight to the wrapped instance.
 /// </summary>
 public sealed class ApplicationRateMonitoringDecorator : VCGActuatorCommandsWrapper<ISprayerActuator>,
-    IApplicationRateMonitorable
+    IApplicationRateMonitorable, ISprayerActuator
 {
     /// <summary>
     /// Set to 1 exactly once, on the first Dispose; 0 means still live.

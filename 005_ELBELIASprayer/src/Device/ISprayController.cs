@@ -19,6 +19,8 @@ public interface ISprayController : IDeviceModule
     SpatialPlot GpsPlot { get; }
     bool IsEnabled { get; }
 
+    Task Enable();
+    Task Disable();
     Task HandleManualCycle();
     void WhenRawCanDataReceived(object sender, CanDataReceivedEventArgs args);
     void ResumeSpray();

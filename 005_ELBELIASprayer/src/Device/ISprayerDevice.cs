@@ -85,6 +85,10 @@ public interface ISprayerDevice : IAdvancedPlotCollector, ITraitRepetitionAware
     double GetTotalBoomSpacing(int boomNumber);
     bool HasActiveBoom(int boomNumber);
     Task LoadSettingsFromDisk();
+    /// <summary>
+    /// Makes the given settings the stored ones (saved to the settings file) and applies them to the device.
+    /// </summary>
+    Task SaveAllSettingsAsync(SprayerDeviceSettings settings);
     void NotifyPlotCompleted();
     Task NotifyPlotStarted();
     void RequestCycle();

@@ -13,6 +13,7 @@ using ELBELIA.Alta.Gnss.Extensions;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Properties;
+using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
@@ -992,7 +993,7 @@ public partial class SprayController : DeviceModule, ISprayController
 
         // The field length is the starting maximum, so an intersection further away than the field
         // length is never chosen.
-        var closestPointDist = new GeoDistance(Field.FieldLength);
+        var closestPointDist = Field.FieldLength;
 
         //Determine shortest distance from TL to TR or BL to BR line
         for (var i = 0; i < 2; i++) {

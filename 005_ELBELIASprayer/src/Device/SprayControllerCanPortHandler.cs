@@ -38,10 +38,13 @@ internal class SprayControllerCanPortHandler : IDisposable
     /// </summary>
     public void Dispose()
     {
+        // The creator disposes the handler when the plugin is destroyed and the plugin's container disposes it
+        // again: the second call finds the fields cleared and does nothing.
+        if (_sprayController is null)
+            return;
+
         _sprayController.Enabling -= OnSprayControllerEnabling;
         _sprayController.Disabling -= OnSprayControllerDisabling;
-        // After this the fields are null, so a second Dispose would dereference a null controller;
-        // Dispose is meant to run once.
         _sprayController = null!;
         _canPortHost = null!;
     }

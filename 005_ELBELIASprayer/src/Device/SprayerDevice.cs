@@ -369,6 +369,23 @@ namespace ELBELIA.Sprayer.Device
         }
 
         /// <inheritdoc />
+        public async Task SaveAllSettingsAsync(SprayerDeviceSettings settings)
+        {
+            StoredSettings = settings;
+            settings.Save(this.GetSettingsPath());
+            // Applied now only while the modules are connected; otherwise the next enable loads the file.
+            if(IsEnabled)
+            {
+                this.LoadAllSettings(settings, LoggerFactory.CreateLogger<SprayerDevice>());
+                await SprayerFirmwareDevice.SyncSettings();
+            }
+            else
+                ConnectedModulesProperty.SetValue(settings.ConnectedModules);
+
+            await RaiseSettingsChanged();
+        }
+
+        /// <inheritdoc />
         protected sealed override async Task Attach(IPlotCollectorAttachment attachment)
         {
             await base.Attach(attachment);
@@ -462,12 +479,12 @@ namespace ELBELIA.Sprayer.Device
 
                 UnregisterSettings();
 
-                await ((IEnableable) SprayController).Disable();
+                await SprayController.Disable();
                 await ((IEnableable) SprayerFirmwareDevice).Disable();
 
                 RemoveModule(SprayController);
                 RemoveModule((IDeviceModule) SprayerFirmwareDevice);
-                ((IEnableable) SprayerFirmwareDevice).Disabled -= WhenSprayerFirmwareDeviceDisabled;
+                ((IDevice) SprayerFirmwareDevice).Disabled -= WhenSprayerFirmwareDeviceDisabled;
                 ((IDevice) SprayerFirmwareDevice).ErrorOccurred -= WhenSprayerFirmwareDeviceErrorOccurred;
                 ((IDevice) SprayerFirmwareDevice).WarningOccurred -= WhenSprayerFirmwareDeviceWarningOccurred;
             }
@@ -491,7 +508,7 @@ namespace ELBELIA.Sprayer.Device
             // that many actuator modules.
             await SprayerFirmwareDevice.SetExpectedActuatorModuleCount(StoredSettings.ConnectedModules);
 
-            ((IEnableable) SprayerFirmwareDevice).Disabled += WhenSprayerFirmwareDeviceDisabled;
+            ((IDevice) SprayerFirmwareDevice).Disabled += WhenSprayerFirmwareDeviceDisabled;
             ((IDevice) SprayerFirmwareDevice).ErrorOccurred += WhenSprayerFirmwareDeviceErrorOccurred;
             ((IDevice) SprayerFirmwareDevice).WarningOccurred += WhenSprayerFirmwareDeviceWarningOccurred;
 
@@ -800,12 +817,12 @@ namespace ELBELIA.Sprayer.Device
         {
             Logger.LogInformation("Storing saved settings");
             var fileToSave = Combine(Configuration.ConfigurationRoot, SettingsDirName, SettingsFileName);
-            // The existing file is deleted before StoredSettings is rebuilt from the current
-            // device settings and saved.
+            // StoredSettings is rebuilt from the current device settings first, so a failure there
+            // leaves the existing file in place; the file is then replaced.
+            StoredSettings = this.GetAllSettings(LoggerFactory.CreateLogger<SprayerDevice>());
             if(System.IO.File.Exists(fileToSave))
                 System.IO.File.Delete(fileToSave);
 
-            StoredSettings = this.GetAllSettings(LoggerFactory.CreateLogger<SprayerDevice>());
             StoredSettings.Save(fileToSave);
             if(IsEnabled || _isEnabling)
                 Logger.LogInformation("Settings saved.");

@@ -1,10 +1,6 @@
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices;
-using ELBELIA.Devices.Operators;
 using ELBELIA.Devices.VCG.Commands;
-using ELBELIA.Devices.VCG.Commands.SprayController.StateChanged.InProgress;
-using ELBELIA.Devices.VCG.Commands.SprayController.StateChanged.MasterSwitch;
-using ELBELIA.Operators;
 using DorneBex.Core;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,13 +1,12 @@
 using DynamicData;
 using DynamicData.Binding;
 using ELBELIA.Devices;
-using ELBELIA.Devices.CAN;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.VCG;
+using static ELBELIA.Devices.VCG.VCG;
 using ELBELIA.Sprayer.Device.Actuators;
 using ELBELIA.Sprayer.Device.Emulator;
 using DorneBex.Core;
@@ -508,12 +507,14 @@ namespace ELBELIA.Sprayer.Device
         {
             // The refresh subject is disposed before the subscription, with the module, actuator
             // and command processor hosts disposed after both.
-            _refreshBoomsObserver.Dispose();
-            _actuatorSourceSubscription.Dispose();
+            // Both are made on the first enable; a device never enabled has neither.
+            _refreshBoomsObserver?.Dispose();
+            _actuatorSourceSubscription?.Dispose();
 
-            await ActuatorModuleHost.DisposeAsync().ConfigureAwait(false);
-            await SprayerActuatorHost.DisposeAsync().ConfigureAwait(false);
-            await CommandProcessorHost.DisposeAsync().ConfigureAwait(false);
+            // Hosts never asked for are not made now: the container may already be disposing.
+            if (_actuatorModuleHost.IsValueCreated) await ActuatorModuleHost.DisposeAsync().ConfigureAwait(false);
+            if (_sprayerActuatorHost.IsValueCreated) await SprayerActuatorHost.DisposeAsync().ConfigureAwait(false);
+            if (_commandProcessorHost.IsValueCreated) await CommandProcessorHost.DisposeAsync().ConfigureAwait(false);
 
             await base.DisposeAsyncCore();
         }
@@ -591,9 +592,9 @@ namespace ELBELIA.Sprayer.Device
             await ActuatorModuleHost.QueryMutableModuleSettings();
             await SprayerActuatorHost.QueryMutableActuatorSettings();
 
-            // alwaysApply forces actuator functions to be reapplied even if the settings that were
-            // read back look unchanged.
-            await SprayerActuatorHost.ApplyActuatorFunctions(alwaysApply: true);
+            // The actuator host reapplies the functions on every call, even if the settings that
+            // were read back look unchanged.
+            await SprayerActuatorHost.ApplyActuatorFunctions();
         }
 
         protected override async Task SaveSettingsCore()
@@ -603,7 +604,7 @@ namespace ELBELIA.Sprayer.Device
             await ActuatorModuleHost.StoreMutableModuleSettings();
             await SprayerActuatorHost.StoreMutableActuatorSettings();
 
-            await SprayerActuatorHost.ApplyActuatorFunctions(alwaysApply: true);
+            await SprayerActuatorHost.ApplyActuatorFunctions();
         }
 
         private async Task AttachModules()

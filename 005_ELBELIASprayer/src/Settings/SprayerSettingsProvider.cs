@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta;

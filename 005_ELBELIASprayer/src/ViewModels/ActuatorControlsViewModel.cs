@@ -15,10 +15,13 @@ using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Sprayer.Device.Actuators;
+using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
+// The watchdog uses the gate members every sprayer actuator has (the cone's actuators are named the same way).
+using IActuator = ELBELIA.Devices.Actuators.IGateActuator;
 
 namespace ELBELIA.Sprayer.ViewModels;
 

@@ -138,7 +138,8 @@ public partial class SpotSprayViewModel : ScreenViewModel<SpotSprayLightboxMessa
 
         // Subscribed before the count check so a fill that happens between the two still sets the
         // event.
-        ActuatorControlsViewModel.Actuators.CollectionChanged += OnActuatorsInitialized;
+        // The collection's CollectionChanged is public only through INotifyCollectionChanged.
+        ((INotifyCollectionChanged)ActuatorControlsViewModel.Actuators).CollectionChanged += OnActuatorsInitialized;
 
         if (ActuatorControlsViewModel.Actuators.Count is 0)
         {

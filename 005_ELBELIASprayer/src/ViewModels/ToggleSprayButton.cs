@@ -2,11 +2,14 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ELBELIA.Alta;
 using ELBELIA.Gnss.Plugin.ViewModels.SpatialField;
 using ELBELIA.Sprayer.Device;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Wpf;
+using DorneBex.Wpf.Converters;
+using DorneBex.Wpf.Views;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Sprayer.ViewModels;

@@ -18,6 +18,8 @@ namespace SELVEREN.Common.Logging
         public static void Error(this ILogger logger, string message, Exception exception) => logger.Log(LogLevel.Error, exception, "{Message}", message);
         public static void ErrorFormatted(this ILogger logger, string format, params object[] args) => logger.Error(string.Format(format, args));
         public static void LogError(this ILogger logger, Exception exception) => logger.Log(LogLevel.Error, exception, "{Message}", exception.Message);
+
+        public static void LogWarning(this ILogger logger, Exception exception) => logger.Log(LogLevel.Warning, exception, "{Message}", exception.Message);
         public static void Fatal(this ILogger logger, string message) => logger.Log(LogLevel.Critical, "{Message}", message);
     }
 }

@@ -70,6 +70,7 @@ namespace SELVEREN.Common.Units
         public static readonly Unit Milliseconds = new Unit("ms", "time", 0.001);
         public static readonly Unit Hertz = new Unit("Hz", "frequency", 1);
         public static readonly Unit None = new Unit("", "none", 1);
+        public static readonly Unit Count = new Unit("", "count", 1);
         public static readonly Unit Seconds = new Unit("s", "time", 1);
         public static readonly Unit Minutes = new Unit("min", "time", 60);
         public static readonly Unit SquareMeters = new Unit("m²", "area", 1);
@@ -85,6 +86,9 @@ namespace SELVEREN.Common.Units
         public static readonly Unit Psi = new Unit("psi", "pressure", 6.894757293168);
         public static readonly Unit HertzPerKiloPascal = new Unit("Hz/kPa", "pressure response", 1);
         public static readonly Unit HertzPerPsi = new Unit("Hz/psi", "pressure response", 1 / 6.894757293168);
+        public static readonly Unit Kilograms = new Unit("kg", "mass", 1);
+        public static readonly Unit Pounds = new Unit("lb", "mass", 0.45359237);
+        public static readonly Unit KilogramsPerHectoliter = new Unit("kg/hl", "test weight", 1);
 
         /// <summary>A value given in <paramref name="from"/> expressed in this unit.</summary>
         public double Convert(double value, Unit from) => UnitConverter.ConvertValue(value, from, this);
@@ -98,6 +102,16 @@ namespace SELVEREN.Common.Units
         public string DisplayName { get; private init; } = "";
 
         public string ToShortString() => ShortDisplay;
+
+        public string LongDisplay => DisplayName.Length > 0 ? DisplayName : Name;
+
+        /// <summary>Registers the unit with converters into it from units of another quantity (process wide).</summary>
+        public static Unit Register(string shortDisplay, string displayName, string name, params UnitConversion[] conversions)
+        {
+            foreach (var conversion in conversions)
+                UnitConverter.Add(conversion);
+            return Registered.TryGetValue(name, out var unit) ? unit : Register(shortDisplay, displayName, name);
+        }
 
         /// <summary>A unit of its own quantity (named <paramref name="name"/>), made once per name.</summary>
         public static Unit Register(string shortDisplay, string displayName, string name)
@@ -119,13 +133,36 @@ namespace SELVEREN.Common.Units
         public override string ToString() => Name;
     }
 
+    /// <summary>A registered conversion from the unit named <see cref="From" /> into the unit named <see cref="To" />.</summary>
+    public sealed record UnitConversion(string From, string To, Func<object?, object?> Convert);
+
     public static class UnitConverter
     {
+        private static readonly Dictionary<(string, string), UnitConversion> Conversions = new();
+
         public static double ConvertValue(double value, Unit from, Unit to)
         {
+            lock (Conversions)
+            {
+                if (Conversions.TryGetValue((from.Name, to.Name), out var conversion))
+                    return System.Convert.ToDouble(conversion.Convert(value), System.Globalization.CultureInfo.InvariantCulture);
+            }
+
             if (from.Quantity != to.Quantity)
                 throw new InvalidOperationException($"Cannot convert {from} to {to}.");
             return value * from.Factor / to.Factor;
+        }
+
+        /// <summary>Converts a value (a number or null), through a registered conversion where the quantities differ.</summary>
+        public static object? ConvertValue(object? value, Unit from, Unit to) =>
+            value == null ? null : ConvertValue(System.Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture), from, to);
+
+        public static UnitConversion New(string from, string to, Func<object?, object?> convert) => new(from, to, convert);
+
+        internal static void Add(UnitConversion conversion)
+        {
+            lock (Conversions)
+                Conversions[(conversion.From, conversion.To)] = conversion;
         }
     }
 }

@@ -92,7 +92,12 @@ namespace ELBELIA.Alta
         Check,
         Close,
         Flag,
-        Note
+        Note,
+        Toolbag,
+        Settings_Button_Pressed,
+        Settings_Button_Unpressed,
+        MaterialEquivalenceElementMass,
+        Actuator2
     }
 
     /// <summary>A colour as ARGB bytes.</summary>
@@ -278,7 +283,7 @@ namespace ELBELIA.Alta.ViewModels
     {
         CycleButtonState ButtonState { get; }
         CycleButtonState? VisualStateOverride { get; set; }
-        bool IsVisible { get; }
+        bool IsVisible { get; set; }
         bool IsStartVisible { get; }
         bool IsCountdownMode { get; }
         bool IsCountingDown { get; }
@@ -288,6 +293,20 @@ namespace ELBELIA.Alta.ViewModels
         IAsyncRelayCommand ShowCountdownCycleSetupCommand { get; }
         event EventHandler? OnCycleButtonClicked;
         event EventHandler? StartButtonClicked;
+
+        /// <summary>The user asked to abort the cycle in progress.</summary>
+        event EventHandler? AbortRequested;
+
+        /// <summary>Raised before a click is acted on; a handler that sets it handled stops the click.</summary>
+        event EventHandler<AsyncHandledEventArgs>? PreviewClick;
+    }
+
+    /// <summary>An awaited event a handler can mark handled.</summary>
+    public class AsyncHandledEventArgs : AsyncEventArgs
+    {
+        public bool Handled { get; private set; }
+
+        public void SetHandled() => Handled = true;
     }
 
     /// <summary>
@@ -321,9 +340,22 @@ namespace ELBELIA.Alta.ViewModels
         public IAsyncRelayCommand ShowCountdownCycleSetupCommand { get; }
         public event EventHandler? OnCycleButtonClicked;
         public event EventHandler? StartButtonClicked;
+        public event EventHandler<AsyncHandledEventArgs>? PreviewClick;
+        public event EventHandler? AbortRequested;
+
+        /// <summary>The abort the harvest screen offers while a cycle is in progress.</summary>
+        public void RequestAbort() => AbortRequested?.Invoke(this, EventArgs.Empty);
 
         private async Task ClickAsync()
         {
+            var preview = new AsyncHandledEventArgs();
+            await PreviewClick.InvokeAsync(this, preview).ConfigureAwait(false);
+            if (preview.Handled)
+            {
+                _logger.LogInformation("Cycle button click handled by a preview handler");
+                return;
+            }
+
             _logger.LogInformation("Cycle button clicked in state {State}", ButtonState);
             if (IsStartVisible)
             {
@@ -423,6 +455,9 @@ namespace ELBELIA.Alta.Navigation
 
         public CollectorPiece? Previous { get; }
         public CollectorPiece? Current { get; }
+
+        /// <summary>Whether the piece moved to other plots.</summary>
+        public bool IsLocationChange => Previous?.Collectors.FirstOrDefault() != Current?.Collectors.FirstOrDefault();
     }
 
     /// <summary>Where the collection is in the field.</summary>
@@ -448,6 +483,12 @@ namespace ELBELIA.Alta.Navigation
         int CompletedPasses { get; }
         PlotPosition? PeekNext();
         CollectorPiece? PeekNextCollectorPiece();
+
+        /// <summary>Goes back to the previous stop (a plot to be collected again).</summary>
+        Task MoveToPreviousLocation();
+
+        /// <summary>Goes on to the next stop.</summary>
+        Task MoveToNextLocation();
         event EventHandler<PlotChangedEventArgs>? PlotChanged;
         event EventHandler<CurrentCollectorPieceChangedEventArgs>? CurrentCollectorPieceChanged;
     }
@@ -474,6 +515,9 @@ namespace ELBELIA.Alta.Navigation
         /// <summary>Passes named by compass (North up the ranges, South down) rather than Increasing/Decreasing.</summary>
         public bool CompassDirections { get; set; }
 
+        /// <summary>Passes named as the map screen shows them (LeftToRight up the ranges, RightToLeft down), as the applicator reads them.</summary>
+        public bool ScreenDirections { get; set; }
+
         public int CompletedPasses
         {
             get
@@ -496,8 +540,8 @@ namespace ELBELIA.Alta.Navigation
                 lock (_gate)
                 {
                     return _pass % 2 == 0
-                        ? CompassDirections ? NavigationDirection.North : NavigationDirection.Increasing
-                        : CompassDirections ? NavigationDirection.South : NavigationDirection.Decreasing;
+                        ? ScreenDirections ? NavigationDirection.LeftToRight : CompassDirections ? NavigationDirection.North : NavigationDirection.Increasing
+                        : ScreenDirections ? NavigationDirection.RightToLeft : CompassDirections ? NavigationDirection.South : NavigationDirection.Decreasing;
                 }
             }
         }
@@ -550,6 +594,29 @@ namespace ELBELIA.Alta.Navigation
 
         public event EventHandler<CurrentCollectorPieceChangedEventArgs>? CurrentCollectorPieceChanged;
 
+        public Task MoveToNextLocation() => MoveNext();
+
+        public async Task MoveToPreviousLocation()
+        {
+            CollectorPiece? previous;
+            CollectorPiece? current;
+            lock (_gate)
+            {
+                if (_pass == 0 && _step == 0)
+                {
+                    return;
+                }
+
+                previous = PieceAt(_pass, _step);
+                (_pass, _step) = _step > 0 ? (_pass, _step - 1) : (_pass - 1, Size.RangesDeep - 1);
+                current = PieceAt(_pass, _step);
+            }
+
+            PlotChanged?.Invoke(this, new PlotChangedEventArgs(previous?.Collectors.FirstOrDefault(), current!.Collectors[0]));
+            await CurrentCollectorPieceChanged.InvokeAsync(this, new CurrentCollectorPieceChangedEventArgs(previous, current))
+                .ConfigureAwait(false);
+        }
+
         /// <summary>Goes to the next stop; false when the field is done.</summary>
         public async Task<bool> MoveNext()
         {
@@ -573,12 +640,18 @@ namespace ELBELIA.Alta.Navigation
             return true;
         }
 
+        /// <summary>Back to the first stop (as a harvest starts), announced as a change of location.</summary>
         public void Reset()
         {
             lock (_gate)
             {
                 _pass = 0;
                 _step = 0;
+            }
+
+            if (CurrentObserverPlot is { } first)
+            {
+                PlotChanged?.Invoke(this, new PlotChangedEventArgs(null, first));
             }
         }
     }

@@ -141,7 +141,8 @@ namespace ELBELIA.Alta.Gnss
         {
         }
 
-        public FieldABLine(Point2D pointA, Point2D pointB, ABLineOrientation orientation, int range, int rowStart,
+        [JsonConstructor]
+        public FieldABLine(Point2D pointA, Point2D pointB, ABLineOrientation orientation, int range, [JsonProperty(nameof(Row))] int rowStart,
             int rangesDeep, int rowsWide)
         {
             PointA = pointA is null ? null : new Point2D(pointA.X, pointA.Y);
@@ -267,11 +268,31 @@ namespace ELBELIA.Alta.Map
     }
 
     /// <summary>One trait of one plot.</summary>
-    public sealed record TraitDataKey(string TraitName, PlotKey Key);
+    public sealed record TraitDataKey(string TraitName, PlotKey Key)
+    {
+        /// <summary>One trait of one plot in one dated repetition of a repetitive trait.</summary>
+        public TraitDataKey(string traitName, ELBELIA.Alta.Storage.Map.RepetitiveId repId, PlotKey key) : this(traitName, key) =>
+            RepId = repId;
+
+        public ELBELIA.Alta.Storage.Map.RepetitiveId RepId { get; init; }
+
+        public PlotKey PlotKey => Key;
+    }
 
     /// <summary>A recorded trait value.</summary>
     public sealed record TraitData(TraitDataKey Key, string? StringValue)
     {
+        /// <summary>The trait the value is recorded under (set when it comes from a device's data source).</summary>
+        public Trait? Trait { get; init; }
+
+        /// <summary>A data source's value for a plot, as the map keeps it (invariant text).</summary>
+        public static TraitData Create(PlotKey plotKey, Trait trait, ELBELIA.Devices.DeviceProperties.IDeviceProperty property, object? value) =>
+            new(new TraitDataKey(trait.Name, plotKey),
+                value is IFormattable formattable ? formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture) : value?.ToString())
+            {
+                Trait = trait
+            };
+
         public double? NumericValue =>
             double.TryParse(StringValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
     }

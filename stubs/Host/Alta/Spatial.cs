@@ -9,7 +9,8 @@ namespace ELBELIA.Alta.Spatial
     {
         Property,
         Attribute,
-        Trait
+        Trait,
+        Identifier
     }
 
     /// <summary>One column of a map export: a plot property or a trait.</summary>

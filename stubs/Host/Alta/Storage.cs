@@ -202,9 +202,42 @@ namespace ELBELIA.Alta.Storage.Map
         /// <summary>How many cycles a plot has data for.</summary>
         Task<int> GetCycleCount(PlotKey plot);
 
+        /// <summary>Same as <see cref="SetSetting" />.</summary>
+        Task SaveSetting(string name, string value);
+
+        /// <summary>Runs the work with the storage and hands back its result; the file is written once, at the end.</summary>
+        Task<T> DoInTransaction<T>(Func<IMapStorage, Task<T>> work, CancellationToken cancellationToken);
+
+        /// <summary>The trait data is recorded under; null when the map has none of that name.</summary>
+        Task<Trait?> GetTrait(string traitName);
+
+        /// <summary>Removes a trait and all its data.</summary>
+        Task DeleteTrait(string traitName);
+
+        /// <summary>Records the values of one cycle of a plot (and their traits).</summary>
+        Task SaveCycleData(ILogger logger, PlotKey plotKey, int cycle, IEnumerable<TraitData> traits);
+
+        /// <summary>Records the whole-plot values of a plot (and their traits).</summary>
+        Task SavePlotData(ILogger logger, PlotKey plotKey, IEnumerable<TraitData> traits);
+
+        /// <summary>The dated repetitions a trait has data for, newest first; with Today when asked.</summary>
+        Task<IReadOnlyList<RepetitiveId>> GetRepetitiveIds(string traitName, bool includeToday);
+
+        /// <summary>An identifier's value for a plot; null when the map has none.</summary>
+        Task<IdentifierData?> GetIdentifierData(IdentifierDataKey key);
+
+        /// <summary>The identifiers the map was imported with.</summary>
+        Task<IReadOnlyList<Identifier>> GetAllIdentifiers();
+
+        /// <summary>Sets an identifier's value for a plot, as a map import does.</summary>
+        Task SaveIdentifierData(IdentifierDataKey key, string? value);
+
         event EventHandler<SettingChangedEventArgs>? SettingChanged;
 
         event EventHandler<MapInfoUpdatedEventArgs>? MapInfoUpdated;
+
+        /// <summary>A trait value of a plot was recorded.</summary>
+        event EventHandler<PlotDataChangedEventArgs<TraitDataKey>>? TraitDataChanged;
     }
 
     public class SettingChangedEventArgs : AsyncEventArgs
@@ -255,6 +288,8 @@ namespace ELBELIA.Alta.Storage.Map
         event EventHandler<SettingChangedEventArgs>? SettingChanged;
 
         event EventHandler<MapInfoUpdatedEventArgs>? MapInfoUpdated;
+
+        event EventHandler<PlotDataChangedEventArgs<TraitDataKey>>? TraitDataChanged;
     }
 
     public class MapStorageAccess : IMapStorageAccess
@@ -293,12 +328,15 @@ namespace ELBELIA.Alta.Storage.Map
 
         public event EventHandler<MapInfoUpdatedEventArgs>? MapInfoUpdated;
 
+        public event EventHandler<PlotDataChangedEventArgs<TraitDataKey>>? TraitDataChanged;
+
         internal void Load(JsonMapStorage storage)
         {
             Unload();
             _storage = storage;
             _storage.SettingChanged += ForwardSettingChanged;
             _storage.MapInfoUpdated += ForwardMapInfoUpdated;
+            _storage.TraitDataChanged += ForwardTraitDataChanged;
             IsDisposed = false;
         }
 
@@ -308,6 +346,7 @@ namespace ELBELIA.Alta.Storage.Map
             {
                 _storage.SettingChanged -= ForwardSettingChanged;
                 _storage.MapInfoUpdated -= ForwardMapInfoUpdated;
+                _storage.TraitDataChanged -= ForwardTraitDataChanged;
                 _storage = null;
             }
         }
@@ -319,6 +358,8 @@ namespace ELBELIA.Alta.Storage.Map
         }
 
         private void ForwardMapInfoUpdated(object? sender, MapInfoUpdatedEventArgs e) => MapInfoUpdated?.Invoke(this, e);
+
+        private void ForwardTraitDataChanged(object? sender, PlotDataChangedEventArgs<TraitDataKey> e) => TraitDataChanged?.Invoke(this, e);
 
         public void Dispose()
         {
@@ -426,8 +467,128 @@ namespace ELBELIA.Alta.Storage.Map
             }
         }
 
+        public async Task<T> DoInTransaction<T>(Func<IMapStorage, Task<T>> work, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            T result = default!;
+            await DoInTransaction(async storage => result = await work(storage).ConfigureAwait(false)).ConfigureAwait(false);
+            return result;
+        }
+
+        public Task SaveSetting(string name, string value) => SetSetting(name, value);
+
+        /// <summary>A dated repetition's data is kept under the trait name and the date.</summary>
         private static string DataKey(TraitDataKey key, int cycle, int subCycle) =>
-            $"{key.TraitName}|{key.Key.Range},{key.Key.Row}|{cycle}|{subCycle}";
+            $"{key.TraitName}{(key.RepId.Value is { } date ? "@" + date.ToString("O", global::System.Globalization.CultureInfo.InvariantCulture) : string.Empty)}" +
+            $"|{key.Key.Range},{key.Key.Row}|{cycle}|{subCycle}";
+
+        public Task<Trait?> GetTrait(string traitName)
+        {
+            lock (_gate)
+            {
+                return Task.FromResult(_file.Traits.TryGetValue(traitName, out var t)
+                    ? new Trait(traitName, t.DisplayName, t.DataType) { Repetitive = t.Repetitive }
+                    : null);
+            }
+        }
+
+        public Task DeleteTrait(string traitName)
+        {
+            lock (_gate)
+            {
+                _file.Traits.Remove(traitName);
+                foreach (var key in _file.Data.Keys.Where(k => k.StartsWith(traitName + "|", StringComparison.Ordinal)
+                                                               || k.StartsWith(traitName + "@", StringComparison.Ordinal)).ToList())
+                {
+                    _file.Data.Remove(key);
+                }
+
+                Write();
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public Task SaveCycleData(ILogger logger, PlotKey plotKey, int cycle, IEnumerable<TraitData> traits) =>
+            SaveTraitData(logger, plotKey, cycle, traits);
+
+        public Task SavePlotData(ILogger logger, PlotKey plotKey, IEnumerable<TraitData> traits) =>
+            SaveTraitData(logger, plotKey, 0, traits);
+
+        private async Task SaveTraitData(ILogger logger, PlotKey plotKey, int cycle, IEnumerable<TraitData> traits)
+        {
+            foreach (var data in traits)
+            {
+                if (data.Trait is { } trait)
+                {
+                    lock (_gate)
+                    {
+                        _file.Traits[trait.Name] = new TraitEntry(trait.DisplayName, trait.DataType, trait.Repetitive);
+                    }
+                }
+
+                await SaveData(data.Key with { Key = plotKey }, data.StringValue, cycle).ConfigureAwait(false);
+                logger.LogDebug("Saved {Trait} = {Value} for plot {Plot} cycle {Cycle}", data.Key.TraitName, data.StringValue, plotKey, cycle);
+            }
+        }
+
+        public Task<IReadOnlyList<RepetitiveId>> GetRepetitiveIds(string traitName, bool includeToday)
+        {
+            lock (_gate)
+            {
+                var ids = _file.Data.Keys
+                    .Select(k => k.Split('|')[0])
+                    .Where(k => k.StartsWith(traitName + "@", StringComparison.Ordinal))
+                    .Select(k => DateTime.Parse(k[(traitName.Length + 1)..], global::System.Globalization.CultureInfo.InvariantCulture,
+                        global::System.Globalization.DateTimeStyles.RoundtripKind))
+                    .Distinct()
+                    .OrderByDescending(d => d)
+                    .Select(d => new RepetitiveId(d))
+                    .ToList();
+                if (includeToday)
+                {
+                    ids.Insert(0, RepetitiveId.Today);
+                }
+
+                return Task.FromResult<IReadOnlyList<RepetitiveId>>(ids);
+            }
+        }
+
+        public Task<IdentifierData?> GetIdentifierData(IdentifierDataKey key)
+        {
+            lock (_gate)
+            {
+                return Task.FromResult(_file.Identifiers.TryGetValue(key.IdentifierName, out var values)
+                                       && values.TryGetValue($"{key.PlotKey.Range},{key.PlotKey.Row}", out var value)
+                    ? new IdentifierData(key, value)
+                    : null);
+            }
+        }
+
+        public Task<IReadOnlyList<Identifier>> GetAllIdentifiers()
+        {
+            lock (_gate)
+            {
+                return Task.FromResult<IReadOnlyList<Identifier>>(_file.Identifiers.Keys.Select(n => new Identifier(n)).ToList());
+            }
+        }
+
+        /// <summary>Sets an identifier's value for a plot, as a map import does.</summary>
+        public Task SaveIdentifierData(IdentifierDataKey key, string? value)
+        {
+            lock (_gate)
+            {
+                if (!_file.Identifiers.TryGetValue(key.IdentifierName, out var values))
+                {
+                    _file.Identifiers[key.IdentifierName] = values = new Dictionary<string, string?>();
+                }
+
+                values[$"{key.PlotKey.Range},{key.PlotKey.Row}"] = value;
+                Write();
+            }
+
+            return Task.CompletedTask;
+        }
 
         private Task<TraitData?> Get(TraitDataKey key, int cycle, int subCycle)
         {
@@ -445,6 +606,8 @@ namespace ELBELIA.Alta.Storage.Map
 
         public Task<TraitData?> GetSubCycleData(TraitDataKey key, int cycle, int subCycle) => Get(key, cycle, subCycle);
 
+        public event EventHandler<PlotDataChangedEventArgs<TraitDataKey>>? TraitDataChanged;
+
         public Task SaveData(TraitDataKey key, string? value, int cycle = 0, int subCycle = 0)
         {
             lock (_gate)
@@ -459,6 +622,7 @@ namespace ELBELIA.Alta.Storage.Map
                 Write();
             }
 
+            TraitDataChanged?.Invoke(this, new PlotDataChangedEventArgs<TraitDataKey>(key));
             return Task.CompletedTask;
         }
 
@@ -492,7 +656,12 @@ namespace ELBELIA.Alta.Storage.Map
             public Dictionary<string, string> Settings { get; set; } = new();
             public Dictionary<string, string?> Data { get; set; } = new();
             public Dictionary<string, int> CycleCounts { get; set; } = new();
+            public Dictionary<string, TraitEntry> Traits { get; set; } = new();
+            /// <summary>Identifier name, then "range,row", then the value.</summary>
+            public Dictionary<string, Dictionary<string, string?>> Identifiers { get; set; } = new();
         }
+
+        private sealed record TraitEntry(string DisplayName, DataType DataType, bool Repetitive);
     }
 }
 

@@ -204,9 +204,36 @@ namespace ELBELIA.Devices.DeviceProperties
     /// <summary>Accepts any text.</summary>
     public class StringPropertyValueValidator : IDevicePropertyValueValidator
     {
-        public string? Validate(object? value) => value is null or string ? null : $"{value} is not text.";
+        private readonly Func<string, string?>? _validate;
+        private readonly Func<object, string>? _toText;
 
-        public object? Coerce(object? value) => value?.ToString();
+        public StringPropertyValueValidator()
+        {
+        }
+
+        /// <summary>Text checked by <paramref name="validate" /> (null: any), other values made text by <paramref name="toText" />.</summary>
+        public StringPropertyValueValidator(Func<string, string?>? validate, Func<object, string>? toText)
+        {
+            _validate = validate;
+            _toText = toText;
+        }
+
+        public string? Validate(object? value) => value switch
+        {
+            null => null,
+            string s => _validate?.Invoke(s),
+            _ => _toText == null ? $"{value} is not text." : _validate?.Invoke(_toText(value)),
+        };
+
+        public object? Coerce(object? value) => value == null ? null : _toText?.Invoke(value) ?? value.ToString();
+    }
+
+    /// <summary>Shows a value as its text.</summary>
+    public class TextValueFormatter : IDevicePropertyValueFormatter
+    {
+        public string GetValueAsString(object value, Units unit) => Convert.ToString(value, CultureInfo.InvariantCulture);
+
+        public object GetValueFromString(string value) => value;
     }
 
     /// <summary>Accepts values of one type.</summary>
@@ -224,15 +251,17 @@ namespace ELBELIA.Devices.DeviceProperties
 
     public class NumericPropertyValueValidator : IDevicePropertyValueValidator
     {
-        public NumericPropertyValueValidator(int minimum, int maximum)
+        public NumericPropertyValueValidator(int min, int max)
         {
-            Minimum = minimum;
-            Maximum = maximum;
+            Minimum = min;
+            Maximum = max;
         }
 
         public int Minimum { get; }
         public int Maximum { get; }
         public int IncrementSize { get; set; } = 1;
+
+        public int MinimumValue => Minimum;
 
         public string? Validate(object? value)
         {
@@ -346,6 +375,12 @@ namespace ELBELIA.Devices.DeviceProperties
             GroupDisplayName = groupName;
         }
 
+        public DevicePropertyGrouping(string categoryName, string groupName, int groupOrder)
+            : this(categoryName, groupName)
+        {
+            GroupOrder = groupOrder;
+        }
+
         public DevicePropertyGrouping(string categoryName, string groupName, int categoryOrder, int groupOrder)
             : this(categoryName, groupName)
         {
@@ -379,6 +414,7 @@ namespace ELBELIA.Devices.DeviceProperties
         IComponentContainer Owner { get; }
         IReadOnlyList<IDeviceProperty> Dependencies { get; }
         DevicePropertyIdentifier GetId();
+        DevicePropertyValueCapture CaptureValue() => new DevicePropertyValueCapture(this, Value);
         void SetValue(object? value);
         ValueTask SetValueAsync(object? value);
         bool HasDependency(string name);
@@ -420,13 +456,31 @@ namespace ELBELIA.Devices.DeviceProperties
             _value = defaultValue;
         }
 
+        /// <summary>A property built on its own (registered on a container later), of any value type.</summary>
+        public DeviceProperty(string name, string displayName, IDevicePropertyValueValidator? validatorOfValue = null,
+            IDevicePropertyValueFormatter? valueFormatter = null, DevicePropertyUnits? units = null)
+            : this(null!, name, typeof(object), new DevicePropertyMetadata(displayName),
+                new DevicePropertyValueMetadata(validatorOfValue, valueFormatter, units), null)
+        {
+        }
+
         public IComponentContainer Owner { get; internal set; }
         public string Name { get; private set; }
         public string DisplayName { get; private set; }
         public string Description => Metadata.Description;
         public Type ValueType { get; }
-        public DevicePropertyMetadata Metadata { get; }
-        public DevicePropertyValueMetadata ValueMetadata { get; }
+        public DevicePropertyMetadata Metadata { get; private set; }
+        public DevicePropertyValueMetadata ValueMetadata { get; private set; }
+
+        /// <summary>Replaces the name shown and the description (a container's OverrideMetadata).</summary>
+        internal void Override(DevicePropertyMetadata metadata)
+        {
+            Metadata = metadata;
+            DisplayName = metadata.DisplayName ?? Name;
+        }
+
+        /// <summary>Replaces the validator, formatter and units (a container's OverrideMetadata).</summary>
+        internal void Override(DevicePropertyValueMetadata valueMetadata) => ValueMetadata = valueMetadata;
         public IDevicePropertyValueFormatter Formatter => ValueMetadata.Formatter ?? DefaultFormatter.Instance;
         public IDevicePropertyValueValidator Validator => ValueMetadata.Validator;
         public DevicePropertyUnits DevicePropertyUnits => ValueMetadata.Units;
@@ -440,7 +494,10 @@ namespace ELBELIA.Devices.DeviceProperties
         public bool IsDataSource { get; internal set; }
 
         /// <summary>Where the property is listed among its group's.</summary>
-        public int SortOrder { get; set; }
+        public int? SortOrder { get; set; }
+
+        /// <summary>Off while the device does not deliver this value (a sensor switched off).</summary>
+        public bool IsEnabled { get; set; } = true;
 
         /// <summary>Raised each time a value is set, changed or not.</summary>
         public event EventHandler<DevicePropertyValueReceivedEventArgs>? ValueReceived;
@@ -491,6 +548,23 @@ namespace ELBELIA.Devices.DeviceProperties
                 _value = value;
                 RaiseValueReceived(previous, value);
             }
+        }
+
+        /// <summary>Sets the value if it converts and validates; false (value kept) otherwise.</summary>
+        public bool TrySetValue(object? value)
+        {
+            if (Owner != null)
+            {
+                return Owner.TrySetPropertyValue(Name, value);
+            }
+
+            if (Validator?.Validate(value) != null)
+            {
+                return false;
+            }
+
+            SetValue(value);
+            return true;
         }
 
         public ValueTask SetValueAsync(object? value)
@@ -708,6 +782,12 @@ namespace ELBELIA.Devices.DeviceProperties
         /// <summary>A value kept in the default unit, converted to the display unit and formatted.</summary>
         public static string GetConvertedValueAsStringInDisplayUnits(IDevicePropertyValueFormatter formatter, DevicePropertyUnits units, double value) =>
             formatter.GetValueAsString(GetConvertedValueInDisplayUnits(units, value), DisplayUnits);
+
+        /// <summary>A property's value in its display units, formatted.</summary>
+        public static string GetConvertedValueAsStringInDisplayUnits(IDeviceProperty property) =>
+            property.Value is double or float or decimal or int or long or short or byte && property.DevicePropertyUnits?.DefaultUnit != null && property.Formatter != null
+                ? GetConvertedValueAsStringInDisplayUnits(property.Formatter, property.DevicePropertyUnits, Convert.ToDouble(property.Value, System.Globalization.CultureInfo.InvariantCulture))
+                : property.DisplayValue;
 
         public static string ConvertToDisplayUnitsShort(DevicePropertyUnits units) =>
             GetDisplayUnit(units)?.ToString() ?? string.Empty;

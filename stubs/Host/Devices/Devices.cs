@@ -19,6 +19,10 @@ namespace ELBELIA.Devices
     {
         bool IsEnabled { get; }
 
+        event EventHandler<EnabledEventArgs>? Enabled;
+
+        event EventHandler<DisabledEventArgs>? Disabled;
+
         Task<bool> Enable();
 
         Task Disable();
@@ -49,6 +53,25 @@ namespace ELBELIA.Devices
 
         void UnregisterProperty(IDeviceProperty property);
 
+        TProperty RegisterSetting<TProperty>(TProperty setting, DevicePropertyGrouping? group = null) where TProperty : DeviceProperty;
+
+        void UnregisterSetting(IDeviceProperty setting, DevicePropertyGrouping? group = null);
+
+        /// <summary>Unregisters the setting (and its property); true when it was registered.</summary>
+        bool UnregisterSetting(IDeviceProperty setting, bool unregisterProperty)
+        {
+            var registered = HasSetting(setting);
+            UnregisterSetting(setting);
+            return registered;
+        }
+
+        /// <summary>Whether this very property is registered here as a setting.</summary>
+        bool HasSetting(IDeviceProperty? setting);
+
+        DeviceProperty OverrideMetadata(string propertyName, DevicePropertyMetadata metadata);
+
+        DeviceProperty OverrideMetadata(string propertyName, DevicePropertyValueMetadata valueMetadata);
+
         void UnregisterDiagnostic(IDeviceProperty property, DevicePropertyGrouping? group = null);
 
         void UnregisterDataSource(IDeviceProperty property);
@@ -62,7 +85,7 @@ namespace ELBELIA.Devices
     /// Holds the registered properties of a device or module. Values are validated when set; a change raises
     /// <see cref="DevicePropertyChanged" /> through <see cref="RaiseDevicePropertyChanged" />.
     /// </summary>
-    public abstract class ComponentContainer : IComponentContainer, IInfoProvider, IDisposable, IAsyncDisposable
+    public abstract partial class ComponentContainer : IComponentContainer, IInfoProvider, IDisposable, IAsyncDisposable
     {
         private readonly Dictionary<string, DeviceProperty> _properties = new();
         private readonly List<DeviceProperty> _order = new();
@@ -156,6 +179,15 @@ namespace ELBELIA.Devices
             return result;
         }
 
+        /// <summary>Builds a typed property that is registered later (on this or another container).</summary>
+        public static DeviceProperty<T> CreateProperty<T>(string propertyName, DevicePropertyMetadata metadata,
+            DevicePropertyValueMetadata valueMetadata) =>
+            new(propertyName, metadata?.DisplayName ?? propertyName, metadata?.Description, validator: valueMetadata?.Validator,
+                formatter: valueMetadata?.Formatter, units: valueMetadata?.Units);
+
+        public static DeviceProperty<T> CreateProperty<T>(DevicePropertyMetadata metadata, DevicePropertyValueMetadata valueMetadata) =>
+            CreateProperty<T>(metadata.DisplayName, metadata, valueMetadata);
+
         public DeviceProperty RegisterProperty<T>(string propertyName, DevicePropertyMetadata metadata,
             DevicePropertyValueMetadata valueMetadata, T defaultValue = default!)
         {
@@ -173,6 +205,9 @@ namespace ELBELIA.Devices
 
             return property;
         }
+
+        public DeviceProperty RegisterProperty<T>(string propertyName, DevicePropertyMetadata metadata) =>
+            RegisterProperty<T>(propertyName, metadata, new DevicePropertyValueMetadata());
 
         /// <summary>Registers a property built outside the container (the generic DeviceProperty/DeviceSetting): it joins this container.</summary>
         public TProperty RegisterProperty<TProperty>(TProperty property) where TProperty : DeviceProperty
@@ -201,6 +236,15 @@ namespace ELBELIA.Devices
             DevicePropertyValueMetadata valueMetadata) =>
             RegisterProperty<T>(propertyName, metadata, valueMetadata);
 
+        /// <summary>Registers a property built outside the container as a setting listed in <paramref name="group" />.</summary>
+        public TProperty RegisterSetting<TProperty>(TProperty setting, DevicePropertyGrouping? group = null) where TProperty : DeviceProperty
+        {
+            RegisterProperty(setting).AsSetting(group ?? setting.SettingGroup);
+            return setting;
+        }
+
+        public void UnregisterSetting(IDeviceProperty setting, DevicePropertyGrouping? group = null) => UnregisterProperty(setting);
+
         public void UnregisterProperty(string propertyName)
         {
             lock (_propertyGate)
@@ -208,6 +252,8 @@ namespace ELBELIA.Devices
                 if (_properties.Remove(propertyName, out var property))
                 {
                     _order.Remove(property);
+                    // An unregistered property keeps its value on its own until it is registered again.
+                    property.Owner = null!;
                 }
             }
         }
@@ -447,6 +493,12 @@ namespace ELBELIA.Devices
 
         public virtual string? ModuleName => GetType().Name;
 
+        /// <summary>
+        /// Sets a property by name. Declared here as well so that a module's call with a name and a text value
+        /// (SetPropertyValue(nameof(P), text)) binds to it rather than to the caller-named generic form.
+        /// </summary>
+        public new void SetPropertyValue(string propertyName, object? value) => base.SetPropertyValue(propertyName, value);
+
         public override string Name => ModuleName ?? base.Name;
 
         public virtual bool IsEnabled { get; protected set; }
@@ -521,6 +573,21 @@ namespace ELBELIA.Devices
 
         event EventHandler<DisabledEventArgs>? Disabled;
 
+        event EventHandler<ErrorEventArgs>? ErrorOccurred;
+
+        event EventHandler<WarningEventArgs>? WarningOccurred;
+
+        /// <summary>The change request holding the device (stubs/Host/Cone/SettingsTransfer.cs), null when there is none.</summary>
+        DeviceChangeRequest? Request { get; }
+
+        string Status { get; }
+
+        Task DeviceChangeRequestAsync(bool stopDevices, Action onStopping);
+
+        Task RestoreAsync();
+
+        void ClearErrors();
+
         CycleValue GetCycleValue(IDataSourceProperty dataSource, int observer, int currentCycle, int range, int row);
 
         PlotValue? GetPlotValue(IDataSourceProperty dataSource, int observer, int completedCycles, int range, int row);
@@ -531,7 +598,7 @@ namespace ELBELIA.Devices
     /// <see cref="Disable()" /> raises Disabling (which a handler may cancel), runs <see cref="DisableDevice" />
     /// and raises Disabled.
     /// </summary>
-    public abstract class Device : ComponentContainer, IDevice
+    public abstract partial class Device : ComponentContainer, IDevice
     {
         private readonly List<DeviceModule> _modules = new();
         private readonly SemaphoreSlim _stateGate = new(1, 1);
@@ -549,7 +616,7 @@ namespace ELBELIA.Devices
 
         public bool SupportsEmulation { get; protected set; }
 
-        public bool EnableEmulator { get; set; }
+        public virtual bool EnableEmulator { get; set; }
 
         public bool IsDiagnosticsEnabled { get; private set; }
 
@@ -579,9 +646,52 @@ namespace ELBELIA.Devices
 
         public event EventHandler<AsyncCancelEventArgs>? Disabling;
 
+        public event EventHandler<ErrorEventArgs>? ErrorOccurred;
+
+        public event EventHandler<WarningEventArgs>? WarningOccurred;
+
+        protected void RaiseErrorOccurred(ErrorEventArgs args)
+        {
+            _lastError = args.Exception;
+            ErrorOccurred?.Invoke(this, args);
+        }
+
+        protected void RaiseWarningOccurred(WarningEventArgs args)
+        {
+            Logger.LogWarning("{Device}: {Warning}", Name, args.Message);
+            WarningOccurred?.Invoke(this, args);
+        }
+
+        private readonly List<ComponentContainer> _addedModules = new();
+
         /// <summary>A device lists its own properties and those of its modules.</summary>
         protected override IEnumerable<DeviceProperty> ListedProperties() =>
-            base.ListedProperties().Concat(_modules.SelectMany(m => m.RegisteredProperties));
+            base.ListedProperties().Concat(_modules.SelectMany(m => m.RegisteredProperties))
+                .Concat(_addedModules.ToList().SelectMany(m => m.RegisteredProperties));
+
+        /// <summary>Adds a module (or a device working as one): its properties are listed as this device's and its changes forwarded.</summary>
+        protected Task AddModule(object module)
+        {
+            var container = module as ComponentContainer ??
+                            throw new ArgumentException($"{module?.GetType().Name} is not a device module.", nameof(module));
+            if (!_addedModules.Contains(container))
+            {
+                container.DevicePropertyChanged += WhenModulePropertyChanged;
+                _addedModules.Add(container);
+            }
+
+            return Task.CompletedTask;
+        }
+
+        protected void RemoveModule(object module)
+        {
+            if (module is ComponentContainer container && _addedModules.Remove(container))
+            {
+                container.DevicePropertyChanged -= WhenModulePropertyChanged;
+            }
+        }
+
+        private void WhenModulePropertyChanged(object? sender, DevicePropertyChangedEventArgs e) => _ = RaiseDevicePropertyChanged(e);
 
         /// <summary>Adds a module without forwarding its property changes as the device's.</summary>
         protected void AddModuleWithoutEvents(IDeviceModule module)
@@ -603,7 +713,16 @@ namespace ELBELIA.Devices
                 }
 
                 Logger.LogInformation("Enabling {Device}", Name);
-                IsEnabled = await EnableDevice().ConfigureAwait(false);
+                _enablingDevice = true;
+                try
+                {
+                    IsEnabled = await EnableDevice().ConfigureAwait(false);
+                }
+                finally
+                {
+                    _enablingDevice = false;
+                }
+
                 if (IsEnabled)
                 {
                     Enabled?.Invoke(this, new EnabledEventArgs(this));
@@ -618,6 +737,7 @@ namespace ELBELIA.Devices
         }
 
         private volatile bool _disablingDevice;
+        private volatile bool _enablingDevice;
 
         public Task Disable() => Disable(false);
 
@@ -628,6 +748,24 @@ namespace ELBELIA.Devices
             // disconnect) is this same disable: it returns at once instead of waiting on the gate held here.
             if (_disablingDevice)
             {
+                return;
+            }
+
+            // A device whose enable fails disables itself from inside its enable (undoing what it set up): that runs
+            // its disable steps at once, within the enable that holds the gate.
+            if (_enablingDevice)
+            {
+                Logger.LogInformation("Disabling {Device} while enabling", Name);
+                _disablingDevice = true;
+                try
+                {
+                    await DisableDevice().ConfigureAwait(false);
+                }
+                finally
+                {
+                    _disablingDevice = false;
+                }
+
                 return;
             }
 
@@ -673,13 +811,19 @@ namespace ELBELIA.Devices
         {
             await EnableDiagnosticsCore();
             IsDiagnosticsEnabled = true;
+            DiagnosticsEnabled?.Invoke(this, EventArgs.Empty);
         }
 
         public async Task DisableDiagnostics()
         {
             await DisableDiagnosticsCore();
             IsDiagnosticsEnabled = false;
+            DiagnosticsDisabled?.Invoke(this, EventArgs.Empty);
         }
+
+        public event EventHandler? DiagnosticsEnabled;
+
+        public event EventHandler? DiagnosticsDisabled;
 
         protected abstract Task<bool> EnableDevice();
 
@@ -696,10 +840,14 @@ namespace ELBELIA.Devices
             await Disabling.InvokeAsync(this, args).ConfigureAwait(false);
         }
 
-        public virtual ValueTask RaiseDeviceDisabled(DisabledEventArgs args)
+        public virtual async ValueTask RaiseDeviceDisabled(DisabledEventArgs args)
         {
-            Disabled?.Invoke(this, args);
-            return ValueTask.CompletedTask;
+            if (args.Reason != null)
+            {
+                Logger.LogWarning("{Device} disabled: {Reason}", Name, args.Reason);
+            }
+
+            await Disabled.InvokeAsync(this, args).ConfigureAwait(false);
         }
 
         /// <summary>Raises <see cref="SettingsChanged" /> and waits for the handlers that use HandleAsync.</summary>
@@ -750,18 +898,46 @@ namespace ELBELIA.Devices
         public bool Cancel { get; set; }
     }
 
-    public class EnabledEventArgs : EventArgs
+    public class EnabledEventArgs : AsyncEventArgs
     {
         public EnabledEventArgs(IDevice device) => Device = device;
 
+        /// <summary>A module (a controller ...) that was enabled.</summary>
+        public EnabledEventArgs(IDeviceModule module) => Module = module;
+
         public IDevice Device { get; }
+
+        public IDeviceModule? Module { get; }
     }
 
-    public class DisabledEventArgs : EventArgs
+    public class DisabledEventArgs : AsyncEventArgs
     {
         public DisabledEventArgs(IDevice device) => Device = device;
 
+        /// <summary>A module (a controller ...) that was disabled.</summary>
+        public DisabledEventArgs(IDeviceModule module) => Module = module;
+
+        public IDeviceModule? Module { get; }
+
+        public DisabledEventArgs(IDevice device, string? reason, bool unexpected, bool recoverable, Exception? error = null)
+        {
+            Device = device;
+            Reason = reason;
+            Unexpected = unexpected;
+            Recoverable = recoverable;
+            Error = error;
+        }
+
         public IDevice Device { get; }
+
+        /// <summary>Why the device was disabled (shown to the user), if it was not asked to.</summary>
+        public string? Reason { get; }
+
+        public bool Unexpected { get; }
+
+        public bool Recoverable { get; }
+
+        public Exception? Error { get; }
     }
 
     public class ErrorEventArgs : EventArgs
@@ -836,7 +1012,12 @@ namespace ELBELIA.Devices
     public enum CollectionMode
     {
         Strip,
-        Cumulative
+        Cumulative,
+        Test,
+        Target,
+        Plot,
+        Cycle,
+        Weight
     }
 
     public class CollectionEventArgs : AsyncEventArgs
@@ -882,6 +1063,10 @@ namespace ELBELIA.Devices
         event EventHandler<CollectionEnabledChangedArgs>? CollectionEnabledChanged;
         event EventHandler<CollectionEventArgs>? CycleStarted;
         event EventHandler<CollectionEventArgs>? CycleCompleted;
+        bool IsDiagnosticsEnabled { get; }
+        event EventHandler? DiagnosticsEnabled;
+        event EventHandler? DiagnosticsDisabled;
+        IReadOnlyList<IPlotCollectorAttachment> AttachedDevices => Array.Empty<IPlotCollectorAttachment>();
     }
 
     public interface IHMGrainGage : IPlotCollector
@@ -930,7 +1115,8 @@ namespace ELBELIA.Devices.Scripting
     {
         Cycle,
         Flush,
-        Calibration
+        Calibration,
+        Plot
     }
 
     public enum DeviceScriptStatus

@@ -92,6 +92,15 @@ namespace ELBELIA.Alta.Hosting
             services.AddSingleton<IApplicationSettingsManager>(ApplicationSettings);
             services.AddSingleton<IApplicationSettingsProvider>(ApplicationSettings);
             services.AddSingleton<ISettings>(ApplicationSettings);
+            services.AddTransient(typeof(Lazy<>), typeof(LazyService<>));
+            services.AddSingleton<ELBELIA.Devices.Scripting.IScriptingService, ELBELIA.Devices.Scripting.ScriptingService>();
+            // The named ports the H-Series devices open their CAN adapters on (the stand-in gauges' buses), and the
+            // host's screen navigation (the headless one, made below).
+            services.AddSingleton<DorneBex.Core.IO.Ports.INamedSerialPortProvider, DorneBex.Core.IO.Ports.NamedSerialPortProvider>();
+            services.AddSingleton<IViewNavigation>(_ => Screens!);
+            // The settings screens' file picker (answers FilePicker.NextPath) and the harvest screen's observation popups.
+            services.AddSingleton<ELBELIA.Alta.IFilePickerService>(FilePicker);
+            services.AddSingleton<ICombineObservationManager>(CombineObservations);
             services.AddSingleton<IPreciseTimerProvider, PreciseTimerProvider>();
             services.AddSingleton<ITimerProvider, TimerProvider>();
             services.AddSingleton<IAsyncDispatcher>(_dispatcher);
@@ -136,6 +145,12 @@ namespace ELBELIA.Alta.Hosting
         public ApplicationSettingsManager ApplicationSettings { get; }
 
         public ViewFactory ViewFactory { get; }
+
+        /// <summary>The file the settings screens' file picker answers with (set NextPath).</summary>
+        public ELBELIA.Alta.FilePickerService FilePicker { get; } = new();
+
+        /// <summary>The harvest screen's observation popups (the traits observed by hand before and after a plot).</summary>
+        public CombineObservationManager CombineObservations { get; } = new();
 
         /// <summary>The screens the plugins show (no views); answer them from <see cref="HeadlessViewNavigation.ScreenShown" />.</summary>
         public HeadlessViewNavigation Screens { get; }

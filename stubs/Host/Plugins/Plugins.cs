@@ -116,6 +116,12 @@ namespace ELBELIA.Alta.Plugins
     public interface IPluginCollections
     {
         IPlotCollectorPlugins PlotCollectors { get; }
+
+        /// <summary>The main-menu button providers the plugins registered.</summary>
+        IReadOnlyList<IMainMenuButtonProvider> MainMenuButtonServices { get; }
+
+        /// <summary>The settings panels the plugins registered, by plugin.</summary>
+        PluginServices<ELBELIA.Alta.Setup.ISettingPanelProvider> SettingsProviderServices { get; }
     }
 
     /// <summary>The devices of the loaded plugins.</summary>
@@ -262,6 +268,15 @@ namespace ELBELIA.Plugins.Hosting
                 configurer.ConfigureServices(Configuration, services);
             }
 
+            // As the host does for the VCG devices: the emulator provider a plugin registers (its own interface over
+            // IEmulatorProvider<its emulator>) also serves as the framework's IEmulatorProvider<Emulator>.
+            var emulatorProviderType = typeof(ELBELIA.Devices.VCG.Emulator.IEmulatorProvider<ELBELIA.Devices.VCG.Emulator.Emulator>);
+            if (services.All(d => d.ServiceType != emulatorProviderType) &&
+                services.FirstOrDefault(d => !d.IsKeyedService && emulatorProviderType.IsAssignableFrom(d.ServiceType)) is { } emulatorProvider)
+            {
+                services.AddSingleton(emulatorProviderType, sp => sp.GetRequiredService(emulatorProvider.ServiceType));
+            }
+
             _provider = services.BuildServiceProvider();
 
             var instance = await Creator.CreatePlugin(Configuration, _provider).ConfigureAwait(false);
@@ -364,6 +379,12 @@ namespace ELBELIA.Plugins.Hosting
         IPluginCollections IPluginAccessor.Plugins => this;
 
         public IPlotCollectorPlugins PlotCollectors => this;
+
+        public IReadOnlyList<IMainMenuButtonProvider> MainMenuButtonServices =>
+            Plugins.SelectMany(p => p.RegisteredServices).Where(s => s.ServiceType == typeof(IMainMenuButtonProvider))
+                .Select(s => s.Service).OfType<IMainMenuButtonProvider>().ToList();
+
+        public PluginServices<ELBELIA.Alta.Setup.ISettingPanelProvider> SettingsProviderServices => PluginServices<ELBELIA.Alta.Setup.ISettingPanelProvider>.Of(Plugins);
 
         public IPlotCollector? ActivePlotCollectorInterface =>
             AllDeviceInterfaces.OfType<IPlotCollector>().FirstOrDefault(d => d.IsEnabled);

@@ -53,7 +53,7 @@ namespace ELBELIA.Alta.Plugins
     }
 
     /// <summary>A diagnostics screen of a device.</summary>
-    public abstract class DiagnosticViewProvider : IDiagnosticViewProvider
+    public abstract class DiagnosticViewProvider : IDiagnosticViewProvider, IDisposable
     {
         private IView? _view;
 
@@ -70,6 +70,9 @@ namespace ELBELIA.Alta.Plugins
 
         protected ILogger Logger { get; }
 
+        /// <summary>The view models of the views made so far.</summary>
+        protected IReadOnlyList<IViewModel> ViewModels => _view?.ViewModel is { } viewModel ? new[] { viewModel } : Array.Empty<IViewModel>();
+
         public abstract string DisplayName { get; }
 
         public virtual ButtonIcons Icon => ButtonIcons.Info;
@@ -81,6 +84,17 @@ namespace ELBELIA.Alta.Plugins
         public IView View => _view ??= CreateView();
 
         protected abstract IView CreateView();
+
+        /// <summary>Releases what the screens made (their view models).</summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
     }
 
     public interface IDiagnosticsProvider
@@ -237,7 +251,7 @@ namespace ELBELIA.Alta.Plugins
         }
     }
 
-    public interface IHarvestService : IDisposable
+    public interface IHarvestService
     {
         IEnumerable<HarvestButton> HarvestButtons { get; }
 
@@ -258,6 +272,12 @@ namespace ELBELIA.Alta.Plugins
         public IPlotCollector PlotCollector { get; }
 
         public NavigationData NavigationData { get; }
+
+        /// <summary>Harvest continues where it stopped (the setup screens were skipped).</summary>
+        public bool IsResume { get; set; }
+
+        /// <summary>The harvest records its data as repetitive (dated) trait data.</summary>
+        public bool IsRepetitiveData { get; set; }
     }
 
     /// <summary>Whether harvest may resume, and why not.</summary>
@@ -416,10 +436,23 @@ namespace ELBELIA.Alta.Setup
     }
 
     /// <summary>A settings entry whose view is made on first use (a WPF host asks for it).</summary>
-    public abstract class SettingPanelItem : ISettingPanelItem
+    public abstract class SettingPanelItem : ISettingPanelItem, IViewModel
     {
         private object? _view;
         private List<ISettingPanelItem>? _children;
+
+        /// <summary>An item is its own view's view model.</summary>
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+        public event EventHandler? Disposed;
+
+        public bool IsDisposed { get; private set; }
+
+        /// <summary>Whether the panel lists the item now.</summary>
+        public virtual bool IsVisible => true;
+
+        protected void RaisePropertyChanged(string propertyName) =>
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
 
         protected SettingPanelItem(IViewFactory viewFactory, IViewModelLocator viewModelLocator, ILoggerFactory loggerFactory)
         {
@@ -467,6 +500,12 @@ namespace ELBELIA.Alta.Setup
                 }
 
                 _children = null;
+            }
+
+            if (disposing && !IsDisposed)
+            {
+                IsDisposed = true;
+                Disposed?.Invoke(this, EventArgs.Empty);
             }
         }
     }

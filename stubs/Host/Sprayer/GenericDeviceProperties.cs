@@ -32,7 +32,13 @@ namespace ELBELIA.Devices.DeviceProperties
 
         public new T Value => base.Value is T typed ? typed : ConvertValue(base.Value);
 
-        public void SetValue(T value) => base.SetValue(value);
+        /// <summary>Sets the value; true when it differs from the one held.</summary>
+        public bool SetValue(T value)
+        {
+            var changed = !EqualityComparer<T>.Default.Equals(Value, value);
+            base.SetValue(value);
+            return changed;
+        }
 
         public ValueTask SetValueAsync(T value) => base.SetValueAsync(value);
 
@@ -48,7 +54,14 @@ namespace ELBELIA.Devices.DeviceProperties
             return true;
         }
 
-        public ValueTask<bool> TrySetValueAsync(T value) => ValueTask.FromResult(TrySetValue(value));
+        /// <summary>
+        /// Sets the value if the validator accepts it; <paramref name="overrideLockout" /> sets it even while settings are locked.
+        /// Without <paramref name="raiseEvents" /> its container does not report the change (the value is still received).
+        /// </summary>
+        public ValueTask<bool> TrySetValueAsync(T value, bool overrideLockout = false, bool raiseEvents = true) =>
+            ValueTask.FromResult(Owner is ComponentContainer container
+                ? container.TrySetPropertyValue(Name, value, false, raiseEvents)
+                : TrySetValue(value));
 
         public new DeviceProperty<T> AsDataSource()
         {
@@ -97,6 +110,15 @@ namespace ELBELIA.Devices.DeviceProperties
         {
             CommandResult = commandResult;
             ValueSetter = valueSetter;
+        }
+
+        /// <summary>A setting with its formatter, and its units, validator and default when it has them (the cone's and the sprayer's settings).</summary>
+        public DeviceSetting(string name, string displayName, string description, DevicePropertyGrouping group,
+            IDevicePropertyValueFormatter valueFormatter, DevicePropertyUnits? unitType = null, IDevicePropertyValueValidator? valueValidator = null,
+            T defaultValue = default!, IDevicePropertyValueValidator? validator = null, DevicePropertyUnits? units = null)
+            : this(name, displayName, description, group, validator: valueValidator ?? validator, formatter: valueFormatter,
+                units: unitType ?? units, defaultValue: defaultValue)
+        {
         }
 
         /// <summary>The command that writes the setting to the device, when it has one.</summary>

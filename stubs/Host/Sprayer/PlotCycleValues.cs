@@ -23,7 +23,22 @@ namespace ELBELIA.Alta.Map
     public sealed record CycleData(int CycleNumber, ImmutableList<DataSourceCycleValue> AdditionalData);
 
     /// <summary>The values collected for a whole plot.</summary>
-    public sealed record PlotData(ImmutableList<DataSourcePlotValue> AdditionalData);
+    public sealed record PlotData(ImmutableList<DataSourcePlotValue> AdditionalData)
+    {
+        /// <summary>A plot's own value (with its units and dependencies, if it has one) and the data sources' values.</summary>
+        public PlotData(object? value, DevicePropertyUnits? units, IReadOnlyDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture>? dependencyValues,
+            ImmutableList<DataSourcePlotValue> additionalData)
+            : this(additionalData)
+        {
+            Value = value;
+            Units = units;
+            DependencyValues = dependencyValues;
+        }
+
+        public object? Value { get; }
+        public DevicePropertyUnits? Units { get; }
+        public IReadOnlyDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture>? DependencyValues { get; }
+    }
 }
 
 namespace ELBELIA.Alta.Navigation
@@ -40,7 +55,23 @@ namespace ELBELIA.Alta.Navigation
 namespace ELBELIA.Devices
 {
     /// <summary>A plot collector that runs its own collection (the host starts and stops it per plot).</summary>
-    public interface IAdvancedPlotCollector : IPlotCollector
+    public interface IAdvancedPlotCollector : IPlotCollector, ICollectionInfo
     {
+        /// <summary>The attachments (GNSS, sensors ...) attached to the collector.</summary>
+        IReadOnlyList<IPlotCollectorAttachment> AttachedDevices { get; }
+
+        string DisplayName { get; }
+
+        event EventHandler<CollectionEventArgs>? PlotStarted;
+
+        event EventHandler<CollectionEventArgs>? PlotCompleted;
+
+        /// <summary>A screen claims the device while it writes the device's settings; false if another has it.</summary>
+        Task<bool> ClaimAsync(object owner);
+
+        Task<bool> TryReleaseClaimAsync(object owner);
+
+        /// <summary>Asks the host to restart the device (disabled and enabled again).</summary>
+        Task RequestRestartAsync();
     }
 }

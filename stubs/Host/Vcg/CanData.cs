@@ -70,6 +70,9 @@ namespace ELBELIA.Devices
         public CanDataReceivedEventArgs(CanData data) => Data = data;
 
         public CanData Data { get; }
+
+        /// <summary>Set by the command that took the frame, so the others leave it.</summary>
+        public bool Handled { get; set; }
     }
 
     public enum CanError
@@ -98,7 +101,7 @@ namespace ELBELIA.Devices
 
 namespace ELBELIA.Devices.VCG.Commands
 {
-    /// <summary>Builds a PDO frame byte by byte.</summary>
+    /// <summary>Builds a PDO frame byte by byte (the PDO index first, as the receiving commands read it).</summary>
     public sealed class CanDataBuilder
     {
         private readonly List<byte> _data = new();
@@ -129,6 +132,7 @@ namespace ELBELIA.Devices.VCG.Commands
             return this;
         }
 
-        public CanData Build() => new(_index, _sender, 0, _data.ToArray(), _packetType);
+        /// <summary>The frame: its first data byte is the PDO index, the bytes added follow.</summary>
+        public CanData Build() => new(_index, _sender, 0, new[] { _index }.Concat(_data).ToArray(), _packetType);
     }
 }

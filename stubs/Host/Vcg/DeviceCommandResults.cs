@@ -1,5 +1,6 @@
-// Stands in for the host device framework's ready-made command results (ELBELIA.Devices...DeviceCommandResult.NoOp):
-// a result that is already complete, for settings and commands that have nothing to send.
+// Stands in for the host device framework's ready-made command results (ELBELIA.Devices...DeviceCommandResult.NoOp,
+// .Completed): a result that is already complete, for settings and commands that have nothing to send.
+using System.Globalization;
 using GARRINIX.Devices.Commands;
 
 namespace ELBELIA.Devices.VCG.Commands
@@ -7,14 +8,14 @@ namespace ELBELIA.Devices.VCG.Commands
     public static class DeviceCommandResult
     {
         /// <summary>A result completed at once: nothing was sent.</summary>
-        public static IDeviceCommandResult NoOp
+        public static IDeviceCommandResult NoOp => Completed(0);
+
+        /// <summary>A result completed at once for the command with this key (nothing needed sending).</summary>
+        public static IDeviceCommandResult Completed(int commandKey)
         {
-            get
-            {
-                var result = new GARRINIX.Devices.Commands.DeviceCommandResult(nameof(NoOp));
-                result.Complete(true);
-                return result;
-            }
+            var result = new GARRINIX.Devices.Commands.DeviceCommandResult(commandKey.ToString("X8", CultureInfo.InvariantCulture));
+            result.Complete(true);
+            return result;
         }
     }
 }

@@ -6,6 +6,7 @@ using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Commands;
+using ELBELIA.Devices.VCG.DeviceProperties;
 using SELVEREN.Common;
 
 namespace ELBELIA.Devices.Actuators
@@ -50,17 +51,26 @@ namespace ELBELIA.Devices.Actuators
 
 namespace ELBELIA.Devices.VCG
 {
-    /// <summary>Something that sends and receives VCG commands on the CAN bus (a firmware device).</summary>
+    /// <summary>Something that sends and receives VCG commands on the CAN bus (a firmware device or one of its modules).</summary>
     public interface IVCGCommunication
     {
+        /// <summary>The commands the device's processor runs once the device is enabled.</summary>
         IVCGCommandRegistry CommandRegistry { get; }
     }
 
+    /// <summary>A VCG component whose values are read and written by property name.</summary>
+    public interface IVCGModule : IVCGCommunication
+    {
+        T GetValue<T>(string propertyName);
+        void SetValue<T>(T value, string propertyName);
+        void TrySetValue<T>(T value, bool coerce, string propertyName);
+    }
+
     /// <summary>A device made of VCG CAN modules.</summary>
-    public interface IVCGFirmwareDevice : IDevice, IVCGCommunication
+    public interface IVCGFirmwareDevice : IDevice, IVCGModule
     {
         bool IsEnabling { get; }
-        bool IsDeveloperModeActive { get; }
+        bool IsDeveloperModeActive { get; set; }
         bool SkipSettingsRefresh { get; set; }
 
         IList<IDeviceModule> GetHardwareModules();
@@ -69,35 +79,54 @@ namespace ELBELIA.Devices.VCG
         void NotifyErrorOccurred(ErrorEventArgs args);
     }
 
-    /// <summary>One VCG module on the bus.</summary>
-    public interface IVCGModule : IDeviceModule
+    /// <summary>One actuator module on the bus (CAN node 64 and up).</summary>
+    public interface IActuatorModule : IVCGModule, IDeviceModule
     {
         int ModuleNumber { get; }
         byte Address { get; }
-        IVCGFirmwareDevice Device { get; }
-    }
-
-    public interface IActuatorModule : IVCGModule
-    {
+        string DisplayName { get; }
+        bool IsEnabled { get; }
         bool IsInBootLoader { get; }
         ActuatorModuleInfo ModuleInfo { get; }
         ActuatorModuleSystemSettings SystemSettings { get; }
+        HeartbeatCommand Heartbeat { get; }
+        ActuatorModuleStateInfoTpdoCommand StateInfo { get; }
+        DigitalInputControlRpdoCommand DigitalInputControl { get; }
+        DigitalInputDataTpdoCommand DigitalInputData { get; }
 
+        /// <summary>Raised when the module stops answering (its heartbeat is lost) or is disabled.</summary>
         event EventHandler<AsyncEventArgs>? Disabled;
     }
 
-    /// <summary>What a module reports about its hardware.</summary>
+    /// <summary>What a module reports about its hardware (read from its object dictionary).</summary>
     public class ActuatorModuleInfo
     {
-        public byte PCBRevision { get; set; }
-        public byte BOMRevision { get; set; }
+        public ActuatorModuleInfo(VCGDeviceSetting<byte> pcbRevision, VCGDeviceSetting<byte> bomRevision)
+        {
+            PCBRevision = pcbRevision;
+            BOMRevision = bomRevision;
+        }
+
+        public VCGDeviceSetting<byte> PCBRevision { get; }
+        public VCGDeviceSetting<byte> BOMRevision { get; }
+
+        /// <summary>The version the module gave when it was identified; null until then.</summary>
         public FirmwareVersion? FirmwareVersion { get; set; }
     }
 
     /// <summary>A module's system settings.</summary>
     public class ActuatorModuleSystemSettings
     {
-        public bool HaltOnLimitSwitchTimeout { get; set; }
+        public ActuatorModuleSystemSettings(VCGDeviceSetting<bool> haltOnLimitSwitchTimeout) =>
+            HaltOnLimitSwitchTimeout = haltOnLimitSwitchTimeout;
+
+        public VCGDeviceSetting<bool> HaltOnLimitSwitchTimeout { get; }
+    }
+
+    /// <summary>Makes the actuator modules a host looks for.</summary>
+    public interface IActuatorModuleProvider<out T> where T : IActuatorModule
+    {
+        IReadOnlyList<T> CreateActuatorModules();
     }
 
     /// <summary>Finds the actuator modules on the bus and keeps their settings.</summary>
@@ -110,20 +139,20 @@ namespace ELBELIA.Devices.VCG
         bool ExpectedModulesCommunicated { get; }
         VCG.DigitalInputMode DigitalInputMode { get; }
 
-        void ConfigureHaltOnLimitSwitchTimeout(bool haltOnLimitSwitchTimeout);
+        void ConfigureHaltOnLimitSwitchTimeout(bool haltOnLimitSwitchTimeout, bool showSetting = true);
         Task ValidateModules();
         Task DisableModules();
         Task<bool> StoreImmutableModuleSettings();
         Task<bool> StoreMutableModuleSettings();
         Task<bool> QueryMutableModuleSettings();
-        Task SetDigitalInputMode(VCG.DigitalInputMode mode);
+        Task<bool> SetDigitalInputMode(VCG.DigitalInputMode mode);
     }
 }
 
 namespace ELBELIA.Devices.VCG.Commands
 {
     /// <summary>An actuator output of a VCG module, as its commands see it.</summary>
-    public interface IVCGActuator : IGateActuator
+    public interface IVCGActuator : IGateActuator, IVCGCommandHandler
     {
         int ModuleNumber { get; }
         int AbsoluteActuatorNumber { get; }
@@ -133,30 +162,64 @@ namespace ELBELIA.Devices.VCG.Commands
 
         event EventHandler<AsyncEventArgs>? IsConnectedChanged;
 
-        Task InvalidateConnected();
+        /// <summary>With false the actuator is marked not connected; with null it is connected if its module answers.</summary>
+        Task InvalidateConnected(bool? isConnected = null);
+    }
+
+    /// <summary>The settings of an actuator output that live on its module.</summary>
+    public interface IActuatorProperties
+    {
+        VCGDeviceSetting<ActuatorType> ActuatorTypeProperty { get; }
+        VCGDeviceSetting<int> OpenTransitionTimeProperty { get; }
+        VCGDeviceSetting<int> CloseTransitionTimeProperty { get; }
+        VCGDeviceSetting<bool> LimitSwitchOnOpenProperty { get; }
+        VCGDeviceSetting<bool> LimitSwitchOnCloseProperty { get; }
     }
 
     /// <summary>An actuator with its settings (names shown for open/close and its transition times).</summary>
-    public interface IVCGActuatorCommands : IVCGActuator
+    public interface IVCGActuatorCommands : IVCGActuator, IActuatorProperties
     {
+        DeviceSetting<string> CustomNameProperty { get; }
         DeviceSetting<string> CustomOpenNameProperty { get; }
         DeviceSetting<string> CustomCloseNameProperty { get; }
-        DeviceSetting<ActuatorType> ActuatorTypeProperty { get; }
-        DeviceSetting<int> OpenTransitionTimeProperty { get; }
-        DeviceSetting<int> CloseTransitionTimeProperty { get; }
         DeviceSetting<int> OpenStateTimeProperty { get; }
+        DevicePropertyGrouping? PropertyGroup { get; }
+        string PropertyNameSuffix { get; }
+        int OpenStateTime { get; }
 
+        /// <summary>Whether the output is driven one way only (a spring returns the valve).</summary>
+        bool IsUnipolar { get; set; }
+
+        Task Initialize();
         string GetAuxDisplayName();
     }
 
-    /// <summary>A command the processor sends and whose replies it routes.</summary>
+    /// <summary>A command kept in a device's registry.</summary>
     public interface IVCGCommand
     {
         int CommandKey { get; }
         byte ReceiverNodeId { get; }
+
+        /// <summary>Drops whatever is pending.</summary>
+        void Reset();
     }
 
-    public interface IVCGCommandRegistry
+    /// <summary>A command the processor runs: it is given the frames received and a tick to send on.</summary>
+    public interface IVCGCommandHandler : IVCGCommand
+    {
+        /// <summary>Handlers are given every frame received until one marks it handled.</summary>
+        bool IsHandler { get; }
+
+        void ProcessReply(CanDataReceivedEventArgs args);
+
+        /// <summary>The processor that runs the command (null when it is deactivated).</summary>
+        void AttachProcessor(IVCGCommandProcessor? processor);
+
+        /// <summary>Called by the processor every few milliseconds: cyclic sends and timeouts.</summary>
+        void OnTick(DateTime now);
+    }
+
+    public interface IVCGCommandRegistry : IEnumerable<IVCGCommand>
     {
         void RegisterCommand(IVCGCommand command);
         void UnregisterCommand(IVCGCommand command);
@@ -171,10 +234,13 @@ namespace ELBELIA.Devices.VCG.Commands
         void ActivateCommand(IVCGCommand command);
         void ActivateCommands(IEnumerable<IVCGCommand> commands);
         void DeactivateCommand(IVCGCommand command);
+        bool IsActive(IVCGCommand command);
+        ValueTask Send(CanData data);
         Task Enable();
+        Task Disable();
     }
 
-    /// <summary>A CAN port: frames in and out.</summary>
+    /// <summary>A CAN port: frames in and out. It is open from its creation; one that is IAsyncDisposable closes when disposed.</summary>
     public interface ICanPort
     {
         IReadOnlyCollection<byte> CommunicatingAddresses { get; }
@@ -239,6 +305,8 @@ namespace ELBELIA.Devices.Firmware
     public interface IFirmwareInstaller
     {
         void AddSearchPath(string path);
+
+        /// <summary>Throws <see cref="FirmwareUpdateRequiredException" /> when the version does not meet the requirement.</summary>
         void ValidateFirmwareVersionRequirement(FirmwareVersion version);
     }
 }

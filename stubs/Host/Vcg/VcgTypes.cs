@@ -1,5 +1,5 @@
 // Stands in for the host's VCG device framework value types (ELBELIA.Devices.VCG, .Commands, .Emulator,
-// .DeviceProperties and ELBELIA.Devices.Actuators): module modes, actuator states and types, command kinds, node
+// .DeviceProperties): module modes, actuator states and types, command kinds, node
 // states, well-known CAN addresses and commands, the property groups VCG settings are listed in, and the SDO
 // attributes the emulated modules mark their object dictionary with.
 using ELBELIA.Devices.DeviceProperties;
@@ -50,6 +50,12 @@ namespace ELBELIA.Devices.VCG
     {
         /// <summary>The cab's master console (remote enter button).</summary>
         public const byte CabMaster = 1;
+
+        /// <summary>This program's node (the sender of its commands and its heartbeat).</summary>
+        public const byte Host = 0x7E;
+
+        /// <summary>The first actuator module; module n is at FirstActuatorModule + n - 1.</summary>
+        public const byte FirstActuatorModule = 64;
     }
 
     /// <summary>Peer-to-peer command ids with a fixed meaning.</summary>
@@ -61,6 +67,20 @@ namespace ELBELIA.Devices.VCG
 
 namespace ELBELIA.Devices.VCG.Commands
 {
+    /// <summary>How an actuator output drives its valve.</summary>
+    public enum ActuatorType
+    {
+        None = 0,
+        Off = None,
+        NormallyClosed = 1,
+        GateSolenoid = 2,
+        Latching = 3,
+        Relay = 4,
+        Vent = 5,
+        BottomHatch = 6,
+        Unknown = 255,
+    }
+
     /// <summary>An actuator's state as its module reports it (TPDO4).</summary>
     public enum VCGActuatorState : byte
     {
@@ -98,6 +118,13 @@ namespace ELBELIA.Devices.VCG.DeviceProperties
 
         public static DevicePropertyGrouping DigitalInputsGrouping { get; } = new("System", "DigitalInputs", 0, 1);
     }
+
+    /// <summary>Formats shared by the VCG module settings.</summary>
+    public static class VCGProperties
+    {
+        /// <summary>Decimal values (coefficients, thresholds) with up to four whole digits and three decimals.</summary>
+        public static IDevicePropertyValueFormatter DefaultFloatFormatter { get; } = new DecimalValueFormatter(4, 3);
+    }
 }
 
 namespace ELBELIA.Devices.VCG.Emulator
@@ -133,19 +160,5 @@ namespace ELBELIA.Devices.VCG.Emulator
 
         public int Index { get; }
         public int Count { get; }
-    }
-}
-
-namespace ELBELIA.Devices.Actuators
-{
-    /// <summary>How an actuator output drives its valve.</summary>
-    public enum ActuatorType
-    {
-        None = 0,
-        Off = None,
-        NormallyClosed = 1,
-        GateSolenoid = 2,
-        Latching = 3,
-        Unknown = 255,
     }
 }

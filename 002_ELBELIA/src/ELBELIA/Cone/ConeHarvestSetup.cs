@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Cone.Device;
 using ELBELIA.Devices;

@@ -5,23 +5,19 @@ using System.IO;
 using System.Threading.Tasks;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Exceptions;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
-using ELBELIA.Alta.Services;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Cone.Device;
 using ELBELIA.Cone.Device.Actuators;
 using ELBELIA.Cone.Device.Emulator;
-using ELBELIA.Cone.Device.Plugins;
 using ELBELIA.Cone.Maps;
 using ELBELIA.Cone.Settings;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.Scripting;
-using ELBELIA.Devices.Serialization;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.Emulator;
@@ -207,9 +203,9 @@ public class ConePluginCreator : IPluginCreator
     {
         // The null-forgiving operators assume CreatePlugin has already succeeded. Before that, or
         // after DestroyPlugin, these fields can be null.
-        serviceRegistrar.RegisterService(_diagnosticsProvider!);
-        serviceRegistrar.RegisterService(_settingsProvider!);
-        serviceRegistrar.RegisterService(_coneHarvestService!);
-        serviceRegistrar.RegisterService(_coneHarvestSetup!);
+        serviceRegistrar.RegisterService((IDiagnosticsProvider)_diagnosticsProvider!);
+        serviceRegistrar.RegisterService((ISettingPanelProvider)_settingsProvider!);
+        serviceRegistrar.RegisterService((IHarvestService)_coneHarvestService!);
+        serviceRegistrar.RegisterService((IHarvestSetup)_coneHarvestSetup!);
     }
 }

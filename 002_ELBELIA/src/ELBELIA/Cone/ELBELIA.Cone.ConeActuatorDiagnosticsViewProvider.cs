@@ -15,6 +15,7 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Navigation;
 using DorneBex.Wpf;
 using ELBELIA.Alta.Properties;
+using ActuatorControlsViewModel = ELBELIA.Cone.ViewModels.ActuatorControlsViewModel;
 
 /// <summary>
 /// Class ConeActuatorDiagnosticsViewProvider.

@@ -3,7 +3,6 @@
 namespace ELBELIA.Cone;
 
 using System.Collections.Concurrent;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Cone.Device;

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
-using ELBELIA.Alta.Data;
-using ELBELIA.Alta.Domain.DataAccess;
-using ELBELIA.Alta.Harvest;
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Cone.Device;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;

@@ -19,8 +19,6 @@ using DorneBex.Core;
 
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Actuators;
-using ELBELIA.Devices.Serial;
-using ELBELIA.Devices.Serial.Construction;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.Firmware;
@@ -210,7 +208,7 @@ public sealed class SprayerActuatorHost : ISprayerActuatorHost, IAsyncDisposable
     }
     // Boom numbers and spacings are captured before ApplyFunction renumbers the booms; the list is
     // sorted by boom number.
-    var boomInfoList = _actuators?.Where(a => a.PreviousBoomInfo != null).Select(a => a.PreviousBoomInfo.Value).OrderBy(boomInfo => boomInfo.boomNumber).ToList() ?? Enumerable.Empty<(int boomNumber, double boomSpacing)>().ToList();
+    var boomInfoList = _actuators?.Where(a => a.PreviousBoomInfo != null).Select<SprayerActuator, (int boomNumber, double boomSpacing)>(a => a.PreviousBoomInfo.Value).OrderBy(boomInfo => boomInfo.boomNumber).ToList() ?? Enumerable.Empty<(int boomNumber, double boomSpacing)>().ToList();
     var airActuators = _actuators?
       .Where(a => a.ActuatorFunction == SprayerActuatorFunction.Air)
       .ToList() ?? Enumerable.Empty<SprayerActuator>().ToList();

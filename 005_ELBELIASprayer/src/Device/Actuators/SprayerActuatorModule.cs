@@ -4,9 +4,7 @@ using ELBELIA.Devices.VCG.DeviceProperties;
 using ELBELIA.Sprayer.Device.Sensors;
 using Microsoft.Extensions.Logging;
 using SELVEREN.Common.Units;
-using static DorneBex.Core.Threading.TaskExtensions;
 using ELBELIA.Sprayer.Properties;
-using static ELBELIA.Devices.DeviceProperties.DevicePropertyExtensions;
 using static ELBELIA.Devices.VCG.DeviceProperties.VCGProperties;
 
 namespace ELBELIA.Sprayer.Device.Actuators;

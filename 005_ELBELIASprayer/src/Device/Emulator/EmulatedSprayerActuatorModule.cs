@@ -261,12 +261,12 @@ public class EmulatedSprayerActuatorModule : EmulatedActuatorModule
 
     public Task UpdateDigitalSensor(int digitalInputPort, VCGActuatorState actuatorState)
     {
-        // Closing reports full flow while Opening reports none, so the reading follows the state
-        // being left rather than the one being entered.
+        // A closed valve is a boom that sprays (SprayerActuator: On = Closed), so closed and closing
+        // report full flow while open and opening report none.
         float frequency = actuatorState switch
         {
-            VCGActuatorState.FullyClosed => 0,
-            VCGActuatorState.FullyOpen => FlowRateFrequencyMaxValue,
+            VCGActuatorState.FullyClosed => FlowRateFrequencyMaxValue,
+            VCGActuatorState.FullyOpen => 0,
             VCGActuatorState.OpenedPartially => 0,
             VCGActuatorState.OpeningForced => 150,
             VCGActuatorState.ClosingForced => 150,

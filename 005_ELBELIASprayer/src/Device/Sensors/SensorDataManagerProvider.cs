@@ -22,7 +22,7 @@ public class SensorDataManagerProvider : ISensorDataManagerProvider
         IReadOnlyList<IBoomSensorData> boomSensorDataList, int activeBoomCount,
         ISprayerMapProvider mapProvider, 
         PlotDimension plotDimensions,
-        Alta.Map.ITemplateContext templateContext,
+        ITemplateContext templateContext,
         ILoggerFactory loggerFactory)
     {
         return new(

@@ -128,7 +128,7 @@ namespace DorneBex.Core
     /// Marks a type as injectable and explicitly injects it as particular service type.
     /// </summary>
     /// <typeparam name="TService">The service type to inject the type as.</typeparam>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = true, Inherited = default)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = true, Inherited = false)]
     internal sealed class InjectableAttribute<TService>
         : Attribute
     {

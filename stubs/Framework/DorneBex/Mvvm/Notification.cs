@@ -8,10 +8,19 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DorneBex.Mvvm.Notification
 {
+    /// <summary>How urgently a notification is put before the user.</summary>
+    public enum NotificationPriority
+    {
+        Low,
+        Normal,
+        High
+    }
+
     public enum NotificationSeverity
     {
         Normal,
         Information,
+        Informational = Information,
         Success,
         Warning,
         Error
@@ -41,17 +50,20 @@ namespace DorneBex.Mvvm.Notification
 
         public bool CloseNotificationOnAction { get; }
 
+        /// <summary>The button shown as the default one.</summary>
+        public bool IsDefault { get; private init; }
+
         public Task Execute() => _action();
 
-        public static NotificationAction ForAction(Action action, string text, bool closeNotificationOnAction = true) =>
+        public static NotificationAction ForAction(Action action, string text, bool closeNotificationOnAction = true, bool isDefault = false) =>
             new(text, () =>
             {
                 action();
                 return Task.CompletedTask;
-            }, closeNotificationOnAction);
+            }, closeNotificationOnAction) { IsDefault = isDefault };
 
-        public static NotificationAction ForAction(Func<Task> action, string text, bool closeNotificationOnAction = true) =>
-            new(text, action, closeNotificationOnAction);
+        public static NotificationAction ForAction(Func<Task> action, string text, bool closeNotificationOnAction = true, bool isDefault = false) =>
+            new(text, action, closeNotificationOnAction) { IsDefault = isDefault };
 
         public static NotificationAction NoOp(string text) => new(text, () => Task.CompletedTask, true);
     }
@@ -126,6 +138,8 @@ namespace DorneBex.Mvvm.Notification
         public static ToastNotification SendWarning(string message, string title) => Send(message, title, NotificationSeverity.Warning);
 
         public static ToastNotification SendError(string message, string title) => Send(message, title, NotificationSeverity.Error);
+
+        public static ToastNotification SendFailure(string message, string title) => Send(message, title, NotificationSeverity.Error);
     }
 
     /// <summary>A toast: shown until it times out or is dismissed.</summary>
@@ -167,37 +181,124 @@ namespace DorneBex.Mvvm.Notification
         public static Task ShowWarning(string message, string title) => Show(message, title, NotificationSeverity.Warning);
 
         public static Task ShowError(string message, string title) => Show(message, title, NotificationSeverity.Error);
+
+        public static Task ShowError(string message) => ShowError(message, string.Empty);
     }
 
-    /// <summary>User notifications (with actions) posted without waiting for the answer.</summary>
+    /// <summary>User notifications (with actions) posted without waiting for the answer; each returns the notification so it can be dismissed.</summary>
     public static class UserNotificationPost
     {
-        public static void Send(string message, string title, NotificationSeverity severity, params NotificationAction[] actions) =>
+        public static UserNotification Send(string message, string title, NotificationSeverity severity, params NotificationAction[] actions)
+        {
             _ = NotificationCenter.PostAndAnswer(NotificationCenter.Make(NotificationKind.User, severity, message, title, actions));
+            return new UserNotification(message, title);
+        }
 
-        public static void SendNormal(string message, string title, params NotificationAction[] actions) =>
+        public static UserNotification SendNormal(string message, string title, params NotificationAction[] actions) =>
             Send(message, title, NotificationSeverity.Normal, actions);
 
-        public static void SendSuccess(string message, string title, params NotificationAction[] actions) =>
+        public static UserNotification SendSuccess(string message, string title, params NotificationAction[] actions) =>
             Send(message, title, NotificationSeverity.Success, actions);
 
-        public static void SendWarning(string message, string title, params NotificationAction[] actions) =>
+        public static UserNotification SendWarning(string message, string title = "", params NotificationAction[] actions) =>
             Send(message, title, NotificationSeverity.Warning, actions);
 
-        public static void SendError(string message, string title, params NotificationAction[] actions) =>
+        public static UserNotification SendError(string message, string title, params NotificationAction[] actions) =>
             Send(message, title, NotificationSeverity.Error, actions);
+
+        /// <summary>A Yes/No question; the response gives a <see cref="ConfirmationNotification"/> under the answer given.</summary>
+        public static async Task<PromptResponse> SendPrompt(string message, string title)
+        {
+            var confirmed = false;
+            await NotificationCenter.PostAndAnswer(NotificationCenter.Make(NotificationKind.User, NotificationSeverity.Warning, message, title,
+                new[] { NotificationAction.ForAction(() => confirmed = true, "Yes"), NotificationAction.NoOp("No") })).ConfigureAwait(false);
+            return new PromptResponse(confirmed, new ConfirmationNotification(message, title));
+        }
+
+        /// <summary>Asks a yes/no question; the answer is the action picked (none when the token is cancelled first).</summary>
+        public static async Task<QuestionResponse> SendQuestion(string title, string message, CancellationToken cancellationToken = default)
+        {
+            var response = QuestionResponse.None;
+            await NotificationCenter.PostAndAnswer(NotificationCenter.Make(NotificationKind.User, NotificationSeverity.Normal, message, title, new[]
+            {
+                NotificationAction.ForAction(() => response = QuestionResponse.Yes, "Yes"),
+                NotificationAction.ForAction(() => response = QuestionResponse.No, "No"),
+            })).WaitAsync(cancellationToken).ConfigureAwait(false);
+            return response;
+        }
     }
 
-    /// <summary>User notifications (with actions) awaited until answered.</summary>
-    public static class UserNotification
+    /// <summary>The answer to a question.</summary>
+    public enum QuestionResponse
     {
+        None,
+        Yes,
+        No
+    }
+
+    public static class QuestionResponseExtensions
+    {
+        public static bool IsYes(this QuestionResponse response) => response == QuestionResponse.Yes;
+    }
+
+    /// <summary>The answer to a prompt: indexed by an answer, the notification when that was the answer given (else null).</summary>
+    public sealed class PromptResponse
+    {
+        private readonly bool _answer;
+        private readonly UserNotification _notification;
+
+        public PromptResponse(bool answer, UserNotification notification)
+        {
+            _answer = answer;
+            _notification = notification;
+        }
+
+        public UserNotification? this[bool answer] => answer == _answer ? _notification : null;
+    }
+
+    /// <summary>A prompt the user confirmed.</summary>
+    public sealed class ConfirmationNotification : UserNotification
+    {
+        public ConfirmationNotification(string message, string title)
+            : base(message, title)
+        {
+        }
+    }
+
+    /// <summary>User notifications (with actions) awaited until answered; an instance is a posted one, which can be dismissed.</summary>
+    public class UserNotification
+    {
+        public UserNotification(string message, string title)
+        {
+            Message = message;
+            Title = title;
+        }
+
+        public string Message { get; }
+
+        public string Title { get; }
+
+        public bool IsDismissed { get; private set; }
+
+        public void Dismiss()
+        {
+            if (IsDismissed)
+                return;
+            IsDismissed = true;
+            NotificationCenter.Logger.LogInformation("Notification {Title} dismissed", Title);
+        }
+
         public static Task Show(string message, string title, NotificationSeverity severity, params NotificationAction[] actions) =>
             NotificationCenter.PostAndAnswer(NotificationCenter.Make(NotificationKind.User, severity, message, title, actions));
+
+        public static Task Show(string message, string header, NotificationSeverity severity, NotificationPriority priority,
+            params NotificationAction[] actions) =>
+            Show(message, header, severity, actions);
 
         public static Task ShowNormal(string message, string title, params NotificationAction[] actions) =>
             Show(message, title, NotificationSeverity.Normal, actions);
 
-        public static Task ShowWarning(string message, string title, params NotificationAction[] actions) =>
+        public static Task ShowWarning(string message, string title = "", params NotificationAction[] actions) =>
             Show(message, title, NotificationSeverity.Warning, actions);
 
         public static Task ShowError(string message, string title, params NotificationAction[] actions) =>

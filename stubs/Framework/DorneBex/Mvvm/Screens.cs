@@ -27,7 +27,9 @@ namespace DorneBex.Mvvm
     {
         OpenScreen,
         ShowModalScreen,
-        Show
+        Show,
+        /// <summary>Shown over the current screen, which stays underneath.</summary>
+        Lightbox
     }
 
     public interface IScreenChangeMessage
@@ -43,6 +45,12 @@ namespace DorneBex.Mvvm
         IViewModel? CurrentViewModel { get; }
 
         bool IsShown { get; }
+
+        /// <summary>Same as <see cref="IsShown" />: the screen is up.</summary>
+        bool IsShowing { get; }
+
+        /// <summary>Raised once the screen has been hidden.</summary>
+        event EventHandler<AsyncEventArgs>? Hidden;
 
         Task Show();
 
@@ -115,6 +123,10 @@ namespace DorneBex.Mvvm
 
         public bool IsShown { get; private set; }
 
+        public bool IsShowing => IsShown;
+
+        public event EventHandler<AsyncEventArgs>? Hidden;
+
         /// <summary>The query values last handed to the screen.</summary>
         protected NameValueCollection? QueryParameters { get; private set; }
 
@@ -147,6 +159,7 @@ namespace DorneBex.Mvvm
 
             foreach (var callback in callbacks)
                 await callback().ConfigureAwait(false);
+            Hidden?.Invoke(this, new AsyncEventArgs());
         }
 
         /// <summary>The screen is about to show <paramref name="viewModel"/>; the message takes it as its view model.</summary>

@@ -116,7 +116,7 @@ namespace DorneBex.Mvvm.ViewModel
     /// A progress overlay while work runs; disposing it closes it. It is written to the notification log, and
     /// <see cref="Cancel"/> (the overlay's cancel button) cancels <see cref="CancellationToken"/>.
     /// </summary>
-    public class ProgressMessage : IAsyncDisposable, IDisposable
+    public class ProgressMessage : IAsyncDisposable, IDisposable, IProgressNotifier
     {
         private readonly CancellationTokenSource _cancellation;
         private readonly Action? _onCancel;
@@ -125,6 +125,26 @@ namespace DorneBex.Mvvm.ViewModel
         public ProgressMessage(object? owner, string? text, bool isCancelable = false, Action? onCancel = null)
             : this(owner, text, isCancelable, onCancel, null)
         {
+        }
+
+        /// <summary>
+        /// A progress overlay (cancellable when given <paramref name="cancellationTokenSource"/>), put up by
+        /// <see cref="Show"/> and taken down by <see cref="Hide"/>.
+        /// </summary>
+        public ProgressMessage(string? header = null, Progress? progress = null, bool indeterminate = false,
+            CancellationTokenSource? cancellationTokenSource = null)
+            : this(null, header, cancellationTokenSource != null, null, cancellationTokenSource)
+        {
+            Progress = progress ?? ViewModel.Progress.None;
+            IsIndeterminate = indeterminate;
+        }
+
+        /// <summary>A progress message posted at a priority (with a progress bar that moves on its own when asked).</summary>
+        public ProgressMessage(Notification.UserMessagePriority priority, string? text, bool useFakeProgress = false)
+            : this(null, text, false, null, null)
+        {
+            Progress = ViewModel.Progress.None;
+            IsIndeterminate = !useFakeProgress;
         }
 
         /// <summary>A progress whose cancel button cancels the caller's <paramref name="cancellationTokenSource"/>.</summary>
@@ -161,6 +181,43 @@ namespace DorneBex.Mvvm.ViewModel
         }
 
         public CancellationToken CancellationToken => _cancellation.Token;
+
+        /// <summary>The token the overlay's cancel button cancels (the same as <see cref="CancellationToken"/>).</summary>
+        public CancellationToken CancellationSource => _cancellation.Token;
+
+        public Progress Progress { get; private set; }
+
+        public bool IsIndeterminate { get; private set; }
+
+        public void UpdateStatus(string status) => Status = status;
+
+        public void UpdateProgress(Progress progress)
+        {
+            Progress = progress;
+            IsIndeterminate = false;
+        }
+
+        /// <summary>Shows <paramref name="percent"/> per cent done, with a new status text when given.</summary>
+        public void UpdateProgress(int percent, string? text = null)
+        {
+            if (text is not null)
+                Status = text;
+            UpdateProgress(new Progress(percent / 100.0));
+        }
+
+        /// <summary>Puts the overlay up (it is posted to the notification log when made).</summary>
+        public Task Show()
+        {
+            IsClosed = false;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Takes the overlay down.</summary>
+        public Task Hide()
+        {
+            Dispose();
+            return Task.CompletedTask;
+        }
 
         public static Task<ProgressMessage> ShowAsync(string? text = null, bool isCanceable = false) =>
             Task.FromResult(new ProgressMessage(null, text, isCanceable));

@@ -127,7 +127,20 @@ namespace DorneBex.Wpf
         Info,
         MoreActions,
         Tablet,
-        Sensor
+        Sensor,
+        SaveFile,
+        SelectFile,
+        SetupArrow,
+        Spray,
+        Sprayer,
+        Tools,
+        View_Player_Pause,
+        View_Player_Play,
+        Lightbulb,
+        Debug,
+        Download,
+        Upload,
+        Hydraulic
     }
 }
 
@@ -145,12 +158,42 @@ namespace DorneBex.Wpf.ViewModels
 
         public IconButtonViewModel(ILoggerFactory loggerFactory) : base(loggerFactory)
         {
-            Command = new AsyncRelayCommand(OnClick, CanClick);
+            Command = new AsyncRelayCommand(ClickAsync, CanClick);
+        }
+
+        /// <summary>True while a click is being handled.</summary>
+        public bool IsBusy { get; private set; }
+
+        private async Task ClickAsync()
+        {
+            IsBusy = true;
+            try
+            {
+                await OnClick();
+            }
+            finally
+            {
+                IsBusy = false;
+            }
         }
 
         public IconButtonViewModel(ICommand command, ILoggerFactory loggerFactory) : base(loggerFactory)
         {
             Command = command;
+        }
+
+        /// <summary>A button whose click runs <paramref name="execute"/>.</summary>
+        public IconButtonViewModel(Func<Task> execute, ILoggerFactory loggerFactory) : this(new AsyncRelayCommand(execute), loggerFactory)
+        {
+        }
+
+        private bool _isVisible = true;
+
+        /// <summary>Whether the button is shown.</summary>
+        public bool IsVisible
+        {
+            get => _isVisible;
+            set => SetProperty(ref _isVisible, value);
         }
 
         public ICommand Command { get; }

@@ -18,10 +18,9 @@ using ELBELIA.Devices.Properties;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Gnss.Plugin;
 using ELBELIA.Plugins;
-using ELBELIA.VCG.CCP;
 using DorneBex.Core;
 using DorneBex.Core.IO;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using Microsoft.Extensions.Logging;
 using ErrorEventArgs = ELBELIA.Devices.ErrorEventArgs;
 
@@ -571,7 +570,7 @@ namespace ELBELIA.Cone.Device
                 foreach (var actuatorSettings in moduleSettings.Actuators)
                 {
                     actuatorSettings.CloseTransitionTime =
-                        Settings.PlanterActuatorSettings.Defaults.CloseTransitionTime;
+                        PlanterActuatorSettings.Defaults.CloseTransitionTime;
                     actuatorSettings.OpenTransitionTime = PlanterActuatorSettings.Defaults.OpenTransitionTime;
                 }
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Cone.Device.Actuators;
 using ELBELIA.Devices;
-using ELBELIA.Devices.CAN;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.Properties;
@@ -12,7 +11,8 @@ using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.DeviceProperties;
 using Microsoft.Extensions.Logging;
-using ELBELIA.Alta.Gnss;
+using ErrorEventArgs = ELBELIA.Devices.ErrorEventArgs;
+using SpatialPlot = ELBELIA.Gnss.Plugin.SpatialPlot;
 
 namespace ELBELIA.Cone.Device
 {

@@ -9,6 +9,10 @@ namespace ELBELIA.Cone.Device
     {
         bool IsEnabled { get; }
 
+        event EventHandler<AsyncCancelEventArgs> Enabling;
+
+        event EventHandler<AsyncCancelEventArgs> Disabling;
+
         void HandleManualCycle();
 
         void WhenRawCanDataReceived(object sender, CanDataReceivedEventArgs args);

@@ -520,5 +520,23 @@ namespace ELBELIA.Cone.Properties {
                 return ResourceManager.GetString("Yes", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Settings imported from {0}.
+        /// </summary>
+        public static string Message_ImportedSettingsFileFormat {
+            get {
+                return ResourceManager.GetString("Message_ImportedSettingsFileFormat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Settings Received.
+        /// </summary>
+        public static string SettingsReceived {
+            get {
+                return ResourceManager.GetString("SettingsReceived", resourceCulture);
+            }
+        }
     }
 }

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Properties;
-using ELBELIA.Alta.Services;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Cone.Device;
@@ -158,16 +157,15 @@ public sealed partial class ConeSettingsProvider : ISettingsContentProvider,IOrd
 			_coneDevice.ClearErrors();
 			message?.UpdateProgress(0, text: restoreText);
 
-			// Loads the device's StoredSettings, while the file's cone values are used only for
-			// the presence check; the GNSS part of the file is applied.
-			await _coneDevice.StoredSettings.LoadToDevice(_coneDevice, _loggerFactory).ConfigureAwait(false);
+			// The file's cone values are loaded to the device; the GNSS part of the file is applied.
+			await exportedConeSettings.ConeSettings.LoadToDevice(_coneDevice, _loggerFactory).ConfigureAwait(false);
 			var gnssSetting = TryGetGnssSettingsProvider();
 			if (gnssSetting is not null)
 				await gnssSetting.RestoreState(exportedConeSettings.GnssSettings);
 			ToastNotificationPost.SendSuccess(string.Format(Properties.Resources.Message_ImportedSettingsFileFormat, settingsFile), Properties.Resources.SettingsReceived);
 			// Persisted only after a successful load, so a failed push leaves the settings file
 			// unchanged.
-			_coneDevice.StoredSettings.Save(_coneDevice.SettingsPath);
+			exportedConeSettings.ConeSettings.Save(_coneDevice.GetSettingsPath());
 			message?.UpdateProgress(100);
 		}
 		catch (Exception ex)

@@ -11,6 +11,7 @@ using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
+using IActuator = ELBELIA.Devices.Actuators.IGateActuator;
 
 namespace ELBELIA.Cone.ViewModels;
 

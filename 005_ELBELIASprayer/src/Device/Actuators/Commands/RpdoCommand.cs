@@ -1,6 +1,7 @@
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
+using GARRINIX.Devices.Commands;
 using System;
 
 namespace ELBELIA.Sprayer.Device.Actuators.Commands

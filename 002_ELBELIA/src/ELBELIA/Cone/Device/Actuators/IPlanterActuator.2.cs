@@ -7,7 +7,7 @@ namespace ELBELIA.Cone.Device.Actuators
     /// A single gate with on and off states, each of which can be pending while a change is in
     /// progress.
     /// </summary>
-    public interface IPlanterActuator : IActuator, IVCGActuatorCommands
+    public partial interface IPlanterActuator : IActuator, IVCGActuatorCommands
     {
         bool IsOff { get; }
 

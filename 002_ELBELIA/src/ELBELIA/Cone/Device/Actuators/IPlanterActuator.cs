@@ -5,7 +5,7 @@ namespace ELBELIA.Cone.Device.Actuators
     /// <summary>
     /// Marker interface so planter gate actuators can be resolved apart from other gate actuators.
     /// </summary>
-    public interface IPlanterActuator : IGateActuator
+    public partial interface IPlanterActuator : IGateActuator
     {
     }
 }

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG.Commands;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 
 namespace ELBELIA.Cone.Device.Actuators
 {

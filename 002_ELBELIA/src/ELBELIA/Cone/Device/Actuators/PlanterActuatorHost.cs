@@ -3,7 +3,6 @@ namespace ELBELIA.Cone.Device.Actuators
     using ELBELIA.Devices.DeviceProperties;
     using ELBELIA.Devices.VCG;
     using ELBELIA.Devices.VCG.Commands;
-    using ELBELIA.VCG;
     using Microsoft.Extensions.Logging;
     
     /// <summary>
@@ -227,7 +226,7 @@ namespace ELBELIA.Cone.Device.Actuators
                     sdoIndex,
                     canId,
                     _firmwareDevice,
-                    databaseIndex: 64,
+                    gatewayNodeId: 64,
                     _loggerFactory);
 
                 var actuator = new PlanterActuator(proxy);

@@ -86,7 +86,7 @@ public partial class FactoryResetPanelItem : SettingPanelItem
 
             //Turn off for now to avoid confusion as the device won't turn
             //back on after being reset to factory defaults.
-            if (this.H2.NodeState != VCG.NodeState.Operational)
+            if (this.H2.NodeState != NodeState.Operational)
             {
                 await this.H2.Disable(true);
             }

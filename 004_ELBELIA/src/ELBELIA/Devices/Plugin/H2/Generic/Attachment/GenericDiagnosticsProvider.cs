@@ -5,6 +5,7 @@ using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf.ViewModels;
 using Microsoft.Extensions.Logging;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Reflection;
 using CommunityToolkit.Mvvm.Messaging;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices.DeviceProperties;
@@ -14,13 +13,11 @@ using ELBELIA.Devices.Scripting;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.VCG.Sdo;
-using Velviza.Linq;
 using DorneBex.Core.IO.Ports;
 using DorneBex.Core.Timers;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;
-using Unit = DorneBex.Core.Units.Unit;
+using Unit = SELVEREN.Common.Units.Unit;
 
 namespace ELBELIA.Devices.Plugin.H2.Generic.Attachment;
 
@@ -124,7 +121,7 @@ public sealed class H2GenericAttachmentDevice
 
     private readonly VCGFirmwareInstaller _vcgFirmwareInstaller;
 
-    private readonly string GenericDeviceSettingsFilename;
+    private readonly string GenericDeviceSettingsFilename = "H2GenericAttachmentSettings.xml";
 
     private Task _awaitPlotDataTask;
 
@@ -389,12 +386,12 @@ public sealed class H2GenericAttachmentDevice
         // cycle is running.
         if (CollectionEnabled && !IsCycling)
         {
+            // IsProcessing is set before Task.Run, so a second enter press waits in the loop above
+            // for this cycle instead of starting one beside it.
+            IsProcessing = true;
+
             async Task TaskAction()
             {
-                // IsProcessing is set inside the task, not before Task.Run. A second enter press
-                // in that short gap can pass the wait loop above.
-                IsProcessing = true;
-
                 // CycleStartDelay is validated to 0 to 20000 ms in steps of 1000, so this can hold
                 // the cycle for up to 20 seconds.
                 if (CycleStartDelay.Value > 0)
@@ -998,8 +995,8 @@ public sealed class H2GenericAttachmentDevice
 
     /// <summary>
     /// Sequence per cycle: advance the plot number, lock evac, dispatch the cycle, wait for the
-    /// cycle script, then unlock. The unlock step is skipped if any earlier await throws, which
-    /// leaves evac locked and _evacLockEnabled true.
+    /// cycle script, then unlock. The unlock also runs when the cycle or the wait throws, so a
+    /// failed cycle does not leave evac locked.
     /// </summary>
     private async Task PerformCycle()
     {
@@ -1011,27 +1008,32 @@ public sealed class H2GenericAttachmentDevice
         Logger.LogDebug("Locking evac");
         await VcgCommands.H2ControlCommands.Lock(CycleLock.EvacLock).ConfigureAwait(false);
 
-        await Cycle().ConfigureAwait(false);
+        try
+        {
+            await Cycle().ConfigureAwait(false);
 
-        // The cycle script may finish very quickly, because it is only the dispatcher for the two observer
-        // plot scripts
+            // The cycle script may finish very quickly, because it is only the dispatcher for the two observer
+            // plot scripts
 
-        Logger.LogDebug("Awaiting cycle script completion");
-        // Waits at most 10 seconds. OnPlotCompleted sets this event, and the evac lock is released
-        // when the wait times out even if no signal has arrived.
-        await _cycleScriptCompleteEvent
-              .WaitOneAsync(
-                   TimeSpan.FromSeconds(10),
-                   CancellationToken.None
-               )
-              .ConfigureAwait(false);
+            Logger.LogDebug("Awaiting cycle script completion");
+            // Waits at most 10 seconds. OnPlotCompleted sets this event, and the evac lock is released
+            // when the wait times out even if no signal has arrived.
+            await _cycleScriptCompleteEvent
+                  .WaitOneAsync(
+                       TimeSpan.FromSeconds(10),
+                       CancellationToken.None
+                   )
+                  .ConfigureAwait(false);
+        }
+        finally
+        {
+            Logger.LogDebug("Removing evac lock");
+            await VcgCommands.H2ControlCommands.Lock(CycleLock.None).ConfigureAwait(false);
 
-        Logger.LogDebug("Removing evac lock");
-        await VcgCommands.H2ControlCommands.Lock(CycleLock.None).ConfigureAwait(false);
-
-        // Cleared only after the unlock command, so confirmation requests stay handled until the
-        // device has dropped the lock.
-        _evacLockEnabled = false;
+            // Cleared only after the unlock command, so confirmation requests stay handled until the
+            // device has dropped the lock.
+            _evacLockEnabled = false;
+        }
     }
 
     private async Task ReadGrainGageTypeSdo()
@@ -1171,7 +1173,7 @@ public sealed class H2GenericAttachmentDevice
         // through to the end returns false, so the enable is reported as failed.
         if (AttachedParent is VCGDevice { VcgCommands.SystemSettings.GrainGageType.Value: GrainGageType.Twin or GrainGageType.Triple })
         {
-            _ = await UserNotification.ShowWarning(
+            await UserNotification.ShowWarning(
                                           Resource.H2GenericAttachment_IncompatibleGrainGageTypeMessage,
                                           Resource.H2GenericAttachment_IncompatibleGrainGageType,
                                           NotificationAction.NoOp(Resource.Close))
@@ -1221,25 +1223,25 @@ public sealed class H2GenericAttachmentDevice
 
         // The four required scripts share one validationResult. Each lookup overwrites it, and
         // failures are collected for NotifyResults rather than thrown.
-        ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Plot, 1, scriptHelper.GetScriptPath(PlotScriptName, ScriptsPath, _defaultScriptsPath, false, ref validationResult, null));
+        ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Plot, 1, scriptHelper.GetScriptPath(PlotScriptName, ScriptsPath, _defaultScriptsPath, false, out validationResult));
         if (validationResult is not ScriptValidationResult.Success)
         {
             scriptValidations.Add(new(PlotScriptName, ScriptsPath, validationResult));
         }
 
-        ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Initialization, scriptHelper.GetScriptPath(InitializationScriptFileName, ScriptsPath, _defaultScriptsPath, false, ref validationResult, null));
+        ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Initialization, scriptHelper.GetScriptPath(InitializationScriptFileName, ScriptsPath, _defaultScriptsPath, false, out validationResult));
         if (validationResult is not ScriptValidationResult.Success)
         {
             scriptValidations.Add(new(InitializationScriptFileName, ScriptsPath, validationResult));
         }
 
-        ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.CollectionSetup, scriptHelper.GetScriptPath(CollectionSetupFileName, ScriptsPath, _defaultScriptsPath, false, ref validationResult, null));
+        ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.CollectionSetup, scriptHelper.GetScriptPath(CollectionSetupFileName, ScriptsPath, _defaultScriptsPath, false, out validationResult));
         if (validationResult is not ScriptValidationResult.Success)
         {
             scriptValidations.Add(new(CollectionSetupFileName, ScriptsPath, validationResult));
         }
 
-        ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Tare, scriptHelper.GetScriptPath(TareScriptName, ScriptsPath, _defaultScriptsPath, false, ref validationResult, null));
+        ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Tare, scriptHelper.GetScriptPath(TareScriptName, ScriptsPath, _defaultScriptsPath, false, out validationResult));
         if (validationResult is not ScriptValidationResult.Success)
         {
             scriptValidations.Add(new(TareScriptName, ScriptsPath, validationResult));
@@ -1248,8 +1250,8 @@ public sealed class H2GenericAttachmentDevice
         // Glean and diagnostics scripts are optional. Their validation results are ignored, and a
         // script is loaded only when its file exists.
         ScriptValidationResult optionalValidationResult = default;
-        var startGleanScriptPath = scriptHelper.GetScriptPath(GleanStartScriptName, ScriptsPath, _defaultScriptsPath, false, ref optionalValidationResult, null);
-        var stopGleanScriptPath = scriptHelper.GetScriptPath(GleanStopScriptName, ScriptsPath, _defaultScriptsPath, false, ref optionalValidationResult, null);
+        var startGleanScriptPath = scriptHelper.GetScriptPath(GleanStartScriptName, ScriptsPath, _defaultScriptsPath, false, out optionalValidationResult);
+        var stopGleanScriptPath = scriptHelper.GetScriptPath(GleanStopScriptName, ScriptsPath, _defaultScriptsPath, false, out optionalValidationResult);
 
         if (startGleanScriptPath is not null && File.Exists(startGleanScriptPath))
         {
@@ -1269,8 +1271,8 @@ public sealed class H2GenericAttachmentDevice
             Logger.LogDebug("No stop glean script found for {0}", DisplayName);
         }
 
-        var diagnosticsEnterScriptPath = scriptHelper.GetScriptPath(DiagnosticsEnterScriptName, ScriptsPath, _defaultScriptsPath, false, ref optionalValidationResult, null);
-        var diagnosticsExitScriptPath = scriptHelper.GetScriptPath(DiagnosticsExitScriptName, ScriptsPath, _defaultScriptsPath, false, ref optionalValidationResult, null);
+        var diagnosticsEnterScriptPath = scriptHelper.GetScriptPath(DiagnosticsEnterScriptName, ScriptsPath, _defaultScriptsPath, false, out optionalValidationResult);
+        var diagnosticsExitScriptPath = scriptHelper.GetScriptPath(DiagnosticsExitScriptName, ScriptsPath, _defaultScriptsPath, false, out optionalValidationResult);
 
         if (diagnosticsEnterScriptPath is not null && File.Exists(diagnosticsEnterScriptPath))
         {

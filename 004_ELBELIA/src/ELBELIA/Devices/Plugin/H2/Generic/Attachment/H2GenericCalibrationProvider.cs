@@ -1,4 +1,5 @@
 using ELBELIA.Devices.Calibration;
+using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.HSeriesGG.Calibration;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Alta.Plugins;

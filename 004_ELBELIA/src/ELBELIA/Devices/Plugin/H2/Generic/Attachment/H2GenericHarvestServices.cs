@@ -2,6 +2,7 @@ using ELBELIA.Alta;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices.Plugin.H2.Generic.PlotCollector;
+using DorneBex.Mvvm.Notification;
 using DorneBex.Wpf.Converters;
 using DorneBex.Wpf.Views;
 using Microsoft.Extensions.Logging;
@@ -115,7 +116,7 @@ public class H2GenericHarvestServices : IHarvestService
         {
             // The other icon ids are left for other subscribers, so this handler sets IconView
             // only for the straw weight id.
-            case (int)CustomIconEnum.StrawWeight:
+            case (DorneBex.Wpf.ButtonIcons)CustomIconEnum.StrawWeight:
                 _logger.LogDebug("Providing custom straw icon element");
                 e.IconView = new AppIconView { Icon = AppIcon.MaterialEquivalenceElementMass };
                 break;

@@ -11,15 +11,16 @@ using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Core.IO.Ports;
 using DorneBex.Core.Timers;
-using DorneBex.Core.Units;
+using SELVEREN.Common.Units;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;
 using static ELBELIA.Devices.DeviceProperties.ReservedPropertyGroupings;
 using static ELBELIA.Devices.DeviceProperties.DevicePropertySyncMode;
-using Properties = ELBELIA.Devices.Properties.Resource;
 
 namespace ELBELIA.Devices.Plugin.H2.Generic.PlotCollector
 {
+    using Properties = ELBELIA.Devices.Properties.Resource;
+
     public sealed class H2GenericPlotCollectorDevice
         : H2GrainGage, IH2GenericPlotCollectorDevice
     {

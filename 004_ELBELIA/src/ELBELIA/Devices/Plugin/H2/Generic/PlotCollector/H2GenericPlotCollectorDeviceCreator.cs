@@ -5,7 +5,6 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices.HSeriesGG;
 using ELBELIA.Devices.Scripting;
 using ELBELIA.Devices.VCG;
-using ELBELIA.Devices.VCG.PlotCollector;
 using ELBELIA.Plugins;
 using DorneBex.CodeGen;
 using DorneBex.Core.IO;

@@ -1,7 +1,6 @@
 using DorneBex.Core;
 using DorneBex.CodeGen;
 using DorneBex.Mvvm;
-using DorneBex.Core.Navigation;
 using DorneBex.Wpf;
 using System;
 using System.Windows.Controls;
@@ -10,10 +9,8 @@ using System.Windows.Input;
 using DorneBex.Mvvm.ViewModel;
 using System.Windows;
 using System.Windows.Input;
-using DorneBex.Core.Navigation;
 using ELBELIA.Devices.Plugin.H2.Generic.Views;
 using ELBELIA.Devices.Plugin.H2.Generic.ViewModels;
-using ELBELIA.Devices.Plugin.H2.Generic.Messaging;
 
 namespace ELBELIA.Devices.Plugin.H2.Generic.Views
 {

@@ -5,7 +5,6 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Views {
     using DorneBex.Mvvm;
     using DorneBex.Mvvm.ViewModel;
     using DorneBex.Wpf;
-    using DorneBex.Wpf.Extensions;
     using System;
     using System.ComponentModel;
     using System.Diagnostics;
@@ -14,16 +13,14 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Views {
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.Logging;
     using ELBELIA.Devices.Plugin.H2.Generic.ViewModels;
-    using ELBELIA.HSeriesGG.Plugin.Views;
     
     
     /// <summary>
     /// DebugStreamingDiagnosticView
     /// </summary>
     [AutoView(typeof(DebugStreamingDiagnosticViewModel))]
-    public partial class DebugStreamingDiagnosticView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, IView<DebugStreamingDiagnosticViewModel>, IWinView<DebugStreamingDiagnosticViewModel> {
+    public partial class DebugStreamingDiagnosticView : System.Windows.Controls.UserControl, IView<DebugStreamingDiagnosticViewModel>, IWinView<DebugStreamingDiagnosticViewModel> {
         
-        private bool _contentLoaded;
         private DebugStreamingDiagnosticViewModel _boundViewModel = null;
         
         public DebugStreamingDiagnosticView() {
@@ -40,34 +37,6 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Views {
             textBox.ScrollToEnd();
         }
         
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/ELBELIA.H2.Generic.Plugin;V5.0.0.0;component/views/debugstreamingdiagnosticview.x" +
-                    "aml", System.UriKind.Relative);
-            
-            #line 1 "..\..\Views\DebugStreamingDiagnosticView.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.7.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            if (connectionId == 1) {
-                ((System.Windows.Controls.TextBox)(target)).TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.TextBox_TextChanged);
-                return;
-            }
-            this._contentLoaded = true;
-        }
-
         /// <summary>
         /// Return the ViewModel bound to this View
         /// </summary>
