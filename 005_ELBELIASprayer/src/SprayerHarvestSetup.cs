@@ -97,11 +97,10 @@ public class SprayerHarvestSetup: IHarvestSetup
         }
         
         // Reads the mapping for the provider's ActiveTreatmentId property, whereas
-        // ConfigureHarvest awaits GetActiveTreatmentId and rejects null before mapping.
+        // ConfigureHarvest awaits GetActiveTreatmentId and rejects an empty one before mapping.
         var mapping = await _sprayerMapProvider.GetTreatmentMapping(_sprayerMapProvider.ActiveTreatmentId);
-        // A null mapping counts as boom 0 and passes; an empty non-null mapping makes Max throw
-        // InvalidOperationException because the sequence has no elements.
-        var maxBoomNumberConfigured = mapping?.Values.Max() ?? 0;
+        // A null or empty mapping counts as boom 0 and passes.
+        var maxBoomNumberConfigured = mapping?.Values.DefaultIfEmpty().Max() ?? 0;
         if (maxBoomNumberConfigured > _sprayer.ActiveBoomCount)
         {
             return new HarvestResumeState(false, Resources.The_saved_treatment_mapping_has_more_booms_configured_than_are_currently_connected);
@@ -156,17 +155,7 @@ public class SprayerHarvestSetup: IHarvestSetup
                 throw new InvalidOperationException(Resources.You_must_enter_a_valid_target_drive_speed);
             }
 
-            // Any existing spray button is disposed and removed before a fresh one is added, so
-            // repeated setup never leaves two toggle buttons on the field view.
-            var sprayButton = _sprayer.GnssAttachment.QuadFieldViewButtons
-                .FirstOrDefault(vm => vm is ToggleSprayButton);
-            if (sprayButton != null)
-            {
-                sprayButton.Dispose();
-                _sprayer.GnssAttachment.QuadFieldViewButtons.Remove(sprayButton);
-            }
-            _sprayer.GnssAttachment.QuadFieldViewButtons.Add(
-                _viewModelLocator.GetViewModel<ToggleSprayButton>(MirusViewContext.Harvest));
+            AddToggleSprayButton();
 
             _logger.LogInformation("Target drive speed is {0}", _sprayer.TargetDriveSpeed);
             await _sprayerMapProvider.SaveTargetDriveSpeed(_sprayer.TargetDriveSpeed);
@@ -181,13 +170,7 @@ public class SprayerHarvestSetup: IHarvestSetup
         // remote, and warns the operator of that.
         if (_sprayer.SprayMode == SprayMode.Manual && _sprayer.GnssAttachment != null)
         {
-            var sprayButton = _sprayer.GnssAttachment.QuadFieldViewButtons
-                .FirstOrDefault(vm => vm is ToggleSprayButton);
-            if (sprayButton != null)
-            {
-                sprayButton.Dispose();
-                _sprayer.GnssAttachment.QuadFieldViewButtons.Remove(sprayButton);
-            }
+            RemoveToggleSprayButton();
 
             ToastNotificationPost.Send(
                 Resources.Manual_mode_is_being_used_even_though_a_GNSS_attachment_is_present_Use_the_remote_enter_to_start_stop_application_for_each_plot,
@@ -196,9 +179,9 @@ public class SprayerHarvestSetup: IHarvestSetup
 
         
         var treatmentId = await _sprayerMapProvider.GetActiveTreatmentId();
-        // A null treatment ID stops setup here, because the mapping lookup and boom check below
-        // need one.
-        if (treatmentId == null)
+        // No treatment ID (the provider reads a missing one as empty) stops setup here, because the
+        // mapping lookup and boom check below need one.
+        if (string.IsNullOrEmpty(treatmentId))
         {
             throw new InvalidOperationException(Resources.A_treatment_ID_must_be_selected_before_entering_Field_Apply + " " +
                                                 Resources.After_importing_a_map_with_treatments_go_to_Maps_and_click_Applicator_Setup_on_the_map_to_configure);
@@ -230,6 +213,30 @@ public class SprayerHarvestSetup: IHarvestSetup
         payload.IsRepetitiveData = true;
         // Written last so the log reflects the mode, speed and mapping checks that passed above.
         WriteSettingsToLog();
+    }
+
+    // The quad field view buttons hold WPF colours: the button handling has methods of its own so that
+    // ConfigureHarvest does not load WPF in a mode that shows no button.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void AddToggleSprayButton()
+    {
+        // Any existing spray button is disposed and removed before a fresh one is added, so
+        // repeated setup never leaves two toggle buttons on the field view.
+        RemoveToggleSprayButton();
+        _sprayer.GnssAttachment.QuadFieldViewButtons.Add(
+            _viewModelLocator.GetViewModel<ToggleSprayButton>(MirusViewContext.Harvest));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RemoveToggleSprayButton()
+    {
+        var sprayButton = _sprayer.GnssAttachment.QuadFieldViewButtons
+            .FirstOrDefault(vm => vm is ToggleSprayButton);
+        if (sprayButton != null)
+        {
+            sprayButton.Dispose();
+            _sprayer.GnssAttachment.QuadFieldViewButtons.Remove(sprayButton);
+        }
     }
 
         /// <summary>

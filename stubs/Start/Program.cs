@@ -1,6 +1,6 @@
 // The start: does the host program's part and no more. It builds the host services (stubs/Host), loads every plugin
 // creator in the build as the host does, enables each device on its emulator and prints what the devices report.
-// Stops on Enter or after --seconds N.
+// Stops on Enter or after --seconds N. Options adding a plugin: --cone.
 // With --map NAME the host opens that map project from its map storage (run/Maps; created when missing: --size RxC
 // ranges x rows, default 2x2, the host's default plot dimensions, an AB line running north from the emulator's start),
 // the emulator drives serpentine passes over it and the field observer's field and plot entries and exits are printed.
@@ -101,6 +101,10 @@ attachment.OffsetPositionReceived += (_, e) =>
                       $"offset {attachment.OffsetLatitude:F7} {attachment.OffsetLongitude:F7}  {p?.FixQuality}  " +
                       $"{p?.Speed?.KilometersPerHour:F1} km/h  heading {p?.TrueHeading:F0}");
 };
+
+// --cone: the cone planter plugin on its emulator, printing the gates it fires (stubs/Start/ConeRun.cs).
+if (args.Contains("--cone"))
+    await ConeRun.Start(host);
 
 if (!await host.EnableDevice(attachment))
     log.LogWarning("The GNSS attachment did not enable");

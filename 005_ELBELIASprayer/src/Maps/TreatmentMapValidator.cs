@@ -52,6 +52,9 @@ namespace ELBELIA.Sprayer.Maps
         {
             _logger.LogInformation("Checking for conflicting map treatments");
 
+            // The map info, treatment id and mapping read below are only loaded by Reset.
+            await _sprayerMapProvider.Reset();
+
             double alleyLengthCm = Unit.Centimeters.Convert(_sprayerMapProvider.MapInfo.AlleyLength, Unit.Millimeter);
 
             ValidationSettings validationSettings = new(

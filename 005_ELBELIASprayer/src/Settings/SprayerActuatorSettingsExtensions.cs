@@ -34,7 +34,9 @@ public static class SprayerActuatorSettingsExtensions
             OpenStateTime = actuator.OpenStateTime,
             OpenTransitionTime = actuator.OpenTransitionTime,
             OpenVerb = NullOrDefault(actuator.OpenVerb, Resources.Off),
-            BoomSpacing = actuator.BoomSpacing
+            BoomSpacing = actuator.BoomSpacing,
+            // Saved with its spacing, so the stored settings can give a boom's spacing by its number.
+            BoomNumber = actuator.BoomNumber
         };
     }
 

@@ -78,7 +78,8 @@ public partial class ActuatorControlsViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanTurnOff))]
     private async Task TurnOff(ISprayerActuator actuator)
     {
-        if (actuator?.IsOpen ?? false)
+        // A sprayer actuator is on while its valve is closed, so only a closed one is turned off.
+        if (actuator?.IsClosed ?? false)
         {
             Logger.LogInformation("Manual Open {Actuator}", actuator.DisplayName);
             await StartCommandWatchdog(actuator, actuator.TurnOff()).ConfigureAwait(false);
@@ -88,7 +89,7 @@ public partial class ActuatorControlsViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanTurnOn))]
     private async Task TurnOn(ISprayerActuator actuator)
     {
-        if (actuator?.IsClosed ?? false)
+        if (actuator?.IsOpen ?? false)
         {
             Logger.LogInformation("Manual Close {Actuator}", actuator.DisplayName);
             await StartCommandWatchdog(actuator, actuator.TurnOn()).ConfigureAwait(false);

@@ -334,7 +334,7 @@ namespace ELBELIA.Devices.DeviceProperties
         {
             Validator = validator;
             Formatter = formatter;
-            Units = units;
+            Units = units ?? DevicePropertyUnits.None;
         }
 
         public DevicePropertyValueMetadata(IDevicePropertyValueValidator validator, IDevicePropertyValueFormatter formatter)
@@ -359,7 +359,8 @@ namespace ELBELIA.Devices.DeviceProperties
 
         public IDevicePropertyValueValidator Validator { get; }
         public IDevicePropertyValueFormatter Formatter { get; }
-        public DevicePropertyUnits Units { get; }
+        /// <summary>The property's units; <see cref="DevicePropertyUnits.None" /> for a value without units.</summary>
+        public DevicePropertyUnits Units { get; } = DevicePropertyUnits.None;
     }
 
     /// <summary>A category and group under which settings or diagnostics are listed.</summary>

@@ -598,8 +598,11 @@ namespace ELBELIA.Devices
     /// <see cref="Disable()" /> raises Disabling (which a handler may cancel), runs <see cref="DisableDevice" />
     /// and raises Disabled.
     /// </summary>
-    public abstract partial class Device : ComponentContainer, IDevice
+    public abstract partial class Device : ComponentContainer, IDevice, IDeviceModule
     {
+        /// <summary>A device also works as a module of another device (the firmware device under the device the host enables).</summary>
+        string? IDeviceModule.ModuleName => Name;
+
         private readonly List<DeviceModule> _modules = new();
         private readonly SemaphoreSlim _stateGate = new(1, 1);
 
@@ -903,7 +906,7 @@ namespace ELBELIA.Devices
         public EnabledEventArgs(IDevice device) => Device = device;
 
         /// <summary>A module (a controller ...) that was enabled.</summary>
-        public EnabledEventArgs(IDeviceModule module) => Module = module;
+        public EnabledEventArgs(DeviceModule module) => Module = module;
 
         public IDevice Device { get; }
 
@@ -915,7 +918,7 @@ namespace ELBELIA.Devices
         public DisabledEventArgs(IDevice device) => Device = device;
 
         /// <summary>A module (a controller ...) that was disabled.</summary>
-        public DisabledEventArgs(IDeviceModule module) => Module = module;
+        public DisabledEventArgs(DeviceModule module) => Module = module;
 
         public IDeviceModule? Module { get; }
 

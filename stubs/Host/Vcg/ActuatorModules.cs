@@ -19,7 +19,7 @@ namespace ELBELIA.Devices.VCG
     public class ActuatorModule : DeviceModule, IActuatorModule, IFirmwareVersionSource
     {
         /// <summary>A module whose heartbeat is missing this long is taken as gone.</summary>
-        public static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromMilliseconds(1500);
+        public static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromSeconds(2);
 
         private static readonly TimeSpan IdentifyTimeout = TimeSpan.FromSeconds(2);
         private readonly string _moduleName;

@@ -116,10 +116,14 @@ namespace ELBELIA.Devices.DeviceProperties
                 return null;
             }
 
-            var enumValue = value is string s && Enum.TryParse<T>(s, out var parsed) ? parsed : value;
-            return Enum.IsDefined(typeof(T), enumValue is T ? enumValue : Enum.ToObject(typeof(T), enumValue))
-                ? null
-                : $"{value} is not a {typeof(T).Name}.";
+            var enumValue = value switch
+            {
+                T typed => typed,
+                string s => Enum.TryParse<T>(s, out var parsed) ? parsed : null,
+                IConvertible => Enum.ToObject(typeof(T), value),
+                _ => null,
+            };
+            return enumValue != null && Enum.IsDefined(typeof(T), enumValue) ? null : $"{value} is not a {typeof(T).Name}.";
         }
 
         public object? Coerce(object? value) => Validate(value) == null ? value : default(T);

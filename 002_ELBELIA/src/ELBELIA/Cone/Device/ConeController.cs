@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AsyncAwaitBestPractices;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
@@ -7,7 +6,6 @@ using ELBELIA.Cone.Device.Actuators;
 using ELBELIA.Cone.Maps;
 using ELBELIA.Cone.Properties;
 using ELBELIA.Devices;
-using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Gnss.Plugin;
 using DorneBex.Core;
@@ -52,6 +50,7 @@ public class ConeController : DeviceModule, IConeController
     private bool _aborted;
     private bool _abortRequested;
     private bool _alleyMarkerOn;
+    private PlotPosition? _alleyLeftPlot;
 
     public ConeController(IConeDevice coneDevice, IConeMapProvider mapProvider, INavigator navigator, IViewNavigation viewNavigation,
         IPreciseTimerProvider preciseTimerProvider, IViewModelLocator viewModelLocator, ILoggerFactory loggerFactory)
@@ -264,9 +263,9 @@ public class ConeController : DeviceModule, IConeController
 
             if (!_aborted)
             {
-                await InvalidateConeGates(field, GpsPlot);
+                await InvalidateConeGates(GpsPlot);
                 _coneTimer?.Stop();
-                if (FindBoundaryAhead(field, position, heading.Value, coneLead, speed * interval, p => (PlotPosition?)field[p]) is { } coneDue)
+                if (FindBoundaryAhead(position, heading.Value, coneLead, speed * interval, p => (PlotPosition?)field[p]) is { } coneDue)
                 {
                     _coneTimer?.Start(TimeSpan.FromSeconds(coneDue / speed));
                 }
@@ -277,7 +276,7 @@ public class ConeController : DeviceModule, IConeController
                 await InvalidateAlleyMarker(field, position, heading.Value, speed);
                 _alleyTimer?.Stop();
                 var alleyLead = Lead(speed, _alleyMarkerOn ? _coneDevice.AlleyMarkerStopLeadTime : _coneDevice.AlleyMarkerStartLeadTime);
-                if (FindBoundaryAhead(field, position, heading.Value, alleyLead, speed * interval, p => (PlotPosition?)field[p]) is { } alleyDue)
+                if (FindBoundaryAhead(position, heading.Value, alleyLead, speed * interval, p => (PlotPosition?)field[p]) is { } alleyDue)
                 {
                     _alleyTimer?.Start(TimeSpan.FromSeconds(alleyDue / speed));
                 }
@@ -290,7 +289,7 @@ public class ConeController : DeviceModule, IConeController
     }
 
     /// <summary>Starts a plot when the cone projection reaches a plot not yet planted, completes it when it leaves.</summary>
-    private async Task InvalidateConeGates(FieldCreator field, SpatialPlot? plot)
+    private async Task InvalidateConeGates(SpatialPlot? plot)
     {
         if (_coneDevice.IsCycling)
         {
@@ -328,9 +327,10 @@ public class ConeController : DeviceModule, IConeController
         {
             var startPoint = Project(position, heading, Lead(speed, _coneDevice.AlleyMarkerStartLeadTime));
             if (LastGpsPlotStarted is not null && field[startPoint] is null && field.FieldBounds.Contains(startPoint) &&
-                field[(Point2D)position] is not null)
+                field[(Point2D)position] is { } leaving)
             {
                 _alleyMarkerOn = true;
+                _alleyLeftPlot = leaving;
                 Logger.LogInformation("Alley ahead: starting the alley marker at {Position}", position);
                 await TurnOnGate(alley);
             }
@@ -338,8 +338,9 @@ public class ConeController : DeviceModule, IConeController
             return;
         }
 
+        // Off once the stop projection reaches the plot after the alley (or leaves the field).
         var stopPoint = Project(position, heading, Lead(speed, _coneDevice.AlleyMarkerStopLeadTime));
-        if (field[stopPoint] is not null || !field.FieldBounds.Contains(stopPoint))
+        if (field[stopPoint] is { } next && !SamePlot(next, _alleyLeftPlot) || !field.FieldBounds.Contains(stopPoint))
         {
             _alleyMarkerOn = false;
             Logger.LogInformation("Plot ahead: stopping the alley marker at {Position}", position);
@@ -351,7 +352,7 @@ public class ConeController : DeviceModule, IConeController
     /// The distance past the lead point (within <paramref name="reach" />) at which the plot under the projection
     /// changes, or null when it does not change before the next fix.
     /// </summary>
-    private static double? FindBoundaryAhead(FieldCreator field, GnssPosition position, double heading, double lead, double reach,
+    private static double? FindBoundaryAhead(GnssPosition position, double heading, double lead, double reach,
         Func<Point2D, PlotPosition?> plotAt)
     {
         if (reach <= 0)
@@ -423,7 +424,7 @@ public class ConeController : DeviceModule, IConeController
                 GpsPlot = field[Project(position, heading, Lead(speed, _coneDevice.ConeStartLeadTime))];
                 if (!_aborted)
                 {
-                    await InvalidateConeGates(field, GpsPlot);
+                    await InvalidateConeGates(GpsPlot);
                 }
             }
             else if (_coneDevice.EnableAlleyMarker)
@@ -537,7 +538,7 @@ public class ConeController : DeviceModule, IConeController
             return;
         }
 
-        if (_fieldObserver is not null)
+        if (_fieldObserver?.FieldCreator is not null)
         {
             if (_coneDevice.IsCycling)
             {
