@@ -1,6 +1,6 @@
 // The start: does the host program's part and no more. It builds the host services (stubs/Host), loads every plugin
 // creator in the build as the host does, enables each device on its emulator and prints what the devices report.
-// Stops on Enter or after --seconds N. Options adding a plugin: --cone.
+// Stops on Enter or after --seconds N. Options adding a plugin: --cone, --sprayer.
 // With --map NAME the host opens that map project from its map storage (run/Maps; created when missing: --size RxC
 // ranges x rows, default 2x2, the host's default plot dimensions, an AB line running north from the emulator's start),
 // the emulator drives serpentine passes over it and the field observer's field and plot entries and exits are printed.
@@ -85,6 +85,10 @@ if (mapName != null)
     serpentine.Speed = 2;
     navigator = serpentine;
 }
+
+// --sprayer: the sprayer plugin on its hardware emulator over the map's treatments, printing its booms (SprayerRun.cs).
+if (args.Contains("--sprayer"))
+    await SprayerRun.Start(host);
 
 var emulator = new NmeaEmulator(10, navigator, start);
 module.UsingEmulator = true;

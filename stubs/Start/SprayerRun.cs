@@ -32,7 +32,12 @@ public static class SprayerRun
                           $"lead times start {sprayer.StartLeadTime} ms, stop {sprayer.StopLeadTime} ms");
         foreach (var boom in sprayer.Booms)
         {
-            boom.StateChanged += (_, e) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  boom {boom.BoomNumber} ({boom.DisplayName}) {(boom.IsOn ? "ON" : boom.IsOff ? "off" : e.NewState.ToString())}");
+            // Printed once the valve has moved (on: closed, off: open), not while it is moving.
+            boom.StateChanged += (_, _) =>
+            {
+                if (boom.IsOn || boom.IsOff)
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  boom {boom.BoomNumber} ({boom.DisplayName}) {(boom.IsOn ? "ON" : "off")}");
+            };
         }
 
         var controller = (SprayController)sprayer.SprayController;

@@ -250,4 +250,38 @@ public sealed class SprayerPluginTests
         var openMetres = sprayer.GetBoom(1).OpenStateTime / 1000.0 * 2;
         Assert.InRange(switches[1].North - switches[0].North, openMetres - 0.35, openMetres + 0.35);
     }
+
+    /// <summary>
+    /// S3 (abort next plot): entering the next plot while the current one still sprays, a boom that would exceed the
+    /// module's simultaneous actuations aborts that next plot only: the current plot is finished, spraying pauses.
+    /// </summary>
+    [Fact]
+    public async Task AutoMode_TooManyActuationsInTheOverlap_AbortsTheNextPlot()
+    {
+        await using var s = await SprayerHost.Load();
+        await s.Enable();
+        // Plot 1 sprays booms 1-3 of module 1; plot 2 needs boom 4 of the same module (it may open 3 at once).
+        await s.Field(new[] { "A+B+C", "D" }, new Dictionary<string, int> { ["A"] = 1, ["B"] = 2, ["C"] = 3, ["D"] = 4 });
+        var emulator = await s.Drive(2);
+        var sprayer = s.Sprayer;
+        // A long start lead and a short stop lead: plot 2 is entered 1.5 m before plot 1's booms stop.
+        sprayer.StartLeadTimeProperty.SetValue(1000);
+        sprayer.StopLeadTimeProperty.SetValue(10);
+        var aborted = 0;
+        sprayer.SprayController.NextPlotAborted += (_, _) => aborted++;
+        await sprayer.AttachDevice(s.Gnss.Attachment);
+        sprayer.SprayMode = SprayMode.Auto;
+        sprayer.CollectionMode = CollectionMode.Test;
+        s.Gnss.Host.Navigator.ScreenDirections = true;
+        s.Gnss.Host.Navigator.Reset();
+        await sprayer.StartCollection();
+        using var booms = s.RecordBooms();
+        emulator.Unpause();
+        await Wait.Until(() => s.North() > 13, 15, "the drive over both plots");
+
+        Assert.Equal(1, aborted);
+        var switches = booms.Switches.Select(x => (x.Boom, x.On)).ToArray();
+        Assert.DoesNotContain((4, true), switches);
+        Assert.Equal(new[] { 1, 2, 3 }, switches.Where(x => !x.On).Select(x => x.Boom).Order());
+    }
 }

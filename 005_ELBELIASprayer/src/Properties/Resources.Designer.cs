@@ -155,7 +155,7 @@ namespace ELBELIA.Sprayer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Boom {0} Actuator Module {1}.
+        ///   Looks up a localized string similar to Actuator Module {0}.
         /// </summary>
         public static string ActuatorModuleNameFormat {
             get {

@@ -1,11 +1,11 @@
-// Stand-in for the host program's plot-collector base (ELBELIA.Devices.PlotCollector) and the plot-collector host
-// types its devices use (CycleQueuingMode, the scripting service and device script runner): a device that collects
-// plot data, switched to collecting by the host, raising plot and cycle events around which it calls its
-// attachments' hooks (the GNSS attachment ...), claimed by a settings screen while it writes, restarted on request.
+// Stand-in for the host program's plot-collector base (ELBELIA.Devices.PlotCollector) and its cycle queuing mode
+// (CycleQueuingMode): a device that collects plot data, switched to collecting by the host, raising plot and cycle
+// events around which it calls its attachments' hooks (the GNSS attachment ...), claimed by a settings screen while it
+// writes, restarted on request.
 using ELBELIA.Devices.Scripting;
 using Microsoft.Extensions.Logging;
 
-// The scripting service and device script runner are in stubs/Host/H2/Scripting.cs.
+// The scripting service and device script runner it takes are in stubs/Host/H2/Scripting.cs.
 
 namespace ELBELIA.Devices
 {

@@ -34,7 +34,7 @@ namespace ELBELIA.Cone;
 /// Creates the cone planter plugin and wires up the firmware device, the CAN command processing,
 /// the actuators, the controller, and the settings, diagnostics and harvest services.
 /// </summary>
-public class ConePluginCreator : IPluginCreator
+public class ConePluginCreator : IPluginCreator, IPluginServiceConfigurer
 {
     private const string RelativeFirmwarePath = @"..\..\Devices\H-SeriesGG\Firmware\v7";
 
@@ -197,6 +197,11 @@ public class ConePluginCreator : IPluginCreator
             await _cone.DisposeAsync();
             _cone = null;
         }
+    }
+
+    public void ConfigureServices(PluginConfiguration pluginConfiguration, IServiceCollection serviceCollection)
+    {
+        serviceCollection.AddViewRegisterer<DorneBex.CodeGen.HMConeViewRegisterer>();
     }
 
     public void RegisterServices(IPluginServiceRegistrar serviceRegistrar)
