@@ -35,7 +35,7 @@ public class SprayModeSetup : HarvestSetupViewProvider
     #region Constructor
 
     public SprayModeSetup(
-        ISprayerDevice sprayer,
+        [FromKeyedServices(SprayerDeviceComposition.SPRAYERDEVICE_SERVICE_KEY)]ISprayerDevice sprayer,
         IViewFactory viewFactory, IViewModelLocator locator)
         : base(viewFactory, locator)
     {

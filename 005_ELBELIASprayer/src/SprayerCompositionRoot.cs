@@ -66,7 +66,8 @@ public static class SprayerCompositionRoot
         // only where WPF runs (a Windows host), from a method of its own so that composing the rest does not load it.
         if (OperatingSystem.IsWindows())
             AddToggleSprayButton(serviceCollection);
-        // The sprayer device itself is registered (from its factory) by SprayerDeviceComposition.
+        // The keyed sprayer device that SprayModeSetup asks for is registered by
+        // SprayerDeviceComposition.
         SprayerDeviceComposition.Compose(serviceCollection);
     }
 

@@ -48,6 +48,9 @@ public class SettingsDiagnosticsHarvestTests
         Assert.Contains(Rpdo1Command.Commands.FactoryReset, h2.AttachmentGauge.ReceivedCommands);
         Assert.Equal(40, h2.AttachmentGauge.GetSdo(H2Sdo.EvacuationDelay));
         Assert.False(h2.Attachment.IsEnabled);
+        // Detached as the host would drop a disabled attachment: a collection change would reach its (async void)
+        // handler, and its failing StopCollection would escape it.
+        await h2.Collector.DetachDevice(h2.Attachment);
     }
 
     [Fact]

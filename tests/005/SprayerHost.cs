@@ -97,10 +97,24 @@ internal sealed class SprayerHost : IAsyncDisposable
         return GeoMath.GetDistance(PointA, new Point2D(PointA.Longitude, module.Latitude)).Meters * (module.Latitude < PointA.Latitude ? -1 : 1);
     }
 
+    /// <summary>
+    /// The sensor attachment (a separate plugin's device, of which the sprayer tests only the type): attached, the
+    /// sprayer reads its pressure and flow sensors and saves each plot's sensor data.
+    /// </summary>
+    public static ISprayerAttachment SensorAttachment() => System.Reflection.DispatchProxy.Create<ISprayerAttachment, Attachment>();
+
     /// <summary>Records each boom's switching (boom number, on, metres north) until disposed.</summary>
     public BoomLog RecordBooms() => new(this);
 
     public ValueTask DisposeAsync() => Gnss.DisposeAsync();
+
+    /// <summary>Its hooks do nothing (completed tasks); its other members are defaults.</summary>
+    public class Attachment : System.Reflection.DispatchProxy
+    {
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task) ? Task.CompletedTask
+            : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
 
     internal sealed class BoomLog : IDisposable
     {

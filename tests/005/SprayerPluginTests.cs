@@ -1,9 +1,12 @@
+using ELBELIA.Alta;
+using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Devices;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Mvvm.Notification;
+using ELBELIA.Sprayer;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Settings;
 using ELBELIA.Sprayer.ViewModels;
@@ -26,6 +29,8 @@ public sealed class SprayerPluginTests
         await s.Enable();
 
         Assert.Same(s.Sprayer, plugin.Services!.GetRequiredService<ISprayerDevice>());
+        // The spray mode step, built by the container, gets the keyed sprayer device.
+        Assert.NotNull(ActivatorUtilities.CreateInstance<SprayModeSetup>(plugin.Services!));
         foreach (var type in new[] { typeof(IDiagnosticsProvider), typeof(ISettingPanelProvider), typeof(IHarvestSetup), typeof(IMapButtonProvider),
                      typeof(ISpatialScreenServiceProvider), typeof(IMainMenuButtonProvider) })
             Assert.Contains(plugin.RegisteredServices, r => r.ServiceType == type && r.Service != null);
@@ -40,7 +45,8 @@ public sealed class SprayerPluginTests
 
     /// <summary>
     /// S3: in Auto mode each plot's treatment boom (A on boom 1, B on boom 2) is switched on as the start lead point
-    /// enters the plot and off as the stop lead point leaves it, while the GNSS emulator drives north over the plots.
+    /// enters the plot and off as the stop lead point leaves it, while the GNSS emulator drives north over the plots;
+    /// (S4) with the sensor attachment on, each sprayed plot's sensor data is saved to the map and the backup log.
     /// </summary>
     [Fact]
     public async Task AutoMode_SwitchesEachPlotsTreatmentBoomAsTheEmulatorCrossesThePlots()
@@ -51,6 +57,7 @@ public sealed class SprayerPluginTests
         var emulator = await s.Drive(2);
         var sprayer = s.Sprayer;
         await sprayer.AttachDevice(s.Gnss.Attachment);
+        await sprayer.AttachDevice(SprayerHost.SensorAttachment());
         sprayer.SprayMode = SprayMode.Auto;
         sprayer.CollectionMode = CollectionMode.Test;
         // The host's navigator names its passes as the map screen shows them (the applicator reads them so), and its
@@ -77,11 +84,22 @@ public sealed class SprayerPluginTests
             6.782 - Lead(sprayer.StartLeadTime) + Offset(2), 12.878 - Lead(sprayer.StopLeadTime) + Offset(2),
         };
         Assert.Equal(expected, switches.Select(x => x.North).ToArray(), (e, at) => Math.Abs(e - at) < 0.35);
+
+        // The pressure averaged over each plot is its plot total on the map, and the backup log has its cycles and total.
+        var pressure = sprayer.PressureProperty.Name;
+        var log = Path.Combine(MirusPaths.Current.ApplicationDataRoot.Path, "BackupLog.txt");
+        foreach (var range in new[] { 1, 2 })
+        {
+            await Wait.Until(() => s.Gnss.Host.Maps.MapAccess.Storage.GetPlotData(new(pressure, new PlotKey(new PlotPosition(range, 1)))).Result != null,
+                what: $"plot {range}'s pressure on the map");
+            Assert.Contains(File.ReadAllLines(log), l => l.Split('\t') is [_, var at, _, "T", ..] && at == $"{range}-1" && l.Contains(pressure + "="));
+        }
     }
 
     /// <summary>
     /// S11: the settings are saved as JSON (each boom's spacing under its boom number), exported through the settings
-    /// panel and imported back: after the import and the restart it asks for, the exported values are the device's.
+    /// panel and imported back: after the import and the restart it asks for, the exported values are the device's, and
+    /// the GNSS settings exported with them are the GNSS plugin's again.
     /// </summary>
     [Fact]
     public async Task Settings_SavedAsJson_ExportedAndImportedThroughTheSettingsPanel()
@@ -97,7 +115,9 @@ public sealed class SprayerPluginTests
 
         var panel = (SprayerSettingsProvider)s.Gnss.Host.GetService<ISettingPanelProvider>(s.Plugin)!;
         s.Gnss.Host.FilePicker.NextPath = Path.Combine(s.Gnss.Host.RootDirectory, "exported.json");
+        s.Gnss.Attachment.Manager.LengthOffset = 1.25;
         await panel.ExportSettingsCommand.ExecuteAsync(null);
+        s.Gnss.Attachment.Manager.LengthOffset = -3;
         sprayer.StartLeadTimeProperty.SetValue(500);
         await sprayer.SaveSettings();
         NotificationCenter.Answer = n => n.Actions.FirstOrDefault(a => a.Text == "Yes");
@@ -113,6 +133,7 @@ public sealed class SprayerPluginTests
         Assert.True(sprayer.IsEnabled);
         Assert.Equal(300, sprayer.StartLeadTime);
         Assert.Equal(300, SprayerDeviceSettings.Deserialize(sprayer.GetSettingsPath())!.StartLeadTime);
+        Assert.Equal(1.25, s.Gnss.Attachment.Manager.LengthOffset);
     }
 
     /// <summary>A save that fails (no modules connected to read the settings from) leaves the settings file in place.</summary>

@@ -12,6 +12,9 @@ namespace ELBELIA.Sprayer.Device;
 [InjectableComposition]
 internal static class SprayerDeviceComposition
 {
+    /// <summary>Key of the sprayer device service (the same singleton device, asked for by SprayModeSetup).</summary>
+    public const string SPRAYERDEVICE_SERVICE_KEY = "SprayerDevice";
+
     /// <summary>
     /// Configures the Microsoft.Extensions.DependencyInjection services required for sprayer device operation.
     /// Microsoft DI doesn't support specifying constructor parameters by type, hence requiring all
@@ -48,5 +51,6 @@ internal static class SprayerDeviceComposition
 
             }
         );
+        collection.AddKeyedSingleton<ISprayerDevice>(SPRAYERDEVICE_SERVICE_KEY, (s, _) => s.GetRequiredService<SprayerDevice>());
     }
 }
