@@ -79,7 +79,7 @@ public class GnssPluginTests
 
         // A plot collector enabled first keeps it off; one enabled later is refused while it is on.
         var collectorPlugin = await host.LoadPlugin(new CollectorCreator());
-        var collector = (TestPlotCollector)collectorPlugin.Instance!;
+        var collector = (Collector)collectorPlugin.Instance!;
         Assert.True(await host.EnableDevice(collector));
         await Assert.ThrowsAsync<DeviceEnableException>(() => gnss.NoteTaking.Enable());
         Assert.False(gnss.NoteTaking.IsEnabled);
@@ -95,29 +95,13 @@ public class GnssPluginTests
         await Wait.Until(() => offsets >= 3, what: "offset positions from the note-taking device");
     }
 
-    private sealed class TestPlotCollector(ILoggerFactory loggerFactory) : Device(loggerFactory), IPlotCollector
-    {
-        public override string Name => "TestCollector";
-        public bool CollectionEnabled => IsEnabled;
-        public CollectionMode CollectionMode => default;
-        public bool IsCycling => false;
-        public bool IsPlotInProgress => false;
-        public int TotalObservers => 1;
-        public Task StopCollection() => Task.CompletedTask;
-        public event EventHandler<CollectionEnabledChangedArgs>? CollectionEnabledChanged;
-        public event EventHandler<CollectionEventArgs>? CycleStarted;
-        public event EventHandler<CollectionEventArgs>? CycleCompleted;
-        protected override Task<bool> EnableDevice() => Task.FromResult(true);
-        protected override Task DisableDevice() => Task.CompletedTask;
-    }
-
     private sealed class CollectorCreator : IPluginCreator
     {
         public System.Collections.Immutable.ImmutableDictionary<string, object> ConfigurationData =>
             System.Collections.Immutable.ImmutableDictionary<string, object>.Empty;
 
         public Task<IEnableable> CreatePlugin(PluginConfiguration configuration, IServiceProvider serviceProvider) =>
-            Task.FromResult<IEnableable>(new TestPlotCollector((ILoggerFactory)serviceProvider.GetService(typeof(ILoggerFactory))!));
+            Task.FromResult<IEnableable>(new Collector((ILoggerFactory)serviceProvider.GetService(typeof(ILoggerFactory))!, "Weight"));
 
         public void RegisterServices(IPluginServiceRegistrar serviceRegistrar)
         {

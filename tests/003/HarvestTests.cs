@@ -49,24 +49,24 @@ public class HarvestTests
         await services.OnExitHarvest();
         Assert.False(gnss.Attachment.IsTracking);
     }
+}
 
-    /// <summary>A plot collector with one data source, as a harvest plugin would hand it over.</summary>
-    private sealed class Collector : Device, IPlotCollector
-    {
-        public Collector(ILoggerFactory loggerFactory, string dataSource) : base(loggerFactory) =>
-            RegisterDetachedProperty<double>(dataSource, new DevicePropertyMetadata(dataSource), new DevicePropertyValueMetadata()).AsDataSource();
+/// <summary>A plot collector with one data source, as a harvest plugin would hand it over.</summary>
+internal sealed class Collector : Device, IPlotCollector
+{
+    public Collector(ILoggerFactory loggerFactory, string dataSource) : base(loggerFactory) =>
+        RegisterDetachedProperty<double>(dataSource, new DevicePropertyMetadata(dataSource), new DevicePropertyValueMetadata()).AsDataSource();
 
-        public override string Name => "Collector";
-        public bool CollectionEnabled => IsEnabled;
-        public CollectionMode CollectionMode => default;
-        public bool IsCycling => false;
-        public bool IsPlotInProgress => false;
-        public int TotalObservers => 1;
-        public Task StopCollection() => Task.CompletedTask;
-        public event EventHandler<CollectionEnabledChangedArgs>? CollectionEnabledChanged;
-        public event EventHandler<CollectionEventArgs>? CycleStarted;
-        public event EventHandler<CollectionEventArgs>? CycleCompleted;
-        protected override Task<bool> EnableDevice() => Task.FromResult(true);
-        protected override Task DisableDevice() => Task.CompletedTask;
-    }
+    public override string Name => "Collector";
+    public bool CollectionEnabled => IsEnabled;
+    public CollectionMode CollectionMode => default;
+    public bool IsCycling => false;
+    public bool IsPlotInProgress => false;
+    public int TotalObservers => 1;
+    public Task StopCollection() => Task.CompletedTask;
+    public event EventHandler<CollectionEnabledChangedArgs>? CollectionEnabledChanged;
+    public event EventHandler<CollectionEventArgs>? CycleStarted;
+    public event EventHandler<CollectionEventArgs>? CycleCompleted;
+    protected override Task<bool> EnableDevice() => Task.FromResult(true);
+    protected override Task DisableDevice() => Task.CompletedTask;
 }

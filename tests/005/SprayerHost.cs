@@ -103,6 +103,22 @@ internal sealed class SprayerHost : IAsyncDisposable
     /// </summary>
     public static ISprayerAttachment SensorAttachment() => System.Reflection.DispatchProxy.Create<ISprayerAttachment, Attachment>();
 
+    /// <summary>
+    /// Auto mode as the host's harvest starts it: the GNSS attachment (and any other) attached, the navigator at its
+    /// first stop naming its passes as the map screen shows them (the applicator reads them so), collection on.
+    /// </summary>
+    public async Task StartAutoMode(params IPlotCollectorAttachment[] others)
+    {
+        await Sprayer.AttachDevice(Gnss.Attachment);
+        foreach (var other in others)
+            await Sprayer.AttachDevice(other);
+        Sprayer.SprayMode = SprayMode.Auto;
+        Sprayer.CollectionMode = CollectionMode.Test;
+        Gnss.Host.Navigator.ScreenDirections = true;
+        Gnss.Host.Navigator.Reset();
+        await Sprayer.StartCollection();
+    }
+
     /// <summary>Records each boom's switching (boom number, on, metres north) until disposed.</summary>
     public BoomLog RecordBooms() => new(this);
 

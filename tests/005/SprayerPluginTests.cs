@@ -56,16 +56,9 @@ public sealed class SprayerPluginTests
         await s.Field(new[] { "A", "B" }, new Dictionary<string, int> { ["A"] = 1, ["B"] = 2 });
         var emulator = await s.Drive(2);
         var sprayer = s.Sprayer;
-        await sprayer.AttachDevice(s.Gnss.Attachment);
-        await sprayer.AttachDevice(SprayerHost.SensorAttachment());
-        sprayer.SprayMode = SprayMode.Auto;
-        sprayer.CollectionMode = CollectionMode.Test;
-        // The host's navigator names its passes as the map screen shows them (the applicator reads them so), and its
-        // harvest screen moves the navigator on once a plot is complete.
-        s.Gnss.Host.Navigator.ScreenDirections = true;
-        s.Gnss.Host.Navigator.Reset();
+        await s.StartAutoMode(SprayerHost.SensorAttachment());
+        // The host's harvest screen moves the navigator on once a plot is complete.
         sprayer.PlotCompleted += (_, _) => _ = s.Gnss.Host.Navigator.MoveNext();
-        await sprayer.StartCollection();
         using var booms = s.RecordBooms();
         emulator.Unpause();
         await Wait.Until(() => s.North() > 15, 15, "the drive over both plots");
@@ -229,12 +222,7 @@ public sealed class SprayerPluginTests
         await s.Field(new[] { "A", "B" }, new Dictionary<string, int> { ["A"] = 1, ["B"] = 2 });
         var emulator = await s.Drive(2);
         var sprayer = s.Sprayer;
-        await sprayer.AttachDevice(s.Gnss.Attachment);
-        sprayer.SprayMode = SprayMode.Auto;
-        sprayer.CollectionMode = CollectionMode.Test;
-        s.Gnss.Host.Navigator.ScreenDirections = true;
-        s.Gnss.Host.Navigator.Reset();
-        await sprayer.StartCollection();
+        await s.StartAutoMode();
         sprayer.SprayController.PauseSpray();
         using var booms = s.RecordBooms();
         emulator.Unpause();
@@ -255,12 +243,7 @@ public sealed class SprayerPluginTests
         var emulator = await s.Drive(2);
         var sprayer = s.Sprayer;
         sprayer.StopOnTimeProperty.SetValue(true);
-        await sprayer.AttachDevice(s.Gnss.Attachment);
-        sprayer.SprayMode = SprayMode.Auto;
-        sprayer.CollectionMode = CollectionMode.Test;
-        s.Gnss.Host.Navigator.ScreenDirections = true;
-        s.Gnss.Host.Navigator.Reset();
-        await sprayer.StartCollection();
+        await s.StartAutoMode();
         using var booms = s.RecordBooms();
         emulator.Unpause();
         await Wait.Until(() => s.North() > 5, 10, "the drive over most of plot 1");
@@ -290,12 +273,7 @@ public sealed class SprayerPluginTests
         sprayer.StopLeadTimeProperty.SetValue(10);
         var aborted = 0;
         sprayer.SprayController.NextPlotAborted += (_, _) => aborted++;
-        await sprayer.AttachDevice(s.Gnss.Attachment);
-        sprayer.SprayMode = SprayMode.Auto;
-        sprayer.CollectionMode = CollectionMode.Test;
-        s.Gnss.Host.Navigator.ScreenDirections = true;
-        s.Gnss.Host.Navigator.Reset();
-        await sprayer.StartCollection();
+        await s.StartAutoMode();
         using var booms = s.RecordBooms();
         emulator.Unpause();
         await Wait.Until(() => s.North() > 13, 15, "the drive over both plots");
