@@ -103,7 +103,7 @@ internal static class GnssTestDoubles
     }
 
     /// <summary>A device whose positions the test raises.</summary>
-    internal sealed class FakeGnssDevice : IGnssDevice
+    internal class FakeGnssDevice : IGnssDevice
     {
         public FixQuality FixQuality => FixQuality.GPS;
         public FixType FixType => FixType.ThreeDimensional;

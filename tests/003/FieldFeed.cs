@@ -8,27 +8,9 @@ using GARRINIX.Units;
 
 namespace Embedded.Tests.Gnss;
 
-internal sealed class FieldFeed : IGnssDevice
+internal sealed class FieldFeed : Embedded.Tests.Garrinix.GnssTestDoubles.FakeGnssDevice
 {
     private DateTime _time = DateTime.UtcNow;
-
-    public FixQuality FixQuality => FixQuality.GPS;
-    public FixType FixType => FixType.ThreeDimensional;
-    public bool IsEnabled { get; private set; }
-    public GnssPosition Position { get; private set; } = null!;
-    public GnssSatelliteInfo? SatelliteInfo => null;
-    public GnssPositionStatus Status => IsEnabled ? GnssPositionStatus.Ready : GnssPositionStatus.Disabled;
-
-    public void Disable() => IsEnabled = false;
-    public Task DisableAsync() { Disable(); return Task.CompletedTask; }
-    public void Enable() => IsEnabled = true;
-    public Task EnableAsync() { Enable(); return Task.CompletedTask; }
-
-    public event EventHandler<GnssDeviceErrorEventArgs>? Error;
-    public event EventHandler<GnssFixQualityChangedEventArgs>? GnssFixQualityChanged;
-    public event EventHandler<GnssPositionReceivedEventArgs>? GnssPositionReceived;
-    public event EventHandler<GnssPositionStatusChangedEventArgs>? GnssPositionStatusChanged;
-    public event EventHandler<GnssSatelliteInfoReceivedEventArgs>? GnssSatelliteInfoReceived;
 
     /// <summary>The feed as the enabled attachment's receiver.</summary>
     public static async Task<FieldFeed> Attach(GnssPluginHost host)
@@ -73,8 +55,7 @@ internal sealed class FieldFeed : IGnssDevice
 
     public GnssPosition Send(GnssPosition position)
     {
-        Position = position;
-        GnssPositionReceived?.Invoke(this, new GnssPositionReceivedEventArgs(position));
+        Raise(position);
         return position;
     }
 
