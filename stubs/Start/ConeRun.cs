@@ -1,7 +1,7 @@
 // Part of the start (--cone): the host's part for the cone planter plugin. Loads ConePluginCreator, enables the cone on
 // its hardware emulator (ConeHardwareEmulator on the VCG emulator base), attaches the loaded GNSS attachment to it as the
 // host attaches attachments to their plot collector, switches planting collection on and prints the gates it fires
-// and the plots it starts and completes.
+// and the plots it starts and completes, moving the host's navigator on after each.
 using ELBELIA.Alta.Hosting;
 using ELBELIA.Cone;
 using ELBELIA.Cone.Device;
@@ -35,13 +35,19 @@ public static class ConeRun
 
         var controller = (ConeController)cone.ConeController;
         cone.PlotStarted += (_, e) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  plot {controller.LastGpsPlotStarted} started (observer {e.Observer})");
-        cone.PlotCompleted += (_, e) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  plot {controller.LastGpsPlotStarted} planted (observer {e.Observer})");
+        cone.PlotCompleted += (_, e) =>
+        {
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  plot {controller.LastGpsPlotStarted} planted (observer {e.Observer})");
+            // The host's harvest screen moves the navigator on once a plot is complete.
+            _ = host.Navigator.MoveNext();
+        };
 
         if (host.Devices.OfType<GnssAttachment>().FirstOrDefault() is { } attachment)
         {
             await cone.AttachDevice(attachment);
         }
 
+        host.Navigator.Reset();
         cone.CollectionMode = CollectionMode.Target;
         await cone.StartCollection();
         Console.WriteLine(cone.GnssAttachment is null

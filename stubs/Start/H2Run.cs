@@ -47,6 +47,14 @@ public static class H2Run
                               $"{attachment.GetCycleValue(attachment.Weight, e.Observer, e.CurrentCycle, 0, 0).Value:0.000} kg " +
                               $"(evac lock {attachmentGauge.Lock})");
 
+        // The host harvests on an active map, moving its navigator on after each plot: without --map, a map of its own.
+        if (!host.Maps.MapAccess.IsLoaded)
+        {
+            await host.CreateAndActivateMap("h2", 20, 1);
+        }
+
+        collector.PlotCompleted += (_, _) => _ = host.Navigator.MoveNext();
+        host.Navigator.Reset();
         await collector.StartCollection();
         Console.WriteLine("H2 generic: collecting");
         run.Cycle(collector, attachment, cyclePeriod ?? TimeSpan.FromSeconds(1.5));

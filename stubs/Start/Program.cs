@@ -33,6 +33,15 @@ var root = Path.Combine(AppContext.BaseDirectory, "run");
 await using var host = new PluginHost(root, minimumLevel: LogLevel.Warning);
 var log = host.LoggerFactory.CreateLogger("Start");
 
+// What the host's harvest records for each plot a plot collector completes, read back from the active map.
+host.Recorder.PlotRecorded += async (_, keys) =>
+{
+    var values = new List<string>();
+    foreach (var key in keys)
+        values.Add($"{key.TraitName} = {(await host.Maps.MapAccess.Storage.GetPlotData(key))?.StringValue}");
+    Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  plot {keys.FirstOrDefault()?.Key} recorded: {string.Join("; ", values)}");
+};
+
 // The GNSS attachment plugin (it loads the GNSS note-taking plugin itself).
 await host.LoadPlugin<GnssAttachmentPluginCreator>();
 Console.WriteLine("Plugins: " + string.Join(", ", host.Plugins.Select(p => p.Creator.GetType().Name)));

@@ -124,11 +124,13 @@ internal sealed class SprayerHost : IAsyncDisposable
 
     public ValueTask DisposeAsync() => Gnss.DisposeAsync();
 
-    /// <summary>Its hooks do nothing (completed tasks); its other members are defaults.</summary>
+    /// <summary>Its hooks do nothing (completed tasks); its lists (data sources …) are empty, its other members defaults.</summary>
     public class Attachment : System.Reflection.DispatchProxy
     {
         protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
             method!.ReturnType == typeof(Task) ? Task.CompletedTask
+            : method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(IReadOnlyList<>)
+                ? Array.CreateInstance(method.ReturnType.GetGenericArguments()[0], 0)
             : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
     }
 

@@ -46,7 +46,8 @@ public sealed class SprayerPluginTests
     /// <summary>
     /// S3: in Auto mode each plot's treatment boom (A on boom 1, B on boom 2) is switched on as the start lead point
     /// enters the plot and off as the stop lead point leaves it, while the GNSS emulator drives north over the plots;
-    /// (S4) with the sensor attachment on, each sprayed plot's sensor data is saved to the map and the backup log.
+    /// (S4) with the sensor attachment on, each sprayed plot's sensor data is saved to the map and the backup log, and
+    /// the host records each completed plot's values in the map.
     /// </summary>
     [Fact]
     public async Task AutoMode_SwitchesEachPlotsTreatmentBoomAsTheEmulatorCrossesThePlots()
@@ -87,6 +88,12 @@ public sealed class SprayerPluginTests
                 what: $"plot {range}'s pressure on the map");
             Assert.Contains(File.ReadAllLines(log), l => l.Split('\t') is [_, var at, _, "T", ..] && at == $"{range}-1" && l.Contains(pressure + "="));
         }
+
+        // The host's harvest recorded each completed plot under the traits the spray controller's handler names.
+        var storage = s.Gnss.Host.Maps.MapAccess.Storage;
+        var plot2 = new PlotKey(new PlotPosition(2, 1));
+        Assert.Equal("B", (await storage.GetPlotData(new("ActiveTreatment_Treatment", plot2)))?.StringValue);
+        Assert.InRange((await storage.GetPlotData(new("Treatment SprayTime", plot2)))?.NumericValue ?? 0, 2000, 4000);
     }
 
     /// <summary>

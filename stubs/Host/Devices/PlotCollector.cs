@@ -1,7 +1,7 @@
 // Stand-in for the host program's plot-collector base (ELBELIA.Devices.PlotCollector) and its cycle queuing mode
 // (CycleQueuingMode): a device that collects plot data, switched to collecting by the host, raising plot and cycle
 // events around which it calls its attachments' hooks (the GNSS attachment ...), claimed by a settings screen while it
-// writes, restarted on request.
+// writes, restarted on request; the host records each plot it completes (Hosting/PlotRecorder).
 using ELBELIA.Devices.Scripting;
 using Microsoft.Extensions.Logging;
 
@@ -65,6 +65,9 @@ namespace ELBELIA.Devices
         }
 
         public bool IsPlotInProgress { get; private set; }
+
+        /// <summary>The host's harvest, which records each completed plot into the active map (set by the host).</summary>
+        public ELBELIA.Alta.Hosting.PlotRecorder? Recorder { get; set; }
 
         public IReadOnlyList<IPlotCollectorAttachment> AttachedDevices
         {
@@ -268,14 +271,28 @@ namespace ELBELIA.Devices
             }
         }
 
-        /// <summary>A plot is complete: <see cref="PlotCompleted" />, then the attachments' post-plot hooks.</summary>
+        /// <summary>
+        /// A plot is complete: <see cref="PlotCompleted" />, the attachments' post-plot hooks, the host's record of the
+        /// plot (<see cref="Recorder" />) and the attachments' plot completion.
+        /// </summary>
         protected virtual async Task OnPlotCompleted(int observer, int completedCycles)
         {
             IsPlotInProgress = false;
+            // The plot the host's navigator is at, taken before the handlers move it on.
+            var plot = Recorder?.PlotOf(observer);
             await PlotCompleted.InvokeAsync(this, new CollectionEventArgs(observer, completedCycles, false)).ConfigureAwait(false);
             foreach (var attachment in AttachedDevices)
             {
                 await attachment.PostPlotHook(observer, completedCycles, completedCycles).ConfigureAwait(false);
+            }
+
+            if (plot != null)
+            {
+                await Recorder!.Record(this, plot, observer, completedCycles).ConfigureAwait(false);
+            }
+
+            foreach (var attachment in AttachedDevices)
+            {
                 await attachment.CompletePlot(observer, completedCycles, completedCycles).ConfigureAwait(false);
             }
         }

@@ -1,7 +1,8 @@
 // Stand-in for the host program's plugin loading (ELBELIA.Alta.Hosting): builds the host's services (the host
 // singletons the plugins resolve, logging to the console), loads plugin creators as the host does (each into a
 // container of its own: ConfigureServices, CreatePlugin, RegisterServices), keeps what each plugin registers,
-// enables the devices, and destroys the plugins. Used by the start and by the tests.
+// enables the devices, records the plots the plot collectors complete, and destroys the plugins. Used by the start
+// and by the tests.
 using System.IO;
 using DorneBex.Core.Timers;
 using DorneBex.Mvvm;
@@ -83,7 +84,9 @@ namespace ELBELIA.Alta.Hosting
             services.AddSingleton(Maps.MapAccess);
             services.AddSingleton<INavigator>(Navigator);
             services.AddSingleton<INavigatorManager>(NavigatorManager);
-            services.AddSingleton<ITraitProvider, TraitProvider>();
+            var traits = new TraitProvider(Templates);
+            Recorder = new PlotRecorder(Navigator, Maps, traits, LoggerFactory.CreateLogger<PlotRecorder>());
+            services.AddSingleton<ITraitProvider>(traits);
             services.AddSingleton<ELBELIA.Alta.Logging.IBackupLogManager>(_ => new ELBELIA.Alta.Logging.BackupLogManager(Path.Combine(MirusPaths.Current.ApplicationDataRoot.Path, "BackupLog.txt")));
             services.AddSingleton<ITemplateContext>(Templates);
             services.AddSingleton<IIdentifierContext>(Identifiers);
@@ -135,6 +138,9 @@ namespace ELBELIA.Alta.Hosting
         public NavigatorManager NavigatorManager { get; } = new();
 
         public TemplateContext Templates { get; }
+
+        /// <summary>Records each plot that an enabled plot collector completes into the active map.</summary>
+        public PlotRecorder Recorder { get; }
 
         public IdentifierContext Identifiers { get; }
 
@@ -224,11 +230,17 @@ namespace ELBELIA.Alta.Hosting
 
         /// <summary>
         /// Enables a device as the host does; with <paramref name="useEmulator" /> (and a device that supports
-        /// emulation) the device is enabled on its emulator. A device that refuses is reported in the log.
+        /// emulation) the device is enabled on its emulator. A device that refuses is reported in the log. The plots a
+        /// plot collector (not an attachment) completes are recorded (<see cref="Recorder" />).
         /// </summary>
         public async Task<bool> EnableDevice(IDevice device, bool useEmulator = false)
         {
             device.EnableEmulator = useEmulator && device.SupportsEmulation;
+            if (device is PlotCollector collector and not IPlotCollectorAttachment)
+            {
+                collector.Recorder = Recorder;
+            }
+
             try
             {
                 var enabled = await device.Enable().ConfigureAwait(false);

@@ -1,5 +1,6 @@
 // Stands in for the host's trait provider (ELBELIA.Alta.Map.ITraitProvider): the map trait a device's data source is
-// saved under, named and flagged by the CustomizeTrait handlers, typed from the property's value type.
+// saved under, named and flagged by the CustomizeTrait handlers (the template context's one event), typed from the
+// property's value type.
 using ELBELIA.Devices.DeviceProperties;
 
 namespace ELBELIA.Alta.Map
@@ -13,12 +14,19 @@ namespace ELBELIA.Alta.Map
 
     public class TraitProvider : ITraitProvider
     {
-        public event EventHandler<DevicePropertyTraitCustomizationEventArgs>? CustomizeTrait;
+        private readonly TemplateContext _templates;
+
+        public TraitProvider(TemplateContext templates) => _templates = templates;
+
+        public event EventHandler<DevicePropertyTraitCustomizationEventArgs>? CustomizeTrait
+        {
+            add => _templates.CustomizeTrait += value;
+            remove => _templates.CustomizeTrait -= value;
+        }
 
         public Task<Trait> GetTraitForDataSource(IDeviceProperty property)
         {
-            var args = new DevicePropertyTraitCustomizationEventArgs(property);
-            CustomizeTrait?.Invoke(this, args);
+            var args = _templates.CustomizeTraitOf(property);
             var type = Nullable.GetUnderlyingType(property.ValueType) ?? property.ValueType;
             var dataType = type == typeof(bool) ? DataType.Boolean
                 : type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte) ? DataType.Integer
