@@ -1,5 +1,6 @@
 using System.Windows.Controls;
-using ELBELIA.Alta.Views;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
 
 namespace ELBELIA.Gnss.Plugin.Views
 {
@@ -10,5 +11,9 @@ namespace ELBELIA.Gnss.Plugin.Views
             // The base class comes from the markup; this file only adds IView.
             InitializeComponent();
         }
+
+        public IViewModel? ViewModel => DataContext as IViewModel;
+
+        public void BindViewModel(IViewModel viewModel) => DataContext = viewModel;
     }
 }

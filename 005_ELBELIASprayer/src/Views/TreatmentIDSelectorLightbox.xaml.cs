@@ -1,5 +1,6 @@
 using System.Windows.Controls;
-using ELBELIA.Alta.Views;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
 
 namespace ELBELIA.Sprayer.Views
 {
@@ -10,5 +11,9 @@ namespace ELBELIA.Sprayer.Views
             // Implements IView so the overlay framework can host this control as a lightbox.
             InitializeComponent();
         }
+
+        public IViewModel? ViewModel => DataContext as IViewModel;
+
+        public void BindViewModel(IViewModel viewModel) => DataContext = viewModel;
     }
 }

@@ -48,7 +48,6 @@ namespace ELBELIA.Alta.Properties
         public static string Cancel_Button_Text => "Cancel";
         public static string Error => "Error";
         public static string Validation_0_Is_Required => "{0} is required.";
-        public static string MapListViewModel_HelperText_search_maps => "Search maps";
         public static string Exit_Harvest => "Exit Harvest";
         public static string Advanced => "Advanced";
         public static string Plot => "Plot";
