@@ -78,6 +78,28 @@ namespace Embedded.Tests.Garrinix
             Assert.Throws<ConfigurationWarningException>(() => rate.Save(receiver));
         }
 
+        [Fact]
+        public void BinaryMessagesAndBaudRateAreReadBackAfterOtherSaves()
+        {
+            using var host = new GnssReceiverHost(new Services(), NullLogger.Instance);
+            host.RegisterReceiver<HemisphereReceiver>();
+            var receiver = (HemisphereReceiver)host.DetectReceiverType(NewReceiver().WithOutput("GPGGA", 1), true);
+            var reconfigured = 0;
+            receiver.BaudRateChanged += (_, _) => reconfigured++;
+            var binary = receiver.GetConfiguration(HemisphereConfigurations.BinaryMessages);
+            var baud = receiver.GetConfiguration(HemisphereConfigurations.BaudRate);
+
+            Sentence(binary, "Bin1").IsChecked = true;
+            binary.Save(receiver);
+            baud.Refresh(receiver);
+            Assert.Equal(BaudRate.B19200, ((PickListConfigurationParameter)baud.Parameters.Single()).SelectedItem?.Item);
+            binary.Refresh(receiver);
+            Assert.Equal(new[] { "Bin1" }, Checked(binary));
+            binary.Save(receiver);
+            baud.Save(receiver);
+            Assert.Equal(0, reconfigured);
+        }
+
         private static HemisphereDataProvider NewReceiver() =>
             new HemisphereDataProvider("DF4r", "SBAS", "2099123165", "0")
                 .WithModes(5, "AUTO", "GLOFIX", "MIXED", "SBASR");

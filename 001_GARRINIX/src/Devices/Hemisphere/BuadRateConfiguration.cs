@@ -25,7 +25,7 @@ namespace GARRINIX.Devices.Hemisphere
             // still cannot be obtained, this returns Unspecified.
             if (hemisphere.ActiveConfiguration == null || hemisphere.ActiveConfiguration.Expired)
             {
-                hemisphere.SendCommand(HemisphereCommands.Jshow);
+                hemisphere.InvalidateConfiguration();
                 if (hemisphere.ActiveConfiguration == null || hemisphere.ActiveConfiguration.Expired)
                 {
                     return BaudRate.Unspecified;
@@ -46,7 +46,7 @@ namespace GARRINIX.Devices.Hemisphere
             var hemisphere = (HemisphereReceiver) receiver;
             if (hemisphere.ActiveConfiguration == null || hemisphere.ActiveConfiguration.Expired)
             {
-                receiver.SendCommand(HemisphereCommands.Jshow);
+                hemisphere.InvalidateConfiguration();
             }
 
             if (hemisphere.ActiveConfiguration == null || hemisphere.ActiveConfiguration.Expired)

@@ -106,7 +106,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public void UpdateCommand()
         {
-            UpdateCommand("$" + CommandId + "," + ((int) Message) + "," + Rate.AsHemisphereString() + "\r\n");
+            UpdateCommand("$JBIN," + ((int) Message) + "," + Rate.AsHemisphereString() + "\r\n");
         }
 
         /// <summary>
