@@ -1,7 +1,8 @@
 // C3 planting: the emulator drives the GNSS attachment north over a map's plots (AB line) while the cone collects; the
 // controller fires the cone and splitter gates the cone start lead time ahead of each plot and closes them at its end,
 // and notifies plot start and completion; a remote enter from the cab aborts the plot and planting resumes at the next
-// one; without GNSS the manual cycle plants and completes a plot.
+// one; a pass back into the last planted plot plants it again; without GNSS the manual cycle plants and completes a plot,
+// and the cycle button's abort request cycles or asks to abort the plot being planted.
 using System.Collections.Concurrent;
 using DorneBex.Mvvm.Notification;
 using ELBELIA.Alta.Gnss;
@@ -133,6 +134,47 @@ public sealed class PlantingTests
         Assert.Equal(new[] { Resources.Abort_Planting_, Resources.Aborted_Planting_Cycle }, asked.Take(2));
         Assert.Equal(new[] { "started 1,1", "completed 1,1", "started 2,1", "completed 2,1" },
             events.Where(e => e.StartsWith("started") || e.StartsWith("completed")).Take(4).Select(e => e.Replace("(", "").Replace(")", "")));
+    }
+
+    [Fact]
+    public async Task APassBackIntoTheLastPlantedPlot_PlantsItAgain()
+    {
+        var (cone, emulator, events) = await Planting(1, 150);
+        await using var _ = cone;
+        emulator.Unpause();
+        await Wait.Until(() => events.Any(e => e.StartsWith("completed")), 10, "the plot planted");
+        var beyond = GeoMath.GetDestinationCoordinate(PointA, 0, 8).Latitude;
+        await Wait.Until(() => emulator.Position.Latitude > beyond, 10, "out of the field");
+        ((ManualEmulatorNavigator)emulator.Navigator).Heading = 180;
+        await Wait.Until(() => events.Count(e => e.StartsWith("started")) == 2, 10, "the plot planted on the way back");
+    }
+
+    [Fact]
+    public async Task CycleButtonAbortRequest_CyclesWithoutAPlot_AsksToAbortThePlotBeingPlanted()
+    {
+        await using var cone = await ConeHost.Load();
+        var device = cone.Cone;
+        device.CollectionMode = CollectionMode.Target;
+        await device.StartCollection();
+        var asked = new ConcurrentQueue<string>();
+        NotificationCenter.Answer = record =>
+        {
+            asked.Enqueue(record.Title);
+            return record.Actions.FirstOrDefault(a => a.Text == Resources.Abort);
+        };
+        try
+        {
+            cone.Host.CycleButton.RequestAbort();
+            await Wait.Until(() => device.IsCycling && device.ConeActuator.IsOn, what: "the plot planting");
+            cone.Host.CycleButton.RequestAbort();
+            await Wait.Until(() => !device.IsCycling && device.ConeActuator.IsOff, what: "the plot aborted");
+        }
+        finally
+        {
+            NotificationCenter.Answer = null;
+        }
+
+        Assert.Equal(Resources.Abort_Planting_, asked.First());
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using AsyncAwaitBestPractices;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
+using ELBELIA.Alta.ViewModels;
 using ELBELIA.Cone.Device.Actuators;
 using ELBELIA.Cone.Maps;
 using ELBELIA.Cone.Properties;
@@ -51,6 +52,7 @@ public class ConeController : DeviceModule, IConeController
     private bool _abortRequested;
     private bool _alleyMarkerOn;
     private PlotPosition? _alleyLeftPlot;
+    private ICycleButtonStateMachine? _cycleButton;
 
     public ConeController(IConeDevice coneDevice, IConeMapProvider mapProvider, INavigator navigator, IViewNavigation viewNavigation,
         IPreciseTimerProvider preciseTimerProvider, IViewModelLocator viewModelLocator, ILoggerFactory loggerFactory)
@@ -153,6 +155,8 @@ public class ConeController : DeviceModule, IConeController
     {
         _aborted = false;
         _abortRequested = false;
+        _cycleButton = _viewModelLocator.GetViewModel<ICycleButtonStateMachine>(MirusViewContext.Harvest);
+        _cycleButton.AbortRequested += WhenAbortCycleRequested;
         CheckPlotsPerPass();
 
         // Without a GNSS attachment (or an AB line in the map) planting is run by manual cycles only.
@@ -177,6 +181,12 @@ public class ConeController : DeviceModule, IConeController
 
     private async Task StopFollowingPositions()
     {
+        if (_cycleButton is not null)
+        {
+            _cycleButton.AbortRequested -= WhenAbortCycleRequested;
+            _cycleButton = null;
+        }
+
         if (_fieldObserver is not null)
         {
             _fieldObserver.PositionReceived -= WhenPositionReceived;
@@ -269,6 +279,13 @@ public class ConeController : DeviceModule, IConeController
                 {
                     _coneTimer?.Start(TimeSpan.FromSeconds(coneDue / speed));
                 }
+            }
+
+            // Out of the field with nothing planting, a pass back in plants the last plot again.
+            if (LastGpsPlotStarted is not null && !_coneDevice.IsCycling && !field.FieldBounds.Contains(conePoint) && !field.FieldBounds.Contains(position))
+            {
+                Logger.LogInformation("Field exited at {Position}", position);
+                LastGpsPlotStarted = null;
             }
 
             if (_coneDevice.EnableAlleyMarker)
@@ -555,6 +572,19 @@ public class ConeController : DeviceModule, IConeController
 
         Logger.LogInformation("Remote enter cycle request");
         _coneDevice.RequestCycle();
+    }
+
+    /// <summary>The cycle button's abort: asks to abort the plot being planted, else cycles as a manual cycle.</summary>
+    private void WhenAbortCycleRequested(object? sender, EventArgs e)
+    {
+        if (_coneDevice.IsCycling)
+        {
+            ShowAbortRequestMessage();
+        }
+        else
+        {
+            HandleManualCycle();
+        }
     }
 
     private void ShowAbortRequestMessage()
