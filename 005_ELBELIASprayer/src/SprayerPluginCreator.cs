@@ -155,6 +155,7 @@ public class SprayerPluginCreator : IPluginCreator, IPluginServiceConfigurer
         serviceRegistrar.RegisterService((ISettingPanelProvider) _settingsProvider!);
         serviceRegistrar.RegisterService((IHarvestSetup) _sprayerHarvestSetup!);
         serviceRegistrar.RegisterService((IMapButtonProvider) _sprayerMapServices!);
+        serviceRegistrar.RegisterService((IMapManagementService) _sprayerMapServices!);
         serviceRegistrar.RegisterService((ISpatialScreenServiceProvider) _sprayerSpatialServices!);
         serviceRegistrar.RegisterService((IMainMenuButtonProvider) _sprayerMainMenuButtons!);
         // Both the harvest service and the watcher are registered as IHarvestService so the

@@ -16,7 +16,8 @@ public sealed class SprayerHardwareTests
 {
     /// <summary>
     /// S2: with 1 to 3 modules connected (the settings imported, then the sprayer enabled on its emulator) the firmware device
-    /// finds them, their 8 actuators each connect and number as booms, and the actuator settings are on the modules.
+    /// finds them, their 8 actuators each connect and number as booms, and the actuator settings are on the modules, also
+    /// when saved while enabled.
     /// </summary>
     [Theory]
     [InlineData(1)]
@@ -35,11 +36,17 @@ public sealed class SprayerHardwareTests
         Assert.Equal(modules * 8, device.Actuators.Count);
         var last = device.Actuators[^1];
         Assert.Equal(modules * 8, last.BoomNumber);
+        var actuators = s.Services.GetRequiredService<ISprayerActuatorHost>();
         // What the module holds is read back over the value changed on this side only.
         last.OpenTransitionTimeProperty.SetValue(500);
-        await s.Services.GetRequiredService<ISprayerActuatorHost>().QueryMutableActuatorSettings();
+        await actuators.QueryMutableActuatorSettings();
         Assert.Equal(SprayerActuatorSettings.Defaults.OpenTransitionTime, last.OpenTransitionTimeProperty.Value);
         Assert.Equal(ActuatorType.Latching, last.ActuatorTypeProperty.Value);
+        // Saved while enabled, the setting reaches the modules with the sprayer's.
+        last.OpenTransitionTimeProperty.SetValue(500);
+        await s.Sprayer.SaveSettings();
+        await actuators.QueryMutableActuatorSettings();
+        Assert.Equal(500, last.OpenTransitionTimeProperty.Value);
     }
 
     /// <summary>

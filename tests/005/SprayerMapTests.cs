@@ -3,6 +3,7 @@
 using DorneBex.Mvvm;
 using ELBELIA.Alta.Hosting;
 using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
@@ -42,7 +43,8 @@ public class SprayerMapTests
     [Fact]
     public async Task Export_puts_time_position_and_pressure_first_then_each_boom_rate_before_its_flow()
     {
-        await using var host = NewHost();
+        await using var s = await SprayerHost.Load();
+        var host = s.Gnss.Host;
         await host.CreateAndActivateMap("field", 1, 2);
         var storage = host.Maps.MapAccess.Storage;
         var plot = new PlotKey(1, 1);
@@ -53,7 +55,7 @@ public class SprayerMapTests
         }
 
         var file = Path.Combine(host.RootDirectory, "export.csv");
-        var exporter = new SprayerMapServices(host.Maps, host.LoggerFactory).CreateExporter(host.Maps.MapAccess, SubMapIdentifier.None,
+        var exporter = host.GetService<IMapManagementService>(s.Plugin)!.CreateExporter(host.Maps.MapAccess, SubMapIdentifier.None,
             names.Select(n => new SpatialAttribute(n, SpatialAttributeType.Trait)).ToList(), host.LoggerFactory);
         await exporter.Export(file);
 

@@ -832,7 +832,17 @@ namespace ELBELIA.Devices
 
         protected abstract Task DisableDevice();
 
-        protected virtual Task SaveSettingsCore() => Task.CompletedTask;
+        /// <summary>Saves the device's modules (and the devices working as its modules) with it.</summary>
+        protected virtual async Task SaveSettingsCore()
+        {
+            foreach (var module in SettingsModules)
+            {
+                await module.SaveSettings().ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>The modules whose settings are saved and refreshed with the device's.</summary>
+        private List<IDeviceModule> SettingsModules => _modules.Concat<object>(_addedModules.ToList()).OfType<IDeviceModule>().Distinct().ToList();
 
         protected virtual Task EnableDiagnosticsCore() => Task.CompletedTask;
 

@@ -92,7 +92,14 @@ namespace ELBELIA.Devices
             await RefreshSettingsCore().ConfigureAwait(false);
         }
 
-        protected virtual Task RefreshSettingsCore() => Task.CompletedTask;
+        /// <summary>Refreshes the device's modules (and the devices working as its modules) with it.</summary>
+        protected virtual async Task RefreshSettingsCore()
+        {
+            foreach (var module in SettingsModules)
+            {
+                await module.RefreshSettings().ConfigureAwait(false);
+            }
+        }
 
         /// <summary>Raises SettingsChanged and waits for the handlers that use HandleAsync.</summary>
         protected ValueTask RaiseSettingsChanged() => RaiseSettingsSaved();
