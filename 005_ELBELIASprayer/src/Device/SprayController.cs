@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Gnss.Extensions;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Properties;

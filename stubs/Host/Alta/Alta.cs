@@ -88,11 +88,7 @@ namespace ELBELIA.Alta
     /// <summary>The icons of the host's icon font.</summary>
     public enum AppIcon
     {
-        None,
         Check,
-        Close,
-        Flag,
-        Note,
         Toolbag,
         Settings_Button_Pressed,
         Settings_Button_Unpressed,
@@ -138,8 +134,6 @@ namespace ELBELIA.Alta
     /// <summary>A collection template: the traits recorded.</summary>
     public class Template
     {
-        public string Name { get; set; }
-
         public IList<ELBELIA.Alta.Map.Trait> CustomTraits { get; set; } = new List<ELBELIA.Alta.Map.Trait>();
     }
 
@@ -153,8 +147,6 @@ namespace ELBELIA.Alta
     /// <summary>The collection template and how traits are shown.</summary>
     public interface ITemplateContext
     {
-        Template? Template { get; }
-
         void RegisterTraitIcon(string traitName, AppIcon icon);
 
         void RegisterTraitColor(string traitName, ThemeColor color);
@@ -171,11 +163,7 @@ namespace ELBELIA.Alta
         private readonly ConcurrentDictionary<string, AppIcon> _icons = new();
         private readonly ConcurrentDictionary<string, ThemeColor> _colors = new();
 
-        public Template? Template { get; private set; }
-
         public IReadOnlyDictionary<string, AppIcon> TraitIcons => _icons;
-
-        public IReadOnlyDictionary<string, ThemeColor> TraitColors => _colors;
 
         public event EventHandler<CreateIconEventArgs>? IconRequested;
 
@@ -187,24 +175,11 @@ namespace ELBELIA.Alta
 
         public void RegisterTraitColor(string traitName, ThemeColor color) => _colors[traitName] = color;
 
-        public CreateIconEventArgs RequestIcon(string traitName)
-        {
-            var args = new CreateIconEventArgs(traitName);
-            IconRequested?.Invoke(this, args);
-            return args;
-        }
-
         public DevicePropertyTraitCustomizationEventArgs CustomizeTraitOf(IDeviceProperty property)
         {
             var args = new DevicePropertyTraitCustomizationEventArgs(property);
             CustomizeTrait?.Invoke(this, args);
             return args;
-        }
-
-        public Task SetTemplate(Template? template)
-        {
-            Template = template;
-            return TemplateChanged.InvokeAsync(this, new TemplateChangedEventArgs(template));
         }
     }
 
@@ -231,8 +206,6 @@ namespace ELBELIA.Alta.ViewModels
         }
 
         public System.Windows.Input.Key Key { get; }
-
-        public bool Handled { get; set; }
     }
 
     /// <summary>The note screen's view model: the note typed.</summary>
@@ -268,9 +241,7 @@ namespace ELBELIA.Alta.ViewModels
         FirstTimeWaiting,
         Waiting,
         Countdown,
-        Cycling,
-        Queued_Distance,
-        Disabled
+        Queued_Distance
     }
 
     public class CountdownCycleSettings
@@ -343,9 +314,6 @@ namespace ELBELIA.Alta.ViewModels
         public event EventHandler<AsyncHandledEventArgs>? PreviewClick;
         public event EventHandler? AbortRequested;
 
-        /// <summary>The abort the harvest screen offers while a cycle is in progress.</summary>
-        public void RequestAbort() => AbortRequested?.Invoke(this, EventArgs.Empty);
-
         private async Task ClickAsync()
         {
             var preview = new AsyncHandledEventArgs();
@@ -402,8 +370,6 @@ namespace ELBELIA.Alta.Navigation
     {
         Increasing,
         Decreasing,
-        HorizontalIncreasing,
-        HorizontalDecreasing,
         North,
         South,
         East,
@@ -418,10 +384,7 @@ namespace ELBELIA.Alta.Navigation
 
     public enum NavigationOrder
     {
-        FirstRowFirstColumn,
-        FirstRowSecondColumn,
-        SecondRowFirstColumn,
-        SecondRowSecondColumn
+        FirstRowFirstColumn
     }
 
     /// <summary>The plots the observers are on at one stop, observer 1 first.</summary>

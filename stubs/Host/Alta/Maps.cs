@@ -60,10 +60,6 @@ namespace ELBELIA.Alta.Map
         {
         }
 
-        public int PlotRange => Range;
-
-        public int PlotRow => Row;
-
         public override string ToString() => $"{Range},{Row}";
     }
 
@@ -94,7 +90,6 @@ namespace ELBELIA.Alta.Map
         public double FieldWidth { get; set; }
         public double FieldDepth { get; set; }
         public DateTime CreationDate { get; set; } = DateTime.Now;
-        public int TotalPlots => MapSize == null ? 0 : MapSize.RangesDeep * MapSize.RowsWide;
     }
 
     /// <summary>The units the map dimensions are kept in (default) and shown in.</summary>
@@ -126,8 +121,6 @@ namespace ELBELIA.Alta.Gnss
 
         public Point2D PointA { get; }
         public Point2D PointB { get; }
-        public double Bearing => GreatCircle.GetBearing(PointA, PointB);
-        public double Length => GreatCircle.GetDistance(PointA, PointB).Meters;
     }
 
     /// <summary>
@@ -235,7 +228,6 @@ namespace ELBELIA.Alta.Map
             DataType = dataType;
         }
 
-        public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; }
         public string DisplayName { get; }
         public DataType DataType { get; }

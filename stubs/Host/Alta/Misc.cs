@@ -67,7 +67,6 @@ namespace ELBELIA.Devices.Properties
     public static class Resource
     {
         public static string Harvest => "Harvest";
-        public static string Plot => "Plot";
         public static string On => "On";
         public static string Off => "Off";
         public static string ActuatorModuleNameFormat => "Actuator Module {0}";
@@ -130,7 +129,6 @@ namespace ELBELIA.Alta.Map
     /// <summary>The identifiers applied to captured data.</summary>
     public class IdentifierConfiguration
     {
-        public IList<string> Identifiers { get; } = new List<string>();
     }
 
     /// <summary>The plot identifiers of the loaded map and the one selected for display.</summary>
@@ -150,18 +148,10 @@ namespace ELBELIA.Alta.Map
 
         public event EventHandler? SelectedIdChanged;
 
-        public void SetId1Value(PlotKey plotKey, string value)
-        {
-            _ids[plotKey] = value;
-            SelectedIdChanged?.Invoke(this, EventArgs.Empty);
-        }
-
         public ValueTask<string?> GetId1Value(PlotKey plotKey) =>
             ValueTask.FromResult(_ids.TryGetValue(new PlotKey(plotKey.Range, plotKey.Row), out var value) ? value : null);
 
         private readonly ConcurrentDictionary<PlotKey, string> _id2s = new();
-
-        public void SetId2Value(PlotKey plotKey, string value) => _id2s[plotKey] = value;
 
         public ValueTask<string?> GetId2Value(PlotKey plotKey) =>
             ValueTask.FromResult(_id2s.TryGetValue(new PlotKey(plotKey.Range, plotKey.Row), out var value) ? value : null);

@@ -72,8 +72,7 @@ namespace ELBELIA.Alta.Spatial
 
     public enum ExportType
     {
-        Standard,
-        Csv
+        Standard
     }
 
     public enum RowDataType
@@ -101,7 +100,7 @@ namespace ELBELIA.Alta.Spatial
     }
 
     /// <summary>How many cycles (and sub-cycles per cycle) a plot has data for.</summary>
-    public sealed record CycleCounts(int Cycles, int SubCycles = 0);
+    public sealed record CycleCounts(int Cycles);
 
     /// <summary>The row an export is at: a plot, a cycle of it, or a sub-cycle of a cycle.</summary>
     public sealed class MapRowDataPosition

@@ -265,9 +265,6 @@ namespace ELBELIA.Alta.Storage.Map
 
         public string Name { get; }
         public MapSize MapSize { get; }
-        public int Ranges => MapSize?.RangesDeep ?? 0;
-        public int Rows => MapSize?.RowsWide ?? 0;
-        public MapContext? SubmapContext => null;
     }
 
     /// <summary>Access to one opened map; <see cref="IsLoaded" /> is false while nothing is opened.</summary>

@@ -6,10 +6,6 @@ namespace System.Threading.Tasks
     {
         public static Task WithTimeout(this Task task, TimeSpan timeout) => task.WaitAsync(timeout);
 
-        public static Task<T> WithTimeout<T>(this Task<T> task, TimeSpan timeout) => task.WaitAsync(timeout);
-
-        public static Task WithCancellation(this Task task, CancellationToken cancellationToken) => task.WaitAsync(cancellationToken);
-
         public static Task<T> WithCancellation<T>(this Task<T> task, CancellationToken cancellationToken) => task.WaitAsync(cancellationToken);
     }
 }

@@ -201,33 +201,6 @@ namespace ELBELIA.Alta.Hosting
             return plugin;
         }
 
-        /// <summary>Loads a plugin and enables the device it returns (on its emulator when asked and supported).</summary>
-        public async Task<Plugin<IDevice>> LoadAndEnable<TCreator>(bool useEmulator = false, PluginManifest? manifest = null)
-            where TCreator : IPluginCreator, new()
-        {
-            var plugin = await LoadPlugin<TCreator>(manifest).ConfigureAwait(false);
-            await EnableDevice(plugin.Instance!, useEmulator).ConfigureAwait(false);
-            return plugin;
-        }
-
-        /// <summary>
-        /// Applies the view registerers the plugins added to their containers to the host's view factory. A WPF host
-        /// calls it before it shows views: the registerers name the view types, which load WPF.
-        /// </summary>
-        public void RegisterViews()
-        {
-            foreach (var plugin in Plugins)
-            {
-                if (plugin.Services?.GetService<IEnumerable<IViewRegisterer>>() is { } registerers)
-                {
-                    foreach (var registerer in registerers)
-                    {
-                        registerer.RegisterViews(ViewFactory);
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// Enables a device as the host does; with <paramref name="useEmulator" /> (and a device that supports
         /// emulation) the device is enabled on its emulator. A device that refuses is reported in the log. The plots a

@@ -14,15 +14,12 @@ namespace ELBELIA.Plugins
     public enum PluginType
     {
         Basic,
-        Device,
-        Attachment,
-        PlotCollector
+        Device
     }
 
     public enum PluginFileType
     {
-        Dll,
-        Package
+        Dll
     }
 
     /// <summary>What a plugin says about itself.</summary>
@@ -137,8 +134,6 @@ namespace ELBELIA.Alta.Plugins
     /// <summary>The devices of type <typeparamref name="T" /> among the loaded plugins.</summary>
     public interface IDevicePluginProviderFacade<out T> where T : IDevice
     {
-        IEnumerable<T> Interfaces { get; }
-
         IEnumerable<T> EnabledInterfaces { get; }
     }
 }
@@ -394,8 +389,6 @@ namespace ELBELIA.Plugins.Hosting
         /// <summary>Tells the listeners a plot collector is about to be enabled; a listener throws to refuse it.</summary>
         public void RaisePlotCollectorEnabling(IPlotCollector collector) =>
             DeviceEnabled?.Invoke(collector, new EnabledEventArgs(collector));
-
-        public IEnumerable<IDevice> Interfaces => AllDeviceInterfaces;
 
         public IEnumerable<IDevice> EnabledInterfaces => AllEnabledDeviceInterfaces;
     }

@@ -374,7 +374,6 @@ namespace ELBELIA.Alta.Plugins
     /// <summary>The quad screen layout about to be loaded.</summary>
     public class QuadSetup
     {
-        public string Name { get; set; }
     }
 
     public interface IQuadView
@@ -385,8 +384,6 @@ namespace ELBELIA.Alta.Plugins
         bool IsDefault { get; }
         NavigationOrder DefaultOrder { get; }
         IReadOnlyList<NavigationOrder> SupportedOrders { get; }
-        Type ViewType { get; }
-        Type ViewModelType { get; }
     }
 
     /// <summary>A view the quad screen can show in one of its quarters; the host creates the view and view model.</summary>
@@ -409,8 +406,6 @@ namespace ELBELIA.Alta.Plugins
         public bool IsDefault { get; }
         public NavigationOrder DefaultOrder { get; }
         public IReadOnlyList<NavigationOrder> SupportedOrders { get; }
-        public Type ViewType => typeof(TView);
-        public Type ViewModelType => typeof(TViewModel);
     }
 
     public interface IQuadViewProvider
@@ -450,9 +445,6 @@ namespace ELBELIA.Alta.Setup
 
         /// <summary>Whether the panel lists the item now.</summary>
         public virtual bool IsVisible => true;
-
-        protected void RaisePropertyChanged(string propertyName) =>
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
 
         protected SettingPanelItem(IViewFactory viewFactory, IViewModelLocator viewModelLocator, ILoggerFactory loggerFactory)
         {

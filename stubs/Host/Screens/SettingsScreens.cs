@@ -126,14 +126,6 @@ namespace DorneBex.Wpf.Converters
     public static class ButtonIconConverter
     {
         public static event EventHandler<CustomButtonIconEventArgs>? FindCustomIcon;
-
-        /// <summary>The view a plugin supplies for the icon; null when none does.</summary>
-        public static object? GetCustomIcon(ButtonIcons icon)
-        {
-            var args = new CustomButtonIconEventArgs(icon);
-            FindCustomIcon?.Invoke(null, args);
-            return args.IconView;
-        }
     }
 }
 

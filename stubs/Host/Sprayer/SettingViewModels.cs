@@ -67,26 +67,12 @@ namespace ELBELIA.Alta.ViewModels.Setup
         }
     }
 
-    /// <summary>A numeric setting edited in the display units (metric or imperial).</summary>
+    /// <summary>A numeric setting (the host edits it in the display units, metric or imperial).</summary>
     public class DecimalSettingViewModel : DeviceSettingViewModel
     {
         public DecimalSettingViewModel(IDeviceSetting setting, string? displayName, string? description, ILogger? logger)
             : base(setting, displayName, description, logger)
         {
         }
-
-        /// <summary>The edited value in the display unit.</summary>
-        public double DisplayValue
-        {
-            get => DevicePropertyFormatter.GetConvertedValueInDisplayUnits(Setting.DevicePropertyUnits, Convert.ToDouble(Value));
-            set
-            {
-                var deviceValue = DevicePropertyFormatter.ConvertBackToDeviceUnits(value, Setting.DevicePropertyUnits);
-                Value = Convert.ChangeType(deviceValue, Nullable.GetUnderlyingType(Setting.ValueType) ?? Setting.ValueType);
-                OnPropertyChanged();
-            }
-        }
-
-        public string DisplayUnits => Setting.DisplayUnits;
     }
 }
