@@ -353,11 +353,8 @@ namespace ELBELIA.Alta.ViewModels
 
         public HarvestScreenManager(ILogger<HarvestScreenManager> logger) => _logger = logger;
 
-        public bool IsInHarvest { get; set; }
-
         public Task ReturnToMainMenu()
         {
-            IsInHarvest = false;
             _logger.LogInformation("Returning to the main menu");
             return Task.CompletedTask;
         }

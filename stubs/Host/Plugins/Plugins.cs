@@ -344,8 +344,6 @@ namespace ELBELIA.Plugins.Hosting
             }
         }
 
-        public event EventHandler<IPlugin>? PluginRegistered;
-
         public void RegisterPlugin(IPlugin plugin)
         {
             lock (_plugins)
@@ -354,7 +352,6 @@ namespace ELBELIA.Plugins.Hosting
             }
 
             _logger.LogInformation("Registered plugin {Plugin}", plugin.Configuration.Manifest?.PluginName ?? plugin.Creator.GetType().Name);
-            PluginRegistered?.Invoke(this, plugin);
         }
 
         public void UnregisterPlugin(IPlugin plugin)

@@ -122,7 +122,7 @@ namespace DorneBex.Wpf.Converters
         public object? IconView { get; set; }
     }
 
-    /// <summary>Turns a button's icon into what is drawn; plugins supply their own icons through <see cref="FindCustomIcon" />.</summary>
+    /// <summary>The maker's button-icon converter; plugins supply their own icons through <see cref="FindCustomIcon" />.</summary>
     public static class ButtonIconConverter
     {
         public static event EventHandler<CustomButtonIconEventArgs>? FindCustomIcon;

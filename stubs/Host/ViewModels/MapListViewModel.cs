@@ -27,8 +27,6 @@ namespace ELBELIA.Alta.ViewModels.Maps
     public class MapListViewModel : ViewModelBase
     {
         private readonly IMapProjectManager _mapProjectManager;
-        private readonly ISettings _settings;
-        private readonly IViewModelLocator _viewModelLocator;
         private readonly IAsyncDispatcher _dispatcher;
         private MapInfoViewModel? _selectedMap;
 
@@ -36,8 +34,6 @@ namespace ELBELIA.Alta.ViewModels.Maps
             IAsyncDispatcher dispatcher, ILogger<MapListViewModel> logger) : base(logger)
         {
             _mapProjectManager = mapProjectManager;
-            _settings = settings;
-            _viewModelLocator = viewModelLocator;
             _dispatcher = dispatcher;
         }
 
