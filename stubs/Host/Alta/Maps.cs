@@ -35,11 +35,6 @@ namespace ELBELIA.Alta.Map
             Row = row;
         }
 
-        public PlotPosition(PlotPosition other)
-            : this(other.Range, other.Row)
-        {
-        }
-
         public int Range { get; set; }
         public int Row { get; set; }
 

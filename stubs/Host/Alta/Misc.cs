@@ -105,9 +105,6 @@ namespace ELBELIA.Alta.Messaging
     /// <summary>Sent when the user navigates back from a screen.</summary>
     public class NavigatingBackMessage : AsyncEventArgs
     {
-        public NavigatingBackMessage(object? source = null) => Source = source;
-
-        public object? Source { get; }
     }
 }
 
@@ -116,14 +113,6 @@ namespace ELBELIA.Alta.Map
     /// <summary>Where captured data goes: the plot, and the cycle within it.</summary>
     public class DataPosition
     {
-        public DataPosition(PlotKey key, int cycle = 0)
-        {
-            Key = key;
-            Cycle = cycle;
-        }
-
-        public PlotKey Key { get; }
-        public int Cycle { get; }
     }
 
     /// <summary>The identifiers applied to captured data.</summary>

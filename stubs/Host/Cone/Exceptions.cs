@@ -4,9 +4,5 @@ namespace ELBELIA.Alta.Exceptions
 {
     public class PlotPositionRangeException : Exception
     {
-        public PlotPositionRangeException(string message)
-            : base(message)
-        {
-        }
     }
 }
