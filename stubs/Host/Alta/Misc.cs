@@ -67,7 +67,6 @@ namespace ELBELIA.Devices.Properties
     public static class Resource
     {
         public static string Harvest => "Harvest";
-        public static string Plot => "Plot";
         public static string On => "On";
         public static string Off => "Off";
         public static string ActuatorModuleNameFormat => "Actuator Module {0}";
@@ -106,9 +105,6 @@ namespace ELBELIA.Alta.Messaging
     /// <summary>Sent when the user navigates back from a screen.</summary>
     public class NavigatingBackMessage : AsyncEventArgs
     {
-        public NavigatingBackMessage(object? source = null) => Source = source;
-
-        public object? Source { get; }
     }
 }
 
@@ -117,20 +113,11 @@ namespace ELBELIA.Alta.Map
     /// <summary>Where captured data goes: the plot, and the cycle within it.</summary>
     public class DataPosition
     {
-        public DataPosition(PlotKey key, int cycle = 0)
-        {
-            Key = key;
-            Cycle = cycle;
-        }
-
-        public PlotKey Key { get; }
-        public int Cycle { get; }
     }
 
     /// <summary>The identifiers applied to captured data.</summary>
     public class IdentifierConfiguration
     {
-        public IList<string> Identifiers { get; } = new List<string>();
     }
 
     /// <summary>The plot identifiers of the loaded map and the one selected for display.</summary>
@@ -150,18 +137,10 @@ namespace ELBELIA.Alta.Map
 
         public event EventHandler? SelectedIdChanged;
 
-        public void SetId1Value(PlotKey plotKey, string value)
-        {
-            _ids[plotKey] = value;
-            SelectedIdChanged?.Invoke(this, EventArgs.Empty);
-        }
-
         public ValueTask<string?> GetId1Value(PlotKey plotKey) =>
             ValueTask.FromResult(_ids.TryGetValue(new PlotKey(plotKey.Range, plotKey.Row), out var value) ? value : null);
 
         private readonly ConcurrentDictionary<PlotKey, string> _id2s = new();
-
-        public void SetId2Value(PlotKey plotKey, string value) => _id2s[plotKey] = value;
 
         public ValueTask<string?> GetId2Value(PlotKey plotKey) =>
             ValueTask.FromResult(_id2s.TryGetValue(new PlotKey(plotKey.Range, plotKey.Row), out var value) ? value : null);

@@ -122,18 +122,10 @@ namespace DorneBex.Wpf.Converters
         public object? IconView { get; set; }
     }
 
-    /// <summary>Turns a button's icon into what is drawn; plugins supply their own icons through <see cref="FindCustomIcon" />.</summary>
+    /// <summary>The maker's button-icon converter; plugins supply their own icons through <see cref="FindCustomIcon" />.</summary>
     public static class ButtonIconConverter
     {
         public static event EventHandler<CustomButtonIconEventArgs>? FindCustomIcon;
-
-        /// <summary>The view a plugin supplies for the icon; null when none does.</summary>
-        public static object? GetCustomIcon(ButtonIcons icon)
-        {
-            var args = new CustomButtonIconEventArgs(icon);
-            FindCustomIcon?.Invoke(null, args);
-            return args.IconView;
-        }
     }
 }
 
