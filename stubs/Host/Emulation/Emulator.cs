@@ -4,7 +4,8 @@
 // module answers as a real one: heartbeat every 500 ms (pre-operational until the device starts it with an NMT
 // start), identification with its firmware version, its object dictionary by SDO (the properties marked [Sdo] and
 // [MultiIndexSdo], kept in the emulator's XML file), actuator commands (RPDO2) run by its eight actuator controllers
-// with their transition times, and each actuator state change reported (TPDO4).
+// with their transition times, and each actuator state change reported (TPDO4). A derived emulator may answer
+// frames itself as a node of its own (the H2 gauge stand-in, H2GaugeStandIn).
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -161,7 +162,14 @@ namespace ELBELIA.Devices.VCG.Emulator
                         Logger.LogWarning("Emulated node {Address} failed on {Frame}: {Error}", module.Address, frame, e.Message);
                     }
                 }
+
+                HandleFrame(frame);
             }
+        }
+
+        /// <summary>A frame from the device, for a node the derived emulator answers itself (none here).</summary>
+        protected virtual void HandleFrame(CanData frame)
+        {
         }
     }
 

@@ -1,4 +1,5 @@
-// Stands in for an H-Series grain gauge node (the hardware the H2 devices talk to) on the stand-in CAN bus: it
+// Stands in for an H-Series grain gauge node (the hardware the H2 devices talk to) behind the host's CAN port of its
+// bus name: an emulator (the framework's Emulator base, whose CAN port the device opens by that name) that
 // answers NMT start with its heartbeat, keeps its SDO object dictionary (reads and writes, firmware version, factory
 // reset), follows the control word (harvest mode, tare, data capture, evac lock, sensor disables), drives its
 // actuator outputs, and on a data capture in harvest mode runs a plot: plot start, cycle start, the chamber
@@ -15,10 +16,9 @@ namespace ELBELIA.Devices.VCG
     /// <summary>A cycle the stand-in gauge reported.</summary>
     public sealed record H2GaugeCycle(int Plot, int Observer, double Weight, IReadOnlyList<double> ChamberWeights);
 
-    public sealed class H2GaugeStandIn : IAsyncDisposable
+    public sealed class H2GaugeStandIn : Emulator.Emulator, IAsyncDisposable
     {
-        private readonly ICanPort _port;
-        private readonly ILogger _logger;
+        private static readonly ConcurrentDictionary<string, H2GaugeStandIn> Gauges = new(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<ushort, int> _sdo = new();
         private readonly ConcurrentQueue<double> _cycleWeights = new();
         private readonly ConcurrentQueue<double[]> _chamberWeights = new();
@@ -29,14 +29,13 @@ namespace ELBELIA.Devices.VCG
         private readonly SemaphoreSlim _cycleGate = new(1, 1);
         private int _plot;
 
-        public H2GaugeStandIn(string busName, byte nodeId = H2GrainGage.GaugeNodeId, ILogger? logger = null)
+        public H2GaugeStandIn(string busName, byte nodeId = H2GrainGage.GaugeNodeId)
+            : base(string.Empty, NullLoggerFactory.Instance)
         {
             BusName = busName;
             NodeId = nodeId;
-            _logger = logger ?? NullLogger.Instance;
             FactoryDefaults();
-            _port = GaugeCanBus.Open(busName);
-            _port.CanDataReceived += OnFrame;
+            Gauges[busName] = this;
         }
 
         public string BusName { get; }
@@ -139,9 +138,12 @@ namespace ELBELIA.Devices.VCG
             _sdo[H2Sdo.TestWeightTareWarningThreshold] = BitConverter.SingleToInt32Bits(2f);
         }
 
-        private void OnFrame(object? sender, CanDataReceivedEventArgs e)
+        /// <summary>The CAN port of the gauge on the bus named <paramref name="busName" /> (the host's port of that name).</summary>
+        public static ICanPort Open(string busName) =>
+            Gauges.TryGetValue(busName, out var gauge) ? gauge.Connect() : throw new DeviceEnableException($"No CAN adapter named {busName} was found.");
+
+        protected override void HandleFrame(CanData frame)
         {
-            var frame = e.Data;
             try
             {
                 switch (frame.PacketType)
@@ -168,7 +170,7 @@ namespace ELBELIA.Devices.VCG
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Gauge {Bus} could not handle {Frame}", BusName, frame);
+                Logger.LogError(ex, "Gauge {Bus} could not handle {Frame}", BusName, frame);
             }
         }
 
@@ -213,7 +215,7 @@ namespace ELBELIA.Devices.VCG
                 _commands.Add(command);
             }
 
-            _logger.LogInformation("Gauge {Bus}: {Command}", BusName, command);
+            Logger.LogInformation("Gauge {Bus}: {Command}", BusName, command);
             switch (command)
             {
                 case Rpdo1Command.Commands.EnterHarvestMode:
@@ -239,7 +241,7 @@ namespace ELBELIA.Devices.VCG
                     }
                     else
                     {
-                        _logger.LogWarning("Gauge {Bus}: data capture outside harvest mode ignored", BusName);
+                        Logger.LogWarning("Gauge {Bus}: data capture outside harvest mode ignored", BusName);
                     }
 
                     break;
@@ -296,15 +298,11 @@ namespace ELBELIA.Devices.VCG
         private void SendState(byte state, int observer, bool flush) =>
             Send(new CanData(0, NodeId, 0, [state, (byte)observer, (byte)(flush ? 1 : 0), 0], PacketType.TPDO1));
 
-        private void Send(CanData frame) => _port.Send(frame);
-
-        public async ValueTask DisposeAsync()
+        /// <summary>Takes the gauge off its bus name: a device enabled later finds no CAN adapter there.</summary>
+        public ValueTask DisposeAsync()
         {
-            _port.CanDataReceived -= OnFrame;
-            if (_port is IAsyncDisposable port)
-            {
-                await port.DisposeAsync().ConfigureAwait(false);
-            }
+            Gauges.TryRemove(KeyValuePair.Create(BusName, this));
+            return ValueTask.CompletedTask;
         }
     }
 }

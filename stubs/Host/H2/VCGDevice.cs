@@ -287,36 +287,6 @@ namespace ELBELIA.Devices.VCG
         }
     }
 
-    /// <summary>The commands of a VCG device, activated together on its command processor.</summary>
-    public sealed class VcgDeviceCommandRegistry : IVCGCommandRegistry, IEnumerable<VcgDeviceCommand>
-    {
-        private readonly List<VcgDeviceCommand> _commands = new();
-
-        public void RegisterCommand(IVCGCommand command)
-        {
-            if (command is VcgDeviceCommand c && !_commands.Contains(c))
-            {
-                _commands.Add(c);
-            }
-        }
-
-        public void UnregisterCommand(IVCGCommand command)
-        {
-            if (command is VcgDeviceCommand c)
-            {
-                _commands.Remove(c);
-            }
-        }
-
-        public bool IsRegistered(IVCGCommand command) => command is VcgDeviceCommand c && _commands.Contains(c);
-
-        public IEnumerator<VcgDeviceCommand> GetEnumerator() => _commands.ToList().GetEnumerator();
-
-        IEnumerator<IVCGCommand> IEnumerable<IVCGCommand>.GetEnumerator() => GetEnumerator();
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     /// <summary>
     /// A grain gauge on a VCG node. Collection and cycles go to the node; the node's state reports drive the plot
     /// workflow (events, attachment hooks, data aggregation).
@@ -397,15 +367,13 @@ namespace ELBELIA.Devices.VCG
             }
         }
 
-        public VcgDeviceCommandRegistry CommandRegistry { get; } = new();
-
-        IVCGCommandRegistry IVCGCommunication.CommandRegistry => CommandRegistry;
+        public IVCGCommandRegistry CommandRegistry { get; } = new VCGCommandRegistry();
 
         /// <summary>
         /// The processor the device's commands run on. One the device opened itself (on enable) is closed when the device
         /// lets go of it; one it was handed (a parent's) is left to its owner.
         /// </summary>
-        public VcgDeviceCommandProcessor? CommandProcessor
+        public VCGCommandProcessor? CommandProcessor
         {
             get => _commandProcessor;
             protected set
@@ -420,8 +388,8 @@ namespace ELBELIA.Devices.VCG
             }
         }
 
-        private VcgDeviceCommandProcessor? _commandProcessor;
-        private VcgDeviceCommandProcessor? _ownedProcessor;
+        private VCGCommandProcessor? _commandProcessor;
+        private VCGCommandProcessor? _ownedProcessor;
 
         public DiagnosticModule DiagnosticModule { get; protected set; } = null!;
 
@@ -434,14 +402,14 @@ namespace ELBELIA.Devices.VCG
         protected void RaiseCommandInitializationComplete(object sender, EventArgs e) => CommandInitializationComplete?.Invoke(sender, e);
 
         /// <summary>The device's command processor: the current one, else a new one on the device's CAN port.</summary>
-        public VcgDeviceCommandProcessor GetVCGCommandProcessor() =>
-            CommandProcessor ?? new VcgDeviceCommandProcessor(GetCanPort(), LoggerFactory.CreateLogger<VcgDeviceCommandProcessor>());
+        public VCGCommandProcessor GetVCGCommandProcessor() =>
+            CommandProcessor ?? new VCGCommandProcessor(this, GetCanPort(), LoggerFactory.CreateLogger<VCGCommandProcessor>());
 
-        /// <summary>The CAN port of the device: the host's port named after the module.</summary>
-        protected virtual ICanPort GetCanPort(string portName = null!) => GaugeCanBus.Open(portName ?? ModuleName);
+        /// <summary>The CAN port of the device: the host's port named after the module (a stand-in gauge's).</summary>
+        protected virtual ICanPort GetCanPort(string portName = null!) => H2GaugeStandIn.Open(portName ?? ModuleName);
 
         public ValueTask SendFrame(CanData frame) =>
-            (CommandProcessor ?? throw new DeviceCommandException($"{Name} is not connected.")).Send(frame);
+            CommandProcessor is { IsEnabled: true } processor ? processor.Send(frame) : throw new DeviceCommandException($"{Name} is not connected.");
 
         public IList<IDeviceModule> GetHardwareModules() => DeviceModules.OfType<VCGHardwareModule>().Cast<IDeviceModule>().ToList();
 
@@ -669,9 +637,9 @@ namespace ELBELIA.Devices.VCG
             foreach (var actuator in actuators)
             {
                 actuator.Reset();
+                CommandProcessor?.DeactivateCommand(actuator);
             }
 
-            CommandProcessor?.DeactivateCommands(actuators);
             return Task.CompletedTask;
         }
 
@@ -699,7 +667,7 @@ namespace ELBELIA.Devices.VCG
         {
             var reply = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
             var reader = new NodeValueReader(this, VcgCommands.NodeId, index, reply);
-            CommandProcessor!.ActivateCommands([reader]);
+            CommandProcessor!.ActivateCommand(reader);
             try
             {
                 await SendFrame(new CanData(0, 0, VcgCommands.NodeId, H2Frames.Sdo(H2Frames.SdoRead, index, 0), PacketType.Sdo)).ConfigureAwait(false);
@@ -707,7 +675,7 @@ namespace ELBELIA.Devices.VCG
             }
             finally
             {
-                CommandProcessor?.DeactivateCommands([reader]);
+                CommandProcessor?.DeactivateCommand(reader);
             }
         }
 

@@ -137,8 +137,10 @@ namespace ELBELIA.Devices.VCG.Commands
     }
 
     /// <summary>A command of a VCG device: sends through the device's command processor and handles the frames its node sends.</summary>
-    public abstract class VcgDeviceCommand : IVCGCommand
+    public abstract class VcgDeviceCommand : IVCGCommandHandler
     {
+        private TaskCompletionSource _released = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
         protected VcgDeviceCommand(IVcgCommandSink device, byte nodeId, ILoggerFactory? loggerFactory)
         {
             Device = device;
@@ -161,6 +163,40 @@ namespace ELBELIA.Devices.VCG.Commands
 
         /// <summary>Handles a frame from the node; true if it was this command's.</summary>
         public abstract ValueTask<bool> Process(CanData frame);
+
+        public bool IsHandler => true;
+
+        /// <summary>
+        /// The processor hands each frame over to the end (the command's handlers finish before the next frame is
+        /// handled), unless it lets go of the command meanwhile (it is disabled).
+        /// </summary>
+        public void ProcessReply(CanDataReceivedEventArgs args)
+        {
+            if (args.Data.Sender != ReceiverNodeId)
+            {
+                return;
+            }
+
+            var processing = Process(args.Data).AsTask();
+            Task.WaitAny(processing, _released.Task);
+            args.Handled = processing.IsCompleted && processing.GetAwaiter().GetResult();
+        }
+
+        public void AttachProcessor(IVCGCommandProcessor? processor)
+        {
+            if (processor == null)
+            {
+                _released.TrySetResult();
+            }
+            else if (_released.Task.IsCompleted)
+            {
+                _released = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
+        }
+
+        public void OnTick(DateTime now)
+        {
+        }
 
         protected ValueTask Send(CanData frame) => Device.SendFrame(frame);
     }

@@ -2,12 +2,24 @@
 // CommandProcessorHost): a firmware device gets its CAN port (the port of its emulator when the device's emulator
 // setting is on; this stand-in has no CAN adapter driver), a command processor on that port, and a host that
 // activates the device's registered commands on it, enables and disables it, and reports CAN errors and failed
-// commands to the device.
+// commands to the device; and the host's serial ports by name (DorneBex.Core.IO.Ports.NamedSerialPortProvider), which
+// the plugins hand to their devices (the H2 devices open their CAN port by name: H2GaugeStandIn.Open).
 using DorneBex.Core.IO.Ports;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.Emulator;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core.Timers;
+
+namespace DorneBex.Core.IO.Ports
+{
+    public interface INamedSerialPortProvider
+    {
+    }
+
+    public class NamedSerialPortProvider : INamedSerialPortProvider
+    {
+    }
+}
 
 namespace ELBELIA.Devices.VCG
 {

@@ -205,7 +205,7 @@ namespace ELBELIA.Devices.VCG.Commands
     }
 
     /// <summary>Runs the active commands of a device on its CAN port.</summary>
-    public sealed class VCGCommandProcessor : IVCGCommandProcessor
+    public sealed class VCGCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
     {
         private const int TickMilliseconds = 20;
         private readonly List<IVCGCommandHandler> _active = new();
@@ -326,6 +326,9 @@ namespace ELBELIA.Devices.VCG.Commands
                 await port.DisposeAsync().ConfigureAwait(false);
             }
         }
+
+        /// <summary>Disables the processor (the H2 devices let go of theirs this way).</summary>
+        public async ValueTask DisposeAsync() => await Disable().ConfigureAwait(false);
 
         private IVCGCommandHandler[] Snapshot()
         {
