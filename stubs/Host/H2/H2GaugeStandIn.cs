@@ -1,10 +1,11 @@
 // Stands in for an H-Series grain gauge node (the hardware the H2 devices talk to) behind the host's CAN port of its
 // bus name: an emulator (the framework's Emulator base, whose CAN port the device opens by that name) that
 // answers NMT start with its heartbeat, keeps its SDO object dictionary (reads and writes, firmware version, factory
-// reset), follows the control word (harvest mode, tare, data capture, evac lock, sensor disables), drives its
-// actuator outputs, and on a data capture in harvest mode runs a plot: plot start, cycle start, the chamber
-// sub-sample weights, an evacuation confirmation request, the cycle weight, cycle complete, plot complete. The
-// weights are those the test or the start sets (SetCycleWeights / SetChamberWeights), else DefaultWeight.
+// reset), follows the control word (harvest mode, tare, data capture, evac lock, sensor disables), reports the
+// state of each actuator output it is told to set, and on a data capture in harvest mode runs a plot: plot start,
+// cycle start, the chamber sub-sample weights, an evacuation confirmation request, the cycle weight, cycle complete,
+// plot complete. The weights are those the test or the start sets (SetCycleWeights / SetChamberWeights), else
+// DefaultWeight.
 using System.Collections.Concurrent;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Commands;
@@ -25,7 +26,6 @@ namespace ELBELIA.Devices.VCG
         private readonly List<CycleLock> _lockHistory = new();
         private readonly List<Rpdo1Command.Commands> _commands = new();
         private readonly List<H2GaugeCycle> _cycles = new();
-        private readonly bool[] _actuators = new bool[VcgDeviceCommands.ActuatorCount];
         private readonly SemaphoreSlim _cycleGate = new(1, 1);
         private int _plot;
 
@@ -100,16 +100,7 @@ namespace ELBELIA.Devices.VCG
             }
         }
 
-        public bool IsActuatorOpen(int index) => _actuators[index];
-
         public int GetSdo(ushort index) => _sdo.GetValueOrDefault(index);
-
-        public void SetSdo(ushort index, int value) => _sdo[index] = value;
-
-        public void SetSdo(ushort index, float value) => _sdo[index] = BitConverter.SingleToInt32Bits(value);
-
-        /// <summary>Raised after each cycle the gauge reported.</summary>
-        public event EventHandler<H2GaugeCycle>? CycleReported;
 
         /// <summary>The weights of the next cycles, one per cycle; DefaultWeight once they are used up.</summary>
         public void SetCycleWeights(params double[] weights)
@@ -163,7 +154,6 @@ namespace ELBELIA.Devices.VCG
                         OnControl(frame.Data);
                         break;
                     case PacketType.RPDO2 when frame.Receiver == NodeId && frame.Data.Length >= 2:
-                        _actuators[frame.Data[0]] = frame.Data[1] != 0;
                         Send(new CanData(0, NodeId, 0, [frame.Data[0], frame.Data[1]], PacketType.TPDO3));
                         break;
                 }
@@ -281,8 +271,6 @@ namespace ELBELIA.Devices.VCG
                     {
                         _cycles.Add(reported);
                     }
-
-                    CycleReported?.Invoke(this, reported);
                 }
 
                 SendState(H2Frames.StatePlotComplete, observer, false);

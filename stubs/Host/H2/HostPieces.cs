@@ -3,8 +3,6 @@
 // the setting description view (ELBELIA.Alta.Views.Setup), the developer-mode application setting, the framework's
 // actuator controls view model (ELBELIA.Devices), and the maker's task helpers (fire-and-forget with a logger,
 // awaiting a wait handle).
-using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.Input;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta;
@@ -20,19 +18,13 @@ namespace ELBELIA.Devices.Calibration
     /// <summary>One calibration a device offers (a named procedure the calibration screen runs).</summary>
     public interface ICalibrator
     {
-        string Name { get; }
-
         bool Advanced { get; set; }
-
-        Task Calibrate();
     }
 
     /// <summary>The calibrations a device offers for its current setup.</summary>
     public interface ICalibratorProvider
     {
         IList<ICalibrator>? Calibrators { get; }
-
-        bool IsDiagnosticsEnabled { get; set; }
     }
 }
 
@@ -41,31 +33,11 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
     /// <summary>The gateway's slope and motion calibration: a calibration cycle on the gauge, its weight taken as the reference.</summary>
     public class GatewaySlopeAndMotionCalibrator : ICalibrator
     {
-        private readonly IVCGDevice _device;
-        private readonly ILogger _logger;
-
         public GatewaySlopeAndMotionCalibrator(IVCGDevice device, ILoggerFactory loggerFactory)
         {
-            _device = device;
-            _logger = loggerFactory.CreateLogger<GatewaySlopeAndMotionCalibrator>();
         }
-
-        public string Name => "Slope and Motion";
 
         public bool Advanced { get; set; }
-
-        public async Task Calibrate()
-        {
-            _logger.LogInformation("Slope and motion calibration on {Device}", _device.DisplayName);
-            if (_device is H2GrainGage gauge)
-            {
-                await gauge.RunCalibrationCycle().ConfigureAwait(false);
-            }
-            else
-            {
-                await _device.Tare().ConfigureAwait(false);
-            }
-        }
     }
 }
 
@@ -85,14 +57,8 @@ namespace ELBELIA.Alta.ViewModels.Setup
         {
             _provider = provider;
             _device = device;
-            DescriptionProvider = descriptionProvider;
-            Owner = owner;
             _applicationSettings = applicationSettings;
         }
-
-        public ELBELIA.Devices.IDescriptionProvider? DescriptionProvider { get; }
-
-        public object Owner { get; }
 
         public override string Name => "Calibration";
 
@@ -130,10 +96,7 @@ namespace ELBELIA.Alta.ViewModels.Setup
         {
             _firmwareDevice = firmwareDevice;
             _device = device;
-            ViewNavigation = viewNavigation;
         }
-
-        public IViewNavigation ViewNavigation { get; }
 
         public override string Name => "Firmware";
 
@@ -225,28 +188,13 @@ namespace ELBELIA.Alta
 
 namespace ELBELIA.Devices
 {
-    /// <summary>Opens and closes a device's actuators by hand (diagnostics), one command at a time per actuator.</summary>
+    /// <summary>The view model of the actuator diagnostics view (whose view binds none of its members).</summary>
     public class ActuatorControlsViewModel : ViewModelBase
     {
-        private readonly IPlotCollector _plotCollector;
-
         public ActuatorControlsViewModel(IPlotCollector plotCollector, IEnumerable<IActuator> actuators, ILoggerFactory loggerFactory)
             : base(loggerFactory)
         {
-            _plotCollector = plotCollector;
-            Actuators = new ReadOnlyCollection<IActuator>(actuators.ToList());
-            OpenCommand = new AsyncRelayCommand<IActuator>(a => a!.Open(), CanActuate);
-            CloseCommand = new AsyncRelayCommand<IActuator>(a => a!.Close(), CanActuate);
         }
-
-        public IReadOnlyList<IActuator> Actuators { get; }
-
-        public IAsyncRelayCommand<IActuator> OpenCommand { get; }
-
-        public IAsyncRelayCommand<IActuator> CloseCommand { get; }
-
-        /// <summary>Not while the device collects or while the actuator has a command pending.</summary>
-        private bool CanActuate(IActuator? actuator) => actuator != null && !_plotCollector.CollectionEnabled && !actuator.IsPending;
     }
 }
 

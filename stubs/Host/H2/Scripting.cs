@@ -40,23 +40,12 @@ namespace ELBELIA.Devices.Scripting
         }
     }
 
-    /// <summary>What a running script sees: the device it runs for, its variables and a logger.</summary>
+    /// <summary>What a running script sees: its variables.</summary>
     public sealed class ScriptContext
     {
-        public ScriptContext(object device, string scriptFile, IReadOnlyDictionary<string, object?> variables, int observer, ILogger logger)
-        {
-            Device = device;
-            ScriptFile = scriptFile;
-            Variables = variables;
-            Observer = observer;
-            Logger = logger;
-        }
+        public ScriptContext(IReadOnlyDictionary<string, object?> variables) => Variables = variables;
 
-        public object Device { get; }
-        public string ScriptFile { get; }
         public IReadOnlyDictionary<string, object?> Variables { get; }
-        public int Observer { get; }
-        public ILogger Logger { get; }
     }
 
     public interface IScriptingService
@@ -96,8 +85,6 @@ namespace ELBELIA.Devices.Scripting
         public ScriptingService(ILoggerFactory? loggerFactory = null) => _loggerFactory = loggerFactory ?? NullLoggerFactory.Instance;
 
         public void SetScript(string fileName, Func<ScriptContext, Task> body) => _bodies[fileName] = body;
-
-        public void RemoveScript(string fileName) => _bodies.TryRemove(fileName, out _);
 
         internal Func<ScriptContext, Task>? FindBody(string path) => _bodies.GetValueOrDefault(Path.GetFileName(path));
 
@@ -194,7 +181,7 @@ namespace ELBELIA.Devices.Scripting
             var body = _service.FindBody(path) ??
                        throw new ScriptException($"{Path.GetFileName(path)} cannot run: no script engine here and no body was given for it.");
             _logger.LogInformation("Running script {Script}", Path.GetFileName(path));
-            await body(new ScriptContext(device, path, variables.ToDictionary(v => v.Name, v => v.Value), observer, _logger)).ConfigureAwait(false);
+            await body(new ScriptContext(variables.ToDictionary(v => v.Name, v => v.Value))).ConfigureAwait(false);
         }
     }
 

@@ -1,23 +1,10 @@
-// Stands in for the host window's title bar (ELBELIA.Alta): the application name followed by the texts plugins add
-// (a device's grain gauge type ...), joined in the order they were added.
+// Stands in for the host window's title bar (ELBELIA.Alta): the texts plugins add to it (a device's grain gauge
+// type ...), in the order they were added.
 namespace ELBELIA.Alta
 {
     public static class TitleBar
     {
         private static readonly List<string> Parts = new();
-
-        public static string ApplicationName { get; set; } = "Field Data Collection";
-
-        public static string Text
-        {
-            get
-            {
-                lock (Parts)
-                {
-                    return string.Join(" - ", new[] { ApplicationName }.Concat(Parts));
-                }
-            }
-        }
 
         public static IReadOnlyList<string> AddedTexts
         {

@@ -97,8 +97,6 @@ namespace ELBELIA.Devices.Firmware
 
         public FirmwareVersionRequirement Requirement { get; }
 
-        public IReadOnlyList<string> SearchPaths => _searchPaths;
-
         public void AddSearchPath(string path)
         {
             if (!_searchPaths.Contains(path))
@@ -155,7 +153,6 @@ namespace ELBELIA.Devices.VCG
         IReadOnlyList<IPlotCollectorAttachment> AttachedDevices { get; }
         bool IsGleanModeActive { get; }
         bool IsDiagnosticsEnabled { get; }
-        Task EnableDiagnostics();
         Task DisableDiagnostics();
         Task EnterGlean();
         Task ExitGlean();
@@ -173,11 +170,8 @@ namespace ELBELIA.Devices.VCG
             : base(requirement)
         {
             _device = device;
-            SerialPortProvider = serialPortProvider;
             _logger = loggerFactory.CreateLogger<VCGFirmwareInstaller>();
         }
-
-        public INamedSerialPortProvider SerialPortProvider { get; }
 
         /// <summary>Whether the actuator modules of the device are checked too.</summary>
         public bool SupportActuatorModules { get; set; } = true;
@@ -219,18 +213,11 @@ namespace ELBELIA.Devices.VCG
         {
             VcgDevice = device;
             _name = name;
-            Address = nodeId;
         }
 
         public VCGDevice VcgDevice { get; }
 
         public override string? ModuleName => _name;
-
-        public int ModuleNumber => Address;
-
-        public byte Address { get; }
-
-        public IVCGFirmwareDevice Device => VcgDevice;
 
         public IVCGCommandRegistry CommandRegistry => ((IVCGCommunication)VcgDevice).CommandRegistry;
 
@@ -306,8 +293,6 @@ namespace ELBELIA.Devices.VCG
         {
             ConfigurationRoot = configurationRoot;
             DeviceRoot = deviceRoot;
-            SerialPortProvider = serialPortProvider;
-            TimerProvider = timerProvider;
             _deviceName = name;
             Weight = ComponentContainer.CreateProperty<double>("Weight", new DevicePropertyMetadata("Weight"),
                 new DevicePropertyValueMetadata(GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter,
@@ -332,10 +317,6 @@ namespace ELBELIA.Devices.VCG
         public virtual string SettingsFilepath => Path.Combine(SettingsRoot, _deviceName + "Settings.xml");
 
         public virtual string TempSettingsFilepath => SettingsFilepath + ".sdw";
-
-        public INamedSerialPortProvider SerialPortProvider { get; }
-
-        public ITimerProvider TimerProvider { get; }
 
         protected virtual string GetDisplayName() => Name;
 

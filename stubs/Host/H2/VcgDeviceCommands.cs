@@ -79,7 +79,6 @@ namespace ELBELIA.Devices.VCG.Commands
 
         // NMT (Data[0] command, Data[1] node).
         public const byte NmtStart = 0x01;
-        public const byte NmtResetNode = 0x81;
 
         // State report (TPDO1 Data[0]); Data[1] observer, Data[2] flush flag, Data[3] flush pending.
         public const byte StatePlotStart = 1;
@@ -397,14 +396,11 @@ namespace ELBELIA.Devices.VCG.Commands
 
         public GatewayCollectionMode CollectionMode { get; private set; } = GatewayCollectionMode.Plot;
 
-        public Commands LastCommand { get; private set; }
-
         public Task Send(Commands command) => Send(command, CollectionMode);
 
         public async Task Send(Commands command, GatewayCollectionMode collectionMode)
         {
             CollectionMode = collectionMode;
-            LastCommand = command;
             Logger.LogDebug("Sending {Command} ({Mode}, lock {Lock})", command, collectionMode, CurrentLock);
             await Send(ControlFrame(command)).ConfigureAwait(false);
         }
@@ -419,7 +415,6 @@ namespace ELBELIA.Devices.VCG.Commands
         public override void Reset()
         {
             CurrentLock = CycleLock.None;
-            LastCommand = Commands.None;
         }
 
         public override ValueTask<bool> Process(CanData frame) => ValueTask.FromResult(false);
@@ -534,17 +529,8 @@ namespace ELBELIA.Devices.VCG.Commands
         }
     }
 
-    /// <summary>A data PDO of a gauge node (TPDO2): values the gauge measured.</summary>
-    public abstract class Tpdo2Command : VcgDeviceCommand
-    {
-        protected Tpdo2Command(IVcgCommandSink device, byte nodeId, ILoggerFactory? loggerFactory)
-            : base(device, nodeId, loggerFactory)
-        {
-        }
-    }
-
-    /// <summary>The H-Series plot data: the weight of each cycle and the chamber (sub-sample) weights.</summary>
-    public class H2PlotData : Tpdo2Command
+    /// <summary>The H-Series plot data (TPDO2): the weight of each cycle and the chamber (sub-sample) weights.</summary>
+    public class H2PlotData : VcgDeviceCommand
     {
         public H2PlotData(IVcgCommandSink device, byte nodeId, ILoggerFactory? loggerFactory)
             : base(device, nodeId, loggerFactory)
