@@ -79,7 +79,6 @@ namespace ELBELIA.Devices.VCG.Commands
 
         // NMT (Data[0] command, Data[1] node).
         public const byte NmtStart = 0x01;
-        public const byte NmtResetNode = 0x81;
 
         // State report (TPDO1 Data[0]); Data[1] observer, Data[2] flush flag, Data[3] flush pending.
         public const byte StatePlotStart = 1;
@@ -137,8 +136,10 @@ namespace ELBELIA.Devices.VCG.Commands
     }
 
     /// <summary>A command of a VCG device: sends through the device's command processor and handles the frames its node sends.</summary>
-    public abstract class VcgDeviceCommand : IVCGCommand
+    public abstract class VcgDeviceCommand : IVCGCommandHandler
     {
+        private TaskCompletionSource _released = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
         protected VcgDeviceCommand(IVcgCommandSink device, byte nodeId, ILoggerFactory? loggerFactory)
         {
             Device = device;
@@ -161,6 +162,40 @@ namespace ELBELIA.Devices.VCG.Commands
 
         /// <summary>Handles a frame from the node; true if it was this command's.</summary>
         public abstract ValueTask<bool> Process(CanData frame);
+
+        public bool IsHandler => true;
+
+        /// <summary>
+        /// The processor hands each frame over to the end (the command's handlers finish before the next frame is
+        /// handled), unless it lets go of the command meanwhile (it is disabled).
+        /// </summary>
+        public void ProcessReply(CanDataReceivedEventArgs args)
+        {
+            if (args.Data.Sender != ReceiverNodeId)
+            {
+                return;
+            }
+
+            var processing = Process(args.Data).AsTask();
+            Task.WaitAny(processing, _released.Task);
+            args.Handled = processing.IsCompleted && processing.GetAwaiter().GetResult();
+        }
+
+        public void AttachProcessor(IVCGCommandProcessor? processor)
+        {
+            if (processor == null)
+            {
+                _released.TrySetResult();
+            }
+            else if (_released.Task.IsCompleted)
+            {
+                _released = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
+        }
+
+        public void OnTick(DateTime now)
+        {
+        }
 
         protected ValueTask Send(CanData frame) => Device.SendFrame(frame);
     }
@@ -361,14 +396,11 @@ namespace ELBELIA.Devices.VCG.Commands
 
         public GatewayCollectionMode CollectionMode { get; private set; } = GatewayCollectionMode.Plot;
 
-        public Commands LastCommand { get; private set; }
-
         public Task Send(Commands command) => Send(command, CollectionMode);
 
         public async Task Send(Commands command, GatewayCollectionMode collectionMode)
         {
             CollectionMode = collectionMode;
-            LastCommand = command;
             Logger.LogDebug("Sending {Command} ({Mode}, lock {Lock})", command, collectionMode, CurrentLock);
             await Send(ControlFrame(command)).ConfigureAwait(false);
         }
@@ -383,7 +415,6 @@ namespace ELBELIA.Devices.VCG.Commands
         public override void Reset()
         {
             CurrentLock = CycleLock.None;
-            LastCommand = Commands.None;
         }
 
         public override ValueTask<bool> Process(CanData frame) => ValueTask.FromResult(false);
@@ -498,17 +529,8 @@ namespace ELBELIA.Devices.VCG.Commands
         }
     }
 
-    /// <summary>A data PDO of a gauge node (TPDO2): values the gauge measured.</summary>
-    public abstract class Tpdo2Command : VcgDeviceCommand
-    {
-        protected Tpdo2Command(IVcgCommandSink device, byte nodeId, ILoggerFactory? loggerFactory)
-            : base(device, nodeId, loggerFactory)
-        {
-        }
-    }
-
-    /// <summary>The H-Series plot data: the weight of each cycle and the chamber (sub-sample) weights.</summary>
-    public class H2PlotData : Tpdo2Command
+    /// <summary>The H-Series plot data (TPDO2): the weight of each cycle and the chamber (sub-sample) weights.</summary>
+    public class H2PlotData : VcgDeviceCommand
     {
         public H2PlotData(IVcgCommandSink device, byte nodeId, ILoggerFactory? loggerFactory)
             : base(device, nodeId, loggerFactory)
