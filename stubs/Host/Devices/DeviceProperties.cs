@@ -26,8 +26,7 @@ namespace ELBELIA.Devices.DeviceProperties
     public enum DetectableProperty
     {
         None,
-        RecognizedByPropertyNameOnly,
-        RecognizedByDisplayName
+        RecognizedByPropertyNameOnly
     }
 
     public interface IDevicePropertyValueFormatter
@@ -529,8 +528,6 @@ namespace ELBELIA.Devices.DeviceProperties
 
         /// <summary>The current value (or the one given) captured for plot and cycle values.</summary>
         public DevicePropertyValueCapture CaptureValue() => new DevicePropertyValueCapture(this, _value);
-
-        public DevicePropertyValueCapture CaptureValue(object? value) => new DevicePropertyValueCapture(this, value);
 
         public DevicePropertyIdentifier GetId() => new DevicePropertyIdentifier(Owner?.Name ?? OwnerName, Name);
 

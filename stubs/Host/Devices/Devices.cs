@@ -343,9 +343,6 @@ namespace ELBELIA.Devices
         protected bool TrySetPropertyValueWithCoerce<T>(T value, [CallerMemberName] string propertyName = null!) =>
             TrySetPropertyValue(propertyName, value, true);
 
-        /// <summary>Sets a stored setting's value (coerced into range when asked).</summary>
-        public bool SetSetting(string propertyName, object? value, bool coerce) => TrySetPropertyValue(propertyName, value, coerce);
-
         protected bool TrySetPropertyValueWithCoerce(string propertyName, object? value) =>
             TrySetPropertyValue(propertyName, value, true);
 
@@ -1029,7 +1026,6 @@ namespace ELBELIA.Devices
         Test,
         Target,
         Plot,
-        Cycle,
         Weight
     }
 
@@ -1127,8 +1123,6 @@ namespace ELBELIA.Devices.Scripting
     public enum CycleScriptType
     {
         Cycle,
-        Flush,
-        Calibration,
         Plot
     }
 

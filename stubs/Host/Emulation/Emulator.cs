@@ -201,8 +201,6 @@ namespace ELBELIA.Devices.VCG.Emulator
         public ValueTask Send(CanData data) =>
             _closed ? throw new InvalidOperationException("The CAN port is closed.") : _emulator.Receive(data);
 
-        public Task<bool> CheckConnection() => Task.FromResult(!_closed);
-
         internal void Deliver(CanData frame) => _inbox.Writer.TryWrite(frame);
 
         public async ValueTask DisposeAsync()

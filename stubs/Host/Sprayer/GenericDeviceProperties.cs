@@ -109,7 +109,6 @@ namespace ELBELIA.Devices.DeviceProperties
             : base(name, displayName, description, isReadOnly, group, validator, formatter, units, defaultValue)
         {
             CommandResult = commandResult;
-            ValueSetter = valueSetter;
         }
 
         /// <summary>A setting with its formatter, and its units, validator and default when it has them (the cone's and the sprayer's settings).</summary>
@@ -123,8 +122,5 @@ namespace ELBELIA.Devices.DeviceProperties
 
         /// <summary>The command that writes the setting to the device, when it has one.</summary>
         public IDeviceCommandResult? CommandResult { get; }
-
-        /// <summary>Called with each value set, to send it on (null: the value is only kept).</summary>
-        public Func<T, Task>? ValueSetter { get; }
     }
 }

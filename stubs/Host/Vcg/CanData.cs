@@ -16,10 +16,6 @@ namespace ELBELIA.Devices
         TPDO4,
         RPDO1,
         RPDO2,
-        RPDO3,
-        RPDO4,
-        /// <summary>Remote request for a module's TPDO1.</summary>
-        Tpdo1Rtr,
         Sdo,
         TransmitPDO2 = TPDO2,
     }
@@ -77,13 +73,9 @@ namespace ELBELIA.Devices
 
     public enum CanError
     {
-        Unknown,
-        ReadFail,
-        WriteFail,
         InvalidPacket,
         PortError,
         PortConnectionLost,
-        CanPortReconnected,
     }
 
     public class CanErrorReceivedEventArgs : EventArgs

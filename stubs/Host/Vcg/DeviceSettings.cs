@@ -159,9 +159,6 @@ namespace ELBELIA.Devices.DeviceProperties
 
     public static class DevicePropertyExtensions
     {
-        /// <summary>The property with its current value, as captured for plot and cycle values.</summary>
-        public static DevicePropertyValueCapture CaptureValue(this IDeviceProperty property) => new(property, property.Value);
-
         /// <summary>The property with the value given (an average, a label), as captured for plot and cycle values.</summary>
         public static DevicePropertyValueCapture CaptureValue(this IDeviceProperty property, object? value) => new(property, value);
     }

@@ -58,17 +58,6 @@ namespace ELBELIA.Devices.VCG.Commands
         /// <summary>The processor the command is active in, if any.</summary>
         public IVCGCommandProcessor? ActiveProcessor => Processor;
 
-        public bool IsPending
-        {
-            get
-            {
-                lock (_gate)
-                {
-                    return _pending != null;
-                }
-            }
-        }
-
         public abstract void ProcessReply(CanDataReceivedEventArgs args);
 
         /// <summary>

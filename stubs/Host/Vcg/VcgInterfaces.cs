@@ -249,7 +249,6 @@ namespace ELBELIA.Devices.VCG.Commands
         event EventHandler<CanErrorReceivedEventArgs>? CanErrorReceived;
 
         ValueTask Send(CanData data);
-        Task<bool> CheckConnection();
     }
 
     /// <summary>Gives its owner the CAN port it runs on.</summary>

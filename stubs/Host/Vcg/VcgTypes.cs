@@ -23,9 +23,7 @@ namespace ELBELIA.Devices.VCG
 
         public enum LEDState : byte
         {
-            Off = 0,
             On = 1,
-            Blink = 2,
         }
     }
 
