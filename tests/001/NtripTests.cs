@@ -131,6 +131,21 @@ public sealed class NtripTests : IDisposable
         Assert.Equal(0, _caster.StreamsServed);
     }
 
+    [Fact]
+    public void Connect_RefusedAfterAFinishedSession_RaisesNoUnexpectedDisconnect()
+    {
+        _controller.Connect(Localhost, _caster.Port, "RTCM3_NEAR", NTripAuthenticationType.Basic, new NetworkCredential("user", "pass"), false);
+        _controller.Disconnect();
+        var disconnects = new ConcurrentQueue<bool>();
+        _controller.Disconnected += (_, e) => disconnects.Enqueue(e.Unexpected);
+
+        Assert.ThrowsAny<Exception>(() => _controller.Connect(Localhost, _caster.Port, "RTCM3_NEAR", NTripAuthenticationType.Basic,
+                                                              new NetworkCredential("user", "wrong"), false));
+
+        Assert.Empty(disconnects);
+        Assert.DoesNotContain(_controller.StatusLog, entry => entry.Item3 == "Unexpected NTRIP disconnect");
+    }
+
     // The receiver's NTRIP configurations as the controller registers them, loaded from a setting store.
     [Fact]
     public void Configurations_DownloadTheMountPoints_AndStartAndStopTheConnection()

@@ -325,6 +325,8 @@ namespace GARRINIX.Ntrip
                     Connected = false;
                 }
 
+                _ntripStream = null;
+
                 ConnectionState = NtripConnectionState.Disconnected;
                 RaiseDisconnected(unexpected);
             }
