@@ -1,8 +1,8 @@
 // Part of the start (--h2): the host's part for the H2 generic plugins. Puts a stand-in H-Series gauge on each
 // device's CAN bus (the plot collector's and the attachment's), loads H2GenericPlotCollectorDeviceCreator and
 // H2GenericAttachmentDeviceCreator, enables both devices, attaches the attachment to the plot collector as the host
-// attaches attachments, switches collection on and cycles both: the collector on a manual cycle, the attachment on an
-// enter press. Each cycle's weight, as the devices aggregate it, is printed.
+// attaches attachments, switches collection on and cycles both: the collector on a click of the host's cycle button, the
+// attachment on an enter press. Each cycle's weight, as the devices aggregate it, is printed.
 using ELBELIA.Alta.Hosting;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Plugin.H2.Generic.Attachment;
@@ -56,8 +56,11 @@ public static class H2Run
         collector.PlotCompleted += (_, _) => _ = host.Navigator.MoveNext();
         host.Navigator.Reset();
         await collector.StartCollection();
+        // Start pressed: the harvest screen then shows the cycle button, whose clicks cycle the collector.
+        await host.CycleButton.ClickButtonCommand.ExecuteAsync(null);
+        host.CycleButton.IsStartVisible = false;
         Console.WriteLine("H2 generic: collecting");
-        run.Cycle(collector, attachment, cyclePeriod ?? TimeSpan.FromSeconds(1.5));
+        run.Cycle(host, collector, attachment, cyclePeriod ?? TimeSpan.FromSeconds(1.5));
         return run;
     }
 
@@ -66,7 +69,7 @@ public static class H2Run
         private readonly CancellationTokenSource _stop = new();
         private Task _cycling = Task.CompletedTask;
 
-        public void Cycle(H2GenericPlotCollectorDevice collector, H2GenericAttachmentDevice attachment, TimeSpan period) =>
+        public void Cycle(PluginHost host, H2GenericPlotCollectorDevice collector, H2GenericAttachmentDevice attachment, TimeSpan period) =>
             _cycling = Task.Run(async () =>
             {
                 for (var i = 0; !_stop.IsCancellationRequested; i++)
@@ -75,7 +78,7 @@ public static class H2Run
                     attachmentGauge.SetCycleWeights(Weights[(i + 2) % Weights.Length] / 4);
                     if (!collector.IsPlotInProgress)
                     {
-                        await collector.ManualCycle();
+                        await host.CycleButton.ClickButtonCommand.ExecuteAsync(null);
                     }
 
                     await attachment.HandleEnterPress();

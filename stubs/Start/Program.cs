@@ -1,6 +1,6 @@
 // The start: does the host program's part and no more. It builds the host services (stubs/Host), loads every plugin
 // creator in the build as the host does, enables each device on its emulator and prints what the devices report.
-// Stops on Enter or after --seconds N. Options adding a plugin: --cone, --sprayer, --h2.
+// Stops on Enter or after --seconds N. Options adding a plugin: --cone, --sprayer, --h2; a grain gauge: --gauge.
 // With --map NAME the host opens that map project from its map storage (run/Maps; created when missing: --size RxC
 // ranges x rows, default 2x2, the host's default plot dimensions, an AB line running north from the emulator's start),
 // the emulator drives serpentine passes over it and the field observer's field and plot entries and exits are printed.
@@ -121,6 +121,10 @@ if (args.Contains("--cone"))
 
 if (!await host.EnableDevice(attachment))
     log.LogWarning("The GNSS attachment did not enable");
+
+// --gauge (with --map): the stand-in grain gauge tripped by the GNSS attachment, printing its trips (GaugeRun.cs).
+if (mapName != null && args.Contains("--gauge"))
+    await GaugeRun.Start(host);
 
 // --h2: both H2 plugins on the stand-in grain gauge, printing each cycle's weight (stubs/Start/H2Run.cs).
 await using var h2 = args.Contains("--h2") ? await H2Run.Start(host) : null;

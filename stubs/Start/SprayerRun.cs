@@ -1,13 +1,16 @@
 // Part of the start (--sprayer): the host's part for the sprayer plugin. Loads SprayerPluginCreator, enables the sprayer
 // on its hardware emulator (SprayerHardwareEmulator on the VCG emulator base), gives the active map a treatment on each
 // plot (alternately A and B, mapped to booms 1 and 2) when it has none, attaches the loaded GNSS attachment to it as the
-// host attaches attachments to their plot collector, switches application on in Auto mode and prints the booms it
+// host attaches attachments to their plot collector, with the stand-in sensor attachment (stubs/SensorAttachment),
+// switches application on in Auto mode and prints the booms it
 // switches and the plots it starts and completes.
+using System.Collections.Concurrent;
 using ELBELIA.Alta.Hosting;
 using ELBELIA.Alta.Map;
 using ELBELIA.Devices;
 using ELBELIA.Gnss.Plugin;
 using ELBELIA.Sprayer;
+using ELBELIA.Sprayer.Attachment;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Maps;
 using Microsoft.Extensions.DependencyInjection;
@@ -67,6 +70,29 @@ public static class SprayerRun
                 }
             }
 
+            // The sensor data the sprayer saves for each plot once it has left it (the average pressure, each boom's
+            // application and flow rate), read back from the map once all of a plot's are in: the pressure and the
+            // rates of the booms that sprayed.
+            var sensorTraits = sprayer.BoomSensorDataList.SelectMany(b => new[] { b.ApplicationRateProperty.Name, b.FlowRateProperty.Name })
+                .Prepend(sprayer.PressureProperty.Name).ToList();
+            var printed = new ConcurrentDictionary<PlotKey, bool>();
+            storage.TraitDataChanged += async (_, e) =>
+            {
+                var plot = e.DataKey.Key;
+                if (await storage.GetPlotData(new(sensorTraits[0], plot)) is null || printed.ContainsKey(plot))
+                    return;
+                var values = new List<(string Trait, double Value)>();
+                foreach (var trait in sensorTraits)
+                {
+                    if ((await storage.GetPlotData(new(trait, plot)))?.NumericValue is { } value)
+                        values.Add((trait, value));
+                }
+
+                if (values.Count == sensorTraits.Count && printed.TryAdd(plot, true))
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff}  plot {plot.Range},{plot.Row} sensor data recorded: " +
+                                      string.Join("; ", values.Where((v, i) => i == 0 || v.Value != 0).Select(v => $"{v.Trait} = {v.Value:0.###}")));
+            };
+
             var maps = plugin.Services!.GetRequiredService<ISprayerMapProvider>();
             await maps.SaveTreatmentIdMap(TreatmentId, new Dictionary<string, int> { ["A"] = 1, ["B"] = 2 });
             await maps.SaveActiveTreatmentId(TreatmentId);
@@ -75,6 +101,14 @@ public static class SprayerRun
         if (host.Devices.OfType<GnssAttachment>().FirstOrDefault() is { } attachment)
         {
             await sprayer.AttachDevice(attachment);
+        }
+
+        // The sensor attachment (another plugin's device, a stand-in here): the sprayer then monitors its pressure and
+        // flow sensors and saves each plot's sensor data to the map and the backup log.
+        var sensors = new SprayerSensorAttachment(host.LoggerFactory);
+        if (await host.EnableDevice(sensors))
+        {
+            await sprayer.AttachDevice(sensors);
         }
 
         // The navigator names its passes as the map screen shows them, which is how the applicator reads them.

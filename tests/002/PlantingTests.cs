@@ -1,8 +1,8 @@
 // C3 planting: the emulator drives the GNSS attachment north over a map's plots (AB line) while the cone collects; the
 // controller fires the cone and splitter gates the cone start lead time ahead of each plot and closes them at its end,
 // and notifies plot start and completion; a remote enter from the cab aborts the plot and planting resumes at the next
-// one; a pass back into the last planted plot plants it again; without GNSS the manual cycle plants and completes a plot,
-// and the cycle button's abort request cycles or asks to abort the plot being planted.
+// one; a pass back into the last planted plot plants it again; without GNSS a click on the host's cycle button plants
+// and completes a plot, and the cycle button's abort request cycles or asks to abort the plot being planted.
 using System.Collections.Concurrent;
 using DorneBex.Mvvm.Notification;
 using ELBELIA.Alta.Gnss;
@@ -178,16 +178,19 @@ public sealed class PlantingTests
     }
 
     [Fact]
-    public async Task ManualCycle_WithoutGnss_PlantsAPlotAndCompletesIt()
+    public async Task CycleButtonClick_WithoutGnss_PlantsAPlotAndCompletesIt()
     {
         await using var cone = await ConeHost.Load();
         var device = cone.Cone;
         device.CollectionMode = CollectionMode.Target;
         await device.StartCollection();
+        // Harvest started: the harvest screen shows the cycle button instead of Start.
+        var button = cone.Host.CycleButton;
+        button.IsStartVisible = false;
 
-        await device.ManualCycle();
+        await button.ClickButtonCommand.ExecuteAsync(null);
         await Wait.Until(() => device.IsCycling && device.ConeActuator.IsOn && device.SplitterActuator.IsOn, what: "the plot planting");
-        await device.ManualCycle();
+        await button.ClickButtonCommand.ExecuteAsync(null);
         await Wait.Until(() => !device.IsCycling && device.ConeActuator.IsOff && device.SplitterActuator.IsOff, what: "the plot completed");
     }
 }

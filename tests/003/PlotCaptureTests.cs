@@ -1,3 +1,4 @@
+using ELBELIA.Devices;
 using ELBELIA.Gnss.Plugin;
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
@@ -12,13 +13,13 @@ public sealed class PlotCaptureTests
     private static readonly Point2D Origin = new(-111.811878, 41.751367);
 
     /// <summary>The attachment (positions fed directly) attached to a collector with collection on.</summary>
-    private static async Task<(GnssPluginHost Host, FieldFeed Feed, PlotCollectorStandIn Collector, Func<int> Delivered)> Collecting()
+    private static async Task<(GnssPluginHost Host, FieldFeed Feed, GrainGageStandIn Collector, Func<int> Delivered)> Collecting()
     {
         var host = await GnssPluginHost.Load();
         var feed = await FieldFeed.Attach(host);
         var delivered = 0;
         host.Attachment.GnssModule.GnssPositionReceived += (_, _) => Interlocked.Increment(ref delivered);
-        var collector = new PlotCollectorStandIn(host.Host.LoggerFactory);
+        var collector = new GrainGageStandIn(host.Host.LoggerFactory);
         await host.Attachment.AttachToCollector(collector);
         collector.SetCollection(true);
         return (host, feed, collector, () => Volatile.Read(ref delivered));

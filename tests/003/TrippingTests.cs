@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using ELBELIA.Alta.Gnss;
+using ELBELIA.Devices;
 using ELBELIA.Gnss.Plugin;
 using GARRINIX;
 using GARRINIX.Devices;
@@ -57,7 +58,7 @@ public sealed class TrippingTests
         // The grain gauge as the host hands it over, in strip mode; tripping every 2.5 m (two trips in a 6.096 m plot)
         // and a remote enter as the additional trip action; a 1 s countdown (clean-out time) on the cycle button.
         var attachment = host.Attachment;
-        var gauge = new PlotCollectorStandIn(host.Host.LoggerFactory);
+        var gauge = new GrainGageStandIn(host.Host.LoggerFactory);
         await attachment.AttachToCollector(gauge);
         var tripper = (GrainGageDistanceTripper)attachment.DistanceTripper;
         tripper.IsDistanceTripEnabled = true;
@@ -68,8 +69,12 @@ public sealed class TrippingTests
         // Where each trip cycle was sent from (the tripper's trip point as the cycle starts), metres along the track.
         var tripPoints = new ConcurrentQueue<double>();
         var track = GeoMath.GetDestinationCoordinate(PointA, 90, 0.762);
-        gauge.CycleStarted += (_, _) => tripPoints.Enqueue(
-            GeoMath.GetDistance(track, new Point2D(tripper.TripLongitude, tripper.TripLatitude)).Meters);
+        gauge.CycleStarted += (_, e) =>
+        {
+            if (!e.FlushCycle)
+                tripPoints.Enqueue(
+                    GeoMath.GetDistance(track, new Point2D(tripper.TripLongitude, tripper.TripLatitude)).Meters);
+        };
 
         // Entering harvest: collection on, the plugin set up for it, the navigator at the first plot, Start pressed
         // (the harvest screen then shows the cycle button).

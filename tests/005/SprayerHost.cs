@@ -98,12 +98,6 @@ internal sealed class SprayerHost : IAsyncDisposable
     }
 
     /// <summary>
-    /// The sensor attachment (a separate plugin's device, of which the sprayer tests only the type): attached, the
-    /// sprayer reads its pressure and flow sensors and saves each plot's sensor data.
-    /// </summary>
-    public static ISprayerAttachment SensorAttachment() => System.Reflection.DispatchProxy.Create<ISprayerAttachment, Attachment>();
-
-    /// <summary>
     /// Auto mode as the host's harvest starts it: the GNSS attachment (and any other) attached, the navigator at its
     /// first stop naming its passes as the map screen shows them (the applicator reads them so), collection on.
     /// </summary>
@@ -123,16 +117,6 @@ internal sealed class SprayerHost : IAsyncDisposable
     public BoomLog RecordBooms() => new(this);
 
     public ValueTask DisposeAsync() => Gnss.DisposeAsync();
-
-    /// <summary>Its hooks do nothing (completed tasks); its lists (data sources …) are empty, its other members defaults.</summary>
-    public class Attachment : System.Reflection.DispatchProxy
-    {
-        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
-            method!.ReturnType == typeof(Task) ? Task.CompletedTask
-            : method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(IReadOnlyList<>)
-                ? Array.CreateInstance(method.ReturnType.GetGenericArguments()[0], 0)
-            : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-    }
 
     internal sealed class BoomLog : IDisposable
     {

@@ -4,9 +4,11 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Devices;
+using ELBELIA.Devices.VCG;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Mvvm.Notification;
 using ELBELIA.Sprayer;
+using ELBELIA.Sprayer.Attachment;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Settings;
 using ELBELIA.Sprayer.ViewModels;
@@ -57,7 +59,7 @@ public sealed class SprayerPluginTests
         await s.Field(new[] { "A", "B" }, new Dictionary<string, int> { ["A"] = 1, ["B"] = 2 });
         var emulator = await s.Drive(2);
         var sprayer = s.Sprayer;
-        await s.StartAutoMode(SprayerHost.SensorAttachment());
+        await s.StartAutoMode(new SprayerSensorAttachment(s.Gnss.Host.LoggerFactory));
         // The host's harvest screen moves the navigator on once a plot is complete.
         sprayer.PlotCompleted += (_, _) => _ = s.Gnss.Host.Navigator.MoveNext();
         using var booms = s.RecordBooms();
@@ -197,7 +199,10 @@ public sealed class SprayerPluginTests
         await Wait.Until(() => boom.IsOff, what: "boom 2 off");
     }
 
-    /// <summary>S3 (manual): a manual cycle starts the navigator's plot with its treatment's boom on; the next completes it.</summary>
+    /// <summary>
+    /// S3 (manual): a remote enter from the cab asks the host for a cycle, which starts the navigator's plot with its
+    /// treatment's boom on; the next completes it.
+    /// </summary>
     [Fact]
     public async Task ManualMode_CyclesSwitchTheNavigatorPlotsTreatmentBoomOnAndOff()
     {
@@ -210,12 +215,13 @@ public sealed class SprayerPluginTests
         s.Gnss.Host.Navigator.Reset();
         await sprayer.StartCollection();
         var boom = sprayer.GetBoom(1);
+        var remoteEnter = new CanDataReceivedEventArgs(new CanData((byte)WellKnownCommand.RemoteEnterButtonPress, 0, WellKnownAddress.CabMaster, 0, []));
 
-        await sprayer.ManualCycle();
+        sprayer.SprayController.WhenRawCanDataReceived(this, remoteEnter);
         await Wait.Until(() => boom.IsOn, what: "boom 1 on");
         Assert.True(sprayer.IsCycling);
         Assert.False(sprayer.GetBoom(2).IsOn || sprayer.GetBoom(2).IsOnPending);
-        await sprayer.ManualCycle();
+        sprayer.SprayController.WhenRawCanDataReceived(this, remoteEnter);
         await Wait.Until(() => boom.IsOff, what: "boom 1 off");
         Assert.False(sprayer.IsCycling);
     }

@@ -1,8 +1,8 @@
 // Stand-in for the host program's plugin loading (ELBELIA.Alta.Hosting): builds the host's services (the host
 // singletons the plugins resolve, logging to the console), loads plugin creators as the host does (each into a
 // container of its own: ConfigureServices, CreatePlugin, RegisterServices), keeps what each plugin registers,
-// enables the devices, records the plots the plot collectors complete, and destroys the plugins. Used by the start
-// and by the tests.
+// enables the devices, records the plots the plot collectors complete, runs the cycles they and the cycle button ask
+// for, and destroys the plugins. Used by the start and by the tests.
 using System.IO;
 using DorneBex.Core.Timers;
 using DorneBex.Mvvm;
@@ -204,14 +204,24 @@ namespace ELBELIA.Alta.Hosting
         /// <summary>
         /// Enables a device as the host does; with <paramref name="useEmulator" /> (and a device that supports
         /// emulation) the device is enabled on its emulator. A device that refuses is reported in the log. The plots a
-        /// plot collector (not an attachment) completes are recorded (<see cref="Recorder" />).
+        /// plot collector (not an attachment) completes are recorded (<see cref="Recorder" />); its cycle requests, and
+        /// the cycle button's clicks once harvest has started (Start no longer shown) while its collection is on, run its
+        /// manual cycle.
         /// </summary>
         public async Task<bool> EnableDevice(IDevice device, bool useEmulator = false)
         {
             device.EnableEmulator = useEmulator && device.SupportsEmulation;
-            if (device is PlotCollector collector and not IPlotCollectorAttachment)
+            if (device is PlotCollector collector and not IPlotCollectorAttachment && collector.Recorder == null)
             {
                 collector.Recorder = Recorder;
+                collector.CycleRequested += (_, _) => ManualCycle(collector);
+                CycleButton.OnCycleButtonClicked += (_, _) =>
+                {
+                    if (!CycleButton.IsStartVisible && collector.CollectionEnabled)
+                    {
+                        ManualCycle(collector);
+                    }
+                };
             }
 
             try
@@ -226,6 +236,18 @@ namespace ELBELIA.Alta.Hosting
                 return false;
             }
         }
+
+        private void ManualCycle(PlotCollector collector) => _ = Task.Run(async () =>
+        {
+            try
+            {
+                await collector.ManualCycle().ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                _logger.LogWarning(e, "The manual cycle of {Device} failed", collector.DisplayName);
+            }
+        });
 
         /// <summary>Every service the plugins registered as <typeparamref name="T" />.</summary>
         public IReadOnlyList<T> GetServices<T>() where T : class =>
