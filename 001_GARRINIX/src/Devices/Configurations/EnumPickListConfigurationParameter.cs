@@ -161,10 +161,15 @@ namespace GARRINIX.Devices.Configurations
                         return intParseResult;
                     }
 
-                    // An unrecognised string makes GetValueFromString return null, and unboxing
-                    // that into T throws NullReferenceException.
-                    var result = (T)GetValueFromString(stringValue);
-                    return Convert.ToInt32(result);
+                    // An unrecognised string makes GetValueFromString return null, which
+                    // gives null here.
+                    var result = GetValueFromString(stringValue);
+                    if (result == null)
+                    {
+                        return null;
+                    }
+
+                    return Convert.ToInt32((T)result);
                 }
                 default:
                     try
