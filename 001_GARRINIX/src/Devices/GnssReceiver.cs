@@ -199,8 +199,14 @@ namespace GARRINIX.Devices
                 if (OnDetectionCompleted())
                 {
                     DetectionSuccessful = true;
-                    // The timeout path or WhenErrorReceived may have cleared DataProvider, so it
-                    // is restored for the successful receiver.
+                    // The timeout path or WhenErrorReceived may have cleared DataProvider and its
+                    // events, so both are restored for the successful receiver.
+                    dataProvider.DataReceived -= WhenDataReceived;
+                    dataProvider.Error -= WhenErrorReceived;
+                    dataProvider.IsEnabledChanged -= WhenDataProviderEnabledChanges;
+                    dataProvider.DataReceived += WhenDataReceived;
+                    dataProvider.Error += WhenErrorReceived;
+                    dataProvider.IsEnabledChanged += WhenDataProviderEnabledChanges;
                     DataProvider = dataProvider;
 
                     result = OnDetectionSuccessful();
