@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using SELVEREN.Common.Logging;
 using GARRINIX.Devices.Commands;
@@ -25,7 +26,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public double GetDouble(int index)
         {
-            return Convert.ToDouble(Data[index]);
+            return Convert.ToDouble(Data[index], CultureInfo.InvariantCulture);
         }
 
         public int GetInt(int index)
