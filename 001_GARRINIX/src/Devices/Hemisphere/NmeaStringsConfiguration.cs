@@ -79,6 +79,7 @@ namespace GARRINIX.Devices.Hemisphere
                 return;
             }
 
+            IsEnabled = true;
             var responseCache = hemisphere.ActiveConfiguration.Response;
             var activeSentences = GetEnabledSentences(responseCache);
             foreach (var item in Parameters.OfType<HemisphereNmeaSentenceParameter>())
