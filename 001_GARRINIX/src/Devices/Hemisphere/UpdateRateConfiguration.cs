@@ -159,7 +159,7 @@ namespace GARRINIX.Devices.Hemisphere
             // A command is sent only when the rate actually differs.
             if (updateRate != existingUpdateRate.ToUpdateRate())
             {
-                updateRate = GetMaxAllowedRate(commandId, receiver, updateRate);
+                updateRate = GetMaxAllowedRate(type == JshowCommand.JshowType.Bin ? "BIN" + commandId : commandId, receiver, updateRate);
 
                 ReceiverCommand command;
                 if (type == JshowCommand.JshowType.Bin)
