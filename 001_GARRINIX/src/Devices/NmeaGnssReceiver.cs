@@ -154,6 +154,10 @@ namespace GARRINIX.Devices
         protected override void OnDetectionStart(IGnssDataProvider dataProvider)
         {
             _dataDetectBuffer.Clear();
+            lock (_detectionDataReceived)
+            {
+                _detectionDataReceived.Clear();
+            }
         }
 
         /// <summary>
@@ -175,6 +179,8 @@ namespace GARRINIX.Devices
                 {
                     NmeaProcessor.ProcessRawNmeaData(data);
                 }
+
+                _detectionDataReceived.Clear();
             }
 
             return DetectionResult.Success;
