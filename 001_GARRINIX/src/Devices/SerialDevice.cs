@@ -202,6 +202,8 @@ namespace GARRINIX.Devices
                     this.SerialPort.Close();
                 }
             }
+
+            this.RaiseIsEnabledChanged(false);
         }
 
         /// <summary>
@@ -219,6 +221,8 @@ namespace GARRINIX.Devices
                     this.SetupReadCallback();
                 }
             }
+
+            this.RaiseIsEnabledChanged(true);
         }
 
         /// <summary>
@@ -307,6 +311,21 @@ namespace GARRINIX.Devices
         }
 
         /// <summary>
+        /// Raises the is enabled changed.
+        /// </summary>
+        /// <param name="enabled">
+        /// The enabled state.
+        /// </param>
+        private void RaiseIsEnabledChanged(bool enabled)
+        {
+            var isEnabledChanged = this.IsEnabledChanged;
+            if (isEnabledChanged != null)
+            {
+                isEnabledChanged(this, enabled);
+            }
+        }
+
+        /// <summary>
         /// Raises the error.
         /// </summary>
         /// <param name="args">
@@ -340,7 +359,8 @@ namespace GARRINIX.Devices
 
                                       try
                                       {
-                                          this.SerialPort.BaseStream.BeginRead(
+                                          var stream = this.SerialPort.BaseStream;
+                                          stream.BeginRead(
                                               this._buffer,
                                               0,
                                               this._buffer.Length,
@@ -351,7 +371,7 @@ namespace GARRINIX.Devices
                                                           byte[] copy;
                                                           lock (this._portLock)
                                                           {
-                                                              if (!this.SerialPort.IsOpen)
+                                                              if (!this.SerialPort.IsOpen || this.SerialPort.BaseStream != stream)
                                                               {
                                                                   // dont handle events...
                                                                   return;
