@@ -69,6 +69,8 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
+                        DataReceived -= WhenDataReceived;
+                        _readErrorCount = 0;
                         SetupReadCallback(callback);
                     }
                 }
@@ -234,7 +236,8 @@ namespace GARRINIX.Devices
                         if (!IsOpen) return;
                         try
                         {
-                            BaseStream.BeginRead(_buffer, 0, _buffer.Length, ar =>
+                            var stream = BaseStream;
+                            stream.BeginRead(_buffer, 0, _buffer.Length, ar =>
                             {
                                 try
                                 {
@@ -244,7 +247,7 @@ namespace GARRINIX.Devices
                                         // The port can be closed between the BeginRead and its
                                         // completion. Calling EndRead on a closed stream is
                                         // skipped and the chain stops here.
-                                        if (!IsOpen)
+                                        if (!IsOpen || BaseStream != stream)
                                         {
                                             return;
                                         }
@@ -275,6 +278,8 @@ namespace GARRINIX.Devices
                         {
                             if (HandleReadError(callback, e))
                                 Trace.WriteLine("Failed to begin read on serial port base stream");
+                            else
+                                kickoffRead();
                         }
                     }
                 };
