@@ -437,6 +437,11 @@ namespace GARRINIX.Devices
                 UpdateClockOffset(position);
             }
 
+            if (_clockOffsetAverage.Count == 0)
+            {
+                return;
+            }
+
             double average = _clockOffsetAverage.Average();
             AverageClockOffset = average;
 
