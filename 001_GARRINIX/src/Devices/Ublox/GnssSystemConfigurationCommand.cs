@@ -47,8 +47,8 @@ namespace GARRINIX.Devices.Ublox
                 payload.Add((byte)(configBlock.Enable ? 1 : 0));
                 payload.Add(0);
                 payload.Add(configBlock.SigCfgMask);
-                // The signal mask is written twice to fill the block's two trailing bytes.
-                payload.Add(configBlock.SigCfgMask);
+                // The signal mask fills the flags field's third byte; its last byte is reserved.
+                payload.Add(0);
             }
 
             return payload.ToArray();
