@@ -91,9 +91,9 @@ namespace GARRINIX.Devices.Ublox
                         DynModel = (UbloxPlatform) receivedPayload[2];
                         break;
                     case Nav5Bitfield.MinEl:
-                        // Convert.ToSByte throws OverflowException for bytes above 127, so a
-                        // negative elevation cannot be read through this line.
-                        MinElevation = Convert.ToSByte(receivedPayload[12]);
+                        // The raw byte is reinterpreted as signed, so bytes above 127 read as
+                        // negative elevations.
+                        MinElevation = unchecked((sbyte) receivedPayload[12]);
                         break;
                     case Nav5Bitfield.PosFixMode:
                         FixMode = (PositionFixingMode) receivedPayload[3];
