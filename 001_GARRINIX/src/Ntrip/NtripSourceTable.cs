@@ -55,6 +55,8 @@ namespace GARRINIX.Ntrip
             // rather than a stream.
             var request = NtripUtil.CreateRequest(null);
             var socket = socketProvider.CreateStream();
+            try
+            {
             socket.Connect(hostAddress, port);
             socket.Send(request);
 
@@ -103,6 +105,15 @@ namespace GARRINIX.Ntrip
             }
 
             return result;
+            }
+            finally
+            {
+                var disposable = socket as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace GARRINIX.Ntrip
         /// <summary>
         /// Thin pass-through over an IPv4 TCP socket, so Connect needs a four-byte address.
         /// </summary>
-        public class StreamSocketWrapper : IStreamSocket
+        public class StreamSocketWrapper : IStreamSocket, IDisposable
         {
             #region Fields
 
@@ -71,6 +71,11 @@ namespace GARRINIX.Ntrip
             {
                 // Shuts down both directions without closing or disposing the socket.
                 _internalSocket.Shutdown(SocketShutdown.Both);
+            }
+
+            public void Dispose()
+            {
+                _internalSocket.Dispose();
             }
 
             #endregion
