@@ -88,7 +88,24 @@ namespace GARRINIX.Ntrip
 
             // Connecting from the constructor means socket, timeout or auth errors propagate from
             // new NtripStream(...).
-            InitializeConnection(socketProvider);
+            try
+            {
+                InitializeConnection(socketProvider);
+            }
+            catch
+            {
+                if (GgaProvider != null)
+                {
+                    GgaProvider.GgaReceived -= OnGgaStringReceived;
+                }
+
+                if (_socket != null && _socket.Connected)
+                {
+                    _socket.Shutdown();
+                }
+
+                throw;
+            }
         }
 
         public NtripStream(byte[] hostAddress, int port, string mountpoint, ISocketProvider socketProvider, NTripAuthenticationType authenticationType, NetworkCredential credentials,
@@ -178,6 +195,12 @@ namespace GARRINIX.Ntrip
                 if (_socket.Connected)
                 {
                     Disconnect();
+                }
+
+                if (SendGga)
+                {
+                    GgaProvider.GgaReceived -= OnGgaStringReceived;
+                    HookGga();
                 }
 
                 InitializeConnection(_socketProvider);
@@ -319,17 +342,18 @@ namespace GARRINIX.Ntrip
         private void ReadProc()
         {
             _logger.Debug("Starting NTRIP socket read thread");
+            var socket = _socket;
             // Receive throws after 4.5 s of silence, which ends the loop through the catch.
-            _socket.ReceiveTimeout = 4500;
+            socket.ReceiveTimeout = 4500;
 
             var sw = new Stopwatch();
             int receivedCount = 0;
 
             try
             {
-                while (_socket.Connected)
+                while (socket.Connected)
                 {
-                    var read = _socket.Receive(_recieveBuffer);
+                    var read = socket.Receive(_recieveBuffer);
                     // Zero bytes means the caster closed the connection.
                     if (read == 0)
                     {
@@ -366,7 +390,7 @@ namespace GARRINIX.Ntrip
             }
             finally
             {
-                if (_socket.Connected)
+                if (socket == _socket && socket.Connected)
                 {
                     // Still connected here means the loop ended from inside, not through
                     // Disconnect; the flag is reset so the event reports unexpected = true.
