@@ -2,6 +2,7 @@ namespace GARRINIX.Ntrip {
     using System.Collections.Generic;
     using System.Linq;
     using System.Net;
+    using System.Net.Sockets;
 
     /// <summary>
     /// Static utility class.
@@ -25,9 +26,9 @@ namespace GARRINIX.Ntrip {
                 return _hostNameCache[casterAddress];
             }
 
-            // Takes the first address DNS returns, which may be IPv4 (4 bytes) or IPv6 (16 bytes).
+            // Takes the first IPv4 address (4 bytes) DNS returns.
             // Exceptions thrown by Dns propagate.
-            var ipAddress = Dns.GetHostAddresses(casterAddress).FirstOrDefault();
+            var ipAddress = Dns.GetHostAddresses(casterAddress).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 
             if (ipAddress == null) {
                 // Failed lookups are not cached, so the next call tries DNS again.

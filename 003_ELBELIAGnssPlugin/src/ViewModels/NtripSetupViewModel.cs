@@ -235,8 +235,8 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
             throw new Exception("No host entries associated with address.");
         }
 
-        // When several addresses resolve, the first one in resolver order is used.
-        return hosts.First();
+        // When several addresses resolve, the first IPv4 one in resolver order is used.
+        return hosts.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
     }
 
     private void NtripControllerOnConnectionStateChanged(object sender,
