@@ -108,6 +108,7 @@ public class SprayerPluginCreator : IPluginCreator, IPluginServiceConfigurer
             // Logs every failure, including the rethrown FileNotFoundException, then rethrows so
             // the host sees it.
             _logger.LogError(e, "Encountered an exception while creating sprayer plugin");
+            _sprayer = null;
             throw;
         }
 

@@ -173,6 +173,7 @@ public class ConePluginCreator : IPluginCreator, IPluginServiceConfigurer
         catch (Exception ex)
         {
             logger.LogError(ex);
+            _cone = null;
             throw;
         }
 
