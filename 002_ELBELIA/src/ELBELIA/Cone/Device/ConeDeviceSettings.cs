@@ -133,7 +133,7 @@ namespace ELBELIA.Cone.Device
       coneDevice.TrySetPropertyValue(ConeDevice.EnableAlleyMarkerPropertyName, EnableAlleyMarker);
       coneDevice.TrySetPropertyValue(ConeDevice.PlotsPerPassPropertyName, PlotsPerPass);
 
-      LoadSettingsToActuators(coneDevice, storedConeDeviceSettings, ref actuatorNumber, logger, 1);
+      LoadSettingsToActuators(coneDevice, settings, ref actuatorNumber, logger, 1);
     }
   }
 }
