@@ -48,6 +48,7 @@ public class SprayerHarvestService : IHarvestService, IAsyncDisposable
     /// oldest started plot.
     /// </summary>
     private ConcurrentQueue<PlotPosition>? _queuedPlots = null;
+    private bool? _previousAutomaticObservationPopupEnabled;
 
     public SprayerHarvestService(
         SprayController sprayerController, 
@@ -95,6 +96,7 @@ public class SprayerHarvestService : IHarvestService, IAsyncDisposable
 
         // Turned off so the popup is not shown twice, since this service queues its own pre and
         // post dialogs.
+        _previousAutomaticObservationPopupEnabled = _observationManager.IsAutomaticObservationPopupEnabled;
         _observationManager.IsAutomaticObservationPopupEnabled = false;
         _sprayerDevice.PlotStarted += WhenPlotStarts;
         _sprayerDevice.PlotCompleted += WhenPlotCompletes;
@@ -207,6 +209,12 @@ public class SprayerHarvestService : IHarvestService, IAsyncDisposable
     {
         _sprayerDevice.PlotStarted -= WhenPlotStarts;
         _sprayerDevice.PlotCompleted -= WhenPlotCompletes;
+        if (_previousAutomaticObservationPopupEnabled is bool previousEnabled)
+        {
+            _observationManager.IsAutomaticObservationPopupEnabled = previousEnabled;
+            _previousAutomaticObservationPopupEnabled = null;
+        }
+
         _queuedPlots = null;
 
         // Cancelling pending completions releases a ShowObservation still waiting on a dialog.

@@ -79,6 +79,7 @@ public sealed class HarvestAndControlsTests
         Assert.Equal(new PlotPosition(1, 1), Assert.Single(post.ViewModel.Plots));
         Assert.Same(pre.ViewModel.Plots[0], post.ViewModel.Plots[0]);
         await service.OnExitHarvest();
+        Assert.True(host.CombineObservations.IsAutomaticObservationPopupEnabled);
     }
 
     [Fact]

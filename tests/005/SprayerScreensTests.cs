@@ -153,6 +153,7 @@ public sealed class SprayerScreensTests
         Assert.True(watcher.IsInHarvest);
         await harvest.OnExitHarvest();
         await watcher.OnExitHarvest();
+        Assert.True(popups.IsAutomaticObservationPopupEnabled);
         s.Sprayer.SprayMode = SprayMode.Manual;
         await harvest.OnEnterHarvest(null!);
 

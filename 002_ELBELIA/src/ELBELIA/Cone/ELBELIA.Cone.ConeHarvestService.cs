@@ -28,6 +28,7 @@ public class ConeHarvestService : IHarvestService, IAsyncDisposable
     private ConcurrentDictionary<IScreenChangeMessage, TaskCompletionSource<bool>>? _completions;
     private DataChannel<Func<Task<IScreenChangeMessage>>>? _observationQueue;
     private ConcurrentQueue<PlotPosition>? _queuedPlots;
+    private bool? _previousAutomaticObservationPopupEnabled;
 
     public ConeHarvestService(
         ConeController coneController,
@@ -51,6 +52,7 @@ public class ConeHarvestService : IHarvestService, IAsyncDisposable
         _completions = new ConcurrentDictionary<IScreenChangeMessage, TaskCompletionSource<bool>>();
 
         // Disable the automatic display of the observation.
+        _previousAutomaticObservationPopupEnabled = _combineObservationManager.IsAutomaticObservationPopupEnabled;
         _combineObservationManager.IsAutomaticObservationPopupEnabled = false;
         // Subscribe only after the queues exist, because the handlers use them unchecked.
         _coneDevice.PlotStarted += WhenPlotStarts;
@@ -64,6 +66,12 @@ public class ConeHarvestService : IHarvestService, IAsyncDisposable
         // Unsubscribe first so that no plot event writes into queues that are about to be dropped.
         _coneDevice.PlotStarted -= WhenPlotStarts;
         _coneDevice.PlotCompleted -= WhenPlotCompletes;
+
+        if (_previousAutomaticObservationPopupEnabled is bool previousEnabled)
+        {
+            _combineObservationManager.IsAutomaticObservationPopupEnabled = previousEnabled;
+            _previousAutomaticObservationPopupEnabled = null;
+        }
 
         _queuedPlots = null;
         // Cancelling the pending completions releases any ShowObservation still waiting for a
@@ -93,7 +101,7 @@ public class ConeHarvestService : IHarvestService, IAsyncDisposable
             }
 
             screen.Hidden -= HiddenReceiver;
-            if (_completions.TryGetValue(screen, out var completion))
+            if (_completions is { } completions && completions.TryGetValue(screen, out var completion))
             {
                 completion.TrySetResult(true);
             }
