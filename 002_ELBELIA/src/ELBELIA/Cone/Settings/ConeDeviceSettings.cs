@@ -101,12 +101,11 @@ public class ConeDeviceSettings
 		}
 	}
 	/// <summary>
-	/// Values come from this instance, but actuator settings come from the device's StoredSettings,
-	/// not from this object's Modules.
+	/// Values come from this instance, and actuator settings come from this object's Modules.
 	/// </summary>
 	public async Task LoadToDevice(IConeDevice coneDevice, ILoggerFactory loggerFactory)
 	{
-		var storedConeDeviceSettings = coneDevice.StoredSettings;
+		var storedConeDeviceSettings = this;
 		await coneDevice.ConeStartLeadTimeProperty.SetValueAsync(ConeStartLeadTime).ConfigureAwait(false);
 		await coneDevice.AlleyMarkerStartLeadTimeProperty.SetValueAsync(AlleyMarkerStartLeadTime).ConfigureAwait(false);
 		await coneDevice.AlleyMarkerStopLeadTimeProperty.SetValueAsync(AlleyMarkerStopLeadTime).ConfigureAwait(false);
