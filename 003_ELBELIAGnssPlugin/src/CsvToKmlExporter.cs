@@ -100,11 +100,11 @@ namespace ELBELIA.Gnss.Plugin
                         Name = folderName
                     };
 
-                    // Every folder defines a style with the same id. Placemarks refer to it by a
-                    // relative "#placemarkStyle" URL.
+                    // Every folder defines its own style with an id unique in the document.
+                    // Placemarks refer to their folder's style by a relative URL.
                     placemarkFolder.AddStyle(new Style
                     {
-                        Id = "placemarkStyle",
+                        Id = "placemarkStyle" + createdFolders.Count,
                         Icon = new IconStyle
                         {
                             Icon = new IconStyle.IconLink(new Uri($"http://maps.google.com/mapfiles/kml/paddle/{color}-{placemarkIcon}.png")),
@@ -158,7 +158,7 @@ namespace ELBELIA.Gnss.Plugin
                             datetimeString2);
                     }
 
-                    placemark.StyleUrl = new Uri("#placemarkStyle", UriKind.Relative);
+                    placemark.StyleUrl = new Uri("#" + placemarkFolder.Styles.First().Id, UriKind.Relative);
                     placemark.Address = placemark.Name + " " + pointData.Key;
                     placemark.Geometry = new Point
                     {
@@ -233,10 +233,10 @@ namespace ELBELIA.Gnss.Plugin
                     case "Range":
                         // Both values passed TryParse as doubles. Convert.ToInt32 rounds
                         // fractional values and throws on values outside int range.
-                        range = Convert.ToInt32(line[identifier]);
+                        range = Convert.ToInt32(double.Parse(line[identifier]));
                         continue;
                     case "Row":
-                        row = Convert.ToInt32(line[identifier]);
+                        row = Convert.ToInt32(double.Parse(line[identifier]));
                         continue;
                     case "Description":
                         description = CsvExporter.GetCleanCsvField(line[identifier]);

@@ -81,12 +81,13 @@ public class ExportTests
                 "2,3,first trip,41.75,-111.81,41.74,-111.82",
                 "2,4,no start,41.76,-111.8,,",
                 "5,1,bad latitude,95,-111.8,41.7,-111.7",
+                "7.0,2.0,decimal range,41.77,-111.79,,",
             ]);
             var kml = Path.Combine(directory, "plots.kml");
             new CsvToKmlExporter(csv).Export(kml);
 
             var folders = Placemarks(kml);
-            Assert.Equal(["2, 3 @ -111.81,41.75", "2, 4 @ -111.8,41.76"], folders["trip "]);
+            Assert.Equal(["2, 3 @ -111.81,41.75", "2, 4 @ -111.8,41.76", "7, 2 @ -111.79,41.77"], folders["trip "]);
             Assert.Equal(["2, 3 @ -111.82,41.74", "5, 1 @ -111.7,41.7"], folders["start "]);
             Assert.Equal("first trip", XDocument.Load(kml).Descendants(Kml + "description").First().Value);
         }
