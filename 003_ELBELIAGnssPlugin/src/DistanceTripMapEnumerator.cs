@@ -47,7 +47,7 @@ namespace ELBELIA.Gnss.Plugin {
 
             // Totals are only worth adding when a plot has more than one cycle; with a single
             // cycle the plot row already covers it.
-            if (IncludeDistanceData && DataPosition.CycleCounts?.Cycles > 1) {
+            if (hasNext && IncludeDistanceData && DataPosition.CycleCounts?.Cycles > 1) {
                 //start with the distance intervals of the plot
                 DataPosition = new MapRowDataPosition(DataPosition.Plot, DataPosition.CycleCounts, 0, 0, DistanceTotalCycleRowName);
                 // Interval numbering starts at one for each plot and is raised each time another
