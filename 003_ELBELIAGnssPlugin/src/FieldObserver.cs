@@ -2134,6 +2134,7 @@ namespace ELBELIA.Gnss.Plugin
                             plot, _lastEventPlot, _lastPlotEventEdge, _lastPlotEventType, _lastPlotEventLocation?.DistanceTo(position).Meters);
                     }
 
+                    var suppressedEntry = _suppressedPlotEntryEvent;
                     if (_suppressedPlotExitEvent is not null)
                     {
                         _logger.LogDebug("Fired suppressed plot {0} {1} exit due to exiting threshold region.",
@@ -2141,11 +2142,11 @@ namespace ELBELIA.Gnss.Plugin
                         HandlePlotEventRaw(_suppressedPlotExitEvent.ProjectedPosition, _suppressedPlotExitEvent);
                     }
 
-                    if (_suppressedPlotEntryEvent is not null)
+                    if (suppressedEntry is not null)
                     {
                         _logger.LogDebug("Fired suppressed plot  {0} {1} entry due to exiting threshold region.",
-                            _suppressedPlotEntryEvent.Plot, _suppressedPlotEntryEvent.Edge);
-                        HandlePlotEventRaw(_suppressedPlotEntryEvent.ProjectedPosition, _suppressedPlotEntryEvent);
+                            suppressedEntry.Plot, suppressedEntry.Edge);
+                        HandlePlotEventRaw(suppressedEntry.ProjectedPosition, suppressedEntry);
                     }
                 }
             }
