@@ -37,7 +37,7 @@ namespace ELBELIA.Gnss.Plugin
         public override string GetValueAsString(object? value, Units unit)
         {
             var result = _fixTypeValuesMap
-                .Where((pair) => pair.Value == (FixType)value!)
+                .Where((pair) => value is FixType fixType && pair.Value == fixType)
                 .Select((pair) => pair.Key)
                 .FirstOrDefault();
             return result;
