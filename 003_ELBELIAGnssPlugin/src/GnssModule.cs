@@ -864,6 +864,14 @@ public partial class GnssModule : DeviceModule, IGnssModule
                     if (!string.IsNullOrEmpty(PortName) && BaudRate > 0)
                     {
                         await Reconnect(PortName, BaudRate, ReceiverType);
+
+                        DetatchGnssDevice();
+                        await AttachGnssDevice(_receiverHost.Current);
+
+                        if (GnssDevice is { IsEnabled: false })
+                        {
+                            await GnssDevice.EnableAsync();
+                        }
                     }
 
                     var emulatorControl = await GetEmulatorControl();
@@ -1137,7 +1145,14 @@ public partial class GnssModule : DeviceModule, IGnssModule
                 _reconnecting = true;
             }
 
-            await ReenableSerialDevice();
+            try
+            {
+                await ReenableSerialDevice();
+            }
+            finally
+            {
+                _reconnecting = false;
+            }
         }
     }
 
