@@ -120,7 +120,15 @@ public class GnssNtripManager : IManagedSettingsProvider
                 case "Password":
                     // An empty stored value decrypts to an empty string, which the Password setter
                     // turns into null.
-                    Password = DecryptSetting(setting.Value).ToSecureString();
+                    try
+                    {
+                        Password = DecryptSetting(setting.Value).ToSecureString();
+                    }
+                    catch (Exception ex) when (ex is FormatException or CryptographicException)
+                    {
+                        _logger.LogWarning("Failed to initialize NTRIP password setting: {Exception}.", ex.Message);
+                    }
+
                     break;
                 case "MountPoint":
                     MountPoint = setting.Value;
@@ -176,8 +184,8 @@ public class GnssNtripManager : IManagedSettingsProvider
             return string.Empty;
         }
 
-        // Malformed Base64 or data protected elsewhere throws here, and the exception escapes
-        // LoadSettings.
+        // Malformed Base64 or data protected elsewhere throws here; LoadSettings logs and ignores
+        // it.
         var protectedBytes = Convert.FromBase64String(value);
         var plainBytes = ProtectedData.Unprotect(protectedBytes, SettingsEntropy, DataProtectionScope.LocalMachine);
         return Encoding.Unicode.GetString(plainBytes);
@@ -211,9 +219,9 @@ public class GnssNtripManager : IManagedSettingsProvider
         try
         {
             var addresses = await Dns.GetHostAddressesAsync(CasterAddress);
-            // Only the first resolved address is tried; an empty result makes First throw, which
-            // is reported as a DNS lookup failure.
-            casterIp = addresses.First();
+            // Only the first resolved IPv4 address is tried, as the NTRIP socket is IPv4; none makes
+            // First throw, which is reported as a DNS lookup failure.
+            casterIp = addresses.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
         }
         catch (Exception)
         {
