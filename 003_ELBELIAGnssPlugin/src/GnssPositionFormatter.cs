@@ -36,8 +36,11 @@ public class GnssPositionFormatter : IDevicePropertyValueFormatter
         {
             return null;
         }
-        GnssPosition.TryParse(parts[0], "DD.DDDDDDDDD", out double latitude, CultureInfo.CurrentCulture);
-        GnssPosition.TryParse(parts[1], "DD.DDDDDDDDD", out double longitude, CultureInfo.CurrentCulture);
+        if (!GnssPosition.TryParse(parts[0], "DD.DDDDDDDDD", out double latitude, CultureInfo.CurrentCulture) ||
+            !GnssPosition.TryParse(parts[1], "DD.DDDDDDDDD", out double longitude, CultureInfo.CurrentCulture))
+        {
+            return null;
+        }
         // Text carries only latitude and longitude, so altitude is passed as NaN rather than zero.
         return new GnssPosition(latitude, longitude, double.NaN);
     }
