@@ -620,7 +620,7 @@ namespace ELBELIA.Gnss.Plugin
                             // Holds the flushed plot count seen at the last cycle button press.
                             // Comparing it with the plot number captured above shows whether the
                             // operator flushed this plot during the countdown.
-                            int? plotCountAtClick = GrainGagePlotCount;
+                            int? plotCountAtClick = null;
 
                             void OnClick(object sender, EventArgs args)
                             {
@@ -1075,7 +1075,7 @@ namespace ELBELIA.Gnss.Plugin
         private void OnCycleCompleted(object sender, CollectionEventArgs e)
         {
             CycleButton.SubText = null;
-            _cycleTimer.Stop();
+            _cycleTimer?.Stop();
 
             if (e.FlushCycle)
             {
@@ -1098,6 +1098,10 @@ namespace ELBELIA.Gnss.Plugin
             // Cycle times are averaged over a sliding window of at most TotalIntervalsPerPlot
             // samples. The new time is added to the average before the oldest sample is dropped,
             // so the window briefly holds one extra sample.
+            if (_cycleTimer == null)
+            {
+                return;
+            }
             _previousCycleTimes.Enqueue((int)_cycleTimer.ElapsedMilliseconds);
             var averageCycleMilliseconds = (int)(_previousCycleTimes.Average());
             if (_previousCycleTimes.Count > TotalIntervalsPerPlot)
