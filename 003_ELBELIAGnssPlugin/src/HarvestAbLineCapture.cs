@@ -144,8 +144,11 @@ public partial class HarvestAbLineCapture : IDisposable
         lock (_sampleLock)
             _samples.Clear();
 
+        _cancellationTokenSource?.Cancel();
         _cancellationTokenSource = new CancellationTokenSource();
         _processedSamples = 0;
+        _abLineOrientation = null;
+        _projectedAbLine = null;
 
         _samplingTask = Task.Run(SampleTask);
     }
