@@ -148,7 +148,7 @@ namespace ELBELIA.Gnss.Plugin
 
             private set
             {
-                if (_speed == value)
+                if (InternalSpeed == value)
                     return;
 
                 InternalSpeed = value;
@@ -255,7 +255,9 @@ namespace ELBELIA.Gnss.Plugin
 
         public void Dispose()
         {
-            // Nothing to dispose
+            // Stop the ticks and drop the navigator event subscriptions
+            _timer.Stop();
+            Navigator = null;
         }
 
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
@@ -314,7 +316,7 @@ namespace ELBELIA.Gnss.Plugin
             State = NmeaEmulatorState.Running;
             // Ticks keep advancing the stamp while paused, so resuming realigns it with the
             // current time.
-            _lastDataStamp = DateTime.Now;
+            _lastDataStamp = DateTime.UtcNow;
         }
 
         private double ApplyHeadingVariation(double heading)
@@ -400,7 +402,7 @@ namespace ELBELIA.Gnss.Plugin
             // Each tick advances the stamp by exactly one nominal period instead of reading the
             // clock, so sentence times stay evenly spaced. Only the first tick, when no stamp
             // exists yet, takes the current time.
-            _lastDataStamp = _lastDataStamp?.AddMilliseconds(dataElapsedTime) ?? DateTime.Now;
+            _lastDataStamp = _lastDataStamp?.AddMilliseconds(dataElapsedTime) ?? DateTime.UtcNow;
             IEnumerable<string> sentences;
             // Sentences go out on every tick, also when paused or without a navigator. Only
             // position, speed and heading stay unchanged then.

@@ -487,9 +487,8 @@ namespace GARRINIX.Devices
             // ReSharper disable once UnusedMember.Local
             private set
             {
-                // This check compares the local field even when a navigator holds the speed, so
-                // writing a value equal to that field is ignored.
-                if (_speed == value) return;
+                // InternalSpeed reads the navigator's speed when the navigator holds it.
+                if (InternalSpeed == value) return;
                 InternalSpeed = value;
             }
         }
