@@ -853,6 +853,7 @@ public class NovatelOem6SerialDevice : DeviceModule, IGnssDataProvider, ISerialD
         if (!unlogAllResult.CompletedSuccessfully || unlogAllResult.Exception != null)
         {
             Logger.LogError("Failed to receive response from unlogall command. {0}", unlogAllResult.Exception);
+            _configuring = false;
             throw new DeviceEnableException($"Failed to receive response from novatel receiver after sending command on port { PortName} baud { BaudRate}");
         }
 
