@@ -55,6 +55,7 @@ public class PlotEventPositionTracker : PlotPositionTracker
                 //Position data already exists (2+ plots away from already recorded data)
                 _startPosition = _nextPlotStartPosition;
                 _nextPlotStartPosition = null;
+                _plotDataRetrieved = false;
             }
             else
             {
@@ -94,7 +95,11 @@ public class PlotEventPositionTracker : PlotPositionTracker
     {
         //Average of all positions through plot
         //Throttling inherent as AVGXYZ based on distance
-        var list = new List<GnssPosition>(_plotBuffer);
+        List<GnssPosition> list;
+        lock (_plotBuffer)
+        {
+            list = new List<GnssPosition>(_plotBuffer);
+        }
 
         if (list.Count > 0)
         {
