@@ -98,7 +98,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         (PlotDimension originalPlotDimension, FieldABLine originalABLine, Point2D pointA, Point2D pointB) = await GetSelectedMapData(selectedMap)
           .ConfigureAwait(false);
         // The current map is opened as a second access so step 4 can write to it; it is disposed
-        // in the finally below, including after step 4 loads.
+        // in the finally below unless step 4 has loaded with it.
         IMapStorageAccess newMap = await _mapProjectManager.OpenMapProject(_mapProjectIdentifier, SubMapIdentifier.None).ConfigureAwait(false);
 
         try
@@ -135,6 +135,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             Parent.GnssDevice.Manager.SetCurrentPlotDimensions(originalPlotDimension);
             await Parent.LoadStep(new ABLineStep4(this, Parent, _applicationSettingsManager, newMap, _viewFactory, _viewModelLocator,
               _loggerFactory, false)).ConfigureAwait(false);
+            newMap = null;
           }
         }
         finally
