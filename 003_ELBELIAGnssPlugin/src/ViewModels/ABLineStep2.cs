@@ -219,7 +219,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             // position handler only appends samples while it is true. It also disables the capture
             // command through CanCapturePoint, so a second capture cannot start during an average.
             Averaging = true;
-            _positionsToAverage.Clear();
+            lock (_positionsToAverage) { _positionsToAverage.Clear(); }
             var progressMessage = await ProgressMessagePost.Send(Resources.Averaging_position, () =>
             {
                 Averaging = false;
@@ -234,18 +234,19 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 await Task.Delay(20, progressMessage.CancellationToken);
                 progressMessage.CancellationToken.ThrowIfCancellationRequested();
                 // The loop gives up after 90 seconds without enough samples, for example when the
-                // receiver stops reporting. Averaging is not reset on this path, so the progress
-                // message callback is what clears it.
+                // receiver stops reporting. Averaging is reset on this path before returning.
                 if ((DateTime.Now - startTime).TotalSeconds > 90)
                 {
                     UserNotificationPost.SendError(Resources.TimeOutAveraging, Resources.AveragingFailed, []);
+                    Averaging = false;
                     return;
                 }
             }
 
             // Samples can keep arriving after the count is reached, so the list may hold more than
             // PointsToAverage entries when the average is taken.
-            AveragedPosition = GnssPosition.Average(_positionsToAverage, true);
+            lock (_positionsToAverage) { AveragedPosition = GnssPosition.Average(_positionsToAverage, true); }
+            Averaging = false;
         }
 
         /// <summary>
@@ -304,8 +305,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             }
 
             // Positions are only collected while a capture is in progress. A null e.Position is
-            // still added here, because CurrentPosition is assigned unconditionally above.
-            if (Averaging) { _positionsToAverage.Add(CurrentPosition); } // Advance the average position if positions are being recorded.
+            // not added here, even though CurrentPosition is assigned unconditionally above.
+            if (Averaging && e.Position is not null) { lock (_positionsToAverage) { _positionsToAverage.Add(CurrentPosition); } } // Advance the average position if positions are being recorded.
             // Re-evaluating the commands here keeps CapturePoint's enabled state in step with
             // whether a current position exists.
             InvalidateCommands();
