@@ -464,17 +464,30 @@ public partial class ABLineStep3 : ABLineWizardStep, IAccuracySpeedDetail
                         }
 
                         // Averages only the fixes collected while _averaging was set.
-                        AveragedPosition = GnssPosition.Average(_positionsToAverage, true);
+                        List<GnssPosition> positions;
+                        lock (_positionsToAverage)
+                        {
+                            positions = new List<GnssPosition>(_positionsToAverage);
+                        }
+
+                        AveragedPosition = GnssPosition.Average(positions, true);
                     });
-                    _averaging = false;
-                    // Emptied so the next averaged capture starts with no fixes left over from
-                    // this one.
-                    _positionsToAverage.Clear();
-                    InvalidateCommands();
                 }
                 catch (Exception exc)
                 {
                     ex = exc;
+                }
+                finally
+                {
+                    // Emptied so the next averaged capture starts with no fixes left over from
+                    // this one.
+                    lock (_positionsToAverage)
+                    {
+                        _averaging = false;
+                        _positionsToAverage.Clear();
+                    }
+
+                    InvalidateCommands();
                 }
 
                 if (msg != null)
@@ -570,11 +583,14 @@ public partial class ABLineStep3 : ABLineWizardStep, IAccuracySpeedDetail
         DistanceUnits = GeoDistanceValueFormatter.GetUnit(distance, DevicePropertyFormatter.DisplayUnits).ToShortString();
         CurrentPosition = e.Position;
         this.UpdateSpeedAccuracyDetail(GnssDevice.GnssModule);
-        if (_averaging)
+        lock (_positionsToAverage)
         {
             // Fixes are collected only during an averaged capture. A single-fix capture uses
             // CurrentPosition directly.
-            _positionsToAverage.Add(CurrentPosition);
+            if (_averaging)
+            {
+                _positionsToAverage.Add(CurrentPosition);
+            }
         }
 
         InvalidateCommands();
