@@ -181,8 +181,8 @@ public partial class ABLineStep4 : ABLineWizardStep
         }
 
         // Parent receives only the receiver-offset points, without the plot offset.
-        // ApplyFieldAdjustment starts again from these same points, so the plot offset is not
-        // stacked twice.
+        // ApplyFieldAdjustment starts from APoint and BPoint, and the rebuilt step skips offsets,
+        // so the plot offset is not stacked twice.
         Parent.APoint = _originAPointWithAttachmentOffset;
         Parent.BPoint = _originBPointWithAttachmentOffset;
 
@@ -812,9 +812,9 @@ public partial class ABLineStep4 : ABLineWizardStep
         // left-to-right bearing by the horizontal offset, with both converted to meters from the
         // length offset's display unit. For example, 2 m vertical and -0.5 m horizontal moves each
         // point 2 m up the field and 0.5 m toward its left side.
-        Parent.APoint = GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(_originAPointWithAttachmentOffset, ABLines[0].BottomToTopBearing, verticalOffset.ConvertTo(Unit.Meter).ToDouble()), ABLines[0].LeftToRightBearing,
+        Parent.APoint = GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(APoint, ABLines[0].BottomToTopBearing, verticalOffset.ConvertTo(Unit.Meter).ToDouble()), ABLines[0].LeftToRightBearing,
             horizontalOffset.ConvertTo(Unit.Meter).ToDouble());
-        Parent.BPoint = GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(_originBPointWithAttachmentOffset, ABLines[0].BottomToTopBearing, verticalOffset.ConvertTo(Unit.Meter).ToDouble()), ABLines[0].LeftToRightBearing,
+        Parent.BPoint = GeoMath.GetDestinationCoordinate(GeoMath.GetDestinationCoordinate(BPoint, ABLines[0].BottomToTopBearing, verticalOffset.ConvertTo(Unit.Meter).ToDouble()), ABLines[0].LeftToRightBearing,
             horizontalOffset.ConvertTo(Unit.Meter).ToDouble());
         (Parent.ACorner, Parent.BCorner) = ABLines[0].Orientation switch
         {
@@ -1207,7 +1207,7 @@ public partial class ABLineStep4 : ABLineWizardStep
         (position1, position2) = ApplyPlotOffset(orientation, position1, position2, heading, Parent.PlotDimensions, _mapStorageAccess.MapContext!.MapSize);
 
         FieldABLine root = new FieldABLine(position1, position2, orientation, _mapStorageAccess.MapContext!.MapSize.RangesDeep, _mapStorageAccess.MapContext!.MapSize.RowsWide);
-        FieldCreator bLine = new FieldCreator(_mapStorageAccess.MapContext!.MapSize, Parent.PlotDimensions, ABLineStep1!.Parent.GnssDevice.GetStackedPlotInfo(), [root]);
+        FieldCreator bLine = new FieldCreator(_mapStorageAccess.MapContext!.MapSize, Parent.PlotDimensions, Parent.GnssDevice.GetStackedPlotInfo(), [root]);
 
         // The sideways shift is the cross-track distance of the new bottom-left corner from the
         // current field's left edge.
@@ -1264,6 +1264,7 @@ public partial class ABLineStep4 : ABLineWizardStep
             // This isn't just stepping back one step in the app.
             await Notification.UserNotification.ShowWarning(Resources.The_AB_line_has_not_been_saved___Are_you_sure_you_want_to_re_capture_this_AB_line_, Resources.Redo_AB_Line,
                 Notification.NotificationAction.ForAction(Next, Product.Resource.Yes), Notification.NotificationAction.NoOp(Product.Resource.No)).ConfigureAwait(false);
+            return;
         }
 
         await Next().ConfigureAwait(false);
