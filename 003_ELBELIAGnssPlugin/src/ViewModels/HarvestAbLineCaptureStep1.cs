@@ -285,25 +285,42 @@ namespace ELBELIA.Gnss.Plugin.ViewModels {
 
                     // Polls every 20 ms until enough fixes have arrived, giving up after 90
                     // seconds with an error and leaving AveragedPosition unchanged.
-                    await Task.Run(() => {
-                        var started = DateTime.Now;
-                        while (_positionsToAverage.Count < PointsToAverage) {
-                            Thread.Sleep(20);
-                            if ((DateTime.Now - started).TotalSeconds > 90) {
-                                UserNotification.SendError(Resources.TimeOutAveraging, Resources.AveragingFailed);
-                                return;
+                    var captured = false;
+                    try {
+                        await Task.Run(() => {
+                            var started = DateTime.Now;
+                            while (CountPositionsToAverage() < PointsToAverage) {
+                                Thread.Sleep(20);
+                                if ((DateTime.Now - started).TotalSeconds > 90) {
+                                    UserNotification.SendError(Resources.TimeOutAveraging, Resources.AveragingFailed);
+                                    return;
+                                }
                             }
-                        }
 
-                        AveragedPosition = GnssPosition.Average(_positionsToAverage);
-                    });
-                    // Runs whether the wait succeeded or timed out, so the overlay is always
-                    // hidden and capture becomes possible again.
-                    _averageMsg.RequestHide();
-                    _averaging = false;
-                    _positionsToAverage.Clear();
-                    // Asks WPF to requery CanExecute now that _averaging is false.
-                    CommandManager.InvalidateRequerySuggested();
+                            lock (_positionsToAverage) {
+                                AveragedPosition = GnssPosition.Average(_positionsToAverage);
+                            }
+                            captured = true;
+                        });
+                    }
+                    finally {
+                        // Runs whether the wait succeeded or timed out, so the overlay is always
+                        // hidden and capture becomes possible again.
+                        _averageMsg.RequestHide();
+                        lock (_positionsToAverage) {
+                            _averaging = false;
+                            _positionsToAverage.Clear();
+                        }
+                        // Asks WPF to requery CanExecute now that _averaging is false.
+                        CommandManager.InvalidateRequerySuggested();
+                    }
+
+                    if (captured) {
+                        _parent.APoint = AveragedPosition;
+                        _parent.APlot = navigator.CurrentCollectorPiece.Collectors.First();
+                        _parent.BeginSampling();
+                        HasAPoint = true;
+                    }
                 }
                 else {
                     // With a single fix the parent gets the A point and plot and starts sampling
@@ -348,8 +365,10 @@ namespace ELBELIA.Gnss.Plugin.ViewModels {
             AccuracySpeedDetailExtensions.UpdateSpeedAccuracyDetail(this, GnssDevice.GnssModule);
 
             // Collects fixes only during an averaging run started by CapturePoint.
-            if (_averaging)
-                _positionsToAverage.Add(CurrentPosition);
+            lock (_positionsToAverage) {
+                if (_averaging && e.Position != null)
+                    _positionsToAverage.Add(CurrentPosition);
+            }
 
             Application.Current.BeginInvokeOnUI(() =>  {
                 _capturePointCommand?.RaiseCanExecuteChanged();
@@ -360,5 +379,12 @@ namespace ELBELIA.Gnss.Plugin.ViewModels {
         }
 
         private void WhenTimerTicks(object state) { RaisePropertyChanged("TimeAgoCapture"); }
+
+        private int CountPositionsToAverage()
+        {
+            lock (_positionsToAverage) {
+                return _positionsToAverage.Count;
+            }
+        }
     }
 }
