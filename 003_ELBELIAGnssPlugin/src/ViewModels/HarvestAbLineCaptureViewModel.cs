@@ -250,7 +250,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         {
             // Math.Sin takes radians, and the value passed in comes from squared degree
             // differences.
-            return Math.Sin(bearingStandardDeviation) * (fieldDepth.Meters);
+            return Math.Sin(bearingStandardDeviation.ToRadians()) * (fieldDepth.Meters);
         }
 
         private void ComputeSampleStasitics(List<GnssPosition> samples, GnssPosition aPoint, out double averageBearing, out double bearingStandardDeviation)
@@ -287,11 +287,11 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 .ToArray();
 
             //Standard deviations
-            var standardDeviation = Math.Sqrt(filteredDeviations.Sum(n => n.Item2));
+            var standardDeviation = Math.Sqrt(filteredDeviations.Average(n => n.Item2));
 
-            // Plain arithmetic mean of the kept bearings, so it is not wrap-aware like
-            // ComputeAverageBearing. SampleTask later overwrites it with the line's own bearing.
-            averageBearing = filteredSamples.Sum() / filteredSamples.Length;
+            // Wrap-aware mean of the kept bearings, kept in [0, 360). SampleTask later overwrites
+            // it with the line's own bearing.
+            averageBearing = ModNoNegative(ComputeAverageBearing(filteredSamples), 360);
             bearingStandardDeviation = standardDeviation;
         }
 
@@ -423,6 +423,11 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 ABLineStep4 = new ABLineStep4(null, fieldABLineWizardViewModel, true, true);
 
                 ProjectedAbLine = ABLineStep4.ABLines.FirstOrDefault();
+
+                if (ProjectedAbLine is null)
+                {
+                    continue;
+                }
 
                 // Later turn detection uses the line's own bearing instead of the sample average.
                 _averageBearing = ProjectedAbLine?.ABLineBearing ?? 0;
