@@ -54,6 +54,15 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 						if (_watchDog?.IsCompleted == false)
 						{
 							Logger.LogWarning("Watchdog already exists for {Caption}", Caption);
+							// Start a fresh watchdog once the finishing one has completed.
+							_watchDog.ContinueWith(_ =>
+							{
+								if (_watchDogEnabled && _watchDog?.IsCompleted != false)
+								{
+									_cancellationToken = new CancellationTokenSource();
+									_watchDog = StartWatchDog();
+								}
+							}, TaskScheduler.Default);
 							return;
 						}
 
