@@ -444,8 +444,10 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                     if(StorageMapInfo == null)
                     {
                         ErrorLogger.WarnFormatted("Failed to find map storage for map: {0}", MapInfo.Name);
-                        // Returning here skips resetting IsLoading, so the item stays in the
-                        // loading state and further OnSelected calls return early.
+                        // The storage is released and the loading state cleared before returning,
+                        // so a later selection can retry.
+                        mapStorage.Dispose();
+                        IsLoading = false;
                         return;
                     }
 
@@ -540,8 +542,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                     }
 
                     RaisePropertyChanged(() => StorageMapInfo);
-                    // Storage is disposed only on the success path; if an exception reaches the
-                    // outer catch, the storage is not disposed and IsLoading is not reset.
+                    // Storage is disposed here on the success path; if an exception reaches the
+                    // outer catch, the storage is disposed and IsLoading is reset there.
                     mapStorage.Dispose();
 
                     IsLoaded = true;
@@ -552,6 +554,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                         "An error occurred while retrieving info from the {0} map.",
                         MapInfo.Name);
                     ErrorLogger.Error(exception.Message, exception);
+                    mapStorage.Dispose();
+                    IsLoading = false;
                     return;
                 }
             }
