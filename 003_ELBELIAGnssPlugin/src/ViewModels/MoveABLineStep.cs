@@ -78,9 +78,9 @@ public partial class MoveABLineStep : ABLineStep2
 
         protected override bool CanGoNext()
         {
-            // Next is only enabled once a position has been averaged and averaging is still
-            // active, so the new line never starts from an empty point.
-            return AveragedPosition != null && Averaging;
+            // Next is only enabled once a position has been averaged and averaging has
+            // stopped, so the new line never starts from an empty point.
+            return AveragedPosition != null && !Averaging;
         }
 
         protected override Task Next()
