@@ -52,7 +52,7 @@ public class SprayerSetupMessage : ScreenChangeMessage<SprayerSetupViewModel>, I
             query.Add(kvp.Key, System.Net.WebUtility.UrlDecode(kvp.Value));
         }
 
-        _query = query;
+        _query = ViewModel is null ? query : null;
 
         HandleQueryParameters(query);
     }

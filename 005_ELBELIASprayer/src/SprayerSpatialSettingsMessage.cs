@@ -56,7 +56,7 @@ public class SprayerSpatialSettingsMessage : ScreenChangeMessage<SprayerSpatialS
             query.Add(item.Key, WebUtility.UrlDecode(item.Value));
         }
 
-        _query = query;
+        _query = ViewModel is null ? query : null;
         HandleQueryParameters(query);
     }
 

@@ -47,7 +47,7 @@ public class TreatmentLegendMessage : ScreenChangeMessage<TreatmentLegendViewMod
             query.Add(kvp.Key, System.Net.WebUtility.UrlDecode(kvp.Value));
         }
 
-        _query = query;
+        _query = ViewModel is null ? query : null;
 
         HandleQueryParameters(query);
     }

@@ -36,7 +36,7 @@ public class FieldABLineWizardMessage : DorneBex.Mvvm.ScreenChangeMessage<FieldA
         // Each value is URL-decoded once; a key given twice keeps both values.
         foreach (var pair in parameters) query.Add(pair.Key, WebUtility.UrlDecode(pair.Value));
 
-        _query = query;
+        _query = ViewModel is null ? query : null;
         // If no view model exists yet, this forwards nothing, and OnAppearing replays the stored
         // query instead.
         HandleQueryParameters(query);

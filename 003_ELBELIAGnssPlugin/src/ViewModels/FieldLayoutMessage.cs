@@ -41,7 +41,7 @@ public sealed class FieldLayoutMessage : ScreenChangeMessage<FieldLayoutViewMode
 
         // The query is kept for OnAppearing because the view model may not exist yet;
         // HandleQueryParameters forwards it only when ViewModel is set.
-        _query = collection;
+        _query = ViewModel is null ? collection : null;
         HandleQueryParameters(collection);
     }
 

@@ -52,7 +52,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 
       // Kept because the view model may not exist yet; OnAppearing hands the same values over
       // again once it does.
-      _query = collection;
+      _query = ViewModel is null ? collection : null;
       HandleQueryParameters(collection);
     }
 

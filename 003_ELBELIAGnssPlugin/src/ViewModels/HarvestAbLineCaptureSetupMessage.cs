@@ -43,7 +43,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
       foreach (var kvp in parameters)
         collection.Add(kvp.Key, WebUtility.UrlDecode(kvp.Value));
 
-      _query = collection;
+      _query = ViewModel is null ? collection : null;
       HandleQueryParameters(collection);
     }
 

@@ -43,7 +43,7 @@ public sealed class NmeaConsoleMessage : ScreenChangeMessage<NmeaConsoleViewMode
 
         // The parameters are kept because the view model may not exist yet; they are replayed in
         // OnAppearing.
-        _query = nameValueCollection;
+        _query = ViewModel is null ? nameValueCollection : null;
 
         HandleQueryParameters(nameValueCollection);
     }

@@ -45,10 +45,10 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 query.Add(key, WebUtility.UrlDecode(value));
             }
 
-            _query = query;
+            _query = this.ViewModel is null ? query : null;
 
-            // The view model may not exist yet, so the base handler runs now and the stored copy
-            // is replayed in OnAppearing.
+            // The view model may not exist yet, so the base handler runs now and, in that case, the
+            // stored copy is replayed in OnAppearing.
             this.HandleQueryParameters(query);
         }
 

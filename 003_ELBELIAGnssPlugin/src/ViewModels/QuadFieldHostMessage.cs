@@ -45,9 +45,9 @@ public sealed class QuadFieldHostMessage : ScreenChangeMessage<QuadFieldHostView
             nameValueCollection.Add(key, WebUtility.UrlDecode(s));
         }
 
-        _query = nameValueCollection;
-        // Applied now and again on appearing, because the view model may not exist yet when the
-        // attributes arrive.
+        _query = ViewModel is null ? nameValueCollection : null;
+        // Applied now, and again on appearing only when the view model did not exist yet when the
+        // attributes arrived.
         HandleQueryParameters(nameValueCollection);
     }
 

@@ -43,9 +43,9 @@ public sealed class QuadFieldMessage : ScreenChangeMessage<QuadFieldViewModel>, 
             nameValueCollection.Add(key, WebUtility.UrlDecode(s));
         }
 
-        _query = nameValueCollection;
-        // Applied now and again on appearing, because the view model may be missing when the
-        // attributes arrive.
+        _query = ViewModel is null ? nameValueCollection : null;
+        // Applied now, and again on appearing only when the view model was missing when the
+        // attributes arrived.
         HandleQueryParameters(nameValueCollection);
     }
 

@@ -45,7 +45,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             NameValueCollection nvc = new NameValueCollection();
             foreach (KeyValuePair<string, string> parameter in parameters)
                 nvc.Add(parameter.Key, WebUtility.UrlDecode(parameter.Value));
-            _query = nvc;
+            _query = ViewModel is null ? nvc : null;
             HandleQueryParameters(nvc);
         }
 

@@ -31,7 +31,7 @@ public sealed class SprayModeSetupMessage : ScreenChangeMessage<SprayModeSetupVi
         {
             nv.Add(kv.Key, System.Net.WebUtility.UrlDecode(kv.Value));
         }
-        _query = nv;
+        _query = ViewModel is null ? nv : null;
         HandleQueryParameters(nv);
     }
 
