@@ -158,6 +158,15 @@ public partial class QuadFieldHostViewModel : ScreenViewModel<QuadFieldHostMessa
         }
         else
         {
+            var viewModel = _harvestAPointCaptureView.ViewModel;
+            if (viewModel != null)
+            {
+                viewModel.APointCaptured -= OnAPointCaptured;
+                viewModel.APointAccepted -= OnAPointAccepted;
+                viewModel.APointCaptured += OnAPointCaptured;
+                viewModel.APointAccepted += OnAPointAccepted;
+            }
+
             await _dispatcher.InvokeAsync<IView>(() => InnerContent = _harvestAPointCaptureView);
         }
     }
