@@ -248,9 +248,16 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 FieldObserver.Trip -= WhenGpsTrips;
                 FieldObserver.FieldEntered -= WhenFieldEntered;
                 FieldObserver.FieldExited -= WhenFieldExited;
+                FieldObserver.LastTripPointChanged -= WhenLastTripChanges;
+                FieldObserver.TripTrackingChanged -= OnTripTrackingChanged;
 
-                _navigator.CurrentCollectorPieceChanged -= OnNavigatorCurrentCollectorPieceChanged;
+                if (_gnssAttachment is IGnssAttachment polAttachment)
+                {
+                    polAttachment.AttachedParent.CollectionEnabledChanged -= OnCollectionEnableChanged;
+                }
             }
+
+            _navigator.CurrentCollectorPieceChanged -= OnNavigatorCurrentCollectorPieceChanged;
         }
 
         private void InvalidateAdjustedFieldGeometry()
@@ -261,8 +268,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             {
                 if (_adjustedfield == null)
                 {
-                    // The first creation uses the first region's TripBounds, but later updates
-                    // assign that region's Bounds. First() throws if there are no regions, and the
+                    // The first creation and later updates both use the first region's TripBounds.
+                    // First() throws if there are no regions, and the
                     // caller catches nothing here.
                     _adjustedfield = FieldCreator.Regions.First().TripBounds.ToScreenGeometry();
                     _adjustedfield.Fill = Brushes.AliceBlue;
@@ -276,7 +283,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 }
                 else
                 {
-                    _adjustedfield.Geometry = FieldCreator.Regions.First().Bounds;
+                    _adjustedfield.Geometry = FieldCreator.Regions.First().TripBounds;
                 }
 
                 _adjustedfield.Opacity = 0.8;
@@ -464,9 +471,10 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                                 StrokeThickness = 2,
                                 ZIndex = 10
                             };
-                            // Unlike the other geometries, this one is added on the calling thread
-                            // rather than through the dispatcher.
-                            OnScreenGeometries.Add(_navigationWaypoint);
+                            // Like the other geometries, this one is added through the dispatcher
+                            // rather than on the calling thread.
+                            var waypoint = _navigationWaypoint;
+                            _ = _dispatcher.BeginInvoke(() => OnScreenGeometries.Add(waypoint));
                         }
                         else
                         {
