@@ -105,11 +105,18 @@ public partial class SkyPlotViewModel : LocationItemViewModel
     [RelayCommand]
     private void OnLoad()
     {
+        UpdateReceiver(Receiver);
     }
 
     [RelayCommand]
     private void OnUnload()
     {
+        if (_receiver != null)
+        {
+            _receiver.GnssSatelliteInfoReceived -= WhenSatelliteInfoReceived;
+            _receiver.NmeaReceived -= OnNmeaReceived;
+            _receiver = null;
+        }
     }
 
     private void UpdateReceiver(IGnssReceiver? current)
