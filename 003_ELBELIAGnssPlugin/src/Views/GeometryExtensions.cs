@@ -30,12 +30,12 @@ public static class GeometryExtensions
     private static PathFigure PointsToPath(IList<Point2D> ring)
     {
         var figure = new PathFigure();
+        if (ring.Count > 0) figure.StartPoint = new Point(ring[0].X, ring[0].Y);
 
         foreach (var point in ring)
         {
-            // The segment is not stroked. No start point is set and the figure is not closed, so
-            // it begins at (0,0) and the first segment connects from there.
-            var seg = new LineSegment(new Point(point.X, point.Y), false);
+            // The segment is stroked. The figure starts at the first point and is not closed.
+            var seg = new LineSegment(new Point(point.X, point.Y), true);
 
             figure.Segments.Add(seg);
         }
