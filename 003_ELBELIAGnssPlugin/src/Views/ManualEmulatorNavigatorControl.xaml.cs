@@ -12,5 +12,6 @@ public partial class ManualEmulatorNavigatorControl : UserControl
     /// </summary>
     public ManualEmulatorNavigatorControl()
     {
+        InitializeComponent();
     }
 }
