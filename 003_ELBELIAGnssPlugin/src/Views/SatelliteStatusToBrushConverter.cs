@@ -59,7 +59,7 @@ public class SatelliteStatusToBrushConverter : IValueConverter
                     switch (type)
                     {
                         case ConvertType.StrokeThickness:
-                            return 1;
+                            return 1.0;
                         case ConvertType.Stroke:
                             return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1B5E20"));
                         case ConvertType.Text:
@@ -71,7 +71,7 @@ public class SatelliteStatusToBrushConverter : IValueConverter
                     switch (type)
                     {
                         case ConvertType.StrokeThickness:
-                            return 1;
+                            return 1.0;
                         case ConvertType.Stroke:
                             return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF6F00"));
                         case ConvertType.Text:
@@ -85,7 +85,7 @@ public class SatelliteStatusToBrushConverter : IValueConverter
                     switch (type)
                     {
                         case ConvertType.StrokeThickness:
-                            return signal <= 1 ? 1 : 2;
+                            return signal <= 1 ? 1.0 : 2.0;
                         case ConvertType.Foreground:
                             return Brushes.Transparent;
                         case ConvertType.Text:
@@ -99,7 +99,7 @@ public class SatelliteStatusToBrushConverter : IValueConverter
                     switch (type)
                     {
                         case ConvertType.StrokeThickness:
-                            return 1;
+                            return 1.0;
                         case ConvertType.Stroke:
                             return signal <= 0 ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#AF01579B")) : 
                                                  new SolidColorBrush((Color)ColorConverter.ConvertFromString("#01579B"));
