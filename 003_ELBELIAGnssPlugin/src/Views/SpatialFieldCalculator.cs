@@ -260,7 +260,7 @@ namespace ELBELIA.Gnss.Plugin.Views
          }
          set
          {
-            double current = _zoomValue;
+            double current = ZoomValue;
             if (value <1)
             {
                value = 1;
@@ -269,11 +269,10 @@ namespace ELBELIA.Gnss.Plugin.Views
 
             if (Math.Abs(current - _zoomValue) > double.Epsilon)
             {
-               // The pan is scaled by the change in zoom plus 1, not by the ratio of the zooms.
-               // For example, going from 2 to 3 multiplies the pan by 2. Zoom instead scales about
+               // The pan is scaled by the ratio of the new zoom to the old one.
+               // For example, going from 2 to 3 multiplies the pan by 1.5. Zoom instead scales about
                // a point using the ratio.
-               double zoomIncrement = _zoomValue - current;
-               double panValue = zoomIncrement + 1;
+               double panValue = _zoomValue / current;
                XPan *= panValue;
                YPan *= panValue;
             }
