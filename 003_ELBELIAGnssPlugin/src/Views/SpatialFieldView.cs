@@ -519,7 +519,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 			}
 
 			double? zoom = null;
-			if (e.Manipulators.Count() > 1)
+			if (e.Manipulators.Count() > 1 && _fieldRectangles?.Count > 0)
 			{
 				// Pinch positions are taken relative to the first field rectangle, so the zoom
 				// centre is in that shape's space; this needs at least one field rectangle.
