@@ -72,7 +72,15 @@ public class TextBoxControl : RichTextBox, ITextBox, IView
         }
 
         var converter = new BrushConverter();
-        var brush = converter.ConvertFromString(color);
+        object brush;
+        try
+        {
+            brush = converter.ConvertFromString(color);
+        }
+        catch (FormatException)
+        {
+            brush = null;
+        }
         if (brush is null)
         {
             AppendText(text);
