@@ -165,7 +165,7 @@ namespace ELBELIA.Gnss.Plugin.Views
       {
         // Raising zoom to max event.
         var args = new ZoomChangedEventArgs { ZoomingIn = true, FromExtent = AtExtent, PreviousZoom = CurrentZoom };
-        YAxisZoom = XAxisZoom = CurrentZoom = MaximumZoom;
+        YAxisZoom = XAxisZoom = _currentZoom = MaximumZoom;
         AtExtent = false;
 
         if(ZoomChanged!=null)
