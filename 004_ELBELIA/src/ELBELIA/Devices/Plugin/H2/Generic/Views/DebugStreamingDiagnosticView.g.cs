@@ -32,7 +32,9 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Views {
         /// </summary>
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e) {
             var textBox = (TextBox)sender;
-            textBox.Focus();
+            if (textBox.IsKeyboardFocusWithin) {
+                textBox.Focus();
+            }
             textBox.CaretIndex = textBox.Text.Length;
             textBox.ScrollToEnd();
         }
