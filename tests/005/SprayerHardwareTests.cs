@@ -49,6 +49,14 @@ public sealed class SprayerHardwareTests
         Assert.Equal(500, last.OpenTransitionTimeProperty.Value);
     }
 
+    /// <summary>Applying a function renames only the generated output names; a name the user gave is kept.</summary>
+    [Fact]
+    public void Generated_output_names_are_told_from_the_users_own()
+    {
+        Assert.All(["Air", "Air (3)", "Wash (11)", "Boom 12"], name => Assert.True(SprayerActuator.IsDefaultName(name), name));
+        Assert.All(["Boom 3 left", "Hot air 2"], name => Assert.False(SprayerActuator.IsDefaultName(name), name));
+    }
+
     /// <summary>
     /// S4: with the sensors on, the pressure comes from the emulated 577.54 Hz, and a boom's application rate from the
     /// flow the emulator reports while the boom is on (none while it is off), which the monitors judge.

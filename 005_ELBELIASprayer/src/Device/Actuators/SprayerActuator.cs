@@ -16,7 +16,7 @@ public sealed class SprayerActuator : VCGActuatorCommandsWrapper<SprayerActuator
     /// Matches the generated names (Air or Wash with an optional number, Boom with a required
     /// number) so that ApplyFunction renames only outputs the user has not renamed.
     /// </summary>
-    private static readonly Regex DefaultNameRegex = new($"{Properties.Resources.Air}(\\s*?\\d+)?|{Properties.Resources.Wash}(\\s*?\\d+)?|{Properties.Resources.Boom}\\s*?\\d+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex DefaultNameRegex = new($"^(?:{Properties.Resources.Air}(\\s*?\\(?\\d+\\)?)?|{Properties.Resources.Wash}(\\s*?\\(?\\d+\\)?)?|{Properties.Resources.Boom}\\s*?\\d+)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private int _disposed;
     private SprayerActuatorFunction? _lastActuatorFunction;
