@@ -104,7 +104,7 @@ namespace ELBELIA.Sprayer.Device
 
       // The device is disabled when the processor or the port is down. Otherwise the error is only
       // raised as a warning.
-      if (!CommandProcessor.IsEnabled || !CommandProcessor.CanPort.CheckConnection())
+      if (CommandProcessor?.IsEnabled != true || !CommandProcessor.CanPort.CheckConnection())
       {
         _logger.Debug("Command processor disabled after CAN error received");
         // The device is disabled even if releasing the processor throws.
