@@ -74,7 +74,7 @@ namespace ELBELIA.Sprayer.Device.Emulator
                 {
                     if (args.CanData is FakeCanData)
                     {
-                        taskCompletionSource.SetResult(null);
+                        taskCompletionSource.TrySetResult(null);
                         args.Handled = true;
                     }
                 }
