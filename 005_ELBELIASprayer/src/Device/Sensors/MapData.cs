@@ -15,8 +15,8 @@ internal record FakeMapData : MapData
     {
         if (disposing)
         {
-            // SetResult throws if cancellation already completed the source.
-            _taskCompletionSource.SetResult();
+            // TrySetResult does nothing if cancellation already completed the source.
+            _taskCompletionSource.TrySetResult();
         }
 
         base.Dispose(disposing);
