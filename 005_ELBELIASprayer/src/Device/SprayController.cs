@@ -1413,6 +1413,8 @@ public partial class SprayController : DeviceModule, ISprayController
                 // An abort that arrives after the cycle has finished changes nothing beyond the
                 // dismissed prompt.
                 if (!SprayerDevice.IsCycling && !SprayerDevice.IsPlotInProgress) {
+                    _aborted = false;
+                    _abortedPlots.Clear();
                     ToastNotificationPost.SendWarning(Resources.Application_cycle_already_completed_and_was_not_aborted, Resource.Abort_Failed);
 
                     return;
