@@ -21,12 +21,14 @@ public record ValidationSettings(
     double? DistanceMargin = null)
 {
     private double? _driveSpeedCmPMs;
+    private double _driveSpeedCmPMsSource;
     /// <summary>
-    /// Cached on first read. DriveSpeed is taken as km/h and turned into centimetres per
+    /// Cached on first read for the current DriveSpeed. DriveSpeed is taken as km/h and turned into centimetres per
     /// millisecond.
     /// </summary>
-    public double DriveSpeedCmPMs => _driveSpeedCmPMs ??=
-        Unit.MetersPerSecond.Convert(DriveSpeed, Unit.KilometersPerHour) * 100 / 1000;
+    public double DriveSpeedCmPMs => _driveSpeedCmPMs is double cached && _driveSpeedCmPMsSource.Equals(DriveSpeed)
+        ? cached
+        : (_driveSpeedCmPMs = Unit.MetersPerSecond.Convert(_driveSpeedCmPMsSource = DriveSpeed, Unit.KilometersPerHour) * 100 / 1000).Value;
 
     private ImmutableDictionary<int, string>? _flippedTreatmentMapping;
     /// <summary>
