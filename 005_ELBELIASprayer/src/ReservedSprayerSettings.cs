@@ -77,7 +77,7 @@ namespace ELBELIA.Sprayer
             return null;
           });
       }
-      catch (JsonSerializationException)
+      catch (JsonException)
       {
         return null;
       }

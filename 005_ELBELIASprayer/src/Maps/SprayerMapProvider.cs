@@ -255,7 +255,7 @@ namespace ELBELIA.Sprayer.Maps
 
                 return treatmentIdList ?? new List<string>();
             }
-            catch (JsonSerializationException)
+            catch (JsonException)
             {
                 return Array.Empty<string>();
             }
