@@ -67,7 +67,7 @@ namespace ELBELIA.Sprayer.Settings
                                                                                     .DeserializeObject<List<string>>(s)
                                                                                  : null);
             }
-            catch (JsonSerializationException)
+            catch (JsonException)
             {
                 return null;
             }
