@@ -129,7 +129,7 @@ public class SprayerHarvestService : IHarvestService, IAsyncDisposable
             // Unsubscribes itself so each message completes at most once.
             hiddenMessage.Hidden -= onHidden;
 
-            if (_completions.TryGetValue(hiddenMessage, out var storedCompletion))
+            if (_completions is { } completions && completions.TryGetValue(hiddenMessage, out var storedCompletion))
             {
                 storedCompletion.TrySetResult(true);
             }
