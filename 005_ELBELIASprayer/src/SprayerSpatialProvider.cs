@@ -51,9 +51,9 @@ public sealed class SprayerSpatialProvider : SpatialProvider, ICaptionedSpatialP
         string treatmentId = ConvertSpatialAttributeToID(spatialAttribute.Name);
         _treatmentMap = await _sprayerMapProvider.GetTreatmentMapping(treatmentId);
 
-        // One colour band per boom, capped at the smaller of mapped treatments and active booms.
-        // Example: 10 treatments and 4 active booms give bands for 1 to 4.
-        ColorMap = HeatMapColorProvider.ToColorDictionary(CreateColors(1, Math.Min(_treatmentMap.Count, sprayer.ActiveBoomCount)), true);
+        // One colour band per boom position in the full boom list, as GetBoomColor indexes by it.
+        // Example: 6 booms give bands for 1 to 6.
+        ColorMap = HeatMapColorProvider.ToColorDictionary(CreateColors(1, sprayer.Booms.Count()), true);
 
         StorageAccess.TraitDataChanged += WhenTraitDataChanges;
         _sprayer.SprayController.NextPlotChanged += WhenNextPlotChanges;
