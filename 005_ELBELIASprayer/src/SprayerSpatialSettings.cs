@@ -74,7 +74,7 @@ public sealed class SprayerSpatialSettings : SpatialSettingsViewModel<SprayerSpa
     }
 
     /// <summary>
-    /// A stored value that is missing, null or unparsable gives Today.
+    /// A stored value that is missing, null, unparsable or not one of this trait's repetitions gives Today.
     /// </summary>
     private async Task<RepetitiveId> GetDefaultRepetitiveId()
     {
@@ -82,7 +82,7 @@ public sealed class SprayerSpatialSettings : SpatialSettingsViewModel<SprayerSpa
         return hasVolSetting
             ? await _storageAccess.CachedStorage.GetSetting<RepetitiveId?>(
                 SelectedRepetitiveIdSettingKey,
-                val => RepetitiveId.TryParse(val, out var repid)
+                val => RepetitiveId.TryParse(val, out var repid) && _repetitiveIds!.Values.Contains(repid)
                     ? repid
                     : RepetitiveId.Today
             ).ConfigureAwait(false) ?? RepetitiveId.Today
