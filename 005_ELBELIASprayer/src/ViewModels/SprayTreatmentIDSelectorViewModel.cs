@@ -98,6 +98,8 @@ namespace ELBELIA.Sprayer.ViewModels
         {
             var msg = ProgressOverlayMessage.Show();
 
+            try
+            {
             await Task.Run(() =>
                            {
                                var ids = GetAvailableTreatmentIds();
@@ -130,10 +132,17 @@ namespace ELBELIA.Sprayer.ViewModels
                                // hand after the preselection.
                                RaisePropertyChanged(() => Selected);
                            });
-
-            // The progress overlay is only hidden after the task finishes, and stays up if the
-            // task throws.
-            msg.RequestHide();
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn("Loading treatment IDs failed: " + ex.Message);
+            }
+            finally
+            {
+                // The progress overlay is hidden after the task finishes, whether or not the
+                // task throws.
+                msg.RequestHide();
+            }
         }
 
         protected override void OnLightboxLoad(TreatmentIDSelectorMessage msg)
