@@ -532,6 +532,8 @@ public partial class SprayerSetupViewModel : ScreenViewModel<SprayerSetupMessage
             DriveSpeedSettingViewModel.ValueChanged += WhenDriveSpeedChanges;
 
             _sprayMode = await _sprayerMapProvider.GetSprayMode();
+            OnPropertyChanged(nameof(IsAutoMode));
+            OnPropertyChanged(nameof(IsManualMode));
 
             // Setup treatment validation
 
