@@ -1,4 +1,4 @@
-// G10: accuracy estimates, speed units and receiver update rates.
+// Accuracy estimates, speed units and receiver update rates.
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
 using GARRINIX.Positioning;

@@ -1,4 +1,4 @@
-// G12: waypoint navigation providers step through their waypoints.
+// Waypoint navigation providers step through their waypoints.
 using GARRINIX.Geometry;
 using GARRINIX.Positioning;
 using Xunit;

@@ -1,4 +1,4 @@
-// G3: the emulator, driven by a navigator, emits GGA/GSA/VTG that the NMEA processor reads back.
+// The emulator, driven by a navigator, emits GGA/GSA/VTG that the NMEA processor reads back.
 using System.Collections.Concurrent;
 using GARRINIX.Devices;
 using GARRINIX.Positioning;

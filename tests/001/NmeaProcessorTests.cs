@@ -1,4 +1,4 @@
-// G2: bytes given to the NMEA processor come out as position, fix quality, status and satellite events.
+// Bytes given to the NMEA processor come out as position, fix quality, status and satellite events.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;

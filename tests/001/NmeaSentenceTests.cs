@@ -1,4 +1,4 @@
-// G1: one NMEA sentence parsed into its record.
+// One NMEA sentence parsed into its record.
 using GARRINIX.Nmea;
 using GARRINIX.Positioning;
 using Xunit;

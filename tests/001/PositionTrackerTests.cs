@@ -1,4 +1,4 @@
-// G11: the position tracker thins a track by time, distance, PDOP and collinearity.
+// The position tracker thins a track by time, distance, PDOP and collinearity.
 using GARRINIX.Positioning;
 using Xunit;
 using static Embedded.Tests.Garrinix.GnssTestDoubles;

@@ -1,4 +1,4 @@
-// G9: receiver configurations held in a container, saved to and loaded from a setting store.
+// Receiver configurations held in a container, saved to and loaded from a setting store.
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Ntrip;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -1,4 +1,4 @@
-// G5: the receiver host detects the receiver on a data provider and hosts it.
+// The receiver host detects the receiver on a data provider and hosts it.
 using System.Collections.Concurrent;
 using GARRINIX.Devices;
 using GARRINIX.Positioning;

@@ -1,4 +1,4 @@
-// C1 load, register, destroy; C2 enable on the emulator; C4 settings file migration; C8 map provider.
+// Load, register, destroy; enable on the emulator; settings file migration; map provider.
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Setup;

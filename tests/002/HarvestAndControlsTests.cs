@@ -1,4 +1,4 @@
-// C7 the harvest setup's refusals and the observation popups the harvest service queues for each plot; C6 the
+// The harvest setup's refusals and the observation popups the harvest service queues for each plot; the
 // diagnostics actuator controls turning the gates on and off.
 using System.Collections.Concurrent;
 using DorneBex.Mvvm;

@@ -1,4 +1,4 @@
-// C3 planting: the emulator drives the GNSS attachment north over a map's plots (AB line) while the cone collects; the
+// Planting: the emulator drives the GNSS attachment north over a map's plots (AB line) while the cone collects; the
 // controller fires the cone and splitter gates the cone start lead time ahead of each plot and closes them at its end,
 // and notifies plot start and completion; a remote enter from the cab aborts the plot and planting resumes at the next
 // one; a pass back into the last planted plot plants it again; without GNSS a click on the host's cycle button plants

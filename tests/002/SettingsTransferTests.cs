@@ -1,4 +1,4 @@
-// C5 the cone's settings panel: export writes the cone's stored settings (and the GNSS attachment's state) to the file
+// The cone's settings panel: export writes the cone's stored settings (and the GNSS attachment's state) to the file
 // picked; import stops the cone, asks, applies the file's cone values and restores the cone with them.
 using DorneBex.Mvvm.Notification;
 using ELBELIA.Alta.Setup;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Embedded.Tests.Gnss;
 
-/// <summary>N11: an AB line from a harvest pass (HarvestAbLineCapture on the loaded attachment's positions).</summary>
+/// <summary>An AB line from a harvest pass (HarvestAbLineCapture on the loaded attachment's positions).</summary>
 [Collection(GnssCollection.Name)]
 public sealed class AbCaptureTests
 {

@@ -1,4 +1,4 @@
-// N14, N15: the AB-line wizard and the field layouts, the wizard view model made by the host's view-model locator
+// The AB-line wizard and the field layouts, the wizard view model made by the host's view-model locator
 // (its screen message shown), on the attachment's positions. The A-point and B-point capture steps and step 4 set
 // WPF brushes in their constructors, so each run ends where the next step would be built: the test checks what the
 // step did before that, and that it stops there for want of WPF (PresentationCore) and nothing else.

@@ -1,4 +1,4 @@
-// N22 the map buttons (AB line wizard, clear coverage) and the field layout main-menu button as the host shows and
+// The map buttons (AB line wizard, clear coverage) and the field layout main-menu button as the host shows and
 // clicks them; the screens open headless.
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Mvvm.Notification;

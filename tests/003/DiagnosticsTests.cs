@@ -1,4 +1,4 @@
-// N21 the diagnostics provider as the host asks it for buttons, category icons and custom views (the views themselves
+// The diagnostics provider as the host asks it for buttons, category icons and custom views (the views themselves
 // are WPF and are only built when a WPF host shows them).
 using DorneBex.Wpf;
 using ELBELIA.Alta.Plugins;

@@ -1,4 +1,4 @@
-// N3: the emulator moves the position as its navigator says (manual, serpentine over the map's AB line, waypoints),
+// The emulator moves the position as its navigator says (manual, serpentine over the map's AB line, waypoints),
 // and the actions behind the emulator keys (reset, fix-quality cycle, speed change, nudge) change what reaches the
 // GNSS module. The key handler itself takes WPF key types, so the actions are run as it runs them.
 using ELBELIA.Alta.Gnss;

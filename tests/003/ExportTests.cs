@@ -1,4 +1,4 @@
-// N12 the distance-trip map export through the map management service the plugin registers; N13 KML from a CSV
+// The distance-trip map export through the map management service the plugin registers; KML from a CSV
 // export and from an application log.
 using System.Globalization;
 using System.Xml.Linq;

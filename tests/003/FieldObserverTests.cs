@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Embedded.Tests.Gnss;
 
-/// <summary>N8: the field observer of the loaded attachment plugin over a map that holds an AB line and plot dimensions.</summary>
+/// <summary>The field observer of the loaded attachment plugin over a map that holds an AB line and plot dimensions.</summary>
 [Collection(GnssCollection.Name)]
 public sealed class FieldObserverTests
 {

@@ -1,4 +1,4 @@
-// N2: the GNSS module hands the positions of its receiver to its subscribers (worker thread) and its data watchdog
+// The GNSS module hands the positions of its receiver to its subscribers (worker thread) and its data watchdog
 // marks the fix lost when the data stops.
 using ELBELIA.Gnss.Plugin;
 using GARRINIX.Devices;

@@ -1,4 +1,4 @@
-// N1 both GNSS plugins load as the host loads them, register their services and are destroyed; N6 the note-taking
+// Both GNSS plugins load as the host loads them, register their services and are destroyed; the note-taking
 // device's enable rules.
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Setup;

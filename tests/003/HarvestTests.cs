@@ -1,4 +1,4 @@
-// N23 the harvest setup (AB line capture offered for a weighing collector on a map without AB lines) and the harvest
+// The harvest setup (AB line capture offered for a weighing collector on a map without AB lines) and the harvest
 // services (leaving harvest stops plot tracking).
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;

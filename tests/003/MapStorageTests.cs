@@ -1,4 +1,4 @@
-// N24 the map storage observer: the active map's plot dimensions reach the GNSS manager of an enabled attachment.
+// The map storage observer: the active map's plot dimensions reach the GNSS manager of an enabled attachment.
 using ELBELIA.Gnss.Plugin;
 using GARRINIX.Positioning;
 using Xunit;

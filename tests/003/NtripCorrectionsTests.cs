@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Embedded.Tests.Gnss;
 
-/// <summary>N5: NTRIP corrections through the attachment's GnssNtripManager, against the loopback caster.</summary>
+/// <summary>NTRIP corrections through the attachment's GnssNtripManager, against the loopback caster.</summary>
 [Collection(GnssCollection.Name)]
 public sealed class NtripCorrectionsTests
 {

@@ -1,4 +1,4 @@
-// N4: the GNSS plugin manager offsets the module's positions along the heading, keeps the update-rate and speed
+// The GNSS plugin manager offsets the module's positions along the heading, keeps the update-rate and speed
 // averages, and stores its settings to JSON that a new host over the same folder loads back.
 using ELBELIA.Gnss.Plugin;
 using GARRINIX.Positioning;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Embedded.Tests.Gnss;
 
-/// <summary>N7: plot position capture by the loaded attachment attached to a plot collector, through the collector hooks.</summary>
+/// <summary>Plot position capture by the loaded attachment attached to a plot collector, through the collector hooks.</summary>
 [Collection(GnssCollection.Name)]
 public sealed class PlotCaptureTests
 {

@@ -1,4 +1,4 @@
-// N16–N19 and the emulator control: the GNSS plugin's screen view models, each made by the view-model locator of
+// The screens and the emulator control: the GNSS plugin's screen view models, each made by the view-model locator of
 // the plugin's container (as the host and the plugin's own screens make them), on the emulator.
 using System.Collections.Concurrent;
 using System.Text;

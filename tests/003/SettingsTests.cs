@@ -1,4 +1,4 @@
-// N20 the attachment's settings panel as the host persists it: state out, settings changed, state restored.
+// The attachment's settings panel as the host persists it: state out, settings changed, state restored.
 using ELBELIA.Alta.Setup;
 using ELBELIA.Gnss.Plugin;
 using Xunit;

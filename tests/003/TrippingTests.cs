@@ -12,7 +12,7 @@ using Xunit;
 namespace Embedded.Tests.Gnss;
 
 /// <summary>
-/// N9: distance trips and the additional trip action of the loaded attachment, attached to a grain gauge, while the
+/// Distance trips and the additional trip action of the loaded attachment, attached to a grain gauge, while the
 /// emulator drives north over a 2 ranges x 1 row field (plots 6.096 m, alleys 0.457 m); and the field observer's trips.
 /// </summary>
 [Collection(GnssCollection.Name)]

@@ -15,7 +15,7 @@ namespace Embedded.Tests.Sprayer;
 public sealed class SprayerHardwareTests
 {
     /// <summary>
-    /// S2: with 1 to 3 modules connected (the settings imported, then the sprayer enabled on its emulator) the firmware device
+    /// With 1 to 3 modules connected (the settings imported, then the sprayer enabled on its emulator) the firmware device
     /// finds them, their 8 actuators each connect and number as booms, and the actuator settings are on the modules, also
     /// when saved while enabled.
     /// </summary>
@@ -58,7 +58,7 @@ public sealed class SprayerHardwareTests
     }
 
     /// <summary>
-    /// S4: with the sensors on, the pressure comes from the emulated 577.54 Hz, and a boom's application rate from the
+    /// With the sensors on, the pressure comes from the emulated 577.54 Hz, and a boom's application rate from the
     /// flow the emulator reports while the boom is on (none while it is off), which the monitors judge.
     /// </summary>
     [Fact]

@@ -1,4 +1,4 @@
-// S5 treatment maps (plot treatments parsed from the map's identifier data), S6 map export rows, S7 the spatial
+// Treatment maps (plot treatments parsed from the map's identifier data), map export rows, the spatial
 // repetition setting: through the sprayer's map provider, map services and spatial settings on the host's map.
 using DorneBex.Mvvm;
 using ELBELIA.Alta.Hosting;

@@ -22,7 +22,7 @@ namespace Embedded.Tests.Sprayer;
 [Collection(GnssCollection.Name)]
 public sealed class SprayerPluginTests
 {
-    /// <summary>S1: the creator's device enables on its emulator, its services reach the host, and unloading releases them.</summary>
+    /// <summary>The creator's device enables on its emulator, its services reach the host, and unloading releases them.</summary>
     [Fact]
     public async Task Load_RegistersTheHostServices_UnloadReleasesThem()
     {
@@ -46,9 +46,9 @@ public sealed class SprayerPluginTests
     }
 
     /// <summary>
-    /// S3: in Auto mode each plot's treatment boom (A on boom 1, B on boom 2) is switched on as the start lead point
+    /// In Auto mode each plot's treatment boom (A on boom 1, B on boom 2) is switched on as the start lead point
     /// enters the plot and off as the stop lead point leaves it, while the GNSS emulator drives north over the plots;
-    /// (S4) with the sensor attachment on, each sprayed plot's sensor data is saved to the map and the backup log, and
+    /// with the sensor attachment on, each sprayed plot's sensor data is saved to the map and the backup log, and
     /// the host records each completed plot's values in the map.
     /// </summary>
     [Fact]
@@ -99,7 +99,7 @@ public sealed class SprayerPluginTests
     }
 
     /// <summary>
-    /// S11: the settings are saved as JSON (each boom's spacing under its boom number), exported through the settings
+    /// The settings are saved as JSON (each boom's spacing under its boom number), exported through the settings
     /// panel and imported back: after the import and the restart it asks for, the exported values are the device's, and
     /// the GNSS settings exported with them are the GNSS plugin's again.
     /// </summary>
@@ -153,7 +153,7 @@ public sealed class SprayerPluginTests
         Assert.Equal(before, File.ReadAllText(file));
     }
 
-    /// <summary>S8: prime and flush (the sprayer's diagnostics buttons) run each boom for the prime or flush duration, one at a time.</summary>
+    /// <summary>Prime and flush (the sprayer's diagnostics buttons) run each boom for the prime or flush duration, one at a time.</summary>
     [Theory]
     [InlineData("Prime")]
     [InlineData("Flush")]
@@ -182,7 +182,7 @@ public sealed class SprayerPluginTests
             booms.Switches.Select(x => (x.Boom, x.On)));
     }
 
-    /// <summary>S9: the spot-spray menu button opens the spot-spray screen, whose controls switch a boom on and off by hand.</summary>
+    /// <summary>The spot-spray menu button opens the spot-spray screen, whose controls switch a boom on and off by hand.</summary>
     [Fact]
     public async Task SpotSpray_ButtonOpensTheScreen_ItsControlsSwitchABoom()
     {
@@ -200,7 +200,7 @@ public sealed class SprayerPluginTests
     }
 
     /// <summary>
-    /// S3 (manual): a remote enter from the cab asks the host for a cycle, which starts the navigator's plot with its
+    /// Manual mode: a remote enter from the cab asks the host for a cycle, which starts the navigator's plot with its
     /// treatment's boom on; the next completes it.
     /// </summary>
     [Fact]
@@ -226,7 +226,7 @@ public sealed class SprayerPluginTests
         Assert.False(sprayer.IsCycling);
     }
 
-    /// <summary>S3 (pause): while paused no plot is started; resumed inside plot 1, spraying waits for plot 2.</summary>
+    /// <summary>Pause: while paused no plot is started; resumed inside plot 1, spraying waits for plot 2.</summary>
     [Fact]
     public async Task AutoMode_PausedPlotIsNotSprayed_ResumedSprayingWaitsForTheNextPlot()
     {
@@ -246,7 +246,7 @@ public sealed class SprayerPluginTests
         Assert.Equal(new[] { (2, true), (2, false) }, booms.Switches.Select(x => (x.Boom, x.On)).ToArray());
     }
 
-    /// <summary>S3 (stop on time): with stop on time set, a boom is switched off its open-state time after it went on, inside the plot.</summary>
+    /// <summary>Stop on time: with stop on time set, a boom is switched off its open-state time after it went on, inside the plot.</summary>
     [Fact]
     public async Task AutoMode_StopOnTime_SwitchesTheBoomOffAfterItsOpenStateTime()
     {
@@ -269,7 +269,7 @@ public sealed class SprayerPluginTests
     }
 
     /// <summary>
-    /// S3 (abort next plot): entering the next plot while the current one still sprays, a boom that would exceed the
+    /// Abort next plot: entering the next plot while the current one still sprays, a boom that would exceed the
     /// module's simultaneous actuations aborts that next plot only: the current plot is finished, spraying pauses.
     /// </summary>
     [Fact]

@@ -1,5 +1,5 @@
-// S5 treatment map validation, S10 diagnostics view models, S12 main-menu buttons, S13 spray mode setup, harvest setup
-// and services, S14 applicator setup: through the sprayer plugin loaded by the host stand-in, on its hardware emulator.
+// Treatment map validation, diagnostics view models, main-menu buttons, spray mode setup, harvest setup
+// and services, applicator setup: through the sprayer plugin loaded by the host stand-in, on its hardware emulator.
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
@@ -30,7 +30,7 @@ public sealed class SprayerScreensTests
 
     private static HarvestSetupPayload Payload(SprayerHost s) => new(s.Sprayer, new NavigationData(new PlotPosition(1, 1), default));
 
-    /// <summary>S5: a plot whose treatments open more booms of one module than it may open at once is a conflict.</summary>
+    /// <summary>A plot whose treatments open more booms of one module than it may open at once is a conflict.</summary>
     [Fact]
     public async Task Validation_flags_a_plot_that_opens_more_booms_of_a_module_than_it_may_at_once()
     {
@@ -45,7 +45,7 @@ public sealed class SprayerScreensTests
         Assert.True(await validator.Validate(PatternDirection.Opposite));
     }
 
-    /// <summary>S10: the actuator controls switch a boom on and off.</summary>
+    /// <summary>The actuator controls switch a boom on and off.</summary>
     [Fact]
     public async Task Actuator_controls_turn_a_boom_on_and_off()
     {
@@ -60,7 +60,7 @@ public sealed class SprayerScreensTests
         await Wait.Until(() => boom.IsOff, what: "boom 1 off");
     }
 
-    /// <summary>S10: the sensor page is offered once the flow sensors are on.</summary>
+    /// <summary>The sensor page is offered once the flow sensors are on.</summary>
     [Fact]
     public async Task Diagnostics_offer_the_sensor_page_once_the_sensors_are_on()
     {
@@ -72,7 +72,7 @@ public sealed class SprayerScreensTests
         Assert.Equal(2, diagnostics.GetCustomCategoryViews().Count);
     }
 
-    /// <summary>S12: the spot-spray button is on the main menu while the setting asks for it.</summary>
+    /// <summary>The spot-spray button is on the main menu while the setting asks for it.</summary>
     [Fact]
     public async Task Main_menu_shows_the_spot_spray_button_when_the_setting_is_on()
     {
@@ -88,7 +88,7 @@ public sealed class SprayerScreensTests
         Assert.IsType<SpotSprayButton>(Assert.Single(menu.Buttons));
     }
 
-    /// <summary>S13: the spray mode step keeps the user on it when Auto is picked without a GNSS attachment.</summary>
+    /// <summary>The spray mode step keeps the user on it when Auto is picked without a GNSS attachment.</summary>
     [Fact]
     public async Task Spray_mode_step_refuses_auto_without_a_gnss_attachment()
     {
@@ -111,7 +111,7 @@ public sealed class SprayerScreensTests
         Assert.False(manual.Handled);
     }
 
-    /// <summary>S13: a map with a saved mode but no treatment mapping yet may resume (the setup then asks for a treatment).</summary>
+    /// <summary>A map with a saved mode but no treatment mapping yet may resume (the setup then asks for a treatment).</summary>
     [Fact]
     public async Task Harvest_resumes_on_a_map_with_a_saved_mode_but_no_treatment_mapping()
     {
@@ -124,7 +124,7 @@ public sealed class SprayerScreensTests
         Assert.True(state.CanResume, state.Reason);
     }
 
-    /// <summary>S13: entering field apply without a treatment id picked is refused.</summary>
+    /// <summary>Entering field apply without a treatment id picked is refused.</summary>
     [Fact]
     public async Task Harvest_setup_refuses_a_map_without_an_active_treatment()
     {
@@ -136,7 +136,7 @@ public sealed class SprayerScreensTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => setup.ConfigureHarvest(s.Gnss.Host.Maps.MapAccess.Storage, Payload(s), _ => { }));
     }
 
-    /// <summary>S13: in Auto the plugin shows the observation popups itself, in Manual the host does; the watcher follows harvest.</summary>
+    /// <summary>In Auto the plugin shows the observation popups itself, in Manual the host does; the watcher follows harvest.</summary>
     [Fact]
     public async Task Harvest_services_take_the_observation_popups_over_in_auto_mode()
     {
@@ -161,7 +161,7 @@ public sealed class SprayerScreensTests
         Assert.False(watcher.IsInHarvest);
     }
 
-    /// <summary>S14: treatments auto-assigned to booms are checked as they change; a conflicting mapping is flagged on its booms.</summary>
+    /// <summary>Treatments auto-assigned to booms are checked as they change; a conflicting mapping is flagged on its booms.</summary>
     [Fact]
     public async Task Applicator_setup_assigns_treatments_to_booms_and_flags_a_conflict()
     {
