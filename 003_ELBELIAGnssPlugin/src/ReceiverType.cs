@@ -11,6 +11,7 @@ namespace ELBELIA.Gnss.Plugin
     /// and <see cref="Auto"/> and then add support for specific receivers
     /// later and simply communicate to the grower
     /// they need to have been set up by the device manufacturer or another specialist.
+    /// Generic is the default value (0), so an unassigned ReceiverType means Generic, not Auto.
     /// </summary>
     public enum ReceiverType
     {
