@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Hemisphere
     {
         private readonly IEnumerable<HemisphereBinaryMessages> _values;
 
-        public BinaryMessagesConfiguration() : base(6)
+        public BinaryMessagesConfiguration() : base(HemisphereConfigurations.BinaryMessages)
         {
             DisplayName = Resources.BinaryMessages;
             Description = Resources.BinaryMessagesDescription;

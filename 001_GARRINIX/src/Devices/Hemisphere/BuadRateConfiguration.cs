@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class BuadRateConfiguration : ReceiverConfiguration
     {
         public BuadRateConfiguration()
-            : base(3)
+            : base(HemisphereConfigurations.BaudRate)
         {
             DisplayName = Resources.BaudRate;
 

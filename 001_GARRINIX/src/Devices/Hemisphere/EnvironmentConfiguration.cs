@@ -29,7 +29,7 @@ namespace GARRINIX.Devices.Hemisphere
         };
 
         public EnvironmentConfiguration()
-            : base(0)
+            : base(HemisphereConfigurations.Environment)
         {
             DisplayName = Resources.Environment;
             Description = Resources.EnvironmentDescription;

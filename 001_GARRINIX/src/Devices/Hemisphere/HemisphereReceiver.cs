@@ -578,21 +578,21 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 isInitial = true;
                 // Register configurations
-                this.RegisterGroup(1, Resources.NmeaLogging, -1, 0);
-                this.RegisterGroup(2, Resources.AdvancedConfigGroup, -1, 0);
+                this.RegisterGroup(HemisphereConfigurationGroups.NmeaGroup, Resources.NmeaLogging, HemisphereConfigurationGroups.MainGroup, 0);
+                this.RegisterGroup(HemisphereConfigurationGroups.Advanced, Resources.AdvancedConfigGroup, HemisphereConfigurationGroups.MainGroup, 0);
                 // environment values are static and get rarely referenced
-                this.Register(new EnvironmentConfiguration(), -1);
+                this.Register(new EnvironmentConfiguration(), HemisphereConfigurationGroups.MainGroup);
 
                 // Register standard configurations
-                this.Register(new NmeaStringsConfiguration(), 1);
-                this.Register(new NmeaTalkerConfiguration(), 1);
-                this.Register(new NmeaPrecisionConfiguration(), 1);
-                this.Register(new UpdateRateConfiguration(), -1);
-                this.Register(new MaskAngleConfiguration(), 2);
-                this.Register(new SbasConfiguration(), 2);
-                this.Register(new ModeConfiguration(), 2);
+                this.Register(new NmeaStringsConfiguration(), HemisphereConfigurationGroups.NmeaGroup);
+                this.Register(new NmeaTalkerConfiguration(), HemisphereConfigurationGroups.NmeaGroup);
+                this.Register(new NmeaPrecisionConfiguration(), HemisphereConfigurationGroups.NmeaGroup);
+                this.Register(new UpdateRateConfiguration(), HemisphereConfigurationGroups.MainGroup);
+                this.Register(new MaskAngleConfiguration(), HemisphereConfigurationGroups.Advanced);
+                this.Register(new SbasConfiguration(), HemisphereConfigurationGroups.Advanced);
+                this.Register(new ModeConfiguration(), HemisphereConfigurationGroups.Advanced);
                 // this config will configure the receiver to use binary messages instead of NMEA messages
-                this.Register(new BinaryMessagesConfiguration(), 1);
+                this.Register(new BinaryMessagesConfiguration(), HemisphereConfigurationGroups.NmeaGroup);
             }
 
             var provider = DataProvider as SerialPortGnssDataProvider;
@@ -600,9 +600,9 @@ namespace GARRINIX.Devices.Hemisphere
             if (provider == null || !provider.IsBlueTooth)
             {
                 // don't re-register the baud rate configuration because we don't want it appearing after the reset button
-                if (!HasConfiguration(3))
+                if (!HasConfiguration(HemisphereConfigurations.BaudRate))
                 {
-                    this.Register(new BuadRateConfiguration(), 2);
+                    this.Register(new BuadRateConfiguration(), HemisphereConfigurationGroups.Advanced);
                 }
             }
             else
@@ -614,7 +614,7 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 // Reset and NTRIP entries are only added on the first registration, so they are
                 // not duplicated.
-                this.Register(new ResetReceiverConfiguration(), 2);
+                this.Register(new ResetReceiverConfiguration(), HemisphereConfigurationGroups.Advanced);
                 NtripController.RegisterReceiverConfigurations(this);
             }
         }

@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// starts at 5.
         /// </summary>
         public NmeaPrecisionConfiguration()
-            : base(10)
+            : base(HemisphereConfigurations.NmeaPrecision)
         {
             DisplayName = Resources.NmeaPrecisionConfiguration;
             Description = Resources.NmeaPrecisionDescription;

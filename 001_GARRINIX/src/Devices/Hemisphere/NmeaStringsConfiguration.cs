@@ -25,7 +25,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// must stay in step with that call.
         /// </summary>
         public NmeaStringsConfiguration()
-            : base(1)
+            : base(HemisphereConfigurations.NmeaStrings)
         {
             DisplayName = Resources.NMEASentences;
             Description = Resources.NMEASentencesDescription;
@@ -102,7 +102,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             // Id 9 is the constellation configuration; the cast fails if that id is registered to
             // another type.
-            var constellationConfig = (NmeaTalkerConfiguration)receiver.GetConfiguration(9);
+            var constellationConfig = (NmeaTalkerConfiguration)receiver.GetConfiguration(HemisphereConfigurations.NmeaTalker);
             foreach (var item in Parameters.OfType<HemisphereNmeaSentenceParameter>())
             {
                 // Each sentence is handled twice, once with the GLONASS-side talker and once with

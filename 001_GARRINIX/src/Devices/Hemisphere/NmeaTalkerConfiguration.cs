@@ -18,7 +18,7 @@ namespace GARRINIX.Devices.Hemisphere
         ///     Initializes a new instance of the <see cref="NmeaTalkerConfiguration" /> class.
         /// </summary>
         public NmeaTalkerConfiguration()
-            : base(9)
+            : base(HemisphereConfigurations.NmeaTalker)
         {
             // id 9 is the jmode configuration of the constellations.
             // this allows the responses to affect the configuration
@@ -222,8 +222,8 @@ namespace GARRINIX.Devices.Hemisphere
         {
             // Sentences are saved first, through configuration id 1, which reads this
             // configuration's GPS and GLONASS flags.
-            var talkerConfig = receiver.GetConfiguration(1);
-            talkerConfig.Save(receiver);
+            var sentencesConfig = receiver.GetConfiguration(HemisphereConfigurations.NmeaStrings);
+            sentencesConfig.Save(receiver);
 
             // if we store that glonass should be false, and it is not editable (e.g. not in subscription)
             // we need to send jmode commands to actually update this setting in the receiver.
