@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Ublox
     {
         #region Constructors
 
-        public EnvironmentConfiguration(): base(2)
+        public EnvironmentConfiguration(): base(UbloxConfigurationKeys.Environment)
         {
             DisplayName = Resources.Environment;
             Description = Resources.EnvironmentDescription;

@@ -23,7 +23,7 @@ namespace GARRINIX.Devices.Ublox
         /// <summary>
         /// Initializes an instance of the class.
         /// </summary>
-        public NmeaMessageConfiguration() : base(0)
+        public NmeaMessageConfiguration() : base(UbloxConfigurationKeys.NmeaMessages)
         {
             DisplayName = Resources.NMEAMessages;
             Description = Resources.NMEAMessagesDescription + Resources.SensorDriverNmeaMessagesNote;

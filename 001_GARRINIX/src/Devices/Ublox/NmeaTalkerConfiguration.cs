@@ -16,7 +16,7 @@ namespace GARRINIX.Devices.Ublox
         /// <summary>
         /// Default constructor.
         /// </summary>
-        public NmeaTalkerConfiguration(): base(9)
+        public NmeaTalkerConfiguration(): base(UbloxConfigurationKeys.NmeaTalker)
         {
             DisplayName = Resources.NmeaTalkerId;
             Description = Resources.NmeaTalkerIdDescription;

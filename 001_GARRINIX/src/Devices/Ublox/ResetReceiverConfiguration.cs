@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Ublox
         /// <summary>
         /// Constructor.
         /// </summary>
-        public ResetReceiverConfiguration() : base(8)
+        public ResetReceiverConfiguration() : base(UbloxConfigurationKeys.ResetReceiver)
         {
             DisplayName = Resources.FactoryReset;
             Description = Resources.FactoryResetDescription;

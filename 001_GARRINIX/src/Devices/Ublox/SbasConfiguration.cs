@@ -20,7 +20,7 @@ namespace GARRINIX.Devices.Ublox
 
         #endregion
 
-        public SbasConfiguration() : base(3)
+        public SbasConfiguration() : base(UbloxConfigurationKeys.Sbas)
         {
             DisplayName = Resources.SBAS;
             Description = Resources.SBASDescription;

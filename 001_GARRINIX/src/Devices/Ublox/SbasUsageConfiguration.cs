@@ -18,7 +18,7 @@ namespace GARRINIX.Devices.Ublox
 
         #endregion
 
-        public SbasUsageConfiguration() : base(4)
+        public SbasUsageConfiguration() : base(UbloxConfigurationKeys.SbasUsage)
         {
             DisplayName = Resources.SBASServices;
             Description = Resources.SBASServicesDescription;

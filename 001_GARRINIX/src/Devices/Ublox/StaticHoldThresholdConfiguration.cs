@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Ublox
         public NumericConfigurationParameter StaticHoldDistanceParameter { get; }
         public StringConfigurationParameter StaticHoldThresholdParameter { get; }
 
-        public StaticHoldThresholdConfiguration() : base(6)
+        public StaticHoldThresholdConfiguration() : base(UbloxConfigurationKeys.StaticHoldThreshold)
         {
             DisplayName = Resources.StaticHold;
             StaticHoldThresholdParameter = new StringConfigurationParameter(this, Resources.StaticHoldThreshold,

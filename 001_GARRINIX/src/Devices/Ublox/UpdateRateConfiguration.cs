@@ -16,7 +16,7 @@ namespace GARRINIX.Devices.Ublox
         /// both read it back through Parameters.First().
         /// </summary>
         public UpdateRateConfiguration()
-            : base(1)
+            : base(UbloxConfigurationKeys.UpdateRate)
         {
             DisplayName = Resources.UpdateRate;
             Description = Resources.UpdateRateDescription;
