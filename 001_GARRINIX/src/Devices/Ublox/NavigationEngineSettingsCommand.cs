@@ -16,7 +16,7 @@ namespace GARRINIX.Devices.Ublox
         /// The short form sets only the common fields; fields left null stay zero and keep their
         /// mask bits clear.
         /// </summary>
-        public NavigationEngineSettingsCommand(UbloxPlatform? dynModel = null, PositionFixingMode? fixMode = null, sbyte? minElevation = null, byte? staticHoldThreshold = null, ushort? staticHoldDistance = null) : base(0x24, new byte[0x24], "CFG-NAV5")
+        public NavigationEngineSettingsCommand(UbloxPlatform? dynModel = null, PositionFixingMode? fixMode = null, sbyte? minElevation = null, byte? staticHoldThreshold = null, ushort? staticHoldDistance = null) : base(PollNavigationEngineSettingsCommand.CfgNav5, new byte[0x24], "CFG-NAV5")
         {
             CommandAcknowledgementReplyType = UbloxResponse.StandardAcknowledgement;
 
@@ -46,7 +46,7 @@ namespace GARRINIX.Devices.Ublox
             byte? cnoThreshold = null,
             ushort? staticHoldMaxDistance = null,
             UbloxUtcStandard? utcStandard = null
-        ) : base(0x24, new byte[0x24], "CFG-NAV5")
+        ) : base(PollNavigationEngineSettingsCommand.CfgNav5, new byte[0x24], "CFG-NAV5")
         {
             CommandAcknowledgementReplyType = UbloxResponse.StandardAcknowledgement;
 

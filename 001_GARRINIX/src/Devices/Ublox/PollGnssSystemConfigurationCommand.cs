@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Ublox
         /// Constructor
         /// </summary>
         public PollGnssSystemConfigurationCommand() 
-            : base(0x3E, new byte[] {}, "POLL-GNSS")
+            : base(GnssSystemConfigurationCommand.CfgGnssId, new byte[] {}, "POLL-GNSS")
         {
             CommandAcknowledgementReplyType = UbloxResponse.CommandIdReplyAndStandardAcknowledgement;
         }

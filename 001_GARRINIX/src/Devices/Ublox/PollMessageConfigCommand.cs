@@ -45,7 +45,7 @@ namespace GARRINIX.Devices.Ublox
         private static byte[] CreatePayload(UbloxNmeaMessages message)
         {
             // 0xF0 is the message class sent ahead of the NMEA message ID.
-            return new[]{(byte)0xF0, (byte)message};
+            return new[]{StandardNmeaClass, (byte)message};
         }
 
         /// <inheritdoc />

@@ -12,7 +12,7 @@ namespace GARRINIX.Devices.Ublox
     {
         /// <inheritdoc />
         public PollSbasCommand() 
-            : base(0x16, new byte[] {}, "POLL-SBAS")
+            : base(ConfigureSbasCommand.CfgSbasId, new byte[] {}, "POLL-SBAS")
         {
             CommandAcknowledgementReplyType = UbloxResponse.CommandIdReplyAndStandardAcknowledgement;
         }

@@ -13,7 +13,7 @@ namespace GARRINIX.Devices.Ublox
         /// Constructor.
         /// </summary>
         public PollUpdateRate() 
-            : base(0x08, new byte[] {}, "POLL-CFG-RATE")
+            : base(ConfigureRateCommand.RateMessageId, new byte[] {}, "POLL-CFG-RATE")
         {
             CommandAcknowledgementReplyType = UbloxResponse.CommandIdReplyAndStandardAcknowledgement;
         }

@@ -6,7 +6,7 @@ namespace GARRINIX.Devices.Ublox
     public class SetMessageRateCommand : ConfigureUbloxCommand
     {
         public SetMessageRateCommand(UbloxNmeaMessages message, byte rate)
-            : base(0x01, CreatePayload(message, rate), "SET-MSG-RATE-" + message)
+            : base(PollMessageConfigCommand.CfgMsgId, CreatePayload(message, rate), "SET-MSG-RATE-" + message)
         {
             CommandAcknowledgementReplyType = UbloxResponse.StandardAcknowledgement;
         }
@@ -15,7 +15,7 @@ namespace GARRINIX.Devices.Ublox
         {
             // The leading 0xf0 is the message class passed with every NMEA message id in this
             // payload.
-            return new byte[] {0xf0, (byte) message, rate};
+            return new byte[] {StandardNmeaClass, (byte) message, rate};
         }
     }
 }

@@ -10,7 +10,7 @@ namespace GARRINIX.Devices.Ublox
     public class SetPortConfigCommand : ConfigureUbloxCommand
     {
         public SetPortConfigCommand(byte portId, short txReady, int? mode, int baudRate, InProtoMask inMask,
-            OutPortProtoMask mask) : base(0x00, CreatePayload(portId, txReady, mode, baudRate, inMask,
+            OutPortProtoMask mask) : base(PollPortConfigCommand.CfgPrtId, CreatePayload(portId, txReady, mode, baudRate, inMask,
             mask), "CFG-PRT")
         {
         }
