@@ -201,7 +201,7 @@ namespace GARRINIX.Ntrip
         public void RegisterReceiverConfigurations(IConfigurationManager configurationManager)
         {
             configurationManager.RegisterGroup(NtripConfigurationGroup, Properties.Resources.NtripConfigurationGroup,
-                                               -1);
+                                               ConfigurationContainer.RootGroup);
             var ntripConfig = new NtripConfiguration(_socketProvider);
             configurationManager.Register(ntripConfig, NtripConfigurationGroup);
             var ntripMountPointsConfig = new NtripMountPointsConfig(ntripConfig, _socketProvider);
