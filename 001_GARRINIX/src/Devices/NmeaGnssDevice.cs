@@ -678,7 +678,7 @@ namespace GARRINIX.Devices
             var message = NmeaString.GetMessage(nmeaString);
 
             DateTime timestamp;
-            DateTime? timestampy;
+            DateTime? gpsTime;
 
             if (NmeaString.TryGetTimeStamp(message, nmeaString, out timestamp))
             {
@@ -696,16 +696,16 @@ namespace GARRINIX.Devices
                 }
 
                 _lastTimeStamp = timestamp;
-                timestampy = timestamp;
+                gpsTime = timestamp;
             }
             else
             {
                 // Sentences without a time take the last known one.
-                timestampy = _lastTimeStamp;
+                gpsTime = _lastTimeStamp;
             }
 
-            RaiseNmeaReceived(new NmeaEventArgs(nmeaString, timestampy, localReceiveTime, null));
-            ProcessNmeaString(message, nmeaString, localReceiveTime, timestampy);
+            RaiseNmeaReceived(new NmeaEventArgs(nmeaString, gpsTime, localReceiveTime, null));
+            ProcessNmeaString(message, nmeaString, localReceiveTime, gpsTime);
         }
 
         protected internal virtual void ProcessNmeaString(string message, string rawString, DateTime localReceiveTime, DateTime? gpsTime)
@@ -1078,7 +1078,7 @@ namespace GARRINIX.Devices
         {
             GnssPosition result;
 
-            DateTime? localTime;
+            DateTime? utcTime;
 
             var rate = EstimatedUpdateRate;
 
@@ -1131,7 +1131,7 @@ namespace GARRINIX.Devices
                     ReceiveTime = stringSet.ReceiveTime
                 };
 
-                localTime = stringSet.Gga.UtcTime;
+                utcTime = stringSet.Gga.UtcTime;
             }
             else if (stringSet.Rmc != null && stringSet.Rmc.UtcTime != null)
             {
@@ -1148,7 +1148,7 @@ namespace GARRINIX.Devices
                     ReceiveTime = stringSet.ReceiveTime
                 };
 
-                localTime = stringSet.Rmc.UtcTime;
+                utcTime = stringSet.Rmc.UtcTime;
             }
             else if (stringSet.Gll != null && stringSet.Gll.UtcTime != null)
             {
@@ -1165,23 +1165,23 @@ namespace GARRINIX.Devices
                     ReceiveTime = stringSet.ReceiveTime
                 };
 
-                localTime = stringSet.Gll.UtcTime;
+                utcTime = stringSet.Gll.UtcTime;
             }
             else
             {
-                localTime = null;
+                utcTime = null;
                 result = null;
             }
 
-            if (localTime != null)
+            if (utcTime != null)
             {
-                stringSet.TimeStamp = localTime.Value;
+                stringSet.TimeStamp = utcTime.Value;
             }
 
             // The first position time seeds _lastTimeStamp when no sentence has given one yet.
             if (_lastTimeStamp == null)
             {
-                _lastTimeStamp = localTime;
+                _lastTimeStamp = utcTime;
             }
 
             var fixTypeChanged = false;
