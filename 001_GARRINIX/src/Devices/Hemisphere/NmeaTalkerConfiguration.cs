@@ -131,7 +131,7 @@ namespace GARRINIX.Devices.Hemisphere
                 return;
             }
 
-            var aceitems = command.Response[JshowCommand.JshowType.Asc];
+            var ascItems = command.Response[JshowCommand.JshowType.Asc];
             var isGpsConfigured = false;
             var isGlonassConfigured = false;
             var thisCablePort = string.Empty;
@@ -141,7 +141,7 @@ namespace GARRINIX.Devices.Hemisphere
                 thisCablePort = command.Response[JshowCommand.JshowType.ThisPort].First().Data[0];
             }
 
-            foreach (var item in aceitems)
+            foreach (var item in ascItems)
             {
                 // Skips entries with no fields, since the talker is read from field zero.
                 if (item.Data.Count <= 0)
