@@ -28,8 +28,8 @@ namespace GARRINIX.Devices.Ublox
             DisplayName = Resources.NMEAMessages;
             Description = Resources.NMEAMessagesDescription + Resources.SensorDriverNmeaMessagesNote;
 
-            // Adds one checkbox for each NMEA message type except VLW and the range from Uniks to
-            // Lmch, which depends on the enum's order.
+            // Adds one checkbox for each NMEA message type except VLW and the range from Gpq to
+            // Gbq, which depends on the enum's order.
             var allNmeaMessageTypes = ((UbloxNmeaMessages[])Enum.GetValues(typeof(UbloxNmeaMessages))).Cast<UbloxNmeaMessages>();
             foreach (var nmeaMessageType in allNmeaMessageTypes)
             {
