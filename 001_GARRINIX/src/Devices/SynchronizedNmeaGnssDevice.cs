@@ -519,7 +519,7 @@ namespace GARRINIX.Devices
                 _updateRate = diff;
                 // The timeout is three update periods clamped to 1 to 10 s. Example: a 200 ms rate
                 // gives 600 ms, raised to 1000 ms.
-                int milliseconds = Convert.ToInt32((int)(diff.TotalMilliseconds * 3));
+                int milliseconds = (int)(diff.TotalMilliseconds * 3);
                 milliseconds = Math.Min(milliseconds, DefaultTimeout);
                 milliseconds = Math.Max(1000, milliseconds);
                 _expectedDataFrequency = milliseconds;

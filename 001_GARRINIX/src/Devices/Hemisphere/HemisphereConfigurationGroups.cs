@@ -18,6 +18,6 @@ namespace GARRINIX.Devices.Hemisphere
         /// <summary>
         ///     Nmea settings for the <see cref="HemisphereReceiver" />.
         /// </summary>
-        public const int NmeaGroup = (int) HemisphereConfigurations.NmeaStrings;
+        public const int NmeaGroup = HemisphereConfigurations.NmeaStrings;
     }
 }
