@@ -44,34 +44,34 @@ namespace GARRINIX.Devices.Ublox
                 parameter.IsChecked = false;
             }
 
-            UbloxReceiver r = (UbloxReceiver)receiver;
-            PollGnssSystemConfigurationCommand c = r.RetrieveGnssConstellations();
+            UbloxReceiver ublox = (UbloxReceiver)receiver;
+            PollGnssSystemConfigurationCommand gnssConfiguration = ublox.RetrieveGnssConstellations();
 
             // A reply without blocks or a block count is treated as a failed poll rather than as
             // all constellations being off.
-            if (c.ConfigBlocks == null || !c.NumberOfConfigurationBlocks.HasValue)
+            if (gnssConfiguration.ConfigBlocks == null || !gnssConfiguration.NumberOfConfigurationBlocks.HasValue)
             {
                 throw new ReceiverCommandFailedException("Failed to refresh " + DisplayName);
             }
 
-            foreach (GnssSystemConfigBlock block in c.ConfigBlocks)
+            foreach (GnssSystemConfigBlock block in gnssConfiguration.ConfigBlocks)
             {
-                CheckboxConfigurationParameter<GnssConstellations> p = Parameters.OfType<CheckboxConfigurationParameter<GnssConstellations>>()
+                CheckboxConfigurationParameter<GnssConstellations> parameter = Parameters.OfType<CheckboxConfigurationParameter<GnssConstellations>>()
                     .FirstOrDefault(param => param.ID == block.GnssId);
-                if (p != null)
+                if (parameter != null)
                 {
-                    p.IsChecked = block.Enable;
+                    parameter.IsChecked = block.Enable;
                 }
             }
         }
 
         public override void Save(IGnssReceiver receiver)
         {
-            UbloxReceiver r = (UbloxReceiver)receiver;
-            PollGnssSystemConfigurationCommand c = r.RetrieveGnssConstellations();
+            UbloxReceiver ublox = (UbloxReceiver)receiver;
+            PollGnssSystemConfigurationCommand gnssConfiguration = ublox.RetrieveGnssConstellations();
             // The current channel count is needed because it is sent back unchanged with the new
             // blocks.
-            if (c == null || !c.NumberOfTrackingChannelsToUse.HasValue)
+            if (gnssConfiguration == null || !gnssConfiguration.NumberOfTrackingChannelsToUse.HasValue)
             {
                 throw new ReceiverCommandFailedException("Failed to save " + DisplayName + " because existing GNSS configuration could not be retrieved");
             }
@@ -85,12 +85,12 @@ namespace GARRINIX.Devices.Ublox
                 {
                     // An unchecked constellation the receiver does not report is skipped, since
                     // there is nothing to turn off.
-                    if (c.ConfigBlocks.All(b => b.GnssId != parameter.ID))
+                    if (gnssConfiguration.ConfigBlocks.All(b => b.GnssId != parameter.ID))
                     {
                         continue; // Not configured on the receiver, so nothing to disable
                     }
 
-                    GnssSystemConfigBlock block = c.ConfigBlocks.FirstOrDefault(b => b.GnssId == parameter.ID);
+                    GnssSystemConfigBlock block = gnssConfiguration.ConfigBlocks.FirstOrDefault(b => b.GnssId == parameter.ID);
                     if (block.GnssId == parameter.ID && !block.Enable)
                     {
                         continue; // Already disabled, so don't bother setting it
@@ -100,7 +100,7 @@ namespace GARRINIX.Devices.Ublox
                 {
                     // When the receiver lacks a block for this ID the default block does not match
                     // it, so the enable is sent.
-                    GnssSystemConfigBlock block = c.ConfigBlocks.FirstOrDefault(b => b.GnssId == parameter.ID);
+                    GnssSystemConfigBlock block = gnssConfiguration.ConfigBlocks.FirstOrDefault(b => b.GnssId == parameter.ID);
                     if (block.GnssId == parameter.ID && block.Enable)
                     {
                         continue; // Already enabled, so don't bother setting it
@@ -114,8 +114,8 @@ namespace GARRINIX.Devices.Ublox
             }
 
             // The command is sent even when no block changed.
-            GnssSystemConfigurationCommand s = new GnssSystemConfigurationCommand(c.NumberOfTrackingChannelsToUse.Value, toSave.ToArray());
-            receiver.SendCommand(s, true);
+            GnssSystemConfigurationCommand command = new GnssSystemConfigurationCommand(gnssConfiguration.NumberOfTrackingChannelsToUse.Value, toSave.ToArray());
+            receiver.SendCommand(command, true);
         }
 
         private string ConvertToDisplay(GnssConstellations value)
