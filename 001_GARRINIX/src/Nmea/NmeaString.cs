@@ -279,11 +279,11 @@ namespace GARRINIX.Nmea
             // A standard sentence needs '$', a first comma at index 6, and '*' three or four
             // characters from the end. The second case allows one trailing character after the two
             // hex digits.
-            var parsedNmeaString = nmeaString.StartsWith("$")
+            var isStandardSentence = nmeaString.StartsWith("$")
                                    && nmeaString.IndexOf(',') == 6
                                    && (nmeaString.IndexOf('*') == nmeaString.Length - 3
                                        || nmeaString.IndexOf('*') == nmeaString.Length - 4);
-            if (parsedNmeaString)
+            if (isStandardSentence)
             {
                 return true;
             }
