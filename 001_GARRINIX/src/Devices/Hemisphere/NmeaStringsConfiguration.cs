@@ -231,8 +231,8 @@ namespace GARRINIX.Devices.Hemisphere
         /// <param name="command"></param>
         /// <param name="hemisphere">The hemisphere.</param>
         /// <param name="item">The item.</param>
-        /// <param name="enabled">The enabled.</param>
-        private void InvalidateString(JascCommand command, HemisphereReceiver hemisphere, HemisphereNmeaSentenceParameter item, ICollection<HemisphereNmeaSentenceParameter> enabled, bool isEnabled)
+        /// <param name="activeSentences">The active sentences.</param>
+        private void InvalidateString(JascCommand command, HemisphereReceiver hemisphere, HemisphereNmeaSentenceParameter item, ICollection<HemisphereNmeaSentenceParameter> activeSentences, bool isEnabled)
         {
             // Enabling needs both the checkbox and the constellation; otherwise the sentence is
             // only turned off if it was active on this port.
@@ -240,7 +240,7 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 EnableString(hemisphere, command, item);
             }
-            else if (enabled.Contains(item))
+            else if (activeSentences.Contains(item))
             {
                 // only disable a message at 0 Hz if we had it in our config, and it is enabled for this port
                 // we do not want to accidently disable string that other ports.
