@@ -84,7 +84,7 @@ namespace GARRINIX.Devices.Hemisphere
                 {
                     var requiredModes = ForestModes;
                     receiver.Logger.Info("Updating receiver environment to forest");
-                    UpdateEnvironment(existingModes, requiredModes, existingMask, OpenSkyMaskAngle, receiver);
+                    UpdateEnvironment(existingModes, requiredModes, existingMask, ForestMaskAngle, receiver);
                     break;
                 }
                 case ReceiverEnvironment.Fast:
