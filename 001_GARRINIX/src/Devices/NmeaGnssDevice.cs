@@ -577,9 +577,8 @@ namespace GARRINIX.Devices
                 // through the else branch.
                 if (character == '\n' || (character == '$' && _bufferIndex > 0))
                 {
-                    var len = _bufferIndex;
                     var wasDollarSign = character == '$';
-                    var nmeaString = new string(_buffer, 0, len);
+                    var nmeaString = new string(_buffer, 0, _bufferIndex);
 
                     // Trim drops the trailing '\r' and any spaces before the sentence is checked.
                     var trim = nmeaString.Trim();
@@ -955,11 +954,10 @@ namespace GARRINIX.Devices
 
                     if (!hasNmeaSentence)
                     {
-                        var satelliteInfo = new GnssSatelliteInfo(
+                        SatelliteInfo = new GnssSatelliteInfo(
                             CurrentNmeaStringSet.Gsa,
                             CurrentNmeaStringSet.Gsv);
 
-                        SatelliteInfo = satelliteInfo;
                         CurrentNmeaStringSet.ClearGsv();
                         CurrentNmeaStringSet.ClearGsa();
                     }
@@ -987,11 +985,10 @@ namespace GARRINIX.Devices
                         && gsa.SatellitesInUse.Count > 0
                         && CurrentNmeaStringSet.Gsa[0].SatellitesInUse[0] == gsa.SatellitesInUse[0])
                     {
-                        var satelliteInfo = new GnssSatelliteInfo(
+                        SatelliteInfo = new GnssSatelliteInfo(
                             CurrentNmeaStringSet.Gsa,
                             CurrentNmeaStringSet.Gsv);
 
-                        SatelliteInfo = satelliteInfo;
                         // Clear empties the whole set here, including any GGA or RMC it holds.
                         CurrentNmeaStringSet.Clear();
                     }
@@ -1257,8 +1254,7 @@ namespace GARRINIX.Devices
             }
             else if (stringSet.Gsa.Count > 0 || stringSet.Gsv.Count > 0)
             {
-                var satInfo = new GnssSatelliteInfo(stringSet.Gsa, stringSet.Gsv);
-                SatelliteInfo = satInfo;
+                SatelliteInfo = new GnssSatelliteInfo(stringSet.Gsa, stringSet.Gsv);
             }
 
             // Raised after both properties are set, so handlers read the new values. A null result

@@ -154,9 +154,7 @@ namespace GARRINIX.Ntrip
         {
             var input = username + ":" + password;
             byte[] inputBytes = Encoding.GetEncoding("iso-8859-1").GetBytes(input);
-            var returnVal = Convert.ToBase64String(inputBytes);
-
-            return returnVal;
+            return Convert.ToBase64String(inputBytes);
         }
 
         #endregion

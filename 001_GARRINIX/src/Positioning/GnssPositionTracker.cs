@@ -78,8 +78,7 @@ namespace GARRINIX.Positioning {
             set {
                 // Null is allowed and turns the distance filter off.
                 if (value != null) {
-                    var val = value.Value;
-                    if (val.Meters < 0) {
+                    if (value.Value.Meters < 0) {
                         throw new ArgumentException(Resources.TheMinimumDistanceCannotBeNegative);
                     }
                 }

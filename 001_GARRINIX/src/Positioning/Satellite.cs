@@ -105,8 +105,7 @@ namespace GARRINIX.Positioning {
             var azimuthElevationIntersect = (90 - this.Elevation) * radiusMultiplier; // dist from center
             // Converts degrees to radians. Azimuth 0 (north) gives x = 0 and azimuth 90 (east)
             // gives x = r. The int cast truncates toward zero.
-            var x = (int)(azimuthElevationIntersect * Math.Sin(this.Azimuth * (Math.PI / 180)));
-            return x;
+            return (int)(azimuthElevationIntersect * Math.Sin(this.Azimuth * (Math.PI / 180)));
         }
 
         /// <summary>

@@ -285,8 +285,7 @@ namespace GARRINIX.Devices.Commands
                 builder.Append(ch);
             }
 
-            var responseString = builder.ToString();
-            return responseString;
+            return builder.ToString();
         }
 
         /// <summary>

@@ -34,8 +34,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             var configuration = hemisphere.ActiveConfiguration.Response;
             var thisPortName = configuration.GetThisPortName();
-            var currentRate = JshowCommand.GetBaudRate(configuration, thisPortName);
-            return currentRate;
+            return JshowCommand.GetBaudRate(configuration, thisPortName);
         }
 
         /// <summary>

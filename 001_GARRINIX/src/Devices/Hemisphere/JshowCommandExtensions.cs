@@ -99,8 +99,7 @@ namespace GARRINIX.Devices.Hemisphere
                 return null;
             }
 
-            var modeResponse = response[JshowCommand.JshowType.Modes].FirstOrDefault();
-            return modeResponse;
+            return response[JshowCommand.JshowType.Modes].FirstOrDefault();
         }
 
         /// <summary>

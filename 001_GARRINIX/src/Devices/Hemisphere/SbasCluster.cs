@@ -38,7 +38,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         private static List<SbasCluster> GetSbasClusters()
         {
-            var sbasClusters = new List<SbasCluster>
+            return new List<SbasCluster>
             {
                 new SbasCluster(SBAS.EGNOS, "120", "124", "126"),
                 new SbasCluster(SBAS.GAGAN, "127"),
@@ -46,8 +46,6 @@ namespace GARRINIX.Devices.Hemisphere
                 new SbasCluster(SBAS.SDCM, "125", "141", "140"),
                 new SbasCluster(SBAS.WAAS, "133", "135", "138"),
             };
-
-            return sbasClusters;
         }
     }
 }
