@@ -33,7 +33,7 @@ namespace GARRINIX.Ntrip
                 throw new ArgumentException(Properties.Resources.NtripCasterInvalid);
             }
 
-            var nc = new NtripNetworkDescriptor
+            var networkDescriptor = new NtripNetworkDescriptor
                      {
                          Identifier = parts[1],
                          Operator = parts[2],
@@ -44,7 +44,7 @@ namespace GARRINIX.Ntrip
                          WebReg = parts[7],
                          Misc = parts.Length > 8 ? parts[parts.Length - 1] : null
                      };
-            return nc;
+            return networkDescriptor;
         }
     }
 }
