@@ -165,36 +165,34 @@ public partial class SprayerActuatorModule : ActuatorModule, ISprayerActuatorMod
 				continue;
 			}
 			// The lower bound of double.Epsilon rejects zero and negative coefficients.
-			DeviceSetting<double> deviceSetting = RegisterSetting<double>($"Boom{boomNumber}FlowRateCoefficient", string.Format(Resources.FlowRateCoefficientSettingName, boomNumber), Resources.FlowRateCoefficientSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(double.Epsilon, double.MaxValue, 0), new DecimalValueFormatter(5, 0), new DevicePropertyUnits(Unit.PulsesPerLiter, Unit.PulsesPerLiter, Unit.PulsesPerGallon), 4700.0);
+			DeviceSetting<double> flowRateCoefficientSetting = RegisterSetting<double>($"Boom{boomNumber}FlowRateCoefficient", string.Format(Resources.FlowRateCoefficientSettingName, boomNumber), Resources.FlowRateCoefficientSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(double.Epsilon, double.MaxValue, 0), new DecimalValueFormatter(5, 0), new DevicePropertyUnits(Unit.PulsesPerLiter, Unit.PulsesPerLiter, Unit.PulsesPerGallon), DefaultFlowRateCoefficient);
 			// Flow-rate coefficient settings sort by boom number, which places them after the
 			// pressure coefficient (-1) and offset (0).
-			deviceSetting.SortOrder = boomNumber;
-			flowRateCoefficientSettings.Add(deviceSetting);
-			string pPropertyName = $"Boom{boomNumber}FlowRate";
-			string displayName = string.Format(Resources.FlowRateDataSourceName, boomNumber);
-			bool isReadOnly = false;
+			flowRateCoefficientSetting.SortOrder = boomNumber;
+			flowRateCoefficientSettings.Add(flowRateCoefficientSetting);
+			string flowRatePropertyName = $"Boom{boomNumber}FlowRate";
+			string flowRateDisplayName = string.Format(Resources.FlowRateDataSourceName, boomNumber);
 			DevicePropertyUnits units = new DevicePropertyUnits(Unit.LitersPerMinute, Unit.LitersPerMinute, Unit.GallonsPerMinute);
-			DeviceProperty<double> flowRateProperty = RegisterProperty(new DeviceProperty<double>(pPropertyName, displayName, null, isReadOnly, null, new DecimalPropertyValueValidator(0.0, double.MaxValue, 3), new DecimalValueFormatter(4, 3), units)).AsDataSource();
+			DeviceProperty<double> flowRateProperty = RegisterProperty(new DeviceProperty<double>(flowRatePropertyName, flowRateDisplayName, null, isReadOnly: false, null, new DecimalPropertyValueValidator(0.0, double.MaxValue, 3), new DecimalValueFormatter(4, 3), units)).AsDataSource();
 			flowRateProperties.Add(flowRateProperty);
-			string pPropertyName2 = $"Boom{boomNumber}ApplicationRate";
-			string displayName2 = string.Format(Resources.ApplicationRateDataSourceName, boomNumber);
-			bool isReadOnly2 = false;
+			string applicationRatePropertyName = $"Boom{boomNumber}ApplicationRate";
+			string applicationRateDisplayName = string.Format(Resources.ApplicationRateDataSourceName, boomNumber);
 			units = new DevicePropertyUnits(Unit.LitersPerHectare, Unit.LitersPerHectare, Unit.GallonsPerAcre);
-			DeviceProperty<double> applicationRateProperty = RegisterProperty(new DeviceProperty<double>(pPropertyName2, displayName2, null, isReadOnly2, null, new DecimalPropertyValueValidator(0.0, double.MaxValue, 3), new DecimalValueFormatter(4, 3), units)).AsDataSource();
+			DeviceProperty<double> applicationRateProperty = RegisterProperty(new DeviceProperty<double>(applicationRatePropertyName, applicationRateDisplayName, null, isReadOnly: false, null, new DecimalPropertyValueValidator(0.0, double.MaxValue, 3), new DecimalValueFormatter(4, 3), units)).AsDataSource();
 			applicationRateProperties.Add(applicationRateProperty);
 			// isFirst and isLast refer to input positions on this module, not to boom numbers.
 			bool isFirst = i == 0;
 			bool isLast = i == base.DigitalInputData.DigitalInputReadingProperties.Count - 1;
-			boomSensorDataList.Add(new BoomSensorData(base.DigitalInputData.DigitalInputReadingProperties[i], deviceSetting, flowRateProperty, applicationRateProperty, boomNumber, base.ModuleNumber, isFirst, isLast));
-			DeviceSetting<double> item = RegisterSetting<double>($"Boom{boomNumber}ApplicationRateMinimumThreshold", string.Format(Resources.ApplicationRateMinimumThresholdSettingName, boomNumber), Resources.ApplicationRateMinimumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.LitersPerHectare, Unit.LitersPerHectare, Unit.GallonsPerAcre), 1.0);
+			boomSensorDataList.Add(new BoomSensorData(base.DigitalInputData.DigitalInputReadingProperties[i], flowRateCoefficientSetting, flowRateProperty, applicationRateProperty, boomNumber, base.ModuleNumber, isFirst, isLast));
+			DeviceSetting<double> minimumThresholdSetting = RegisterSetting<double>($"Boom{boomNumber}ApplicationRateMinimumThreshold", string.Format(Resources.ApplicationRateMinimumThresholdSettingName, boomNumber), Resources.ApplicationRateMinimumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.LitersPerHectare, Unit.LitersPerHectare, Unit.GallonsPerAcre), DefaultApplicationRateMinimumThreshold);
 			// Minimum and maximum thresholds are interleaved per boom. Boom b gets 100 + 2b and
 			// 101 + 2b, so boom 1 gets 102 and 103, which follow the pressure thresholds at 100
 			// and 101.
-			item.SortOrder = 100 + boomNumber * 2;
-			minimumThresholdSettings.Add(item);
-			DeviceSetting<double> item2 = RegisterSetting<double>($"Boom{boomNumber}ApplicationRateMaximumThreshold", string.Format(Resources.ApplicationRateMaximumThresholdSettingName, boomNumber), Resources.ApplicationRateMaximumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.LitersPerHectare, Unit.LitersPerHectare, Unit.GallonsPerAcre), 100.0);
-			item2.SortOrder = 100 + boomNumber * 2 + 1;
-			maximumThresholdSettings.Add(item2);
+			minimumThresholdSetting.SortOrder = 100 + boomNumber * 2;
+			minimumThresholdSettings.Add(minimumThresholdSetting);
+			DeviceSetting<double> maximumThresholdSetting = RegisterSetting<double>($"Boom{boomNumber}ApplicationRateMaximumThreshold", string.Format(Resources.ApplicationRateMaximumThresholdSettingName, boomNumber), Resources.ApplicationRateMaximumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.LitersPerHectare, Unit.LitersPerHectare, Unit.GallonsPerAcre), DefaultApplicationRateMaximumThreshold);
+			maximumThresholdSetting.SortOrder = 100 + boomNumber * 2 + 1;
+			maximumThresholdSettings.Add(maximumThresholdSetting);
 			boomNumber++;
 		}
 		FlowRateCoefficientProperties = flowRateCoefficientSettings;
@@ -208,18 +206,18 @@ public partial class SprayerActuatorModule : ActuatorModule, ISprayerActuatorMod
 	private void RegisterPressureProperties()
 	{
 		// The coefficient must be strictly positive because PressureReadingReceived divides by it.
-		PressureCoefficientProperty = RegisterSetting("SystemPressureCoefficient", Resources.PressureCoefficientSettingName, Resources.PressureCoefficientSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(double.Epsilon, double.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.HertzPerKiloPascal, Unit.HertzPerKiloPascal, Unit.HertzPerPsi), 0.9505194);
+		PressureCoefficientProperty = RegisterSetting("SystemPressureCoefficient", Resources.PressureCoefficientSettingName, Resources.PressureCoefficientSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(double.Epsilon, double.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.HertzPerKiloPascal, Unit.HertzPerKiloPascal, Unit.HertzPerPsi), DefaultPressureCoefficient);
 		PressureCoefficientProperty.SortOrder = -1;
 		// The offset is read-only, so only the coefficient can be calibrated by the user.
-		PressureOffsetProperty = RegisterSetting("SystemPressureOffset", Resources.PressureOffsetSettingName, Resources.PressureOffsetSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: true, new DecimalPropertyValueValidator(double.MinValue, double.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi), -193.915125);
+		PressureOffsetProperty = RegisterSetting("SystemPressureOffset", Resources.PressureOffsetSettingName, Resources.PressureOffsetSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: true, new DecimalPropertyValueValidator(double.MinValue, double.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi), DefaultPressureOffset);
 		PressureOffsetProperty.SortOrder = 0;
 		PressureProperty = RegisterProperty(new DeviceProperty<double>("Pressure", Resources.PressureDataSourceName, null, isReadOnly: false, null, new DecimalPropertyValueValidator(double.MinValue, double.MaxValue, 3), new DecimalValueFormatter(4, 3), new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi))).AsDataSource();
 		// Subscribes to input 0 only after PressureProperty and both calibration settings exist,
 		// because the handler reads all three.
 		base.DigitalInputData.DigitalInputReadingProperties[0].ValueReceived += PressureReadingReceived;
-		PressureMinimumThresholdProperty = RegisterSetting("PressureMinimumThreshold", Resources.PressureMinimumThresholdSettingName, Resources.PressureMinimumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi), 1.0);
+		PressureMinimumThresholdProperty = RegisterSetting("PressureMinimumThreshold", Resources.PressureMinimumThresholdSettingName, Resources.PressureMinimumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi), DefaultPressureMinimumThreshold);
 		PressureMinimumThresholdProperty.SortOrder = 100;
-		PressureMaximumThresholdProperty = RegisterSetting("PressureMaximumThreshold", Resources.PressureMaximumThresholdSettingName, Resources.PressureMaximumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi), 100.0);
+		PressureMaximumThresholdProperty = RegisterSetting("PressureMaximumThreshold", Resources.PressureMaximumThresholdSettingName, Resources.PressureMaximumThresholdSettingDescription, VCGPropertyGroups.DigitalInputsGrouping, null, null, isReadOnly: false, new DecimalPropertyValueValidator(0.0, float.MaxValue, 3), DefaultFloatFormatter, new DevicePropertyUnits(Unit.KiloPascals, Unit.KiloPascals, Unit.Psi), DefaultPressureMaximumThreshold);
 		PressureMaximumThresholdProperty.SortOrder = 101;
 	}
 
