@@ -117,7 +117,7 @@ namespace ELBELIA.Sprayer.Maps
                 StartLeadTime = validationSettings.StartLeadTime ?? _sprayerDevice.StartLeadTime,
                 StopLeadTime = validationSettings.StopLeadTime ?? _sprayerDevice.StopLeadTime,
                 TreatmentMapping = treatmentMapping,
-                DistanceMargin = validationSettings.DistanceMargin ?? 50d * validationSettings.DriveSpeedCmPMs
+                DistanceMargin = validationSettings.DistanceMargin ?? TimeMarginForSafeActuationMs * validationSettings.DriveSpeedCmPMs
             };
 
             if(validationSettings.SprayMode == SprayMode.Auto)
