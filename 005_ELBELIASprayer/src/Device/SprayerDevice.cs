@@ -480,13 +480,13 @@ namespace ELBELIA.Sprayer.Device
                 UnregisterSettings();
 
                 await SprayController.Disable();
-                await ((IEnableable) SprayerFirmwareDevice).Disable();
+                await SprayerFirmwareDevice.Disable();
 
                 RemoveModule(SprayController);
-                RemoveModule((IDeviceModule) SprayerFirmwareDevice);
-                ((IDevice) SprayerFirmwareDevice).Disabled -= WhenSprayerFirmwareDeviceDisabled;
-                ((IDevice) SprayerFirmwareDevice).ErrorOccurred -= WhenSprayerFirmwareDeviceErrorOccurred;
-                ((IDevice) SprayerFirmwareDevice).WarningOccurred -= WhenSprayerFirmwareDeviceWarningOccurred;
+                RemoveModule(SprayerFirmwareDevice);
+                SprayerFirmwareDevice.Disabled -= WhenSprayerFirmwareDeviceDisabled;
+                SprayerFirmwareDevice.ErrorOccurred -= WhenSprayerFirmwareDeviceErrorOccurred;
+                SprayerFirmwareDevice.WarningOccurred -= WhenSprayerFirmwareDeviceWarningOccurred;
             }
             finally
             {
@@ -508,16 +508,16 @@ namespace ELBELIA.Sprayer.Device
             // that many actuator modules.
             await SprayerFirmwareDevice.SetExpectedActuatorModuleCount(StoredSettings.ConnectedModules);
 
-            ((IDevice) SprayerFirmwareDevice).Disabled += WhenSprayerFirmwareDeviceDisabled;
-            ((IDevice) SprayerFirmwareDevice).ErrorOccurred += WhenSprayerFirmwareDeviceErrorOccurred;
-            ((IDevice) SprayerFirmwareDevice).WarningOccurred += WhenSprayerFirmwareDeviceWarningOccurred;
+            SprayerFirmwareDevice.Disabled += WhenSprayerFirmwareDeviceDisabled;
+            SprayerFirmwareDevice.ErrorOccurred += WhenSprayerFirmwareDeviceErrorOccurred;
+            SprayerFirmwareDevice.WarningOccurred += WhenSprayerFirmwareDeviceWarningOccurred;
 
-            await ((IEnableable) SprayerFirmwareDevice).Enable();
+            await SprayerFirmwareDevice.Enable();
             // On failure, ConnectedModulesProperty is reset to the stored count so the setting
             // still shows the file's value while the device stays disabled.
             if(!SprayerFirmwareDevice.IsEnabled)
             {
-                Logger.LogWarning("Failed to enable {SprayerFirmwareDevice}", (SprayerFirmwareDevice as IDevice)!.Name);
+                Logger.LogWarning("Failed to enable {SprayerFirmwareDevice}", SprayerFirmwareDevice.Name);
 
                 await ConnectedModulesProperty.SetValueAsync(StoredSettings.ConnectedModules).ConfigureAwait(false);
                 _isEnabling = false;

@@ -87,14 +87,14 @@ namespace ELBELIA.Sprayer.ViewModels
                     .OfType<IApplicationRateMonitorable>()
                     .Select(m => new SensorMonitorViewModel(
                         m.ApplicationRateMonitor,
-                        ((IVCGActuator)m.ApplicationRateMonitor.Boom).DisplayName)));
+                        m.ApplicationRateMonitor.Boom.DisplayName)));
 
             _flowRateViewModelsSource.AddRange(
                 sprayer.Booms
                     .OfType<IApplicationRateMonitorable>()
                     .Select(m => new SensorViewModel(
                         m.FlowRate,
-                        ((IVCGActuator)m.ApplicationRateMonitor.Boom).DisplayName)));
+                        m.ApplicationRateMonitor.Boom.DisplayName)));
         }
 
         public ReadOnlyObservableCollection<SensorMonitorViewModel> ApplicationRateMonitors => _applicationRateMonitorViewModels;

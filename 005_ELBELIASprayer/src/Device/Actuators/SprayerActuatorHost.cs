@@ -111,7 +111,7 @@ public sealed class SprayerActuatorHost : ISprayerActuatorHost, IAsyncDisposable
         {
           // Each query has 2 seconds. A failure marks the whole result false but does not stop the
           // remaining queries.
-          await propertyToQuery((IActuatorProperties)actuator).QueryPropertyValue().WithTimeout(TimeSpan.FromSeconds(2));
+          await propertyToQuery(actuator).QueryPropertyValue().WithTimeout(TimeSpan.FromSeconds(2));
         }
         catch
         {
@@ -136,8 +136,8 @@ public sealed class SprayerActuatorHost : ISprayerActuatorHost, IAsyncDisposable
     foreach (var actuator in ConnectedActuators.Items)
     {
       // Both limit-switch flags are set to false before they are stored to the device.
-      await ((IActuatorProperties)actuator).LimitSwitchOnOpenProperty.SetValueAsync(false).ConfigureAwait(false);
-      await ((IActuatorProperties)actuator).LimitSwitchOnCloseProperty.SetValueAsync(false).ConfigureAwait(false);
+      await actuator.LimitSwitchOnOpenProperty.SetValueAsync(false).ConfigureAwait(false);
+      await actuator.LimitSwitchOnCloseProperty.SetValueAsync(false).ConfigureAwait(false);
       Func<IActuatorProperties, IDevicePropertySetting>[] immutablePropertiesToStore =
       {
         actuator => actuator.LimitSwitchOnOpenProperty,
@@ -149,7 +149,7 @@ public sealed class SprayerActuatorHost : ISprayerActuatorHost, IAsyncDisposable
         {
           // A failure or timeout marks the result false, and the loop carries on with the
           // remaining properties and actuators.
-          await propertyToStore((IActuatorProperties)actuator).StorePropertyValue().WithTimeout(TimeSpan.FromSeconds(2));
+          await propertyToStore(actuator).StorePropertyValue().WithTimeout(TimeSpan.FromSeconds(2));
         }
         catch
         {
@@ -183,7 +183,7 @@ public sealed class SprayerActuatorHost : ISprayerActuatorHost, IAsyncDisposable
       {
         try
         {
-          await propertyToStore((IActuatorProperties)actuator).StorePropertyValue().WithTimeout(TimeSpan.FromSeconds(2));
+          await propertyToStore(actuator).StorePropertyValue().WithTimeout(TimeSpan.FromSeconds(2));
         }
         catch
         {
@@ -345,7 +345,7 @@ public sealed class SprayerActuatorHost : ISprayerActuatorHost, IAsyncDisposable
     // ExpectedModuleCount 0, every actuator (modules 64 to 66) is marked not connected.
     foreach (var actuator in this.Actuators.Where(actuator => actuator.ModuleNumber > ExpectedModuleCount))
     {
-      await ((IVCGActuatorCommands)actuator).InvalidateConnected(false);
+      await actuator.InvalidateConnected(false);
     }
   }
 
