@@ -371,13 +371,11 @@ public partial class SprayController : DeviceModule, ISprayController
         // plot.
         _approachDistance = Math.Max(Field.PlotDimensions.AlleyLength, MinApproachDistanceMeters);
 
-        if (!Field.FieldBounds.Contains((Point2D)currentPosition)) {
+        if (!Field.FieldBounds.Contains(currentPosition)) {
             _approachDistance = Math.Max(_approachDistance, Field.PlotDimensions.Length);
         }
 
-        var plot = FieldObserver.FieldCreator[currentPosition];
-
-        return plot;
+        return FieldObserver.FieldCreator[currentPosition];
     }
 
     private async Task<IReadOnlyList<string>> GetAndActivateTreatmentsForPlot(PlotPosition currentPosition)
@@ -440,8 +438,8 @@ public partial class SprayController : DeviceModule, ISprayController
 
         // Both distances are measured from the same entry point. The stop projection drives the
         // turn off, and the start projection drives the turn on.
-        var distanceFromPlotEntry = GeoMath.GetDistance(currentPlotEntryPoint, (Point2D)offsetPositions.ProjectedStartLeadTimePosition);
-        var distanceFromPlotEnd = GeoMath.GetDistance(currentPlotEntryPoint, (Point2D)offsetPositions.ProjectedStopLeadTimePosition);
+        var distanceFromPlotEntry = GeoMath.GetDistance(currentPlotEntryPoint, offsetPositions.ProjectedStartLeadTimePosition);
+        var distanceFromPlotEnd = GeoMath.GetDistance(currentPlotEntryPoint, offsetPositions.ProjectedStopLeadTimePosition);
 
         if (activeTreatments == null) {
             if (!isOverlapTreatment) {
@@ -752,7 +750,7 @@ public partial class SprayController : DeviceModule, ISprayController
 
         if (GpsPlot is not null && SprayerDevice.IsCycling) {
             //Overlapping into a new plot?
-            if (LastGpsPlotStarted.Range != GpsPlot.Range && GpsPlot.Geometry.Contains((Point2D)offsetPositions.ProjectedStartLeadTimePosition)) {
+            if (LastGpsPlotStarted.Range != GpsPlot.Range && GpsPlot.Geometry.Contains(offsetPositions.ProjectedStartLeadTimePosition)) {
                 if (!_overlapAborted && !_pauseSprayingNewPlots) {
                     await InvalidateOverlapTreatment(offsetPositions, offsetPositions.ProjectedStartLeadTimePosition);
                 }
@@ -770,7 +768,7 @@ public partial class SprayController : DeviceModule, ISprayController
 
         // The field counts as exited only when the projection, the last boom and the antenna are
         // all outside the field bounds, so a boom still inside the field keeps the plot state.
-        if (!Field.FieldBounds.Contains((Point2D)offsetPositions.ProjectedStartLeadTimePosition) &&
+        if (!Field.FieldBounds.Contains(offsetPositions.ProjectedStartLeadTimePosition) &&
             !Field.FieldBounds.Contains(offsetPositions.LastBoomPosition) &&
             !Field.FieldBounds.Contains(offsetPositions.AntennaPosition)) {
             // Started-plot tracking is not reset while a cycle is running, so a plot being sprayed
@@ -842,7 +840,7 @@ public partial class SprayController : DeviceModule, ISprayController
             return;
         }
 
-        if (GpsPlot.Geometry.Contains((Point2D)offsetPositions.ProjectedStartLeadTimePosition)) {
+        if (GpsPlot.Geometry.Contains(offsetPositions.ProjectedStartLeadTimePosition)) {
             _lastRowChange = null;
 
             //If our heading is not worthy of projecting, check to make sure I don't see the candidate plot from my track

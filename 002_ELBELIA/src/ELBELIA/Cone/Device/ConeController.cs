@@ -275,7 +275,7 @@ public class ConeController : DeviceModule, IConeController
             {
                 await InvalidateConeGates(GpsPlot);
                 _coneTimer?.Stop();
-                if (FindBoundaryAhead(position, heading.Value, coneLead, speed * interval, p => (PlotPosition?)field[p]) is { } coneDue)
+                if (FindBoundaryAhead(position, heading.Value, coneLead, speed * interval, p => field[p]) is { } coneDue)
                 {
                     _coneTimer?.Start(TimeSpan.FromSeconds(coneDue / speed));
                 }
@@ -293,7 +293,7 @@ public class ConeController : DeviceModule, IConeController
                 await InvalidateAlleyMarker(field, position, heading.Value, speed);
                 _alleyTimer?.Stop();
                 var alleyLead = Lead(speed, _alleyMarkerOn ? _coneDevice.AlleyMarkerStopLeadTime : _coneDevice.AlleyMarkerStartLeadTime);
-                if (FindBoundaryAhead(position, heading.Value, alleyLead, speed * interval, p => (PlotPosition?)field[p]) is { } alleyDue)
+                if (FindBoundaryAhead(position, heading.Value, alleyLead, speed * interval, p => field[p]) is { } alleyDue)
                 {
                     _alleyTimer?.Start(TimeSpan.FromSeconds(alleyDue / speed));
                 }
@@ -344,7 +344,7 @@ public class ConeController : DeviceModule, IConeController
         {
             var startPoint = Project(position, heading, Lead(speed, _coneDevice.AlleyMarkerStartLeadTime));
             if (LastGpsPlotStarted is not null && field[startPoint] is null && field.FieldBounds.Contains(startPoint) &&
-                field[(Point2D)position] is { } leaving)
+                field[position] is { } leaving)
             {
                 _alleyMarkerOn = true;
                 _alleyLeftPlot = leaving;
