@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging;
 /// </summary>
 public class ConeHarvestService : IHarvestService, IAsyncDisposable
 {
-    private readonly ConeController _sprayerController;
+    private readonly ConeController _coneController;
     private readonly ConeDevice _coneDevice;
     private readonly ICombineObservationManager _combineObservationManager;
 
@@ -35,7 +35,7 @@ public class ConeHarvestService : IHarvestService, IAsyncDisposable
         ConeDevice coneDevice,
         ICombineObservationManager combineObservationManager)
     {
-        _sprayerController = coneController ?? throw new ArgumentNullException(nameof(coneController));
+        _coneController = coneController ?? throw new ArgumentNullException(nameof(coneController));
         _coneDevice = coneDevice ?? throw new ArgumentNullException(nameof(coneDevice));
         _combineObservationManager = combineObservationManager ?? throw new ArgumentNullException(nameof(combineObservationManager));
     }
@@ -155,7 +155,7 @@ public class ConeHarvestService : IHarvestService, IAsyncDisposable
 
         // The plot is queued before the pre-trait check, so a later completion still finds it even
         // when no pre-harvest dialog is shown.
-        var plot = _sprayerController.LastGpsPlotStarted;
+        var plot = _coneController.LastGpsPlotStarted;
         _queuedPlots!.Enqueue(plot);
 
         // Queue popup only if we have pre-traits.
