@@ -15,7 +15,7 @@ public class SprayerSetupButton : IconButtonViewModel
     /// <summary>
     /// Count 1 admits one click handler at a time.
     /// </summary>
-    private readonly SemaphoreSlim _doubleClickLock2 = new SemaphoreSlim(1, 1);
+    private readonly SemaphoreSlim _doubleClickLock = new SemaphoreSlim(1, 1);
 
     public SprayerSetupButton(MapProjectIdentifier mapProjectIdentifier, IMapProjectManager mapProjectManager, ILoggerFactory loggerFactory)
         : base(loggerFactory)
@@ -31,7 +31,7 @@ public class SprayerSetupButton : IconButtonViewModel
     {
         // The lock is held across map activation and showing the screen, so a second press cannot
         // activate the map again mid-sequence.
-        using (await _doubleClickLock2.WaitAsyncAsDisposable())
+        using (await _doubleClickLock.WaitAsyncAsDisposable())
         {
             Logger.LogDebug("Sprayer setup button clicked");
 

@@ -28,7 +28,7 @@ namespace ELBELIA.Sprayer.Device.Actuators
         /// <summary>
         /// Serialises registration, close and open so two callers cannot both pass the limit check.
         /// </summary>
-        readonly SemaphoreSlim _lock2 = new SemaphoreSlim(1,1);
+        readonly SemaphoreSlim _lock = new SemaphoreSlim(1,1);
         int _maxSimultaneousActuations = 2;
 
         public int MaxSimultaneousActuations
@@ -54,7 +54,7 @@ namespace ELBELIA.Sprayer.Device.Actuators
         /// <param name="actuator">Actuator to register</param>
         public void RegisterActuator(IVCGActuator actuator)
         {
-            using var _ = _lock2.WaitAsDisposable();
+            using var _ = _lock.WaitAsDisposable();
             // Duplicates are ignored so an actuator is counted only once.
             if (!_actuators.Contains(actuator))
             {
@@ -119,7 +119,7 @@ namespace ELBELIA.Sprayer.Device.Actuators
         /// <exception cref="TooManySimultaneousActuationsException">if another actuator cannot be closed</exception>
         public async Task CloseActuatorSafely(IVCGActuator actuator)
         {
-            using var _ = await _lock2.WaitAsyncAsDisposable();
+            using var _ = await _lock.WaitAsyncAsDisposable();
             // An actuator that is already closed with no pending open or cycle needs no change.
             if (actuator.IsClosed && !actuator.CyclePending && !actuator.OpenPending && !actuator.CyclePending)
             {
@@ -142,7 +142,7 @@ namespace ELBELIA.Sprayer.Device.Actuators
         /// </summary>
         public async Task OpenActuatorSafely(IVCGActuator actuator)
         {
-            using var _ = await _lock2.WaitAsyncAsDisposable();
+            using var _ = await _lock.WaitAsyncAsDisposable();
             await actuator.Open();
         }
     }
