@@ -89,7 +89,7 @@ namespace ELBELIA.Cone.Device
         /// Gets a collection of valid actuators connected to the device. Calling methods on the actuator that returned from this property result in
         /// sending commands only for valid modules.
         /// </summary>
-        public IReadOnlyList<IPlanterActuator> Actuators => _actuatorHost!.ConnectedActuators.Where(module => module.ModuleNumber == PlanterActuatorModule?.ModuleNumber).ToList();
+        public IReadOnlyList<IPlanterActuator> Actuators => _actuatorHost!.ConnectedActuators.Where(actuator => actuator.ModuleNumber == PlanterActuatorModule?.ModuleNumber).ToList();
 
         public async Task SyncSettings()
         {
@@ -325,14 +325,14 @@ namespace ELBELIA.Cone.Device
         private void RegisterActuatorCommands()
         {
             // Actuators on modules numbered above the expected count are never registered.
-            foreach (var module in _actuatorHost!.Actuators.Where(a => a.ModuleNumber <= _actuatorModuleHost!.ExpectedModuleCount))
+            foreach (var actuator in _actuatorHost!.Actuators.Where(a => a.ModuleNumber <= _actuatorModuleHost!.ExpectedModuleCount))
             {
-                CommandRegistry.RegisterCommand(module);
+                CommandRegistry.RegisterCommand(actuator);
                 // During enable the processor is not yet enabled, so activation is left to
                 // ActivateAndEnable.
                 if (CommandProcessor?.IsEnabled ?? false)
                 {
-                    CommandProcessor.ActivateCommand(module);
+                    CommandProcessor.ActivateCommand(actuator);
                 }
             }
         }
@@ -349,10 +349,10 @@ namespace ELBELIA.Cone.Device
         {
             // Every actuator is unregistered here, including ones that were skipped at
             // registration.
-            foreach (var module in _actuatorHost!.Actuators)
+            foreach (var actuator in _actuatorHost!.Actuators)
             {
-                CommandRegistry.UnregisterCommand(module);
-                CommandProcessor?.DeactivateCommand(module);
+                CommandRegistry.UnregisterCommand(actuator);
+                CommandProcessor?.DeactivateCommand(actuator);
             }
         }
 
