@@ -1005,9 +1005,9 @@ public partial class SprayController : DeviceModule, ISprayController
                 end = nextPlot.BottomRight;
             }
 
-            var intersect = GeoMath.FindIntersection(currentPosition, projectedPosition, start, end, out _, out var onBk1);
+            var intersect = GeoMath.FindIntersection(currentPosition, projectedPosition, start, end, out _, out var segmentsIntersect);
 
-            if (intersect != null && onBk1) {
+            if (intersect != null && segmentsIntersect) {
                 distance = GeoMath.GetDistance(intersect, currentPosition);
 
                 if (distance < closestPointDist) {
@@ -1263,13 +1263,13 @@ public partial class SprayController : DeviceModule, ISprayController
             }
 
             if (property.Dependencies != null) {
-                foreach (var depencency in property.Dependencies) {
-                    if (depencency.Equals(e.DeviceProperty)) {
+                foreach (var dependency in property.Dependencies) {
+                    if (dependency.Equals(e.DeviceProperty)) {
                         e.Handled = true;
                         e.IsRepetitive = true;
 
-                        e.DisplayName = ActiveSprayTreatmentId + " " + depencency.DisplayName;
-                        e.Name = ActiveSprayTreatmentId + " " + depencency.Name;
+                        e.DisplayName = ActiveSprayTreatmentId + " " + dependency.DisplayName;
+                        e.Name = ActiveSprayTreatmentId + " " + dependency.Name;
 
                         return;
                     }
