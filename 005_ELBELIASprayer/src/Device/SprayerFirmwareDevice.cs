@@ -677,12 +677,12 @@ namespace ELBELIA.Sprayer.Device
             // BoomNumber is 1-based and is used as a 0-based index into lists flattened across all
             // modules in ActuatorModules order, so boom 3 reads element 2 of each list. If any
             // index is out of range the plain actuator is returned without flow monitoring.
-            var boomNumberOnModule = sprayerActuator.BoomNumber - 1;
+            var boomIndex = sprayerActuator.BoomNumber - 1;
 
             var applicationRateProperties =
                 this.ActuatorModules.SelectMany(m => m.ApplicationRateProperties).ToList();
 
-            if (boomNumberOnModule >= applicationRateProperties.Count)
+            if (boomIndex >= applicationRateProperties.Count)
             {
                 return sprayerActuator;
             }
@@ -693,8 +693,8 @@ namespace ELBELIA.Sprayer.Device
             var applicationRateMaximumThresholdSettings =
                 this.ActuatorModules.SelectMany(m => m.ApplicationRateMaximumThresholdProperties).ToList();
 
-            if (boomNumberOnModule >= applicationRateMinimumThresholdSettings.Count ||
-                boomNumberOnModule >= applicationRateMaximumThresholdSettings.Count)
+            if (boomIndex >= applicationRateMinimumThresholdSettings.Count ||
+                boomIndex >= applicationRateMaximumThresholdSettings.Count)
             {
                 Logger.LogError("The min/max threshold properties could not be found. Falling back to standard sprayer actuator without flow monitoring.");
                 return sprayerActuator;
@@ -704,8 +704,8 @@ namespace ELBELIA.Sprayer.Device
                 .SelectMany(m => m.FlowRateProperties)
                 .ToList();
 
-            if (boomNumberOnModule >= flowRateValues.Count ||
-                boomNumberOnModule >= flowRateValues.Count)
+            if (boomIndex >= flowRateValues.Count ||
+                boomIndex >= flowRateValues.Count)
             {
                 Logger.LogError("The flow rate property could not be found. Falling back to standard sprayer actuator without flow monitoring.");
                 return sprayerActuator;
@@ -713,10 +713,10 @@ namespace ELBELIA.Sprayer.Device
 
             return new ApplicationRateMonitoringDecorator(
                 sprayerActuator,
-                flowRateValues[boomNumberOnModule],
-                applicationRateProperties[boomNumberOnModule],
-                applicationRateMinimumThresholdSettings[boomNumberOnModule],
-                applicationRateMaximumThresholdSettings[boomNumberOnModule]);
+                flowRateValues[boomIndex],
+                applicationRateProperties[boomIndex],
+                applicationRateMinimumThresholdSettings[boomIndex],
+                applicationRateMaximumThresholdSettings[boomIndex]);
         }
 
         private void DetachModules()
