@@ -157,9 +157,9 @@ public static class SprayerDeviceSettingsExtensions
             actuatorModules[i].LoadAllSettings(actuators, moduleSettings, logger);
             // Zip stops at the shortest of the three property lists, so properties past the
             // shortest are neither set nor counted.
-            var arePropertyCountsEqual = actuatorModules[i].FlowRateCoefficientProperties.Zip(actuatorModules[i].ApplicationRateMinimumThresholdProperties, (coeff, min) => (coeff, min))
+            var boomPropertySets = actuatorModules[i].FlowRateCoefficientProperties.Zip(actuatorModules[i].ApplicationRateMinimumThresholdProperties, (coeff, min) => (coeff, min))
                 .Zip(actuatorModules[i].ApplicationRateMaximumThresholdProperties, (p, max) => (p.coeff, p.min, max));
-            foreach (var (coeff, min, max) in arePropertyCountsEqual)
+            foreach (var (coeff, min, max) in boomPropertySets)
             {
                 // Each value is applied only if the stored list is long enough, so short or null
                 // lists leave the device's current values in place.
