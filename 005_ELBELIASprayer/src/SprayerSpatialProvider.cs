@@ -358,8 +358,8 @@ public sealed class SprayerSpatialProvider : SpatialProvider, ICaptionedSpatialP
         }
 
         var booms = _sprayer.Booms.ToList();
-        var boomNumberIndex = booms.FirstOrDefault(x => x.BoomNumber == boomNumber);
-        var adjustedIndex = booms.IndexOf(boomNumberIndex) + 1;
+        var boom = booms.FirstOrDefault(x => x.BoomNumber == boomNumber);
+        var adjustedIndex = booms.IndexOf(boom) + 1;
         return ColorMap[adjustedIndex];
     }
 
