@@ -122,8 +122,8 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Attachment
         {
             private readonly IVCGDevice _gg;
 
-            public TareButton(IVCGDevice device, ILoggerFactory logger)
-                : base(logger)
+            public TareButton(IVCGDevice device, ILoggerFactory loggerFactory)
+                : base(loggerFactory)
             {
                 _gg = device;
                 DisplayName = ELBELIA.Alta.Properties.Resource.Tare;
@@ -151,7 +151,7 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Attachment
 
             private List<IVCGDevice> GetAllConnectedGrainGages()
             {
-                List<IVCGDevice> gasGages = [];
+                List<IVCGDevice> grainGages = [];
 
                 // For an attachment hanging off a gateway, the list is the gateway first, then
                 // every VCG device attached to it, so one click tares the whole set. A lone
@@ -160,20 +160,20 @@ namespace ELBELIA.Devices.Plugin.H2.Generic.Attachment
                 {
                     if (attachment.AttachedParent is IVCGDevice gateway)
                     {
-                        gasGages.Add(gateway);
-                        gasGages.AddRange(gateway.AttachedDevices.OfType<IVCGDevice>());
+                        grainGages.Add(gateway);
+                        grainGages.AddRange(gateway.AttachedDevices.OfType<IVCGDevice>());
                     }
                     else
                     {
-                        gasGages.Add(_gg);
+                        grainGages.Add(_gg);
                     }
                 }
                 else
                 {
-                    gasGages.Add(_gg);
+                    grainGages.Add(_gg);
                 }
 
-                return gasGages;
+                return grainGages;
             }
 
             private async Task PerformTare()
