@@ -78,8 +78,8 @@ public class BoomSensorData : IBoomSensorData, IDisposable
 
         // Frequency divided by the coefficient gives liters per second; example 50 Hz over 10
         // gives 5 L/s, 300 L/min.
-        var multiplier = frequency / FlowRateCoefficient.Value;
-        var flowRateLitersPerMinute = UnitConverter.ConvertValue(multiplier, Unit.Minutes, Unit.Seconds);
+        var flowRateLitersPerSecond = frequency / FlowRateCoefficient.Value;
+        var flowRateLitersPerMinute = UnitConverter.ConvertValue(flowRateLitersPerSecond, Unit.Minutes, Unit.Seconds);
 
         double applicationRateLitersPerHectare;
         if (Math.Abs(_groundCoverageHectaresPerSecond) < double.Epsilon)
@@ -90,7 +90,7 @@ public class BoomSensorData : IBoomSensorData, IDisposable
         {
             // Liters per second over hectares per second gives liters per hectare; 5 L/s over
             // 0.0003 ha/s is about 16,667 L/ha.
-            applicationRateLitersPerHectare = multiplier / _groundCoverageHectaresPerSecond;
+            applicationRateLitersPerHectare = flowRateLitersPerSecond / _groundCoverageHectaresPerSecond;
         }
 
         await args.HandleAsync(async () =>
