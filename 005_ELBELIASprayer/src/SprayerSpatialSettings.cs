@@ -78,8 +78,8 @@ public sealed class SprayerSpatialSettings : SpatialSettingsViewModel<SprayerSpa
     /// </summary>
     private async Task<RepetitiveId> GetDefaultRepetitiveId()
     {
-        var hasVolSetting = await _storageAccess.CachedStorage.HasSetting(SelectedRepetitiveIdSettingKey).ConfigureAwait(false);
-        return hasVolSetting
+        var hasSelectedRepetitiveIdSetting = await _storageAccess.CachedStorage.HasSetting(SelectedRepetitiveIdSettingKey).ConfigureAwait(false);
+        return hasSelectedRepetitiveIdSetting
             ? await _storageAccess.CachedStorage.GetSetting<RepetitiveId?>(
                 SelectedRepetitiveIdSettingKey,
                 val => RepetitiveId.TryParse(val, out var repid) && _repetitiveIds!.Values.Contains(repid)
