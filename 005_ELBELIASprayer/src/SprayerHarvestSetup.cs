@@ -203,9 +203,9 @@ public class SprayerHarvestSetup: IHarvestSetup
         {
             var cycleButton = _serviceProvider.GetRequiredService<ICycleButtonStateMachine>();
             cycleButton.IsVisible = false;
-            string act = Resources.Given_treatment_mapping_too_many_actuators_will_be_activated + " " +
+            string conflictMessage = Resources.Given_treatment_mapping_too_many_actuators_will_be_activated + " " +
                          Resources.Go_to_Maps_and_click_Applicator_Setup_on_the_map_to_resolve_the_treatment_mapping_conflict;
-            UserNotificationPost.SendError(act, Resources.TreatmentMappingConflict);
+            UserNotificationPost.SendError(conflictMessage, Resources.TreatmentMappingConflict);
         }
         
         // Marks the session so repetitive data is handled as such; WhenCustomizeTrait sets the

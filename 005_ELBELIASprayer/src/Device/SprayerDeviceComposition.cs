@@ -30,7 +30,7 @@ internal static class SprayerDeviceComposition
             s =>
             {
                 var configuration = s.GetRequiredService<PluginConfiguration>();
-                var firmawareDevice = s.GetRequiredService<ISprayerFirmwareDevice>();
+                var firmwareDevice = s.GetRequiredService<ISprayerFirmwareDevice>();
                 // Each device gets its own script runner, created from the scripting service here
                 // rather than resolved as a shared registration.
                 var sprayerScriptRunner = s.GetRequiredService<ELBELIA.Devices.Scripting.IScriptingService>().CreateScriptRunner();                
@@ -43,7 +43,7 @@ internal static class SprayerDeviceComposition
                 return new SprayerDevice
                     (
                         configuration
-                        , firmawareDevice
+                        , firmwareDevice
                         , sprayerScriptRunner
                         , sprayControllerFactory
                         , loggerFactory

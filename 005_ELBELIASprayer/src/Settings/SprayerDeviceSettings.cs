@@ -154,10 +154,10 @@ public class SprayerDeviceSettings : IEquatable<SprayerDeviceSettings>
         foreach (var module in Modules)
         {
             var actuator = module.Actuators.FirstOrDefault(actuatorSettings => actuatorSettings.BoomNumber == boomNumber);
-            var number = actuator?.BoomSpacing;
-            if (number != null)
+            var boomSpacing = actuator?.BoomSpacing;
+            if (boomSpacing != null)
             {
-                return number;
+                return boomSpacing;
             }
         }
 

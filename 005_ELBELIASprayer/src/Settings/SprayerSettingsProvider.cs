@@ -135,8 +135,8 @@ public sealed partial class SprayerSettingsProvider : IOrderedSettingPanelProvid
 
         try
         {
-            var settingsLink = TryGetGnssSettingsProvider();
-            var exports = new ExportedSprayerSettings(_sprayerDevice.StoredSettings, settingsLink?.GetPersistableState());
+            var gnssSettingsProvider = TryGetGnssSettingsProvider();
+            var exports = new ExportedSprayerSettings(_sprayerDevice.StoredSettings, gnssSettingsProvider?.GetPersistableState());
             var json = exports.Serialize();
             await File.WriteAllTextAsync((string)file, json);
             ToastNotificationPost.SendSuccess(string.Format(Alta.Properties.Resource.SavedSettingsFileFormat, file), Alta.Properties.Resource.SettingsSaved);

@@ -196,10 +196,10 @@ namespace ELBELIA.Cone.Device
         {
             await base.Attach(device);
 
-            if (device is IGnssAttachment c)
+            if (device is IGnssAttachment gnssAttachment)
             {
                 Logger.LogInformation("Attaching GNSS attachment to planter");
-                GnssAttachment = c;
+                GnssAttachment = gnssAttachment;
             }
         }
 
