@@ -633,10 +633,8 @@ namespace ELBELIA.Cone.Device
         /// </summary>
         private async Task SyncSettings()
         {
-            const int expectedActuatorsCount = ExpectedActuatorsCount;
-
             // Ensure that all expected actuators are connected.
-            if (Actuators.Count < expectedActuatorsCount)
+            if (Actuators.Count < ExpectedActuatorsCount)
             {
                 // Will wait for other actuators to connect on the CAN bus to allow
                 // initializing their settings, until a 5s timeout.
@@ -644,7 +642,7 @@ namespace ELBELIA.Cone.Device
                 // SpinUntil blocks the calling thread for up to 5 s instead of awaiting. The
                 // predicate needs exactly eight actuators, so a count that jumps past eight keeps
                 // waiting until the timeout and then throws.
-                var connected = SpinWait.SpinUntil(() => Actuators.Count == expectedActuatorsCount, TimeSpan.FromSeconds(5));
+                var connected = SpinWait.SpinUntil(() => Actuators.Count == ExpectedActuatorsCount, TimeSpan.FromSeconds(5));
                 if (!connected)
                 {
                     // The throw leaves EnableDevice through its catch, which disables the device

@@ -260,8 +260,7 @@ namespace ELBELIA.Cone.Device
                 await _actuatorModuleHost!.ValidateModules();
                 await AttachModules();
                 // Success depends on whether the command processor actually ended up enabled.
-                var result = CommandProcessor!.IsEnabled;
-                return result;
+                return CommandProcessor!.IsEnabled;
             }
             catch (FirmwareUpdateRequiredException updateRequiredException)
             {

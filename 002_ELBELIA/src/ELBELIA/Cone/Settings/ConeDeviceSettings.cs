@@ -54,8 +54,7 @@ public class ConeDeviceSettings
 			return null;
 
 		var text = File.ReadAllText(settingsPath);
-		var settings = JsonConvert.DeserializeObject<ConeDeviceSettings>(text);
-		return settings;
+		return JsonConvert.DeserializeObject<ConeDeviceSettings>(text);
 	}
 	/// <summary>
 	/// Builds settings from the live device for module 1, then keeps any extra stored modules so
@@ -105,13 +104,12 @@ public class ConeDeviceSettings
 	/// </summary>
 	public async Task LoadToDevice(IConeDevice coneDevice, ILoggerFactory loggerFactory)
 	{
-		var storedConeDeviceSettings = this;
 		await coneDevice.ConeStartLeadTimeProperty.SetValueAsync(ConeStartLeadTime).ConfigureAwait(false);
 		await coneDevice.AlleyMarkerStartLeadTimeProperty.SetValueAsync(AlleyMarkerStartLeadTime).ConfigureAwait(false);
 		await coneDevice.AlleyMarkerStopLeadTimeProperty.SetValueAsync(AlleyMarkerStopLeadTime).ConfigureAwait(false);
 		await coneDevice.EnableAlleyMarkerProperty.SetValueAsync(EnableAlleyMarker).ConfigureAwait(false);
 		await coneDevice.PlotsPerPassProperty.SetValueAsync(PlotsPerPass).ConfigureAwait(false);
-		await LoadSettingsToActuators(coneDevice, storedConeDeviceSettings, loggerFactory).ConfigureAwait(false);
+		await LoadSettingsToActuators(coneDevice, this, loggerFactory).ConfigureAwait(false);
 	}
 	public void Save(string filepath)
 	{
