@@ -661,8 +661,7 @@ public sealed class H2GenericAttachmentDevice
             }
             else
             {
-                var validations = await ValidateModulesAndGrainGageType().ConfigureAwait(false);
-                if (!validations)
+                if (!await ValidateModulesAndGrainGageType().ConfigureAwait(false))
                 {
                     return false;
                 }
@@ -1297,19 +1296,14 @@ public sealed class H2GenericAttachmentDevice
 
     private void OnVCGCycleComplete(object sender, VCGCycleEventArgs e)
     {
-        int observer = e.Observer;
         // Cycle time comes from CycleTimer, which this class never resets, so it depends on the
         // base class timing each cycle.
-        GrainMeasurementAggregator.AddCycleData(CycleTime, CurrentCycle, observer, Convert.ToInt32(CycleTimer.Elapsed.TotalMilliseconds));
+        GrainMeasurementAggregator.AddCycleData(CycleTime, CurrentCycle, e.Observer, Convert.ToInt32(CycleTimer.Elapsed.TotalMilliseconds));
     }
 
     private void OnVCGCycleStart(object sender, VCGCycleEventArgs e)
     {
-        int observer = e.Observer;
-        bool isFlush = e.IsFlush;
-        int currentCycle = CurrentCycle;
-
-        Logger.LogInformation("{0} Starting cycle {1} on observer {2} plot {3} flush: {4}", Name, currentCycle, observer, CurrentPlot, isFlush);
+        Logger.LogInformation("{0} Starting cycle {1} on observer {2} plot {3} flush: {4}", Name, CurrentCycle, e.Observer, CurrentPlot, e.IsFlush);
     }
 
     private async void OnVCGPlotComplete(object sender, VCGCycleEventArgs e)

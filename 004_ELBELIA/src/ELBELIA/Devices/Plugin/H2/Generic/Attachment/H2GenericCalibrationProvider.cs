@@ -58,8 +58,7 @@ public class H2GenericCalibrationProvider : ICalibratorProvider
             }
 
             _calibrators = new List< ICalibrator >();
-            var deviceType = _grainGage.GrainGageType;
-            switch( deviceType )
+            switch( _grainGage.GrainGageType )
             {
                 case GrainGageType.GenII:
                     _calibrators.Add( new GatewaySlopeAndMotionCalibrator( _grainGage, _loggerFactory ) { Advanced = true } );
