@@ -115,8 +115,7 @@ public class SprayerHarvestSetup: IHarvestSetup
         // applied in Auto, since other modes store 0.
         if (payload.IsResume)  // we can assume we already have the right drive speed because it's set when we export/resume
         {
-            var sprayerDevice = _sprayer;
-            sprayerDevice.SprayMode = await _sprayerMapProvider.GetSprayMode();
+            _sprayer.SprayMode = await _sprayerMapProvider.GetSprayMode();
             if (_sprayer.SprayMode == SprayMode.Auto)
             {
                 // only use the target speed from the map if the spray mode requires it

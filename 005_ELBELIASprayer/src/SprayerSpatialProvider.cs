@@ -254,11 +254,10 @@ public sealed class SprayerSpatialProvider : SpatialProvider, ICaptionedSpatialP
     /// </summary>
     public static SortedDictionary<double, Color> CreateColors(int min, int max)
     {
-        var d = new SortedDictionary<double, Color>
+        var colors = new SortedDictionary<double, Color>
         {
             { 0, Colors.DarkGray }
         };
-        var colors = d;
 
         double step = (max - min) / 6d;
         double start = min - 0.01d;

@@ -144,8 +144,7 @@ public class OffsetPositions : IOffsetPositions
             _ => throw new InvalidOperationException("Invalid Navigation Direction")
         };
         // A heading within 45 degrees either side of the expected bearing counts as a match.
-        var matches = Math.Abs(CustomMath.SmallestSignedAngleBetweenTwoBearings(axis, heading)) <= 45;
-        return matches;
+        return Math.Abs(CustomMath.SmallestSignedAngleBetweenTwoBearings(axis, heading)) <= 45;
     }
 
     public static double GetHeading(

@@ -681,9 +681,7 @@ public partial class SprayController : DeviceModule, ISprayController
                 .Where(nextTreatment => _currentTreatmentMap.ContainsKey(nextTreatment))
                 .Select(nextTreatment => _currentTreatmentMap[nextTreatment]);
 
-            var matchedBooms = nextBooms.Any(nextBoom => nextBoom == boomNumber);
-
-            if (matchedBooms) {
+            if (nextBooms.Any(nextBoom => nextBoom == boomNumber)) {
                 return true;
             }
         }

@@ -124,9 +124,7 @@ namespace ELBELIA.Sprayer.Device
                 foreach(IDeviceProperty dependency in dataSource.Dependencies)
                     dependencyCaptures.TryAdd(dependency.GetId(), dependency.CaptureValue());
 
-            PlotValue result = new PlotValue(dataSource.Value, dataSource.DevicePropertyUnits, dependencyCaptures.ToImmutable());
-
-            return result;
+            return new PlotValue(dataSource.Value, dataSource.DevicePropertyUnits, dependencyCaptures.ToImmutable());
         }
 
         /// <inheritdoc/>

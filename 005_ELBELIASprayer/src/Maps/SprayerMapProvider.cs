@@ -276,8 +276,7 @@ namespace ELBELIA.Sprayer.Maps
 
             // The speed is stored with the invariant culture (see SaveTargetDriveSpeed), so "12.5"
             // round-trips regardless of the device locale.
-            double driveSpeed = await MapStorage.GetSetting(TargetDriveSpeedSettingKey, s => double.Parse(s, CultureInfo.InvariantCulture)).ConfigureAwait(false);
-            return driveSpeed;
+            return await MapStorage.GetSetting(TargetDriveSpeedSettingKey, s => double.Parse(s, CultureInfo.InvariantCulture)).ConfigureAwait(false);
         }
 
         /// <inheritdoc/>

@@ -52,11 +52,10 @@ public class SprayModuleSettings : IEquatable<SprayModuleSettings>
     }
     protected static internal SprayModuleSettings GetDefault(int moduleNumber)
     {
-        var val = new SprayModuleSettings
+        return new SprayModuleSettings
         {
             Actuators = SprayerActuatorSettings.GetDefaults(moduleNumber),
         };
-        return val;
     }
 
     /// <summary>

@@ -468,11 +468,10 @@ public partial class SprayerSetupViewModel : ScreenViewModel<SprayerSetupMessage
         BoomAssignments = boomAssignments;
 
         // update unused treatments
-        var localUnusedTreatments =
+        UnassignedTreatments =
             unusedTreatments
                 .Where(t => t.BoomNumber <= 0)
                 .ToList();
-        UnassignedTreatments = localUnusedTreatments;
     }
 
     [RelayCommand(CanExecute = nameof(CanSelectOk))]
@@ -833,8 +832,7 @@ public partial class SprayerSetupViewModel : ScreenViewModel<SprayerSetupMessage
             var request = new TreatmentValidationRequest(validationSettings);
             _channel.TryWrite(request);
 
-            var result = await request;
-            return result;
+            return await request;
         }
 
         private void HandleError(Exception e)

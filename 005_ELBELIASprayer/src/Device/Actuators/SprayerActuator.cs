@@ -222,10 +222,9 @@ public sealed class SprayerActuator : VCGActuatorCommandsWrapper<SprayerActuator
     private void CreateBoomSpacingProperty()
     {
         // Boom 1 gets an extra note, because its spacing is measured against no previous boom.
-        var groupDescription = BoomNumber == 1 ? Properties.Resources.The_spacing_between_this_boom_and_the_previous_boom_ + "\n\n" + Properties.Resources.The_Boom_1_Spacing_is_typically_set_to_0 : Properties.Resources.The_spacing_between_this_boom_and_the_previous_boom_;
+        var propertyDescription = BoomNumber == 1 ? Properties.Resources.The_spacing_between_this_boom_and_the_previous_boom_ + "\n\n" + Properties.Resources.The_Boom_1_Spacing_is_typically_set_to_0 : Properties.Resources.The_spacing_between_this_boom_and_the_previous_boom_;
         var propertyName = $"BoomSpacingProperty{PropertyNameSuffix}";
         var propertyDisplayName = string.Format(Properties.Resources.Boom__0__Spacing, BoomNumber);
-        var propertyDescription = groupDescription;
         var propertyGroup = new DevicePropertyGrouping(Properties.Resources.Offsets, Properties.Resources.Offsets) { CategoryDisplayName = Properties.Resources.Offsets, GroupDisplayName = Properties.Resources.Offsets };
         IDevicePropertyValueFormatter valueFormatter = new DecimalValueFormatter(4, 1);
         // Allowed range is 0 to 1000 with two decimals, stored in centimetres, and sorting follows

@@ -237,8 +237,7 @@ public class EmulatedSprayerActuatorModule : EmulatedActuatorModule
         var actuatorController = (ActuatorController)sender;
         // State-change events are raised synchronously, so the broadcast runs on the thread pool
         // and its faults are handled by SafeFireAndForget instead of reaching the caller.
-        var task = Task.Run(() => BroadcastActuatorStatus(actuatorController));
-        task.SafeFireAndForget();
+        Task.Run(() => BroadcastActuatorStatus(actuatorController)).SafeFireAndForget();
     }
 
     private void RegisterActuatorModuleHooks()
