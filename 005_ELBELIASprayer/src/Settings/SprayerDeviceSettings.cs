@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DorneBex.Core.IO;
+using ELBELIA.Sprayer.Device.Actuators;
 using Newtonsoft.Json;
 
 namespace ELBELIA.Sprayer.Settings;
@@ -33,13 +34,13 @@ public class SprayerDeviceSettings : IEquatable<SprayerDeviceSettings>
             SettingsVersion = 3,
             StartLeadTime = 150,
             StopLeadTime = 400,
-            SystemPressureCoefficient = 0.9505194,
-            SystemPressureOffset = -193.915125,
-            SystemPressureMinimumThreshold = 1,
-            SystemPressureMaximumThreshold = 100,
-            FlowRateCoefficients = Enumerable.Repeat(4700d, 15).ToList(),
-            ApplicationRateMinimumThresholds = Enumerable.Repeat(1d, 15).ToList(),
-            ApplicationRateMaximumThresholds = Enumerable.Repeat(100d, 15).ToList()
+            SystemPressureCoefficient = SprayerActuatorModule.DefaultPressureCoefficient,
+            SystemPressureOffset = SprayerActuatorModule.DefaultPressureOffset,
+            SystemPressureMinimumThreshold = SprayerActuatorModule.DefaultPressureMinimumThreshold,
+            SystemPressureMaximumThreshold = SprayerActuatorModule.DefaultPressureMaximumThreshold,
+            FlowRateCoefficients = Enumerable.Repeat(SprayerActuatorModule.DefaultFlowRateCoefficient, 15).ToList(),
+            ApplicationRateMinimumThresholds = Enumerable.Repeat(SprayerActuatorModule.DefaultApplicationRateMinimumThreshold, 15).ToList(),
+            ApplicationRateMaximumThresholds = Enumerable.Repeat(SprayerActuatorModule.DefaultApplicationRateMaximumThreshold, 15).ToList()
         };
 
     public List<double> FlowRateCoefficients { get; set; }
