@@ -19,8 +19,8 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using E = ELBELIA.Sprayer.Properties.Resources;
-using R = ELBELIA.Devices.Properties.Resource;
+using SprayerResources = ELBELIA.Sprayer.Properties.Resources;
+using DeviceResources = ELBELIA.Devices.Properties.Resource;
 
 namespace ELBELIA.Sprayer.Device
 {
@@ -94,8 +94,8 @@ namespace ELBELIA.Sprayer.Device
 
             CanCommunicationTransportSetting = RegisterSetting(
                 propertyName: "CanCommunicationTransport",
-                displayName: R.CanCommunicationTransport_DisplayName,
-                description: R.CanCommunicationTransport_Description,
+                displayName: DeviceResources.CanCommunicationTransport_DisplayName,
+                description: DeviceResources.CanCommunicationTransport_Description,
                 group: VCGPropertyGroups.SystemSettings,
                 autoHide: true,
                 validator: new EnumValidator<CanCommunicationTransport>(),
@@ -261,7 +261,7 @@ namespace ELBELIA.Sprayer.Device
 
             if (!settingsSynced)
             {
-                throw new DeviceEnableException(R.Failed_to_Synchronize_Settings_with_Device);
+                throw new DeviceEnableException(DeviceResources.Failed_to_Synchronize_Settings_with_Device);
             }
 
             await SprayerActuatorHost.ApplyActuatorFunctions();
@@ -371,7 +371,7 @@ namespace ELBELIA.Sprayer.Device
                         }
                         catch (FirmwareUpdateRequiredException firmwareUpdateRequiredException)
                         {
-                            var message = E.Detected_module_requires_a_firmware_update_Reconnect_to_perform_update;
+                            var message = SprayerResources.Detected_module_requires_a_firmware_update_Reconnect_to_perform_update;
                             // A module that needs a firmware update disables the device with the
                             // firmware-update flag and stops the reconnection. Modules are not
                             // detached or re-attached in that case.
@@ -551,10 +551,10 @@ namespace ELBELIA.Sprayer.Device
                 if (!ActuatorModuleHost.ExpectedModulesCommunicated)
                 {
                     var message = string.Format(
-                        E.The_number_of_detected_actuator_modules_is__0__but__1__were_expected_Go_to_Setup__Applicator__System_and_make_sure_the_Connected_Modules_setting_is_correct,
+                        SprayerResources.The_number_of_detected_actuator_modules_is__0__but__1__were_expected_Go_to_Setup__Applicator__System_and_make_sure_the_Connected_Modules_setting_is_correct,
                         ActuatorModuleHost.DetectedModulesCount,
                         ActuatorModuleHost.ExpectedModuleCount);
-                    await UserNotification.ShowWarning(message, E.Unexpected_Number_of_Modules)
+                    await UserNotification.ShowWarning(message, SprayerResources.Unexpected_Number_of_Modules)
                         .ConfigureAwait(false);
                 }
 
@@ -634,7 +634,7 @@ namespace ELBELIA.Sprayer.Device
                 catch (Exception)
                 {
                     throw new DeviceEnableException(string.Format(
-                        E.Failed_to_Determine_Module__0__Board_Revision, module.ModuleNumber));
+                        SprayerResources.Failed_to_Determine_Module__0__Board_Revision, module.ModuleNumber));
                 }
             }
 
@@ -647,7 +647,7 @@ namespace ELBELIA.Sprayer.Device
                 if (actuator?.Protector is null)
                 {
                     throw new DeviceEnableException(string.Format(
-                        E.Failed_to_assign_max_number_of_simultaneous_actuations_for_module__0_,
+                        SprayerResources.Failed_to_assign_max_number_of_simultaneous_actuations_for_module__0_,
                         module.ModuleNumber));
                 }
 
