@@ -51,7 +51,7 @@ namespace ELBELIA.Cone.Device.Actuators
         /// Only the actuator in relative position 3 on its module treats the open state as an
         /// advanced setting.
         /// </summary>
-        protected override bool OpenStateIsAdvanced() => RelativeModuleActuatorNumber == 3;
+        protected override bool OpenStateIsAdvanced() => RelativeModuleActuatorNumber == PlanterActuator.AlleyActuatorNumber;
 
         protected override bool TransitionSettingsIsAdvanced() => true;
     }
