@@ -173,10 +173,10 @@ namespace ELBELIA.Gnss.Plugin
         /// </summary>
         public IList<Point2D> GetRingForPlot(int range, int row)
         {
-            var rowDis = range - StartPlot.Range;
-            var rangeDis = row - StartPlot.Row;
-            var width = PlotDimensions.Width * rangeDis;
-            var length = (PlotDimensions.Length + PlotDimensions.AlleyLength) * rowDis;//本质是planeA 向上偏移 长度*当前行index.加上0.5个amass
+            var rangeOffset = range - StartPlot.Range;
+            var rowOffset = row - StartPlot.Row;
+            var width = PlotDimensions.Width * rowOffset;
+            var length = (PlotDimensions.Length + PlotDimensions.AlleyLength) * rangeOffset;//本质是planeA 向上偏移 长度*当前行index.加上0.5个amass
             length += PlotDimensions.AlleyLength / 2;
             var startingPointLongitude = BottomLeft.X;
             var startingPointLatitude = BottomLeft.Y;
@@ -187,7 +187,7 @@ namespace ELBELIA.Gnss.Plugin
                 startingPointLongitude = point.X;
                 startingPointLatitude = point.Y;
                 // Snaps back float drift in latitude that builds up on the upward step.
-                if (rangeDis == 1 && Math.Abs(startingPointLatitude - BottomLeft.Y) < 1e-10) //for first check the starting point
+                if (rowOffset == 1 && Math.Abs(startingPointLatitude - BottomLeft.Y) < 1e-10) //for first check the starting point
                     startingPointLatitude = BottomLeft.Y;
             }
             if (width > 0)
@@ -212,34 +212,34 @@ namespace ELBELIA.Gnss.Plugin
 
         /// <summary>
         /// Builds the plot polygon from the region's bottom-left corner. The up offset adds half an
-        /// alley, matching GetRingForPlot. Example: rowDis 2, length 5, alley 1 gives 10 + 2.5 =
+        /// alley, matching GetRingForPlot. Example: rangeOffset 2, length 5, alley 1 gives 10 + 2.5 =
         /// 12.5 m.
         /// </summary>
         public SpatialPlot GetSpatialPlot(PlotPosition plot)
         {
-            var rowDis = plot.Range - StartPlot.Range;
-            var rangeDis = plot.Row - StartPlot.Row;
+            var rangeOffset = plot.Range - StartPlot.Range;
+            var rowOffset = plot.Row - StartPlot.Row;
 
             var bottomLeft = GreatCircle.GetDestinationCoordinate(
                     GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing,
-                        rowDis * PlotDimensions.Length + (rowDis + 0.5) * PlotDimensions.AlleyLength),
+                        rangeOffset * PlotDimensions.Length + (rangeOffset + 0.5) * PlotDimensions.AlleyLength),
                     ABLine.LeftToRightBearing,
-                    rangeDis * PlotDimensions.Width);
+                    rowOffset * PlotDimensions.Width);
             var bottomRight = GreatCircle.GetDestinationCoordinate(
                     GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing,
-                        rowDis * PlotDimensions.Length + (rowDis + 0.5) * PlotDimensions.AlleyLength),
+                        rangeOffset * PlotDimensions.Length + (rangeOffset + 0.5) * PlotDimensions.AlleyLength),
                     ABLine.LeftToRightBearing,
-                    (rangeDis + 1) * PlotDimensions.Width);
+                    (rowOffset + 1) * PlotDimensions.Width);
             var topRight = GreatCircle.GetDestinationCoordinate(
                     GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing,
-                        (rowDis + 1) * PlotDimensions.Length + (rowDis + 0.5) * PlotDimensions.AlleyLength),
+                        (rangeOffset + 1) * PlotDimensions.Length + (rangeOffset + 0.5) * PlotDimensions.AlleyLength),
                     ABLine.LeftToRightBearing,
-                    (rangeDis + 1) * PlotDimensions.Width);
+                    (rowOffset + 1) * PlotDimensions.Width);
             var topLeft = GreatCircle.GetDestinationCoordinate(
                     GreatCircle.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing,
-                        (rowDis + 1) * PlotDimensions.Length + (rowDis + 0.5) * PlotDimensions.AlleyLength),
+                        (rangeOffset + 1) * PlotDimensions.Length + (rangeOffset + 0.5) * PlotDimensions.AlleyLength),
                     ABLine.LeftToRightBearing,
-                    rangeDis * PlotDimensions.Width);
+                    rowOffset * PlotDimensions.Width);
 
             var polygon = new Polygon2D(new Point2D[] {bottomLeft, bottomRight, topRight, topLeft, bottomLeft});
 
