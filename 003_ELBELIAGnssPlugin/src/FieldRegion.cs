@@ -99,7 +99,7 @@ namespace ELBELIA.Gnss.Plugin
             var topCte = GreatCircle.GetCrossTrackError(TopLeft, TopRight, point).Meters;
             var leftCte = GreatCircle.GetCrossTrackError(BottomLeft, TopLeft, point).Meters;
             var rightCte = GreatCircle.GetCrossTrackError(BottomRight, TopRight, point).Meters;
-            var containsPoint = bottomCte < RegionInclusionEpsilon && topCte > -0.0001 && leftCte > -0.0001 &&
+            var containsPoint = bottomCte < RegionInclusionEpsilon && topCte > -RegionInclusionEpsilon && leftCte > -RegionInclusionEpsilon &&
                                 rightCte < RegionInclusionEpsilon;
 
             return containsPoint;
@@ -115,7 +115,7 @@ namespace ELBELIA.Gnss.Plugin
             var leftCte = GreatCircle.GetCrossTrackError(TripBottomLeft, TripTopLeft, point).Meters;
             var rightCte = GreatCircle.GetCrossTrackError(TripBottomRight, TripTopRight, point).Meters;
             return (
-                bottomCte < RegionInclusionEpsilon && topCte > -0.0001 && leftCte > -0.0001 &&
+                bottomCte < RegionInclusionEpsilon && topCte > -RegionInclusionEpsilon && leftCte > -RegionInclusionEpsilon &&
                 rightCte < RegionInclusionEpsilon
             );
         }
@@ -265,7 +265,7 @@ namespace ELBELIA.Gnss.Plugin
             var topCte = GreatCircle.GetCrossTrackError(spatialPlot.TopLeft, spatialPlot.TopRight, point).Meters;
             var leftCte = GreatCircle.GetCrossTrackError(spatialPlot.BottomLeft, spatialPlot.TopLeft, point).Meters;
             var rightCte = GreatCircle.GetCrossTrackError(spatialPlot.BottomRight, spatialPlot.TopRight, point).Meters;
-            return bottomCte < RegionInclusionEpsilon && topCte > -0.0001 && leftCte > -0.0001 &&
+            return bottomCte < RegionInclusionEpsilon && topCte > -RegionInclusionEpsilon && leftCte > -RegionInclusionEpsilon &&
                    rightCte < RegionInclusionEpsilon;
         }
 
