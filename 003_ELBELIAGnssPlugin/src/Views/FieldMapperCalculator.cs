@@ -476,14 +476,14 @@ public class FieldMapperCalculator
 
         // This counts the rows hidden off the left edge, rounded up; the result is not clamped to
         // the row count.
-        var minBladeVisible = (int)Math.Ceiling(leftScreenCoordinate / PlotPixelWidth);
+        var minRowVisible = (int)Math.Ceiling(leftScreenCoordinate / PlotPixelWidth);
 
         if (leftScreenCoordinate < 1)
         {
-            minBladeVisible = 1;
+            minRowVisible = 1;
         }
 
-        MinimumPlotVisible = new Alta.Map.PlotPosition(minRangeVisible, minBladeVisible);
+        MinimumPlotVisible = new Alta.Map.PlotPosition(minRangeVisible, minRowVisible);
     }
 
     /// <summary>
