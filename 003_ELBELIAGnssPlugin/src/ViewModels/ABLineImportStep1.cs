@@ -162,10 +162,10 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         PlotDimension dimensions = await map.Storage.GetPlotDimensions().ConfigureAwait(false);
         Point2D originalA = await map.Storage.GetOriginalCapturedAPoint().ConfigureAwait(false);
         Point2D originalB = await map.Storage.GetOriginalCapturedBPoint().ConfigureAwait(false);
-        FieldABLine[] by = await map.Storage.TryGetABLines().ConfigureAwait(false);
+        FieldABLine[] abLines = await map.Storage.TryGetABLines().ConfigureAwait(false);
         // Only the first stored AB line is used; an empty array yields null, which the caller
         // reports as "no AB line".
-        FieldABLine fieldABLine = by.FirstOrDefault();
+        FieldABLine fieldABLine = abLines.FirstOrDefault();
 
         return new(dimensions, fieldABLine, originalA, originalB);
       }
