@@ -136,9 +136,9 @@ public partial class SatelliteData : ViewModelBase
     public int GetPlotYOffset()
     {
         var d = (90 - Elevation) * _radiusMultiplier;
-        var xOffset = Convert.ToInt32(d * Math.Cos(Azimuth * (Math.PI / 180.0)));
+        var yOffset = Convert.ToInt32(d * Math.Cos(Azimuth * (Math.PI / 180.0)));
         // Negated because screen Y grows downward while north must plot upward.
-        return -xOffset;
+        return -yOffset;
     }
 
     public void UpdateRadius()
