@@ -127,11 +127,11 @@ public partial class HarvestAbLineCapture : IDisposable
     {
         // Each bearing becomes a unit vector, so that 350 and 10 degrees average to 0 rather than
         // 180.
-        var toRadians = bearings.Select(b => new Point2D(Math.Cos(b.ToRadians()), Math.Sin(b.ToRadians())));
-        var sine = toRadians.Aggregate(new Point2D(0, 0), (sum, p) => sum + p) / toRadians.Count();
+        var unitVectors = bearings.Select(b => new Point2D(Math.Cos(b.ToRadians()), Math.Sin(b.ToRadians())));
+        var average = unitVectors.Aggregate(new Point2D(0, 0), (sum, p) => sum + p) / unitVectors.Count();
         // When the summed vector has no X component, the result is 0 rather than ±90 degrees; this
         // also covers opposing bearings that cancel out.
-        return (sine.X != 0 ? Math.Atan2(sine.Y, sine.X) : 0.0).ToDegrees();
+        return (average.X != 0 ? Math.Atan2(average.Y, average.X) : 0.0).ToDegrees();
     }
 
 
