@@ -211,8 +211,8 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                             // Data arrived but no "$G" yet, so this allows a further 600 ms, 1100
                             // ms in all, for a sentence split across chunks to finish. The line
                             // after it also checks the buffer text directly.
-                            bool noSignalFound = _resetEvent.Wait(600, cancellationToken);
-                            if (!noSignalFound && !_builder.ToString().Contains("$G"))
+                            bool signalFound = _resetEvent.Wait(600, cancellationToken);
+                            if (!signalFound && !_builder.ToString().Contains("$G"))
                             {
                                 StatusMessage = string.Format(Resources.No_NMEA_detected_at__0__baud, baudRate);
                             }
