@@ -63,7 +63,7 @@ public partial class ABLineStep4 : ABLineWizardStep
 
     private FieldLayoutStep1? _fieldLayoutStep1;
 
-    private ABLineStep1? _abLineStep2;
+    private ABLineStep1? _abLineStep1;
 
     /// <summary>
     ///     Initializes a new instance of the <see cref="ABLineStep4" /> class.
@@ -303,11 +303,11 @@ public partial class ABLineStep4 : ABLineWizardStep
     {
         get
         {
-            return _abLineStep2;
+            return _abLineStep1;
         }
         private set
         {
-            SetProperty(ref _abLineStep2, value);
+            SetProperty(ref _abLineStep1, value);
         }
     }
 
