@@ -586,9 +586,9 @@ public partial class GnssModule : DeviceModule, IGnssModule
 
     public async Task<FloatingGnssEmulatorControl> GetEmulatorControl()
     {
-        var (_, emulator) = await _lazyEmulation.WithCancellation(CancellationToken.None);
+        var (_, emulatorControl) = await _lazyEmulation.WithCancellation(CancellationToken.None);
 
-        return emulator;
+        return emulatorControl;
     }
 
     /// <inheritdoc />
