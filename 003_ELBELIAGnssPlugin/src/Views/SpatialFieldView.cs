@@ -212,9 +212,9 @@ namespace ELBELIA.Gnss.Plugin.Views
 
 		private static Polyline2D GetPlotPolyline(Point2D mapBottomLeft, FieldABLine abLine, PlotDimension plotDimension, int range, int row, int rowsPerPlot, double rowSpacing)
 		{
-			// Despite its name this is a distance: the plot width times the number of rows to the
-			// left, e.g. width 1.5 and row 3 gives 3.0.
-			var angle = plotDimension.Width * (row - 1);
+			// The plot width times the number of rows to the left, e.g. width 1.5 and row 3 gives
+			// 3.0.
+			var width = plotDimension.Width * (row - 1);
 			// Distance up the AB line to this range: each earlier range adds a plot length plus an
 			// alley, then half an alley is added as an offset; with length 6, alley 1 and range 3
 			// that is 7*2+0.5 = 14.5.
@@ -236,9 +236,9 @@ namespace ELBELIA.Gnss.Plugin.Views
 				}
 			}
 
-			if (angle > 0)
+			if (width > 0)
 			{
-				var point2D1 = GeoMath.GetDestinationCoordinate(new Point2D(x, y), abLine.LeftToRightBearing, angle);
+				var point2D1 = GeoMath.GetDestinationCoordinate(new Point2D(x, y), abLine.LeftToRightBearing, width);
 				x = point2D1.X;
 				y = point2D1.Y;
 			}
@@ -1308,9 +1308,9 @@ namespace ELBELIA.Gnss.Plugin.Views
 				.SafeFireAndForget();
 		}
 
-		private void InvalidateAngle(IScreenGeometry point, Polygon triangle)
+		private void InvalidateAngle(IScreenGeometry geometry, Polygon triangle)
 		{
-			var gnssPosition = point.Geometry as GnssPosition;
+			var gnssPosition = geometry.Geometry as GnssPosition;
 			if (gnssPosition == null)
 			{
 				triangle.RenderTransform = new RotateTransform(180);
@@ -1710,7 +1710,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 			{
 				for (var i = 0; i < FieldCreator.Regions.Length; i++)
 				{
-					var spatialPlot = FieldCreator.Regions[i];
+					var region = FieldCreator.Regions[i];
 					var shape = _fieldRectangles[i];
 					shape.Fill = FieldFill;
 					shape.Stroke = FieldStroke;
@@ -1720,13 +1720,13 @@ namespace ELBELIA.Gnss.Plugin.Views
 					{
 						var rect = SpatialFieldCalculator.GetRegionRectangle(FieldCreator.Regions[i]);
 						var plotLinesRect = _plotLinesRectangles[i];
-						plotLinesRect.Width = shape.Width = SpatialFieldCalculator.GetRegionWidth(spatialPlot);
-						plotLinesRect.Height = shape.Height = SpatialFieldCalculator.GetRegionHeight(spatialPlot);
+						plotLinesRect.Width = shape.Width = SpatialFieldCalculator.GetRegionWidth(region);
+						plotLinesRect.Height = shape.Height = SpatialFieldCalculator.GetRegionHeight(region);
 						var abBearing = FieldCreator.FieldABLines.First().BottomToTopBearing;
 						// Each region is rotated by its bearing difference from the first AB line,
 						// since the view is drawn along that line.
-						shape.RenderTransform = new RotateTransform(abBearing - spatialPlot.ABLine.BottomToTopBearing);
-						plotLinesRect.RenderTransform = new RotateTransform(abBearing - spatialPlot.ABLine.BottomToTopBearing);
+						shape.RenderTransform = new RotateTransform(abBearing - region.ABLine.BottomToTopBearing);
+						plotLinesRect.RenderTransform = new RotateTransform(abBearing - region.ABLine.BottomToTopBearing);
 						Canvas.SetLeft(shape, rect.Left);
 						Canvas.SetTop(shape, rect.Top);
 						Canvas.SetLeft(plotLinesRect, rect.Left);
@@ -1853,8 +1853,8 @@ namespace ELBELIA.Gnss.Plugin.Views
 					{
 						for (int row = SpatialFieldCalculator.LeftRowVisible; row <= SpatialFieldCalculator.RightRowVisible; row++)
 						{
-							var plot = FieldCreator.GetRegionFromPlot(range, row);
-							await ShowLabel(range, row, plot, 
+							var region = FieldCreator.GetRegionFromPlot(range, row);
+							await ShowLabel(range, row, region, 
 								NavigationPlots != null && !NavigationPlots.Contains(new PlotPosition(range, row)));
 						}
 					}
