@@ -1430,7 +1430,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 
 			_lastTrackedGeometryPointPan = point;
 
-			var screenPoint = SpatialFieldCalculator.GetScreenFieldCoordinate((Point2D)point);
+			var screenPoint = SpatialFieldCalculator.GetScreenFieldCoordinate(point);
 
 			var location = (screenPoint.X - SpatialFieldCalculator.XPan);
 			// When the point comes within 20 pixels of an edge, the view jumps so the point sits a
@@ -1570,7 +1570,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 						return;
 					}
 
-					var point = SpatialFieldCalculator.GetScreenFieldCoordinate((Point2D)geometry);
+					var point = SpatialFieldCalculator.GetScreenFieldCoordinate(geometry);
 
 					// Pan targets are scaled by the ratio of the new zoom to the current one so
 					// they are right once the zoom animation ends.
