@@ -271,7 +271,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 				}
 				else
 				{
-					sb.AppendLine(timeStamp + (string)nmea);
+					sb.AppendLine(timeStamp + nmea);
 				}
 			}
 
