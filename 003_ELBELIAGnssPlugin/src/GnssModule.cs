@@ -1659,13 +1659,12 @@ public partial class GnssModule : DeviceModule, IGnssModule
     {
         if (newPosition.Speed is not { MilesPerHour: > SpeedThresholdMilesPerHour, })
         {
-            var distanceTravelled = ((Point2D)newPosition).DistanceTo((Point2D)(lastReceivedPosition ?? newPosition))
+            var distanceTravelled = newPosition.DistanceTo(lastReceivedPosition ?? newPosition)
                 .Miles;
-            const double mphSpeedThreshold = SpeedThresholdMilesPerHour;
             var timeTravelledInHours =
                 (newPosition.ReceiveTime - (lastReceivedPosition?.ReceiveTime ??
                                             lastReceivedPosition?.TimeStamp ?? default(DateTime)))?.TotalHours;
-            var distanceThreshold = mphSpeedThreshold * timeTravelledInHours;
+            var distanceThreshold = SpeedThresholdMilesPerHour * timeTravelledInHours;
             // Written as a negated greater-than so that a null threshold, from a missing receive
             // time, also causes the early return.
             if (!(distanceTravelled > distanceThreshold))
@@ -1957,7 +1956,7 @@ public partial class GnssModule : DeviceModule, IGnssModule
             if (e.Position.Accuracy.EstimatedHorizontalError.HasValue)
             {
                 TrySetPropertyValueWithCoerce(nameof(EstimatedHorizontalError),
-                    (double)e.Position.Accuracy.EstimatedHorizontalError.Value);
+                    e.Position.Accuracy.EstimatedHorizontalError.Value);
             }
             else
             {
