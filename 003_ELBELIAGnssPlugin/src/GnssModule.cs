@@ -1221,14 +1221,14 @@ public partial class GnssModule : DeviceModule, IGnssModule
 
         // A 200 ms gap gives 5 Hz. Rates that differ by no more than 0.001 Hz are not rewritten,
         // which avoids property-change churn from clock jitter.
-        var fix = 1.0 / sleepTime.TotalSeconds;
-        if (Math.Abs(ReceiverUpdateRate - fix) > 0.001)
+        var updateRate = 1.0 / sleepTime.TotalSeconds;
+        if (Math.Abs(ReceiverUpdateRate - updateRate) > 0.001)
         {
             Logger.LogInformation(
                 "Receiver update rate changed from {0:N1} hz to {1:N1} hz last received position: {2:HH:mm:ss.fff} current: {3:HH:mm:ss.fff}",
-                ReceiverUpdateRate, fix, LastReceived.TimeStamp, e.Position.TimeStamp);
+                ReceiverUpdateRate, updateRate, LastReceived.TimeStamp, e.Position.TimeStamp);
 
-            ReceiverUpdateRate = fix;
+            ReceiverUpdateRate = updateRate;
         }
 
         var timeReceived = e.Position.GetElapsedTime().TotalMilliseconds;
