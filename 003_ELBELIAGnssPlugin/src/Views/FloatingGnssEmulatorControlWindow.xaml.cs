@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
-using WindowsInteropHelper = System.Windows.Interop.WindowInteropHelper;
 using ELBELIA.Alta.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -76,7 +75,7 @@ namespace ELBELIA.Gnss.Plugin.Views
 		private void OnWindowLoaded(object sender, RoutedEventArgs e)
 		{
 			// turn off focus
-			var windowHelper = new WindowsInteropHelper(this);
+			var windowHelper = new WindowInteropHelper(this);
 			// Runs on Loaded because the window handle exists by then. Adding WS_EX_NOACTIVATE to
 			// the extended style keeps clicks on this window from activating it, so the main
 			// application keeps focus.
