@@ -5,7 +5,6 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace ELBELIA.Gnss.Plugin.Views;
 
@@ -38,7 +37,7 @@ public partial class HarvestAbLineCaptureSetupFailureView : UserControl, IView<V
         if (ViewModel is not null)
         {
             ViewModel.Disposed -= WhenViewModelDisposed;
-            ((ObservableObject)ViewModel).PropertyChanged -= WhenViewModelPropertyChanged;
+            ViewModel.PropertyChanged -= WhenViewModelPropertyChanged;
         }
         // DataContext is a dependency property and may only be set on the view's dispatcher
         // thread. A call from another thread is marshalled with a blocking Invoke, so the binding
@@ -51,7 +50,7 @@ public partial class HarvestAbLineCaptureSetupFailureView : UserControl, IView<V
             if (viewModel is not null)
             {
                 viewModel.Disposed += WhenViewModelDisposed;
-                ((ObservableObject)viewModel).PropertyChanged += WhenViewModelPropertyChanged;
+                viewModel.PropertyChanged += WhenViewModelPropertyChanged;
             }
         }
         else
@@ -63,7 +62,7 @@ public partial class HarvestAbLineCaptureSetupFailureView : UserControl, IView<V
                 if (viewModel is not null)
                 {
                     viewModel.Disposed += WhenViewModelDisposed;
-                    ((ObservableObject)viewModel).PropertyChanged += WhenViewModelPropertyChanged;
+                    viewModel.PropertyChanged += WhenViewModelPropertyChanged;
                 }
             });
         }
