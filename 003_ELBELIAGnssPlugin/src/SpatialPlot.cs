@@ -150,9 +150,9 @@ namespace ELBELIA.Gnss.Plugin
             // example, length 10 and alley 2 start 1 below and end 1 above the plot.
             GnssPosition bottomLeft = GreatCircle.GetDestinationCoordinate(this.BottomLeft,
                 fieldTramlines.TopToBottomBearing, pd.AlleyLength / 2.0);
-            polygon2D.Add((Point2D) bottomLeft);
+            polygon2D.Add(bottomLeft);
 
-            Point2D bottomRight = GreatCircle.GetDestinationCoordinate((Point2D) bottomLeft,
+            Point2D bottomRight = GreatCircle.GetDestinationCoordinate(bottomLeft,
                 fieldTramlines.LeftToRightBearing, pd.Width);
             polygon2D.Add(bottomRight);
 
@@ -160,12 +160,12 @@ namespace ELBELIA.Gnss.Plugin
                 fieldTramlines.BottomToTopBearing, pd.Length + pd.AlleyLength);
             polygon2D.Add(topRight);
 
-            Point2D topLeft = GreatCircle.GetDestinationCoordinate((Point2D) bottomLeft,
+            Point2D topLeft = GreatCircle.GetDestinationCoordinate(bottomLeft,
                 fieldTramlines.BottomToTopBearing, pd.Length + pd.AlleyLength);
             polygon2D.Add(topLeft);
 
             // Repeating the first point closes the ring.
-            polygon2D.Add((Point2D) bottomLeft);
+            polygon2D.Add(bottomLeft);
 
             _includingAlley = new Polygon2D(polygon2D);
 
