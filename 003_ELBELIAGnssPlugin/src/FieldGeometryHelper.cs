@@ -523,7 +523,7 @@ public class FieldGeometryHelper
             .Where(n => !trip ||
                         n.edge == Edge.Top ||
                         n.edge == Edge.Bottom)
-            .OrderBy(n => ((Point2D)position).DistanceTo(n.hit).Meters)
+            .OrderBy(n => position.DistanceTo(n.hit).Meters)
             .FirstOrDefault();
 
         if (best is not null)

@@ -37,11 +37,11 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 			// zero.
 			if (GnssDevice.GnssModule.Position != null)
 			{
-				if (GeoMath.GetDistance((Point2D)GnssDevice.GnssModule.Position, Parent.APoint).Meters > 0.5)
+				if (GeoMath.GetDistance(GnssDevice.GnssModule.Position, Parent.APoint).Meters > 0.5)
 				{
 					// Bearing from A toward the current fix, reduced modulo 360 and rounded to one
 					// decimal through decimal, for example 372.46 becomes 12.5.
-					_bearing = Convert.ToDouble(Math.Round(Convert.ToDecimal(GeoMath.GetBearing(Parent.APoint, (Point2D)GnssDevice.GnssModule.Position) % 360.0), 1));
+					_bearing = Convert.ToDouble(Math.Round(Convert.ToDecimal(GeoMath.GetBearing(Parent.APoint, GnssDevice.GnssModule.Position) % 360.0), 1));
 				}
 			}
 
