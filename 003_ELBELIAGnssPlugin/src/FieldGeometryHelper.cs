@@ -140,12 +140,12 @@ public class FieldGeometryHelper
     {
 
         // Find cartesian angle from bearing
-        var ady = BearingToCartesianAngle(bearing).ToRadians();
+        var rayAngle = BearingToCartesianAngle(bearing).ToRadians();
 
         double A = p2.X - p1.X;
         double B = p2.Y - p1.Y;
-        double cos = Math.Cos(ady);
-        double sin = Math.Sin(ady);
+        double cos = Math.Cos(rayAngle);
+        double sin = Math.Sin(rayAngle);
         // t is the cross product of the segment direction and the ray direction. It is zero when
         // the ray runs parallel to the segment.
         double t = B * cos - A * sin;
