@@ -153,7 +153,7 @@ public static class FieldLayoutKmlFile
     /// Adds a styled pin placemark; its style id is idName plus the suffix, so each point gets its
     /// own style and the StyleUrl must match it.
     /// </summary>
-    private static void AddPoint2D(Point2D aPoint, Document kmlDocument, string idName, string name, string color)
+    private static void AddPoint2D(Point2D position, Document kmlDocument, string idName, string name, string color)
     {
         kmlDocument.AddStyle(
             new Style
@@ -178,7 +178,7 @@ public static class FieldLayoutKmlFile
             Id = idName,
             Geometry = new SharpKml.Dom.Point
             {
-                Coordinate = new SharpKml.Base.Vector(aPoint.Y, aPoint.X)
+                Coordinate = new SharpKml.Base.Vector(position.Y, position.X)
             }
         };
         kmlDocument.AddFeature(point);
