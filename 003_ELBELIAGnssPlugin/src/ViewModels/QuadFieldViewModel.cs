@@ -385,15 +385,15 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                     return;
                 }
 
-                var drivenTrackGeometry = position.ToScreenGeometry();
-                drivenTrackGeometry.Fill = Brushes.LightGreen;
-                drivenTrackGeometry.Stroke = Brushes.DarkGreen;
-                drivenTrackGeometry.ZIndex = 1;
-                drivenTrackGeometry.Opacity = 0.8;
-                drivenTrackGeometry.GeometryDisplayType = GeometryDisplayType.Waypoint;
+                var fieldEntryGeometry = position.ToScreenGeometry();
+                fieldEntryGeometry.Fill = Brushes.LightGreen;
+                fieldEntryGeometry.Stroke = Brushes.DarkGreen;
+                fieldEntryGeometry.ZIndex = 1;
+                fieldEntryGeometry.Opacity = 0.8;
+                fieldEntryGeometry.GeometryDisplayType = GeometryDisplayType.Waypoint;
 
-                _ = _dispatcher.BeginInvoke(() => OnScreenGeometries.Add(drivenTrackGeometry));
-                _fieldEntry = drivenTrackGeometry;
+                _ = _dispatcher.BeginInvoke(() => OnScreenGeometries.Add(fieldEntryGeometry));
+                _fieldEntry = fieldEntryGeometry;
             }
             else
             {
@@ -583,15 +583,15 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         {
             if (_fieldExit == null)
             {
-                var lastTripPointGeometry = e.Location.ToScreenGeometry();
-                lastTripPointGeometry.Fill = Brushes.Pink;
-                lastTripPointGeometry.Stroke = Brushes.DarkRed;
-                lastTripPointGeometry.ZIndex = 1;
-                lastTripPointGeometry.Opacity = 0.8;
-                lastTripPointGeometry.GeometryDisplayType = GeometryDisplayType.Waypoint;
+                var fieldExitGeometry = e.Location.ToScreenGeometry();
+                fieldExitGeometry.Fill = Brushes.Pink;
+                fieldExitGeometry.Stroke = Brushes.DarkRed;
+                fieldExitGeometry.ZIndex = 1;
+                fieldExitGeometry.Opacity = 0.8;
+                fieldExitGeometry.GeometryDisplayType = GeometryDisplayType.Waypoint;
 
-                _ = _dispatcher.BeginInvoke(() => OnScreenGeometries.Add(lastTripPointGeometry));
-                _fieldExit = lastTripPointGeometry;
+                _ = _dispatcher.BeginInvoke(() => OnScreenGeometries.Add(fieldExitGeometry));
+                _fieldExit = fieldExitGeometry;
             }
             else
             {
