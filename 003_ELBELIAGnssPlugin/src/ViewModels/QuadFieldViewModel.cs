@@ -93,12 +93,12 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
             if (FieldObserver != null)
             {
                 FieldObserver.TripTrackingChanged += OnTripTrackingChanged;
-                if (plugin is IGnssAttachment polAttachment)
+                if (plugin is IGnssAttachment gnssAttachment)
                 {
                     // The toggle is offered when an additional trip action is set, or when
                     // tracking is already on so the operator can turn it off.
-                    ShowTripTrackingToggleButton = polAttachment.AdditionalTripAction != AdditionalTripAction.None || FieldObserver.TripTrackingEnabled;
-                    polAttachment.AttachedParent.CollectionEnabledChanged += OnCollectionEnableChanged;
+                    ShowTripTrackingToggleButton = gnssAttachment.AdditionalTripAction != AdditionalTripAction.None || FieldObserver.TripTrackingEnabled;
+                    gnssAttachment.AttachedParent.CollectionEnabledChanged += OnCollectionEnableChanged;
                 }
                 else
                 {
@@ -251,9 +251,9 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
                 FieldObserver.LastTripPointChanged -= WhenLastTripChanges;
                 FieldObserver.TripTrackingChanged -= OnTripTrackingChanged;
 
-                if (_gnssAttachment is IGnssAttachment polAttachment)
+                if (_gnssAttachment is IGnssAttachment gnssAttachment)
                 {
-                    polAttachment.AttachedParent.CollectionEnabledChanged -= OnCollectionEnableChanged;
+                    gnssAttachment.AttachedParent.CollectionEnabledChanged -= OnCollectionEnableChanged;
                 }
             }
 
