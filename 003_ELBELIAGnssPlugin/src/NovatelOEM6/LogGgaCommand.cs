@@ -7,6 +7,6 @@ namespace ELBELIA.Gnss.Plugin.NovatelOEM6
     public class LogGgaCommand : LogNmeaCommand
     {
         internal LogGgaCommand()
-            : base(1, "gpggalong") { }
+            : base(NovatelCommandKey.LogGga, "gpggalong") { }
     }
 }

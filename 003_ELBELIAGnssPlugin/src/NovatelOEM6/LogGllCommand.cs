@@ -6,6 +6,6 @@ namespace ELBELIA.Gnss.Plugin.NovatelOEM6
     public class LogGllCommand : LogNmeaCommand
     {
         internal LogGllCommand()
-            : base(4, "gpgll") { }
+            : base(NovatelCommandKey.LogGll, "gpgll") { }
     }
 }

@@ -6,6 +6,6 @@ namespace ELBELIA.Gnss.Plugin.NovatelOEM6
     public class LogGsaCommand : LogNmeaCommand
     {
         internal LogGsaCommand()
-            : base(2, "gpgsa") { }
+            : base(NovatelCommandKey.LogGsa, "gpgsa") { }
     }
 }

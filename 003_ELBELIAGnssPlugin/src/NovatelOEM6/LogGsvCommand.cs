@@ -6,6 +6,6 @@ namespace ELBELIA.Gnss.Plugin.NovatelOEM6
     public class LogGsvCommand : LogNmeaCommand
     {
         internal LogGsvCommand()
-            : base(3, "gpgsv") { }
+            : base(NovatelCommandKey.LogGsv, "gpgsv") { }
     }
 }

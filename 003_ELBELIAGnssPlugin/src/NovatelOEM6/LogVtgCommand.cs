@@ -6,6 +6,6 @@ namespace ELBELIA.Gnss.Plugin.NovatelOEM6
     public class LogVtgCommand : LogNmeaCommand
     {
         internal LogVtgCommand()
-            : base(2, "gpvtg") { }
+            : base(NovatelCommandKey.LogVtg, "gpvtg") { }
     }
 }

@@ -44,9 +44,9 @@ namespace ELBELIA.Gnss.Plugin.NovatelOEM6
 
         public NovatelReplyArgs Response { get; private set; }
 
-        public static NovatelCommand SaveConfig => new(10, "saveconfig");
+        public static NovatelCommand SaveConfig => new(NovatelCommandKey.SaveConfig, "saveconfig");
         public TimeSpan Timeout { get; set; }
-        public static NovatelCommand UnlogAll => new(0, "unlogall true") { Timeout = TimeSpan.FromMilliseconds(1000) };
+        public static NovatelCommand UnlogAll => new(NovatelCommandKey.UnlogAll, "unlogall true") { Timeout = TimeSpan.FromMilliseconds(1000) };
 
         public virtual ValueTask Send(ISerialPort port)
         {
