@@ -157,7 +157,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 
             // With no rows per plot set, two rows are assumed. Plot width is row width times rows,
             // e.g. 0.75 × 2 = 1.5.
-            var plotDimensions = new PlotDimension(RowsPerPlot ?? 2, rowWidth * (RowsPerPlot ?? 2), plotLength, alleyLength);
+            var plotDimensions = new PlotDimension(RowsPerPlot ?? ReservedGnssSettings.DefaultRowsPerPlot, rowWidth * (RowsPerPlot ?? ReservedGnssSettings.DefaultRowsPerPlot), plotLength, alleyLength);
 
             return plotDimensions;
         }
