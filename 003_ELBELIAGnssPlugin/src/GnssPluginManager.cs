@@ -313,16 +313,14 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
         double thresholdHeading,
         double? overrideHeading = null)
     {
-        // Update the current plugin position by applying appropriate P program offsets
-        var result = position;
-
         // Width and length are taken in each property's default unit, so both must stay registered
         // before any offset is applied.
         var width = new UnitValue(WidthOffset, WidthOffsetProperty.DevicePropertyUnits.DefaultUnit);
         var length = new UnitValue(LengthOffset, LengthOffsetProperty.DevicePropertyUnits.DefaultUnit);
 
         var gpsLeftRightOffset = GetObserverOffset(observer);
-        return GnssAttachment.ApplyOffset(result,
+        // Update the current plugin position by applying appropriate P program offsets
+        return GnssAttachment.ApplyOffset(position,
             width,
             length,
             gpsLeftRightOffset,
@@ -1182,9 +1180,7 @@ public class GnssPluginManager : DeviceModule, IStackedPlotInfoProvider
         }
 
         // Diagnostic data is logged at most once per second however fast positions arrive.
-        var diff = (DateTime.Now - _lastLog).TotalSeconds >= 1.0;
-
-        if (diff)
+        if ((DateTime.Now - _lastLog).TotalSeconds >= 1.0)
         {
             _lastLog = DateTime.Now;
             if (DiagnosticLogger != null && IsDiagnosticsEnabled)
