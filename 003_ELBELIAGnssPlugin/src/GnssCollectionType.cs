@@ -234,8 +234,7 @@ namespace ELBELIA.Gnss.Plugin
         {
             get
             {
-                var types = Types;
-                return types.Select(item => item.DisplayName).ToList();
+                return Types.Select(item => item.DisplayName).ToList();
             }
         }
 
