@@ -36,9 +36,7 @@ namespace ELBELIA.Gnss.Plugin
 
         public async Task<IReadOnlyList<IQuadView>> GetQuadViews()
         {
-             var quadViews = await CreateQuadViews();
-
-            return quadViews;
+            return await CreateQuadViews();
         }
 
         public async Task OnPreviewLoadQuadSetup(QuadSetup quadSetup, bool isDefault)
