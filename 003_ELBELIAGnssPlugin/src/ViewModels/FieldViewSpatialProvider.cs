@@ -32,8 +32,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
         /// </summary>
         public override async ValueTask<string?> GetPlotText(PlotKey plotKey)
         {
-            string? label = await _idContext.GetId1Value(plotKey);
-            return label;
+            return await _idContext.GetId1Value(plotKey);
         }
 
         protected override void Dispose(bool disposing)
