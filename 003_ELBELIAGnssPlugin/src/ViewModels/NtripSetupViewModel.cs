@@ -318,8 +318,7 @@ public partial class NtripSetupViewModel : ScreenViewModel<NtripSetupMessage>, I
     private bool CanPushSettings()
     {
         // Saving needs valid input and at least one change since the last pull.
-        var canExecute = !HasErrors && HasDirtySettings;
-        return canExecute ;
+        return !HasErrors && HasDirtySettings;
     }
 
     [RelayCommand(CanExecute = nameof(CanToggleNtrip))]
