@@ -1620,8 +1620,7 @@ namespace ELBELIA.Gnss.Plugin
 
         private async Task ExitHarvest()
         {
-            var smm = _serviceProvider.GetRequiredService<IHarvestScreenManager>();
-            await smm.ReturnToMainMenu();
+            await _serviceProvider.GetRequiredService<IHarvestScreenManager>().ReturnToMainMenu();
         }
 
         private double GetSpeedLimitInMetersPerSecond()
