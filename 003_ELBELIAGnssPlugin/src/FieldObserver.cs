@@ -822,8 +822,7 @@ namespace ELBELIA.Gnss.Plugin
 
                 // long.MaxValue marks an event with no tick due time. Its time comes from the
                 // projected position instead.
-                var evt = new ProjectedPlotEvent(long.MaxValue, edge, PlotEventType.PlotEntry, line, plot, 0, projectedHit);
-                return evt;
+                return new ProjectedPlotEvent(long.MaxValue, edge, PlotEventType.PlotEntry, line, plot, 0, projectedHit);
             }
 
             _logger.LogDebug("No edge found between current and previous position. Unable to project plot entry position. Position: {0}. LastPosition: {1}. SpatialPlot: {2}", position, lastPosition, spatialPlot);
@@ -848,8 +847,7 @@ namespace ELBELIA.Gnss.Plugin
                     ReceiveTime = dueTime,
                     Speed = lastPosition.Speed
                 };
-                var evt = new ProjectedPlotEvent(long.MaxValue, edge, PlotEventType.PlotExit, line, lastEventPlot, 0, projectedHit);
-                return evt;
+                return new ProjectedPlotEvent(long.MaxValue, edge, PlotEventType.PlotExit, line, lastEventPlot, 0, projectedHit);
             }
             _logger.LogDebug("No edge found between current and previous position. Unable to project plot exit position. Position: {0}. LastPosition: {1}. LastEventPlot: {2}", position, lastPosition, lastEventPlot);
             return null;
