@@ -72,16 +72,15 @@ public class GeoDistanceValueFormatter : IDevicePropertyValueFormatter
 	}
 	public static double GetValue(GeoDistance value, Units unit)
 	{
-		GeoDistance distance = value;
 		switch (unit)
 		{
 			case Units.Metric:
 			case Units.Meters:
-				return distance.Kilometers > 0.5 ? distance.Kilometers : distance.Meters;
+				return value.Kilometers > 0.5 ? value.Kilometers : value.Meters;
 			case Units.Imperial:
-				var miles = distance.Miles;
-				return miles > 0.5 ? distance.Miles : distance.Feet;
+				var miles = value.Miles;
+				return miles > 0.5 ? value.Miles : value.Feet;
 		}
-		return distance.Meters;
+		return value.Meters;
 	}
 }

@@ -105,22 +105,20 @@ namespace ELBELIA.Gnss.Plugin
         {
             // These thresholds must stay identical to GetUnit, or the number will not match its
             // label.
-            var converted = value;
-
             switch (unit)
             {
                 case Units.Metric:
                 case Units.MetricRelative:
                     {
-                        return converted.KilometersPerHour > .5 ? converted.KilometersPerHour : converted.MetersPerSecond;
+                        return value.KilometersPerHour > .5 ? value.KilometersPerHour : value.MetersPerSecond;
                     }
                 case Units.Standard:
                     {
-                        return converted.MilesPerHour > .5 ? converted.MilesPerHour : converted.FeetPerSecond;
+                        return value.MilesPerHour > .5 ? value.MilesPerHour : value.FeetPerSecond;
                     }
                 default:
                     {
-                        return converted.MetersPerSecond;
+                        return value.MetersPerSecond;
                     }
             }
         }
