@@ -152,8 +152,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
     private async Task<(PlotDimension, FieldABLine, Point2D, Point2D)> GetSelectedMapData(
       MapProjectIdentifier identifier)
     {
-      var info = await _mapProjectManager.GetMap(identifier).ConfigureAwait(false);
-      SystemMapInfo systemMapInfo = info;
+      SystemMapInfo systemMapInfo = await _mapProjectManager.GetMap(identifier).ConfigureAwait(false);
       IMapStorageAccess map = await _mapProjectManager.OpenMapProject(systemMapInfo.ProjectIdentifier, SubMapIdentifier.None)
         .ConfigureAwait(false);
 
