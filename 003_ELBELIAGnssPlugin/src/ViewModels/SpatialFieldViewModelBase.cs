@@ -232,12 +232,10 @@ public abstract partial class SpatialFieldViewModelBase<T> : ScreenViewModel<T>,
             return LastPosition;
         }
 
-        var headingZero = new GnssPosition(LastPosition)
+        return new GnssPosition(LastPosition)
         {
             TrueHeading = GnssDevice.GnssModule.ThresholdHeading
         };
-
-        return headingZero;
     }
 
     protected virtual void OnResetGeometry()
