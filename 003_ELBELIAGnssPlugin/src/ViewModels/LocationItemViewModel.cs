@@ -23,7 +23,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 		[ObservableProperty] private IGnssReceiver _receiver;
 		[ObservableProperty] private string _units;
 
-		private CancellationTokenSource _cancellationToken;
+		private CancellationTokenSource _cancellationTokenSource;
 		private string _data;
 		private Task _watchDog;
 		private DateTime _watchDogDueTime;
@@ -59,14 +59,14 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 							{
 								if (_watchDogEnabled && _watchDog?.IsCompleted != false)
 								{
-									_cancellationToken = new CancellationTokenSource();
+									_cancellationTokenSource = new CancellationTokenSource();
 									_watchDog = StartWatchDog();
 								}
 							}, TaskScheduler.Default);
 							return;
 						}
 
-						_cancellationToken = new CancellationTokenSource();
+						_cancellationTokenSource = new CancellationTokenSource();
 						_watchDog = StartWatchDog();
 					}
 				}
@@ -92,7 +92,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 
 			_watchDogDueTime = DateTime.Now;
 			_watchDogEnabled = false;
-			_cancellationToken?.Cancel();
+			_cancellationTokenSource?.Cancel();
 			// Dispose blocks for up to about 300 ms while the watchdog notices cancellation,
 			// polling every 10 ms, then gives up and logs.
 			if (_watchDog is { } watchDog && !watchDog.IsCompleted && !watchDog.IsCanceled)
@@ -121,12 +121,12 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 				}
 			}
 
-			if (_cancellationToken is { } token)
+			if (_cancellationTokenSource is { } tokenSource)
 			{
 				try
 				{
-					token.Dispose();
-					_cancellationToken = null;
+					tokenSource.Dispose();
+					_cancellationTokenSource = null;
 				}
 				catch (ObjectDisposedException)
 				{
@@ -188,7 +188,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 				{
 					try
 					{
-						await Task.Delay(TimeSpan.FromMilliseconds(200), _cancellationToken.Token);
+						await Task.Delay(TimeSpan.FromMilliseconds(200), _cancellationTokenSource.Token);
 					}
 					catch (TaskCanceledException exception)
 					{
@@ -196,7 +196,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 						return;
 					}
 				}
-				while ((_watchDogDueTime - DateTime.Now).TotalMilliseconds > 0 && !_cancellationToken.IsCancellationRequested);
+				while ((_watchDogDueTime - DateTime.Now).TotalMilliseconds > 0 && !_cancellationTokenSource.IsCancellationRequested);
 
 				// Dispose clears this flag first, so a cancelled watchdog does not reset the data
 				// or raise the timeout.
@@ -209,7 +209,7 @@ namespace ELBELIA.Gnss.Plugin.ViewModels
 					_data = NoData;
 					OnWatchdogTimeout();
 				}
-			}, _cancellationToken.Token);
+			}, _cancellationTokenSource.Token);
 			OnPropertyChanged(nameof(Data));
 			Logger.LogDebug("Watchdog timeout complete");
 		}
