@@ -379,7 +379,7 @@ public partial class HarvestAbLineCapture : IDisposable
             }
             // North or south travel gives a vertical line; its side depends on whether the current
             // row is the last row a pass of NumberOfObservers rows can start from.
-            var affinity = navigator.CurrentPrimaryDirection switch
+            var orientation = navigator.CurrentPrimaryDirection switch
                 {
                     NavigationDirection.South => current.Row == mapInfo.MapSize.RowsWide + 1 - navigator.NumberOfObservers &&
                                                  mapInfo.MapSize.RowsWide > navigator.NumberOfObservers
@@ -397,8 +397,8 @@ public partial class HarvestAbLineCapture : IDisposable
             // piece leaves row 1: the line is forced to BottomRightToTopRight.
             if (current.Row == 1 && mapInfo.MapSize.RowsWide - navigator.CompletedPasses == 1 &&
                 mapInfo.MapSize.RowsWide > navigator.NumberOfObservers && next.Row != 1)
-                affinity = ABLineOrientation.BottomRightToTopRight;
-            return affinity;
+                orientation = ABLineOrientation.BottomRightToTopRight;
+            return orientation;
         }
         catch (Exception e)
         {
