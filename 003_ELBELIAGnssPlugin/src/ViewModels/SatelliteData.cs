@@ -107,9 +107,9 @@ public partial class SatelliteData : ViewModelBase
 
     private static int GetRadius(double diameter)
     {
-        var j = Convert.ToInt16(diameter);
+        var roundedDiameter = Convert.ToInt16(diameter);
         // Subtracts border and padding on both sides; a diameter of 200 gives 198.
-        return j - (BorderWidth + Padding) * 2;
+        return roundedDiameter - (BorderWidth + Padding) * 2;
     }
 
     /// <summary>
