@@ -165,7 +165,6 @@ public partial class HarvestAbLineCapture : IDisposable
     /// </summary>
     private bool CheckReachedEndOfField(GnssPosition position, GnssPosition aPoint, ABLineOrientation orientation, PlotPosition startPlot, MapInfo mapInfo)
     {
-        const double alleyDistance = 0.75;
         var fieldEndDistance = orientation switch
         {
             ABLineOrientation.BottomLeftToTopLeft or ABLineOrientation.TopLeftToBottomLeft =>

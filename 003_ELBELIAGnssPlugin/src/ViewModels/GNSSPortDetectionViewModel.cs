@@ -201,11 +201,9 @@ public partial class GNSSPortDetectionViewModel : ScreenViewModel<GNSSPortDetect
         const string wmiQuery = "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\"";
         using var searcher = new ManagementObjectSearcher(@"root\CIMV2", wmiQuery);
         using var pnpEntities = searcher.Get();
-        int rank = 0;
 
         foreach (var obj in pnpEntities)
         {
-            rank++;
             using var mo = (ManagementObject)obj;
             string caption = mo.GetPropertyValue("Caption").ToString()!;
 
