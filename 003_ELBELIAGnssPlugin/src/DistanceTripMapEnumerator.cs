@@ -324,8 +324,8 @@ namespace ELBELIA.Gnss.Plugin {
                                     // Values are parsed with the current culture, the same culture
                                     // that wrote them into the export rows, so a comma decimal
                                     // separator round-trips.
-                                    if (double.TryParse(row[index], out var intVal)) {
-                                        sum += intVal;
+                                    if (double.TryParse(row[index], out var value)) {
+                                        sum += value;
                                         ++addedCount;
                                     }
                                     else {
