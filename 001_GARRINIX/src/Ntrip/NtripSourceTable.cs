@@ -108,11 +108,7 @@ namespace GARRINIX.Ntrip
             }
             finally
             {
-                var disposable = socket as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
+                (socket as IDisposable)?.Dispose();
             }
         }
 

@@ -20,15 +20,11 @@ public record ValidationSettings(
     int? StopLeadTime = null,
     double? DistanceMargin = null)
 {
-    private double? _driveSpeedCmPMs;
-    private double _driveSpeedCmPMsSource;
     /// <summary>
-    /// Cached on first read for the current DriveSpeed. DriveSpeed is taken as km/h and turned into centimetres per
-    /// millisecond.
+    /// Worked out on each read, so a copy made with another DriveSpeed reports its own. DriveSpeed is taken as km/h
+    /// and turned into centimetres per millisecond.
     /// </summary>
-    public double DriveSpeedCmPMs => _driveSpeedCmPMs is double cached && _driveSpeedCmPMsSource.Equals(DriveSpeed)
-        ? cached
-        : (_driveSpeedCmPMs = Unit.MetersPerSecond.Convert(_driveSpeedCmPMsSource = DriveSpeed, Unit.KilometersPerHour) * 100 / 1000).Value;
+    public double DriveSpeedCmPMs => Unit.MetersPerSecond.Convert(DriveSpeed, Unit.KilometersPerHour) * 100 / 1000;
 
     private ImmutableDictionary<int, string>? _flippedTreatmentMapping;
     /// <summary>
