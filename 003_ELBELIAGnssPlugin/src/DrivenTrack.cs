@@ -92,8 +92,11 @@ public sealed class DrivenTrack : IDisposable
         // The currently active driven track is already in the right place
         await _dispatcher.Invoke(() =>
         {
-            PreviousDrivenTracks.Clear();
-            PreviousDrivenTracks.AddRange(storedTracks);
+            using (_previousTrackLock.WaitAsDisposable())
+            {
+                PreviousDrivenTracks.Clear();
+                PreviousDrivenTracks.AddRange(storedTracks);
+            }
             return Task.CompletedTask;
         });
     }
@@ -176,19 +179,20 @@ public sealed class DrivenTrack : IDisposable
         }
         CurrentDrivenTrack.RaiseGeometryChanged();
 
-        // Holding the lock across the reload keeps thickness updates from iterating
-        // PreviousDrivenTracks while it is cleared and refilled.
-        using (var _ = await _previousTrackLock.WaitAsyncAsDisposable())
-        {
-            var storedTracks = await GetStoredTracks();
+        var storedTracks = await GetStoredTracks();
 
-            await _dispatcher.Invoke(() =>
+        // The lock is taken on the dispatcher, around the clear and refill only, so thickness
+        // updates and saves do not iterate PreviousDrivenTracks meanwhile, and a thickness update
+        // on the UI thread never waits for a reset that waits for the UI thread.
+        await _dispatcher.Invoke(() =>
+        {
+            using (_previousTrackLock.WaitAsDisposable())
             {
                 PreviousDrivenTracks.Clear();
                 PreviousDrivenTracks.AddRange(storedTracks);
-                return Task.CompletedTask;
-            });
-        }
+            }
+            return Task.CompletedTask;
+        });
     }
 
     public void SetTrackThickness(double thickness)
@@ -203,7 +207,7 @@ public sealed class DrivenTrack : IDisposable
         CurrentDrivenTrack.StrokeThickness = thickness;
         CurrentDrivenTrack.RaiseGeometryChanged();
 
-        // This blocks the caller until a running Reset has finished reloading the tracks.
+        // This blocks the caller until a running reload or save has finished with the tracks.
         using (_previousTrackLock.WaitAsDisposable())
         {
             foreach (var track in PreviousDrivenTracks)
@@ -306,7 +310,7 @@ public sealed class DrivenTrack : IDisposable
             }
             // The previous-track collection is bound to the view, so the add goes through the
             // dispatcher.
-            _dispatcher.Invoke(() => PreviousDrivenTracks.Add(currentCopy));
+            _dispatcher.Invoke(() => { using (_previousTrackLock.WaitAsDisposable()) PreviousDrivenTracks.Add(currentCopy); });
             CurrentDrivenTrack.RaiseGeometryChanged();
         }
         else
@@ -442,7 +446,7 @@ public sealed class DrivenTrack : IDisposable
             }
         }
 
-        lock (PreviousDrivenTracks)
+        using (await _previousTrackLock.WaitAsyncAsDisposable())
         {
             foreach (var track in PreviousDrivenTracks)
             {

@@ -582,6 +582,9 @@ public class FieldGeometryHelper
         // 2) General path: compare the actual edge geometry with a modest tolerance
         var line1 = r1?.GetSpatialPlot(plot1).GetEdgeLine(edge1);
         var line2 = r2?.GetSpatialPlot(plot2).GetEdgeLine(edge2);
+        // A plot that lies in no region has no edge to share.
+        if (line1 is null || line2 is null)
+            return false;
 
         return (line1.PointA.DistanceTo(line2.PointB).Meters < 0.000010 &&
                 line1.PointB.DistanceTo(line2.PointA).Meters < 0.000010) ||

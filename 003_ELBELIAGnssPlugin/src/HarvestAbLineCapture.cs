@@ -80,7 +80,7 @@ public partial class HarvestAbLineCapture : IDisposable
 
         _leftOffset = _plugin.Manager.WidthOffsetProperty.UnitValue.ConvertTo(Unit.Meter).ToDouble();
         _forwardOffset = _plugin.Manager.LengthOffsetProperty.UnitValue.ConvertTo(Unit.Meter).ToDouble();
-        // The handler stays subscribed for the object's lifetime; Dispose only cancels sampling.
+        // The handler stays subscribed until Dispose, which also cancels sampling.
         _plugin.GnssModule.GnssPositionReceived += WhenGnssPositionReceived;
     }
 
@@ -156,6 +156,7 @@ public partial class HarvestAbLineCapture : IDisposable
     public void Dispose()
     {
         EndSampling();
+        _plugin.GnssModule.GnssPositionReceived -= WhenGnssPositionReceived;
     }
 
     /// <summary>

@@ -187,10 +187,8 @@ public class SprayerHarvestSetup: IHarvestSetup
         }
         
         var mapping = await _sprayerMapProvider.GetTreatmentMapping(treatmentId);
-        // Counts only mapping entries whose boom number is above zero, while the resume check
-        // compares the highest boom number instead, so booms 1 and 3 on two connected booms pass
-        // here but fail on resume.
-        if (_sprayer.ActiveBoomCount < mapping.Values.Count(boomNumber => boomNumber > 0))
+        // The highest mapped boom must be connected, as the resume check asks.
+        if (_sprayer.ActiveBoomCount < mapping.Values.DefaultIfEmpty().Max())
         {
             throw new InvalidOperationException(Resources.The_saved_treatment_mapping_has_more_booms_configured_than_are_currently_connected + " " +
                                                 Resources.Go_to_Maps_and_click_Applicator_Setup_on_the_map_to_reconfigure);

@@ -19,7 +19,7 @@ public sealed class AbCaptureTests
     /// A 2 ranges x 1 row map (6.096 m plots, 1.524 m wide, 0.457 m alleys), navigation northwards from 1,1, the
     /// capture started at A; then fixes every metre northwards, <paramref name="east" /> metres aside (alternating).
     /// </summary>
-    private static async Task<(HarvestAbLineCapture Capture, TaskCompletionSource Finalized)> Pass(GnssPluginHost host, double east)
+    private static async Task<(HarvestAbLineCapture Capture, TaskCompletionSource Finalized, FieldFeed Feed)> Pass(GnssPluginHost host, double east)
     {
         await host.Host.CreateAndActivateMap("harvest", 2, 1);
         host.Host.Navigator.CompassDirections = true;
@@ -35,16 +35,21 @@ public sealed class AbCaptureTests
             await Task.Delay(30);
         }
 
-        return (capture, finalized);
+        return (capture, finalized, feed);
     }
 
     [Fact]
     public async Task StraightPassToTheEndOfTheField_SavesTheLineFromAAlongThePass()
     {
         await using var host = await GnssPluginHost.Load();
-        var (capture, finalized) = await Pass(host, 0);
+        var (capture, finalized, feed) = await Pass(host, 0);
         using (capture)
             await finalized.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        // Once disposed (its screen closed) the capture no longer follows the fixes.
+        var last = capture.CurrentPosition;
+        feed.Send(FieldFeed.At(A, 9, 0), 0);
+        await Task.Delay(100);
+        Assert.Same(last, capture.CurrentPosition);
 
         var line = Assert.Single(await host.Host.Maps.MapAccess.Storage.TryGetABLines());
         Assert.Equal(ABLineOrientation.BottomLeftToTopLeft, line.Orientation);
@@ -60,7 +65,7 @@ public sealed class AbCaptureTests
     public async Task PassWanderingMoreThanHalfAPlotWidthAtTheFieldEnd_FailsWithBearingDeviationTooLarge()
     {
         await using var host = await GnssPluginHost.Load();
-        var (capture, finalized) = await Pass(host, 1);
+        var (capture, finalized, _) = await Pass(host, 1);
         using (capture)
             await Wait.Until(() => finalized.Task.IsCompleted || host.Notifications.Any(n => n.Title == "AB Line Capture Failed"));
 

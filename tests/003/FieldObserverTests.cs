@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using ELBELIA.Alta.Gnss;
+using ELBELIA.Alta.Map;
 using ELBELIA.Gnss.Plugin;
 using GARRINIX;
 using GARRINIX.Geometry;
@@ -52,5 +53,17 @@ public sealed class FieldObserverTests
         await Wait.Until(() => events.Contains("field exited"), 8, "the field exit");
         Assert.Equal(new[] { "field entered", "entered 1,1", "exited 1,1", "entered 2,1", "exited 2,1", "field exited" },
             events.ToArray());
+    }
+
+    /// <summary>No edge of a plot in the field is the edge of a plot outside it.</summary>
+    [Fact]
+    public void Edges_of_a_plot_outside_the_field_match_none_inside_it()
+    {
+        var b = GeoMath.GetDestinationCoordinate(PointA, 0, 13);
+        var line = new FieldABLine(new Point2D(PointA.Longitude, PointA.Latitude), new Point2D(b.Longitude, b.Latitude),
+            ABLineOrientation.BottomLeftToTopLeft, 2, 1);
+        var helper = new FieldGeometryHelper(new FieldCreator(new MapSize(2, 1), new PlotDimension(2, 1.5, 6, 0.5), new[] { line }));
+
+        Assert.False(helper.IsSameEdge(new PlotPosition(2, 1), Edge.Top, new PlotPosition(3, 1), Edge.Bottom));
     }
 }

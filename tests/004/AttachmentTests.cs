@@ -84,6 +84,13 @@ public class AttachmentTests
         Assert.Equal(3.0, (double)h2.Collector.GetPlotValue(h2.Collector.Weight, 2, 1, 1, 1)!.Value!, 3);
         Assert.Equal([CycleLock.EvacLock, CycleLock.None], h2.AttachmentGauge.LockHistory);
 
+        // The attachment finished that plot first; on the next it finishes last, and its weight is still waited for.
+        h2.AttachmentGauge.CycleDuration = TimeSpan.FromMilliseconds(600);
+        h2.AttachmentGauge.SetCycleWeights(4.0);
+        await h2.Collector.ManualCycle();
+        await Wait.Until(() => { lock (completed) return completed.Count == 4; }, what: "the next plot's observers");
+        Assert.Equal(4.0, (double)h2.Collector.GetPlotValue(h2.Collector.Weight, 2, 1, 1, 1)!.Value!, 3);
+
         Assert.True(h2.Attachment.TwinModeEnabled.TrySetValue(false));
         Assert.Equal(1, h2.Collector.TotalObservers);
     }

@@ -1,7 +1,9 @@
 // The sprayer's hardware side: the firmware device on its hardware emulator (the VCG framework stand-ins and the CAN
 // port between them), in the sprayer plugin loaded by the host stand-in.
+using ELBELIA.Devices;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.VCG.Commands;
+using ELBELIA.Sprayer.Attachment;
 using ELBELIA.Sprayer.Device;
 using ELBELIA.Sprayer.Device.Actuators;
 using ELBELIA.Sprayer.Settings;
@@ -55,6 +57,20 @@ public sealed class SprayerHardwareTests
     {
         Assert.All(["Air", "Air (3)", "Wash (11)", "Boom 12"], name => Assert.True(SprayerActuator.IsDefaultName(name), name));
         Assert.All(["Boom 3 left", "Hot air 2"], name => Assert.False(SprayerActuator.IsDefaultName(name), name));
+    }
+
+    /// <summary>The sensor attachment needs modules of PCB revision 4 with BOM revision 3 or later: a newer module takes it, an older one refuses it.</summary>
+    [Fact]
+    public async Task Sensor_attachment_takes_newer_modules_and_refuses_older_ones()
+    {
+        await using var s = await SprayerHost.Load();
+        await s.Enable();
+        var module = s.Services.GetRequiredService<ISprayerFirmwareDevice>().ActuatorModules[0];
+
+        module.ModuleInfo.BOMRevision.SetValue(4);
+        await s.Sprayer.AttachDevice(new SprayerSensorAttachment(s.Gnss.Host.LoggerFactory));
+        module.ModuleInfo.BOMRevision.SetValue(2);
+        await Assert.ThrowsAsync<DeviceEnableException>(() => s.Sprayer.AttachDevice(new SprayerSensorAttachment(s.Gnss.Host.LoggerFactory)));
     }
 
     /// <summary>

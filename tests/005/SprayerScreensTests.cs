@@ -136,6 +136,18 @@ public sealed class SprayerScreensTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => setup.ConfigureHarvest(s.Gnss.Host.Maps.MapAccess.Storage, Payload(s), _ => { }));
     }
 
+    /// <summary>Entering field apply with a treatment on a boom past the connected ones is refused, whatever the number of mapped booms.</summary>
+    [Fact]
+    public async Task Harvest_setup_refuses_a_mapping_whose_highest_boom_is_not_connected()
+    {
+        await using var s = await Enabled();
+        await s.Field(["A", "B"], new Dictionary<string, int> { ["A"] = 1, ["B"] = s.Sprayer.ActiveBoomCount + 1 });
+        s.Sprayer.SprayMode = SprayMode.Manual;
+        var setup = s.Gnss.Host.GetService<IHarvestSetup>(s.Plugin)!;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => setup.ConfigureHarvest(s.Gnss.Host.Maps.MapAccess.Storage, Payload(s), _ => { }));
+    }
+
     /// <summary>In Auto the plugin shows the observation popups itself, in Manual the host does; the watcher follows harvest.</summary>
     [Fact]
     public async Task Harvest_services_take_the_observation_popups_over_in_auto_mode()

@@ -297,14 +297,14 @@ namespace GARRINIX.Positioning {
                         }
                     }
                 }
-            }
 
-            this._lastTrackPositions.Enqueue(pointToAdd);
+                this._lastTrackPositions.Enqueue(pointToAdd);
 
-            // get rid of any we don't need anymore.
-            if (this._lastTrackPositions.Count > 2) {
-                // Keeps the queue at two entries: the previous kept point and this one.
-                this._lastTrackPositions.Dequeue();
+                // get rid of any we don't need anymore.
+                if (this._lastTrackPositions.Count > 2) {
+                    // Keeps the queue at two entries: the previous kept point and this one.
+                    this._lastTrackPositions.Dequeue();
+                }
             }
 
             // Raised after the queue update, so LastTrackPosition already returns this point

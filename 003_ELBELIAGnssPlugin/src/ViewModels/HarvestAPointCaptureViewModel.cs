@@ -79,7 +79,7 @@ public partial class HarvestAPointCaptureViewModel
 
     SpeedBrush = AccuracyDetailBrush = Brushes.Black;
 
-    // Subscribed for the view model's lifetime; the handler is not removed in Dispose.
+    // Subscribed for the view model's lifetime; the handler is removed in Dispose.
     plugin.GnssModule.GnssPositionReceived +=
       WhenGnssPositionReceived;
 
@@ -160,7 +160,7 @@ public partial class HarvestAPointCaptureViewModel
     && CurrentPosition is not null;
 
   /// <summary>
-  /// HasAPoint is never set here, so Ok stays disabled unless it is set from elsewhere.
+  /// Ok is enabled once a point has been captured.
   /// </summary>
   public bool CanClickOk() => HasAPoint;
 
@@ -215,6 +215,14 @@ public partial class HarvestAPointCaptureViewModel
         GnssPosition.Average(
           _positionsToAverage,
           true);
+
+      HasAPoint = true;
+
+      APointCaptured?.Invoke(
+        this,
+        new APointCapturedEventArgs(
+          _navigator.CurrentCollectorPiece?.Collectors.First(),
+          AveragedPosition));
     }
     finally
     {
@@ -229,6 +237,9 @@ public partial class HarvestAPointCaptureViewModel
   protected override void Dispose(bool disposing)
   {
     base.Dispose(disposing);
+
+    _plugin.GnssModule.GnssPositionReceived -=
+      WhenGnssPositionReceived;
 
     _timer.Dispose();
   }

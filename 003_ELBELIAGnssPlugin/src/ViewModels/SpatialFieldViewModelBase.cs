@@ -519,7 +519,7 @@ public abstract partial class SpatialFieldViewModelBase<T> : ScreenViewModel<T>,
 
     private void UpdateLabelText(Point2D? currentPosition)
     {
-        if (_bottomLeftLabel == null)
+        if (_bottomLeftLabel == null || FieldCreator is null)
         {
             return;
         }

@@ -38,10 +38,9 @@ public static class SprayerFirmwareDeviceValidationExtensions
     {
         foreach (var module in sprayerFirmwareDevice.ActuatorModules)
         {
-            // Unlike the actuation limit, the sensor needs BOM revision exactly 3, not at least 3,
-            // on PCB revision 4 or later.
+            // The sensor needs BOM revision 3 or later on PCB revision 4 or later.
             if (module.ModuleInfo.PCBRevision.Value < AlvoUpdatePcbRevision
-                || module.ModuleInfo.BOMRevision.Value != SensorRequiredBomRevision)
+                || module.ModuleInfo.BOMRevision.Value < SensorRequiredBomRevision)
             {
                 logger.LogError(
                     "Module revision {PCBRevision}.{BOMRevision} was detected, which is not compatible with the sensor plugin",

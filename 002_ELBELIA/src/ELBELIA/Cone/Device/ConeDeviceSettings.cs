@@ -58,6 +58,7 @@ namespace ELBELIA.Cone.Device
                      {
                        Modules = new List<PlanterModuleSettings>(),
                        SeedStartOffset = coneDevice.SeedStartDelay,
+                       SeedStopOffset = coneDevice.SeedStopDelay,
                        AlleyMarkerStartOffset = coneDevice.AlleyMarkerStartDelay,
                        AlleyMarkerStopOffset = coneDevice.AlleyMarkerStopDelay,
                        EnableAlleyMarker = coneDevice.EnableAlleyMarker,
@@ -128,6 +129,7 @@ namespace ELBELIA.Cone.Device
       }
 
       coneDevice.TrySetPropertyValue(ConeDevice.SeedStartOffsetPropertyName, SeedStartOffset);
+      coneDevice.TrySetPropertyValue(ConeDevice.SeedStopOffsetPropertyName, SeedStopOffset);
       coneDevice.TrySetPropertyValue(ConeDevice.AlleyMarkerStartOffsetPropertyName, AlleyMarkerStartOffset);
       coneDevice.TrySetPropertyValue(ConeDevice.AlleyMarkerStopOffsetPropertyName, AlleyMarkerStopOffset);
       coneDevice.TrySetPropertyValue(ConeDevice.EnableAlleyMarkerPropertyName, EnableAlleyMarker);

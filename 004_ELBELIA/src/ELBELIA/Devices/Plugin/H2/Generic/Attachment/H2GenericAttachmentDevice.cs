@@ -322,8 +322,8 @@ public sealed class H2GenericAttachmentDevice
             await genericParent.StartSecondObserverCycle().ConfigureAwait(false); //Switching the valves
 
             // IsProcessing is cleared in PlotComplete right after _plotCompleteEvent is set, so a
-            // false value means the event is already set. Waiting in that state would consume the
-            // signal meant for a later plot.
+            // false value means the event is already set for this plot. It is then reset, so that
+            // the next plot's wait does not return on it.
             if (IsProcessing)
             {
                 Logger.LogInformation("Parent finished processing before attachment did. Waiting for attachment.");
@@ -338,6 +338,7 @@ public sealed class H2GenericAttachmentDevice
             else
             {
                 Logger.LogInformation("Attachment already finished processing before parent did. No need to wait for attachment here.");
+                _plotCompleteEvent.Reset();
             }
 
             Logger.LogInformation("Passing attachment cycle weight to parent plot collector");
